@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+
+namespace System.Collections.Generic
+{
+    internal static class DictionaryCompatibilityExtensions
+    {
+        /// <summary>
+        /// Mirrors the newer TryAdd: returns false and keeps the existing value when the key
+        /// already exists. This needs two lookups.
+        /// </summary>
+        public static bool TryAdd<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, TValue value)
+        {
+            if (dictionary.ContainsKey(key)) return false;
+            dictionary.Add(key, value);
+            return true;
+        }
+
+        /// <summary>
+        /// The overloads for Dictionary and IReadOnlyDictionary both exist so that a call on a
+        /// Dictionary is not ambiguous between them.
+        /// </summary>
+        public static TValue GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> dictionary, TKey key) =>
+            dictionary.TryGetValue(key, out var value)
+                ? value
+                : default(TValue);
+        public static TValue GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue)
+            => dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+        public static TValue GetValueOrDefault<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key) =>
+            dictionary.TryGetValue(key, out var value)
+                ? value
+                : default(TValue);
+        public static TValue GetValueOrDefault<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue)
+            => dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+    }
+
+    internal sealed class PriorityQueue<TElement, TPriority> where TPriority : IComparable<TPriority>
+    {
+        /// <summary>
+        /// Each item gets a rising sequence number along with its priority, so items with equal
+        /// priority can keep the order they were added in.
+        /// </summary>
+        private readonly List<(TElement Element, TPriority Priority, long Order)> _items = new();
+        private long _nextOrder;
+        public int Count => _items.Count;
+        public void Enqueue(TElement element, TPriority priority) =>
+            _items.Add((element, priority, _nextOrder++));
+    }
+
+    internal static class ReadOnlySetExtensions
+    {
+        public static IReadOnlySet<T> AsReadOnlySet<T>(this HashSet<T> set) => new ReadOnlySetAdapter<T>(set);
+    }
+}
