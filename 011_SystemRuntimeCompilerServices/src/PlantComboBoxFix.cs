@@ -9,6 +9,7 @@ using System.Xml.Linq;
 
 
 #nullable enable
+#if GARMEVIA_011_REPEATS // repeats of 020's polyfills and ToolkitBatchScope: 020's are built
 namespace System.Runtime.CompilerServices
 {
 	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Property | AttributeTargets.Field)]
@@ -19,6 +20,7 @@ namespace System.Runtime.CompilerServices
 		}
 	}
 }
+#endif
 
 namespace Plant3DToolkit.PlantSchema
 {
@@ -338,6 +340,7 @@ namespace Plant3DToolkit.PlantSchema
 	}
 }
 
+#if GARMEVIA_011_REPEATS // repeats of 020's polyfills and ToolkitBatchScope: 020's are built
 namespace Plant3DToolkit.Batch
 {
 	internal static class ToolkitBatchScope
@@ -596,3 +599,4 @@ namespace System.Collections.Generic
 		}
 	}
 }
+#endif
