@@ -3,6 +3,7 @@ using System;
 #if !NET
 namespace System
 {
+#if !FeatureValueTuple // Polyfill's Index is built where it has one
     internal readonly struct Index
     {
         private readonly int _value;
@@ -21,6 +22,7 @@ namespace System
         public static Index End => new(0, true);
         public static implicit operator Index(int value) => new(value, false);
     }
+#endif
 
     internal static class HashCode
     {

@@ -45,6 +45,21 @@ namespace System.Collections.Generic
         public int Count => _items.Count;
         public void Enqueue(TElement element, TPriority priority) =>
             _items.Add((element, priority, _nextOrder++));
+
+        /// <summary>Removes the item of lowest priority, the earliest added among equals.</summary>
+        public bool TryDequeue(out TElement element, out TPriority priority)
+        {
+            if (_items.Count == 0) { element = default!; priority = default!; return false; }
+            var best = 0;
+            for (var i = 1; i < _items.Count; i++)
+            {
+                var order = _items[i].Priority.CompareTo(_items[best].Priority);
+                if (order < 0 || (order == 0 && _items[i].Order < _items[best].Order)) best = i;
+            }
+            (element, priority, _) = _items[best];
+            _items.RemoveAt(best);
+            return true;
+        }
     }
 
     internal static class ReadOnlySetExtensions
