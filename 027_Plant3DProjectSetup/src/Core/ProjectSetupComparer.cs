@@ -45,6 +45,6 @@ public static class ProjectSetupComparer
     /// Non-value states show as "[State]", so an empty or unknown value stays distinguishable from
     /// an absent definition.
     /// </summary>
-    static string Display(SetupEntry? entry) => entry == null ? "[Absent definition]" : entry.ValueState == SetupValueState.Value ? entry.Value! : $"[{entry.ValueState}]";
+    static string Display(SetupEntry? entry) => entry == null ? "[Absent definition]" : entry.ValueState == SetupValueState.Set ? entry.Value! : $"[{entry.ValueState}]";
     static string Origin(SetupEntry? entry) => entry == null ? "" : (entry.IsInherited ? "Inherited: " : "Local: ") + entry.OriginClass;
 }
