@@ -1,0 +1,62 @@
+// Stand-in for the CAD host's API: the minimal Autodesk.AutoCAD.GraphicsInterface drawing context that jigs draw into (records primitives).
+using System.Collections.Generic;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.GraphicsInterface
+{
+    public sealed class DrawnPrimitive
+    {
+        public DrawnPrimitive(string kind, Point3d[] points, short color) { Kind = kind; Points = points; Color = color; }
+        public string Kind { get; }
+        public Point3d[] Points { get; }
+        public short Color { get; }
+    }
+
+    public class SubEntityTraits
+    {
+        public short Color { get; set; } = 256;
+        public Colors.EntityColor TrueColor { get; set; }
+        public Colors.Transparency Transparency { get; set; }
+        public DatabaseServices.LineWeight LineWeight { get; set; } = DatabaseServices.LineWeight.ByLayer;
+        public DatabaseServices.ObjectId LayerId { get; set; }
+        public FillType FillType { get; set; }
+    }
+    public enum FillType { FillAlways = 1, FillNever = 2 }
+
+    public class WorldGeometry
+    {
+        private readonly WorldDraw _owner;
+        internal WorldGeometry(WorldDraw owner) { _owner = owner; }
+        private bool Add(string kind, params Point3d[] points) { _owner.Primitives.Add(new DrawnPrimitive(kind, points, _owner.SubEntityTraits.Color)); return true; }
+        public bool WorldLine(Point3d start, Point3d end) => Add("line", start, end);
+        public bool Polyline(Point3dCollection points, Vector3d normal, System.IntPtr subEntityMarker) => Add("polyline", points.ToArray());
+        public bool Polygon(Point3dCollection points) => Add("polygon", points.ToArray());
+        public bool Circle(Point3d center, double radius, Vector3d normal) => Add("circle", center, center + normal.GetPerpendicularVector() * radius);
+        public bool Point(Point3d position) => Add("point", position);
+        public bool Text(Point3d position, Vector3d normal, Vector3d direction, double height, double width, double oblique, string message) => Add("text:" + message, position);
+        public bool Draw(Drawable drawable) { drawable.WorldDraw(_owner); return true; }
+        public bool PushModelTransform(Matrix3d matrix) => true;
+        public bool PopModelTransform() => true;
+        public bool PushClipBoundary(object boundary) => true;
+        public void PopClipBoundary() { }
+    }
+
+    public class WorldDraw
+    {
+        public WorldDraw() { Geometry = new WorldGeometry(this); }
+        public List<DrawnPrimitive> Primitives { get; } = new List<DrawnPrimitive>();
+        public WorldGeometry Geometry { get; }
+        public SubEntityTraits SubEntityTraits { get; } = new SubEntityTraits();
+        public bool RegenAbort => false;
+        public bool IsDragging { get; set; }
+    }
+    public class ViewportDraw : WorldDraw { }
+
+    public abstract class Drawable : Runtime.RXObject
+    {
+        public virtual bool WorldDraw(WorldDraw wd) => true;
+        public virtual void ViewportDraw(ViewportDraw vd) { }
+        public virtual DatabaseServices.ObjectId Id => DatabaseServices.ObjectId.Null;
+        public virtual bool IsPersistent => false;
+    }
+}
