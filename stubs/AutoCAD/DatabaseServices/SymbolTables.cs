@@ -273,6 +273,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string UserRegistryProductRootKey => @"Software\Autodesk\AutoCAD\Stand-in";
         public string MachineRegistryProductRootKey => @"Software\Autodesk\AutoCAD\Stand-in";
         public string Product => "AutoCAD Plant 3D (stand-in)";
+        public int ReleaseMajorVersion => 25;
+        public int ReleaseMinorVersion => 0;
         public string CompanyName => "Stand-in";
         public string GetEnvironmentVariable(string name) => Environment.GetEnvironmentVariable(name) ?? "";
     }

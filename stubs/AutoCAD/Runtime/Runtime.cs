@@ -95,7 +95,12 @@ namespace Autodesk.AutoCAD.Runtime
         private static readonly Dictionary<Type, RXClass> Classes = new Dictionary<Type, RXClass>();
         private RXClass(Type type) { Type = type; }
         public Type Type { get; }
-        public string Name => "AcDb" + Type.Name;
+        public string Name => Type.Name switch
+        {
+            "DBText" => "AcDbText", "DBPoint" => "AcDbPoint", "Polyline3d" => "AcDb3dPolyline", "Polyline2d" => "AcDb2dPolyline", "Solid3d" => "AcDb3dSolid",
+            "DBDictionary" => "AcDbDictionary", "DBObject" => "AcDbObject", "Entity" => "AcDbEntity", "PolylineVertex3d" => "AcDb3dPolylineVertex",
+            "Document" => "AcApDocument", "Database" => "AcDbDatabase", var n when Type.Namespace?.EndsWith("DatabaseServices") == true => "AcDb" + n, var n => n,
+        };
         public string DxfName => Type.Name.ToUpperInvariant() switch
         {
             "BLOCKREFERENCE" => "INSERT", "DBTEXT" => "TEXT", "DBPOINT" => "POINT", "POLYLINE" => "LWPOLYLINE", "POLYLINE3D" => "POLYLINE",
