@@ -51,7 +51,8 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         internal static Project LoadPart(string name, string xmlPath)
         {
-            var part = new Project(name, xmlPath);
+            // A part named Misc is the Related Files part (see MiscProject.cs).
+            var part = string.Equals(name, "Misc", StringComparison.OrdinalIgnoreCase) ? new MiscProject(name, xmlPath) : new Project(name, xmlPath);
             var doc = XDocument.Load(xmlPath);
             var file = doc.Root?.Element("ProjectFiles")?.Elements("DataCacheFile").FirstOrDefault();
             var rel = (string?)file?.Attribute("relativeFileName") ?? (string?)file?.Attribute("fileName");
@@ -83,6 +84,26 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
             return project;
         }
+
+        /// <summary>Folders set for parts by name, from Project.xml's ProjectPartDirectories/Directory (name=, relativePath=).</summary>
+        public Dictionary<string, FileHelper> ProjectPartDirectories
+        {
+            get
+            {
+                var result = new Dictionary<string, FileHelper>(StringComparer.OrdinalIgnoreCase);
+                var doc = XDocument.Load(ProjectXmlPath);
+                foreach (var dir in doc.Root?.Element("ProjectPartDirectories")?.Elements("Directory") ?? Enumerable.Empty<XElement>())
+                {
+                    var name = (string?)dir.Attribute("name");
+                    var path = (string?)dir.Attribute("relativePath");
+                    if (!string.IsNullOrEmpty(name) && path != null) result[name!] = new FileHelper(ProjectFolderPath, path);
+                }
+                return result;
+            }
+        }
+
+        /// <summary>The document-management service of a vaulted project; none here.</summary>
+        public object? DocumentService => null;
     }
 
     public class ProjectPartCollection : IEnumerable
