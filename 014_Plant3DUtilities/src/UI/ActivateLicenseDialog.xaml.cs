@@ -279,7 +279,7 @@ namespace Plant3DUtilities.UI
             {
                 InvalidateToolkitLicenseCaches();
                 var result = await System.Threading.Tasks.Task.Run(() =>
-                    CreateService().ValidateCurrent(forceRefresh: true));
+                    CreateService().ValidateCurrent(forceOnline: true));
 
                 CacheToolkitLicenseResult(result);
                 RefreshToolkitRibbon();

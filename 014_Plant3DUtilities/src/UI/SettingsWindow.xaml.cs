@@ -735,9 +735,9 @@ public partial class SettingsWindow : Window
             KeygenAccountId,
             new LicenseKeyStore(ApplicationName),
             new KeygenValidationCache(ApplicationName),
-            getFingerprint: HardwareIdProvider.GetMachineId,
-            getMachineName: () => Environment.MachineName,
-            getFingerprints: HardwareIdProvider.GetMachineIds,
+            fingerprintProvider: HardwareIdProvider.GetMachineId,
+            machineNameProvider: () => Environment.MachineName,
+            fingerprintCandidatesProvider: HardwareIdProvider.GetMachineIds,
             trialPolicyId: LicensingOptions.Load().TrialPolicyId,
             paidPolicyId: LicensingOptions.Load().PaidPolicyId);
 
@@ -753,7 +753,7 @@ public partial class SettingsWindow : Window
     {
         // The direct result is pushed into the toolkit cache so a later toolkit read agrees with
         // what this window shows.
-        var result = CreateLicenseService().ValidateCurrent(checkMachine: false);
+        var result = CreateLicenseService().ValidateCurrent(forceOnline: false);
         CacheToolkitLicenseResult(result);
         return result;
     }

@@ -72,7 +72,7 @@ namespace GarmeVia
             // leave a stale valid result behind. The new result, valid or not, is then cached.
             InvalidateMemoryCaches();
             LicenseValidationResult result =
-                CreateService().ValidateCurrent(allowNetwork: true);
+                CreateService().ValidateCurrent(forceOnline: true);
             CacheValidationResult(result);
             return result;
         }

@@ -172,7 +172,7 @@ namespace Plant3DToolkit.Licensing
 
                         // The license type is normalized here; if "data" is absent, every license
                         // field stays null.
-                        return new KeygenValidateResult(code, valid, licenseId, policyId, licenseName, Plant3DLicenseScope.NormalizeLicenseType(licenseType), expiry, detail2, supportedYears, desktopChannel);
+                        return new KeygenValidateResult(code, valid, licenseId, policyId, licenseName, Plant3DLicenseScope.NormalizeLicenseType(licenseType), expiry, detail2, supportedYears);
                     }
                 }
             }
