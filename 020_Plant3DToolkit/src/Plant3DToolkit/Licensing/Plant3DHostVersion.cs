@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Reflection;
 
 namespace Plant3DToolkit.Licensing
 {
@@ -10,18 +8,20 @@ namespace Plant3DToolkit.Licensing
     /// </summary>
     public static class Plant3DHostVersion
     {
-        private static readonly string[] ApplicationTypeNames =
-        {
-            "Autodesk.AutoCAD.ApplicationServices.Core.Application",
-            "Autodesk.AutoCAD.ApplicationServices.Application"
-        };
-
         /// <summary>
         /// Null when the host's version cannot be read or is not a known release.
         /// </summary>
         public static int? GetCurrentYear()
         {
-            var version = ReadHostVersion();
+            Version version;
+            try
+            {
+                version = Autodesk.AutoCAD.ApplicationServices.Core.Application.Version;
+            }
+            catch
+            {
+                return null;
+            }
             if (version == null) return null;
             return (version.Major, version.Minor) switch
             {
@@ -31,30 +31,6 @@ namespace Plant3DToolkit.Licensing
                 (26, 0) => 2027,
                 _ => null
             };
-        }
-
-        /// <summary>
-        /// Reads the static Version property of the host's Application class by name, so a host
-        /// without one (or a failing one) gives null.
-        /// </summary>
-        private static Version ReadHostVersion()
-        {
-            try
-            {
-                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-                {
-                    foreach (var name in ApplicationTypeNames)
-                    {
-                        var type = assembly.GetType(name, false);
-                        var property = type?.GetProperty("Version", BindingFlags.Public | BindingFlags.Static);
-                        if (property?.GetValue(null) is Version version) return version;
-                    }
-                }
-            }
-            catch
-            {
-            }
-            return null;
         }
     }
 }
