@@ -143,7 +143,7 @@ namespace Autodesk.ProcessPower.DataLinks
 {
     using Autodesk.ProcessPower.ProjectManager;
 
-    public class DataLinksManager
+    public partial class DataLinksManager
     {
         private PnPDatabase? _database;
 
