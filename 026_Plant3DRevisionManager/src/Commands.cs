@@ -101,7 +101,7 @@ namespace Plant3DRevisionManager
                 if (addOnly)
                 {
                     // The next sequence is one past the highest stored sequence, so gaps are not
-                    // reused. An empty history starts at 0, formatted as "1" or "A".
+                    // reused. An empty history starts at 1, formatted as "1" or "A".
                     var sequence = RevisionNumbering.GetNextSequence(data.Revisions);
                     var revision = new RevisionRecord
                     {

@@ -11,7 +11,7 @@ public static class ProjectPidExportInventory
 {
     public static IReadOnlyList<PidExportDrawing> Collect()
     {
-        var catalog = ProjectDrawingCatalog.Load(DrawingListKind.PnId, includeUnconfigured: true);
+        var catalog = ProjectDrawingCatalog.Load(DrawingListKind.PnId, selectAll: true);
         return catalog.SelectedDrawings().Select(Inspect).ToList();
     }
 

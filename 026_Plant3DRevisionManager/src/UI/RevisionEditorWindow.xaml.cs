@@ -51,7 +51,7 @@ public partial class RevisionEditorWindow : Window
 				: "Changes are applied to the drawing when you choose Save & Sync in Revision Manager.";
 		if (_allowStartRevision)
 		{
-			SaveHint.Text = (config.NumberingScheme == RevisionNumberingScheme.LettersUppercase
+			SaveHint.Text = (config.NumberingScheme == RevisionNumberingScheme.Alphabetic
 					? "Choose the first revision, for example A or B. "
 					: "Choose the first revision, for example 1 or 2. ") + SaveHint.Text;
 		}
@@ -145,7 +145,7 @@ public partial class RevisionEditorWindow : Window
 				// following revision after this one.
 				if (!RevisionNumbering.TryParse(value, _config.NumberingScheme, out int startSequence) || startSequence == int.MaxValue)
 				{
-					string startingExamples = _config.NumberingScheme == RevisionNumberingScheme.LettersUppercase ? "A or B" : "1 or 2";
+					string startingExamples = _config.NumberingScheme == RevisionNumberingScheme.Alphabetic ? "A or B" : "1 or 2";
 					MessageBox.Show(this, "Enter a valid starting revision, for example " + startingExamples + ", with room for a following revision.",
 							"Revision", MessageBoxButton.OK, MessageBoxImage.Warning);
 					_editors[field.Id].Focus();

@@ -40,7 +40,7 @@ namespace Plant3DRevisionManager.UI
             FieldsGrid.ItemsSource = Config.Fields;
 
             var profile = GetOrCreateProfile();
-            NewestAtHighestSlotCheck.IsChecked = profile.NewestRevisionPlacement == NewestRevisionPlacement.HighestSlot;
+            NewestAtHighestSlotCheck.IsChecked = profile.NewestRevisionPlacement == NewestRevisionPlacement.Top;
             // Only a profile with no rows is seeded from detected attribute patterns. Rows that
             // were saved before are left unchanged.
             if (profile.Rows.Count == 0)
@@ -271,8 +271,8 @@ namespace Plant3DRevisionManager.UI
             var profile = GetOrCreateProfile();
             profile.EffectiveBlockName = _selectedBlock.EffectiveBlockName;
             profile.NewestRevisionPlacement = NewestAtHighestSlotCheck.IsChecked == true
-                ? NewestRevisionPlacement.HighestSlot
-                : NewestRevisionPlacement.LowestSlot;
+                ? NewestRevisionPlacement.Top
+                : NewestRevisionPlacement.Bottom;
             // Rebuilds the rows from _mappings in slot order. ToDictionary throws on a repeated
             // field id within a slot, and the grids give no way to add one.
             profile.Rows = _mappings.GroupBy(item => item.Slot).OrderBy(group => group.Key).Select(group => new RevisionRowMapping

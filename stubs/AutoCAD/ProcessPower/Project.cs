@@ -58,6 +58,12 @@ namespace Autodesk.ProcessPower.ProjectManager
             if (!string.IsNullOrEmpty(rel)) part.DatabasePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(xmlPath)!, rel!));
             return part;
         }
+
+        /// <summary>The part's project tree (folders and drawings), from its PnPDrawings table.</summary>
+        public IEnumerable<PnPProjectItem> ProjectItems => ProjectDrawingRegistry.Tree(this);
+
+        /// <summary>Every drawing registered in the part, from its PnPDrawings table.</summary>
+        public List<PnPProjectDrawing> GetPnPDrawingFiles() => ProjectDrawingRegistry.Read(this);
     }
 
     public class PlantProject : Project
