@@ -25,7 +25,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string UNCFileName => FileName;
     }
 
-    public class PnPProjectFolder
+    public class PnPProjectFolder : PnPProjectItem
     {
         public string Guid { get; set; } = "";
         public string Name { get; set; } = "";
@@ -33,6 +33,9 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string RelativeFolderPath { get; set; } = "";
         public string UniversalFileName { get; set; } = "";
         public string PromptForTemplate { get; set; } = "";
+        public string ResolvedFolderPath => AbsoluteFolderPath;
+        /// <summary>The folders and drawings under this folder in a part's project tree.</summary>
+        public System.Collections.Generic.List<PnPProjectItem> Children { get; } = new System.Collections.Generic.List<PnPProjectItem>();
     }
 
     public class PnPProjectFile

@@ -10,26 +10,18 @@ using System.Linq;
 
 namespace Autodesk.ProcessPower.ProjectManager
 {
-    public abstract class PnPProjectItem
-    {
-        public string Name { get; set; } = "";
-    }
+    /// <summary>A node of a part's project tree: a PnPProjectFolder or a PnPProjectDrawing.</summary>
+    public abstract class PnPProjectItem { }
 
     public class PnPProjectDrawing : PnPProjectItem
     {
         public int Id { get; set; }
         public string Guid { get; set; } = "";
+        public string Name { get; set; } = "";
         public string Title { get; set; } = "";
         public string RelativeFileName { get; set; } = "";
         public string AbsoluteFileName { get; set; } = "";
         public string ResolvedFilePath { get; set; } = "";
-    }
-
-    public class PnPProjectFolder : PnPProjectItem
-    {
-        public string RelativeFolderPath { get; set; } = "";
-        public string ResolvedFolderPath { get; set; } = "";
-        public List<PnPProjectItem> Children { get; } = new List<PnPProjectItem>();
     }
 
     internal static class ProjectDrawingRegistry
@@ -81,7 +73,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     var folder = parent.Children.OfType<PnPProjectFolder>().FirstOrDefault(f => string.Equals(f.Name, segment, StringComparison.OrdinalIgnoreCase));
                     if (folder == null)
                     {
-                        folder = new PnPProjectFolder { Name = segment, RelativeFolderPath = walked, ResolvedFolderPath = Path.Combine(projectFolder, walked) };
+                        folder = new PnPProjectFolder { Name = segment, RelativeFolderPath = walked, AbsoluteFolderPath = Path.Combine(projectFolder, walked) };
                         parent.Children.Add(folder);
                     }
                     parent = folder;
