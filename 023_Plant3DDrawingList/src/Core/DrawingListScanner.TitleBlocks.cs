@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 
@@ -38,5 +39,29 @@ public static partial class DrawingListScanner
             }
         }
         return blocks;
+    }
+
+    /// <summary>
+    /// A drawing property (DWGPROPS): Title, Subject, Author, Keywords, Comments, LastSavedBy,
+    /// RevisionNumber or HyperlinkBase by name, else the custom property of that name; names are
+    /// compared without case and an unknown name gives "".
+    /// </summary>
+    private static string ReadDrawingProperty(Database database, string key)
+    {
+        DatabaseSummaryInfo info = database.SummaryInfo;
+        string name = (key ?? "").Trim();
+        foreach (var (property, value) in new[]
+        {
+            ("Title", info.Title), ("Subject", info.Subject), ("Author", info.Author), ("Keywords", info.Keywords),
+            ("Comments", info.Comments), ("LastSavedBy", info.LastSavedBy), ("RevisionNumber", info.RevisionNumber), ("HyperlinkBase", info.HyperlinkBase)
+        })
+        {
+            if (string.Equals(property, name, StringComparison.OrdinalIgnoreCase)) return value ?? "";
+        }
+        foreach (DictionaryEntry entry in info.CustomPropertyTable)
+        {
+            if (string.Equals(entry.Key as string, name, StringComparison.OrdinalIgnoreCase)) return entry.Value?.ToString() ?? "";
+        }
+        return "";
     }
 }

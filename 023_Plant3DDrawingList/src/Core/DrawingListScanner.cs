@@ -114,6 +114,7 @@ public static partial class DrawingListScanner
                     DrawingListSource.RelativePath => row.Values.GetValueOrDefault(column.Header, ""),
                     DrawingListSource.TitleBlockAttribute => firstBlock?.GetValueOrDefault(column.SourceKey, "") ?? "",
                     DrawingListSource.LatestRevisionField => FormatRevisionValue(latest, column),
+                    DrawingListSource.DrawingProperty => ReadDrawingProperty(database, column.SourceKey),
                     _ => ""
                 };
             }

@@ -204,6 +204,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public XrefGraph GetHostDwgXrefGraph(bool includeGhosts) => new XrefGraph();
         protected override void Dispose(bool disposing) { DatabaseToBeDestroyed?.Invoke(this, EventArgs.Empty); }
         internal void RaiseXrefSubCommandEnd() => XrefSubCommandEnd?.Invoke(this, new XrefSubCommandEventArgs());
+
+        /// <summary>The drawing properties (DWGPROPS), kept in the database's saved variables.</summary>
+        public DatabaseSummaryInfo SummaryInfo
+        {
+            get => DatabaseSummaryInfo.From(Props);
+            set => value.To(Props);
+        }
     }
 
     public sealed class ObjectIdGraph { }

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Xml.Linq;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
 using Autodesk.AutoCAD.DatabaseServices;
 using Plant3DDrawingList.Config;
 using Plant3DDrawingList.Core;
@@ -66,6 +66,9 @@ public class DrawingListTests
                 RevisionRepository.Write(database, transaction, data);
                 transaction.Commit();
             }
+            var properties = new DatabaseSummaryInfoBuilder(database.SummaryInfo) { Author = "J. Smith" };
+            properties.CustomPropertyTable["Sheet"] = number + "/1";
+            database.SummaryInfo = properties.ToDatabaseSummaryInfo();
             database.SaveAs(path, DwgVersion.Current);
         }
         project.Sql("PnId", "INSERT INTO PnPDrawings VALUES (@p0, @p1, @p2, @p3)", id, "", relative, Path.GetFileName(relative));
@@ -87,6 +90,8 @@ public class DrawingListTests
         profile.Columns.InsertRange(0, DrawingListProfile.CreateDefaultColumns());
         profile.Columns[1].SourceKey = "TITLE";
         profile.Columns[2].SourceKey = "Revision";
+        profile.Columns.Add(new() { Header = "Sheet", Source = DrawingListSource.DrawingProperty, SourceKey = "sheet" });
+        profile.Columns.Add(new() { Header = "Author", Source = DrawingListSource.DrawingProperty, SourceKey = "Author" });
 
         var result = DrawingListScanner.Scan(drawings, profile, config);
 
@@ -104,7 +109,7 @@ public class DrawingListTests
         var sheet = ReadSheet(xlsx);
         Assert.Equal(profile.Columns.Select(c => c.Header), sheet[0]);
         Assert.Equal(2, sheet.Count);
-        Assert.Equal(new[] { "P-001", "Feed pumps", "B", "01.04.2024", "For construction", "P-001", Path.Combine("PnId", "Area 1", "P-001.dwg") }, sheet[1]);
+        Assert.Equal(new[] { "P-001", "Feed pumps", "B", "01.04.2024", "For construction", "P-001", Path.Combine("PnId", "Area 1", "P-001.dwg"), "P-001/1", "J. Smith" }, sheet[1]);
     }
 
     [Fact]
@@ -167,18 +172,16 @@ public class DrawingListTests
         Assert.StartsWith("No accessible local DWG", inventory.Single(d => d.Drawing.DisplayName == "P-404").Error);
     }
 
-    /// <summary>The first worksheet's cell texts, row by row.</summary>
+    /// <summary>The first worksheet's cell texts, row by row (the exporter leaves empty cells out).</summary>
     private static List<string[]> ReadSheet(string path)
     {
-        using var zip = ZipFile.OpenRead(path);
-        XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-        var shared = zip.GetEntry("xl/sharedStrings.xml") is { } entry
-            ? XDocument.Load(entry.Open()).Descendants(ns + "si").Select(si => string.Concat(si.Descendants(ns + "t").Select(t => t.Value))).ToList()
-            : new List<string>();
-        var sheet = XDocument.Load(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open());
-        return sheet.Descendants(ns + "row").Select(row => row.Elements(ns + "c").Select(c =>
-            (string?)c.Attribute("t") == "s" ? shared[int.Parse(c.Element(ns + "v")!.Value)]
-            : (string?)c.Attribute("t") == "inlineStr" ? string.Concat(c.Descendants(ns + "t").Select(t => t.Value))
-            : c.Element(ns + "v")?.Value ?? "").ToArray()).ToList();
+        using var document = SpreadsheetDocument.Open(path, false);
+        var workbook = document.WorkbookPart!;
+        var sheet = workbook.Workbook.Sheets!.Elements<Sheet>().Single();
+        Assert.Equal("Drawing List", sheet.Name!.Value);
+        var worksheet = ((WorksheetPart)workbook.GetPartById(sheet.Id!)).Worksheet;
+        return worksheet.GetFirstChild<SheetData>()!.Elements<Row>()
+            .Select(row => row.Elements<Cell>().Select(c => c.DataType?.Value == CellValues.InlineString ? c.InlineString!.InnerText : c.CellValue!.Text).ToArray())
+            .ToList();
     }
 }
