@@ -102,7 +102,7 @@ public static class BrowserComponentImport
             ScriptStudioOperations.QueueVerify(new PendingVerify(request.Script, request.ParamDefinition!, request.Preview!, doc, Report));
             return;
         }
-        var result = CustomScriptDeployer.Deploy(request.Script, request.Source, settings);
+        var result = CustomScriptDeployer.Deploy(request.Script, request.Source, settings, request.Thumbnails);
         doc.Editor.WriteMessage("\nComponent Studio: " + result.Message);
         // A test is queued only after a successful deploy, and it uses the path that was actually
         // written.

@@ -67,6 +67,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static event SystemVariableChangedEventHandler SystemVariableChanged { add => Core.Application.SystemVariableChanged += value; remove => Core.Application.SystemVariableChanged -= value; }
         public static event SystemVariableChangingEventHandler SystemVariableChanging { add => Core.Application.SystemVariableChanging += value; remove => Core.Application.SystemVariableChanging -= value; }
         public static event PreTranslateMessageEventHandler PreTranslateMessage { add => Core.Application.PreTranslateMessage += value; remove => Core.Application.PreTranslateMessage -= value; }
+        public static Autodesk.AutoCAD.DatabaseServices.ResultBuffer? Invoke(Autodesk.AutoCAD.DatabaseServices.ResultBuffer args) => Core.Application.Invoke(args);
     }
 
     public class PreTranslateMessageEventArgs : EventArgs
@@ -160,5 +161,24 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
         public static void RaiseQuitWillStart() => QuitWillStart?.Invoke(null, EventArgs.Empty);
         public static void RaiseBeginQuit() => BeginQuit?.Invoke(null, EventArgs.Empty);
+
+        // External (module-defined) LISP functions: the first item of the buffer names the function, the rest are its
+        // arguments. The stand-in loads no modules, so the host program or a test defines them with DefineLispFunctionForHost.
+        private static readonly Dictionary<string, Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>> LispFunctions =
+            new Dictionary<string, Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>>(StringComparer.OrdinalIgnoreCase);
+        public static Autodesk.AutoCAD.DatabaseServices.ResultBuffer? Invoke(Autodesk.AutoCAD.DatabaseServices.ResultBuffer args)
+        {
+            var values = args?.AsArray() ?? Array.Empty<Autodesk.AutoCAD.DatabaseServices.TypedValue>();
+            Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>? function = null;
+            if (values.Length == 0 || !(values[0].Value is string name) || !TryGetLispFunction(name, out function))
+                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "acedInvoke failed: no such external function");
+            var rest = new Autodesk.AutoCAD.DatabaseServices.ResultBuffer();
+            for (int i = 1; i < values.Length; i++) rest.Add(values[i]);
+            return function!(rest);
+        }
+        private static bool TryGetLispFunction(string name, out Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>? function)
+        { lock (LispFunctions) return LispFunctions.TryGetValue(name, out function); }
+        public static void DefineLispFunctionForHost(string name, Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>? function)
+        { lock (LispFunctions) { if (function == null) LispFunctions.Remove(name); else LispFunctions[name] = function; } }
     }
 }
