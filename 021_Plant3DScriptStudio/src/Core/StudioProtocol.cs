@@ -192,7 +192,7 @@ namespace Plant3DScriptStudio.Core
         /// </summary>
         public static string Normalize(string definition)
             => string.Join(",", definition.Trim().Split(
-                new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()));
+                new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).Where(p => p.Length > 0));
 
         public static string FromTestCommand(string testCommand, string scriptName)
         {
