@@ -69,6 +69,16 @@ internal static partial class ModelImageCapture
 
     private static BitmapSource CaptureScene(Document document, bool clippingActive)
     {
+        var (width, height, output, other) = RenderMattes(document, clippingActive);
+        return ModelImagePixels.RecoverAlpha(width, height, output, other);
+    }
+
+    /// <summary>
+    /// Renders the model space off-screen over a black and over a white matte; each is Bgra32 at
+    /// the output size, width × 4 bytes a row.
+    /// </summary>
+    internal static (int Width, int Height, byte[] Black, byte[] White) RenderMattes(Document document, bool clippingActive)
+    {
         var screenSize = (Autodesk.AutoCAD.Geometry.Point2d)Application.GetSystemVariable("SCREENSIZE");
         if (screenSize.X < 2 || screenSize.Y < 2)
             throw new InvalidOperationException("The active viewport is too small to capture.");
@@ -118,7 +128,7 @@ internal static partial class ModelImageCapture
                 // both snapshots must come from an identical view.
                 byte[] output = Snapshot(graphics, device, rectangle, Color.Black);
                 byte[] other = Snapshot(graphics, device, rectangle, Color.White);
-                return ModelImagePixels.RecoverAlpha(width, height, output, other);
+                return (width, height, output, other);
             }
             finally
             {

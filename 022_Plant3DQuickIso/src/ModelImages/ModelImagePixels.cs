@@ -34,6 +34,16 @@ namespace Plant3DQuickIso.ModelImages
         internal static BitmapSource RecoverAlpha(int width, int height, byte[] black, byte[] white)
         {
             int stride = checked(width * 4);
+            byte[] pixels = RecoverAlphaPixels(width, height, black, white);
+            var image = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, stride);
+            image.Freeze();
+            return image;
+        }
+
+        /// <summary>The Bgra32 pixels of <see cref="RecoverAlpha"/>.</summary>
+        internal static byte[] RecoverAlphaPixels(int width, int height, byte[] black, byte[] white)
+        {
+            int stride = checked(width * 4);
             byte[] pixels = new byte[checked(stride * height)];
             bool separated = false;
             for (int i = 0; i < pixels.Length; i += 4)
@@ -54,9 +64,7 @@ namespace Plant3DQuickIso.ModelImages
             }
             if (!separated)
                 throw new InvalidOperationException("The graphics system could not separate the model from the background. Frame the model with some space around it and try again.");
-            var image = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, stride);
-            image.Freeze();
-            return image;
+            return pixels;
         }
 
         /// <summary>

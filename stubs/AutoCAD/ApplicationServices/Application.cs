@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["COLORTHEME"] = (short)0, ["CLAYER"] = "0", ["CTAB"] = "Model", ["DWGNAME"] = "Drawing1.dwg", ["DWGPREFIX"] = "",
             ["DBMOD"] = (short)0, ["ACADVER"] = "25.0s (LMS Tech)", ["PROXYNOTICE"] = (short)1, ["NOMUTT"] = (short)0,
             ["SELECTIONPREVIEW"] = (short)3, ["LWDISPLAY"] = (short)0, ["TRANSPARENCYDISPLAY"] = (short)1, ["VIEWCTR"] = new Geometry.Point3d(0, 0, 0),
-            ["VIEWSIZE"] = 100.0, ["SCREENSIZE"] = new Geometry.Point2d(1600, 900), ["LOCALE"] = "ENU", ["PRODUCT"] = "AutoCAD", ["SDI"] = (short)0,
+            ["PLANTWELDDISPLAY"] = (short)1, ["PLANTPROPMISMATCHDISPLAY"] = (short)1, ["VIEWSIZE"] = 100.0, ["SCREENSIZE"] = new Geometry.Point2d(1600, 900), ["LOCALE"] = "ENU", ["PRODUCT"] = "AutoCAD", ["SDI"] = (short)0,
             ["DEMANDLOAD"] = (short)3, ["SECURELOAD"] = (short)0, ["UCSORG"] = new Geometry.Point3d(0, 0, 0), ["WORLDUCS"] = (short)1,
             ["EXPERT"] = (short)0, ["QAFLAGS"] = (short)0, ["UNDOCTL"] = (short)5, ["CANNOSCALEVALUE"] = 1.0, ["PLINEWID"] = 0.0,
         };

@@ -130,7 +130,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void CloseAndSave(string fileName) => Core.Application.DocumentManager.Close(this, true, fileName);
         public void Dispose() { IsDisposed = true; }
         internal void MarkDisposed() { IsDisposed = true; }
-        public override string ToString() => Name;
+        public override string ToString() => Name;        private GraphicsSystem.Manager? _graphicsManager;
+        public GraphicsSystem.Manager GraphicsManager => _graphicsManager ??= new GraphicsSystem.Manager(this);
     }
 
     public static class DocumentExtension

@@ -211,6 +211,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => DatabaseSummaryInfo.From(Props);
             set => value.To(Props);
         }
+
+        /// <summary>The visual styles dictionary (ACAD_VISUALSTYLE), made with the host's default styles when first asked for.</summary>
+        public ObjectId VisualStyleDictionaryId
+        {
+            get
+            {
+                var nod = (DBDictionary)NamedObjectsDictionaryId.Target!;
+                if (nod.Contains("ACAD_VISUALSTYLE")) return nod.GetAt("ACAD_VISUALSTYLE");
+                var styles = new DBDictionary(); nod.SetAt("ACAD_VISUALSTYLE", styles);
+                foreach (var name in DBVisualStyle.DefaultNames) styles.SetAt(name, new DBVisualStyle { Description = name });
+                return styles.ObjectId;
+            }
+        }
+    }
+
+    public class DBVisualStyle : DBObject
+    {
+        internal static readonly string[] DefaultNames = { "2dWireframe", "Conceptual", "Hidden", "Realistic", "Shaded", "Shaded with edges", "Shades of Gray", "Sketchy", "Wireframe", "X-Ray" };
+        public string Description { get => Get(""); set => Set(value); }
     }
 
     public sealed class ObjectIdGraph { }

@@ -49,6 +49,8 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public SubEntityTraits SubEntityTraits { get; } = new SubEntityTraits();
         public bool RegenAbort => false;
         public bool IsDragging { get; set; }
+        /// <summary>Stand-in: set when a drawable overrule let the subject draw itself.</summary>
+        internal bool SubjectDrawn { get; set; }
     }
     public class ViewportDraw : WorldDraw { }
 
