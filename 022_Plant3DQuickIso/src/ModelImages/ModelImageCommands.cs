@@ -103,7 +103,7 @@ public static class ModelImageCommands
             }
 
             editor.WriteMessage("\nModel image saved to \"" + path + "\". " +
-                                "Use Insert Model Image (SELSALIN) to place it in a drawing.\n");
+                                "Use Insert Model Image (RKINSERTMODELIMAGE) to place it in a drawing.\n");
             // Registration runs only after the file is saved. A failed registration is reported
             // and leaves the file on disk.
             if (!Plant3DToolkit.ProjectFiles.RelatedProjectFiles.TryRegister(project, path, out string error))
