@@ -7,6 +7,7 @@ using AcAp = Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using Autodesk.ProcessPower.DataLinks;
 using Plant3DColorRules.Models;
 
@@ -1051,7 +1052,7 @@ namespace Plant3DColorRules.Engine
 
                         lock (_sync)
                         {
-                            if (outcome == ReadOutcome.Found)
+                            if (outcome == ReadOutcome.Value)
                             {
                                 Tracked before;
                                 // The legend changes when an object is newly tracked or its value

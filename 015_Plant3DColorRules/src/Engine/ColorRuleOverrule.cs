@@ -5,6 +5,7 @@ using System.Threading;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using Colors = Autodesk.AutoCAD.Colors;
 
 namespace Plant3DColorRules.Engine

@@ -5,6 +5,7 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.PlantInstance;
@@ -126,7 +127,7 @@ namespace Plant3DColorRules.Engine
         {
             try
             {
-                return PlantInstance.PlantApplication.CurrentProject?.ProjectParts["Piping"]?.DataLinksManager;
+                return Autodesk.ProcessPower.PlantInstance.PlantApplication.CurrentProject?.ProjectParts["Piping"]?.DataLinksManager;
             }
             catch
             {

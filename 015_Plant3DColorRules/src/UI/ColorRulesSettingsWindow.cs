@@ -203,7 +203,7 @@ namespace Plant3DColorRules.UI
             {
                 Name = (NameBox.Text ?? "").Trim(),
                 PropertyName = (PropertyNameBox.Text ?? "").Trim(),
-                PropertySource = PropertySourceBox.SelectedIndex == 1 ? ColorPropertySource.PipelineGroup : ColorPropertySource.Piping,
+                PropertySource = PropertySourceBox.SelectedIndex == 1 ? ColorPropertySource.PipelineGroup : ColorPropertySource.Component,
                 Values = _rows.Select(r => new ValueColor { Value = (r.Value ?? "").Trim(), Color = r.Color.Clone() }).ToList(),
                 EmptyValueColor = EmptyEnabledCheck.IsChecked == true ? _emptyColor.Clone() : null,
                 OtherValuesColor = OtherEnabledCheck.IsChecked == true ? _otherColor.Clone() : null,
@@ -259,7 +259,7 @@ namespace Plant3DColorRules.UI
 
         private void ReloadPropertyCatalog()
         {
-            ColorPropertySource source = PropertySourceBox.SelectedIndex == 1 ? ColorPropertySource.PipelineGroup : ColorPropertySource.Piping;
+            ColorPropertySource source = PropertySourceBox.SelectedIndex == 1 ? ColorPropertySource.PipelineGroup : ColorPropertySource.Component;
             _catalog = PipingPropertyCatalog.Build(source).Select(i => new PropertyOption(i)).ToList();
 
             PropertyList.ItemsSource = _catalog;
@@ -666,7 +666,7 @@ namespace Plant3DColorRules.UI
             Cursor = Cursors.Wait;
             try
             {
-                ColorPropertySource source = PropertySourceBox.SelectedIndex == 1 ? ColorPropertySource.PipelineGroup : ColorPropertySource.Piping;
+                ColorPropertySource source = PropertySourceBox.SelectedIndex == 1 ? ColorPropertySource.PipelineGroup : ColorPropertySource.Component;
                 // The scan runs synchronously on the UI thread. The finally block puts the cursor
                 // back even when the scan throws.
                 Engine.ScanResult result = ColorRuleService.Engine.ScanDistinctValues(doc, property, source);

@@ -92,6 +92,7 @@ namespace Autodesk.AutoCAD.Colors
         public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public static int LookUpRgb(byte colorIndex) => AciPalette.Rgb(colorIndex);
         public static byte LookUpAci(byte red, byte green, byte blue) => (byte)AciPalette.Nearest(red, green, blue);
+        public EntityColor(ColorMethod method, short index) : this(method, index, 0, 0, 0) { }
     }
 
     public struct Transparency : IEquatable<Transparency>

@@ -48,7 +48,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ResultBuffer CloneBuffer() => new ResultBuffer(_values.ToArray());
     }
 
-    public abstract class DBObject : RXObject
+    public abstract class DBObject : GraphicsInterface.Drawable
     {
         internal readonly Dictionary<string, object?> Props = new Dictionary<string, object?>();
         internal Database? Db;
@@ -61,11 +61,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database => Db!;
         public ObjectId ObjectId => Db == null || HandleValue == 0 ? ObjectId.Null : new ObjectId(Db, HandleValue);
         public Handle Handle => new Handle(HandleValue);
-        public ObjectId Id => ObjectId;
+        public override ObjectId Id => ObjectId;
         public ObjectId OwnerId { get => Get(ObjectId.Null); set => Set(value); }
         public bool IsErased { get => Get(false); internal set => Props[nameof(IsErased)] = value; }
         public bool IsNewObject => HandleValue == 0;
-        public bool IsPersistent => Db != null && HandleValue != 0;
+        public override bool IsPersistent => Db != null && HandleValue != 0;
         public bool IsWriteEnabled => _writeEnabled || Db == null;
         public bool IsReadEnabled => true;
         public bool IsNotifyEnabled => false;

@@ -89,7 +89,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DwgVersion OriginalFileVersion { get; private set; } = DwgVersion.Current;
         public DwgVersion LastSavedAsVersion { get; private set; } = DwgVersion.Current;
         public bool IsBeingDestroyed => false;
-        public new IntPtr UnmanagedObject => base.UnmanagedObject;
+        private static long _lastPointer;
+        private readonly IntPtr _pointer = new IntPtr(0x10000 + System.Threading.Interlocked.Increment(ref _lastPointer));
+        /// <summary>The database's native pointer: one value per database, as the host's are.</summary>
+        public new IntPtr UnmanagedObject => _pointer;
         public Guid FingerprintGuid { get; } = Guid.NewGuid();
         public string Name => Filename;
 

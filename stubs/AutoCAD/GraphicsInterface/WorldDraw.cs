@@ -10,12 +10,31 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public string Kind { get; }
         public Point3d[] Points { get; }
         public short Color { get; }
+        /// <summary>The traits' color when drawn (an RGB color keeps its red, green and blue here).</summary>
+        public Colors.EntityColor TrueColor { get; internal set; }
+        public Colors.Transparency Transparency { get; internal set; }
     }
 
     public class SubEntityTraits
     {
-        public short Color { get; set; } = 256;
-        public Colors.EntityColor TrueColor { get; set; }
+        private short _color = 256;
+        private Colors.EntityColor _trueColor = new Colors.EntityColor(Colors.ColorMethod.ByLayer);
+        // Color and TrueColor are one color, as in the host's traits: setting either sets both.
+        public short Color
+        {
+            get => _color;
+            set
+            {
+                _color = value;
+                _trueColor = value == 256 ? new Colors.EntityColor(Colors.ColorMethod.ByLayer) : value == 0 ? new Colors.EntityColor(Colors.ColorMethod.ByBlock)
+                    : new Colors.EntityColor(Colors.ColorMethod.ByAci, value, 0, 0, 0);
+            }
+        }
+        public Colors.EntityColor TrueColor
+        {
+            get => _trueColor;
+            set { _trueColor = value; _color = value.IsByColor ? Colors.AciPalette.Nearest(value.Red, value.Green, value.Blue) : value.ColorIndex; }
+        }
         public Colors.Transparency Transparency { get; set; }
         public DatabaseServices.LineWeight LineWeight { get; set; } = DatabaseServices.LineWeight.ByLayer;
         public DatabaseServices.ObjectId LayerId { get; set; }
@@ -27,18 +46,26 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         private readonly WorldDraw _owner;
         internal WorldGeometry(WorldDraw owner) { _owner = owner; }
-        private bool Add(string kind, params Point3d[] points) { _owner.Primitives.Add(new DrawnPrimitive(kind, points, _owner.SubEntityTraits.Color)); return true; }
+        private bool Add(string kind, params Point3d[] points)
+        {
+            var traits = _owner.SubEntityTraits;
+            _owner.Primitives.Add(new DrawnPrimitive(kind, points, traits.Color) { TrueColor = traits.TrueColor, Transparency = traits.Transparency });
+            return true;
+        }
         public bool WorldLine(Point3d start, Point3d end) => Add("line", start, end);
         public bool Polyline(Point3dCollection points, Vector3d normal, System.IntPtr subEntityMarker) => Add("polyline", points.ToArray());
         public bool Polygon(Point3dCollection points) => Add("polygon", points.ToArray());
         public bool Circle(Point3d center, double radius, Vector3d normal) => Add("circle", center, center + normal.GetPerpendicularVector() * radius);
         public bool Point(Point3d position) => Add("point", position);
         public bool Text(Point3d position, Vector3d normal, Vector3d direction, double height, double width, double oblique, string message) => Add("text:" + message, position);
-        public bool Draw(Drawable drawable) { drawable.WorldDraw(_owner); return true; }
+        /// <summary>Draws a nested drawable with its own traits, through the registered drawable overrules.</summary>
+        public bool Draw(Drawable drawable) { StandInDisplay.DrawNested(drawable, _owner); return true; }
         public bool PushModelTransform(Matrix3d matrix) => true;
         public bool PopModelTransform() => true;
         public bool PushClipBoundary(object boundary) => true;
         public void PopClipBoundary() { }
+        /// <summary>Stand-in: an entity's own geometry, recorded as one primitive of its kind (DXF name) through its extents' points.</summary>
+        internal bool Entity(DatabaseServices.Entity entity, IEnumerable<Point3d> points) => Add(entity.GetRXClass().DxfName.ToLowerInvariant(), new List<Point3d>(points).ToArray());
     }
 
     public class WorldDraw
@@ -46,9 +73,10 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public WorldDraw() { Geometry = new WorldGeometry(this); }
         public List<DrawnPrimitive> Primitives { get; } = new List<DrawnPrimitive>();
         public WorldGeometry Geometry { get; }
-        public SubEntityTraits SubEntityTraits { get; } = new SubEntityTraits();
+        public SubEntityTraits SubEntityTraits { get; } = new DrawableTraits();
         public bool RegenAbort => false;
         public bool IsDragging { get; set; }
+        public Context Context { get; } = new Context();
     }
     public class ViewportDraw : WorldDraw { }
 
@@ -58,5 +86,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public virtual void ViewportDraw(ViewportDraw vd) { }
         public virtual DatabaseServices.ObjectId Id => DatabaseServices.ObjectId.Null;
         public virtual bool IsPersistent => false;
+        /// <summary>Sets the traits the drawable is drawn with (its color, transparency, ...); returns the host's flags (0).</summary>
+        public virtual int SetAttributes(DrawableTraits traits) => 0;
     }
 }

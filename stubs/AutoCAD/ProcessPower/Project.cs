@@ -214,6 +214,7 @@ namespace Autodesk.ProcessPower.DataLinks
             row.BeginEdit();
             for (int i = 0; i < names.Count; i++) row[names[i]!] = values[i];
             row.EndEdit();
+            DataLinkOperationOccurred?.Invoke(this, new DataLinkEventArgs(DataLinkAction.CustomDatabaseValueChanged, rowId, default));
         }
 
         public List<int> GetRelatedRowIds(int rowId)

@@ -113,5 +113,8 @@ namespace Autodesk.AutoCAD.Runtime
         public bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
         public static RXClass GetClass(Type type) { lock (Classes) { if (!Classes.TryGetValue(type, out var c)) Classes[type] = c = new RXClass(type); return c; } }
         public override string ToString() => Name;
+        private static long _lastPointer;
+        /// <summary>The class's native pointer: one value per class for the session.</summary>
+        public IntPtr UnmanagedObject { get; } = new IntPtr(System.Threading.Interlocked.Increment(ref _lastPointer));
     }
 }
