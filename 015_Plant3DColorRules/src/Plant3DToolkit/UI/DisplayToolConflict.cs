@@ -39,14 +39,20 @@ namespace Plant3DToolkit.UI
                     + "Turn clipping off and apply the Color Rules? Your box and saved views are retained."
                 : "Color Rules are coloring the model. Clipper cannot clip while Color Rules are on.\n\n"
                     + "Turn the Color Rules off and apply the clipping?";
-            if (MessageBox.Show(message, "GarmeVia", MessageBoxButton.YesNo, MessageBoxImage.Question)
-                != MessageBoxResult.Yes)
+            if (!Ask(message))
                 return null;
 
             return markConfigured
                 ? () => TurnOffClipper()
                 : () => TurnOffColorRules();
         }
+
+        /// <summary>
+        /// The question, in a method of its own: the message box is WPF, and a method that names a
+        /// WPF type cannot run where WPF is missing (the stand-in host), even when the other tool is off.
+        /// </summary>
+        static bool Ask(string message) =>
+            MessageBox.Show(message, "GarmeVia", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
         /// <summary>Sets active when the Clipper clips any drawing (019).</summary>
         static partial void ClipperActive(ref bool active);
