@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Plant3DQuickEdit.Config;
 using Plant3DQuickEdit.Plant;
-using Plant3DQuickEdit.Plant.Columns;
 using Plant3DQuickEdit.UI;
 using Plant3DToolkit.Licensing;
 
@@ -448,7 +447,7 @@ namespace Plant3DQuickEdit
                 if (playFeedbackSound) PlayNumberFeedbackSound();
                 return true;
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 ed.WriteMessage($"\n{commandName}: Could not update \"{propName}\": {ex.Message}\n");
                 return false;
@@ -638,7 +637,7 @@ namespace Plant3DQuickEdit
 
             // The scope label comes from the first object only, so a mixed selection is reported
             // under that object's scope.
-            var scopeDesc = loadedObjects[0].Scope == Plant3DQuickEdit.Plant.Columns.EditorScope.Pid ? "P&ID" : "3D Piping";
+            var scopeDesc = loadedObjects[0].Scope == ClassScope.PnID ? "P&ID" : "3D Piping";
             ed.WriteMessage($"\nQEDIT: Loaded {loadedObjects.Count} {scopeDesc} object(s) into the Quick Edit palette.");
             return true;
         }

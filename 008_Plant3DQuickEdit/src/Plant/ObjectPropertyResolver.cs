@@ -167,10 +167,9 @@ namespace Plant3DQuickEdit.Plant
                 bool isOverridden  = false;
                 bool canOverride   = false;
 
-                // Only properties whose read-only reason is project-materialized acquisition get
-                // inheritance flags. All other properties keep IsAcquired, IsOverridden and
+                // Only properties whose read-only reason is acquisition get inheritance flags. All other properties keep IsAcquired, IsOverridden and
                 // CanOverrideAcquisition false and AcquiredFromClass null.
-                if (roReason != null && roReason.Kind == ReadOnlyKind.ProjectMaterializedAcquired)
+                if (roReason != null && roReason.Kind == ReadOnlyKind.Acquired)
                 {
                     acquiredFrom = roReason.SourceClass;
                     var acqStatus = GetAcquisitionStatus(ctx.Project, rowId, name);
@@ -805,7 +804,7 @@ namespace Plant3DQuickEdit.Plant
                 // Value lists are fetched only for editable properties, for acquired ones (which
                 // can be overridden) and for attribute read-only ones. Other read-only kinds
                 // always get null.
-                var valueList = roReason == null || roReason.Kind == ReadOnlyKind.ProjectMaterializedAcquired ||
+                var valueList = roReason == null || roReason.Kind == ReadOnlyKind.Acquired ||
                     roReason.Kind == ReadOnlyKind.AttributeReadOnly
                         ? ValueListResolver.GetValueList(context.Db, table, propertyName)
                         : null;

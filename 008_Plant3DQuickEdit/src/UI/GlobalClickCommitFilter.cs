@@ -34,7 +34,7 @@ namespace Plant3DQuickEdit.UI
         private const int WM_NCRBUTTONDOWN = 0x00A4;
 
         // Last known HWND of the palette.
-        private nint _cachedPaletteHandle = nint.Zero;
+        private nint _cachedPaletteHandle = 0;
 
         /// <summary>
         /// user32.dll IsChild — standard P/Invoke, no COM involvement.
@@ -84,7 +84,7 @@ namespace Plant3DQuickEdit.UI
                     return false;
 
                 // Mouse-down landed outside the palette — commit immediately.
-                palette.TryCommitPendingEdit(forceCommit: true, suppressTransientUi: true);
+                palette.TryCommitPendingEdit(commitFocusedEditor: true, commitFocusedComboEditor: true);
             }
             catch
             {

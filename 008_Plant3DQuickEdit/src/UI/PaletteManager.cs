@@ -60,7 +60,7 @@ namespace Plant3DQuickEdit.UI
                 {
                     // Exceptions are discarded because this runs from a palette-set event, where a
                     // throw would escape into AutoCAD.
-                    try { _palette?.TryCommitPendingEdit(forceCommit: true, suppressTransientUi: true); }
+                    try { _palette?.TryCommitPendingEdit(commitFocusedEditor: true, commitFocusedComboEditor: true); }
                     catch { }
                 };
             }

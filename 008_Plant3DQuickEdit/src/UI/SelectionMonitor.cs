@@ -208,9 +208,9 @@ namespace Plant3DQuickEdit.UI
         {
             try
             {
-                // Before a command starts or the document changes, the commit also requires a
-                // command gap; the selection poll passes false for that.
-                PaletteManager.GetExisting()?.TryCommitPendingEdit(alignDocumentDb: true, requireCommandGap: true);
+                // Before a command starts or the document changes, a focused combo editor is
+                // committed too; the selection poll passes false for that.
+                PaletteManager.GetExisting()?.TryCommitPendingEdit(commitFocusedEditor: true, commitFocusedComboEditor: true);
             }
             catch { }
         }
