@@ -113,6 +113,11 @@ namespace Autodesk.ProcessPower.ProjectManager
                 .FirstOrDefault(v => string.Equals((string?)v.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
             value = (string?)variable?.Attribute("value") ?? "";
         }
+        /// <summary>The part's project tree (folders and drawings), from its PnPDrawings table.</summary>
+        public IEnumerable<PnPProjectItem> ProjectItems => ProjectDrawingRegistry.Tree(this);
+
+        /// <summary>Every drawing registered in the part, from its PnPDrawings table.</summary>
+        public List<PnPProjectDrawing> GetPnPDrawingFiles() => ProjectDrawingRegistry.Read(this);
     }
 
     public class PlantProject : Project
@@ -197,7 +202,7 @@ namespace Autodesk.ProcessPower.DataLinks
 {
     using Autodesk.ProcessPower.ProjectManager;
 
-    public class DataLinksManager
+    public partial class DataLinksManager
     {
         private PnPDatabase? _database;
 
