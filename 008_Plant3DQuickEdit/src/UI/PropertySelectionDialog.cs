@@ -124,7 +124,10 @@ public class PropertySelectionDialog : Form
     {
         get
         {
-            var names = _classTree.GetSelectedClassNames().ToList();
+            // The root only groups the classes (the database or a default label), so the
+            // selection is read from its children.
+            var names = _classTree.Children.SelectMany(c => c.GetSelectedClassNames())
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             if (names.Count == 0 && !string.IsNullOrWhiteSpace(_className)) names.Add(_className);
             return names;
         }

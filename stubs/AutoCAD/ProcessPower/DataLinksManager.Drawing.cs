@@ -26,6 +26,8 @@ namespace Autodesk.ProcessPower.DataLinks
         public override int GetHashCode() => DwgId * 397 ^ Handle.GetHashCode();
         public static bool operator ==(PpObjectId a, PpObjectId b) => a.Equals(b);
         public static bool operator !=(PpObjectId a, PpObjectId b) => !a.Equals(b);
+        /// <summary>The entity's handle, under the name 006 and 008 read it by.</summary>
+        public long dbHandle => Handle;
     }
 
     public sealed class PpObjectIdArray : IEnumerable<PpObjectId>, IDisposable
@@ -80,11 +82,12 @@ namespace Autodesk.ProcessPower.DataLinks
             return db.Tables.Contains("PnPDataLinks") ? db.Tables["PnPDataLinks"].Select(filter) : Enumerable.Empty<PnPRow>();
         }
 
+        /// <summary>The row linked to the entity; -1 when it has none (the callers, 004, 007 and 008, test for a negative id).</summary>
         public int FindAcPpRowId(PpObjectId ppObjectId)
         {
-            if (ppObjectId.IsNull) return 0;
+            if (ppObjectId.IsNull) return -1;
             var link = Links("DwgId=" + ppObjectId.DwgId.ToString(CultureInfo.InvariantCulture) + " AND DwgHandleLow=" + ppObjectId.Handle.ToString(CultureInfo.InvariantCulture)).FirstOrDefault();
-            return link == null ? 0 : Convert.ToInt32(link["RowId"], CultureInfo.InvariantCulture);
+            return link == null ? -1 : Convert.ToInt32(link["RowId"], CultureInfo.InvariantCulture);
         }
 
         public int FindAcPpRowId(ObjectId objectId) => FindAcPpRowId(MakeAcPpObjectId(objectId));

@@ -113,6 +113,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 .FirstOrDefault(v => string.Equals((string?)v.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
             value = (string?)variable?.Attribute("value") ?? "";
         }
+
         /// <summary>The part's project tree (folders and drawings), from its PnPDrawings table.</summary>
         public IEnumerable<PnPProjectItem> ProjectItems => ProjectDrawingRegistry.Tree(this);
 
@@ -279,94 +280,6 @@ namespace Autodesk.ProcessPower.DataLinks
                     if (other != rowId && other > 0 && !result.Contains(other)) result.Add(other);
                 }
             return result;
-        }
-
-        // ---- Drawing objects: a PnPDataLinks row (RowId, DwgId, DwgHandleLow, DwgHandleHigh) links
-        // the object with that handle in the drawing with PnPDrawings id DwgId to the row RowId.
-
-        /// <summary>The drawing's PnPDrawings id (by full path, relative path or file name); -1 when not in the project.</summary>
-        internal int GetDrawingId(Autodesk.AutoCAD.DatabaseServices.Database database)
-        {
-            var file = database?.Filename;
-            var db = GetPnPDatabase();
-            if (string.IsNullOrEmpty(file) || !db.HasTable("PnPDrawings")) return -1;
-            var full = Path.GetFullPath(file);
-            foreach (var r in db.Query("SELECT PnPID, Path, PnPRelativePath, Dwg FROM PnPDrawings"))
-            {
-                var path = Convert.ToString(r[1], CultureInfo.InvariantCulture);
-                var relative = Convert.ToString(r[2], CultureInfo.InvariantCulture);
-                var dwg = Convert.ToString(r[3], CultureInfo.InvariantCulture);
-                if ((!string.IsNullOrEmpty(path) && string.Equals(Path.GetFullPath(path), full, StringComparison.OrdinalIgnoreCase))
-                    || (!string.IsNullOrEmpty(relative) && string.Equals(Path.GetFullPath(Path.Combine(Project.ProjectFolderPath, relative)), full, StringComparison.OrdinalIgnoreCase))
-                    || (string.IsNullOrEmpty(path) && string.IsNullOrEmpty(relative) && string.Equals(dwg, Path.GetFileName(full), StringComparison.OrdinalIgnoreCase)))
-                    return Convert.ToInt32(r[0], CultureInfo.InvariantCulture);
-            }
-            return -1;
-        }
-
-        private List<int> LinkedRowIds(int dwgId, long handle)
-        {
-            var db = GetPnPDatabase();
-            if (dwgId <= 0 || handle == 0 || !db.HasTable("PnPDataLinks")) return new List<int>();
-            return db.Query("SELECT RowId FROM PnPDataLinks WHERE DwgId=@d AND DwgHandleLow=@lo AND IFNULL(DwgHandleHigh,0)=@hi ORDER BY rowid",
-                    ("@d", dwgId), ("@lo", handle & 0xFFFFFFFFL), ("@hi", handle >> 32))
-                .Select(r => Convert.ToInt32(r[0], CultureInfo.InvariantCulture)).ToList();
-        }
-
-        public PpObjectId MakeAcPpObjectId(Autodesk.AutoCAD.DatabaseServices.ObjectId objectId)
-            => objectId.IsNull ? default : new PpObjectId(GetDrawingId(objectId.Database), objectId.Handle.Value, 0);
-
-        /// <summary>The row linked to the drawing object (its first data link); -1 when it has none.</summary>
-        public int FindAcPpRowId(Autodesk.AutoCAD.DatabaseServices.ObjectId objectId)
-        {
-            if (objectId.IsNull) return -1;
-            var rows = LinkedRowIds(GetDrawingId(objectId.Database), objectId.Handle.Value);
-            return rows.Count == 0 ? -1 : rows[0];
-        }
-
-        /// <summary>The drawing objects linked to a row.</summary>
-        public PpObjectIdArray FindAcPpObjectIds(int rowId, bool includeErased)
-        {
-            var db = GetPnPDatabase();
-            var ids = new List<PpObjectId>();
-            if (db.HasTable("PnPDataLinks"))
-                foreach (var r in db.Query("SELECT DwgId, DwgHandleLow, IFNULL(DwgHandleHigh,0) FROM PnPDataLinks WHERE RowId=@r ORDER BY rowid", ("@r", rowId)))
-                    ids.Add(new PpObjectId(Convert.ToInt32(r[0], CultureInfo.InvariantCulture),
-                        (Convert.ToInt64(r[2], CultureInfo.InvariantCulture) << 32) | Convert.ToInt64(r[1], CultureInfo.InvariantCulture), rowId));
-            return new PpObjectIdArray(ids);
-        }
-
-        /// <summary>The object in the given drawing database; throws when the id names another drawing or no object.</summary>
-        public Autodesk.AutoCAD.DatabaseServices.ObjectId MakeAcDbObjectId(PpObjectId ppObjectId, Autodesk.AutoCAD.DatabaseServices.Database database)
-        {
-            if (ppObjectId.IsNull || GetDrawingId(database) != ppObjectId.DwgId)
-                throw new ArgumentException("The object is not in this drawing.");
-            if (!database.TryGetObjectId(new Autodesk.AutoCAD.DatabaseServices.Handle(ppObjectId.dbHandle), out var id))
-                throw new ArgumentException("No object with handle " + ppObjectId.dbHandle.ToString("X", CultureInfo.InvariantCulture) + ".");
-            return id;
-        }
-
-        private int RowOf(Autodesk.AutoCAD.DatabaseServices.ObjectId objectId)
-        {
-            var rowId = FindAcPpRowId(objectId);
-            return rowId > 0 ? rowId : throw new ArgumentException("The object is not linked to a project row.");
-        }
-
-        public List<KeyValuePair<string, string>> GetAllProperties(Autodesk.AutoCAD.DatabaseServices.ObjectId objectId, bool includeEmpty)
-            => GetAllProperties(RowOf(objectId), includeEmpty);
-
-        public System.Collections.Specialized.StringCollection GetProperties(Autodesk.AutoCAD.DatabaseServices.ObjectId objectId, System.Collections.Specialized.StringCollection names, bool includeEmpty)
-            => GetProperties(RowOf(objectId), names, includeEmpty);
-
-        public void SetProperties(Autodesk.AutoCAD.DatabaseServices.ObjectId objectId, System.Collections.Specialized.StringCollection names, System.Collections.Specialized.StringCollection values)
-            => SetProperties(RowOf(objectId), names, values);
-
-        /// <summary>Writes the row the link names (the row it was found for, else the object's first linked row).</summary>
-        public void SetProperties(PpObjectId ppObjectId, System.Collections.Specialized.StringCollection names, System.Collections.Specialized.StringCollection values)
-        {
-            var rowId = ppObjectId.RowId > 0 ? ppObjectId.RowId : LinkedRowIds(ppObjectId.DwgId, ppObjectId.dbHandle).FirstOrDefault();
-            if (rowId <= 0) throw new ArgumentException("The object is not linked to a project row.");
-            SetProperties(rowId, names, values);
         }
     }
 }
