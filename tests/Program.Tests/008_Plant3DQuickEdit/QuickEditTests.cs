@@ -139,6 +139,34 @@ public class QuickEditTests
     }
 
     [Fact]
+    public void The_selection_monitor_started_by_ExtApp_reloads_the_palette_when_the_selection_changes()
+    {
+        using var world = new QuickEditWorld();
+        var app = new ExtApp();
+        app.Initialize();
+        try
+        {
+            var palette = PaletteManager.GetOrCreate();
+            using var form = new Form();
+            form.Controls.Add(palette);
+            form.Show();
+            Assert.False(palette.HasLoadedObjects);
+
+            world.Doc.Editor.SetImpliedSelection(new[] { world.Pump2 });
+            System.Threading.Thread.Sleep(200);   // past the idle throttle
+            AcApp.RaiseIdle();
+            System.Windows.Forms.Application.DoEvents();
+
+            Assert.True(palette.HasLoadedObjects);
+            Assert.Equal("Spare pump", Row(Grid(palette), "Description").Cells[1].Value);
+        }
+        finally
+        {
+            app.Terminate();
+        }
+    }
+
+    [Fact]
     public void A_picklist_column_is_offered_as_a_value_list_in_the_grid()
     {
         using var world = new QuickEditWorld();
