@@ -113,3 +113,33 @@ public sealed class DrawingNameSegment
         DateFormat = DateFormat
     };
 }
+
+/// <summary>
+/// Create Drawing settings for every drawing kind, as saved locally or exported to the shared
+/// admin folder.
+/// </summary>
+public sealed class DrawingRegisterConfig
+{
+    public DrawingTypeConfig PnId { get; set; } = DrawingTypeConfig.CreateDefault(DrawingKind.PnId);
+    public DrawingTypeConfig Ortho { get; set; } = DrawingTypeConfig.CreateDefault(DrawingKind.Ortho);
+    public DrawingTypeConfig Plant3D { get; set; } = DrawingTypeConfig.CreateDefault(DrawingKind.Plant3D);
+
+    /// <summary>
+    /// The live settings of one kind; a kind missing from a loaded file gets its default, so the
+    /// result is never null and edits to it stay in this configuration.
+    /// </summary>
+    public DrawingTypeConfig For(DrawingKind kind) => kind switch
+    {
+        DrawingKind.PnId => PnId ??= DrawingTypeConfig.CreateDefault(kind),
+        DrawingKind.Ortho => Ortho ??= DrawingTypeConfig.CreateDefault(kind),
+        DrawingKind.Plant3D => Plant3D ??= DrawingTypeConfig.CreateDefault(kind),
+        _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null)
+    };
+
+    public DrawingRegisterConfig Clone() => new()
+    {
+        PnId = For(DrawingKind.PnId).Clone(),
+        Ortho = For(DrawingKind.Ortho).Clone(),
+        Plant3D = For(DrawingKind.Plant3D).Clone()
+    };
+}

@@ -35,8 +35,8 @@ public static class DrawingNumberCatalog
         DateTime date,
         IReadOnlyDictionary<string, string>? inputs = null)
     {
-        // Existing file names are collected for every scope because ExistingFile
-        // mode intentionally prevents reuse across the whole project tree.
+        // Existing file names are collected for every scope because a file name
+        // may not be reused anywhere in the project tree.
         var existingNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var observedCounters = new HashSet<long>();
         foreach (var drawing in context.ProjectPart.GetPnPDrawingFiles())
@@ -63,7 +63,7 @@ public static class DrawingNumberCatalog
                 continue;
             }
 
-            var isInCounterScope = config.Scope == SequenceScope.ExistingFile ||
+            var isInCounterScope = config.Scope == DrawingNumberScope.Project ||
                                    drawingFolder.Guid.Equals(targetFolder.Guid, StringComparison.OrdinalIgnoreCase);
             if (!isInCounterScope || !pattern.HasCounter)
                 continue;

@@ -791,7 +791,7 @@ public static class ToolkitCommands
     public static void CreateDrawing()
     {
         ToolkitModules.Initialize();
-        Plant3DDrawingRegister.Commands.ShowCreateDialog(Plant3DDrawingRegister.Core.DrawingKind.Pid);
+        Plant3DDrawingRegister.Commands.ShowCreateDialog(Plant3DDrawingRegister.Core.DrawingKind.PnId);
     }
 
     [CommandMethod("RKCREATE_ORTHO_DRAWING", CommandFlags.Session)]

@@ -4,6 +4,7 @@
 // <RelatedFiles><File .../></RelatedFiles>. Its drawing directory is <ProjectDwgDirectory> in that XML,
 // else the part XML's folder.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -25,7 +26,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string UNCFileName => FileName;
     }
 
-    public class PnPProjectFolder
+    public class PnPProjectFolder : PnPProjectItem
     {
         public string Guid { get; set; } = "";
         public string Name { get; set; } = "";
@@ -33,6 +34,10 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string RelativeFolderPath { get; set; } = "";
         public string UniversalFileName { get; set; } = "";
         public string PromptForTemplate { get; set; } = "";
+        public string ResolvedFolderPath { get; set; } = "";
+        public string TemplatePath { get; set; } = "";
+        public string TemplateFile { get; set; } = "";
+        public IEnumerable<PnPProjectItem> Children { get; set; } = new List<PnPProjectItem>();
     }
 
     public class PnPProjectFile

@@ -59,6 +59,170 @@ namespace Autodesk.ProcessPower.ProjectManager
             if (!string.IsNullOrEmpty(rel)) part.DatabasePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(xmlPath)!, rel!));
             return part;
         }
+
+        // Drawing registration (Create Drawing): folders live in the part XML as nested
+        // <ProjectItems><Folder guid= name= relativePath= template=/></ProjectItems>, relative to the
+        // part's drawing directory; drawings in the part database's PnPDrawings table (Path, PnPRelativePath
+        // relative to the project folder, Dwg = file name). Changes are held until Save.
+        private XDocument? _partXml;
+        private readonly List<(string Guid, string Path)> _pendingDrawings = new List<(string Guid, string Path)>();
+
+        /// <summary>The plant project this part belongs to (set when the project loads it).</summary>
+        internal PlantProject? Owner { get; set; }
+
+        private string OwnerFolder => Owner?.ProjectFolderPath ?? ProjectFolderPath;
+
+        private XDocument PartXml => _partXml ??= XDocument.Load(ProjectXmlPath);
+
+        /// <summary>The part's drawing directory as set (<ProjectDwgDirectory> in the part XML), else the part folder.</summary>
+        public string ProjectDwgDirectory
+        {
+            get
+            {
+                var dir = (string?)PartXml.Root?.Element("ProjectDwgDirectory");
+                return string.IsNullOrWhiteSpace(dir) ? ProjectFolderPath : dir!;
+            }
+        }
+
+        /// <summary>The drawing directory as a full path (a relative one is taken against the part folder).</summary>
+        public string ResolvedProjectDwgDirectory => Path.GetFullPath(Path.Combine(ProjectFolderPath, ProjectDwgDirectory));
+
+        /// <summary>The part's drawing template (<DwtTemplateFile> in the part XML, against the part folder); "" when none.</summary>
+        public string DwtTemplateFile
+        {
+            get
+            {
+                var file = (string?)PartXml.Root?.Element("DwtTemplateFile");
+                return string.IsNullOrWhiteSpace(file) ? "" : Path.GetFullPath(Path.Combine(ProjectFolderPath, file!));
+            }
+        }
+
+        /// <summary>The project's description (<ProjectDescription> in Project.xml).</summary>
+        public string ProjectDescription =>
+            (string?)XDocument.Load(Owner?.ProjectXmlPath ?? ProjectXmlPath).Root?.Element("ProjectDescription") ?? "";
+
+        /// <summary>
+        /// A project property from Project.xml: ProjectProperties/Category (name=)/Property (name=, value=).
+        /// </summary>
+        public bool GetPropertyValue(CategoryType categoryType, string category, string name, out string value)
+        {
+            value = "";
+            var property = XDocument.Load(Owner?.ProjectXmlPath ?? ProjectXmlPath).Root?.Element("ProjectProperties")?
+                .Elements("Category").Where(c => string.Equals((string?)c.Attribute("name"), category, StringComparison.OrdinalIgnoreCase))
+                .Elements("Property").FirstOrDefault(p => string.Equals((string?)p.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
+            if (property == null) return false;
+            value = (string?)property.Attribute("value") ?? "";
+            return true;
+        }
+
+        /// <summary>The top-level folders of the part, each with its sub-folders.</summary>
+        public IEnumerable<PnPProjectItem> ProjectItems =>
+            (PartXml.Root?.Element("ProjectItems")?.Elements("Folder") ?? Enumerable.Empty<XElement>()).Select(ToFolder).ToList();
+
+        /// <summary>Registers folder below parentGuid ("" = top level); returns its new Guid.</summary>
+        public string CreateFolder(string? parentGuid, PnPProjectFolder folder)
+        {
+            XElement parent;
+            if (string.IsNullOrEmpty(parentGuid))
+            {
+                parent = PartXml.Root!.Element("ProjectItems") ?? new XElement("ProjectItems");
+                if (parent.Parent == null) PartXml.Root!.Add(parent);
+            }
+            else
+            {
+                parent = FindFolder(parentGuid!) ?? throw new ArgumentException("No folder " + parentGuid + " in project part " + Name + ".");
+            }
+            var guid = System.Guid.NewGuid().ToString();
+            var absolute = string.IsNullOrEmpty(folder.AbsoluteFolderPath)
+                ? Path.Combine(parent.Name == "Folder" ? ToFolder(parent).ResolvedFolderPath : ResolvedProjectDwgDirectory, folder.Name)
+                : folder.AbsoluteFolderPath;
+            parent.Add(new XElement("Folder", new XAttribute("guid", guid), new XAttribute("name", folder.Name),
+                new XAttribute("relativePath", new FileHelper(ResolvedProjectDwgDirectory, absolute).RelativeFileName)));
+            folder.Guid = guid;
+            return guid;
+        }
+
+        /// <summary>
+        /// Registers the drawing at path in folderGuid ("" = top level); returns its Guid, or null when the
+        /// file is missing, the folder unknown or the drawing already registered (alreadyRegistered set).
+        /// </summary>
+        public string? AddPnPDrawingFile(string path, string folderGuid, string title, bool prompt, ref bool alreadyRegistered, ref bool referencePolicyBlocks)
+        {
+            var full = Path.GetFullPath(path);
+            if (!File.Exists(full)) return null;
+            if (!string.IsNullOrEmpty(folderGuid) && FindFolder(folderGuid) == null) return null;
+            if (GetPnPDrawingFiles().Any(d => string.Equals(d.ResolvedFilePath, full, StringComparison.OrdinalIgnoreCase)))
+            {
+                alreadyRegistered = true;
+                return null;
+            }
+            var guid = System.Guid.NewGuid().ToString();
+            _pendingDrawings.Add((guid, full));
+            return guid;
+        }
+
+        /// <summary>The registered drawings, saved ones from PnPDrawings first, then those added since the last Save.</summary>
+        public IEnumerable<PnPProjectDrawing> GetPnPDrawingFiles()
+        {
+            var result = new List<PnPProjectDrawing>();
+            if (!string.IsNullOrEmpty(DatabasePath))
+            {
+                var db = DataLinksManager.GetPnPDatabase();
+                if (db.Tables.Contains("PnPDrawings"))
+                    foreach (var row in db.Tables["PnPDrawings"].Select())
+                    {
+                        var absolute = row["Path"] as string;
+                        var relative = row["PnPRelativePath"] as string;
+                        var resolved = !string.IsNullOrWhiteSpace(relative) ? Path.Combine(OwnerFolder, relative!)
+                            : !string.IsNullOrWhiteSpace(absolute) ? Path.Combine(OwnerFolder, absolute!) : "";
+                        result.Add(new PnPProjectDrawing { ResolvedFilePath = resolved.Length == 0 ? "" : Path.GetFullPath(resolved) });
+                    }
+            }
+            result.AddRange(_pendingDrawings.Select(d => new PnPProjectDrawing { ResolvedFilePath = d.Path }));
+            return result;
+        }
+
+        /// <summary>Writes the part XML (folders) and the drawings registered since the last Save.</summary>
+        public void Save()
+        {
+            if (_partXml != null) _partXml.Save(ProjectXmlPath);
+            if (_pendingDrawings.Count == 0) return;
+            var db = DataLinksManager.GetPnPDatabase();
+            var table = db.Tables["PnPDrawings"];
+            foreach (var (guid, path) in _pendingDrawings)
+            {
+                var row = table.NewRow();
+                row["Path"] = path;
+                row["PnPRelativePath"] = new FileHelper(OwnerFolder, path).RelativeFileName;
+                row["Dwg"] = Path.GetFileName(path);
+                table.Add(row);
+                if (db.HasTable("PnPBase") && db.Tables["PnPBase"].AllColumns.Any(c => c.Name == "PnPGuid"))
+                    db.Execute("UPDATE PnPBase SET PnPGuid=@g WHERE PnPID=@id", ("@g", guid), ("@id", row.RowId));
+            }
+            _pendingDrawings.Clear();
+        }
+
+        private XElement? FindFolder(string guid) =>
+            PartXml.Root?.Element("ProjectItems")?.Descendants("Folder")
+                .FirstOrDefault(f => string.Equals((string?)f.Attribute("guid"), guid, StringComparison.OrdinalIgnoreCase));
+
+        private PnPProjectFolder ToFolder(XElement e)
+        {
+            var relative = (string?)e.Attribute("relativePath") ?? "";
+            var template = (string?)e.Attribute("template") ?? "";
+            var absolute = Path.GetFullPath(Path.Combine(ResolvedProjectDwgDirectory, relative));
+            return new PnPProjectFolder
+            {
+                Guid = (string?)e.Attribute("guid") ?? "",
+                Name = (string?)e.Attribute("name") ?? "",
+                RelativeFolderPath = relative,
+                AbsoluteFolderPath = absolute,
+                ResolvedFolderPath = absolute,
+                UniversalFileName = absolute,
+                TemplatePath = template.Length == 0 ? "" : Path.GetFullPath(Path.Combine(ProjectFolderPath, template)),
+                Children = e.Elements("Folder").Select(ToFolder).ToList(),
+            };
+        }
     }
 
     public class PlantProject : Project
@@ -80,7 +244,9 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 var rel = (string?)part.Attribute("relativeFileName") ?? (string?)part.Attribute("fileName");
                 if (string.IsNullOrEmpty(rel)) continue;
-                project._parts.Add(LoadPart((string?)part.Attribute("name") ?? "", Path.GetFullPath(Path.Combine(project.ProjectFolderPath, rel!))));
+                var loaded = LoadPart((string?)part.Attribute("name") ?? "", Path.GetFullPath(Path.Combine(project.ProjectFolderPath, rel!)));
+                loaded.Owner = project;
+                project._parts.Add(loaded);
             }
             return project;
         }

@@ -17,15 +17,9 @@ namespace System.Collections.Generic
         }
 
         /// <summary>
-        /// The overloads for Dictionary and IReadOnlyDictionary both exist so that a call on a
-        /// Dictionary is not ambiguous between them.
+        /// The Dictionary overloads keep a call on a Dictionary from being ambiguous between
+        /// IDictionary and IReadOnlyDictionary; Polyfill supplies the IReadOnlyDictionary ones.
         /// </summary>
-        public static TValue GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> dictionary, TKey key) =>
-            dictionary.TryGetValue(key, out var value)
-                ? value
-                : default(TValue);
-        public static TValue GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue)
-            => dictionary.TryGetValue(key, out var value) ? value : defaultValue;
         public static TValue GetValueOrDefault<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key) =>
             dictionary.TryGetValue(key, out var value)
                 ? value

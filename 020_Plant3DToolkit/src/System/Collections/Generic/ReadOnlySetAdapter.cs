@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace System.Collections.Generic
 {
-    /// <summary>The read-only set interface that net48 lacks.</summary>
-    internal interface IReadOnlySet<T> : IReadOnlyCollection<T>
+    /// <summary>The read-only set interface that net48 lacks; public as in .NET 5+, so public records may expose it.</summary>
+    public interface IReadOnlySet<T> : IReadOnlyCollection<T>
     {
         bool Contains(T item);
         bool IsProperSubsetOf(IEnumerable<T> other);
