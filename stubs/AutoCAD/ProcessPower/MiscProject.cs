@@ -4,7 +4,6 @@
 // <RelatedFiles><File .../></RelatedFiles>. Its drawing directory is <ProjectDwgDirectory> in that XML,
 // else the part XML's folder.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -34,10 +33,12 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string RelativeFolderPath { get; set; } = "";
         public string UniversalFileName { get; set; } = "";
         public string PromptForTemplate { get; set; } = "";
-        public string ResolvedFolderPath { get; set; } = "";
+        public string ResolvedFolderPath => AbsoluteFolderPath;
+        /// <summary>The folders and drawings under this folder in a part's project tree.</summary>
+        public System.Collections.Generic.List<PnPProjectItem> Children { get; } = new System.Collections.Generic.List<PnPProjectItem>();
+        /// <summary>The drawing template set for a registered folder; "" when none.</summary>
         public string TemplatePath { get; set; } = "";
         public string TemplateFile { get; set; } = "";
-        public IEnumerable<PnPProjectItem> Children { get; set; } = new List<PnPProjectItem>();
     }
 
     public class PnPProjectFile

@@ -62,10 +62,9 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         // Drawing registration (Create Drawing): folders live in the part XML as nested
         // <ProjectItems><Folder guid= name= relativePath= template=/></ProjectItems>, relative to the
-        // part's drawing directory; drawings in the part database's PnPDrawings table (Path, PnPRelativePath
-        // relative to the project folder, Dwg = file name). Changes are held until Save.
+        // part's drawing directory, written by Save; drawings go into the part database's PnPDrawings table
+        // (Path, PnPRelativePath relative to the project folder, Dwg = file name) as they are added.
         private XDocument? _partXml;
-        private readonly List<(string Guid, string Path)> _pendingDrawings = new List<(string Guid, string Path)>();
 
         /// <summary>The plant project this part belongs to (set when the project loads it).</summary>
         internal PlantProject? Owner { get; set; }
@@ -115,8 +114,8 @@ namespace Autodesk.ProcessPower.ProjectManager
             return true;
         }
 
-        /// <summary>The top-level folders of the part, each with its sub-folders.</summary>
-        public IEnumerable<PnPProjectItem> ProjectItems =>
+        /// <summary>The folders registered in the part XML (with Guids), each with its registered sub-folders.</summary>
+        private IEnumerable<PnPProjectItem> RegisteredFolders() =>
             (PartXml.Root?.Element("ProjectItems")?.Elements("Folder") ?? Enumerable.Empty<XElement>()).Select(ToFolder).ToList();
 
         /// <summary>Registers folder below parentGuid ("" = top level); returns its new Guid.</summary>
@@ -157,49 +156,22 @@ namespace Autodesk.ProcessPower.ProjectManager
                 return null;
             }
             var guid = System.Guid.NewGuid().ToString();
-            _pendingDrawings.Add((guid, full));
+            var db = DataLinksManager.GetPnPDatabase();
+            var table = db.Tables["PnPDrawings"];
+            var row = table.NewRow();
+            row["Path"] = full;
+            row["PnPRelativePath"] = new FileHelper(OwnerFolder, full).RelativeFileName;
+            row["Dwg"] = Path.GetFileName(full);
+            table.Add(row);
+            if (db.HasTable("PnPBase") && db.Tables["PnPBase"].AllColumns.Any(c => c.Name == "PnPGuid"))
+                db.Execute("UPDATE PnPBase SET PnPGuid=@g WHERE PnPID=@id", ("@g", guid), ("@id", row.RowId));
             return guid;
         }
 
-        /// <summary>The registered drawings, saved ones from PnPDrawings first, then those added since the last Save.</summary>
-        public IEnumerable<PnPProjectDrawing> GetPnPDrawingFiles()
-        {
-            var result = new List<PnPProjectDrawing>();
-            if (!string.IsNullOrEmpty(DatabasePath))
-            {
-                var db = DataLinksManager.GetPnPDatabase();
-                if (db.Tables.Contains("PnPDrawings"))
-                    foreach (var row in db.Tables["PnPDrawings"].Select())
-                    {
-                        var absolute = row["Path"] as string;
-                        var relative = row["PnPRelativePath"] as string;
-                        var resolved = !string.IsNullOrWhiteSpace(relative) ? Path.Combine(OwnerFolder, relative!)
-                            : !string.IsNullOrWhiteSpace(absolute) ? Path.Combine(OwnerFolder, absolute!) : "";
-                        result.Add(new PnPProjectDrawing { ResolvedFilePath = resolved.Length == 0 ? "" : Path.GetFullPath(resolved) });
-                    }
-            }
-            result.AddRange(_pendingDrawings.Select(d => new PnPProjectDrawing { ResolvedFilePath = d.Path }));
-            return result;
-        }
-
-        /// <summary>Writes the part XML (folders) and the drawings registered since the last Save.</summary>
+        /// <summary>Writes the part XML (the registered folders).</summary>
         public void Save()
         {
             if (_partXml != null) _partXml.Save(ProjectXmlPath);
-            if (_pendingDrawings.Count == 0) return;
-            var db = DataLinksManager.GetPnPDatabase();
-            var table = db.Tables["PnPDrawings"];
-            foreach (var (guid, path) in _pendingDrawings)
-            {
-                var row = table.NewRow();
-                row["Path"] = path;
-                row["PnPRelativePath"] = new FileHelper(OwnerFolder, path).RelativeFileName;
-                row["Dwg"] = Path.GetFileName(path);
-                table.Add(row);
-                if (db.HasTable("PnPBase") && db.Tables["PnPBase"].AllColumns.Any(c => c.Name == "PnPGuid"))
-                    db.Execute("UPDATE PnPBase SET PnPGuid=@g WHERE PnPID=@id", ("@g", guid), ("@id", row.RowId));
-            }
-            _pendingDrawings.Clear();
         }
 
         private XElement? FindFolder(string guid) =>
@@ -211,18 +183,27 @@ namespace Autodesk.ProcessPower.ProjectManager
             var relative = (string?)e.Attribute("relativePath") ?? "";
             var template = (string?)e.Attribute("template") ?? "";
             var absolute = Path.GetFullPath(Path.Combine(ResolvedProjectDwgDirectory, relative));
-            return new PnPProjectFolder
+            var folder = new PnPProjectFolder
             {
                 Guid = (string?)e.Attribute("guid") ?? "",
                 Name = (string?)e.Attribute("name") ?? "",
                 RelativeFolderPath = relative,
                 AbsoluteFolderPath = absolute,
-                ResolvedFolderPath = absolute,
                 UniversalFileName = absolute,
                 TemplatePath = template.Length == 0 ? "" : Path.GetFullPath(Path.Combine(ProjectFolderPath, template)),
-                Children = e.Elements("Folder").Select(ToFolder).ToList(),
             };
+            folder.Children.AddRange(e.Elements("Folder").Select(ToFolder));
+            return folder;
         }
+
+        /// <summary>
+        /// The part's project tree: the registered folders (part XML), then the folders and drawings
+        /// of its PnPDrawings table.
+        /// </summary>
+        public IEnumerable<PnPProjectItem> ProjectItems => RegisteredFolders().Concat(ProjectDrawingRegistry.Tree(this));
+
+        /// <summary>Every drawing registered in the part, from its PnPDrawings table.</summary>
+        public List<PnPProjectDrawing> GetPnPDrawingFiles() => ProjectDrawingRegistry.Read(this);
     }
 
     public class PlantProject : Project
@@ -309,7 +290,7 @@ namespace Autodesk.ProcessPower.DataLinks
 {
     using Autodesk.ProcessPower.ProjectManager;
 
-    public class DataLinksManager
+    public partial class DataLinksManager
     {
         private PnPDatabase? _database;
 
