@@ -116,6 +116,147 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         /// <summary>The part's project tree (folders and drawings), from its PnPDrawings table.</summary>
         public IEnumerable<PnPProjectItem> ProjectItems => ProjectDrawingRegistry.Tree(this);
+        // Drawing registration (Create Drawing): folders live in the part XML as nested
+        // <ProjectItems><Folder guid= name= relativePath= template=/></ProjectItems>, relative to the
+        // part's drawing directory, written by Save; drawings go into the part database's PnPDrawings table
+        // (Path, PnPRelativePath relative to the project folder, Dwg = file name) as they are added.
+        private XDocument? _partXml;
+
+        /// <summary>The plant project this part belongs to (set when the project loads it).</summary>
+        internal PlantProject? Owner { get; set; }
+
+        private string OwnerFolder => Owner?.ProjectFolderPath ?? ProjectFolderPath;
+
+        private XDocument PartXml => _partXml ??= XDocument.Load(ProjectXmlPath);
+
+        /// <summary>The part's drawing directory as set (<ProjectDwgDirectory> in the part XML), else the part folder.</summary>
+        public string ProjectDwgDirectory
+        {
+            get
+            {
+                var dir = (string?)PartXml.Root?.Element("ProjectDwgDirectory");
+                return string.IsNullOrWhiteSpace(dir) ? ProjectFolderPath : dir!;
+            }
+        }
+
+        /// <summary>The drawing directory as a full path (a relative one is taken against the part folder).</summary>
+        public string ResolvedProjectDwgDirectory => Path.GetFullPath(Path.Combine(ProjectFolderPath, ProjectDwgDirectory));
+
+        /// <summary>The part's drawing template (<DwtTemplateFile> in the part XML, against the part folder); "" when none.</summary>
+        public string DwtTemplateFile
+        {
+            get
+            {
+                var file = (string?)PartXml.Root?.Element("DwtTemplateFile");
+                return string.IsNullOrWhiteSpace(file) ? "" : Path.GetFullPath(Path.Combine(ProjectFolderPath, file!));
+            }
+        }
+
+        /// <summary>The project's description (<ProjectDescription> in Project.xml).</summary>
+        public string ProjectDescription =>
+            (string?)XDocument.Load(Owner?.ProjectXmlPath ?? ProjectXmlPath).Root?.Element("ProjectDescription") ?? "";
+
+        /// <summary>
+        /// A project property from Project.xml: ProjectProperties/Category (name=)/Property (name=, value=).
+        /// </summary>
+        public bool GetPropertyValue(CategoryType categoryType, string category, string name, out string value)
+        {
+            value = "";
+            var property = XDocument.Load(Owner?.ProjectXmlPath ?? ProjectXmlPath).Root?.Element("ProjectProperties")?
+                .Elements("Category").Where(c => string.Equals((string?)c.Attribute("name"), category, StringComparison.OrdinalIgnoreCase))
+                .Elements("Property").FirstOrDefault(p => string.Equals((string?)p.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
+            if (property == null) return false;
+            value = (string?)property.Attribute("value") ?? "";
+            return true;
+        }
+
+        /// <summary>The folders registered in the part XML (with Guids), each with its registered sub-folders.</summary>
+        private IEnumerable<PnPProjectItem> RegisteredFolders() =>
+            (PartXml.Root?.Element("ProjectItems")?.Elements("Folder") ?? Enumerable.Empty<XElement>()).Select(ToFolder).ToList();
+
+        /// <summary>Registers folder below parentGuid ("" = top level); returns its new Guid.</summary>
+        public string CreateFolder(string? parentGuid, PnPProjectFolder folder)
+        {
+            XElement parent;
+            if (string.IsNullOrEmpty(parentGuid))
+            {
+                parent = PartXml.Root!.Element("ProjectItems") ?? new XElement("ProjectItems");
+                if (parent.Parent == null) PartXml.Root!.Add(parent);
+            }
+            else
+            {
+                parent = FindFolder(parentGuid!) ?? throw new ArgumentException("No folder " + parentGuid + " in project part " + Name + ".");
+            }
+            var guid = System.Guid.NewGuid().ToString();
+            var absolute = string.IsNullOrEmpty(folder.AbsoluteFolderPath)
+                ? Path.Combine(parent.Name == "Folder" ? ToFolder(parent).ResolvedFolderPath : ResolvedProjectDwgDirectory, folder.Name)
+                : folder.AbsoluteFolderPath;
+            parent.Add(new XElement("Folder", new XAttribute("guid", guid), new XAttribute("name", folder.Name),
+                new XAttribute("relativePath", new FileHelper(ResolvedProjectDwgDirectory, absolute).RelativeFileName)));
+            folder.Guid = guid;
+            return guid;
+        }
+
+        /// <summary>
+        /// Registers the drawing at path in folderGuid ("" = top level); returns its Guid, or null when the
+        /// file is missing, the folder unknown or the drawing already registered (alreadyRegistered set).
+        /// </summary>
+        public string? AddPnPDrawingFile(string path, string folderGuid, string title, bool prompt, ref bool alreadyRegistered, ref bool referencePolicyBlocks)
+        {
+            var full = Path.GetFullPath(path);
+            if (!File.Exists(full)) return null;
+            if (!string.IsNullOrEmpty(folderGuid) && FindFolder(folderGuid) == null) return null;
+            if (GetPnPDrawingFiles().Any(d => string.Equals(d.ResolvedFilePath, full, StringComparison.OrdinalIgnoreCase)))
+            {
+                alreadyRegistered = true;
+                return null;
+            }
+            var guid = System.Guid.NewGuid().ToString();
+            var db = DataLinksManager.GetPnPDatabase();
+            var table = db.Tables["PnPDrawings"];
+            var row = table.NewRow();
+            row["Path"] = full;
+            row["PnPRelativePath"] = new FileHelper(OwnerFolder, full).RelativeFileName;
+            row["Dwg"] = Path.GetFileName(full);
+            table.Add(row);
+            if (db.HasTable("PnPBase") && db.Tables["PnPBase"].AllColumns.Any(c => c.Name == "PnPGuid"))
+                db.Execute("UPDATE PnPBase SET PnPGuid=@g WHERE PnPID=@id", ("@g", guid), ("@id", row.RowId));
+            return guid;
+        }
+
+        /// <summary>Writes the part XML (the registered folders).</summary>
+        public void Save()
+        {
+            if (_partXml != null) _partXml.Save(ProjectXmlPath);
+        }
+
+        private XElement? FindFolder(string guid) =>
+            PartXml.Root?.Element("ProjectItems")?.Descendants("Folder")
+                .FirstOrDefault(f => string.Equals((string?)f.Attribute("guid"), guid, StringComparison.OrdinalIgnoreCase));
+
+        private PnPProjectFolder ToFolder(XElement e)
+        {
+            var relative = (string?)e.Attribute("relativePath") ?? "";
+            var template = (string?)e.Attribute("template") ?? "";
+            var absolute = Path.GetFullPath(Path.Combine(ResolvedProjectDwgDirectory, relative));
+            var folder = new PnPProjectFolder
+            {
+                Guid = (string?)e.Attribute("guid") ?? "",
+                Name = (string?)e.Attribute("name") ?? "",
+                RelativeFolderPath = relative,
+                AbsoluteFolderPath = absolute,
+                UniversalFileName = absolute,
+                TemplatePath = template.Length == 0 ? "" : Path.GetFullPath(Path.Combine(ProjectFolderPath, template)),
+            };
+            folder.Children.AddRange(e.Elements("Folder").Select(ToFolder));
+            return folder;
+        }
+
+        /// <summary>
+        /// The part's project tree: the registered folders (part XML), then the folders and drawings
+        /// of its PnPDrawings table.
+        /// </summary>
+        public IEnumerable<PnPProjectItem> ProjectItems => RegisteredFolders().Concat(ProjectDrawingRegistry.Tree(this));
 
         /// <summary>Every drawing registered in the part, from its PnPDrawings table.</summary>
         public List<PnPProjectDrawing> GetPnPDrawingFiles() => ProjectDrawingRegistry.Read(this);
@@ -140,7 +281,9 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 var rel = (string?)part.Attribute("relativeFileName") ?? (string?)part.Attribute("fileName");
                 if (string.IsNullOrEmpty(rel)) continue;
-                project._parts.Add(LoadPart((string?)part.Attribute("name") ?? "", Path.GetFullPath(Path.Combine(project.ProjectFolderPath, rel!))));
+                var loaded = LoadPart((string?)part.Attribute("name") ?? "", Path.GetFullPath(Path.Combine(project.ProjectFolderPath, rel!)));
+                loaded.Owner = project;
+                project._parts.Add(loaded);
             }
             return project;
         }
