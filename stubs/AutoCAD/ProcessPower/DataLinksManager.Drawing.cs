@@ -26,6 +26,8 @@ namespace Autodesk.ProcessPower.DataLinks
         public override int GetHashCode() => DwgId * 397 ^ Handle.GetHashCode();
         public static bool operator ==(PpObjectId a, PpObjectId b) => a.Equals(b);
         public static bool operator !=(PpObjectId a, PpObjectId b) => !a.Equals(b);
+        /// <summary>The entity's handle (the host's name for Handle).</summary>
+        public long dbHandle => Handle;
     }
 
     public sealed class PpObjectIdArray : IEnumerable<PpObjectId>, IDisposable

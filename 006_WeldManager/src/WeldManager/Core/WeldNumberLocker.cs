@@ -909,13 +909,16 @@ namespace WeldManager.Core
                         $"No eligible weld numbers to assign. {excludedByClass} weld(s) excluded by class selection. Existing numbers are preserved."),
                     false);
             }
-            if (!UI.WeldPreviewWindow.Confirm(
+            if (!ConfirmPlan(
                 plan,
                 renumber ? "Renumber welds from point" : "Lock weld numbers",
                 WeldPreviewDrawing.Resolve(doc, dlm, db)))
             {
                 return LockExecution.Fail("Weld numbering cancelled; no numbers changed.");
             }
+            string mappingMessage = ApplyPropertyMappings(dlm, db, scan, ordered);
+            if (mappingMessage.Length > 0)
+                doc.Editor.WriteMessage("\n" + mappingMessage + "\n");
 
             if (renumber)
             {
