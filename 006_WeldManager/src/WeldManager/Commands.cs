@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Plant3DToolkit.Licensing;
@@ -62,9 +63,13 @@ namespace WeldManager
         {
             if (!CheckLicense()) return;
             Editor ed = Application.DocumentManager.MdiActiveDocument?.Editor;
-            try { UI.WeldSettingsWindow.ShowSettings(); }
+            try { OpenSettingsWindow(); }
             catch (System.Exception ex) { ed?.WriteMessage("\nWeld Manager: " + ex.Message + "\n"); }
         }
+
+        // Kept apart so that the licence check above runs before the window's (WPF) types load.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void OpenSettingsWindow() => UI.WeldSettingsWindow.ShowSettings();
 
         static void RunOnSelection(Func<Autodesk.AutoCAD.DatabaseServices.ObjectId, WeldLockResult> job)
         {

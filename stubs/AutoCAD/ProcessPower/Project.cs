@@ -119,59 +119,6 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         /// <summary>Every drawing registered in the part, from its PnPDrawings table.</summary>
         public List<PnPProjectDrawing> GetPnPDrawingFiles() => ProjectDrawingRegistry.Read(this);
-        /// <summary>
-        /// Whether the class itself (not a base) acquires the column: a PnPColumnAttributes row
-        /// (TableName, ColumnName, AttributeName 'Acquisition') with a non-empty value naming the source.
-        /// </summary>
-        public bool IsAcquisitionProperty(string className, string columnName)
-        {
-            var db = DataLinksManager.GetPnPDatabase();
-            if (!db.HasTable("PnPColumnAttributes")) return false;
-            return db.Query("SELECT AttributeValue FROM PnPColumnAttributes WHERE TableName=@t AND ColumnName=@c AND lower(AttributeName)='acquisition'",
-                    ("@t", className), ("@c", columnName))
-                .Any(r => !string.IsNullOrWhiteSpace(Convert.ToString(r[0], CultureInfo.InvariantCulture)));
-        }
-
-        /// <summary>
-        /// The acquisition state of a row's property: the state stored in PnPAcquisitionStatus
-        /// (RowId, PropertyName, Status) when set; else Acquired when the row's class or a base
-        /// acquires the property, NotOverridable when none does.
-        /// </summary>
-        public AcquisitionStatus GetAcquisitionStatus(int rowId, string propertyName)
-        {
-            var db = DataLinksManager.GetPnPDatabase();
-            if (db.Query("SELECT 1 FROM sqlite_master WHERE type='table' AND name='PnPAcquisitionStatus'").Count > 0)
-            {
-                var stored = db.Query("SELECT Status FROM PnPAcquisitionStatus WHERE RowId=@r AND lower(PropertyName)=lower(@p)", ("@r", rowId), ("@p", propertyName)).FirstOrDefault();
-                if (stored?[0] != null) return (AcquisitionStatus)Convert.ToInt32(stored[0], CultureInfo.InvariantCulture);
-            }
-            var className = DataLinksManager.GetObjectClassname(rowId);
-            var table = className.Length == 0 || !db.Tables.Contains(className) ? null : db.Tables[className];
-            for (var cursor = table; cursor != null; cursor = cursor.BaseTable)
-                if (IsAcquisitionProperty(cursor.Name, propertyName)) return AcquisitionStatus.Acquired;
-            return AcquisitionStatus.NotOverridable;
-        }
-
-        /// <summary>Stores a row property's acquisition state; false when the property is not acquired.</summary>
-        public bool SetAcquisitionStatus(int rowId, string propertyName, AcquisitionStatus status)
-        {
-            if (GetAcquisitionStatus(rowId, propertyName) == AcquisitionStatus.NotOverridable) return false;
-            var db = DataLinksManager.GetPnPDatabase();
-            db.Execute("CREATE TABLE IF NOT EXISTS PnPAcquisitionStatus (RowId INTEGER, PropertyName TEXT, Status INTEGER)");
-            db.Execute("DELETE FROM PnPAcquisitionStatus WHERE RowId=@r AND lower(PropertyName)=lower(@p)", ("@r", rowId), ("@p", propertyName));
-            db.Execute("INSERT INTO PnPAcquisitionStatus (RowId, PropertyName, Status) VALUES (@r, @p, @s)", ("@r", rowId), ("@p", propertyName), ("@s", (int)status));
-            return true;
-        }
-
-        /// <summary>A project variable from the part XML (ProjectVariables/Variable name= value=); empty when unset.</summary>
-        public void GetProjectVariable(string name, out string value)
-        {
-            value = "";
-            var doc = XDocument.Load(ProjectXmlPath);
-            var variable = doc.Root?.Element("ProjectVariables")?.Elements("Variable")
-                .FirstOrDefault(v => string.Equals((string?)v.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
-            value = (string?)variable?.Attribute("value") ?? "";
-        }
     }
 
     public class PlantProject : Project
