@@ -307,6 +307,9 @@ namespace Autodesk.ProcessPower.DataObjects
             if (Table.Database.HasTable("PnPBase"))
                 Table.Database.Execute("UPDATE PnPBase SET PnPTimestamp=@ts WHERE PnPID=@id", ("@ts", DateTime.UtcNow.Ticks), ("@id", RowId));
         }
+
+        /// <summary>The row's class: the table it was read from (a class derived from the one selected).</summary>
+        public string ClassName => Table.Name;
     }
 
     public class PnPRoleType
