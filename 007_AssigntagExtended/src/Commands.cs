@@ -125,9 +125,7 @@ namespace AssigntagExtended
             //    entity itself.
             try
             {
-                // allowManualKnockout is false here and on every other path in this file that
-                // opens the dialog.
-                using var dlg = new UI.AssignTagDialog(pickedId, config, doc, allowManualKnockout: false);
+                using var dlg = new UI.AssignTagDialog(pickedId, config, doc);
                 if (!dlg.IsValidPlant3DObject)
                 {
                     editor.WriteMessage("\nATX_ASSIGN: Selected object is not a Plant 3D entity.\n");
@@ -955,7 +953,7 @@ namespace AssigntagExtended
                         $"\nATX_ASSIGN: tag for {pickedClass} is sourced from {sharedClass} — " +
                         $"redirecting to the related {match.ClassName} entity.\n");
 
-                    using var rdlg = new UI.AssignTagDialog(match.ObjectId, config, doc, allowManualKnockout: false);
+                    using var rdlg = new UI.AssignTagDialog(match.ObjectId, config, doc);
                     AcApp.ShowModalDialog(rdlg);
                     ReportApplied(editor, rdlg);
                     return true;
@@ -976,7 +974,7 @@ namespace AssigntagExtended
 
                 using var dlg = new UI.AssignTagDialog(
                     sharedRow, project, dlm, sharedTable, sharedClassName, config, doc,
-                    allowManualKnockout: false, partKey: partKey);
+                    partKey: partKey);
 
                 AcApp.ShowModalDialog(dlg);
                 ReportApplied(editor, dlg);
@@ -1072,7 +1070,7 @@ namespace AssigntagExtended
             {
                 using var dlg = new UI.AssignTagDialog(
                     rowId, project, dlm, table, className, config, doc,
-                    allowManualKnockout: false, partKey: partKey, writeGatewayObjectId: writeGatewayId);
+                    partKey: partKey, writeGatewayObjectId: writeGatewayId);
                 AcApp.ShowModalDialog(dlg);
                 ReportApplied(editor, dlg);
                 return dlg.NativeFallbackRequested

@@ -127,8 +127,7 @@ namespace AssigntagExtended
 
             try
             {
-                // persistConfig is false so a prompt during placement does not write settings.
-                using var dialog = new AssignTagDialog(objId, mergedConfig, doc, persistConfig: false);
+                using var dialog = new AssignTagDialog(objId, mergedConfig, doc);
                 if (!dialog.IsValidPlant3DObject)
                     return InvokePrevious(bProactive, objId, className);
 

@@ -6,7 +6,6 @@ using Autodesk.ProcessPower.ProjectManager;
 using AssigntagExtended.Config;
 using AssigntagExtended.Models;
 using AssigntagExtended.Plant;
-using AssigntagExtended.Relations;
 
 namespace AssigntagExtended.Core;
 

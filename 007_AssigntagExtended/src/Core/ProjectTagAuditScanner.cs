@@ -567,7 +567,7 @@ internal static class ProjectTagAuditScanner
     {
         try
         {
-            PnPRowIdArray related = dlm.GetRelatedRowIds(rowId);
+            var related = dlm.GetRelatedRowIds(rowId);
             if (related is null) return -1;
 
             foreach (int relatedId in related)

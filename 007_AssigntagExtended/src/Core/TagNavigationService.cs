@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
+using AcadDoc = Autodesk.AutoCAD.ApplicationServices.Document;
 
 namespace AssigntagExtended.Core;
 

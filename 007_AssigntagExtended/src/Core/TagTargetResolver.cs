@@ -242,7 +242,7 @@ internal static class TagTargetResolver
     {
         try
         {
-            PnPRowIdArray related = dlm.GetRelatedRowIds(rowId);
+            var related = dlm.GetRelatedRowIds(rowId);
             if (related == null) return -1;
             foreach (int relatedId in related)
             {

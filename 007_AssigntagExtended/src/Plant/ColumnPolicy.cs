@@ -116,7 +116,7 @@ public static class ColumnPolicy
         {
             try
             {
-                var acquisitionStatus = project.GetAcquisitionStatus(rowId, propertyName);
+                AcquisitionStatus? acquisitionStatus = project.GetAcquisitionStatus(rowId, propertyName);
                 if (acquisitionStatus.HasValue)
                 {
                     switch (acquisitionStatus.Value)

@@ -9,7 +9,7 @@ namespace AssigntagExtended.Plant;
 /// Works out the next free value for a tag's counter column, using project autogen rules first and
 /// a drawing lookup second.
 /// </summary>
-public static class NextTagCandidateService
+internal static class NextTagCandidateService
 {
     public sealed record Result(
         CandidateLookupResult? Candidate,
@@ -96,7 +96,7 @@ public static class NextTagCandidateService
                 width,
                 excludedTag,
                 excludedTag == null ? null : existingNumber,
-                allowManualScan: !plantGeneratedCounter);
+                allowScanFallback: !plantGeneratedCounter);
 
         if (candidate == null)
         {

@@ -1,6 +1,7 @@
 using System.Windows.Controls;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.Windows;
+using Plant3DUtilities.Ribbon;
 
 namespace AssigntagExtended.Ribbon;
 

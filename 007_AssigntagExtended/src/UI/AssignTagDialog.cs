@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using AssigntagExtended.Config;
 using AssigntagExtended.Core;
 using AssigntagExtended.Plant;
+using Plant3DQuickEdit.Plant;
 
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;

@@ -87,7 +87,7 @@ namespace Autodesk.ProcessPower.DataObjects
         internal static string Quote(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";
     }
 
-    public class PnPTableCollection : IEnumerable
+    public class PnPTableCollection : IEnumerable<PnPTable>
     {
         private readonly List<PnPTable> _tables;
         internal PnPTableCollection(List<PnPTable> tables) { _tables = tables; }
@@ -95,7 +95,8 @@ namespace Autodesk.ProcessPower.DataObjects
             ?? throw new KeyNotFoundException("No table " + name + ".");
         public int Count => _tables.Count;
         public bool Contains(string name) => _tables.Any(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
-        public IEnumerator GetEnumerator() => _tables.GetEnumerator();
+        public IEnumerator<PnPTable> GetEnumerator() => _tables.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class PnPColumn
@@ -144,7 +145,7 @@ namespace Autodesk.ProcessPower.DataObjects
             }
         }
 
-        public IEnumerable<PnPTable> DerivedTables()
+        internal IEnumerable<PnPTable> AllDerivedTables()
         {
             if (!Database.HasTable("PnPTables")) yield break;
             foreach (var r in Database.Query("SELECT TableName FROM PnPTables WHERE BaseTable=@t", ("@t", Name)))
@@ -152,7 +153,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 var derived = Database.Table(r[0] as string);
                 if (derived == null) continue;
                 yield return derived;
-                foreach (var d in derived.DerivedTables()) yield return d;
+                foreach (var d in derived.AllDerivedTables()) yield return d;
             }
         }
 
@@ -198,7 +199,7 @@ namespace Autodesk.ProcessPower.DataObjects
         public PnPRow[] Select(string? filter)
         {
             var rows = new List<PnPRow>();
-            foreach (var table in new[] { this }.Concat(DerivedTables()))
+            foreach (var table in new[] { this }.Concat(AllDerivedTables()))
             {
                 var sql = "SELECT * FROM " + PnPDatabase.Quote(table.Name) + (string.IsNullOrWhiteSpace(filter) ? "" : " WHERE " + filter);
                 using var command = Database.Connection.CreateCommand();
@@ -233,6 +234,30 @@ namespace Autodesk.ProcessPower.DataObjects
         }
 
         public override string ToString() => Name;
+
+        /// <summary>The names of the classes derived directly from this one.</summary>
+        public string[] DerivedTables => !Database.HasTable("PnPTables") ? Array.Empty<string>()
+            : Database.Query("SELECT TableName FROM PnPTables WHERE BaseTable=@t ORDER BY TableName", ("@t", Name))
+                .Select(r => Convert.ToString(r[0], CultureInfo.InvariantCulture) ?? "").Where(n => n.Length > 0).ToArray();
+
+        public bool HasDerivedTables => DerivedTables.Length > 0;
+
+        /// <summary>A class of the class tree (PnPTables) with no base class other than PnPBase.</summary>
+        /// <summary>An abstract class (PnPTables.Abstract = 1) holds no objects of its own.</summary>
+        public bool IsAbstract =>
+            Database.HasTable("PnPTables") &&
+            Database.Query("SELECT Abstract FROM PnPTables WHERE TableName=@t", ("@t", Name)).Any(r => Convert.ToInt64(r[0] ?? 0L, CultureInfo.InvariantCulture) == 1);
+
+        public bool IsPrincipalBase
+        {
+            get
+            {
+                if (!Database.HasTable("PnPTables")) return false;
+                var row = Database.Query("SELECT BaseTable FROM PnPTables WHERE TableName=@t", ("@t", Name)).FirstOrDefault();
+                var baseName = row?[0] as string;
+                return row != null && (string.IsNullOrEmpty(baseName) || string.Equals(baseName, "PnPBase", StringComparison.OrdinalIgnoreCase));
+            }
+        }
     }
 
     public class PnPRow
@@ -286,6 +311,9 @@ namespace Autodesk.ProcessPower.DataObjects
     {
         internal PnPRoleType(string name) { Name = name; }
         public string Name { get; }
+
+        /// <summary>The class the role's rows belong to; the stand-in's relationship types do not record it (empty).</summary>
+        public string RelatedTable { get; internal set; } = "";
     }
 
     public class PnPRelationshipType
@@ -303,15 +331,20 @@ namespace Autodesk.ProcessPower.DataObjects
             var table = _database.Table(Name);
             return table == null ? Array.Empty<PnPRelationship>() : table.Select(filter).Select(r => new PnPRelationship(this, r)).ToArray();
         }
+
+        /// <summary>The relationships of this type that hold rowId in any role.</summary>
+        public PnPRelationship[] SelectHasRowId(int rowId) =>
+            Select().Where(r => RoleTypes.Any(role => r[role.Name] == rowId)).ToArray();
     }
 
-    public class PnPRelationshipTypeCollection : IEnumerable
+    public class PnPRelationshipTypeCollection : IEnumerable<PnPRelationshipType>
     {
         private readonly List<PnPRelationshipType> _types;
         internal PnPRelationshipTypeCollection(List<PnPRelationshipType> types) { _types = types; }
         public PnPRelationshipType this[string name] => _types.First(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
         public int Count => _types.Count;
-        public IEnumerator GetEnumerator() => _types.GetEnumerator();
+        public IEnumerator<PnPRelationshipType> GetEnumerator() => _types.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class PnPRelationship
@@ -319,7 +352,10 @@ namespace Autodesk.ProcessPower.DataObjects
         private readonly PnPRow _row;
         internal PnPRelationship(PnPRelationshipType type, PnPRow row) { RelationshipType = type; _row = row; }
         public PnPRelationshipType RelationshipType { get; }
-        public object? this[string role] => _row[role] is DBNull ? 0 : Convert.ToInt32(_row[role], CultureInfo.InvariantCulture);
+        public int this[string role] => _row[role] is DBNull ? 0 : Convert.ToInt32(_row[role], CultureInfo.InvariantCulture);
         public int RowId => _row.RowId;
+
+        /// <summary>The relationship row's own id.</summary>
+        public int RelationshipId => _row.RowId;
     }
 }

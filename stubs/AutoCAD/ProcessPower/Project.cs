@@ -59,6 +59,130 @@ namespace Autodesk.ProcessPower.ProjectManager
             if (!string.IsNullOrEmpty(rel)) part.DatabasePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(xmlPath)!, rel!));
             return part;
         }
+
+        /// <summary>
+        /// Whether the class itself (not a base) acquires the column: a PnPColumnAttributes row
+        /// (TableName, ColumnName, AttributeName 'Acquisition') with a non-empty value naming the source.
+        /// </summary>
+        public bool IsAcquisitionProperty(string className, string columnName)
+        {
+            var db = DataLinksManager.GetPnPDatabase();
+            if (!db.HasTable("PnPColumnAttributes")) return false;
+            return db.Query("SELECT AttributeValue FROM PnPColumnAttributes WHERE TableName=@t AND ColumnName=@c AND lower(AttributeName)='acquisition'",
+                    ("@t", className), ("@c", columnName))
+                .Any(r => !string.IsNullOrWhiteSpace(Convert.ToString(r[0], CultureInfo.InvariantCulture)));
+        }
+
+        /// <summary>
+        /// The acquisition state of a row's property: the state stored in PnPAcquisitionStatus
+        /// (RowId, PropertyName, Status) when set; else Acquired when the row's class or a base
+        /// acquires the property, NotOverridable when none does.
+        /// </summary>
+        public AcquisitionStatus GetAcquisitionStatus(int rowId, string propertyName)
+        {
+            var db = DataLinksManager.GetPnPDatabase();
+            if (db.Query("SELECT 1 FROM sqlite_master WHERE type='table' AND name='PnPAcquisitionStatus'").Count > 0)
+            {
+                var stored = db.Query("SELECT Status FROM PnPAcquisitionStatus WHERE RowId=@r AND lower(PropertyName)=lower(@p)", ("@r", rowId), ("@p", propertyName)).FirstOrDefault();
+                if (stored?[0] != null) return (AcquisitionStatus)Convert.ToInt32(stored[0], CultureInfo.InvariantCulture);
+            }
+            var className = DataLinksManager.GetObjectClassname(rowId);
+            var table = className.Length == 0 || !db.Tables.Contains(className) ? null : db.Tables[className];
+            for (var cursor = table; cursor != null; cursor = cursor.BaseTable)
+                if (IsAcquisitionProperty(cursor.Name, propertyName)) return AcquisitionStatus.Acquired;
+            return AcquisitionStatus.NotOverridable;
+        }
+
+        /// <summary>Stores a row property's acquisition state; false when the property is not acquired.</summary>
+        public bool SetAcquisitionStatus(int rowId, string propertyName, AcquisitionStatus status)
+        {
+            if (GetAcquisitionStatus(rowId, propertyName) == AcquisitionStatus.NotOverridable) return false;
+            var db = DataLinksManager.GetPnPDatabase();
+            db.Execute("CREATE TABLE IF NOT EXISTS PnPAcquisitionStatus (RowId INTEGER, PropertyName TEXT, Status INTEGER)");
+            db.Execute("DELETE FROM PnPAcquisitionStatus WHERE RowId=@r AND lower(PropertyName)=lower(@p)", ("@r", rowId), ("@p", propertyName));
+            db.Execute("INSERT INTO PnPAcquisitionStatus (RowId, PropertyName, Status) VALUES (@r, @p, @s)", ("@r", rowId), ("@p", propertyName), ("@s", (int)status));
+            return true;
+        }
+
+        /// <summary>A project variable from the part XML (ProjectVariables/Variable name= value=); empty when unset.</summary>
+        public void GetProjectVariable(string name, out string value)
+        {
+            value = "";
+            var doc = XDocument.Load(ProjectXmlPath);
+            var variable = doc.Root?.Element("ProjectVariables")?.Elements("Variable")
+                .FirstOrDefault(v => string.Equals((string?)v.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
+            value = (string?)variable?.Attribute("value") ?? "";
+        }
+
+        // ---- Project autogen counters: the part XML's AutogenProperties/AutogenProperty
+        // (key=, displayName=, description=, lastUsed=, increment=).
+
+        private IEnumerable<XElement> AutogenElements(XDocument doc) =>
+            doc.Root?.Element("AutogenProperties")?.Elements("AutogenProperty") ?? Enumerable.Empty<XElement>();
+
+        private static AutogenProperty ReadAutogen(XElement e) => new AutogenProperty
+        {
+            Key = (string?)e.Attribute("key") ?? "",
+            DisplayName = (string?)e.Attribute("displayName") ?? "",
+            Description = (string?)e.Attribute("description") ?? "",
+            LastUsed = (int?)e.Attribute("lastUsed") ?? 0,
+            Increment = (int?)e.Attribute("increment") ?? 1,
+        };
+
+        public AutogenProperty[] GetProjectAutogenProperties() => AutogenElements(XDocument.Load(ProjectXmlPath)).Select(ReadAutogen).ToArray();
+
+        public AutogenProperty? GetProjectAutogenProperty(string key) =>
+            GetProjectAutogenProperties().FirstOrDefault(p => string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>The counter's last used value and increment; false when there is no such counter.</summary>
+        public bool GetProjectAutogenPropertyValue(string key, out int lastUsed, out int increment)
+        {
+            var property = GetProjectAutogenProperty(key);
+            lastUsed = property?.LastUsed ?? 0;
+            increment = property?.Increment ?? 0;
+            return property != null;
+        }
+
+        /// <summary>Stores the counter's values in the part XML; false when there is no such counter.</summary>
+        public bool SetProjectAutogenProperty(AutogenProperty property)
+        {
+            var doc = XDocument.Load(ProjectXmlPath);
+            var element = AutogenElements(doc).FirstOrDefault(e => string.Equals((string?)e.Attribute("key"), property.Key, StringComparison.OrdinalIgnoreCase));
+            if (element == null) return false;
+            element.SetAttributeValue("lastUsed", property.LastUsed);
+            element.SetAttributeValue("increment", property.Increment);
+            doc.Save(ProjectXmlPath);
+            return true;
+        }
+
+        /// <summary>The keys of the project's (projectKeys) or the drawings' autogen counters; the stand-in has project counters only.</summary>
+        public bool GetAutogenPropertyKeys(bool projectKeys, ref System.Collections.Specialized.StringCollection keys)
+        {
+            keys ??= new System.Collections.Specialized.StringCollection();
+            if (projectKeys)
+                foreach (var property in GetProjectAutogenProperties()) keys.Add(property.Key);
+            return true;
+        }
+
+        /// <summary>
+        /// The part's acquisition definitions, from its PnPAcquisitionDefinitions table (TargetClass,
+        /// TargetProperty, SourceClass, SourceProperty, RelationshipType, SourceRole, TargetRole); none without it.
+        /// </summary>
+        public List<Acquisition.AcquisitionDefinition> GetAcquisitionDefinitions()
+        {
+            var db = DataLinksManager.GetPnPDatabase();
+            var result = new List<Acquisition.AcquisitionDefinition>();
+            if (!db.HasTable("PnPAcquisitionDefinitions")) return result;
+            foreach (var r in db.Query("SELECT TargetClass, TargetProperty, SourceClass, SourceProperty, RelationshipType, SourceRole, TargetRole FROM PnPAcquisitionDefinitions"))
+            {
+                string S(int i) => Convert.ToString(r[i], CultureInfo.InvariantCulture) ?? "";
+                result.Add(new Acquisition.AcquisitionDefinition(
+                    new Acquisition.PnPObjectProperty(S(0), S(1)),
+                    new Acquisition.PnPObjectProperty(S(2), S(3)),
+                    S(4).Length == 0 ? null : new Acquisition.RelationshipConstraint(S(4), S(5), S(6))));
+            }
+            return result;
+        }
     }
 
     public class PlantProject : Project
