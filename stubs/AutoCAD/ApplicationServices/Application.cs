@@ -134,7 +134,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static void ShowModelessWindow(System.Windows.Window window) => NoModalUi(window);
         public static void ShowModelessWindow(IntPtr owner, System.Windows.Window window) => NoModalUi(window);
         public static void ShowModelessWindow(IntPtr owner, System.Windows.Window window, bool persistSizeAndPosition) => NoModalUi(window);
-        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form form) { NoModalUi(form); return System.Windows.Forms.DialogResult.Cancel; }
+        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form form) { if (ModalDialogHandler != null) return ModalDialogHandler(form); NoModalUi(form); return System.Windows.Forms.DialogResult.Cancel; }
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window? owner, System.Windows.Forms.Form form) => ShowModalDialog(form);
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window? owner, System.Windows.Forms.Form form, bool persistSizeAndPosition) => ShowModalDialog(form);
         public static void ShowModelessDialog(System.Windows.Forms.Form form) => NoModalUi(form);
@@ -160,5 +160,11 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
         public static void RaiseQuitWillStart() => QuitWillStart?.Invoke(null, EventArgs.Empty);
         public static void RaiseBeginQuit() => BeginQuit?.Invoke(null, EventArgs.Empty);
+
+        /// <summary>
+        /// Stand-in only: when set, ShowModalDialog hands the Windows Forms dialog to it (a test shows
+        /// and drives it, or the host shows it) and returns its answer; unset, no dialog is shown.
+        /// </summary>
+        public static Func<System.Windows.Forms.Form, System.Windows.Forms.DialogResult>? ModalDialogHandler { get; set; }
     }
 }
