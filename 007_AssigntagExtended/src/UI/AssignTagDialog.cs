@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using AssigntagExtended.Config;
 using AssigntagExtended.Core;
 using AssigntagExtended.Plant;
-using Plant3DQuickEdit.Plant;
+using ValueListResolver = Plant3DQuickEdit.Plant.ValueListResolver;
 
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;

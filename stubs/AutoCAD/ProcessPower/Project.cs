@@ -183,6 +183,11 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
             return result;
         }
+        /// <summary>The part's project tree (folders and drawings), from its PnPDrawings table.</summary>
+        public IEnumerable<PnPProjectItem> ProjectItems => ProjectDrawingRegistry.Tree(this);
+
+        /// <summary>Every drawing registered in the part, from its PnPDrawings table.</summary>
+        public List<PnPProjectDrawing> GetPnPDrawingFiles() => ProjectDrawingRegistry.Read(this);
     }
 
     public class PlantProject : Project

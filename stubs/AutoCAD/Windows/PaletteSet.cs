@@ -1,79 +1,92 @@
-// Stand-in for the host's palette API (Autodesk.AutoCAD.Windows): a PaletteSet holds its tabs (name
-// and content) and its state; nothing is drawn.
+// Stand-in for the host's API: Autodesk.AutoCAD.Windows.PaletteSet, a dockable window holding an
+// add-in's palettes. Here a plain object that holds the palettes and the state the add-in sets;
+// it shows nothing (a test hosts a palette control in a form of its own).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Windows.Forms;
 
 namespace Autodesk.AutoCAD.Windows
 {
     [Flags]
-    public enum DockSides
-    {
-        None = 0,
-        Left = 0x1000,
-        Right = 0x2000,
-        Top = 0x4000,
-        Bottom = 0x8000
-    }
+    public enum DockSides { None = 0, Left = 0x1000, Right = 0x2000, Top = 0x4000, Bottom = 0x8000 }
 
     [Flags]
     public enum PaletteSetStyles
     {
-        ShowPropertiesMenu = 0x2,
-        ShowAutoHideButton = 0x4,
-        ShowCloseButton = 0x8,
-        NameEditable = 0x10,
-        ShowTabForSingle = 0x40,
-        UsePaletteNameAsTitleForSingle = 0x80,
-        Snappable = 0x20
+        ShowPropertiesMenu = 0x2, ShowAutoHideButton = 0x4, ShowCloseButton = 0x8, NameEditable = 0x10,
+        ShowTabForSingle = 0x40, UsePaletteNameAsTitleForSingle = 0x80, Snappable = 0x100,
     }
 
-    public class Palette
+    public enum StateEventIndex { Hide = 0, Show = 1, ThemeChange = 2 }
+
+    public class PaletteSetStateEventArgs : EventArgs
     {
-        internal Palette(string name, object content) { Name = name; Content = content; }
-        public string Name { get; set; }
-        /// <summary>Stand-in only: the control or visual shown on the tab.</summary>
-        public object Content { get; }
+        public PaletteSetStateEventArgs(StateEventIndex newState) { NewState = newState; }
+        public StateEventIndex NewState { get; }
     }
+
+    public delegate void PaletteSetStateEventHandler(object sender, PaletteSetStateEventArgs e);
 
     public class PaletteSet : IDisposable
     {
-        private readonly List<Palette> _palettes = new List<Palette>();
+        private readonly List<KeyValuePair<string, Control>> _palettes = new List<KeyValuePair<string, Control>>();
+        private bool _visible;
 
-        public PaletteSet(string name) : this(name, Guid.Empty) { }
         public PaletteSet(string name, Guid toolId) { Name = name; Id = toolId; }
 
         public string Name { get; set; }
         public Guid Id { get; }
-        public bool Visible { get; set; }
-        public Size Size { get; set; }
         public Size MinimumSize { get; set; }
+        public Size Size { get; set; }
         public DockSides DockEnabled { get; set; }
-        public DockSides Dock { get; set; }
         public PaletteSetStyles Style { get; set; }
         public int Count => _palettes.Count;
-        public Palette this[int index] => _palettes[index];
-        /// <summary>Stand-in only: the tab last activated.</summary>
-        public int ActiveIndex { get; private set; } = -1;
         public bool IsDisposed { get; private set; }
 
-        public Palette Add(string name, System.Windows.Forms.Control control) => AddPalette(name, control);
-        public Palette AddVisual(string name, System.Windows.Media.Visual visual) => AddPalette(name, visual);
-        public Palette AddVisual(string name, System.Windows.Media.Visual visual, bool bResizeContentToPaletteSize) => AddPalette(name, visual);
-
-        public void Activate(int index)
+        /// <summary>Setting it raises StateChanged (Show or Hide) when it changes.</summary>
+        public bool Visible
         {
-            if (index < 0 || index >= _palettes.Count) throw new ArgumentOutOfRangeException(nameof(index));
-            ActiveIndex = index;
+            get => _visible;
+            set
+            {
+                if (_visible == value) return;
+                _visible = value;
+                StateChanged?.Invoke(this, new PaletteSetStateEventArgs(value ? StateEventIndex.Show : StateEventIndex.Hide));
+            }
         }
 
-        public void Dispose() { IsDisposed = true; Visible = false; }
+        public event PaletteSetStateEventHandler? StateChanged;
 
-        private Palette AddPalette(string name, object content)
+        /// <summary>Adds a palette; returns its index.</summary>
+        public int Add(string name, Control control)
         {
-            var palette = new Palette(name, content);
-            _palettes.Add(palette);
-            return palette;
+            _palettes.Add(new KeyValuePair<string, Control>(name, control));
+            return _palettes.Count - 1;
+        }
+
+        public void Dispose() { IsDisposed = true; }
+
+        // Held as object: a field of a WPF type would stop the type loading under Mono, where WPF does not run.
+        private readonly List<KeyValuePair<string, object>> _visuals = new List<KeyValuePair<string, object>>();
+
+        /// <summary>Adds a WPF palette; returns its index among all palettes added.</summary>
+        public int AddVisual(string name, System.Windows.Media.Visual visual)
+        {
+            _visuals.Add(new KeyValuePair<string, object>(name, visual));
+            return _palettes.Count + _visuals.Count - 1;
+        }
+
+        public int AddVisual(string name, System.Windows.Media.Visual visual, bool bResizeContentToPaletteSize) => AddVisual(name, visual);
+
+        /// <summary>Stand-in only: the palette last activated; -1 before any.</summary>
+        public int ActiveIndex { get; private set; } = -1;
+
+        /// <summary>Makes the palette at index (in the order added) the active tab.</summary>
+        public void Activate(int index)
+        {
+            if (index < 0 || index >= _palettes.Count + _visuals.Count) throw new ArgumentOutOfRangeException(nameof(index));
+            ActiveIndex = index;
         }
     }
 }
