@@ -85,6 +85,14 @@ namespace Autodesk.ProcessPower.DataObjects
         public void Dispose() => Connection.Dispose();
 
         internal static string Quote(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";
+
+        /// <summary>The class table of a row (its PnPBase class name); null when there is no such row.</summary>
+        public string? GetRowTableName(int rowId)
+        {
+            if (!HasTable("PnPBase")) return null;
+            var row = Query("SELECT PnPClassName FROM PnPBase WHERE PnPID=@id", ("@id", rowId)).FirstOrDefault();
+            return row == null ? null : Convert.ToString(row[0], CultureInfo.InvariantCulture);
+        }
     }
 
     public class PnPTableCollection : IEnumerable<PnPTable>
