@@ -183,8 +183,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
             return result;
         }
-        /// <summary>The part's project tree (folders and drawings), from its PnPDrawings table.</summary>
-        public IEnumerable<PnPProjectItem> ProjectItems => ProjectDrawingRegistry.Tree(this);
+
         // Drawing registration (Create Drawing): folders live in the part XML as nested
         // <ProjectItems><Folder guid= name= relativePath= template=/></ProjectItems>, relative to the
         // part's drawing directory, written by Save; drawings go into the part database's PnPDrawings table
