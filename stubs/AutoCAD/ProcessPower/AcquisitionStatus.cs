@@ -14,5 +14,17 @@ namespace Autodesk.ProcessPower.ProjectManager
         /// <summary>The property is not acquired, or its acquisition cannot be overridden.</summary>
         NotOverridable = 3,
         NOT_OVERRIDABLE = NotOverridable,
+        /// <summary>The acquired value is set (overridden) on this row.</summary>
+        OptionSet = Overridden,
+        /// <summary>The value is acquired, not set on this row.</summary>
+        UnOptionSet = Acquired,
+        /// <summary>The property is locked on this row.</summary>
+        Locked = 4,
+        /// <summary>The value is the class's default value.</summary>
+        DefaultValue = 5,
+        /// <summary>The value is set at schema level.</summary>
+        SchemaLevelSet = 6,
+        /// <summary>The value is set at class level.</summary>
+        ClassLevelSet = 7,
     }
 }

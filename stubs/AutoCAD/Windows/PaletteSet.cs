@@ -66,5 +66,27 @@ namespace Autodesk.AutoCAD.Windows
         }
 
         public void Dispose() { IsDisposed = true; }
+
+        // Held as object: a field of a WPF type would stop the type loading under Mono, where WPF does not run.
+        private readonly List<KeyValuePair<string, object>> _visuals = new List<KeyValuePair<string, object>>();
+
+        /// <summary>Adds a WPF palette; returns its index among all palettes added.</summary>
+        public int AddVisual(string name, System.Windows.Media.Visual visual)
+        {
+            _visuals.Add(new KeyValuePair<string, object>(name, visual));
+            return _palettes.Count + _visuals.Count - 1;
+        }
+
+        public int AddVisual(string name, System.Windows.Media.Visual visual, bool bResizeContentToPaletteSize) => AddVisual(name, visual);
+
+        /// <summary>Stand-in only: the palette last activated; -1 before any.</summary>
+        public int ActiveIndex { get; private set; } = -1;
+
+        /// <summary>Makes the palette at index (in the order added) the active tab.</summary>
+        public void Activate(int index)
+        {
+            if (index < 0 || index >= _palettes.Count + _visuals.Count) throw new ArgumentOutOfRangeException(nameof(index));
+            ActiveIndex = index;
+        }
     }
 }
