@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ProcessPower.ProjectManager;
-using Autodesk.ProcessPower.PnPDataLinks;
+using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
 
 namespace PIDConnectorHelper;

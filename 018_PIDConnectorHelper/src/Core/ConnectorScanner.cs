@@ -1170,7 +1170,7 @@ public static class ConnectorScanner
         }
     }
 
-    private sealed class NaturalStringComparer : IComparer<string>
+    internal sealed class NaturalStringComparer : IComparer<string>
     {
         public static NaturalStringComparer Instance { get; } = new();
 

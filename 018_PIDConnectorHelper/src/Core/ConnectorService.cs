@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Threading.Tasks;
-using PIDConnectorHelper.Core.Interop;
 using PIDConnectorHelper.Models;
 using acad = Autodesk.AutoCAD.ApplicationServices;
 using db = Autodesk.AutoCAD.DatabaseServices;

@@ -31,6 +31,7 @@ namespace PIDConnectorHelper.UI
             PipeImportance,
             BridgeClusters,
             OpenOpc,
+            ForceDirected,
             Manual
         }
     }

@@ -78,12 +78,12 @@ namespace PIDConnectorHelper.UI
             }
 
             // LayoutDrawings lays out by the current mode, so the mode is switched to
-            // PipeImportance temporarily to get default positions. It is then restored, but the
-            // zoom is reset both times.
+            // PipeImportance temporarily to get default positions. It is then restored, without a
+            // redraw either time.
             var previousMode = CurrentLayoutMode();
-            SetLayoutMode(OverviewLayoutMode.PipeImportance.ToString(), resetZoom: true);
+            SetLayoutMode(OverviewLayoutMode.PipeImportance.ToString(), suppressDraw: true);
             var defaults = LayoutDrawings(drawings, metrics, routes);
-            SetLayoutMode(previousMode.ToString(), resetZoom: true);
+            SetLayoutMode(previousMode.ToString(), suppressDraw: true);
             foreach (var drawing in missing)
             {
                 // Only drawings that have no manual position receive one here, and existing manual
@@ -349,9 +349,9 @@ namespace PIDConnectorHelper.UI
             var routes = BuildLogicalRoutes(drawings);
             var metrics = BuildDrawingMetrics(drawings, routes);
             var previousMode = CurrentLayoutMode();
-            SetLayoutMode(OverviewLayoutMode.PipeImportance.ToString(), resetZoom: true);
+            SetLayoutMode(OverviewLayoutMode.PipeImportance.ToString(), suppressDraw: true);
             var positions = LayoutDrawings(drawings, metrics, routes);
-            SetLayoutMode(previousMode.ToString(), resetZoom: true);
+            SetLayoutMode(previousMode.ToString(), suppressDraw: true);
             // Unlike EnsureManualPositions, this replaces every manual position with the current
             // automatic layout.
             _manualPositions.Clear();

@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using PIDConnectorHelper.Models;
-using PIDConnectorHelper.Services;
 
 namespace PIDConnectorHelper.UI;
 
@@ -274,7 +273,7 @@ public partial class ProjectOverviewControl : UserControl
             OpcCanvas.Children.Clear();
             // Lines are drawn twice. This first pass lies under the nodes, and the pass at the end
             // lies on top, dimmed when something is selected.
-            DrawConnectionLines(visualRoutes, dimWhenSelected: false);
+            DrawConnectionLines(visualRoutes, highlightOnly: false);
 
             if (CurrentLayoutMode() == OverviewLayoutMode.ForceDirected)
             {
@@ -317,7 +316,7 @@ public partial class ProjectOverviewControl : UserControl
                 }
             }
 
-            DrawConnectionLines(visualRoutes, dimWhenSelected: true);
+            DrawConnectionLines(visualRoutes, highlightOnly: true);
         }
         catch (Exception exception)
         {

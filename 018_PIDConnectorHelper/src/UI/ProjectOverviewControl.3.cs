@@ -6,11 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using PIDConnectorHelper.Extraction;
-using PIDConnectorHelper.Layout;
 using PIDConnectorHelper.Models;
-using PIDConnectorHelper.Pnid;
-using PIDConnectorHelper.Reports;
 
 namespace PIDConnectorHelper.UI
 {

@@ -51,18 +51,18 @@ namespace PIDConnectorHelper.UI
                 id = DrawingId(d.Path),
                 name = d.Name,
                 path = d.Path,
-                number = ShortNumber(d.DrawingNumber),
-                total = metrics[d.Path].Total,
-                unconnected = metrics[d.Path].Unconnected,
+                number = ShortNumber(d.Name),
+                total = metrics[d.Path].TotalCount,
+                unconnected = metrics[d.Path].UnconnectedCount,
                 score = Math.Round(metrics[d.Path].Score, 1),
-                sizeMix = metrics[d.Path].SizeText,
-                largest = metrics[d.Path].LargestLine,
-                routes = metrics[d.Path].RouteText,
+                sizeMix = metrics[d.Path].SizeMix,
+                largest = metrics[d.Path].LargestSize > 0d ? FormatSize(metrics[d.Path].LargestSize) : "unknown",
+                routes = metrics[d.Path].TopRoutes,
                 x = Math.Round(positions[d.Path].X, 1),
                 y = Math.Round(positions[d.Path].Y, 1),
-                width = Math.Round(metrics[d.Path].Width, 1),
-                height = Math.Round(metrics[d.Path].Height, 1),
-                comment = string.IsNullOrWhiteSpace(d.Comment) ? "" : d.Comment
+                width = Math.Round(positions[d.Path].Width, 1),
+                height = Math.Round(positions[d.Path].Height, 1),
+                comment = CommentFor(d.Path)
             }).ToList();
             // One line object per visual route. The label variants are keyed maxSize, pipeTag and
             // both, which match the script's validModes values. The plain label is the fallback
@@ -73,7 +73,7 @@ namespace PIDConnectorHelper.UI
             // script uses when it recomputes routes after a drag. Row ids in the pairs are
             // invariant-culture strings so they compare equal to the connector rowId strings in
             // the script's Sets.
-            var jsLines = BuildVisualRoutes(routes, positions).Select(r => new {
+            var jsLines = BuildVisualRoutes(routes, positions).Select(v => (v.RouteKey, v.Start, v.End, Route: routes.First(x => x.RouteKey == v.RouteKey))).Select(r => new {
                 id = RouteId(r.RouteKey),
                 from = DrawingId(r.Route.FromPath),
                 to = DrawingId(r.Route.ToPath),

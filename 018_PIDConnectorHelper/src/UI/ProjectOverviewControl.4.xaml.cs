@@ -177,17 +177,17 @@ namespace PIDConnectorHelper.UI
             // Placeholder connectors are skipped so they don't add empty or dummy group values.
             foreach (OpcItem opc in drawing.Connectors.Where(c => !c.IsPlaceholder))
             {
-                AddGroupValue(areas, FirstGroupProperty(opc, "Area", "PipeLineGroupArea"));
+                AddIfNotBlank(areas, FirstGroupProperty(opc, "Area", "PipeLineGroupArea"));
                 // Prefer the connector's own line spec, and fall back to the pipeline group's spec
                 // properties.
-                AddGroupValue(specs, FirstNonEmpty(
+                AddIfNotBlank(specs, FirstNonEmpty(
                     FirstProperty(opc, "PipeLineSpec", "PipeLineGroupNominalSpec"),
                     FirstGroupProperty(opc, "Spec", "NominalSpec", "PipeLineGroupSpec", "PipeLineGroupNominalSpec")));
-                AddGroupValue(insulation, FirstGroupProperty(opc, "Insulation", "InsulationType", "InsulationThickness",
+                AddIfNotBlank(insulation, FirstGroupProperty(opc, "Insulation", "InsulationType", "InsulationThickness",
                     "PipeLineGroupInsulation", "PipeLineGroupInsulationType", "PipeLineGroupInsulationThickness"));
-                AddGroupValue(heatTracing, FirstGroupProperty(opc, "HeatTracing", "HeatTracingType", "Tracing",
+                AddIfNotBlank(heatTracing, FirstGroupProperty(opc, "HeatTracing", "HeatTracingType", "Tracing",
                     "PipeLineGroupHeatTracing", "PipeLineGroupHeatTracingType", "PipeLineGroupTracing"));
-                AddGroupValue(names, FirstProperty(opc, "PipeLineGroupTag", "PipeLineGroup.Tag"));
+                AddIfNotBlank(names, FirstProperty(opc, "PipeLineGroupTag", "PipeLineGroup.Tag"));
             }
 
             var lines = new List<string>();
@@ -267,7 +267,7 @@ namespace PIDConnectorHelper.UI
                 Canvas.SetLeft(box, newLeft);
                 Canvas.SetTop(box, newTop);
                 ForceNode node;
-                if (CurrentLayoutMode() == OverviewLayoutMode.Force && _forceNodes.TryGetValue(_dragPath, out node))
+                if (CurrentLayoutMode() == OverviewLayoutMode.ForceDirected && _forceNodes.TryGetValue(_dragPath, out node))
                 {
                     // Keep the force node at the box centre and zero its velocity; otherwise the
                     // next simulation step would pull the box back toward its old position.
@@ -306,7 +306,7 @@ namespace PIDConnectorHelper.UI
                         // because only those two modes keep hand-placed positions. Force mode
                         // stays as it is and the dragged node is pinned inside the simulation
                         // instead.
-                        if (CurrentLayoutMode() != OverviewLayoutMode.Force && CurrentLayoutMode() != OverviewLayoutMode.Manual)
+                        if (CurrentLayoutMode() != OverviewLayoutMode.ForceDirected && CurrentLayoutMode() != OverviewLayoutMode.Manual)
                             SetLayoutMode(OverviewLayoutMode.Manual.ToString(), true);
                         _pinnedPaths.Add(movedPath);
                         ForceNode node;
@@ -319,7 +319,7 @@ namespace PIDConnectorHelper.UI
                             node.Position = new Point(Canvas.GetLeft(box) + box.ActualWidth / 2.0, Canvas.GetTop(box) + box.ActualHeight / 2.0);
                             node.Velocity = new Vector();
                         }
-                        if (CurrentLayoutMode() == OverviewLayoutMode.Force)
+                        if (CurrentLayoutMode() == OverviewLayoutMode.ForceDirected)
                             _forceLayoutSettled = false;
                         SaveManualLayout();
                         // Every saved position is treated as a box of BoxWidth by BoxHeight so the
@@ -485,7 +485,7 @@ namespace PIDConnectorHelper.UI
 
                 if (_didClusterDrag)
                 {
-                    if (CurrentLayoutMode() == OverviewLayoutMode.Force)
+                    if (CurrentLayoutMode() == OverviewLayoutMode.ForceDirected)
                         _forceLayoutSettled = false;
                     SaveManualLayout();
                     DrawOverview();

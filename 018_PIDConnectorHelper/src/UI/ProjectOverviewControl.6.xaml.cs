@@ -219,8 +219,8 @@ namespace PIDConnectorHelper.UI
                 Point toCenter = Center(to);
                 // Bubble layout draws nodes as circles, so the line is clipped at the circle edge
                 // instead of the rectangle edge.
-                Point start = CurrentLayoutMode() == OverviewLayoutMode.Bubbles ? CircleEdgePoint(from, toCenter) : EdgePoint(from, toCenter);
-                Point end = CurrentLayoutMode() == OverviewLayoutMode.Bubbles ? CircleEdgePoint(to, fromCenter) : EdgePoint(to, fromCenter);
+                Point start = CurrentLayoutMode() == OverviewLayoutMode.ForceDirected ? CircleEdgePoint(from, toCenter) : EdgePoint(from, toCenter);
+                Point end = CurrentLayoutMode() == OverviewLayoutMode.ForceDirected ? CircleEdgePoint(to, fromCenter) : EdgePoint(to, fromCenter);
                 if (!IsFinite(start) || !IsFinite(end)) continue;
                 bool compact = CurrentLayoutMode() == OverviewLayoutMode.ClusterMap;
                 // The line ends are pulled back a few pixels from the edge, less in the compact

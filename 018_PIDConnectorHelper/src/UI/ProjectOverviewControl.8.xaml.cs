@@ -11,8 +11,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using PIDConnectorHelper.Commands;
-using PIDConnectorHelper.Diagnostics;
 
 namespace PIDConnectorHelper.UI
 {

@@ -15,7 +15,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using PIDConnectorHelper.Models;
-using PIDConnectorHelper.Services;
 using WpfApplication = System.Windows.Application;
 using WpfColor = System.Windows.Media.Color;
 using WpfCursors = System.Windows.Input.Cursors;
@@ -32,17 +31,6 @@ namespace PIDConnectorHelper.UI
 {
     public partial class ProjectOverviewControl : System.Windows.Controls.UserControl
     {
-        private sealed record OpcConnectionVisual(
-            string RouteKey,
-            string FromPath,
-            string ToPath,
-            System.Windows.Point Start,
-            System.Windows.Point End,
-            string Label,
-            double Score,
-            double StrokeThickness,
-            System.Windows.Media.Brush Stroke,
-            bool IsUnknownSize);
 
         private readonly record struct PipeSizeInfo(double Size, string RawValue, string Source);
 
@@ -160,6 +148,10 @@ namespace PIDConnectorHelper.UI
             public string SizeMix { get; }
             public string LargestLine { get; }
             public string Route => FromName + " -> " + ToName;
+            // Read under these names by the HTML export (.4.cs).
+            public double? MaxSizeInches => MaxSize;
+            public bool IsUnknown => !MaxSize.HasValue;
+            public string SinglePipeTag => Lines.Count == 1 ? Lines[0] : "";
             public string MaxSizeLabel => MaxSize.HasValue ? FormatSize(MaxSize.Value) : "unknown";
             public string DisplayLabel => MaxSize.HasValue
                 ? string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0} pipe(s), max {1}", PairCount, FormatSize(MaxSize.Value))

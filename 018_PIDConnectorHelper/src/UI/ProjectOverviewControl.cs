@@ -110,18 +110,14 @@ namespace PIDConnectorHelper.UI
                         .Where(path => routeCounts.ContainsKey(path))
                         .Sum(path => routeCounts[path]);
 
-                    string title = BuildClusterTitle(groupDrawings);
-
                     // Key is the alphabetically first path, so it stays the same no matter which
-                    // order the unions happened in.
-                    return new ForceCluster
-                    {
-                        Key = group.OrderBy(path => path, StringComparer.OrdinalIgnoreCase).First(),
-                        Drawings = groupDrawings,
-                        RouteCount = routeCount,
-                        Score = groupDrawings.Count * 100 + routeCount,
-                        Title = title
-                    };
+                    // order the unions happened in. Bounds enclose the members' laid-out rects.
+                    string key = group.OrderBy(path => path, StringComparer.OrdinalIgnoreCase).First();
+                    Rect bounds = group.Select(path => positions[path]).Aggregate(Rect.Union);
+                    return new ForceCluster(key, groupDrawings, bounds,
+                        groupDrawings.Sum(d => metrics.TryGetValue(d.Path, out var m) ? m.TotalCount : 0),
+                        groupDrawings.Sum(d => metrics.TryGetValue(d.Path, out var m) ? m.UnconnectedCount : 0),
+                        groupDrawings.Count * 100 + routeCount, routeCount, CommentFor(key));
                 })
                 .OrderByDescending(c => c.Drawings.Count)
                 .ThenByDescending(c => c.Score)
@@ -209,7 +205,7 @@ namespace PIDConnectorHelper.UI
             List<DrawingNode> drawings = OrderedDrawings(visibleDrawings, metrics, routes);
             Dictionary<string, Rect> positions = new Dictionary<string, Rect>(StringComparer.OrdinalIgnoreCase);
 
-            if (CurrentLayoutMode() == OverviewLayoutMode.Force)
+            if (CurrentLayoutMode() == OverviewLayoutMode.ForceDirected)
             {
                 EnsureForceNodes(drawings, metrics, routes);
 
@@ -217,7 +213,7 @@ namespace PIDConnectorHelper.UI
                 // nodes, so a redraw does not shuffle the layout.
                 if (!_forceLayoutSettled)
                 {
-                    StepForceLayout(drawings, routes, metrics, 90, reheat: false);
+                    StepForceLayout(drawings, routes, metrics, 90);
                     _forceLayoutSettled = true;
                 }
 

@@ -404,7 +404,7 @@ public partial class ProjectOverviewControl : UserControl
                 keepLayout && string.Equals(projectFolderBeforeReset, projectFolder, StringComparison.OrdinalIgnoreCase)
                     ? modeBeforeReset
                     : saved.LayoutMode,
-                keepState: false);
+                suppressDraw: false);
 
             // Load the overview-view list and populate the view selector.
             _views.Clear();
@@ -532,7 +532,7 @@ public partial class ProjectOverviewControl : UserControl
             _selectedClusterDrawingPaths.Clear();
             ClearSelectionDetails();
             OverviewLayoutStore.Delete(_projectFolder);
-            SetLayoutMode(OverviewLayoutMode.DrawingNumber.ToString(), keepState: false);
+            SetLayoutMode(OverviewLayoutMode.DrawingNumber.ToString(), suppressDraw: false);
             DrawOverview();
             Report("Reset OPC overview layout.");
         }
