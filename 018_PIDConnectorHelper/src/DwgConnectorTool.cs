@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.ProcessPower.ProjectManager;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
+using Exception = System.Exception;
 
 namespace PIDConnectorHelper;
 

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Threading.Tasks;
+using Autodesk.AutoCAD.ApplicationServices;
 using PIDConnectorHelper.Models;
 using acad = Autodesk.AutoCAD.ApplicationServices;
 using db = Autodesk.AutoCAD.DatabaseServices;

@@ -322,15 +322,20 @@ namespace Autodesk.ProcessPower.DataObjects
             var table = _database.Table(Name);
             return table == null ? Array.Empty<PnPRelationship>() : table.Select(filter).Select(r => new PnPRelationship(this, r)).ToArray();
         }
+
+        /// <summary>The relationships of this type that hold rowId in any role.</summary>
+        public PnPRelationship[] SelectHasRowId(int rowId) =>
+            Select().Where(r => RoleTypes.Any(role => r[role.Name] == rowId)).ToArray();
     }
 
-    public class PnPRelationshipTypeCollection : IEnumerable
+    public class PnPRelationshipTypeCollection : IEnumerable<PnPRelationshipType>
     {
         private readonly List<PnPRelationshipType> _types;
         internal PnPRelationshipTypeCollection(List<PnPRelationshipType> types) { _types = types; }
         public PnPRelationshipType this[string name] => _types.First(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
         public int Count => _types.Count;
-        public IEnumerator GetEnumerator() => _types.GetEnumerator();
+        public IEnumerator<PnPRelationshipType> GetEnumerator() => _types.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class PnPRelationship
