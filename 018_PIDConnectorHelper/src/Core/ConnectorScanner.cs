@@ -18,7 +18,7 @@ public static class ConnectorScanner
 {
     private const string LiveProjectMarker = "__GARMEVIA_LIVE_PNID_PROJECT__";
 
-    public static (string ProjectFolder, string ActiveDwgPath) GetProjectPaths()
+    public static (string DcfPath, string ProjectFolder) GetProjectPaths()
     {
         var project = Autodesk.ProcessPower.PlantInstance.PlantApplication.CurrentProject;
         // A null P&ID part means no project is open, so both values come back empty and later

@@ -525,7 +525,7 @@ namespace PIDConnectorHelper.UI
 
         public void EditConfig(Window owner)
         {
-            var dialog = new ConnectorTreeConfigWindow(BuildConfigOptions(), ConnectorTreeConfigService.ConfigPath)
+            var dialog = new ConnectorTreeConfigWindow(BuildConfigOptions(), ConnectorTreeConfigService.UserConfigPath)
             {
                 Owner = owner,
             };
@@ -537,7 +537,7 @@ namespace PIDConnectorHelper.UI
             // rebuilt so the bindings pick up the new column set.
             ApplyTreeColumns(_allDrawings.SelectMany(n => n.Connectors));
             ApplyFilter();
-            StatusText = $"Saved tree config: {ConnectorTreeConfigService.ConfigPath}";
+            StatusText = $"Saved tree config: {ConnectorTreeConfigService.UserConfigPath}";
         }
 
         public async Task ConnectAsync()

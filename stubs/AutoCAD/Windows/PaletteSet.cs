@@ -67,12 +67,13 @@ namespace Autodesk.AutoCAD.Windows
 
         public void Dispose() { IsDisposed = true; }
 
-        private readonly List<KeyValuePair<string, System.Windows.Media.Visual>> _visuals = new List<KeyValuePair<string, System.Windows.Media.Visual>>();
+        // Held as object: a field of a WPF type would make the class fail to load where WPF is missing (Mono).
+        private readonly List<KeyValuePair<string, object>> _visuals = new List<KeyValuePair<string, object>>();
 
         /// <summary>Adds a WPF palette; returns its index among the WPF palettes.</summary>
         public int AddVisual(string name, System.Windows.Media.Visual visual)
         {
-            _visuals.Add(new KeyValuePair<string, System.Windows.Media.Visual>(name, visual));
+            _visuals.Add(new KeyValuePair<string, object>(name, visual));
             return _visuals.Count - 1;
         }
     }
