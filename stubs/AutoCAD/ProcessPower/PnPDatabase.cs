@@ -85,6 +85,14 @@ namespace Autodesk.ProcessPower.DataObjects
         public void Dispose() => Connection.Dispose();
 
         internal static string Quote(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";
+
+        /// <summary>The class table of a row (its PnPBase class name); null when there is no such row.</summary>
+        public string? GetRowTableName(int rowId)
+        {
+            if (!HasTable("PnPBase")) return null;
+            var row = Query("SELECT PnPClassName FROM PnPBase WHERE PnPID=@id", ("@id", rowId)).FirstOrDefault();
+            return row == null ? null : Convert.ToString(row[0], CultureInfo.InvariantCulture);
+        }
     }
 
     public class PnPTableCollection : IEnumerable
@@ -299,6 +307,9 @@ namespace Autodesk.ProcessPower.DataObjects
             if (Table.Database.HasTable("PnPBase"))
                 Table.Database.Execute("UPDATE PnPBase SET PnPTimestamp=@ts WHERE PnPID=@id", ("@ts", DateTime.UtcNow.Ticks), ("@id", RowId));
         }
+
+        /// <summary>The row's class: the table it was read from (a class derived from the one selected).</summary>
+        public string ClassName => Table.Name;
     }
 
     public class PnPRoleType
