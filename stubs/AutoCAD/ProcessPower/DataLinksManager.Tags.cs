@@ -31,16 +31,5 @@ namespace Autodesk.ProcessPower.DataLinks
                 .Select(r => new KeyValuePair<string, string>(Convert.ToString(r[0], CultureInfo.InvariantCulture) ?? "", Convert.ToString(r[1], CultureInfo.InvariantCulture) ?? ""))
                 .ToList();
         }
-
-        /// <summary>The rows in targetRole of the relationships of the type whose sourceRole holds rowId.</summary>
-        public List<int> GetRelatedRowIds(string relationshipTypeName, string sourceRole, int rowId, string targetRole)
-        {
-            var db = GetPnPDatabase();
-            if (!db.Tables.Contains(relationshipTypeName)) return new List<int>();
-            return db.Tables[relationshipTypeName].Select()
-                .Where(r => !(r[sourceRole] is DBNull) && Convert.ToInt32(r[sourceRole], CultureInfo.InvariantCulture) == rowId && !(r[targetRole] is DBNull))
-                .Select(r => Convert.ToInt32(r[targetRole], CultureInfo.InvariantCulture))
-                .ToList();
-        }
     }
 }

@@ -87,14 +87,6 @@ namespace Autodesk.AutoCAD.Windows
         {
             if (index < 0 || index >= _palettes.Count + _visuals.Count) throw new ArgumentOutOfRangeException(nameof(index));
             ActiveIndex = index;
-        // Held as object: a field of a WPF type would make the class fail to load where WPF is missing (Mono).
-        private readonly List<KeyValuePair<string, object>> _visuals = new List<KeyValuePair<string, object>>();
-
-        /// <summary>Adds a WPF palette; returns its index among the WPF palettes.</summary>
-        public int AddVisual(string name, System.Windows.Media.Visual visual)
-        {
-            _visuals.Add(new KeyValuePair<string, object>(name, visual));
-            return _visuals.Count - 1;
         }
     }
 }
