@@ -76,8 +76,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public SubEntityTraits SubEntityTraits { get; } = new DrawableTraits();
         public bool RegenAbort => false;
         public bool IsDragging { get; set; }
-        /// <summary>Stand-in: set when a drawable overrule let the subject draw itself.</summary>
-        internal bool SubjectDrawn { get; set; }
         public Context Context { get; } = new Context();
     }
     public class ViewportDraw : WorldDraw { }

@@ -1,7 +1,7 @@
 // Stand-in for the CAD host's API: Autodesk.AutoCAD.GraphicsSystem (graphics kernel, off-screen device, model, view).
 // The stand-in draws snapshots itself, plainly: the device's background, then each entity added to the view as the
-// filled rectangle of its extents projected into the view, in the entity's colour. Drawable overrules are honoured:
-// an applicable overrule that does not draw the entity hides it.
+// filled rectangle of its extents projected into the view, in the entity's colour. An entity the stand-in's display
+// (StandInDisplay, through the drawable overrules) draws nothing for is left out.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -123,14 +123,8 @@ namespace Autodesk.AutoCAD.GraphicsSystem
             }
         }
 
-        private static bool Drawn(Entity entity)
-        {
-            var overrule = Overrule.ApplicableTo(entity).OfType<DrawableOverrule>().FirstOrDefault();
-            if (overrule == null) return true;
-            var draw = new WorldDraw();
-            overrule.WorldDraw(entity, draw);
-            return draw.SubjectDrawn || draw.Primitives.Count > 0;
-        }
+        /// <summary>Whether the host's display draws anything for the entity (its overrules may hide it).</summary>
+        private static bool Drawn(Entity entity) => StandInDisplay.Draw(entity).Primitives.Count > 0;
 
         private static Color ColorOf(Entity entity)
         {

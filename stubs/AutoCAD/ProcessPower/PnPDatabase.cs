@@ -363,7 +363,6 @@ namespace Autodesk.ProcessPower.DataObjects
         private readonly PnPRow _row;
         internal PnPRelationship(PnPRelationshipType type, PnPRow row) { RelationshipType = type; _row = row; }
         public PnPRelationshipType RelationshipType { get; }
-        public int this[string role] => _row[role] is null or DBNull ? 0 : Convert.ToInt32(_row[role], CultureInfo.InvariantCulture);
         public int this[string role] => _row[role] is DBNull ? 0 : Convert.ToInt32(_row[role], CultureInfo.InvariantCulture);
         public int RowId => _row.RowId;
 
