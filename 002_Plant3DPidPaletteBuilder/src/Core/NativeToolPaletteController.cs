@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows.ToolPalette;
+using Exception = System.Exception;
 using Plant3DPidPaletteBuilder.Models;
 
 namespace Plant3DPidPaletteBuilder.Core;

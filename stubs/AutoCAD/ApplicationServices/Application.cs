@@ -67,6 +67,19 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static event SystemVariableChangedEventHandler SystemVariableChanged { add => Core.Application.SystemVariableChanged += value; remove => Core.Application.SystemVariableChanged -= value; }
         public static event SystemVariableChangingEventHandler SystemVariableChanging { add => Core.Application.SystemVariableChanging += value; remove => Core.Application.SystemVariableChanging -= value; }
         public static event PreTranslateMessageEventHandler PreTranslateMessage { add => Core.Application.PreTranslateMessage += value; remove => Core.Application.PreTranslateMessage -= value; }
+        /// <summary>
+        /// Drags data over the drawing window. The stand-in's drawing window is the only target:
+        /// the drag enters it and is dropped there when the target accepts it, else it leaves.
+        /// </summary>
+        public static System.Windows.Forms.DragDropEffects DoDragDrop(System.Windows.Forms.Control dragSource, object data, System.Windows.Forms.DragDropEffects allowedEffects, Autodesk.AutoCAD.Windows.DropTarget target)
+        {
+            var e = new System.Windows.Forms.DragEventArgs(data as System.Windows.Forms.IDataObject ?? new System.Windows.Forms.DataObject(data), 0, 0, 0, allowedEffects, System.Windows.Forms.DragDropEffects.None);
+            target.OnDragEnter(e);
+            target.OnDragOver(e);
+            if (e.Effect == System.Windows.Forms.DragDropEffects.None) { target.OnDragLeave(); return e.Effect; }
+            target.OnDrop(e);
+            return e.Effect;
+        }
     }
 
     public class PreTranslateMessageEventArgs : EventArgs
@@ -108,6 +121,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 if (string.Equals(name, "DWGPREFIX", StringComparison.OrdinalIgnoreCase) && DocumentManager.MdiActiveDocument != null) { var d = System.IO.Path.GetDirectoryName(DocumentManager.MdiActiveDocument.Name); return string.IsNullOrEmpty(d) ? "" : d + System.IO.Path.DirectorySeparatorChar; }
                 if (string.Equals(name, "TILEMODE", StringComparison.OrdinalIgnoreCase) && DocumentManager.MdiActiveDocument != null) return (short)(DocumentManager.MdiActiveDocument.Database.TileMode ? 1 : 0);
                 if (Variables.TryGetValue(name, out var v)) return v;
+                if (string.Equals(name, "CMDACTIVE", StringComparison.OrdinalIgnoreCase)) return (short)(string.IsNullOrEmpty(DocumentManager.MdiActiveDocument?.CommandInProgress) ? 0 : 1);
+                if (string.Equals(name, "CPROFILE", StringComparison.OrdinalIgnoreCase)) return "<<Unnamed Profile>>";
             }
             throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Unknown system variable: " + name);
         }

@@ -14,7 +14,7 @@ using Autodesk.ProcessPower.DataObjects;
 
 namespace Autodesk.ProcessPower.ProjectManager
 {
-    public class Project
+    public partial class Project
     {
         private DataLinksManager? _dataLinksManager;
 
