@@ -991,7 +991,7 @@ public partial class PaletteBuilderWindow : Window
         var dragged = SelectedPaletteItemsInDisplayOrder();
         if (dragged.Length == 0) return;
         RunPaletteDrag(PaletteItemsList, new DataObject(typeof(PaletteItemConfig[]), dragged),
-            DragDropEffects.Move, dragged[0].Preview,
+            DragDropEffects.Move, dragged[0].Preview as ImageSource,
             dragged[0].IsSeparator ? "Separator" : dragged[0].DisplayName, dragged.Length);
     }
 
