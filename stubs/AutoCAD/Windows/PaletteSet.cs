@@ -67,12 +67,13 @@ namespace Autodesk.AutoCAD.Windows
 
         public void Dispose() { IsDisposed = true; }
 
-        private readonly List<KeyValuePair<string, System.Windows.Media.Visual>> _visuals = new List<KeyValuePair<string, System.Windows.Media.Visual>>();
+        // Held as objects so that a palette set loads where WPF is absent.
+        private readonly List<KeyValuePair<string, object>> _visuals = new List<KeyValuePair<string, object>>();
 
         /// <summary>Adds a WPF palette; returns its index among the palettes.</summary>
         public int AddVisual(string name, System.Windows.Media.Visual control)
         {
-            _visuals.Add(new KeyValuePair<string, System.Windows.Media.Visual>(name, control));
+            _visuals.Add(new KeyValuePair<string, object>(name, control));
             return _palettes.Count + _visuals.Count - 1;
         }
     }
