@@ -67,15 +67,6 @@ namespace Autodesk.AutoCAD.Windows
 
         public void Dispose() { IsDisposed = true; }
 
-        // Held as objects so that a palette set loads where WPF is absent.
-        private readonly List<KeyValuePair<string, object>> _visuals = new List<KeyValuePair<string, object>>();
-
-        /// <summary>Adds a WPF palette; returns its index among the palettes.</summary>
-        public int AddVisual(string name, System.Windows.Media.Visual control)
-        {
-            _visuals.Add(new KeyValuePair<string, object>(name, control));
-            return _palettes.Count + _visuals.Count - 1;
-        }
         // Held as object: a field of a WPF type would stop the type loading under Mono, where WPF does not run.
         private readonly List<KeyValuePair<string, object>> _visuals = new List<KeyValuePair<string, object>>();
 
