@@ -24,7 +24,7 @@ namespace GarmeVia
             QuickAccessIconSource.Configure(
                 Ribbon.RibbonSetup.GetSpecQuickAccessIcon);
             ToolkitModules.TryInitializeStartupServices();
-            Ribbon.RibbonSetup.AddRibbon(rebuild: true);
+            Ribbon.RibbonSetup.AddRibbon(force: true);
             ContextMenu.ContextMenuSetup.AddContextMenu();
             // Work that needs a quiescent editor, such as menu removal and the licence prompt, is
             // only queued here and runs on a later idle tick.
@@ -33,7 +33,7 @@ namespace GarmeVia
             LegacyPaletteVisibilitySuppressor.HideDataToolPalettesOnStartup();
             // Monitoring starts before the startup prompt is scheduled, so the prompt's passive
             // check can see a result that is pending or already known.
-            Plant3DToolkit.Licensing.ToolkitLicense.StartAutomaticMonitoring();
+            GarmeVia.ToolkitLicense.StartAutomaticMonitoring();
             LicenseStartupPrompt.Schedule();
             UpdateCheck.Schedule();
             BrowserBridgeServer.Start();
@@ -46,7 +46,7 @@ namespace GarmeVia
             // The preview shutdown may throw when the host is already gone; that must not stop the
             // remaining teardown.
             try { Plant3DSpecEditorPreview.Plugin.Shutdown(); }
-            catch (Exception) { /* host already torn down */ }
+            catch (System.Exception) { /* host already torn down */ }
             ClipperShortcutSetup.Shutdown();
             Modeling.UcsShortcutSetup.Shutdown();
             Plant3DToolkit.UI.RibbonContextHelp.Shutdown();
@@ -54,7 +54,7 @@ namespace GarmeVia
             ToolkitDiagnostics.SetEnabled(false);
             BrowserBridgeServer.Stop();
             Plant3DDataManager.Core.InteractiveHtmlNavigationService.OpenConfigurationSettings = null;
-            Plant3DToolkit.Licensing.ToolkitLicense.StopAutomaticMonitoring();
+            GarmeVia.ToolkitLicense.StopAutomaticMonitoring();
             GarmeVia.Ribbon.RibbonSetup.Shutdown();
             ContextMenu.ContextMenuSetup.RemoveContextMenu();
             ToolkitModules.Terminate();
@@ -170,7 +170,7 @@ namespace GarmeVia
         public static void RebuildRibbon()
         {
             ToolkitModules.TryInitializeStartupServices();
-            GarmeVia.Ribbon.RibbonSetup.AddRibbon(rebuild: true);
+            GarmeVia.Ribbon.RibbonSetup.AddRibbon(force: true);
             ContextMenu.ContextMenuSetup.AddContextMenu();
             // Also re-queues the one-shot idle re-hide, so a rebuilt workspace that restores
             // palettes is hidden again.
@@ -291,7 +291,7 @@ namespace GarmeVia
             {
                 reset();
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 ToolkitLog.Error(name + " project-switch reset", ex);
             }

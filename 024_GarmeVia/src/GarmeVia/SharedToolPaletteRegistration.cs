@@ -294,7 +294,7 @@ internal static class SharedToolPaletteRegistration
                 .Any(path => !available.Contains(path, StringComparer.OrdinalIgnoreCase)))
             return (false, "", Array.Empty<Guid>());
         var result = cache.Prepare(available, profile);
-        return (true, result.Folder, result.Ids);
+        return (true, result.Folder, result.PreviousIds);
     }
 
     private static bool IsProjectAware()
@@ -334,26 +334,26 @@ internal static class SharedToolPaletteRegistration
         var plan = ToolPalettePathPlan.Create(protectedValue, previous ?? "", desired);
         try
         {
-            if (plan.value != currentValue)
+            if (plan.PathValue != currentValue)
             {
-                Application.SetSystemVariable(Variable, plan.value);
+                Application.SetSystemVariable(Variable, plan.PathValue);
                 // Verified by reading back, because the host may normalise or reject the value. In
                 // that case the ownership file is left unchanged.
                 if (!string.Equals(Convert.ToString(
-                    Application.GetSystemVariable(Variable)) ?? "", plan.value,
+                    Application.GetSystemVariable(Variable)) ?? "", plan.PathValue,
                     StringComparison.Ordinal))
                     throw new InvalidOperationException("AutoCAD did not retain the requested "
                         + "Tool Palette paths. Ownership settings were not changed.");
             }
-            if (plan.owned.Length == 0) ownership.Remove(profileKey);
-            else ownership[profileKey] = plan.owned;
+            if (plan.Owned.Length == 0) ownership.Remove(profileKey);
+            else ownership[profileKey] = plan.Owned;
             ownership.TryGetValue(profileKey + "|publication-context", out string? previousContext);
-            if (plan.owned.Length == 0) ownership.Remove(profileKey + "|publication-context");
+            if (plan.Owned.Length == 0) ownership.Remove(profileKey + "|publication-context");
             else ownership[profileKey + "|publication-context"] = context;
             // Writes only when the owned path or its context changed. Writing to a temporary file
             // first and then replacing keeps the JSON whole if the write fails.
-            if ((previous ?? "") != plan.owned || (previousContext ?? "")
-                != (plan.owned.Length == 0 ? "" : context))
+            if ((previous ?? "") != plan.Owned || (previousContext ?? "")
+                != (plan.Owned.Length == 0 ? "" : context))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(StatePath)!);
                 string temporaryPath = StatePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -371,14 +371,14 @@ internal static class SharedToolPaletteRegistration
         {
             // Restores the original path whenever the ownership write fails after the variable was
             // changed, so the variable and the ownership file stay consistent.
-            if (plan.value != currentValue)
+            if (plan.PathValue != currentValue)
             {
                 try { Application.SetSystemVariable(Variable, currentValue); }
                 catch (Exception ex) { ToolkitLog.Error("ToolPalette path rollback", ex); }
             }
             throw;
         }
-        ToolkitLog.Info("ToolPalette", plan.value == currentValue
+        ToolkitLog.Info("ToolPalette", plan.PathValue == currentValue
             ? "Existing AutoCAD palette path detected. No changes required."
             : $"Registered palette path: {desired}; previous GarmeVia-owned path: {previous ?? ""}. "
             + "Other entries preserved.");

@@ -910,7 +910,7 @@ public static class ToolkitCommands
             // the ribbon state untouched.
             GarmeVia.Ribbon.RibbonSetup.RefreshState();
         }
-        catch (Exception ex)
+        catch (System.Exception ex)
         {
             // Reflection wraps anything thrown inside the invoked method in a
             // TargetInvocationException, so the inner exception is unwrapped to show the user the
@@ -960,7 +960,7 @@ public static class ToolkitCommands
                 UseShellExecute = true,
             });
         }
-        catch (Exception ex)
+        catch (System.Exception ex)
         {
             // A failure to launch the browser is reported on the command line rather than thrown.
             // Nothing is written when there is no active document.

@@ -79,7 +79,7 @@ namespace GarmeVia
                 _pending = Task.Run(FetchManifestAsync);
                 Application.Idle += OnIdle;
             }
-            catch (Exception exception)
+            catch (System.Exception exception)
             {
                 ToolkitLog.Error("UpdateCheck", exception);
             }
@@ -170,7 +170,7 @@ namespace GarmeVia
                 System.Diagnostics.Process.Start(
                     new System.Diagnostics.ProcessStartInfo(manifest.DownloadUrl) { UseShellExecute = true });
             }
-            catch (Exception exception)
+            catch (System.Exception exception)
             {
                 ToolkitLog.Error("UpdateCheck", exception);
                 WriteLine("Could not open the download page. Visit " + manifest.DownloadUrl);
@@ -190,7 +190,7 @@ namespace GarmeVia
                 // treated as no update.
                 return manifest?.IsValid() == true ? manifest : null;
             }
-            catch (Exception exception)
+            catch (System.Exception exception)
             {
                 // No network, DNS failure, timeout or a malformed document: the scheduled
                 // check simply waits for the next day.

@@ -52,7 +52,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static Version Version => Core.Application.Version;
         public static object? AcadApplication => Core.Application.AcadApplication;
         public static bool IsQuiescent => Core.Application.IsQuiescent;
-        public static void UnloadPartialMenu(string fileName) => Core.Application.UnloadPartialMenu(fileName);
+        public static bool UnloadPartialMenu(string fileName) => Core.Application.LoadedMenus.Remove(fileName);
         public static void LoadPartialMenu(string fileName) => Core.Application.LoadPartialMenu(fileName);
         public static void AddMessageFilter(System.Windows.Forms.IMessageFilter filter) => Core.Application.AddMessageFilter(filter);
         public static void RemoveMessageFilter(System.Windows.Forms.IMessageFilter filter) => Core.Application.RemoveMessageFilter(filter);
@@ -81,6 +81,17 @@ namespace Autodesk.AutoCAD.ApplicationServices
             target.OnDrop(e);
             return e.Effect;
         }
+        private static readonly List<(Autodesk.AutoCAD.Runtime.RXClass Class, Autodesk.AutoCAD.Windows.ContextMenuExtension Menu)> ObjectContextMenus =
+            new List<(Autodesk.AutoCAD.Runtime.RXClass, Autodesk.AutoCAD.Windows.ContextMenuExtension)>();
+        /// <summary>Menus shown when objects of the class are right-clicked, in the order added.</summary>
+        public static IReadOnlyList<(Autodesk.AutoCAD.Runtime.RXClass Class, Autodesk.AutoCAD.Windows.ContextMenuExtension Menu)> ObjectContextMenuExtensions => ObjectContextMenus;
+        public static void AddObjectContextMenuExtension(Autodesk.AutoCAD.Runtime.RXClass runtimeClass, Autodesk.AutoCAD.Windows.ContextMenuExtension menu)
+        {
+            if (runtimeClass == null || menu == null) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput);
+            ObjectContextMenus.Add((runtimeClass, menu));
+        }
+        public static void RemoveObjectContextMenuExtension(Autodesk.AutoCAD.Runtime.RXClass runtimeClass, Autodesk.AutoCAD.Windows.ContextMenuExtension menu) =>
+            ObjectContextMenus.RemoveAll(entry => ReferenceEquals(entry.Class, runtimeClass) && ReferenceEquals(entry.Menu, menu));
     }
 
     public class PreTranslateMessageEventArgs : EventArgs

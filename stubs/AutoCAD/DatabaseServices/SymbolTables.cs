@@ -99,6 +99,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Point2d LowerLeftCorner { get => Get(Point2d.Origin); set => Set(value); }
         public Point2d UpperRightCorner { get => Get(new Point2d(1, 1)); set => Set(value); }
+        /// <summary>The named UCS current in the viewport, or Null when its UCS is unnamed.</summary>
+        public ObjectId UcsName { get => Get(ObjectId.Null); private set => Set(value); }
+        public bool UcsFollowMode { get => Get(false); set => Set(value); }
+        public Point3d UcsOrigin { get => Get(Point3d.Origin); private set => Set(value); }
+        public Vector3d UcsXAxis { get => Get(Vector3d.XAxis); private set => Set(value); }
+        public Vector3d UcsYAxis { get => Get(Vector3d.YAxis); private set => Set(value); }
+        public void SetUcs(ObjectId ucsId) => UcsName = ucsId;
+        public void SetUcs(Point3d origin, Vector3d xAxis, Vector3d yAxis)
+        {
+            UcsName = ObjectId.Null;
+            UcsOrigin = origin; UcsXAxis = xAxis; UcsYAxis = yAxis;
+        }
     }
 
     public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>

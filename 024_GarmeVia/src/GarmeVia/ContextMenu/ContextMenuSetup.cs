@@ -74,7 +74,7 @@ internal static class ContextMenuSetup
     {
         var menu = new ContextMenuExtension
         {
-            Title = Commands.GetCrossNavigationContextMenuText() ?? ""
+            Title = Plant3DDataManager.Commands.GetCrossNavigationContextMenuText() ?? ""
         };
 
         var crossNavigate = new MenuItem("");
@@ -101,9 +101,9 @@ internal static class ContextMenuSetup
         // The item list is rebuilt from scratch; items whose text is null or whitespace are left
         // out entirely.
         menu.MenuItems.Clear();
-        var crossNavigation = Commands.GetCrossNavigationContextMenuText();
-        var htmlNavigation = Commands.GetInteractiveHtmlContextMenuText();
-        var externalLinkMenuText = Commands.GetExternalLinkContextMenuText();
+        var crossNavigation = Plant3DDataManager.Commands.GetCrossNavigationContextMenuText();
+        var htmlNavigation = Plant3DDataManager.Commands.GetInteractiveHtmlContextMenuText();
+        var externalLinkMenuText = Plant3DDataManager.Commands.GetExternalLinkContextMenuText();
 
         if (!string.IsNullOrWhiteSpace(crossNavigation))
         {

@@ -1102,10 +1102,10 @@ namespace GarmeVia.Ribbon
             DrawingFrameCommands.Clear();
             Plant3DUtilities.Core.PlantDrawingCategory? category = Plant3DUtilities.Core.DrawingFrameTemplateService.ResolveActiveCategory(
                 AcApp.DocumentManager.MdiActiveDocument);
-            // Frames apply only to the P&ID and Plant3D categories. A null category, for example
+            // Frames apply only to the P&ID and Ortho categories. A null category, for example
             // with no active document, hides the menu.
             if (category != Plant3DUtilities.Core.PlantDrawingCategory.PnId
-                && category != Plant3DUtilities.Core.PlantDrawingCategory.Plant3D)
+                && category != Plant3DUtilities.Core.PlantDrawingCategory.Ortho)
             {
                 menu.IsVisible = false;
                 return;
