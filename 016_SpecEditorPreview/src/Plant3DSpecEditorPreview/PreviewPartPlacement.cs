@@ -8,6 +8,7 @@ using Autodesk.ProcessPower.PartsRepository;
 using Autodesk.ProcessPower.PnP3dObjects;
 using Autodesk.ProcessPower.ProjectManager;
 using Guid = System.Guid;
+using Port = Autodesk.ProcessPower.PnP3dObjects.Port;
 using Plant3DToolkit.Licensing;
 using SpecEditorNativeBridge;
 using SpecEditorPreview.Protocol;

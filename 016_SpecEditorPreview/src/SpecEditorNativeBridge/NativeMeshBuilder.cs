@@ -171,7 +171,7 @@ public static class NativePreviewEngine
                 NativePreviewResult result = resolved.BlockDrawing is null
                     ? NativePartExporter.Export(sourcePart, request.RequestId, resolved.SavedPortProperties)
                     : NativePartExporter.ExportBlock(sourcePart, request.RequestId, resolved.BlockDrawing, resolved.SavedPortProperties);
-                if (!CatalogPartResolver.Fingerprints(request.CatalogPath).SequenceEqual(resolved.Fingerprint, StringComparer.OrdinalIgnoreCase)) throw new InvalidOperationException("Spec or .pspx file changed while native assets were generating.");
+                CatalogPartResolver.VerifyFingerprint(request.CatalogPath, resolved.Fingerprint);
                 return result with
                 {
                     PartSizeId = sourcePart.PartGuid,

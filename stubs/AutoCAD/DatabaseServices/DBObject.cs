@@ -145,7 +145,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return copy;
         }
         public void SwapIdWith(ObjectId otherId, bool swapXdata, bool swapExtDict) { }
-        public void XDataTransformBy(Geometry.Matrix3d transform) { }
+        /// <summary>Moves the world points of the XData (1011) and turns its world displacements (1012) and directions (1013).</summary>
+        public void XDataTransformBy(Geometry.Matrix3d transform)
+        {
+            var all = Get<List<TypedValue>?>(null, nameof(XData)); if (all == null) return;
+            Set(all.Select(t => t.Value is Geometry.Point3d p && t.TypeCode == 1011 ? new TypedValue(1011, p.TransformBy(transform))
+                : t.Value is Geometry.Vector3d v && t.TypeCode == 1012 ? new TypedValue(1012, v.TransformBy(transform))
+                : t.Value is Geometry.Vector3d d && t.TypeCode == 1013 ? new TypedValue(1013, d.TransformBy(transform).GetNormal()) : t).ToList(), nameof(XData));
+        }
         public void RecordGraphicsModified(bool setModified) { }
         public event ObjectEventHandler? Modified;
         public event ObjectErasedEventHandler? Erased;

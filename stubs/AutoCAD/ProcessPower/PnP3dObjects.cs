@@ -11,8 +11,8 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.ProcessPower.PnP3dObjects
 {
-    /// <summary>Which ports to return: the part's fixed ports, its dynamic ones, or both.</summary>
-    public enum PortType { Static = 1, Dynamic = 2, All = 3 }
+    /// <summary>Which ports to return: the part's fixed ports, its dynamic ones, or both; Inline: an inline asset's connection ports (its static ports here).</summary>
+    public enum PortType { Static = 1, Dynamic = 2, All = 3, Inline = 5 }
 
     public class Port
     {

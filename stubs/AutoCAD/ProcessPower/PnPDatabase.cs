@@ -260,6 +260,15 @@ namespace Autodesk.ProcessPower.DataObjects
                 return row != null && (string.IsNullOrEmpty(baseName) || string.Equals(baseName, "PnPBase", StringComparison.OrdinalIgnoreCase));
             }
         }
+
+        /// <summary>Whether the class is the named class or derives from it (PnPTables).</summary>
+        public bool IsKindOf(string className)
+        {
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            for (PnPTable? table = this; table != null && seen.Add(table.Name); table = table.BaseTable)
+                if (string.Equals(table.Name, className, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
     }
 
     public class PnPRow
