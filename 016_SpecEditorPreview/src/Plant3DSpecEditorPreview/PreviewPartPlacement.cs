@@ -91,7 +91,7 @@ internal static class PreviewPartPlacement
         return message;
     }
 
-    private static string Place(
+    internal static string Place(
         Document document,
         NativePreviewRequest request,
         NativePreviewResult displayed,
