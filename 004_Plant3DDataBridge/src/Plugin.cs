@@ -132,7 +132,7 @@ namespace Plant3DDataBridge
                 if (cfg?.SyncOnSave != true)
                     return;
 
-                SyncRunner.RunAndReport(doc, cfg, isAutoSync: true);
+                SyncRunner.RunAndReport(doc, cfg, showPopup: true);
             }
             catch (Exception ex)
             {
@@ -186,7 +186,7 @@ namespace Plant3DDataBridge
                 if (cfg?.SyncOnOpen != true)
                     return;
 
-                SyncRunner.RunAndReport(doc, cfg, isAutoSync: true);
+                SyncRunner.RunAndReport(doc, cfg, showPopup: true);
             }
             catch (Exception ex)
             {

@@ -300,7 +300,7 @@ public sealed class ODataCacheSnapshot : IDisposable
         if (_pin is null) throw new ObjectDisposedException(nameof(ODataCacheSnapshot));
         // The connection is opened read-write because looking up rows can write index rows. Every
         // call opens a fresh connection and validates it before use.
-        var connection = ODataCacheStore.Open(_path, readOnly: false);
+        var connection = ODataCacheStore.Open(_path, create: false);
         try { EnsureCurrent(connection); return connection; }
         catch { connection.Dispose(); throw; }
     }

@@ -246,7 +246,7 @@ public static class InteractiveLookupEngine
         // A source's scope must match the component's section: Plant3D scope for Piping, PnId
         // scope for P&ID.
         if (component.PartKey == "Piping" && source.Scope != ClassScope.Plant3D) return false;
-        if (component.PartKey == "PnId" && source.Scope != ClassScope.PnId) return false;
+        if (component.PartKey == "PnId" && source.Scope != ClassScope.PnID) return false;
         // A source with no selected classes applies to every class; otherwise the class must be,
         // or derive from, one of them.
         if (source.SelectedClasses.Count == 0) return true;

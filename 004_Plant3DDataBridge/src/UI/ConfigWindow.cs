@@ -413,7 +413,7 @@ public partial class ConfigWindow : System.Windows.Window
     private void ModeCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         if (_isReadOnly || _suppressEvents || _currentCfg == null) return;
-        _currentCfg.Mode = ModeCombo.SelectedIndex == 1 ? ConfigurationMode.InteractiveLookup : ConfigurationMode.Automatic;
+        _currentCfg.Mode = ModeCombo.SelectedIndex == 1 ? ConfigurationMode.InteractiveLookup : ConfigurationMode.AutomaticSync;
         MarkActiveConfigChanged();
         UpdateModeVisibility();
     }
@@ -492,7 +492,7 @@ public partial class ConfigWindow : System.Windows.Window
     private void NoMatchCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         if (_isReadOnly || _suppressEvents || _currentCfg == null) return;
-        _currentCfg.NoMatchAction = NoMatchCombo.SelectedIndex == 1 ? NoMatchAction.ClearValues : NoMatchAction.SkipItem;
+        _currentCfg.NoMatchAction = NoMatchCombo.SelectedIndex == 1 ? NoMatchAction.ClearValues : NoMatchAction.DoNothing;
         MarkActiveConfigChanged();
     }
 
@@ -681,8 +681,8 @@ public partial class ConfigWindow : System.Windows.Window
             // The project part that matches the source scope is tried first; the other part is
             // tried only if the first gives no columns. Columns from the two parts are never
             // merged here.
-            var scopeKey = ds.Scope == DataSourceScope.P3DP ? "PnId" : "Piping";
-            var secondaryKey = ds.Scope == DataSourceScope.P3DP ? "Piping" : "PnId";
+            var scopeKey = ds.Scope == ClassScope.PnID ? "PnId" : "Piping";
+            var secondaryKey = ds.Scope == ClassScope.PnID ? "Piping" : "PnId";
 
             foreach (var partKey in new[] { scopeKey, secondaryKey })
             {
