@@ -134,7 +134,7 @@ namespace Plant3DDataBridge
 
                 SyncRunner.RunAndReport(doc, cfg, showPopup: true);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 try
                 {
@@ -188,7 +188,7 @@ namespace Plant3DDataBridge
 
                 SyncRunner.RunAndReport(doc, cfg, showPopup: true);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 try
                 {
