@@ -259,14 +259,7 @@ public static class SyncEngine
 
     private static bool PassesClassFilter(PlantObject obj, DataSourceDef source)
         => source.SelectedClasses.Count == 0
-        || source.SelectedClasses.Any(c => IsKindOf(obj.Table, c));
-
-    private static bool IsKindOf(PnPTable table, string className)
-    {
-        for (var t = table; t != null; t = t.BaseTable)
-            if (string.Equals(t.Name, className, StringComparison.OrdinalIgnoreCase)) return true;
-        return false;
-    }
+        || source.SelectedClasses.Any(obj.Table.IsKindOf);
 
     // ── One configuration ──────────────────────────────────────────────────
 
@@ -447,7 +440,7 @@ public static class SyncEngine
                     catch (Exception ex) when (!(ex is OutOfMemoryException)) { continue; }
                     if (rowId < 0) continue;
                     var table = part.Db.Tables[part.Dlm.GetObjectClassname(rowId)];
-                    if (table == null || !IsKindOf(table, source.AreaClassName)) continue;
+                    if (table == null || !table.IsKindOf(source.AreaClassName)) continue;
                     var outline = AreaGeometryResolver.ExtractPolygonXY(id, tr);
                     if (outline == null || outline.Count < 3) continue;
                     var row = table.Select("PnPID=" + rowId.ToString(CultureInfo.InvariantCulture)).FirstOrDefault();

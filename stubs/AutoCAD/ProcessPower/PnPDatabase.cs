@@ -144,7 +144,7 @@ namespace Autodesk.ProcessPower.DataObjects
             }
         }
 
-        public IEnumerable<PnPTable> DerivedTables()
+        internal IEnumerable<PnPTable> AllDerivedTables()
         {
             if (!Database.HasTable("PnPTables")) yield break;
             foreach (var r in Database.Query("SELECT TableName FROM PnPTables WHERE BaseTable=@t", ("@t", Name)))
@@ -152,7 +152,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 var derived = Database.Table(r[0] as string);
                 if (derived == null) continue;
                 yield return derived;
-                foreach (var d in derived.DerivedTables()) yield return d;
+                foreach (var d in derived.AllDerivedTables()) yield return d;
             }
         }
 
@@ -198,7 +198,7 @@ namespace Autodesk.ProcessPower.DataObjects
         public PnPRow[] Select(string? filter)
         {
             var rows = new List<PnPRow>();
-            foreach (var table in new[] { this }.Concat(DerivedTables()))
+            foreach (var table in new[] { this }.Concat(AllDerivedTables()))
             {
                 var sql = "SELECT * FROM " + PnPDatabase.Quote(table.Name) + (string.IsNullOrWhiteSpace(filter) ? "" : " WHERE " + filter);
                 using var command = Database.Connection.CreateCommand();
@@ -233,6 +233,33 @@ namespace Autodesk.ProcessPower.DataObjects
         }
 
         public override string ToString() => Name;
+
+        /// <summary>The names of the classes derived directly from this one.</summary>
+        public string[] DerivedTables => !Database.HasTable("PnPTables") ? Array.Empty<string>()
+            : Database.Query("SELECT TableName FROM PnPTables WHERE BaseTable=@t ORDER BY TableName", ("@t", Name))
+                .Select(r => Convert.ToString(r[0], CultureInfo.InvariantCulture) ?? "").Where(n => n.Length > 0).ToArray();
+
+        public bool HasDerivedTables => DerivedTables.Length > 0;
+
+        /// <summary>A class of the class tree (PnPTables) with no base class other than PnPBase.</summary>
+        public bool IsPrincipalBase
+        {
+            get
+            {
+                if (!Database.HasTable("PnPTables")) return false;
+                var row = Database.Query("SELECT BaseTable FROM PnPTables WHERE TableName=@t", ("@t", Name)).FirstOrDefault();
+                var baseName = row?[0] as string;
+                return row != null && (string.IsNullOrEmpty(baseName) || string.Equals(baseName, "PnPBase", StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        /// <summary>Whether this class is the named class or derives from it (through PnPTables).</summary>
+        public bool IsKindOf(string className)
+        {
+            for (var table = this; table != null; table = table.BaseTable)
+                if (string.Equals(table.Name, className, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
     }
 
     public class PnPRow
@@ -319,7 +346,7 @@ namespace Autodesk.ProcessPower.DataObjects
         private readonly PnPRow _row;
         internal PnPRelationship(PnPRelationshipType type, PnPRow row) { RelationshipType = type; _row = row; }
         public PnPRelationshipType RelationshipType { get; }
-        public object? this[string role] => _row[role] is DBNull ? 0 : Convert.ToInt32(_row[role], CultureInfo.InvariantCulture);
+        public int this[string role] => _row[role] is DBNull ? 0 : Convert.ToInt32(_row[role], CultureInfo.InvariantCulture);
         public int RowId => _row.RowId;
     }
 }

@@ -1,0 +1,58 @@
+// Stand-in for the host's ribbon API (Autodesk.Windows, AdWindows): a plain object model that holds
+// the tabs, panels and buttons the add-in builds. ComponentManager.Ribbon is the host's one ribbon.
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows.Input;
+
+namespace Autodesk.Windows
+{
+    public static class ComponentManager
+    {
+        public static RibbonControl? Ribbon { get; set; } = new RibbonControl();
+    }
+
+    public class RibbonControl
+    {
+        public Collection<RibbonTab> Tabs { get; } = new Collection<RibbonTab>();
+        public RibbonTab? FindTab(string id) => Tabs.FirstOrDefault(t => string.Equals(t.Id, id, StringComparison.Ordinal));
+    }
+
+    public class RibbonTab
+    {
+        public string? Title { get; set; }
+        public string? Id { get; set; }
+        public Collection<RibbonPanel> Panels { get; } = new Collection<RibbonPanel>();
+    }
+
+    public class RibbonPanel
+    {
+        public RibbonPanelSource? Source { get; set; }
+    }
+
+    public class RibbonPanelSource
+    {
+        public string? Title { get; set; }
+        public string? Id { get; set; }
+        public Collection<RibbonItem> Items { get; } = new Collection<RibbonItem>();
+    }
+
+    public enum RibbonItemSize { Standard = 0, Large = 1 }
+
+    public class RibbonItem
+    {
+        public string? Text { get; set; }
+        public string? Id { get; set; }
+        public object? ToolTip { get; set; }
+        public bool ShowText { get; set; }
+        public RibbonItemSize Size { get; set; }
+    }
+
+    public class RibbonRowBreak : RibbonItem { }
+
+    public class RibbonButton : RibbonItem
+    {
+        public ICommand? CommandHandler { get; set; }
+        public System.Windows.Controls.Orientation Orientation { get; set; }
+    }
+}
