@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.Runtime;
 using Plant3DClipper.Core;
 using Plant3DClipper.UI;
 using Plant3DToolkit.Licensing;
+using Exception = System.Exception;
 
 namespace Plant3DClipper;
 

@@ -1064,7 +1064,7 @@ namespace Plant3DDataBridge.UI
         private static void ZoomToEntity(Autodesk.AutoCAD.ApplicationServices.Document doc,
             Autodesk.AutoCAD.DatabaseServices.ObjectId id)
         {
-            Autodesk.AutoCAD.DatabaseServices.Extents3d ext;
+            Autodesk.AutoCAD.Geometry.Extents3d ext;
             using (var trans = doc.Database.TransactionManager.StartTransaction())
             {
                 var entity = (Autodesk.AutoCAD.DatabaseServices.Entity)
