@@ -132,9 +132,9 @@ namespace Plant3DDataBridge
                 if (cfg?.SyncOnSave != true)
                     return;
 
-                SyncRunner.RunAndReport(doc, cfg, isAutoSync: true);
+                SyncRunner.RunAndReport(doc, cfg, showPopup: true);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 try
                 {
@@ -186,9 +186,9 @@ namespace Plant3DDataBridge
                 if (cfg?.SyncOnOpen != true)
                     return;
 
-                SyncRunner.RunAndReport(doc, cfg, isAutoSync: true);
+                SyncRunner.RunAndReport(doc, cfg, showPopup: true);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 try
                 {

@@ -88,5 +88,11 @@ namespace Autodesk.AutoCAD.Windows
             if (index < 0 || index >= _palettes.Count + _visuals.Count) throw new ArgumentOutOfRangeException(nameof(index));
             ActiveIndex = index;
         }
+
+        /// <summary>Whether the palette set keeps the keyboard focus while the cursor is in the drawing.</summary>
+        public bool KeepFocus { get; set; }
+
+        /// <summary>The side the palette set is docked to; None floats it.</summary>
+        public DockSides Dock { get; set; }
     }
 }
