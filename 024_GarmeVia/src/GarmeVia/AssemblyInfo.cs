@@ -15,6 +15,7 @@ using Autodesk.AutoCAD.Runtime;
 [assembly: CommandClass(typeof(GarmeVia.ScriptStudioTestCallbacks))]
 // Every other class of the assembly that declares commands.
 [assembly: CommandClass(typeof(Plant3DPidPaletteBuilder.Commands))]
+[assembly: CommandClass(typeof(Plant3DDataBridge.Commands))]
 [assembly: CommandClass(typeof(Plant3DDrawingRegister.Commands))]
 [assembly: CommandClass(typeof(WeldManager.Commands))]
 [assembly: CommandClass(typeof(AssigntagExtended.Commands))]
