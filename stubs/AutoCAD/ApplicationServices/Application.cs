@@ -117,6 +117,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["PLANTWELDDISPLAY"] = (short)1, ["PLANTPROPMISMATCHDISPLAY"] = (short)1, ["VIEWSIZE"] = 100.0, ["SCREENSIZE"] = new Geometry.Point2d(1600, 900), ["LOCALE"] = "ENU", ["PRODUCT"] = "AutoCAD", ["SDI"] = (short)0,
             ["DEMANDLOAD"] = (short)3, ["SECURELOAD"] = (short)0, ["UCSORG"] = new Geometry.Point3d(0, 0, 0), ["WORLDUCS"] = (short)1,
             ["EXPERT"] = (short)0, ["QAFLAGS"] = (short)0, ["UNDOCTL"] = (short)5, ["CANNOSCALEVALUE"] = 1.0, ["PLINEWID"] = 0.0,
+            ["UCSFOLLOW"] = (short)0,
         };
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
