@@ -8,7 +8,7 @@ namespace Plant3DCableBasket.Bom;
 internal static class SupportBomAdapter
 {
     /// <summary>
-    /// Family is reported as Spec and all rows share group "Support".
+    /// Family is reported as Spec, the dimension text as Profile, and every row is a "Support" component.
     /// </summary>
     internal static IReadOnlyList<TrayBomRow> Build(
         IEnumerable<(string InstanceKey, SupportPlacement Plac)> placements)
@@ -17,33 +17,22 @@ internal static class SupportBomAdapter
         // fields stay null or zero because supports are counted, not cut from stock lengths.
         return SupportBom.Build(placements)
             .Select(p => new TrayBomRow(
-                GroupKey: "Support",
-                Kind: "Support",
+                Component: "Support",
+                Profile: p.DimensionText,
                 WidthMm: p.WidthMm,
                 HeightMm: p.HeightMm,
-                LengthMm: null,
-                DimensionText: p.DimensionText,
+                ThicknessMm: null,
+                Section: "",
                 Description: p.Description,
                 Material: p.Material,
                 Article: p.ArticleNumber,
                 Spec: p.Family,
-                Filler: "",
+                PartGuid: "",
                 AngleDegrees: 0.0,
                 RadiusMm: 0.0,
                 Count: p.Count,
-                TotalLengthMm: 0,
-                CountUnit: "pcs",
-                PartLengthMm: null,
-                FittingMetres: null,
-                TrayMetres: null,
-                BranchMetres: null,
-                ReachMetres: null,
-                PricedQuantity: null,
-                StockBucket: "",
-                BuyLengthMm: null,
-                BuyCount: null,
-                BuyTotalMm: null,
-                OffcutMm: null,
+                LengthM: 0,
+                Unit: "pcs",
                 ProductIdentity: p.ProductIdentity,
                 ProductVersion: p.ProductVersion,
                 Manufacturer: p.Manufacturer,

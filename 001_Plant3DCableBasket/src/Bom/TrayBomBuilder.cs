@@ -17,15 +17,15 @@ namespace Plant3DCableBasket.Bom;
 internal static class TrayBomBuilder
 {
     internal const string MeasurementRule = "Current drawing model space only. Straight lengths are actual end-to-end lengths, excluding bends. Bends, tees, crosses and transitions are counted as pieces; their developed length is not added to straight metres. Count is the number of physical components; Length (m) totals straights only. Qty is Length for unit m, Count for unit pcs. Stock-only basket connections contribute their actual straight lengths and no fitting counts. No stock-length rounding, waste or allowance is added. Blank Item Number means unspecified. Xrefs and nested blocks are excluded. Different sizes, materials and product versions remain separate groups even when their extra columns are hidden. Supports are independent pieces with exact article snapshots, counted separately from tray metres. Fasteners and accessories are excluded unless independently placed; no spacing or load design is inferred.";
-    internal static readonly IReadOnlyList<TrayBomColumn> DefaultColumns = Array.AsReadOnly(
+    internal static readonly IReadOnlyList<TrayBomColumn> DefaultColumns = Array.AsReadOnly(new[] {
         new TrayBomColumn("Component", "Component"),
         new TrayBomColumn("Description", "Description"),
         new TrayBomColumn("Item Number", "ItemNumber"),
         new TrayBomColumn("Count", "Count"),
         new TrayBomColumn("Length (m)", "LengthM"),
         new TrayBomColumn("Qty", "Qty"),
-        new TrayBomColumn("Unit", "Unit"));
-    internal static readonly IReadOnlyList<TrayBomColumn> ExtraColumns = Array.AsReadOnly(
+        new TrayBomColumn("Unit", "Unit") });
+    internal static readonly IReadOnlyList<TrayBomColumn> ExtraColumns = Array.AsReadOnly(new[] {
         new TrayBomColumn("Profile", "Profile"),
         new TrayBomColumn("Width (mm)", "WidthMm"),
         new TrayBomColumn("Height (mm)", "HeightMm"),
@@ -51,7 +51,7 @@ internal static class TrayBomBuilder
         new TrayBomColumn("Outlet width (mm)", "OutletWidthMm"),
         new TrayBomColumn("Branch width (mm)", "BranchWidthMm"),
         new TrayBomColumn("Fitting length (mm)", "FittingLengthMm"),
-        new TrayBomColumn("Branch reach (mm)", "BranchReachMm"));
+        new TrayBomColumn("Branch reach (mm)", "BranchReachMm") });
     internal static IReadOnlyList<TrayBomRow> Build(IEnumerable<TrayBomComponent> components)
     {
         // Keyed by drawing entity so the same component reported twice is counted once; ordinal

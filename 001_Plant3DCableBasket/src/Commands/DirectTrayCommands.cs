@@ -79,6 +79,7 @@ public static partial class DirectTrayCommands
         var window=SpecWindow(folder,defaults.Spec,defaults.StraightGuid,false,defaults.InsertionPoint,defaults.GraphicsMode);
         if(Application.ShowModalWindow(window)!=true)return;
         if(window.Action=="Supports"){SupportCommands.Place();return;}
+        if(window.Action=="Remove")return;
         var chosen=window.SelectedChoice;
         // The current UCS Z axis becomes the initial tray opening direction.
         var opening=doc.Editor.CurrentUserCoordinateSystem.CoordinateSystem3d.Zaxis;
@@ -205,6 +206,14 @@ public static partial class DirectTrayCommands
         var folder=RequireProject(doc);
         var window=SpecWindow(folder,route.Spec?.Name??"",route.Spec?.Straight.Identity??"",true,route.InsertionPoint,route.GraphicsMode);
         if(Application.ShowModalWindow(window)!=true)return;
+        if(window.Action=="Remove")
+        {
+            // Remove erases the selected route block.
+            using var removal=doc.Database.TransactionManager.StartTransaction();
+            removal.GetObject(id,OpenMode.ForWrite).Erase();
+            removal.Commit();
+            return;
+        }
         var chosen=window.SelectedChoice;
         // The reference points are computed in world space so that picks and moved corners line up
         // with what is on screen.

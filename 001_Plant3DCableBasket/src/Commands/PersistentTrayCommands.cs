@@ -52,6 +52,8 @@ namespace Plant3DCableBasket.Commands
             {
                 ProjectContext.Require(doc, false);
                 action(doc);
+                // Capture, paused while the command ran, follows the saved display again.
+                PersistentTrayDisplay.SetCapture(doc, true);
             }
             catch (Exception ex)
             {

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.IO;
 using Plant3DCableBasket.Resolution;
+using Plant3DCableBasket.Geometry;
 using Plant3DCableBasket.Routing;
 
 namespace Plant3DCableBasket.Configuration;
@@ -164,7 +165,7 @@ public sealed record DirectSpecConfiguration
                 continue;
             // Start from all native parameters, case-insensitive, so a required alias such as "W"
             // is met by a native parameter of the same name without an explicit mapping.
-            var values = new Dictionary<string, double>(part.Parameters, StringComparer.OrdinalIgnoreCase);
+            var values = part.Parameters.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
             foreach (var alias in role.Parameters)
             {
                 // Native names are matched ignoring case, so two native parameters differing only
@@ -180,7 +181,7 @@ public sealed record DirectSpecConfiguration
                 if (!values.TryGetValue(required, out var v) || !double.IsFinite(v))
                     throw new InvalidDataException($"Spec part {part.PartId}, {role.Role}: required dimension '{required}' is missing. Map it to an actual native parameter.");
             var overrides = part.Properties is null
-                ? new Dictionary<string, string>() : new(part.Properties);
+                ? new Dictionary<string, string>() : part.Properties.ToDictionary(p => p.Key, p => p.Value);
             // The native script name is kept in the properties because Description is replaced by
             // the canonical script just below.
             overrides["GARMEVIA_OriginalScript"] = part.Description;

@@ -1,4 +1,5 @@
 using Plant3DCableBasket.Resolution;
+using Plant3DCableBasket.Geometry;
 
 namespace Plant3DCableBasket.Configuration;
 

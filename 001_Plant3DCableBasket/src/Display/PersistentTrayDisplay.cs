@@ -58,9 +58,9 @@ internal static class PersistentTrayDisplay
     {
         // Turning capture on creates a watcher; turning it off never does.
         if (active)
-            Watch(doc).CapturePaused = true;
+            Watch(doc).CapturePaused = false;
         else if (Watchers.TryGetValue(doc, out Watcher? watcher))
-            watcher.CapturePaused = false;
+            watcher.CapturePaused = true;
     }
 
     internal static void Attach(
@@ -450,6 +450,14 @@ internal static class PersistentTrayDisplay
                 // Math.Max keeps the depth at zero when an end event arrives without a matching
                 // start. Undo/redo may have changed the pairings, so the index is marked stale.
                 historyDepth = Math.Max(0, historyDepth - 1); NeedsIndex = true; Pending.Clear();
+            }
+            // Edits to tracked parts made by any other command are synced once it ends: the
+            // internal command is queued a single time until Sync releases it.
+            else if (Pending.Count > 0 && !Queued && !CapturePaused && !HistorySuppressed
+                && !e.GlobalCommandName.TrimStart('_', '.').ToUpperInvariant().StartsWith("GARMEVIA_CABLETRAY_", StringComparison.Ordinal))
+            {
+                Queued = true;
+                Document.SendStringToExecute(SyncCommand + "\n", false, false, false);
             }
         }
 

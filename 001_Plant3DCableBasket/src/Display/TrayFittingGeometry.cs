@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.ProcessPower.ACPUtils;
 using Autodesk.ProcessPower.PnP3dObjects;
-using Autodesk.ProcessPower.PnP3dPipeRouting;
 using Autodesk.ProcessPower.PartsRepository;
 
 namespace Plant3DCableBasket.Display;
@@ -119,7 +118,7 @@ internal static partial class TrayFittingGeometry
         // below 2 is rejected.
         if (Math.Abs(w - plan.Profile.WidthMm) > 1e-5 || Math.Abs(h - plan.Profile.HeightMm) > 1e-5 || Math.Abs(t - plan.Profile.ThicknessMm) > 1e-5
             || mode != (plan.Profile.Open ? 1.0 : 0.0) || r < 2) throw new InvalidDataException("Resident elbow section differs from the connected tray profile.");
-        PortCollection ports = source.GetPorts(PortType.STATIC);
+        PortCollection ports = source.GetPorts(PortType.Static);
         try
         {
             if (ports.Count != 2) throw new InvalidDataException("Saved fitting display requires exactly two native static ports.");

@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
+using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using PlantApp = Autodesk.ProcessPower.PlantInstance.PlantApplication;
 using PnpProject = Autodesk.ProcessPower.ProjectManager.Project;
 

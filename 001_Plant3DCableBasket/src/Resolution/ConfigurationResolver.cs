@@ -101,7 +101,7 @@ public static class ConfigurationResolver
         }
         // The part's dictionaries and ports are copied into read-only wrappers, so the result
         // cannot be changed through the inventory's collections or by casting.
-        var resolvedPart=part with{Parameters=new ReadOnlyDictionary<string,double>(new Dictionary<string,double>(part.Parameters)),Ports=Array.AsReadOnly(part.Ports.ToArray())};
+        var resolvedPart=part with{Parameters=new ReadOnlyDictionary<string,double>(part.Parameters.ToDictionary(p=>p.Key,p=>p.Value)),Ports=Array.AsReadOnly(part.Ports.ToArray())};
         bindings.Add(new ResolvedBinding(profile.Id,binding.Role,resolvedPart,new ReadOnlyDictionary<string,string>(new Dictionary<string,string>(binding.PortProfiles)),new ReadOnlyDictionary<string,string>(new Dictionary<string,string>(binding.Aliases)),binding.CanonicalInletPortName));
       }
     }
@@ -129,7 +129,7 @@ public static class ConfigurationResolver
     // Paths are sorted without regard to case and each file name is hashed before its content, so
     // argument order doesn't matter but renaming changes the result. Shared read and delete access
     // lets a catalogue that is open elsewhere still be read.
-    foreach(var path in paths.OrderBy(p=>p,StringComparer.OrdinalIgnoreCase)){hash.AppendData(Encoding.UTF8.GetBytes(Path.GetFileName(path)));using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);var buffer=new byte[81920];int read;while((read=stream.Read(buffer))>0)hash.AppendData(buffer.AsSpan(0,read));}
+    foreach(var path in paths.OrderBy(p=>p,StringComparer.OrdinalIgnoreCase)){hash.AppendData(Encoding.UTF8.GetBytes(Path.GetFileName(path)));using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);var buffer=new byte[81920];int read;while((read=stream.Read(buffer))>0)hash.AppendData(buffer,0,read);}
     return Convert.ToHexString(hash.GetHashAndReset());
   }
 }

@@ -129,7 +129,7 @@ internal static partial class TrayFolderLibrary
                 .Concat(GenerateSize(template, 200, 60, def.Item2 == "SheetTray" ? 2 : 4, "200x60", $"{def.Item1} 200 × 60 mm", "")).ToList();
             // Derive from the actual template so the reducer keeps the same
             // section parameters as the generated straights.
-            var p = new Dictionary<string, double>(template.Parameters); p.Remove("W"); p["W1"] = 200; p["W2"] = 100; p["L"] = 400;
+            var p = template.Parameters.ToDictionary(x => x.Key, x => x.Value); p.Remove("W"); p["W1"] = 200; p["W2"] = 100; p["L"] = 400;
             p["ALIGN"] = 0; if (def.Item2 == "SheetTray") p["C"] = 20;
             products.Add(template with { SizeId = "200x60-to-100x60", Role = "Reducer", Parameters = p, Description = "Reducer 200 → 100 mm, height 60 mm" });
             ValidateSeries(products);
@@ -414,7 +414,7 @@ internal static partial class TrayFolderLibrary
         bool basket = template.ModelId == "WireBasket", ladder = template.ModelId == "CableLadder";
         if (!basket && !ladder && template.ModelId != "SheetTray")
             throw new InvalidDataException("Choose an existing supported cable tray model.");
-        var p = new Dictionary<string, double>(template.Parameters);
+        var p = template.Parameters.ToDictionary(x => x.Key, x => x.Value);
         if (!ladder)
             foreach (string k in p.Keys.Except(basket
                 ? new[] { "W", "H", "D", "Q", "S", "P", "E", "BR", "DETAIL" }
@@ -568,7 +568,7 @@ internal static partial class TrayFolderLibrary
         // NumberStyles.None rejects signs and spaces. "2.9" becomes "2.10", "7" becomes "8", and
         // "1.a" or a last part at long.MaxValue becomes "1.a-updated".
         return long.TryParse(parts[^1], NumberStyles.None, CultureInfo.InvariantCulture, out long number) && number < long.MaxValue
-            ? string.Join(".", parts[..^1].Append((number + 1).ToString(CultureInfo.InvariantCulture))) : version + "-updated";
+            ? string.Join(".", parts.Take(parts.Length - 1).Append((number + 1).ToString(CultureInfo.InvariantCulture))) : version + "-updated";
     }
     private static HashSet<string> KnownVersions(string folder)
     {

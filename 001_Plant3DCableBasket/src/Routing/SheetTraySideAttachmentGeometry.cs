@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Plant3DCableBasket.Commands;
 using Plant3DCableBasket.Display;
-using Plant3DCableBasket.VallevoSpecification;
 
 namespace Plant3DCableBasket.Routing;
 

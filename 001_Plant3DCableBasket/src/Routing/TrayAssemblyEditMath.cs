@@ -59,7 +59,7 @@ internal static class TrayAssemblyEditMath
         }).ToArray();
         // The root takes the section of the first run so it matches the network it owns.
         DirectTrayRoute root2=root with{Profile=runs[0].Profile,Spec=runs[0].Spec};
-        root2.Network=TrayNetworkMath.ReflowBranches(network with{Runs=runs,Junctions=junctions,Bends=bends});
+        root2=root2 with{Network=TrayNetworkMath.ReflowBranches(network with{Runs=runs,Junctions=junctions,Bends=bends})};
         TrayNetworkMath.Validate(root2);return root2;
     }
 }

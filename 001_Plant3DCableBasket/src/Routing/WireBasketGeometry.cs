@@ -1,6 +1,4 @@
 using Plant3DCableBasket.Display;
-using Plant3DCableBasket.Persistence;
-using Plant3DCableBasket.Selection;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Globalization;
 using Plant3DCableBasket.Configuration;
+using Plant3DCableBasket.Geometry;
 using Plant3DCableBasket.Resolution;
 using MediaBrush = System.Windows.Media.Brushes;
 namespace Plant3DCableBasket.UI;

@@ -97,6 +97,28 @@ internal sealed class DirectTrayWindow : Window
         </ResourceDictionary>
         """;
 
+    /// <summary>
+    /// The form the commands call: the series list and loader, the series and straight to restore,
+    /// the starting insertion point and graphics mode.
+    /// </summary>
+    internal DirectTrayWindow(
+        IReadOnlyList<string> specs,
+        Func<string, IReadOnlyList<DirectTraySpecChoice>> load,
+        string? previousSpec,
+        string? previousStraightGuid,
+        bool edit,
+        TrayInsertionPoint insertionPoint,
+        string? initialTitle,
+        Action? openLibrary,
+        bool heightOnly,
+        TrayGraphicsMode graphicsMode,
+        Func<IReadOnlyList<DirectTraySpecChoice>>? installSupplied)
+        : this(specs, edit, openLibrary, load, heightOnly, installSupplied, initialTitle, null, previousStraightGuid, previousSpec)
+    {
+        insertion.SelectedItem = insertionPoint;
+        graphics.SelectedItem = graphicsMode;
+    }
+
     internal DirectTrayWindow(
         IReadOnlyList<string> specs,
         bool edit,
@@ -630,6 +652,10 @@ internal sealed class DirectTrayWindow : Window
 
         AddAction(heightOnly ? "Review change" : edit ? "Apply" : "Draw", "Straight", true);
         AddAction("Remove", "Remove");
+        // The edit actions that Edit reads from the window: they work on the route just chosen.
+        if (edit && !heightOnly)
+            foreach (var (text, action) in new[] { ("Move corner", "Corner"), ("Continue", "Continue"), ("Redraw", "Redraw"), ("Length", "Length"), ("Tee", "Tee"), ("Reducer", "Reducer") })
+                AddAction(text, action);
         if (openLibrary != null)
             buttons.Children.Add(Button("Manage sizes / BOM properties", () =>
             {

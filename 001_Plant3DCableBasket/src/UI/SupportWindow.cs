@@ -161,7 +161,7 @@ internal sealed class SupportWindow : Window
         // The public properties are written only after value.Validate() passes, so a failed
         // attempt leaves the last valid values in place. UpdateChoice calls this on every change
         // to drive the preview.
-        SupportProduct Validated()
+        SupportPlacement Validated()
         {
             var choice = articleChoice.SelectedItem as ArticleChoice;
             if (choice == null) throw new InvalidDataException("Choose a support model. Clear the search or choose All families.");

@@ -523,7 +523,7 @@ internal sealed class TrayLibraryWindow : Window
                     SizeId = name,
                     ArticleNumber = "",
                     Description = $"{current?.DisplayName ?? section.SeriesId} {straight.Parameters["W"]:G} × {straight.Parameters["H"]:G} mm",
-                    Parameters = new Dictionary<string, double>(straight.Parameters),
+                    Parameters = straight.Parameters.ToDictionary(p => p.Key, p => p.Value),
                 });
             }
             if (added.Count == 0)
@@ -1088,7 +1088,7 @@ internal sealed class TrayLibraryWindow : Window
             {
                 // The sketch redraws from a copy of the template with each field that parses
                 // applied, so unparsable input leaves the template value in place.
-                var draft = new Dictionary<string, double>(template.Parameters);
+                var draft = template.Parameters.ToDictionary(p => p.Key, p => p.Value);
                 if (TryNumber(width.Text, out var w)) draft["W"] = w;
                 if (TryNumber(height.Text, out var h)) draft["H"] = h;
                 if (TryNumber(thickness.Text, out var t)) draft[template.ModelId == "WireBasket" ? "D" : "T"] = t;

@@ -165,6 +165,27 @@ public static class ToolkitCommands
             Plant3DCableBasket.Commands.DirectTrayCommands.Edit("Redraw");
     }
 
+    [CommandMethod("GARMEVIA_CABLETRAY_SUPPORT", CommandFlags.Modal)]
+    public static void CableTraySupport()
+    {
+        if (ToolkitModules.TryInitializeCableTray())
+            Plant3DCableBasket.Commands.SupportCommands.Place();
+    }
+
+    [CommandMethod("GARMEVIA_CABLETRAY_SUPPORT_EDIT", CommandFlags.UsePickSet)]
+    public static void CableTraySupportEdit()
+    {
+        if (ToolkitModules.TryInitializeCableTray())
+            Plant3DCableBasket.Commands.SupportCommands.Edit();
+    }
+
+    [CommandMethod("GARMEVIA_CABLETRAY_SUPPORT_DELETE", CommandFlags.UsePickSet)]
+    public static void CableTraySupportDelete()
+    {
+        if (ToolkitModules.TryInitializeCableTray())
+            Plant3DCableBasket.Commands.SupportCommands.Delete();
+    }
+
     [CommandMethod("GARMEVIA_CABLETRAY_BOM", CommandFlags.UsePickSet)]
     public static void CableTrayBillOfMaterial()
     {

@@ -74,12 +74,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static bool operator >(ObjectId a, ObjectId b) => a._handle > b._handle;
     }
 
-    public class ObjectIdCollection : System.Collections.ObjectModel.Collection<ObjectId>
+    public class ObjectIdCollection : System.Collections.ObjectModel.Collection<ObjectId>, IDisposable
     {
         public ObjectIdCollection() { }
         public ObjectIdCollection(ObjectId[] ids) { foreach (var id in ids) Add(id); }
         public ObjectIdCollection(IEnumerable<ObjectId> ids) { foreach (var id in ids) Add(id); }
         public ObjectId[] ToArray() { var a = new ObjectId[Count]; CopyTo(a, 0); return a; }
+        public void Dispose() { }
     }
 
     public class DBObjectCollection : System.Collections.ObjectModel.Collection<DBObject>, IDisposable

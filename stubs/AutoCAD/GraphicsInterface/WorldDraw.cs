@@ -37,6 +37,13 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public bool Draw(Drawable drawable) { drawable.WorldDraw(_owner); return true; }
         public bool PushModelTransform(Matrix3d matrix) => true;
         public bool PopModelTransform() => true;
+        /// <summary>A shell: faces as a count followed by that many vertex indices.</summary>
+        public bool Shell(Point3dCollection points, IntegerCollection faces, object? edgeData, object? faceData, object? vertexData, bool autoGenerateNormals)
+        {
+            var list = new List<Point3d>();
+            for (int i = 0; i < faces.Count; i += faces[i] + 1) for (int k = 1; k <= faces[i]; k++) list.Add(points[faces[i + k]]);
+            return Add("shell", list.ToArray());
+        }
         public bool PushClipBoundary(object boundary) => true;
         public void PopClipBoundary() { }
     }
