@@ -172,7 +172,7 @@ public static partial class DirectTrayCommands
     /// +/- a change) and everything after it moves along; in an assembly only a straight with an
     /// open end may change, so no fitting comes loose.
     /// </summary>
-    private static DirectTrayRoute? ResizeStraight(Document doc, DirectTrayRoute route, Point3d? pickedPoint)
+    internal static DirectTrayRoute? ResizeStraight(Document doc, DirectTrayRoute route, Point3d? pickedPoint)
     {
         var pick = PickStraight(doc, route, "\nPick the straight to resize: ", pickedPoint);
         if (pick is null) return null;

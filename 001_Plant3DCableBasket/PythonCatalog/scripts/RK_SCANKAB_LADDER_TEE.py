@@ -1,0 +1,11 @@
+# RK_SCANKAB_LADDER_TEE: cable ladder tee model of the GarmeVia cable tray library.
+# The add-in draws the tray geometry itself from the series parameters; this model gives the
+# connection ports of the part in its local frame (X along the inlet, Z the tray opening).
+# Section parameters: W, H, T and the ladder section dimensions.
+import math
+
+
+def ports(A, B, **section):
+    """A tee: main ports A/2 either side of the centre, the side port B from it."""
+    return {"S1": ((-A / 2, 0.0, 0.0), (-1.0, 0.0, 0.0)), "S2": ((A / 2, 0.0, 0.0), (1.0, 0.0, 0.0)),
+            "S3": ((0.0, B, 0.0), (0.0, 1.0, 0.0))}

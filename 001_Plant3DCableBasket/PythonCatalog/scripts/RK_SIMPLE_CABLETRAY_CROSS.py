@@ -1,0 +1,11 @@
+# RK_SIMPLE_CABLETRAY_CROSS: sheet cable tray cross model of the GarmeVia cable tray library.
+# The add-in draws the tray geometry itself from the series parameters; this model gives the
+# connection ports of the part in its local frame (X along the inlet, Z the tray opening).
+# Section parameters: W, H, T (sheet thickness), MODE (1 open, 2 closed box).
+import math
+
+
+def ports(A, B, **section):
+    """A cross: main ports A/2 either side of the centre, side ports B from it on both sides."""
+    return {"S1": ((-A / 2, 0.0, 0.0), (-1.0, 0.0, 0.0)), "S2": ((A / 2, 0.0, 0.0), (1.0, 0.0, 0.0)),
+            "S3": ((0.0, B, 0.0), (0.0, 1.0, 0.0)), "S4": ((0.0, -B, 0.0), (0.0, -1.0, 0.0))}
