@@ -26,6 +26,7 @@ namespace Autodesk.ProcessPower.DataLinks
         public override int GetHashCode() => DwgId * 397 ^ Handle.GetHashCode();
         public static bool operator ==(PpObjectId a, PpObjectId b) => a.Equals(b);
         public static bool operator !=(PpObjectId a, PpObjectId b) => !a.Equals(b);
+        /// <summary>The entity's handle (the host's name for Handle).</summary>
         /// <summary>The entity's handle, under the name 006 and 008 read it by.</summary>
         public long dbHandle => Handle;
     }

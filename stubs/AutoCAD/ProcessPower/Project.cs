@@ -14,7 +14,7 @@ using Autodesk.ProcessPower.DataObjects;
 
 namespace Autodesk.ProcessPower.ProjectManager
 {
-    public class Project
+    public partial class Project
     {
         private DataLinksManager? _dataLinksManager;
 
@@ -112,6 +112,76 @@ namespace Autodesk.ProcessPower.ProjectManager
             var variable = doc.Root?.Element("ProjectVariables")?.Elements("Variable")
                 .FirstOrDefault(v => string.Equals((string?)v.Attribute("name"), name, StringComparison.OrdinalIgnoreCase));
             value = (string?)variable?.Attribute("value") ?? "";
+        }
+
+        // ---- Project autogen counters: the part XML's AutogenProperties/AutogenProperty
+        // (key=, displayName=, description=, lastUsed=, increment=).
+
+        private IEnumerable<XElement> AutogenElements(XDocument doc) =>
+            doc.Root?.Element("AutogenProperties")?.Elements("AutogenProperty") ?? Enumerable.Empty<XElement>();
+
+        private static AutogenProperty ReadAutogen(XElement e) => new AutogenProperty
+        {
+            Key = (string?)e.Attribute("key") ?? "",
+            DisplayName = (string?)e.Attribute("displayName") ?? "",
+            Description = (string?)e.Attribute("description") ?? "",
+            LastUsed = (int?)e.Attribute("lastUsed") ?? 0,
+            Increment = (int?)e.Attribute("increment") ?? 1,
+        };
+
+        public AutogenProperty[] GetProjectAutogenProperties() => AutogenElements(XDocument.Load(ProjectXmlPath)).Select(ReadAutogen).ToArray();
+
+        public AutogenProperty? GetProjectAutogenProperty(string key) =>
+            GetProjectAutogenProperties().FirstOrDefault(p => string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>The counter's last used value and increment; false when there is no such counter.</summary>
+        public bool GetProjectAutogenPropertyValue(string key, out int lastUsed, out int increment)
+        {
+            var property = GetProjectAutogenProperty(key);
+            lastUsed = property?.LastUsed ?? 0;
+            increment = property?.Increment ?? 0;
+            return property != null;
+        }
+
+        /// <summary>Stores the counter's values in the part XML; false when there is no such counter.</summary>
+        public bool SetProjectAutogenProperty(AutogenProperty property)
+        {
+            var doc = XDocument.Load(ProjectXmlPath);
+            var element = AutogenElements(doc).FirstOrDefault(e => string.Equals((string?)e.Attribute("key"), property.Key, StringComparison.OrdinalIgnoreCase));
+            if (element == null) return false;
+            element.SetAttributeValue("lastUsed", property.LastUsed);
+            element.SetAttributeValue("increment", property.Increment);
+            doc.Save(ProjectXmlPath);
+            return true;
+        }
+
+        /// <summary>The keys of the project's (projectKeys) or the drawings' autogen counters; the stand-in has project counters only.</summary>
+        public bool GetAutogenPropertyKeys(bool projectKeys, ref System.Collections.Specialized.StringCollection keys)
+        {
+            keys ??= new System.Collections.Specialized.StringCollection();
+            if (projectKeys)
+                foreach (var property in GetProjectAutogenProperties()) keys.Add(property.Key);
+            return true;
+        }
+
+        /// <summary>
+        /// The part's acquisition definitions, from its PnPAcquisitionDefinitions table (TargetClass,
+        /// TargetProperty, SourceClass, SourceProperty, RelationshipType, SourceRole, TargetRole); none without it.
+        /// </summary>
+        public List<Acquisition.AcquisitionDefinition> GetAcquisitionDefinitions()
+        {
+            var db = DataLinksManager.GetPnPDatabase();
+            var result = new List<Acquisition.AcquisitionDefinition>();
+            if (!db.HasTable("PnPAcquisitionDefinitions")) return result;
+            foreach (var r in db.Query("SELECT TargetClass, TargetProperty, SourceClass, SourceProperty, RelationshipType, SourceRole, TargetRole FROM PnPAcquisitionDefinitions"))
+            {
+                string S(int i) => Convert.ToString(r[i], CultureInfo.InvariantCulture) ?? "";
+                result.Add(new Acquisition.AcquisitionDefinition(
+                    new Acquisition.PnPObjectProperty(S(0), S(1)),
+                    new Acquisition.PnPObjectProperty(S(2), S(3)),
+                    S(4).Length == 0 ? null : new Acquisition.RelationshipConstraint(S(4), S(5), S(6))));
+            }
+            return result;
         }
 
         // Drawing registration (Create Drawing): folders live in the part XML as nested
@@ -409,6 +479,7 @@ namespace Autodesk.ProcessPower.DataLinks
             row.BeginEdit();
             for (int i = 0; i < names.Count; i++) row[names[i]!] = values[i];
             row.EndEdit();
+            DataLinkOperationOccurred?.Invoke(this, new DataLinkEventArgs(DataLinkAction.CustomDatabaseValueChanged, rowId, default));
         }
 
         public List<int> GetRelatedRowIds(int rowId)
