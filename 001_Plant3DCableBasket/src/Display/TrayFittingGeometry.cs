@@ -105,7 +105,7 @@ internal static partial class TrayFittingGeometry
         spec.AssignFrom(source.PartSizeProperties);
         // Only these two script names in millimetres qualify. The vertical variant bends about the
         // height, while the elbow bends about the width (see expectedRadius).
-        if (spec.Type != "Elbow" || spec.Spec != plan.Spec || string.IsNullOrWhiteSpace(spec.PartGuid) || spec.Name is not ("RK_SIMPLE_CABLETRAY_ELBOW" or "RK_SIMPLE_CABLETRAY_VERTICAL") || spec.LinearUnit != Units.MM)
+        if (spec.Type != "Elbow" || spec.Spec != plan.Spec || string.IsNullOrWhiteSpace(spec.PartGuid) || spec.Name is not ("RK_SIMPLE_CABLETRAY_ELBOW" or "RK_SIMPLE_CABLETRAY_VERTICAL") || spec.LinearUnit != Units.Millimeter)
             throw new InvalidDataException("Only exact Simple Cabletray elbows in the configured millimetre spec receive saved fitting displays.");
         var parameters = new ParametricPart(source.ObjectId).Parameters;
         if (parameters is null || parameters.Count == 0) throw new InvalidDataException("Native fitting has no readable resident parameters.");

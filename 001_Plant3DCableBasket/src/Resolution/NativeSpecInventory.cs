@@ -38,7 +38,7 @@ public static class NativeSpecInventory
                 string definition = ReadNative("Definition", () => part.Definition, diagnostic) ?? "";
                 string name = ReadNative("Name", () => part.Name, diagnostic) ?? "";
                 var units = ReadNative("LinearUnit", () => part.LinearUnit, diagnostic);
-                string unit = Unit(units.ToString());
+                string unit = Unit(units == Units.Millimeter ? "Mm" : units.ToString());
                 var properties = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
                 // Definition is read as comma-separated key=value pairs; only invariant-culture
                 // numbers are kept, so "Size=2.5" gives 2.5 and a non-numeric value is dropped. A

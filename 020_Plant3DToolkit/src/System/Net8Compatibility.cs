@@ -3,12 +3,10 @@ using System.IO;
 
 namespace System
 {
-    internal static class DoubleCompatibility
+    internal static class DoubleConstantsCompatibility
     {
         extension(double)
         {
-            /// <summary>Neither NaN nor an infinity.</summary>
-            public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
             public static double Pi => Math.PI;
             public static double Tau => 2 * Math.PI;
         }
@@ -36,17 +34,6 @@ namespace System
                 if (path.Length >= 2 && (path[0] == '\\' || path[0] == '/') && (path[1] == '\\' || path[1] == '/')) return true;
                 if (path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && (path[2] == '\\' || path[2] == '/')) return true;
                 return Path.DirectorySeparatorChar == '/' && path.Length >= 1 && path[0] == '/';
-            }
-        }
-    }
-
-    internal static class ArgumentNullExceptionCompatibility
-    {
-        extension(ArgumentNullException)
-        {
-            public static void ThrowIfNull(object? argument, [Runtime.CompilerServices.CallerArgumentExpression(nameof(argument))] string? paramName = null)
-            {
-                if (argument is null) throw new ArgumentNullException(paramName);
             }
         }
     }

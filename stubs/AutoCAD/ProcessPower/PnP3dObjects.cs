@@ -59,13 +59,6 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public List<Autodesk.ProcessPower.ACPUtils.ParametricParameter> Parameters { get; } = new();
     }
 
-    /// <summary>An inline fitting (elbow, tee, reducer ...) whose ports are placed with it.</summary>
-    public class PipeInlineAsset : Part
-    {
-        public List<Port> PlacedPorts { get; } = new();
-        protected override IEnumerable<Port> Ports() => PlacedPorts;
-    }
-
     public class Pipe : Part
     {
         public Pipe() { }
