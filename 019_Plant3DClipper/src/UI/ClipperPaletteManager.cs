@@ -54,8 +54,8 @@ public static class ClipperPaletteManager
     {
         get
         {
-            try { return Application.DocumentManager.MdiActiveDocument?.Database.UnmanagedObject ?? nint.Zero; }
-            catch { return nint.Zero; }
+            try { return Application.DocumentManager.MdiActiveDocument?.Database.UnmanagedObject ?? IntPtr.Zero; }
+            catch { return IntPtr.Zero; }
         }
     }
     public static ActiveView? ActivePreset => ActiveViews.TryGetValue(DocumentKey, out ActiveView? active) ? active : null;
@@ -82,14 +82,14 @@ public static class ClipperPaletteManager
     public static void SetActivePreset(string? id)
     {
         nint key = DocumentKey;
-        if (key == nint.Zero) return;
+        if (key == IntPtr.Zero) return;
         if (id is null) ActiveViews.Remove(key);
         else throw new InvalidOperationException("Activate a saved view with its source context.");
     }
     public static void SetActivePreset(ClipPreset preset, ClipPresetStore store)
     {
         // With no active drawing, the call is ignored rather than stored under key zero.
-        if (DocumentKey != nint.Zero) ActiveViews[DocumentKey] = new ActiveView(preset, store);
+        if (DocumentKey != IntPtr.Zero) ActiveViews[DocumentKey] = new ActiveView(preset, store);
     }
 
     public sealed class ActiveView
