@@ -29,7 +29,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public override string ToString() => Name + " " + Position;
     }
 
-    public class PortCollection : IEnumerable<Port>
+    public class PortCollection : IEnumerable<Port>, IDisposable
     {
         private readonly List<Port> _ports;
         public PortCollection() : this(new List<Port>()) { }
@@ -39,6 +39,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public void Add(Port port) => _ports.Add(port);
         public IEnumerator<Port> GetEnumerator() => _ports.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
     }
 
     /// <summary>A plant part: an entity whose ports come from its geometry.</summary>
@@ -51,6 +52,11 @@ namespace Autodesk.ProcessPower.PnP3dObjects
             => new PortCollection(Ports().Where(p => p.IsStatic ? (type & PortType.Static) != 0 : (type & PortType.Dynamic) != 0).ToList());
 
         internal override IEnumerable<Point3d> ExtentPoints() => Ports().Select(p => p.Position);
+
+        /// <summary>The spec size the part was placed from.</summary>
+        public PartSizeProperties PartSizeProperties { get; set; } = new();
+        /// <summary>The script's resident parameters (read through ACPUtils.ParametricPart).</summary>
+        public List<Autodesk.ProcessPower.ACPUtils.ParametricParameter> Parameters { get; } = new();
     }
 
     public class Pipe : Part
