@@ -130,7 +130,7 @@ namespace Plant3DInteractiveExport.Core
                             if (!PdfHotspotMappingService.TryMapEntity(opened, sheet.LayoutName,
                                     pdfPath, connector.EntityId, calibration,
                                     out var mapped, out string error, pageIndex: publishedIndex,
-                                    plotterName: plotterName))
+                                    plotConfigurationName: plotterName))
                             { issues.Add($"Page {publishedIndex + 1} ({sheet.Title}), OPC {connector.RowId}: {error}"); continue; }
                             foreach (var value in mapped)
                                 occurrences.Add(new ProjectOpcOccurrence(

@@ -5,6 +5,7 @@ using PdfSharp.Pdf.IO;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.PlottingServices;
 
 namespace Plant3DInteractiveExport.Core;

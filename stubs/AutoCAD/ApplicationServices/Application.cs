@@ -92,6 +92,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["SELECTIONPREVIEW"] = (short)3, ["LWDISPLAY"] = (short)0, ["TRANSPARENCYDISPLAY"] = (short)1, ["VIEWCTR"] = new Geometry.Point3d(0, 0, 0),
             ["PLANTWELDDISPLAY"] = (short)1, ["PLANTPROPMISMATCHDISPLAY"] = (short)1, ["VIEWSIZE"] = 100.0, ["SCREENSIZE"] = new Geometry.Point2d(1600, 900), ["LOCALE"] = "ENU", ["PRODUCT"] = "AutoCAD", ["SDI"] = (short)0,
             ["DEMANDLOAD"] = (short)3, ["SECURELOAD"] = (short)0, ["UCSORG"] = new Geometry.Point3d(0, 0, 0), ["WORLDUCS"] = (short)1,
+            ["BACKGROUNDPLOT"] = (short)2, ["PLOTROTMODE"] = (short)2,
+            ["PLANTINSULATIONDISPLAY"] = (short)1, ["PLANTINSULATIONLAYER"] = (short)0, ["PLANTINSULATIONTRANSPARENCY"] = (short)-1, ["PLANTINSULATIONCOLOR"] = (short)0,
             ["EXPERT"] = (short)0, ["QAFLAGS"] = (short)0, ["UNDOCTL"] = (short)5, ["CANNOSCALEVALUE"] = 1.0, ["PLINEWID"] = 0.0,
         };
 
@@ -185,5 +187,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         /// and drives it, or the host shows it) and returns its answer; unset, no dialog is shown.
         /// </summary>
         public static Func<System.Windows.Forms.Form, System.Windows.Forms.DialogResult>? ModalDialogHandler { get; set; }
+        /// <summary>The Publish notifications (raised by the host stand-in's PUBLISH command).</summary>
+        public static Publishing.Publisher Publisher { get; } = new Publishing.Publisher();
     }
 }

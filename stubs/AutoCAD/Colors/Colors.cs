@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.Colors
         }
     }
 
-    public sealed class Color : IEquatable<Color>
+    public sealed class Color : IEquatable<Color>, IDisposable
     {
         private Color(ColorMethod method, short index, byte r, byte g, byte b) { ColorMethod = method; _index = index; Red = r; Green = g; Blue = b; }
         private readonly short _index;
@@ -75,6 +75,7 @@ namespace Autodesk.AutoCAD.Colors
         public static bool operator !=(Color? a, Color? b) => !(a == b);
         internal string Encode() => $"{(int)ColorMethod},{_index},{Red},{Green},{Blue}";
         internal static Color Decode(string s) { var p = s.Split(','); return new Color((ColorMethod)int.Parse(p[0]), short.Parse(p[1]), byte.Parse(p[2]), byte.Parse(p[3]), byte.Parse(p[4])); }
+        public void Dispose() { }
     }
 
     public struct EntityColor

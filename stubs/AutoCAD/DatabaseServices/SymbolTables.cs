@@ -165,6 +165,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Extents2d PlotWindowArea { get => Get(new Extents2d(0, 0, 0, 0)); set => Set(value); }
         public Point2d PlotPaperSize { get => Get(new Point2d(297, 210)); set => Set(value); }
         public void CopyFrom(PlotSettings other) { foreach (var kv in other.Props) Props[kv.Key] = Storage.CopyValue(kv.Value); }
+        public PlotPaperUnit PlotPaperUnits { get => Get(PlotPaperUnit.Millimeters); set => Set(value); }
+        public PlotType PlotType { get => Get(PlotType.Layout); set => Set(value); }
+        public PlotRotation PlotRotation { get => Get(PlotRotation.Degrees000); set => Set(value); }
+        /// <summary>Unprintable margins of the paper: MinPoint is left/bottom, MaxPoint right/top.</summary>
+        public Extents2d PlotPaperMargins { get => Get(new Extents2d(0, 0, 0, 0)); set => Set(value); }
+        public CustomScale CustomPrintScale { get => new CustomScale(Get(1.0, "PrintScaleNumerator"), Get(1.0, "PrintScaleDenominator")); set { Props["PrintScaleNumerator"] = value.Numerator; Props["PrintScaleDenominator"] = value.Denominator; } }
     }
 
     public sealed class Layout : PlotSettings
@@ -174,6 +180,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool TabSelected { get => Get(false); set => Set(value); }
         public ObjectId BlockTableRecordId { get => Get(ObjectId.Null); set => Set(value); }
         public ObjectIdCollection GetViewports() => new ObjectIdCollection(BlockTableRecordId.Target is BlockTableRecord b ? b.Where(id => id.Target is Viewport).ToArray() : Array.Empty<ObjectId>());
+        public Extents3d Extents { get => new Extents3d(Get(Point3d.Origin, "ExtentsMin"), Get(new Point3d(PlotPaperSize.X, PlotPaperSize.Y, 0), "ExtentsMax")); set { Props["ExtentsMin"] = value.MinPoint; Props["ExtentsMax"] = value.MaxPoint; } }
+        public Extents2d Limits { get => Get(new Extents2d(0, 0, PlotPaperSize.X, PlotPaperSize.Y)); set => Set(value); }
     }
 
     public class LayoutEventArgs : EventArgs

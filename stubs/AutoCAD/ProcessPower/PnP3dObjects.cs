@@ -61,6 +61,8 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public Point3d StartPoint { get => Get(Point3d.Origin); set => Set(value); }
         public Point3d EndPoint { get => Get(Point3d.Origin); set => Set(value); }
         public double Length => StartPoint.DistanceTo(EndPoint);
+        public double OuterDiameter { get => Get(0.0); set => Set(value); }
+        public double InsulationDiameter { get => Get(0.0); set => Set(value); }
 
         /// <summary>S1 at the start facing away from the end, S2 at the end facing away from the start.</summary>
         protected override IEnumerable<Port> Ports()
@@ -87,6 +89,29 @@ namespace Autodesk.ProcessPower.PnP3dObjects
             var direction = Direction.Length == 0 ? Vector3d.XAxis : Direction.GetNormal();
             yield return new Port("S1", Position, -direction);
             yield return new Port("S2", Position, direction);
+        }
+
+        /// <summary>The connector's pieces: block subparts (a symbol placed by its Ecs) and fastener shapes.</summary>
+        public SubPartCollection AllSubParts => new SubPartCollection(Get(new List<SubPart>(), "SubParts"));
+        public void AddSubPart(SubPart subPart) { var list = Get(new List<SubPart>(), "SubParts"); list = new List<SubPart>(list) { subPart }; Props["SubParts"] = list; }
+        public double InsulationDiameter { get => Get(0.0); set => Set(value); }
+
+        /// <summary>
+        /// The native explosion: one block reference per block subpart, then (when insulated) a
+        /// Solid3d shell of the insulation diameter around the position, then a point per port.
+        /// </summary>
+        public override void Explode(DBObjectCollection entitySet)
+        {
+            foreach (var block in AllSubParts.OfType<BlockSubPart>())
+                entitySet.Add(new BlockReference { BlockTableRecord = block.SymbolId, BlockTransform = block.Ecs, LayerId = LayerId });
+            if (InsulationDiameter > 0)
+            {
+                var shell = new Solid3d { LayerId = LayerId };
+                shell.CreateBox(InsulationDiameter, InsulationDiameter, InsulationDiameter);
+                shell.TransformBy(Matrix3d.Displacement(Position.GetAsVector()));
+                entitySet.Add(shell);
+            }
+            foreach (var port in Ports()) entitySet.Add(new DBPoint(port.Position) { LayerId = LayerId });
         }
     }
 }
