@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -21,6 +22,52 @@ public partial class InteractiveSettingsWindow : Window
     private readonly bool _isReadOnly;
     public List<InteractiveFilter> Filters { get; private set; } = [];
     public List<string> DisplayColumns { get; private set; } = [];
+
+    /// <summary>Choices of the filter grid's combo columns.</summary>
+    public IReadOnlyList<string> ExternalColumnOptions { get; }
+    public IReadOnlyList<string> PropertyOptions { get; }
+    public IReadOnlyList<object> FilterSourceOptions { get; } =
+    [
+        new InteractiveFilterSourceOption(InteractiveFilterSource.UserChoice, "User choice"),
+        new InteractiveFilterSourceOption(InteractiveFilterSource.ComponentProperty, "Component property"),
+        new InteractiveFilterSourceOption(InteractiveFilterSource.FixedValue, "Fixed value"),
+    ];
+
+    /// <summary>
+    /// Edits copies of the filters and display columns. The display grid lists the chosen columns
+    /// first, in their order, then the source's other columns unchecked.
+    /// </summary>
+    public InteractiveSettingsWindow(
+        IEnumerable<InteractiveFilter> filters,
+        IEnumerable<string> displayColumns,
+        IEnumerable<string> properties,
+        IEnumerable<string> externalColumns,
+        bool isReadOnly)
+    {
+        _isReadOnly = isReadOnly;
+        Filters = filters.Select(CloneFilter).ToList();
+        DisplayColumns = displayColumns.ToList();
+        PropertyOptions = properties.ToList();
+        ExternalColumnOptions = externalColumns.ToList();
+        var chosen = DisplayColumns.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        _displayOptions = new ObservableCollection<DisplayColumnOption>(
+            chosen.Select(c => new DisplayColumnOption(c, true))
+                .Concat(ExternalColumnOptions.Where(c => !chosen.Contains(c, StringComparer.OrdinalIgnoreCase))
+                    .Select(c => new DisplayColumnOption(c, false))));
+        InitializeComponent();
+        FilterGrid.ItemsSource = Filters;
+        DisplayColumnGrid.ItemsSource = _displayOptions;
+        RefreshColumnPriorities();
+        if (isReadOnly)
+        {
+            Title += " (Read-only)";
+            FilterGrid.IsReadOnly = true;
+            DisplayColumnGrid.IsReadOnly = true;
+            foreach (var button in new[] { AddFilterButton, RemoveFilterButton, MoveFilterUpButton, MoveFilterDownButton,
+                SelectAllColumnsButton, SelectNoColumnsButton, MoveColumnUpButton, MoveColumnDownButton })
+                button.IsEnabled = false;
+        }
+    }
 
     /// <summary>
     /// Copies each filter field so edits in the dialog do not touch the caller's filter objects.

@@ -13,6 +13,8 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         /// <summary>The traits' color when drawn (an RGB color keeps its red, green and blue here).</summary>
         public Colors.EntityColor TrueColor { get; internal set; }
         public Colors.Transparency Transparency { get; internal set; }
+        /// <summary>The clip boundary in force when the primitive was drawn (Geometry.PushClipBoundary), or null.</summary>
+        public ClipBoundary? ClipBoundary { get; internal set; }
     }
 
     public class SubEntityTraits
@@ -42,14 +44,14 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     }
     public enum FillType { FillAlways = 1, FillNever = 2 }
 
-    public class WorldGeometry
+    public class WorldGeometry : Geometry
     {
         private readonly WorldDraw _owner;
         internal WorldGeometry(WorldDraw owner) { _owner = owner; }
         private bool Add(string kind, params Point3d[] points)
         {
             var traits = _owner.SubEntityTraits;
-            _owner.Primitives.Add(new DrawnPrimitive(kind, points, traits.Color) { TrueColor = traits.TrueColor, Transparency = traits.Transparency });
+            _owner.Primitives.Add(new DrawnPrimitive(kind, points, traits.Color) { TrueColor = traits.TrueColor, Transparency = traits.Transparency, ClipBoundary = CurrentClipBoundary });
             return true;
         }
         public bool WorldLine(Point3d start, Point3d end) => Add("line", start, end);
@@ -60,10 +62,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public bool Text(Point3d position, Vector3d normal, Vector3d direction, double height, double width, double oblique, string message) => Add("text:" + message, position);
         /// <summary>Draws a nested drawable with its own traits, through the registered drawable overrules.</summary>
         public bool Draw(Drawable drawable) { StandInDisplay.DrawNested(drawable, _owner); return true; }
-        public bool PushModelTransform(Matrix3d matrix) => true;
-        public bool PopModelTransform() => true;
-        public bool PushClipBoundary(object boundary) => true;
-        public void PopClipBoundary() { }
         /// <summary>Stand-in: an entity's own geometry, recorded as one primitive of its kind (DXF name) through its extents' points.</summary>
         internal bool Entity(DatabaseServices.Entity entity, IEnumerable<Point3d> points) => Add(entity.GetRXClass().DxfName.ToLowerInvariant(), new List<Point3d>(points).ToArray());
     }

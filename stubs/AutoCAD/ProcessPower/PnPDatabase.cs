@@ -266,6 +266,14 @@ namespace Autodesk.ProcessPower.DataObjects
                 return row != null && (string.IsNullOrEmpty(baseName) || string.Equals(baseName, "PnPBase", StringComparison.OrdinalIgnoreCase));
             }
         }
+
+        /// <summary>Whether this class is the named class or derives from it (through PnPTables).</summary>
+        public bool IsKindOf(string className)
+        {
+            for (var table = this; table != null; table = table.BaseTable)
+                if (string.Equals(table.Name, className, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+        }
     }
 
     public class PnPRow
