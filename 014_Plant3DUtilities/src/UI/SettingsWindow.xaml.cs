@@ -152,7 +152,7 @@ public partial class SettingsWindow : Window
         // The handler can fire during InitializeComponent, before later controls exist, and before
         // storage has loaded. Both cases are ignored.
         if (ReportPersonalFolder == null || _reportStorage == null) return;
-        bool personal = ReportLocationMode.SelectedIndex == (int)ReportStorageMode.Personal;
+        bool personal = ReportLocationMode.SelectedIndex == (int)ReportStorageMode.PersonalFolder;
         ReportPersonalFolder.IsEnabled = personal;
         BrowseReportFolder.IsEnabled = personal;
         try { ReportLocationPath.Text = _reportStorage.Resolve(ReportStorageFromControls()); }
@@ -203,7 +203,7 @@ public partial class SettingsWindow : Window
         }
         // Personal mode is rejected here. A personal folder has no meaning as a shared project
         // setting.
-        if (ReportLocationMode.SelectedIndex == (int)ReportStorageMode.Personal)
+        if (ReportLocationMode.SelectedIndex == (int)ReportStorageMode.PersonalFolder)
         {
             ReportLocationStatus.Text =
                 "Choose Related Files or Shared project folder before exporting shared settings.";
