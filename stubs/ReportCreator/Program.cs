@@ -21,9 +21,9 @@ namespace ReportCreator
         public static int Main(string[] args)
         {
             var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var valued = new[] { "/PROJECT", "/CONFIG", "/DWG" };
             for (int i = 0; i < args.Length; i++)
-                if (args[i].StartsWith("/", StringComparison.Ordinal))
-                    options[args[i].Substring(1)] = i + 1 < args.Length && !args[i + 1].StartsWith("/", StringComparison.Ordinal) ? args[++i] : "";
+                options[args[i].TrimStart('/')] = valued.Contains(args[i], StringComparer.OrdinalIgnoreCase) && i + 1 < args.Length ? args[++i] : "";
             if (!options.TryGetValue("PROJECT", out var projectXml) || !options.TryGetValue("CONFIG", out var config))
             {
                 Console.Error.WriteLine("Usage: PnPReportCreator /PROJECT Project.xml /CONFIG report.rcfx [/DWG a.dwg,b.dwg] [/HIDDEN] [/QUIET]");
@@ -54,7 +54,7 @@ namespace ReportCreator
             }
             catch (Exception ex)
             {
-                Console.Error.WriteLine(ex.Message);
+                Console.Error.WriteLine(ex);
                 return 2;
             }
         }
