@@ -64,11 +64,11 @@ public static class BrowserNavigationService
         var evaluated = MatchingEvaluator.Evaluate(selected, target.Data);
         if (evaluated.Status == MatchStatus.NoCounterpart)
             return BrowserNavigationResult.Error("NO_COUNTERPART", $"No P&ID counterpart was found for '{tag}'. " + string.Join("; ", evaluated.Reasons));
-        if (evaluated.Status == MatchStatus.IncompleteTag)
+        if (evaluated.Status == MatchStatus.InsufficientIdentity)
             return BrowserNavigationResult.Error("INCOMPLETE_TAG", $"'{tag}' is not a complete Plant tag. " + string.Join("; ", evaluated.Reasons));
         // Only a confirmed match with exactly one candidate is opened; any other status is treated
         // as ambiguous.
-        if (evaluated.Status != MatchStatus.Confirmed || evaluated.Candidates.Count != 1)
+        if (evaluated.Status != MatchStatus.Unique || evaluated.Candidates.Count != 1)
             return BrowserNavigationResult.Error("AMBIGUOUS_TARGET", $"Several P&ID components match '{tag}'. Correct the duplicate tags before navigating from ACC.");
         return Open(evaluated.Candidates[0], target, "P&ID");
     }
@@ -83,8 +83,8 @@ public static class BrowserNavigationService
         var pipeline = item.ClassName.Contains("LineGroup", System.StringComparison.OrdinalIgnoreCase) ||
             item.AncestorClasses.Any(value => value.Contains("LineGroup", System.StringComparison.OrdinalIgnoreCase));
         var wantedScope = string.Equals(item.Scope, "PnId", System.StringComparison.OrdinalIgnoreCase)
-            ? pipeline ? ProjectScope.PnIdPipelines : ProjectScope.PnIdEquipment
-            : pipeline ? ProjectScope.PipingPipelines : ProjectScope.PipingEquipment;
+            ? pipeline ? ProjectScope.PnIdPipelineGroups : ProjectScope.PnId
+            : pipeline ? ProjectScope.PipingPipelineGroups : ProjectScope.Piping;
         var context = DataManagerScanner.GetAvailableContexts(pipeline)
             .FirstOrDefault(candidate => candidate.Scope == wantedScope);
         if (context == null) return BrowserNavigationResult.Error("NO_PROJECT_PART", $"The {targetLabel} project part is not available.");

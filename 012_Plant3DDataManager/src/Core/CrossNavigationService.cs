@@ -98,13 +98,13 @@ internal static class CrossNavigationService
             if (!Plant3DToolkit.Matching.Plant.MatchingProject.IsCurrent(projectPath))
                 return OperationResult.Error("Project changed during matching. Try again in the current project.");
             Plant3DToolkit.Matching.MatchResult matched = Plant3DToolkit.Matching.MatchingEvaluator.Evaluate(selected, scan.Data);
-            // Only Matched and Ambiguous continue; every other status ends here with its reasons
+            // Only Unique and Ambiguous continue; every other status ends here with its reasons
             // appended to the message.
-            if (matched.Status != Plant3DToolkit.Matching.MatchStatus.Matched && matched.Status != Plant3DToolkit.Matching.MatchStatus.Ambiguous)
+            if (matched.Status != Plant3DToolkit.Matching.MatchStatus.Unique && matched.Status != Plant3DToolkit.Matching.MatchStatus.Ambiguous)
             {
-                string prefix = matched.Status == Plant3DToolkit.Matching.MatchStatus.MissingTag
+                string prefix = matched.Status == Plant3DToolkit.Matching.MatchStatus.InsufficientIdentity
                     ? "The selected component has no complete tag yet, so its counterpart cannot be identified. "
-                    : matched.Status == Plant3DToolkit.Matching.MatchStatus.NotFound
+                    : matched.Status == Plant3DToolkit.Matching.MatchStatus.NoCounterpart
                         ? "No corresponding component was found. Check that both sides have the same tag, or that the tag values agree. "
                         : "Matching could not be completed. ";
                 return OperationResult.Error(prefix + string.Join("; ", matched.Reasons));
@@ -326,7 +326,7 @@ internal static class CrossNavigationService
     {
         try
         {
-            PnPRowIdArray? relatedIds = context.DataLinksManager.GetRelatedRowIds(rowId);
+            var relatedIds = context.DataLinksManager.GetRelatedRowIds(rowId);
             if (relatedIds is null) return -1;
 
             foreach (int relatedRowId in relatedIds)

@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
 using Plant3DDataManager.Models;
-using Plant3DDataManager.ProjectAccess;
 using Plant3DToolkit.Licensing;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;

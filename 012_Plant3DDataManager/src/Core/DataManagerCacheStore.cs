@@ -457,7 +457,7 @@ namespace Plant3DDataManager.Core
                 CurrentProjectPath(),
                 context.Scope,
                 loadScope,
-                loadScope == Models.DataManagerLoadScope.Drawing ? DocumentPath(document) : "",
+                loadScope == Models.DataManagerLoadScope.CurrentDrawing ? DocumentPath(document) : "",
                 ClassSetKey(selectedClasses));
             return Path.Combine(CacheFolder(), Hash(key) + ".sqlite");
         }
@@ -518,7 +518,7 @@ namespace Plant3DDataManager.Core
                 return null;
             }
 
-            string documentPath = loadScope == Models.DataManagerLoadScope.Drawing
+            string documentPath = loadScope == Models.DataManagerLoadScope.CurrentDrawing
                 ? DocumentPath(document)
                 : "";
             CacheCandidate best = null;
@@ -617,7 +617,7 @@ namespace Plant3DDataManager.Core
                 return false;
             }
 
-            if (loadScope == Models.DataManagerLoadScope.Drawing)
+            if (loadScope == Models.DataManagerLoadScope.CurrentDrawing)
             {
                 if (!metadata.TryGetValue("DocumentPath", out string cachedDocumentPath) ||
                     string.IsNullOrWhiteSpace(documentPath) ||

@@ -974,7 +974,7 @@ internal static class DataManagerScanner
         DataManagerResult result)
     {
         // Null means no drawing filter; only current-drawing mode builds a set.
-        if (loadScope != DataManagerLoadScope.CurrentDrawingLinked) return null;
+        if (loadScope != DataManagerLoadScope.CurrentDrawing) return null;
 
         string documentPath;
         try

@@ -13,6 +13,7 @@ using Autodesk.ProcessPower.PlantInstance;
 using Microsoft.Win32;
 using Plant3DDataManager.Models;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Exception = System.Exception;
 
 namespace Plant3DDataManager.Core
 {
@@ -72,7 +73,7 @@ namespace Plant3DDataManager.Core
         /// </summary>
         public static bool IsAvailableForActiveDocument() =>
             DataManagerScanner.ResolveProjectScopeForDocument(Application.DocumentManager.MdiActiveDocument) is
-            ProjectScope.InstrumentP1 or ProjectScope.ElectricP1 or ProjectScope.InstrumentP2 or ProjectScope.PlantP2;
+            ProjectScope.PnId or ProjectScope.PnIdPipelineGroups or ProjectScope.Piping or ProjectScope.PipingPipelineGroups;
 
         /// <summary>
         /// Preselects the stored file only if it still exists, so a moved file opens the dialog

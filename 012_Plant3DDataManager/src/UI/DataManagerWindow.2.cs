@@ -17,7 +17,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using AcadDb = Autodesk.AutoCAD.DatabaseServices;
 using Microsoft.Data.Sqlite;
-using PlantProject;
 using Plant3DDataManager.Core;
 using Plant3DDataManager.Models;
 using WinDataGrid = System.Windows.Controls.DataGrid;

@@ -163,39 +163,6 @@ public partial class DataManagerWindow : UserControl
                || Contains(option.Label, text);
     }
 
-    private void ScopeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        if (_loading)
-        {
-            return;
-        }
-
-        // If pending changes block the switch, the combo is set back to the current context.
-        // _loading is raised around that so this handler does not re-enter.
-        if (BlockLoadForPendingChanges())
-        {
-            _loading = true;
-            ((Selector)ScopeCombo).SelectedItem = _currentContext;
-            _loading = false;
-            return;
-        }
-
-        SaveScopeSettings();
-        StashActiveWorkspace();
-        // A stashed workspace for the new scope is restored when one exists. Only otherwise is the
-        // scope prepared from scratch.
-        if (((Selector)ScopeCombo).SelectedItem is ProjectPartContext context
-            && TryRestoreWorkspace(
-                context,
-                _settings.For(context.Scope).LoadScope,
-                ActiveDocument()))
-        {
-            return;
-        }
-
-        PrepareSelectedScope();
-    }
-
     private void LoadScopeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_loading || _currentContext is null)
@@ -727,7 +694,7 @@ public partial class DataManagerWindow : UserControl
             var current = ((Selector)ViewsCombo).SelectedItem as DataManagerViewSettings;
             if (current is not null)
             {
-                ApplyViewSelections(current, restoreViewExtras: false);
+                ApplyViewSelections(current);
             }
             else
             {

@@ -14,7 +14,6 @@ using Microsoft.Win32;
 using Plant3DDataManager.Core;
 using Plant3DDataManager.Models;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.Plant.Project;
 
 namespace Plant3DDataManager.UI
 {

@@ -10,9 +10,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.GraphicsInterface;
-using Plant3DDataManager.Licensing;
 using Plant3DDataManager.Models;
-using Plant3DDataManager.Services;
 
 namespace Plant3DDataManager.UI;
 

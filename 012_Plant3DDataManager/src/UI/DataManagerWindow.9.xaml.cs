@@ -13,7 +13,7 @@ using System.Windows.Input;
 using Autodesk.AutoCAD.ApplicationServices;
 using Plant3DDataManager.Core;
 using Plant3DDataManager.Models;
-using Plant3DDataManager.Services;
+using LoadScope = Plant3DDataManager.Models.DataManagerLoadScope;
 using Plant3DToolkit.UI;
 
 namespace Plant3DDataManager.UI;
@@ -77,10 +77,10 @@ public partial class DataManagerWindow : UserControl
             // Moves the rest of the method onto the background before the status text is set. The
             // second checkpoint, after the cache save, returns to the UI side before shared state
             // is written.
-            await operation.Scheduler.CheckpointAsync(resumeBackground: true);
+            await operation.Scheduler.CheckpointAsync(force: true);
             StatusText.Text = $"Loading {context.DisplayName} data...";
 
-            DataManagerScopeSettings scopeSettings = _settings.For(context.Scope);
+            ScopeSettings scopeSettings = _settings.For(context.Scope);
             scopeSettings.LoadScope = CurrentLoadScope();
             // Sorted with a case-insensitive comparer so the saved class list stays in a stable
             // order between sessions.
@@ -141,7 +141,7 @@ public partial class DataManagerWindow : UserControl
                     operation.Scheduler.CheckpointAsync, _loadCancellation.Token);
                 cacheSaveSeconds = cacheSaveTimer.Elapsed.TotalSeconds;
             }
-            await operation.Scheduler.CheckpointAsync(resumeBackground: true);
+            await operation.Scheduler.CheckpointAsync(force: true);
 
             _currentContext = context;
             _currentResult = loadedResult;

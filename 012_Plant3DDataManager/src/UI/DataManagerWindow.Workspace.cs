@@ -11,7 +11,7 @@ internal readonly record struct DataManagerWorkspaceKey(ProjectScope Scope, Data
     /// or padding differences map to one key; other load scopes ignore the path.
     /// </summary>
     public static DataManagerWorkspaceKey Create(ProjectScope scope, DataManagerLoadScope loadScope, string? documentPath)
-        => new(scope, loadScope, loadScope == DataManagerLoadScope.ActiveDrawing ? (documentPath ?? "").Trim().ToUpperInvariant() : "");
+        => new(scope, loadScope, loadScope == DataManagerLoadScope.CurrentDrawing ? (documentPath ?? "").Trim().ToUpperInvariant() : "");
 }
 
 internal sealed class DataManagerWorkspaceSession

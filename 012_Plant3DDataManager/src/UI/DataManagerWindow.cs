@@ -353,7 +353,7 @@ private void UpdateToolbarActionLayout(double availableWidth)
     /// </summary>
     private async void LoadSelection_Click(object sender, RoutedEventArgs e)
     {
-        await LoadSelectedScopeAsync();
+        await LoadSelectedScopeAsync(forceRefresh: false);
     }
 
     private ProjectPartContext? ResolveActiveDocumentContext(Document? activeDocument)

@@ -249,7 +249,7 @@ public partial class DataManagerWindow
 
         // Duplicate tags across drawings can only be found with full-project data, so ticking the
         // box in current-part scope switches scope first.
-        if (DuplicatesOnlyCheckBox.IsChecked == true && CurrentLoadScope() == DataManagerLoadScope.CurrentPart)
+        if (DuplicatesOnlyCheckBox.IsChecked == true && CurrentLoadScope() == DataManagerLoadScope.CurrentDrawing)
         {
             if (BlockLoadForPendingChanges())
             {

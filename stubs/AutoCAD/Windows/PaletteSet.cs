@@ -88,5 +88,8 @@ namespace Autodesk.AutoCAD.Windows
             if (index < 0 || index >= _palettes.Count + _visuals.Count) throw new ArgumentOutOfRangeException(nameof(index));
             ActiveIndex = index;
         }
+
+        /// <summary>The side the palette set is docked to; None while it floats.</summary>
+        public DockSides Dock { get; set; }
     }
 }
