@@ -53,7 +53,7 @@ internal sealed class FieldAccess
 
     public bool IsEditable => Kind == FieldAccessKind.Editable;
 
-    public bool HasValueList => ValueList.Count > 0;
+    public bool HasValueList => ValueList?.Count > 0;
 }
 
 internal sealed class DrawingInfo

@@ -16,7 +16,8 @@ namespace Program.Tests.DataManager;
 /// A project made through the host stand-in. Piping: pump P-101 (class Pump under Equipment) and
 /// pipes of line L-100 in A.dwg, pipes of L-100 and L-200 in B.dwg, so line group L-100 spans two
 /// drawings; every part is linked to its row and L-100's and L-200's pipes are members of their
-/// line groups. P&amp;ID: pump P-101 in PID-001.dwg.
+/// line groups; a flow arrow marker sits on the end of L-100's pipe in A. P&amp;ID: pump P-101 in
+/// PID-001.dwg.
 /// </summary>
 internal sealed class DataManagerWorld : IDisposable
 {
@@ -53,6 +54,8 @@ internal sealed class DataManagerWorld : IDisposable
             Project.AddRow("Piping", "Pipe", ("LineNumberTag", "L-100"), ("Material", "CS"))));
         Member(GroupL200, Add("B", new Pipe(new Point3d(5, 5, 0), new Point3d(15, 5, 0)),
             Project.AddRow("Piping", "Pipe", ("LineNumberTag", "L-200"), ("Material", "SS"))));
+        // A flow arrow marker placed on the end of L-100's pipe in A (not linked to a row).
+        Add("A", new IsoArrowSymbol(new Point3d(10, 0, 0)), 0);
         PidPump = Add("PID-001", new Line(new Point3d(0, 0, 0), new Point3d(4, 0, 0)),
             Project.AddRow("PnId", "Pump", ("Tag", "P-101"), ("Capacity", "10")));
 
@@ -99,7 +102,7 @@ internal sealed class DataManagerWorld : IDisposable
                 {
                     space.AppendEntity(entity);
                     transaction.AddNewlyCreatedDBObject(entity, true);
-                    _handles[row] = entity.Handle.Value;
+                    if (row > 0) _handles[row] = entity.Handle.Value;
                 }
                 transaction.Commit();
             }
@@ -107,7 +110,7 @@ internal sealed class DataManagerWorld : IDisposable
         }
 
         Project.Sql(part, "INSERT INTO PnPDrawings VALUES (@p0, @p1, @p2, @p3)", drawingId, path, part + "/" + name + ".dwg", name + ".dwg");
-        foreach (var (_, row) in _pending[name])
+        foreach (var (_, row) in _pending[name].Where(item => item.Row > 0))
             Project.Sql(part, "INSERT INTO PnPDataLinks VALUES (@p0, @p1, @p2, 0)", row, drawingId, _handles[row]);
         return path;
     }
