@@ -29,6 +29,23 @@ public class DataManagerTests
     }
 
     [Fact]
+    public void Current_drawing_mode_keeps_the_rows_of_the_active_drawing_and_warns_without_one()
+    {
+        using var world = new DataManagerWorld();
+        var context = world.Context(ProjectScope.Piping);
+        var documentB = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.OpenForHost(world.DrawingB);
+
+        var inB = DataManagerScanner.Load(context, DataManagerLoadScope.CurrentDrawing, documentB);
+        // B's two pipes and the two line groups with members in B; A's pump is left out.
+        Assert.Equal(new[] { "Pipe", "Pipe", "P3dLineGroup", "P3dLineGroup" }.OrderBy(c => c), inB.Rows.Select(r => r.ClassName).OrderBy(c => c));
+        Assert.All(inB.Rows, row => Assert.Equal(world.DrawingB, row.DrawingPath));
+
+        var none = DataManagerScanner.Load(context, DataManagerLoadScope.CurrentDrawing, null);
+        Assert.Empty(none.Rows);
+        Assert.Contains(none.Warnings, warning => warning.Contains("Current drawing mode"));
+    }
+
+    [Fact]
     public void Pipeline_groups_list_one_row_per_group_with_every_drawing_it_spans()
     {
         using var world = new DataManagerWorld();
