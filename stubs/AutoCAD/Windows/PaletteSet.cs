@@ -90,6 +90,10 @@ namespace Autodesk.AutoCAD.Windows
         }
 
         /// <summary>The side the palette set is docked to; None while it floats.</summary>
+        /// <summary>Whether the palette set keeps the keyboard focus while the cursor is in the drawing.</summary>
+        public bool KeepFocus { get; set; }
+
+        /// <summary>The side the palette set is docked to; None floats it.</summary>
         public DockSides Dock { get; set; }
     }
 }

@@ -1,0 +1,13 @@
+// Stand-in for the host's API (Autodesk.ProcessPower.PnIDObjects): a P&ID asset is a block
+// reference with the plant object's data behind it.
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.ProcessPower.PnIDObjects
+{
+    public class Asset : BlockReference
+    {
+        public Asset() { }
+        public Asset(Point3d position, ObjectId blockTableRecord) : base(position, blockTableRecord) { }
+    }
+}
