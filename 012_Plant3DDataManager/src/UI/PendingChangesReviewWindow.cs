@@ -84,7 +84,7 @@ internal sealed class PendingChangesReviewWindow : Window
             SelectionMode = DataGridSelectionMode.Extended
         };
         grid.Columns.Add(new DataGridCheckBoxColumn { Header = "Keep", Binding = new Binding(nameof(PendingChangeReviewItem.Include)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }, Width = 50 });
-        foreach (var (header1, path) in new[]
+        foreach (var (title, path) in new[]
         {
             ("Drawing", nameof(PendingChangeReviewItem.Drawing)),
             ("Row ID", nameof(PendingChangeReviewItem.RowId)),
@@ -95,7 +95,7 @@ internal sealed class PendingChangesReviewWindow : Window
             ("Source", nameof(PendingChangeReviewItem.Source))
         })
         {
-            grid.Columns.Add(new DataGridTextColumn { Header = header1, Binding = new Binding(path), IsReadOnly = true, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+            grid.Columns.Add(new DataGridTextColumn { Header = title, Binding = new Binding(path), IsReadOnly = true, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
         }
         root.Children.Add(grid);
 
