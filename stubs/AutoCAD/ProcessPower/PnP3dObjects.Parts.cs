@@ -1,5 +1,5 @@
 // Stand-in for the host's plant 3D object API (Autodesk.ProcessPower.PnP3dObjects): the symbol-based
-// parts (equipment, supports, inline assets) whose geometry is a block definition placed by their
+// parts (equipment, supports) whose geometry is a block definition placed by their
 // Ecs, and the subparts of connectors and equipment with their size properties.
 using System;
 using System.Collections;
@@ -10,20 +10,6 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.ProcessPower.PnP3dObjects
 {
-    /// <summary>A part's size properties: its type and named values.</summary>
-    public class PartSizeProperties
-    {
-        private readonly Dictionary<string, object> _values;
-        public PartSizeProperties(string type, IDictionary<string, object>? values = null)
-        {
-            Type = type;
-            _values = new Dictionary<string, object>(values ?? new Dictionary<string, object>(), StringComparer.OrdinalIgnoreCase);
-        }
-        public string Type { get; }
-        public string[] PropNames => _values.Keys.ToArray();
-        public object? PropValue(string name) => _values.TryGetValue(name, out var value) ? value : null;
-    }
-
     public abstract class SubPart
     {
         public PartSizeProperties? PartSizeProperties { get; set; }
@@ -87,23 +73,4 @@ namespace Autodesk.ProcessPower.PnP3dObjects
     }
 
     public class Support : SymbolPart { }
-
-    public class InlineAsset : SymbolPart
-    {
-        public double InsulationDiameter { get => Get(0.0); set => Set(value); }
-
-        /// <summary>The symbol first, then (when insulated) a Solid3d shell around the symbol, then a point at the origin.</summary>
-        public override void Explode(DBObjectCollection entitySet)
-        {
-            base.Explode(entitySet);
-            if (InsulationDiameter > 0)
-            {
-                var shell = new Solid3d { LayerId = LayerId };
-                shell.CreateBox(InsulationDiameter, InsulationDiameter, InsulationDiameter);
-                shell.TransformBy(Ecs);
-                entitySet.Add(shell);
-            }
-            entitySet.Add(new DBPoint(Point3d.Origin.TransformBy(Ecs)) { LayerId = LayerId });
-        }
-    }
 }

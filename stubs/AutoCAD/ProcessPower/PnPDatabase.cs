@@ -267,10 +267,11 @@ namespace Autodesk.ProcessPower.DataObjects
             }
         }
 
-        /// <summary>Whether this class is the named class or derives from it (through PnPTables).</summary>
+        /// <summary>Whether the class is the named class or derives from it (PnPTables).</summary>
         public bool IsKindOf(string className)
         {
-            for (var table = this; table != null; table = table.BaseTable)
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            for (PnPTable? table = this; table != null && seen.Add(table.Name); table = table.BaseTable)
                 if (string.Equals(table.Name, className, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
