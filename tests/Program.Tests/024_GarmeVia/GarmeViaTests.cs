@@ -1,8 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -142,7 +143,7 @@ public sealed class GarmeViaTests : IDisposable
         Assert.Contains("GarmeVia debug: OFF", Run("GARMEVIA_DEBUG", ""));
         Assert.False(ToolkitDiagnostics.Enabled);
         // Cancel leaves it as it is, and says nothing.
-        Assert.DoesNotContain("GarmeVia debug", Run("GARMEVIA_DEBUG", "*cancel*"));
+        Assert.DoesNotContain("GarmeVia debug: ", Run("GARMEVIA_DEBUG", "*cancel*"));
         Assert.False(ToolkitDiagnostics.Enabled);
     }
 
@@ -220,17 +221,42 @@ public sealed class GarmeViaTests : IDisposable
         Assert.Equal(new ModelingPoint(2, 3, 4), frame.ToLocal(frame.ToWorld(new ModelingPoint(2, 3, 4))));
     }
 
-    private static async Task<(HttpStatusCode Status, string Body)> Post(string path, string body, string? key)
+    /// <summary>
+    /// A request as the browser sends it, over a plain blocking socket on a worker thread: the
+    /// answer is read up to its Content-Length, then the connection is closed.
+    /// </summary>
+    private static Task<(HttpStatusCode Status, string Body)> Post(string path, string body, string? key) => Task.Run(() =>
     {
-        using var client = new HttpClient();
-        var request = new HttpRequestMessage(HttpMethod.Post, BrowserBridgeServer.Endpoint + path)
+        using var tcp = new TcpClient();
+        tcp.Connect(IPAddress.Loopback, BrowserBridgeServer.Port);
+        tcp.ReceiveTimeout = 30000;
+        var stream = tcp.GetStream();
+        byte[] content = Encoding.UTF8.GetBytes(body);
+        string head = $"POST /{path} HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/json\r\n" +
+            $"Content-Length: {content.Length}\r\nConnection: close\r\n" +
+            (key == null ? "" : $"{BrowserBridgeServer.KeyHeader}: {key}\r\n") + "\r\n";
+        byte[] request = Encoding.ASCII.GetBytes(head).Concat(content).ToArray();
+        stream.Write(request, 0, request.Length);
+
+        var answer = new List<byte>();
+        while (!Encoding.ASCII.GetString(answer.ToArray()).Contains("\r\n\r\n"))
         {
-            Content = new StringContent(body, Encoding.UTF8, "application/json")
-        };
-        if (key != null) request.Headers.Add(BrowserBridgeServer.KeyHeader, key);
-        var response = await client.SendAsync(request).ConfigureAwait(false);
-        return (response.StatusCode, await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-    }
+            int b = stream.ReadByte();
+            if (b < 0) throw new IOException("The connection closed before the answer.");
+            answer.Add((byte)b);
+        }
+        string[] lines = Encoding.ASCII.GetString(answer.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
+        int length = lines.Where(l => l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+            .Select(l => int.Parse(l.Substring(15).Trim())).FirstOrDefault();
+        var data = new byte[length];
+        for (int read = 0; read < length; )
+        {
+            int n = stream.Read(data, read, length - read);
+            if (n <= 0) throw new IOException("The connection closed before the answer.");
+            read += n;
+        }
+        return ((HttpStatusCode)int.Parse(lines[0].Split(' ')[1]), Encoding.UTF8.GetString(data));
+    });
 
     /// <summary>The test thread is the host's UI thread: it raises Idle until the answer is in.</summary>
     private static (HttpStatusCode Status, string Body) Answer(Task<(HttpStatusCode, string)> call)

@@ -1,8 +1,11 @@
 #nullable enable
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Text.Json;
@@ -11,28 +14,30 @@ using System.Threading;
 namespace GarmeVia
 {
     /// <summary>
-    /// The local connection for the paired browser extension: an HTTP server on 127.0.0.1 only.
+    /// The local connection for the paired browser extension: an HTTP/1.1 server on 127.0.0.1 only.
     /// Every request is a POST with a JSON body and the pairing key in the X-GarmeVia-Key header;
-    /// one without the right key is refused before anything is read or run. A request is handed to
-    /// the module that waits for it on the host's UI thread (the next idle tick), and its result
-    /// goes back as JSON:
+    /// one without the right key is refused before anything is run. A request is handed to the
+    /// module that waits for it on the host's UI thread (the next idle tick), and its result goes
+    /// back as JSON:
     /// <list type="bullet">
     /// <item>/navigate: Plant3DDataManager.Core.BrowserNavigationService.Navigate(body)</item>
     /// <item>/component: Plant3DScriptStudio.Core.BrowserComponentImport.Queue(body)</item>
     /// <item>/ping: answers that the key is accepted</item>
     /// </list>
-    /// One Plant session holds the port; a second one cannot start its server.
+    /// One Plant session holds the port; a second one cannot start its server. Connections are
+    /// served with blocking reads on their own threads, one request each.
     /// </summary>
     internal static class BrowserBridgeServer
     {
         internal const int Port = 47615;
         internal const string KeyHeader = "X-GarmeVia-Key";
+        private const int MaxHeaderBytes = 16 * 1024;
         private const int MaxBodyBytes = 8 * 1024 * 1024;
         private static readonly TimeSpan HostTimeout = TimeSpan.FromSeconds(60);
         private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
         private static readonly object SyncRoot = new();
         private static readonly ConcurrentQueue<HostCall> Pending = new();
-        private static HttpListener? _listener;
+        private static TcpListener? _listener;
         private static bool _idleAttached;
 
         public static string Endpoint => $"http://127.0.0.1:{Port}/";
@@ -40,7 +45,7 @@ namespace GarmeVia
         /// <summary>Read by 014's settings window by reflection.</summary>
         public static bool IsRunning
         {
-            get { lock (SyncRoot) return _listener?.IsListening == true; }
+            get { lock (SyncRoot) return _listener != null; }
         }
 
         /// <summary>
@@ -51,16 +56,15 @@ namespace GarmeVia
         {
             lock (SyncRoot)
             {
-                if (_listener?.IsListening == true) return;
-                var listener = new HttpListener();
-                listener.Prefixes.Add(Endpoint);
+                if (_listener != null) return;
+                // No other program may listen on the port, or take it over, while it is held.
+                var listener = new TcpListener(IPAddress.Loopback, Port) { ExclusiveAddressUse = true };
                 try
                 {
                     listener.Start();
                 }
                 catch (Exception ex)
                 {
-                    try { listener.Close(); } catch { }
                     ToolkitLog.Error("Browser connection start", ex);
                     return;
                 }
@@ -84,7 +88,7 @@ namespace GarmeVia
                 _listener = null;
                 if (listener != null)
                 {
-                    try { listener.Stop(); listener.Close(); }
+                    try { listener.Stop(); }
                     catch (Exception ex) { ToolkitLog.Error("Browser connection stop", ex); }
                 }
                 if (_idleAttached)
@@ -98,72 +102,95 @@ namespace GarmeVia
                 call.Fail(new InvalidOperationException("The Plant 3D browser connection stopped."));
         }
 
-        private static void Listen(HttpListener listener)
+        private static void Listen(TcpListener listener)
         {
             while (true)
             {
-                HttpListenerContext context;
+                TcpClient client;
                 try
                 {
-                    context = listener.GetContext();
+                    client = listener.AcceptTcpClient();
                 }
                 catch (Exception)
                 {
-                    // Stop closes the listener, which ends GetContext with an exception.
+                    // Stop closes the listener, which ends AcceptTcpClient with an exception.
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                new Thread(() => Serve(client)) { IsBackground = true, Name = "GarmeVia browser request" }.Start();
             }
         }
 
-        private static void Handle(HttpListenerContext context)
+        private static void Serve(TcpClient client)
         {
-            var request = context.Request;
-            var response = context.Response;
+            using (client)
+            {
+                try
+                {
+                    client.ReceiveTimeout = 10000;
+                    client.SendTimeout = 10000;
+                    var stream = client.GetStream();
+                    var (status, value, origin) = Handle(client, stream);
+                    Reply(stream, status, value, origin);
+                    // The browser closes first once it has the answer (Connection: close), so the
+                    // port is free again at once after Stop. What it still sends (the body of a
+                    // refused request) is read and dropped meanwhile, so closing does not reset the
+                    // connection before it has read the answer.
+                    client.ReceiveTimeout = 2000;
+                    Drain(stream);
+                }
+                catch (Exception ex)
+                {
+                    // The browser went away or sent something that is not HTTP: nothing to answer.
+                    ToolkitLog.Error("Browser connection request", ex);
+                }
+            }
+        }
+
+        private static void Drain(Stream stream)
+        {
+            var rest = new byte[8192];
             try
             {
-                string? origin = request.Headers["Origin"];
-                if (!string.IsNullOrEmpty(origin))
+                for (long total = 0; total < MaxBodyBytes; )
                 {
-                    response.AddHeader("Access-Control-Allow-Origin", origin);
-                    response.AddHeader("Vary", "Origin");
+                    int n = stream.Read(rest, 0, rest.Length);
+                    if (n <= 0) return;
+                    total += n;
                 }
-                if (request.RemoteEndPoint == null || !IPAddress.IsLoopback(request.RemoteEndPoint.Address))
-                {
-                    Reply(response, 403, Error("FORBIDDEN", "Only this computer can connect."));
-                    return;
-                }
-                if (request.HttpMethod == "OPTIONS")
-                {
-                    response.AddHeader("Access-Control-Allow-Methods", "POST");
-                    response.AddHeader("Access-Control-Allow-Headers", "Content-Type, " + KeyHeader);
-                    Reply(response, 204, null);
-                    return;
-                }
-                if (!BrowserPairing.Matches(request.Headers[KeyHeader]))
-                {
-                    Reply(response, 401, Error("NOT_PAIRED", "The browser is not paired with this Plant session. Run GARMEVIA_BROWSER_PAIR in Plant 3D and pair the extension with the key shown."));
-                    return;
-                }
-                if (request.HttpMethod != "POST")
-                {
-                    Reply(response, 405, Error("METHOD", "Use POST."));
-                    return;
-                }
+            }
+            catch (IOException)
+            {
+                // The browser kept the connection open or reset it: it has its answer either way.
+            }
+        }
 
-                string path = request.Url?.AbsolutePath.TrimEnd('/').ToLowerInvariant() ?? "";
-                string body = ReadBody(request);
-                object? result = path switch
+        private static (int Status, object? Value, string? Origin) Handle(TcpClient client, NetworkStream stream)
+        {
+            if (client.Client.RemoteEndPoint is not IPEndPoint remote || !IPAddress.IsLoopback(remote.Address))
+                return (403, Error("FORBIDDEN", "Only this computer can connect."), null);
+
+            var (method, path, headers) = ReadHead(stream);
+            headers.TryGetValue("Origin", out string? origin);
+            if (method == "OPTIONS")
+                return (204, null, origin);
+            if (!headers.TryGetValue(KeyHeader, out string? key) || !BrowserPairing.Matches(key))
+                return (401, Error("NOT_PAIRED", "The browser is not paired with this Plant session. Run GARMEVIA_BROWSER_PAIR in Plant 3D and pair the extension with the key shown."), origin);
+            if (method != "POST")
+                return (405, Error("METHOD", "Use POST."), origin);
+
+            try
+            {
+                string body = ReadBody(stream, headers);
+                object? result = path.TrimEnd('/').ToLowerInvariant() switch
                 {
                     "/ping" => new { ok = true, application = "GarmeVia" },
                     "/navigate" => Navigate(body),
                     "/component" => RunOnHost(() => Plant3DScriptStudio.Core.BrowserComponentImport.Queue(body)),
                     _ => null
                 };
-                if (result == null)
-                    Reply(response, 404, Error("UNKNOWN_REQUEST", "Unknown request: " + path));
-                else
-                    Reply(response, 200, result);
+                return result == null
+                    ? (404, Error("UNKNOWN_REQUEST", "Unknown request: " + path), origin)
+                    : (200, result, origin);
             }
             catch (Exception ex)
             {
@@ -176,49 +203,96 @@ namespace GarmeVia
                     _ => (500, "FAILED")
                 };
                 if (status == 500) ToolkitLog.Error("Browser connection request", ex);
-                try { Reply(response, status, Error(code, ex.Message)); } catch { }
+                return (status, Error(code, ex.Message), origin);
             }
         }
 
         private static object Navigate(string body)
         {
             using var document = JsonDocument.Parse(body);
-            // Cloned, so the arguments outlive the document the handler thread disposes.
+            // Cloned, so the arguments outlive the document this thread disposes.
             JsonElement args = document.RootElement.Clone();
             return RunOnHost(() => Plant3DDataManager.Core.BrowserNavigationService.Navigate(args));
         }
 
-        private static string ReadBody(HttpListenerRequest request)
+        /// <summary>The request line and headers, read up to the blank line that ends them.</summary>
+        private static (string Method, string Path, Dictionary<string, string> Headers) ReadHead(Stream stream)
         {
-            if (request.ContentLength64 > MaxBodyBytes)
-                throw new InvalidDataException("The request is too large.");
-            using var buffer = new MemoryStream();
-            var chunk = new byte[81920];
-            int read;
-            while ((read = request.InputStream.Read(chunk, 0, chunk.Length)) > 0)
+            var head = new MemoryStream();
+            while (true)
             {
-                buffer.Write(chunk, 0, read);
-                if (buffer.Length > MaxBodyBytes)
-                    throw new InvalidDataException("The request is too large.");
+                int b = stream.ReadByte();
+                if (b < 0) throw new IOException("The connection closed before the request was complete.");
+                head.WriteByte((byte)b);
+                if (head.Length > MaxHeaderBytes) throw new InvalidDataException("The request headers are too large.");
+                byte[] data = head.GetBuffer();
+                long n = head.Length;
+                if (n >= 4 && data[n - 4] == '\r' && data[n - 3] == '\n' && data[n - 2] == '\r' && data[n - 1] == '\n')
+                    break;
             }
-            return Encoding.UTF8.GetString(buffer.ToArray());
+            string[] lines = Encoding.ASCII.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            string[] requestLine = lines[0].Split(' ');
+            if (requestLine.Length < 3) throw new IOException("Not an HTTP request.");
+            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string line in lines.Skip(1))
+            {
+                int colon = line.IndexOf(':');
+                if (colon > 0) headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
+            }
+            string target = requestLine[1];
+            int query = target.IndexOf('?');
+            return (requestLine[0].ToUpperInvariant(), query < 0 ? target : target.Substring(0, query), headers);
+        }
+
+        private static string ReadBody(Stream stream, Dictionary<string, string> headers)
+        {
+            if (headers.TryGetValue("Transfer-Encoding", out string? encoding) && encoding.Length > 0)
+                throw new ArgumentException("Send the request with a Content-Length.");
+            long length = headers.TryGetValue("Content-Length", out string? text) && long.TryParse(text, out long parsed) ? parsed : 0;
+            if (length < 0) throw new ArgumentException("Invalid Content-Length.");
+            if (length > MaxBodyBytes) throw new InvalidDataException("The request is too large.");
+            var body = new byte[length];
+            int read = 0;
+            while (read < length)
+            {
+                int n = stream.Read(body, read, (int)length - read);
+                if (n <= 0) throw new IOException("The connection closed before the request was complete.");
+                read += n;
+            }
+            return Encoding.UTF8.GetString(body);
         }
 
         private static object Error(string code, string message) => new { ok = false, code, message };
 
-        private static void Reply(HttpListenerResponse response, int status, object? value)
+        /// <summary>
+        /// Writes the answer and closes: one request a connection, so no connection outlives a Stop.
+        /// </summary>
+        private static void Reply(Stream stream, int status, object? value, string? origin)
         {
-            response.StatusCode = status;
-            response.AddHeader("Cache-Control", "no-store");
-            if (value != null)
+            byte[] body = value == null ? new byte[0] : Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value, value.GetType(), JsonOptions));
+            var head = new StringBuilder();
+            head.Append("HTTP/1.1 ").Append(status).Append(' ').Append(Reason(status)).Append("\r\n");
+            if (value != null) head.Append("Content-Type: application/json; charset=utf-8\r\n");
+            head.Append("Content-Length: ").Append(body.Length).Append("\r\n");
+            head.Append("Cache-Control: no-store\r\nConnection: close\r\n");
+            if (!string.IsNullOrEmpty(origin))
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value, value.GetType(), JsonOptions));
-                response.ContentType = "application/json; charset=utf-8";
-                response.ContentLength64 = bytes.Length;
-                response.OutputStream.Write(bytes, 0, bytes.Length);
+                head.Append("Access-Control-Allow-Origin: ").Append(origin).Append("\r\nVary: Origin\r\n");
+                head.Append("Access-Control-Allow-Methods: POST\r\nAccess-Control-Allow-Headers: Content-Type, ").Append(KeyHeader).Append("\r\n");
             }
-            response.Close();
+            head.Append("\r\n");
+            byte[] headBytes = Encoding.ASCII.GetBytes(head.ToString());
+            stream.Write(headBytes, 0, headBytes.Length);
+            stream.Write(body, 0, body.Length);
+            stream.Flush();
         }
+
+        private static string Reason(int status) => status switch
+        {
+            200 => "OK", 204 => "No Content", 400 => "Bad Request", 401 => "Unauthorized", 403 => "Forbidden",
+            404 => "Not Found", 405 => "Method Not Allowed", 409 => "Conflict", 413 => "Payload Too Large",
+            503 => "Service Unavailable", _ => "Internal Server Error"
+        };
 
         /// <summary>
         /// Hands the call to the host's UI thread and waits for it. A call not started within the
