@@ -6,6 +6,7 @@ using Autodesk.ProcessPower.PlantInstance;
 using Plant3DDataBridge.Config;
 using Plant3DDataBridge.Sync;
 using Plant3DDataBridge.UI;
+using Plant3DToolkit.Licensing;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 [assembly: CommandClass(typeof(Plant3DDataBridge.Commands))]
@@ -123,6 +124,7 @@ namespace Plant3DDataBridge
         public static void LookupCommand()
         {
             var doc = AcApplication.DocumentManager.MdiActiveDocument;
+            if (!Licensed(doc)) return;
             var cfg = LoadConfig(doc);
             if (cfg == null) return;
             InteractiveLookupEngine.Run(doc, cfg);
@@ -133,6 +135,7 @@ namespace Plant3DDataBridge
         public static void PreviewCommand()
         {
             var doc = AcApplication.DocumentManager.MdiActiveDocument;
+            if (!Licensed(doc)) return;
             var cfg = LoadConfig(doc);
             if (cfg == null) return;
             var result = SyncEngine.Run(doc, cfg, true);
@@ -148,7 +151,7 @@ namespace Plant3DDataBridge
         public static void TogglePreviewCommand()
         {
             var doc = AcApplication.DocumentManager.MdiActiveDocument;
-            if (!ProjectOpen(doc)) return;
+            if (!Licensed(doc) || !ProjectOpen(doc)) return;
             var suppressed = TogglePreview(doc);
             doc.Editor.WriteMessage(Prefix + "Sync preview is now " + (suppressed ? "OFF" : "ON") + ".\n");
         }
@@ -158,7 +161,7 @@ namespace Plant3DDataBridge
         public static void DataSourcesCommand()
         {
             var doc = AcApplication.DocumentManager.MdiActiveDocument;
-            if (!ProjectOpen(doc)) return;
+            if (!Licensed(doc) || !ProjectOpen(doc)) return;
             if (ConfigManager.IsConfigReadOnly(doc))
             {
                 doc.Editor.WriteMessage(Prefix + "The Data Bridge setup file is read-only.\n");
@@ -207,6 +210,10 @@ namespace Plant3DDataBridge
             ConfigManager.Save(user, userPath);
             return user.SuppressSyncPreview;
         }
+
+        /// <summary>The commands registered here pass the toolkit's licence check, as the ribbon's buttons do.</summary>
+        private static bool Licensed(Document? doc)
+            => doc != null && FeatureLicenseGuard.EnsureLicensed(message => doc.Editor.WriteMessage("\n" + message));
 
         private static bool ProjectOpen(Document? doc)
         {

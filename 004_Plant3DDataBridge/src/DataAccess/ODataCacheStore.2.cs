@@ -369,10 +369,10 @@ namespace Plant3DDataBridge.DataAccess
         {
             if (string.IsNullOrWhiteSpace(accountIdentity)) throw new ArgumentException("Account identity is required.", "accountIdentity");
             string windowsUser;
-            // The Windows SID separates users on the same machine. Where it is unavailable, the
-            // domain and user name take its place.
+            // The Windows SID separates users on the same machine. Where it is unavailable (Mono
+            // reports it as not implemented), the domain and user name take its place.
             try { windowsUser = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName; }
-            catch (PlatformNotSupportedException) { windowsUser = Environment.UserDomainName + "\\" + Environment.UserName; }
+            catch (Exception ex) when (ex is PlatformNotSupportedException || ex is NotImplementedException) { windowsUser = Environment.UserDomainName + "\\" + Environment.UserName; }
             // The folder is the root, then 16 hex characters of the user hash, then 32 hex
             // characters of the account hash. Neither the user nor the account name appears in
             // plain text.
