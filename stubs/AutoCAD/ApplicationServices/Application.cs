@@ -67,6 +67,20 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static event SystemVariableChangedEventHandler SystemVariableChanged { add => Core.Application.SystemVariableChanged += value; remove => Core.Application.SystemVariableChanged -= value; }
         public static event SystemVariableChangingEventHandler SystemVariableChanging { add => Core.Application.SystemVariableChanging += value; remove => Core.Application.SystemVariableChanging -= value; }
         public static event PreTranslateMessageEventHandler PreTranslateMessage { add => Core.Application.PreTranslateMessage += value; remove => Core.Application.PreTranslateMessage -= value; }
+        public static Autodesk.AutoCAD.DatabaseServices.ResultBuffer? Invoke(Autodesk.AutoCAD.DatabaseServices.ResultBuffer args) => Core.Application.Invoke(args);
+        /// <summary>
+        /// Drags data over the drawing window. The stand-in's drawing window is the only target:
+        /// the drag enters it and is dropped there when the target accepts it, else it leaves.
+        /// </summary>
+        public static System.Windows.Forms.DragDropEffects DoDragDrop(System.Windows.Forms.Control dragSource, object data, System.Windows.Forms.DragDropEffects allowedEffects, Autodesk.AutoCAD.Windows.DropTarget target)
+        {
+            var e = new System.Windows.Forms.DragEventArgs(data as System.Windows.Forms.IDataObject ?? new System.Windows.Forms.DataObject(data), 0, 0, 0, allowedEffects, System.Windows.Forms.DragDropEffects.None);
+            target.OnDragEnter(e);
+            target.OnDragOver(e);
+            if (e.Effect == System.Windows.Forms.DragDropEffects.None) { target.OnDragLeave(); return e.Effect; }
+            target.OnDrop(e);
+            return e.Effect;
+        }
     }
 
     public class PreTranslateMessageEventArgs : EventArgs
@@ -89,7 +103,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["COLORTHEME"] = (short)0, ["CLAYER"] = "0", ["CTAB"] = "Model", ["DWGNAME"] = "Drawing1.dwg", ["DWGPREFIX"] = "",
             ["DBMOD"] = (short)0, ["ACADVER"] = "25.0s (LMS Tech)", ["PROXYNOTICE"] = (short)1, ["NOMUTT"] = (short)0,
             ["SELECTIONPREVIEW"] = (short)3, ["LWDISPLAY"] = (short)0, ["TRANSPARENCYDISPLAY"] = (short)1, ["VIEWCTR"] = new Geometry.Point3d(0, 0, 0),
-            ["VIEWSIZE"] = 100.0, ["SCREENSIZE"] = new Geometry.Point2d(1600, 900), ["LOCALE"] = "ENU", ["PRODUCT"] = "AutoCAD", ["SDI"] = (short)0,
+            ["PLANTWELDDISPLAY"] = (short)1, ["PLANTPROPMISMATCHDISPLAY"] = (short)1, ["VIEWSIZE"] = 100.0, ["SCREENSIZE"] = new Geometry.Point2d(1600, 900), ["LOCALE"] = "ENU", ["PRODUCT"] = "AutoCAD", ["SDI"] = (short)0,
             ["DEMANDLOAD"] = (short)3, ["SECURELOAD"] = (short)0, ["UCSORG"] = new Geometry.Point3d(0, 0, 0), ["WORLDUCS"] = (short)1,
             ["EXPERT"] = (short)0, ["QAFLAGS"] = (short)0, ["UNDOCTL"] = (short)5, ["CANNOSCALEVALUE"] = 1.0, ["PLINEWID"] = 0.0,
         };
@@ -108,6 +122,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 if (string.Equals(name, "DWGPREFIX", StringComparison.OrdinalIgnoreCase) && DocumentManager.MdiActiveDocument != null) { var d = System.IO.Path.GetDirectoryName(DocumentManager.MdiActiveDocument.Name); return string.IsNullOrEmpty(d) ? "" : d + System.IO.Path.DirectorySeparatorChar; }
                 if (string.Equals(name, "TILEMODE", StringComparison.OrdinalIgnoreCase) && DocumentManager.MdiActiveDocument != null) return (short)(DocumentManager.MdiActiveDocument.Database.TileMode ? 1 : 0);
                 if (Variables.TryGetValue(name, out var v)) return v;
+                if (string.Equals(name, "CMDACTIVE", StringComparison.OrdinalIgnoreCase)) return (short)(string.IsNullOrEmpty(DocumentManager.MdiActiveDocument?.CommandInProgress) ? 0 : 1);
+                if (string.Equals(name, "CPROFILE", StringComparison.OrdinalIgnoreCase)) return "<<Unnamed Profile>>";
             }
             throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Unknown system variable: " + name);
         }
@@ -134,7 +150,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static void ShowModelessWindow(System.Windows.Window window) => NoModalUi(window);
         public static void ShowModelessWindow(IntPtr owner, System.Windows.Window window) => NoModalUi(window);
         public static void ShowModelessWindow(IntPtr owner, System.Windows.Window window, bool persistSizeAndPosition) => NoModalUi(window);
-        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form form) { NoModalUi(form); return System.Windows.Forms.DialogResult.Cancel; }
+        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form form) { if (ModalDialogHandler != null) return ModalDialogHandler(form); NoModalUi(form); return System.Windows.Forms.DialogResult.Cancel; }
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window? owner, System.Windows.Forms.Form form) => ShowModalDialog(form);
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window? owner, System.Windows.Forms.Form form, bool persistSizeAndPosition) => ShowModalDialog(form);
         public static void ShowModelessDialog(System.Windows.Forms.Form form) => NoModalUi(form);
@@ -160,5 +176,29 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
         public static void RaiseQuitWillStart() => QuitWillStart?.Invoke(null, EventArgs.Empty);
         public static void RaiseBeginQuit() => BeginQuit?.Invoke(null, EventArgs.Empty);
+
+        // External (module-defined) LISP functions: the first item of the buffer names the function, the rest are its
+        // arguments. The stand-in loads no modules, so the host program or a test defines them with DefineLispFunctionForHost.
+        private static readonly Dictionary<string, Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>> LispFunctions =
+            new Dictionary<string, Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>>(StringComparer.OrdinalIgnoreCase);
+        public static Autodesk.AutoCAD.DatabaseServices.ResultBuffer? Invoke(Autodesk.AutoCAD.DatabaseServices.ResultBuffer args)
+        {
+            var values = args?.AsArray() ?? Array.Empty<Autodesk.AutoCAD.DatabaseServices.TypedValue>();
+            Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>? function = null;
+            if (values.Length == 0 || !(values[0].Value is string name) || !TryGetLispFunction(name, out function))
+                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "acedInvoke failed: no such external function");
+            var rest = new Autodesk.AutoCAD.DatabaseServices.ResultBuffer();
+            for (int i = 1; i < values.Length; i++) rest.Add(values[i]);
+            return function!(rest);
+        }
+        private static bool TryGetLispFunction(string name, out Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>? function)
+        { lock (LispFunctions) return LispFunctions.TryGetValue(name, out function); }
+        public static void DefineLispFunctionForHost(string name, Func<Autodesk.AutoCAD.DatabaseServices.ResultBuffer, Autodesk.AutoCAD.DatabaseServices.ResultBuffer?>? function)
+        { lock (LispFunctions) { if (function == null) LispFunctions.Remove(name); else LispFunctions[name] = function; } }
+        /// <summary>
+        /// Stand-in only: when set, ShowModalDialog hands the Windows Forms dialog to it (a test shows
+        /// and drives it, or the host shows it) and returns its answer; unset, no dialog is shown.
+        /// </summary>
+        public static Func<System.Windows.Forms.Form, System.Windows.Forms.DialogResult>? ModalDialogHandler { get; set; }
     }
 }

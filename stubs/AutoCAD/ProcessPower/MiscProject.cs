@@ -36,6 +36,9 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string ResolvedFolderPath => AbsoluteFolderPath;
         /// <summary>The folders and drawings under this folder in a part's project tree.</summary>
         public System.Collections.Generic.List<PnPProjectItem> Children { get; } = new System.Collections.Generic.List<PnPProjectItem>();
+        /// <summary>The drawing template set for a registered folder; "" when none.</summary>
+        public string TemplatePath { get; set; } = "";
+        public string TemplateFile { get; set; } = "";
     }
 
     public class PnPProjectFile

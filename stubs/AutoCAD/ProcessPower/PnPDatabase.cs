@@ -85,9 +85,17 @@ namespace Autodesk.ProcessPower.DataObjects
         public void Dispose() => Connection.Dispose();
 
         internal static string Quote(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";
+
+        /// <summary>The class table of a row (its PnPBase class name); null when there is no such row.</summary>
+        public string? GetRowTableName(int rowId)
+        {
+            if (!HasTable("PnPBase")) return null;
+            var row = Query("SELECT PnPClassName FROM PnPBase WHERE PnPID=@id", ("@id", rowId)).FirstOrDefault();
+            return row == null ? null : Convert.ToString(row[0], CultureInfo.InvariantCulture);
+        }
     }
 
-    public class PnPTableCollection : IEnumerable
+    public class PnPTableCollection : IEnumerable<PnPTable>
     {
         private readonly List<PnPTable> _tables;
         internal PnPTableCollection(List<PnPTable> tables) { _tables = tables; }
@@ -95,7 +103,8 @@ namespace Autodesk.ProcessPower.DataObjects
             ?? throw new KeyNotFoundException("No table " + name + ".");
         public int Count => _tables.Count;
         public bool Contains(string name) => _tables.Any(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
-        public IEnumerator GetEnumerator() => _tables.GetEnumerator();
+        public IEnumerator<PnPTable> GetEnumerator() => _tables.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class PnPColumn
@@ -242,6 +251,11 @@ namespace Autodesk.ProcessPower.DataObjects
         public bool HasDerivedTables => DerivedTables.Length > 0;
 
         /// <summary>A class of the class tree (PnPTables) with no base class other than PnPBase.</summary>
+        /// <summary>An abstract class (PnPTables.Abstract = 1) holds no objects of its own.</summary>
+        public bool IsAbstract =>
+            Database.HasTable("PnPTables") &&
+            Database.Query("SELECT Abstract FROM PnPTables WHERE TableName=@t", ("@t", Name)).Any(r => Convert.ToInt64(r[0] ?? 0L, CultureInfo.InvariantCulture) == 1);
+
         public bool IsPrincipalBase
         {
             get
@@ -253,10 +267,11 @@ namespace Autodesk.ProcessPower.DataObjects
             }
         }
 
-        /// <summary>Whether this class is the named class or derives from it (through PnPTables).</summary>
+        /// <summary>Whether the class is the named class or derives from it (PnPTables).</summary>
         public bool IsKindOf(string className)
         {
-            for (var table = this; table != null; table = table.BaseTable)
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            for (PnPTable? table = this; table != null && seen.Add(table.Name); table = table.BaseTable)
                 if (string.Equals(table.Name, className, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
@@ -307,12 +322,18 @@ namespace Autodesk.ProcessPower.DataObjects
             if (Table.Database.HasTable("PnPBase"))
                 Table.Database.Execute("UPDATE PnPBase SET PnPTimestamp=@ts WHERE PnPID=@id", ("@ts", DateTime.UtcNow.Ticks), ("@id", RowId));
         }
+
+        /// <summary>The row's class: the table it was read from (a class derived from the one selected).</summary>
+        public string ClassName => Table.Name;
     }
 
     public class PnPRoleType
     {
         internal PnPRoleType(string name) { Name = name; }
         public string Name { get; }
+
+        /// <summary>The class the role's rows belong to; the stand-in's relationship types do not record it (empty).</summary>
+        public string RelatedTable { get; internal set; } = "";
     }
 
     public class PnPRelationshipType
@@ -330,15 +351,20 @@ namespace Autodesk.ProcessPower.DataObjects
             var table = _database.Table(Name);
             return table == null ? Array.Empty<PnPRelationship>() : table.Select(filter).Select(r => new PnPRelationship(this, r)).ToArray();
         }
+
+        /// <summary>The relationships of this type that hold rowId in any role.</summary>
+        public PnPRelationship[] SelectHasRowId(int rowId) =>
+            Select().Where(r => RoleTypes.Any(role => r[role.Name] == rowId)).ToArray();
     }
 
-    public class PnPRelationshipTypeCollection : IEnumerable
+    public class PnPRelationshipTypeCollection : IEnumerable<PnPRelationshipType>
     {
         private readonly List<PnPRelationshipType> _types;
         internal PnPRelationshipTypeCollection(List<PnPRelationshipType> types) { _types = types; }
         public PnPRelationshipType this[string name] => _types.First(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
         public int Count => _types.Count;
-        public IEnumerator GetEnumerator() => _types.GetEnumerator();
+        public IEnumerator<PnPRelationshipType> GetEnumerator() => _types.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class PnPRelationship
@@ -348,5 +374,8 @@ namespace Autodesk.ProcessPower.DataObjects
         public PnPRelationshipType RelationshipType { get; }
         public int this[string role] => _row[role] is DBNull ? 0 : Convert.ToInt32(_row[role], CultureInfo.InvariantCulture);
         public int RowId => _row.RowId;
+
+        /// <summary>The relationship row's own id.</summary>
+        public int RelationshipId => _row.RowId;
     }
 }
