@@ -40,6 +40,13 @@ namespace Plant3DDataBridge
                 doc.Editor.WriteMessage("\nExternal Data Bridge result (nothing to change):\n" + preview.Format());
                 return;
             }
+            ReviewAndApply(doc, preview);
+        }
+
+        // The windows are opened from methods of their own, so the steps before them run where
+        // WPF cannot (the host stand-in under Mono).
+        private static void ReviewAndApply(Document doc, SyncResult preview)
+        {
             var window = new SyncPreviewWindow(preview.PlannedChanges);
             AcApplication.ShowModalWindow(window);
             if (window.DialogResult != true || window.AcceptedChanges.Count == 0)
@@ -108,7 +115,11 @@ namespace Plant3DDataBridge
             if (!ProjectOpen(doc)) return;
             var files = ConfigFiles.Open(doc);
             if (files == null) return;
-            var isReadOnly = ConfigManager.IsConfigReadOnly(doc);
+            EditSetup(doc, files, ConfigManager.IsConfigReadOnly(doc));
+        }
+
+        private static void EditSetup(Document doc, ConfigFiles files, bool isReadOnly)
+        {
             var window = new ConfigWindow(files.User, files.Shared, doc, isReadOnly, files.UserPath, files.SharedPath);
             AcApplication.ShowModalWindow(window);
             if (isReadOnly || window.DialogResult != true) return;
@@ -140,10 +151,15 @@ namespace Plant3DDataBridge
             if (cfg == null) return;
             var result = SyncEngine.Run(doc, cfg, true);
             doc.Editor.WriteMessage("\nExternal Data Bridge preview:\n" + result.Format());
-            var window = new PreviewWindow(result);
-            AcApplication.ShowModalWindow(window);
-            if (window.ApplyRequested)
+            if (ApplyRequested(result))
                 SyncRunner.RunAndReport(doc, cfg, showPopup: true);
+        }
+
+        private static bool ApplyRequested(SyncResult preview)
+        {
+            var window = new PreviewWindow(preview);
+            AcApplication.ShowModalWindow(window);
+            return window.ApplyRequested;
         }
 
         /// <summary>Turns the review window before sync on or off (in the user's file).</summary>
@@ -169,6 +185,11 @@ namespace Plant3DDataBridge
             }
             var files = ConfigFiles.Open(doc);
             if (files == null) return;
+            EditDataSources(doc, files);
+        }
+
+        private static void EditDataSources(Document doc, ConfigFiles files)
+        {
             DataSourcesWindow window = files.Shared != null
                 ? new DataSourcesWindow(files.User, files.Shared, files.UserPath, files.SharedPath)
                 : new DataSourcesWindow(files.User.DataSources);

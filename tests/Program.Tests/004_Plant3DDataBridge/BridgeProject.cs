@@ -92,6 +92,17 @@ internal sealed class BridgeProject : IDisposable
         },
     };
 
+    /// <summary>Runs a command and returns what it wrote to the command line.</summary>
+    public static string CommandLine(Action command)
+    {
+        var output = new System.Text.StringBuilder();
+        var previous = Autodesk.AutoCAD.StandIn.HostIO.Write;
+        Autodesk.AutoCAD.StandIn.HostIO.Write = text => output.Append(text);
+        try { command(); }
+        finally { Autodesk.AutoCAD.StandIn.HostIO.Write = previous; }
+        return output.ToString();
+    }
+
     public void Dispose()
     {
         AcApplication.DocumentManager.CloseAllForHost();

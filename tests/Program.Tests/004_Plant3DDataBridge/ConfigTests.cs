@@ -140,13 +140,7 @@ public class ConfigTests : IDisposable
     public void The_ribbon_commands_stay_behind_the_licence_check()
     {
         var doc = _project.Drawing("Area1.dwg", "P-1");
-        var output = new System.Text.StringBuilder();
-        var previous = Autodesk.AutoCAD.StandIn.HostIO.Write;
-        Autodesk.AutoCAD.StandIn.HostIO.Write = text => output.Append(text);
-        try { Commands.TogglePreviewCommand(); }
-        finally { Autodesk.AutoCAD.StandIn.HostIO.Write = previous; }
-
-        Assert.Contains("license required", output.ToString());
+        Assert.Contains("license required", BridgeProject.CommandLine(Commands.TogglePreviewCommand));
         Assert.False(File.Exists(ConfigManager.GetUserConfigPath(doc)));
     }
 

@@ -45,18 +45,29 @@ public class SyncTests : IDisposable
     {
         var doc = _project.Drawing("Area1.dwg", "P-1", "P-2", "P-3");
         var source = ExcelSource();
+        var config = Config(source, BridgeProject.TagConfiguration(source.Name));
+        config.SuppressSyncPreview = true;
         // The setup goes through the project's own file, as P3DBRIDGE_CONFIG saves it.
-        ConfigManager.Save(Config(source, BridgeProject.TagConfiguration(source.Name)), ConfigManager.GetEffectiveConfigPath(doc));
+        ConfigManager.Save(config, ConfigManager.GetEffectiveConfigPath(doc));
 
-        var result = SyncRunner.RunAndReport(doc, ConfigManager.LoadMergedForDocument(doc)!, showPopup: false);
+        var output = BridgeProject.CommandLine(Commands.SyncCommand);
 
-        Assert.Empty(result.Errors);
-        Assert.Equal(3, result.Plant3DObjectsFound);
-        Assert.Equal(2, result.Updated);
-        Assert.Equal(1, result.NoMatchInExternal);
+        Assert.Contains("Updated:            2", output);
+        Assert.Contains("Plant 3D objects:   3", output);
+        Assert.Contains("No match in external db: 1", output);
+        Assert.DoesNotContain("ERROR", output);
         Assert.Equal(("Cooling water", "CS150"), (_project.Value("P-1", "Service"), _project.Value("P-1", "Spec")));
         Assert.Equal(("Steam", "SS300"), (_project.Value("P-2", "Service"), _project.Value("P-2", "Spec")));
         Assert.Equal(("old", null), (_project.Value("P-3", "Service"), _project.Value("P-3", "Spec")));
+    }
+
+    [Fact]
+    public void Sync_without_a_setup_says_so_and_writes_nothing()
+    {
+        _project.Drawing("Area1.dwg", "P-1");
+
+        Assert.Contains("No Data Bridge setup", BridgeProject.CommandLine(Commands.SyncCommand));
+        Assert.Equal("old", _project.Value("P-1", "Service"));
     }
 
     [Fact]
