@@ -17,6 +17,24 @@ using System.Threading;
 
 namespace ODataStandIn
 {
+    public static class Program
+    {
+        /// <summary>
+        /// ODataStandIn.exe data.json: serves the file's entity sets, writes the service root as its
+        /// first line and each request's query string as a line after it, and stops when its
+        /// standard input closes.
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1) { Console.Error.WriteLine("usage: ODataStandIn data.json"); return 2; }
+            using var server = new ODataStandInServer(args[0]);
+            server.Requested += query => { lock (Console.Out) { Console.Out.WriteLine("QUERY " + query); Console.Out.Flush(); } };
+            lock (Console.Out) { Console.Out.WriteLine(server.ServiceRoot); Console.Out.Flush(); }
+            while (Console.In.ReadLine() != null) { }
+            return 0;
+        }
+    }
+
     public sealed class ODataStandInServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
@@ -49,6 +67,9 @@ namespace ODataStandIn
         /// <summary>The query strings received, in order.</summary>
         public List<string> Queries { get; } = new List<string>();
 
+        /// <summary>Raised with each request's query string.</summary>
+        public event Action<string>? Requested;
+
         private static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -77,6 +98,7 @@ namespace ODataStandIn
         {
             var request = context.Request;
             lock (Queries) Queries.Add(request.Url!.Query);
+            Requested?.Invoke(request.Url!.Query);
             if (request.HttpMethod != "GET") { Respond(context, 405, Error("405", "The stand-in is read-only.")); return; }
             var rootPath = new Uri(ServiceRoot + "/").AbsolutePath;
             var path = Uri.UnescapeDataString(request.Url!.AbsolutePath);
@@ -166,6 +188,8 @@ namespace ODataStandIn
         {
             var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
             context.Response.StatusCode = status;
+            // One request a connection: no keep-alive connection outlives a stopped server.
+            context.Response.KeepAlive = false;
             context.Response.ContentType = "application/json;odata.metadata=minimal";
             context.Response.AddHeader("OData-Version", "4.0");
             context.Response.ContentLength64 = bytes.Length;

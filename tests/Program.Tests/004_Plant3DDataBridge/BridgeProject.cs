@@ -74,6 +74,25 @@ internal sealed class BridgeProject : IDisposable
         return doc;
     }
 
+    /// <summary>Adds a closed rectangular outline to the open drawing, linked to a new row of the area class.</summary>
+    public void Area(Document doc, string areaClass, double x0, double y0, double x1, double y1, params (string Column, string Value)[] values)
+    {
+        var dlm = PlantApplication.CurrentProject!.ProjectParts["Piping"]!.DataLinksManager;
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        var blockTable = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
+        var modelSpace = (BlockTableRecord)tr.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+        var outline = new Polyline();
+        outline.AddVertexAt(0, new Point2d(x0, y0), 0, 0, 0);
+        outline.AddVertexAt(1, new Point2d(x1, y0), 0, 0, 0);
+        outline.AddVertexAt(2, new Point2d(x1, y1), 0, 0, 0);
+        outline.AddVertexAt(3, new Point2d(x0, y1), 0, 0, 0);
+        outline.Closed = true;
+        modelSpace.AppendEntity(outline);
+        tr.AddNewlyCreatedDBObject(outline, true);
+        tr.Commit();
+        dlm.Link(outline.ObjectId, Project.AddRow("Piping", areaClass, values));
+    }
+
     /// <summary>A property of the Pipe row with the tag, as the project database holds it.</summary>
     public string? Value(string tag, string column)
         => Project.Scalar("Piping", $"SELECT \"{column}\" FROM Pipe WHERE Tag=@p0", tag) as string;

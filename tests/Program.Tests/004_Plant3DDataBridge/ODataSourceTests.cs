@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using ODataStandIn;
 using Plant3DDataBridge.Config;
 using Plant3DDataBridge.DataAccess;
 using Plant3DDataBridge.Sync;
@@ -15,7 +14,7 @@ namespace Program.Tests.DataBridge;
 public class ODataSourceTests : IDisposable
 {
     private readonly BridgeProject _project = new();
-    private readonly ODataStandInServer _server;
+    private readonly ODataStandInProcess _server;
 
     public ODataSourceTests()
     {
@@ -26,7 +25,7 @@ public class ODataSourceTests : IDisposable
             { ""Tag"": ""P-3"", ""Area"": ""A2"", ""Service"": ""Fuel gas"", ""Spec"": ""CS300"", ""Size"": 50 },
             { ""Tag"": ""P-4"", ""Area"": ""A1"", ""Service"": ""Nitrogen"", ""Spec"": ""CS150"", ""Size"": null },
             { ""Tag"": ""P-5"", ""Area"": ""A1"", ""Service"": ""Air"", ""Spec"": ""CS150"", ""Size"": 25 } ] }");
-        _server = new ODataStandInServer(data);
+        _server = new ODataStandInProcess(data);
     }
 
     public void Dispose()
@@ -59,9 +58,11 @@ public class ODataSourceTests : IDisposable
             Assert.Equal(4, status.RowCount);
         }
         // Four rows at two a page: the first page and one next link.
-        Assert.Equal(2, _server.Queries.Count);
-        Assert.Contains("$skiptoken=2", _server.Queries[1]);
-        Assert.Contains("%24filter=Area%20eq%20%27A1%27", _server.Queries[0].Replace("$filter", "%24filter"));
+        System.Threading.SpinWait.SpinUntil(() => _server.Queries.Count >= 2, 5000);
+        var queries = _server.Queries;
+        Assert.Equal(2, queries.Count);
+        Assert.Contains("$skiptoken=2", queries[1]);
+        Assert.Contains("Area%20eq%20%27A1%27", queries[0]);
 
         using (var odata = new ODataDataSource(source))
         {

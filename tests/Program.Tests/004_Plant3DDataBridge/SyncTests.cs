@@ -176,6 +176,29 @@ public class SyncTests : IDisposable
     }
 
     [Fact]
+    public void A_geometric_area_source_writes_the_properties_of_the_area_holding_each_object()
+    {
+        _project.Project.AddClass("Piping", "Room", null, "Name", "Service");
+        var doc = _project.Drawing("Area1.dwg", "P-1", "P-2", "P-3");
+        // Lines lie at x 0-5, 10-15 and 20-25: the room holds the first two.
+        _project.Area(doc, "Room", -1, -1, 16, 1, ("Name", "Pump room"), ("Service", "Room service"));
+        var source = new DataSourceDef { Name = "Rooms", DataSourceType = DataSourceType.GeometricArea, AreaClassName = "Room", SelectedClasses = { "Pipe" } };
+        var configuration = new BridgeConfiguration
+        {
+            Name = "Room service", DataSourceName = source.Name,
+            PropertyMappings = { new PropertyMapping { LocalProperty = "Service", ExternalColumn = "Service" }, new PropertyMapping { LocalProperty = "Spec", ExternalColumn = "Name" } },
+        };
+
+        var result = SyncEngine.Run(doc, Config(source, configuration), false);
+
+        Assert.Empty(result.Errors);
+        Assert.Equal(("Room service", "Pump room"), (_project.Value("P-1", "Service"), _project.Value("P-1", "Spec")));
+        Assert.Equal("Room service", _project.Value("P-2", "Service"));
+        Assert.Equal("old", _project.Value("P-3", "Service"));
+        Assert.Equal((2, 1), (result.Updated, result.NoMatchInExternal));
+    }
+
+    [Fact]
     public void Auto_sync_runs_on_save_only_when_the_setup_asks_for_it()
     {
         var doc = _project.Drawing("Area1.dwg", "P-1");
