@@ -176,7 +176,7 @@ namespace Plant3DUtilities
 
             PlantDrawingCategory? category = DrawingFrameTemplateService.ResolveActiveCategory(doc);
             // A null category also fails this pattern, so category.Value below is always set.
-            if (category is not (PlantDrawingCategory.PID or PlantDrawingCategory.Ortho))
+            if (category is not (PlantDrawingCategory.PnId or PlantDrawingCategory.Ortho))
             {
                 System.Windows.MessageBox.Show(
                     "Drawing frame templates are only available in registered P&ID and Ortho project drawings.",

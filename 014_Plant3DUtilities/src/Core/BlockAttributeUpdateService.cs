@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
 
 namespace Plant3DUtilities.Core;
 

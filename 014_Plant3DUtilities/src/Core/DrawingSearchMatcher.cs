@@ -1,5 +1,3 @@
-using Plant3DUtilities.Data;
-
 namespace Plant3DUtilities.Core;
 
 public static class DrawingSearchMatcher

@@ -58,7 +58,7 @@ public static class MacroBatchRunMacroScanner
 
         try
         {
-            var acad = Autodesk.AutoCAD.ApplicationServices.Application.AcadApplication;
+            dynamic acad = Autodesk.AutoCAD.ApplicationServices.Application.AcadApplication;
             foreach (var item in acad.MenuGroups)
             {
                 AddCandidate(paths, TryGetString(item, "MenuFileName"));

@@ -80,7 +80,7 @@ public static class PlainAutoCadExportService
                     PlainAutoCadExportItemStatus.Blocked,
                     "The output path matches a selected source drawing. Choose another folder or add a suffix."));
             }
-            else if (File.Exists(item.TargetPath) && options.ExistingFilePolicy == AutoCadExistingFilePolicy.Skip)
+            else if (File.Exists(item.TargetPath) && options.ExistingFilePolicy == ExistingExportPolicy.Skip)
             {
                 items.Add(new PlainAutoCadExportPreflightItem(item.Drawing, item.TargetPath,
                     PlainAutoCadExportItemStatus.WillSkip, "Existing export will be skipped."));
@@ -377,7 +377,7 @@ public static class PlainAutoCadExportService
             File.Copy(outputSource, stagedPath);
             // The target is checked again after the slow export. A file that another process
             // created since preflight is then kept under the Skip policy and not overwritten.
-            if (File.Exists(item.TargetPath) && options.ExistingFilePolicy == AutoCadExistingFilePolicy.Skip)
+            if (File.Exists(item.TargetPath) && options.ExistingFilePolicy == ExistingExportPolicy.Skip)
             {
                 return new ItemOutcome(Result(PlainAutoCadExportItemStatus.Skipped,
                     "Skipped because the export was created by another process during this run."), false);

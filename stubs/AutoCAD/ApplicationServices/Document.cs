@@ -242,6 +242,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
             DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(doc.Name));
         }
         public void CloseAll() => CloseAllForHost();
+        /// <summary>Opens a drawing (the same as the Open extension), for callers that do not import this namespace.</summary>
+        public Document Open(string fileName, bool forReadOnly) => Open(fileName, forReadOnly, null);
     }
 
     public static class DocumentCollectionExtension

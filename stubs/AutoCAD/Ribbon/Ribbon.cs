@@ -10,6 +10,8 @@ namespace Autodesk.Windows
     public static class ComponentManager
     {
         public static RibbonControl? Ribbon { get; set; } = new RibbonControl();
+        public static event EventHandler? ToolTipOpened;
+        public static event EventHandler? ToolTipClosed;
     }
 
     public class RibbonControl
@@ -23,11 +25,13 @@ namespace Autodesk.Windows
         public string? Title { get; set; }
         public string? Id { get; set; }
         public Collection<RibbonPanel> Panels { get; } = new Collection<RibbonPanel>();
+        public bool IsActive { get; set; }
     }
 
     public class RibbonPanel
     {
         public RibbonPanelSource? Source { get; set; }
+        public bool IsVisible { get; set; } = true;
     }
 
     public class RibbonPanelSource
@@ -46,13 +50,18 @@ namespace Autodesk.Windows
         public object? ToolTip { get; set; }
         public bool ShowText { get; set; }
         public RibbonItemSize Size { get; set; }
+        public bool IsVisible { get; set; } = true;
+        public bool IsEnabled { get; set; } = true;
+        public Uri? HelpSource { get; set; }
+        public string? HelpTopic { get; set; }
     }
 
     public class RibbonRowBreak : RibbonItem { }
 
-    public class RibbonButton : RibbonItem
+    public class RibbonButton : RibbonCommandItem
     {
-        public ICommand? CommandHandler { get; set; }
         public System.Windows.Controls.Orientation Orientation { get; set; }
+        public double MinWidth { get; set; }
+        public RibbonItemResizeStyles ResizeStyle { get; set; }
     }
 }
