@@ -89,6 +89,7 @@ namespace Autodesk.AutoCAD.Windows
             ActiveIndex = index;
         }
 
+        /// <summary>The side the palette set is docked to; None while it floats.</summary>
         /// <summary>Whether the palette set keeps the keyboard focus while the cursor is in the drawing.</summary>
         public bool KeepFocus { get; set; }
 
