@@ -1068,8 +1068,8 @@ public partial class SettingsWindow : Window
             var identityStatus = resolution.IdentityStatus switch
             {
                 SharedProjectIdentityStatus.Verified => "verified",
-                SharedProjectIdentityStatus.MissingMarker => "identity marker missing",
-                SharedProjectIdentityStatus.Collision => "name collision — project ID suffix used",
+                SharedProjectIdentityStatus.MarkerMissing => "identity marker missing",
+                SharedProjectIdentityStatus.NameCollision => "name collision — project ID suffix used",
                 _ => "project folder not created"
             };
             SharedAdminSubfoldersText.Text =
