@@ -39,11 +39,10 @@ namespace Plant3DDataValidator.Core
 
         public static ValidationDataSet Load(ValidatorSourceOption source, ValidatorRowLoadRequest request)
         {
-            // Sources of the two point-in-polygon types are never read from the cache, so they are
+            // Point-in-polygon (geometric area) sources are never read from the cache, so they are
             // always reloaded.
             if (source.Definition is DataSourceDef definition
-                && (definition.DataSourceType == DataSourceType.DCL3DPtInPoly
-                    || definition.DataSourceType == DataSourceType.Excel3DPtInPoly))
+                && definition.DataSourceType == DataSourceType.GeometricArea)
             {
                 return null;
             }
@@ -81,8 +80,7 @@ namespace Plant3DDataValidator.Core
         public static void Save(ValidatorSourceOption source, ValidatorRowLoadRequest request, ValidationDataSet dataSet)
         {
             if (source.Definition is DataSourceDef definition
-                && (definition.DataSourceType == DataSourceType.DCL3DPtInPoly
-                    || definition.DataSourceType == DataSourceType.Excel3DPtInPoly))
+                && definition.DataSourceType == DataSourceType.GeometricArea)
             {
                 return;
             }

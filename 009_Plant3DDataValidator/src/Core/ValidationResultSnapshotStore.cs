@@ -181,13 +181,12 @@ namespace Plant3DDataValidator.Core
         internal static bool CanPersist(IReadOnlyCollection<ValidatorSourceKind> sourceKinds,
             bool? containsOData)
         {
-            // Accepts only a known false; null (unknown) is rejected like true. Example: PnP plus
-            // PlantModelLive with false passes, a single source fails, and any kind outside the
-            // three listed fails.
+            // Accepts only a known false; null (unknown) is rejected like true. Example: PnId plus
+            // Piping with false passes, a single source fails, and any kind outside the
+            // two listed fails.
             return containsOData == false && sourceKinds != null && sourceKinds.Count >= 2
-                && sourceKinds.All(kind => kind == ValidatorSourceKind.PnP
-                    || kind == ValidatorSourceKind.PlantModelDefinition
-                    || kind == ValidatorSourceKind.PlantModelLive);
+                && sourceKinds.All(kind => kind == ValidatorSourceKind.PnId
+                    || kind == ValidatorSourceKind.Piping);
         }
 
         internal static bool CanRestore(ValidationResultSnapshot snapshot)

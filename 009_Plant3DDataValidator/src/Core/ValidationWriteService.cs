@@ -75,7 +75,7 @@ namespace Plant3DDataValidator.Core
                     issue.Message = "Wrote '" + value + "' to " + field + ".";
                     written++;
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     issue.Kind = ValidationIssueKind.WriteFailed;
                     issue.Message = ex.Message;

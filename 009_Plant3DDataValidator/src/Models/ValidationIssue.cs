@@ -81,7 +81,7 @@ namespace Plant3DDataValidator.Models
         string Phase,
         int RowsLoaded,
         int Processed,
-        int? Total);
+        int? Total = null);
 
     public sealed class ValidatorRowLoadRequest
     {

@@ -6,9 +6,9 @@ namespace Plant3DDataValidator.Models
         public ValidatorSourceKind Kind { get; set; }
         public object? Definition { get; set; }
         /// <summary>
-        /// Only database and project sources accept written values; other kinds are read-only.
+        /// Only Plant project sources (P&amp;ID, Piping) accept written values; external ones are read-only.
         /// </summary>
-        public bool IsWritable => Kind is ValidatorSourceKind.Database or ValidatorSourceKind.Project;
+        public bool IsWritable => Kind is ValidatorSourceKind.PnId or ValidatorSourceKind.Piping;
         public override string ToString() => Name;
     }
 }

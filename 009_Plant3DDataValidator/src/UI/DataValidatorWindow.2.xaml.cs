@@ -521,7 +521,7 @@ public partial class DataValidatorWindow : UserControl
         HideProgress();
 
         // Missing issues are left out of the count shown here, but are still kept in _allIssues.
-        StatusText.Text = $"Validation complete. {issues.Count(i => i.Kind != IssueKind.Missing):n0} issue(s) found.";
+        StatusText.Text = $"Validation complete. {issues.Count(i => i.Kind is not (ValidationIssueKind.MissingInA or ValidationIssueKind.MissingInB or ValidationIssueKind.MissingInC)):n0} issue(s) found.";
         UpdateResultsTitle();
     }
 

@@ -704,7 +704,7 @@ namespace Plant3DDataValidator.UI
 
         private void CommitExcludeRegex(string side)
         {
-            if (!ValidateExcludeFilter(side, showDialog: true))
+            if (!ValidateExcludeFilter(side, useTypedPattern: true))
             {
                 return;
             }

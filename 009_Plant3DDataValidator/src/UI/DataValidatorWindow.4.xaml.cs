@@ -168,9 +168,9 @@ namespace Plant3DDataValidator.UI
                 return issue.Kind == filter.Kind.Value;
 
             // With no kind filter, rows are hidden only when "only issues" is checked and the
-            // row's Kind is Same.
+            // row's Kind is Match.
             return !OnlyIssuesCheckBox.IsChecked.GetValueOrDefault()
-                   || issue.Kind != ValidationIssueKind.Same;
+                   || issue.Kind != ValidationIssueKind.Match;
         }
 
         private bool ValidateExcludeFilters()

@@ -293,14 +293,14 @@ namespace Plant3DDataValidator.UI
         }
 
         /// <summary>
-        /// DataTable sources are counted together with OData here.
+        /// SharePoint Excel sources are counted together with OData here.
         /// </summary>
         private static bool IsODataSource(ValidatorSourceOption source)
         {
             DataSourceDef def = source.Definition as DataSourceDef;
             if (def == null) return false;
             DataSourceType type = def.DataSourceType;
-            return type == DataSourceType.DataTable || type == DataSourceType.OData;
+            return type == DataSourceType.ExcelSharePoint || type == DataSourceType.OData;
         }
 
         // ----- Progress-bar helpers -----

@@ -8,10 +8,7 @@ using System.Security;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
-using Plant3DDataValidator.Comparison;
 using Plant3DDataValidator.Models;
-using Plant3DDataValidator.Resources;
-using Plant3DDataValidator.Excel;
 
 #nullable enable
 namespace Plant3DDataValidator.UI;

@@ -699,7 +699,7 @@ namespace Plant3DDataValidator.UI
                 _resultColumns.ToList(),
                 ExtraResultValue,
                 _resultSourceKinds,
-                includeRuntimeLocations: false);
+                containsOData: false);
         }
 
         private void CaptureSnapshotLocationsAndExtras(IEnumerable<ValidationIssue> issues)
