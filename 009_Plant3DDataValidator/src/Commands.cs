@@ -3,6 +3,8 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
 using Plant3DDataValidator.UI;
 
+[assembly: CommandClass(typeof(Plant3DDataValidator.Commands))]
+
 namespace Plant3DDataValidator
 {
     public static class Commands

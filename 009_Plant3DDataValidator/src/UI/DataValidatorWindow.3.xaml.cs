@@ -435,6 +435,22 @@ namespace Plant3DDataValidator.UI
                 AddResultZoomMenuItem(menu, issue, "C", issue.RowC);
             }
 
+            // Accepting A's values into B (AcceptDirection.ApplyToB) writes the checked value
+            // mismatches through the B drawings' data links; only a writable B source offers it.
+            if ((SourceBCombo.SelectedItem as ValidatorSourceOption)?.IsWritable == true
+                && issue.Kind == ValidationIssueKind.ValueMismatch)
+            {
+                var write = new MenuItem { Header = "Write checked A values to B" };
+                write.Click += (_, _) =>
+                {
+                    string summary = ValidationWriteService.Apply(_issues.ToList(), AcceptDirection.ApplyToB);
+                    UpdateAvailableStatusFilters();
+                    ApplyResultFilters();
+                    StatusText.Text = summary;
+                };
+                menu.Items.Add(write);
+            }
+
             // Show a disabled placeholder when no side has a linked row, so the menu is never
             // empty.
             if (menu.Items.Count == 0)
