@@ -62,6 +62,17 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public bool Text(Point3d position, Vector3d normal, Vector3d direction, double height, double width, double oblique, string message) => Add("text:" + message, position);
         /// <summary>Draws a nested drawable with its own traits, through the registered drawable overrules.</summary>
         public bool Draw(Drawable drawable) { StandInDisplay.DrawNested(drawable, _owner); return true; }
+        public bool PushModelTransform(Matrix3d matrix) => true;
+        public bool PopModelTransform() => true;
+        /// <summary>A shell: faces as a count followed by that many vertex indices.</summary>
+        public bool Shell(Point3dCollection points, IntegerCollection faces, object? edgeData, object? faceData, object? vertexData, bool autoGenerateNormals)
+        {
+            var list = new List<Point3d>();
+            for (int i = 0; i < faces.Count; i += faces[i] + 1) for (int k = 1; k <= faces[i]; k++) list.Add(points[faces[i + k]]);
+            return Add("shell", list.ToArray());
+        }
+        public bool PushClipBoundary(object boundary) => true;
+        public void PopClipBoundary() { }
         /// <summary>Stand-in: an entity's own geometry, recorded as one primitive of its kind (DXF name) through its extents' points.</summary>
         internal bool Entity(DatabaseServices.Entity entity, IEnumerable<Point3d> points) => Add(entity.GetRXClass().DxfName.ToLowerInvariant(), new List<Point3d>(points).ToArray());
     }
