@@ -180,6 +180,37 @@ public class DataValidatorTests
     }
 
     [Fact]
+    public void A_view_in_the_projects_shared_folder_is_listed_after_the_local_ones()
+    {
+        using var world = new ValidatorWorld();
+        var oldRoot = Plant3DDataBridge.Config.ConfigManager.UserSettingsRoot;
+        Plant3DDataBridge.Config.ConfigManager.UserSettingsRoot = Path.Combine(world.ConfigHome, "settings");
+        try
+        {
+            var doc = AcApp.DocumentManager.NewForHost();
+            // No shared admin folder configured: only local views.
+            ValidatorSelectionStore.Save(new ValidatorSelectionProfile { Name = "Mine" });
+            Assert.Equal("Mine", Assert.Single(ValidatorSelectionStore.LoadCatalog()).Name);
+
+            Plant3DDataBridge.Config.ConfigManager.SetCustomConfigRoot(doc, Path.Combine(world.ConfigHome, "shared"));
+            var folder = Path.Combine(Plant3DDataBridge.Config.ConfigManager.GetConfiguredSharedProjectResolution(doc)!.ProjectFolderPath, "DataValidator");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "team.json"), "{\"Name\":\"Team check\",\"KeyA\":\"Tag\"}");
+            File.WriteAllText(Path.Combine(folder, "broken.json"), "{");
+
+            var catalog = ValidatorSelectionStore.LoadCatalog();
+            Assert.Equal(new[] { "Mine", "Team check (shared)" }, catalog.Select(e => e.DisplayName));
+            Assert.Equal((ValidatorViewOrigin.Shared, "Tag"), (catalog[1].Origin, catalog[1].Profile.KeyA));
+            // The palette's own list holds the local selections only.
+            Assert.Equal("Mine", Assert.Single(ValidatorSelectionStore.Load()).Name);
+        }
+        finally
+        {
+            Plant3DDataBridge.Config.ConfigManager.UserSettingsRoot = oldRoot;
+        }
+    }
+
+    [Fact]
     public void The_exported_workbook_reads_back_with_the_results_and_extra_columns()
     {
         using var world = new ValidatorWorld();
