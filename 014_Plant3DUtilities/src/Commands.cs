@@ -9,6 +9,8 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Geometry;
 
+[assembly: CommandClass(typeof(Plant3DUtilities.Commands))]
+
 namespace Plant3DUtilities
 {
     public static class Commands

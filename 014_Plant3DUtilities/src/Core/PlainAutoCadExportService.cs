@@ -225,7 +225,7 @@ public static class PlainAutoCadExportService
             fileName = Path.GetFileNameWithoutExtension(fileName);
 
         // For example, the name "Pump" with the suffix " rev2.dwg" becomes "Pump rev2.dwg". The
-        // suffix is trimmed and its extension dropped before sanitizing.
+        // suffix is trimmed at the end and its extension dropped before sanitizing.
         var outputName = SanitizeFileName(fileName + SanitizeSuffix(fileNameSuffix)) + ".dwg";
         var targetFolder = exportFolder;
         if (keepSubfolders)
@@ -767,7 +767,8 @@ public static class PlainAutoCadExportService
 
     private static string SanitizeSuffix(string? suffix)
     {
-        suffix = suffix?.Trim() ?? "";
+        // Only the end is trimmed: the leading space of " rev2" is kept, as BuildTargetPath says.
+        suffix = suffix?.TrimEnd() ?? "";
         // The dialog asks for a suffix; a pasted full name shouldn't become
         // "name.dwg.4.dwg".
         if (suffix.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase))

@@ -71,8 +71,6 @@ public static class XRecordInspectorPaletteManager
 
 public partial class XRecordInspectorWindow : System.Windows.Controls.UserControl
 {
-    private const int MaxValuesPerRecord = 10_000;
-
     public System.Collections.ObjectModel.ObservableCollection<XRecordInspectorNode> Roots { get; } = new();
 
     public XRecordInspectorWindow()
@@ -101,7 +99,7 @@ public partial class XRecordInspectorWindow : System.Windows.Controls.UserContro
             using var _ = doc.LockDocument();
             using var transaction = doc.Database.TransactionManager.StartOpenCloseTransaction();
 
-            var dictionaryRoot = BuildDictionaryRoot(
+            var dictionaryRoot = XRecordTree.BuildDictionaryRoot(
                 transaction,
                 doc.Database.NamedObjectsDictionaryId,
                 "Drawing (Named Objects Dictionary)",
@@ -130,7 +128,7 @@ public partial class XRecordInspectorWindow : System.Windows.Controls.UserContro
 
                     if (!dbObject.ExtensionDictionary.IsNull)
                     {
-                        var extensionNode = BuildDictionaryRoot(
+                        var extensionNode = XRecordTree.BuildDictionaryRoot(
                             transaction,
                             dbObject.ExtensionDictionary,
                             "Extension Dictionary",
@@ -162,7 +160,61 @@ public partial class XRecordInspectorWindow : System.Windows.Controls.UserContro
         }
     }
 
-    private static XRecordInspectorNode BuildDictionaryRoot(
+    private static string SafeHandle(DBObject dbObject)
+    {
+        try { return dbObject.Handle.ToString(); }
+        catch { return "?"; }
+    }
+
+    private void Refresh_Click(object sender, RoutedEventArgs e) => RefreshData();
+
+    private void RecordTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e) =>
+        ShowNode(e.NewValue as XRecordInspectorNode);
+
+    private void ShowNode(XRecordInspectorNode? node)
+    {
+        SelectedTitleText.Text = node is null ? "Select an X-record" : $"{node.Label} — {node.Kind}";
+        SelectedPathText.Text = node?.Path ?? "";
+        ValueGrid.ItemsSource = node?.Values;
+        PreviewText.Text = node?.Preview ?? "";
+    }
+
+    private void CopySelected_Click(object sender, RoutedEventArgs e)
+    {
+        if (RecordTree.SelectedItem is not XRecordInspectorNode node) return;
+        var text = new StringBuilder()
+            .AppendLine($"Path: {node.Path}")
+            .AppendLine($"Type: {node.Kind}");
+        foreach (var value in node.Values)
+            text.AppendLine($"[{value.Index}] {value.TypeCode} ({value.TypeName}): {value.Value}");
+        // The preview is added only when it holds text, so an empty preview adds no trailing
+        // section.
+        if (!string.IsNullOrWhiteSpace(node.Preview))
+            text.AppendLine().AppendLine("Preview:").Append(node.Preview);
+
+        // Clipboard access can throw, for example when another process holds it open. The failure
+        // is shown in the status line rather than being raised.
+        try
+        {
+            System.Windows.Clipboard.SetText(text.ToString());
+            StatusText.Text = $"Copied {node.Path}.";
+        }
+        catch (System.Exception ex)
+        {
+            StatusText.Text = "Could not copy the selected record: " + ex.Message;
+        }
+    }
+}
+
+/// <summary>
+/// The inspector's tree: dictionaries that hold X-records, each record with its typed values and a
+/// text preview. Kept apart from the palette control, which only shows it.
+/// </summary>
+internal static class XRecordTree
+{
+    private const int MaxValuesPerRecord = 10_000;
+
+    internal static XRecordInspectorNode BuildDictionaryRoot(
         Transaction transaction,
         ObjectId dictionaryId,
         string label,
@@ -303,51 +355,6 @@ public partial class XRecordInspectorWindow : System.Windows.Controls.UserContro
         if (value is IFormattable formattable)
             return formattable.ToString(null, CultureInfo.InvariantCulture) ?? "";
         return value.ToString() ?? "";
-    }
-
-    private static string SafeHandle(DBObject dbObject)
-    {
-        try { return dbObject.Handle.ToString(); }
-        catch { return "?"; }
-    }
-
-    private void Refresh_Click(object sender, RoutedEventArgs e) => RefreshData();
-
-    private void RecordTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e) =>
-        ShowNode(e.NewValue as XRecordInspectorNode);
-
-    private void ShowNode(XRecordInspectorNode? node)
-    {
-        SelectedTitleText.Text = node is null ? "Select an X-record" : $"{node.Label} — {node.Kind}";
-        SelectedPathText.Text = node?.Path ?? "";
-        ValueGrid.ItemsSource = node?.Values;
-        PreviewText.Text = node?.Preview ?? "";
-    }
-
-    private void CopySelected_Click(object sender, RoutedEventArgs e)
-    {
-        if (RecordTree.SelectedItem is not XRecordInspectorNode node) return;
-        var text = new StringBuilder()
-            .AppendLine($"Path: {node.Path}")
-            .AppendLine($"Type: {node.Kind}");
-        foreach (var value in node.Values)
-            text.AppendLine($"[{value.Index}] {value.TypeCode} ({value.TypeName}): {value.Value}");
-        // The preview is added only when it holds text, so an empty preview adds no trailing
-        // section.
-        if (!string.IsNullOrWhiteSpace(node.Preview))
-            text.AppendLine().AppendLine("Preview:").Append(node.Preview);
-
-        // Clipboard access can throw, for example when another process holds it open. The failure
-        // is shown in the status line rather than being raised.
-        try
-        {
-            System.Windows.Clipboard.SetText(text.ToString());
-            StatusText.Text = $"Copied {node.Path}.";
-        }
-        catch (System.Exception ex)
-        {
-            StatusText.Text = "Could not copy the selected record: " + ex.Message;
-        }
     }
 }
 

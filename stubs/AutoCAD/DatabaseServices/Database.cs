@@ -202,8 +202,101 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 mapping.Add(new IdPair(id, copy.ObjectId, true));
             }
         }
-        public void ResolveXrefs(bool useThreadEngine, bool doNewOnly) { }
-        public void BindXrefs(ObjectIdCollection xrefIds, bool insertBind) { }
+        /// <summary>
+        /// Finds each loaded xref's file: a rooted path as stored, a relative one beside this drawing.
+        /// The xref's status becomes Resolved or FileNotFound.
+        /// </summary>
+        public void ResolveXrefs(bool useThreadEngine, bool doNewOnly)
+        {
+            foreach (var record in _objects.Values.OfType<BlockTableRecord>().Where(r => !r.IsErased && r.IsFromExternalReference && !r.IsUnloaded).ToList())
+            {
+                var path = XrefFile(record);
+                record.Props["XrefFileStatus"] = File.Exists(path) ? nameof(XrefStatus.Resolved) : nameof(XrefStatus.FileNotFound);
+            }
+        }
+
+        /// <summary>
+        /// Turns resolved xrefs into ordinary blocks holding the model space of their drawings. Insert
+        /// keeps the xref's layer and block names; Bind prefixes them as "xref$0$name".
+        /// </summary>
+        public void BindXrefs(ObjectIdCollection xrefIds, bool insertBind)
+        {
+            foreach (ObjectId id in xrefIds)
+            {
+                if (!(id.Target is BlockTableRecord record) || !record.IsFromExternalReference) continue;
+                var path = XrefFile(record);
+                if (record.IsUnloaded || !File.Exists(path)) throw new Runtime.Exception(ErrorStatus.FileNotFound, "Xref not found: " + record.PathName);
+                using var source = new Database(false, true);
+                source.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, "");
+                var prefix = insertBind ? "" : record.Name + "$0$";
+                var blocks = new Dictionary<long, ObjectId>();
+                var sourceModel = (BlockTableRecord)((BlockTable)source.BlockTableId.Target!)[BlockTableRecord.ModelSpace].Target!;
+                foreach (var entityId in sourceModel) if (entityId.Target is Entity entity) AppendBound(record, entity, prefix, blocks);
+                record.IsFromExternalReference = false; record.IsFromOverlayReference = false; record.PathName = "";
+                record.Props.Remove("XrefFileStatus");
+            }
+        }
+
+        private string XrefFile(BlockTableRecord record)
+        {
+            var stored = record.PathName ?? "";
+            if (stored.Length == 0) return "";
+            if (Path.IsPathRooted(stored)) return stored;
+            var folder = string.IsNullOrEmpty(Filename) ? Directory.GetCurrentDirectory() : Path.GetDirectoryName(Filename) ?? "";
+            return Path.GetFullPath(Path.Combine(folder, stored));
+        }
+
+        /// <summary>Appends to owner a copy of an xref entity, its layer and block (with attributes) found or made here.</summary>
+        private void AppendBound(BlockTableRecord owner, Entity entity, string prefix, Dictionary<long, ObjectId> blocks)
+        {
+            var copy = Plain((Entity)entity.Clone(), entity, prefix);
+            if (entity is BlockReference reference && copy is BlockReference referenceCopy)
+            {
+                referenceCopy.BlockTableRecord = BindBlock(reference.BlockTableRecord.Target as BlockTableRecord, prefix, blocks);
+                owner.AppendEntity(referenceCopy);
+                foreach (var attribute in reference.AttributeIds.Select(a => a.Target).OfType<AttributeReference>().Where(a => !a.IsErased))
+                    referenceCopy.AttributeCollection.AppendAttribute((AttributeReference)Plain((Entity)attribute.Clone(), attribute, prefix));
+                return;
+            }
+            owner.AppendEntity(copy);
+        }
+
+        /// <summary>Drops the copy's links into the xref drawing; its layer is found or made here by name.</summary>
+        private Entity Plain(Entity copy, Entity source, string prefix)
+        {
+            foreach (var key in copy.Props.Keys.ToList())
+                if (copy.Props[key] is ObjectId || copy.Props[key] is List<ObjectId>) copy.Props.Remove(key);
+            copy.Props["Layer"] = BindLayer(source.LayerId.Target as LayerTableRecord, prefix);
+            return copy;
+        }
+
+        private string BindLayer(LayerTableRecord? layer, string prefix)
+        {
+            var name = layer?.Name ?? "0";
+            if (name != "0") name = prefix + name;
+            var table = (LayerTable)LayerTableId.Target!;
+            if (!table.Has(name))
+            {
+                var copy = layer == null ? new LayerTableRecord() : (LayerTableRecord)layer.Clone();
+                foreach (var key in copy.Props.Keys.ToList()) if (copy.Props[key] is ObjectId) copy.Props.Remove(key);
+                copy.Name = name; table.Add(copy);
+            }
+            return name;
+        }
+
+        private ObjectId BindBlock(BlockTableRecord? block, string prefix, Dictionary<long, ObjectId> blocks)
+        {
+            if (block == null) return ObjectId.Null;
+            if (blocks.TryGetValue(block.HandleValue, out var done)) return done;
+            var table = (BlockTable)BlockTableId.Target!;
+            var name = block.IsAnonymous ? block.Name : prefix + block.Name;
+            if (table.Has(name)) return blocks[block.HandleValue] = table[name];
+            var record = new BlockTableRecord { Name = name, Origin = block.Origin };
+            table.Add(record);
+            blocks[block.HandleValue] = record.ObjectId;
+            foreach (var id in block) if (id.Target is Entity entity) AppendBound(record, entity, prefix, blocks);
+            return record.ObjectId;
+        }
         public XrefGraph GetHostDwgXrefGraph(bool includeGhosts) => new XrefGraph();
         protected override void Dispose(bool disposing) { DatabaseToBeDestroyed?.Invoke(this, EventArgs.Empty); }
         internal void RaiseXrefSubCommandEnd() => XrefSubCommandEnd?.Invoke(this, new XrefSubCommandEventArgs());

@@ -115,7 +115,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsFromExternalReference { get => Get(false); set => Set(value); }
         public bool IsFromOverlayReference { get => Get(false); set => Set(value); }
         public bool IsUnloaded { get => Get(false); set => Set(value); }
-        public XrefStatus XrefStatus => IsFromExternalReference ? (IsUnloaded ? XrefStatus.Unloaded : XrefStatus.Resolved) : XrefStatus.NotAnXref;
+        // Resolved until Database.ResolveXrefs has looked for the file (it then records Resolved or FileNotFound).
+        public XrefStatus XrefStatus => IsFromExternalReference ? (IsUnloaded ? XrefStatus.Unloaded
+            : Props.TryGetValue("XrefFileStatus", out var found) && found is string status ? (XrefStatus)Enum.Parse(typeof(XrefStatus), status) : XrefStatus.Resolved) : XrefStatus.NotAnXref;
         public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
         public bool IsAnonymous => Name.StartsWith("*", StringComparison.Ordinal) && !IsLayout;
         public bool IsDynamicBlock { get => Get(false); set => Set(value); }

@@ -290,6 +290,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             var text = string.Join(" ", parameter.Select(p => p is ObjectId id ? id.Handle.ToString() : p is Point3d pt ? string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", pt.X, pt.Y, pt.Z) : Convert.ToString(p, CultureInfo.InvariantCulture)));
             lock (ExecutedCommands) ExecutedCommands.Add(text);
+            HostCommands.Run(this, parameter);
         }
         public Task CommandAsync(params object[] parameter) { Command(parameter); return Task.CompletedTask; }
         internal void RaisePointMonitor(Point3d p) => PointMonitor?.Invoke(this, new PointMonitorEventArgs(p));
