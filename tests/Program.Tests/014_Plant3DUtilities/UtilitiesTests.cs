@@ -46,7 +46,7 @@ public sealed class UtilitiesTests : IDisposable
     // ---- Export to plain DWG ----
 
     [Fact]
-    public void The_export_plans_and_writes_a_plain_drawing_per_selected_project_drawing()
+    public async System.Threading.Tasks.Task The_export_plans_and_writes_a_plain_drawing_per_selected_project_drawing()
     {
         using var project = new TestProject("PnId", "Piping").Open();
         Directory.CreateDirectory(Path.Combine(project.Folder, "Plant 3D Models", "Area 1"));
@@ -87,7 +87,7 @@ public sealed class UtilitiesTests : IDisposable
         Assert.Equal(new[] { PlainAutoCadExportItemStatus.Ready, PlainAutoCadExportItemStatus.WillSkip }, plan.Items.Select(i => i.Status).ToArray());
         Assert.True(plan.CanStart);
 
-        var result = PlainAutoCadExportService.ExportAsync(options, null, CancellationToken.None).GetAwaiter().GetResult();
+        var result = await PlainAutoCadExportService.ExportAsync(options, null, CancellationToken.None);
         Assert.Equal((1, 1, 0), (result.Exported, result.Skipped, result.Failed));
         Assert.Equal("old", File.ReadAllText(existing));
         Assert.Empty(AcApp.DocumentManager);
@@ -181,10 +181,23 @@ public sealed class UtilitiesTests : IDisposable
     }
 
     [Fact]
-    public void The_xlsx_batch_edit_round_trips_and_the_edited_values_are_applied()
+    public async System.Threading.Tasks.Task The_xlsx_batch_edit_round_trips_and_the_edited_values_are_applied()
     {
         string first = MakeDrawing("E1.dwg", "E-1", "Old one");
         string second = MakeDrawing("E2.dwg", "E-2", "Old two");
+        using (var drawing = RevisionDrawing.Open(second))
+        {
+            // A definition the references lack yet: ATTSYNC adds it with its default.
+            using (var transaction = drawing.TransactionManager.StartTransaction())
+            {
+                var definition = (BlockTableRecord)transaction.GetObject(((BlockTable)transaction.GetObject(drawing.BlockTableId, OpenMode.ForRead))["TB"], OpenMode.ForWrite);
+                var sheet = new AttributeDefinition(Point3d.Origin, "1/1", "SHEET", "Sheet", ObjectId.Null);
+                definition.AppendEntity(sheet);
+                transaction.AddNewlyCreatedDBObject(sheet, true);
+                transaction.Commit();
+            }
+            drawing.SaveAs(second, DwgVersion.Current);
+        }
         var read = BatchBlockAttributeService.Read(new[] { first, second, Path.Combine(_folder, "none.dwg") }, "TB");
         Assert.Equal((2, 1), (read.FilesWithBlock, read.FilesFailed));
         Assert.Equal(new[] { "DWGNO", "REV", "TITLE" }, read.AttributeTags);
@@ -201,12 +214,13 @@ public sealed class UtilitiesTests : IDisposable
         Assert.Equal(("New two", ""), (edited["TITLE"], edited["REV"]));
 
         var changes = read.AttributeTags.Where(t => edited[t] != read.Rows[1][t]).ToDictionary(t => t, t => edited[t]);
-        var applied = BatchBlockAttributeService.Apply(second, "TB", changes);
+        var applied = await BatchBlockAttributeService.ApplyWithNativeAttsyncAsync(second, "TB", changes);
         Assert.Equal("Success", applied.Status);
+        Assert.Empty(AcApp.DocumentManager);
         Assert.Equal("Skipped", BatchBlockAttributeService.Apply(first, "TB", new Dictionary<string, string> { ["TITLE"] = "Old one" }).Status);
         Assert.Equal("Skipped", BatchBlockAttributeService.Apply(first, "NOPE", changes).Status);
         using var database = RevisionDrawing.Open(second);
-        Assert.Equal(new Dictionary<string, string> { ["DWGNO"] = "E-2", ["TITLE"] = "New two", ["REV"] = "" }, RevisionDrawing.Attributes(database, "TB"));
+        Assert.Equal(new Dictionary<string, string> { ["DWGNO"] = "E-2", ["TITLE"] = "New two", ["REV"] = "", ["SHEET"] = "1/1" }, RevisionDrawing.Attributes(database, "TB"));
     }
 
     private static void SetCell(string path, string header, int row, string text)
@@ -333,7 +347,7 @@ public sealed class UtilitiesTests : IDisposable
     // ---- Macro batch ----
 
     [Fact]
-    public void A_macro_is_sent_to_the_chosen_open_drawing_as_its_menu_item_would_send_it()
+    public async System.Threading.Tasks.Task A_macro_is_sent_to_the_chosen_open_drawing_as_its_menu_item_would_send_it()
     {
         string path = MakeDrawing("M.dwg", "M-1");
         var document = AcApp.DocumentManager.OpenForHost(path);
@@ -341,7 +355,7 @@ public sealed class UtilitiesTests : IDisposable
         var row = new MacroBatchDrawingRow { DocumentName = document.Name };
         lock (Autodesk.AutoCAD.ApplicationServices.Document.SentStrings) Autodesk.AutoCAD.ApplicationServices.Document.SentStrings.Clear();
 
-        var result = MacroBatchRunService.RunMacroAsync(row, "^C^C_ZOOM;_E;").GetAwaiter().GetResult();
+        var result = await MacroBatchRunService.RunMacroAsync(row, "^C^C_ZOOM;_E;");
 
         Assert.True(result.Success, result.Message);
         Assert.Same(document, AcApp.DocumentManager.MdiActiveDocument);
