@@ -9,6 +9,8 @@ using Autodesk.ProcessPower.PnP3dObjects;
 using Plant3DSpecSearch.Context;
 using System;
 using System.Linq;
+using Exception = System.Exception;
+using Part = Autodesk.ProcessPower.PnP3dObjects.Part;
 
 namespace Plant3DSpecSearch.Core;
 

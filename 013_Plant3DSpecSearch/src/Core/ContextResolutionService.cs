@@ -208,14 +208,15 @@ public static class ContextResolutionService
         MatchResult result = matching.Evaluate(sourcePnId);
         candidate.PlacementStatus = result.Status switch
         {
-            MatchStatus.Exact => ContextPlacementStatus.Exact,
+            MatchStatus.Unique => ContextPlacementStatus.Placed,
+            MatchStatus.NoCounterpart => ContextPlacementStatus.NotFound,
             MatchStatus.Ambiguous => ContextPlacementStatus.Ambiguous,
             _ => ContextPlacementStatus.Unresolved
         };
         candidate.PlacementDetail = string.Join("; ", result.Reasons);
-        if (result.Status == MatchStatus.Exact)
+        if (result.Status == MatchStatus.Unique)
         {
-            // Exact means a single target, and it is the first candidate.
+            // Unique means a single target, and it is the first candidate.
             MatchObject target = result.Candidates[0];
             candidate.PlacementDetail += $" 3D {target.ClassName} #{target.RowId} — {target.DrawingPath}";
         }

@@ -48,7 +48,7 @@ internal static class ContextTagColumnPolicy
         // Without a row only the project-level marking is known.
         if (!rowId.HasValue)
             return projectMarksAcquired;
-        var status = project.GetAcquisitionStatus(rowId.Value, column.Name);
+        AcquisitionStatus? status = project.GetAcquisitionStatus(rowId.Value, column.Name);
         // A user override takes precedence over any acquisition marking, so the value may be
         // written.
         if (status == AcquisitionStatus.Overridden)

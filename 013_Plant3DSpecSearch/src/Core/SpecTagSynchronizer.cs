@@ -1,6 +1,4 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using Plant3DToolkit.Matching.Plant.Api;
-using Plant3DToolkit.Matching.Plant.Native;
 
 namespace Plant3DSpecSearch.Core;
 

@@ -42,6 +42,11 @@ internal sealed class SpecSource
     public string Path { get; init; } = "";
 
     public string ResolvedPath { get; set; } = "";
+
+    /// <summary>
+    /// A spec the Spec Bar opened through Plant that the project's drawings table does not list.
+    /// </summary>
+    public bool IsQuickAccessSupplemental { get; init; }
 }
 
 internal sealed class SpecSourceDiscoveryResult

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Plant3DSpecSearch.Api;
 using Plant3DSpecSearch.Core;
 using Plant3DSpecSearch.Models;
 
@@ -152,4 +151,35 @@ public sealed class QuickAccessConnectionLabelConverter : IValueConverter
     {
         return Binding.DoNothing;
     }
+}
+
+/// <summary>
+/// Reads a part's preview picture from its spec row: the first value that holds an encoded image
+/// (the catalog reader gives blobs as Base64), shrunk to a thumbnail.
+/// </summary>
+internal static class QuickAccessPartPreview
+{
+    public static ImageSource? Read(SpecSearchRow row)
+    {
+        foreach (var value in row.Values.Values)
+        {
+            if (value.Length < 16 || value.Length % 4 != 0) continue;
+            byte[] bytes;
+            try { bytes = Convert.FromBase64String(value); }
+            catch (FormatException) { continue; }
+            if (!IsImage(bytes)) continue;
+            using var stream = new MemoryStream(bytes);
+            var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+            return QuickAccessPreviewImage.CreateThumbnail(decoder.Frames[0]);
+        }
+        return null;
+    }
+
+    /// <summary>PNG, JPEG, BMP or GIF by their leading bytes.</summary>
+    private static bool IsImage(byte[] bytes) =>
+        bytes.Length > 8 && (
+            (bytes[0] == 0x89 && bytes[1] == 0x50 && bytes[2] == 0x4E && bytes[3] == 0x47) ||
+            (bytes[0] == 0xFF && bytes[1] == 0xD8) ||
+            (bytes[0] == 0x42 && bytes[1] == 0x4D) ||
+            (bytes[0] == 0x47 && bytes[1] == 0x49 && bytes[2] == 0x46));
 }

@@ -13,6 +13,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PointMonitorEventArgs : EventArgs
     {
         public PointMonitorEventArgs(Point3d point) { Context = new InputPointContext(point); }
+        internal PointMonitorEventArgs(Point3d point, Database database) { Context = new InputPointContext(point, database); }
         public InputPointContext Context { get; }
         public void AppendToolTipText(string text) => ToolTipText += text;
         public string ToolTipText { get; private set; } = "";
@@ -23,8 +24,44 @@ namespace Autodesk.AutoCAD.EditorInput
         public Point3d ComputedPoint { get; }
         public Point3d RawPoint { get; }
         public FullSubentityPath[] GetPickedEntities() => Array.Empty<FullSubentityPath>();
+
+        /// <summary>The entities the point snapped to (a plant part's port or a point on a pipe), in the current space.</summary>
+        internal InputPointContext(Point3d p, Database? database) : this(p)
+        {
+            if (database == null || !(database.CurrentSpaceId.Target is BlockTableRecord space)) return;
+            var hits = new List<FullSubentityPath>();
+            foreach (ObjectId id in space)
+            {
+                if (id.IsErased) continue;
+                if (id.Target is ProcessPower.PnP3dObjects.Part part && part.GetPorts(ProcessPower.PnP3dObjects.PortType.All).Any(port => port.Position.IsEqualTo(p)))
+                { hits.Add(new FullSubentityPath(new[] { id })); ObjectSnapMask |= ObjectSnapMasks.End; }
+                else if (id.Target is ProcessPower.PnP3dObjects.Pipe pipe && OnSegment(pipe.StartPoint, pipe.EndPoint, p))
+                { hits.Add(new FullSubentityPath(new[] { id })); ObjectSnapMask |= ObjectSnapMasks.Near; }
+            }
+            _keyPointEntities = hits.ToArray();
+            if (_keyPointEntities.Length > 0) ObjectSnappedPoint = p;
+        }
+        private readonly FullSubentityPath[] _keyPointEntities = Array.Empty<FullSubentityPath>();
+        private static bool OnSegment(Point3d a, Point3d b, Point3d p)
+        {
+            var axis = b - a;
+            if (axis.IsZeroLength()) return false;
+            var t = (p - a).DotProduct(axis.GetNormal());
+            return t >= 0 && t <= axis.Length && (a + axis.GetNormal() * t).IsEqualTo(p);
+        }
+        public bool PointComputed => true;
+        public ObjectSnapMasks ObjectSnapMask { get; }
+        public Point3d ObjectSnappedPoint { get; } 
+        public FullSubentityPath[] GetKeyPointEntities() => _keyPointEntities;
     }
-    public struct FullSubentityPath { public ObjectId[] GetObjectIds() => Array.Empty<ObjectId>(); }
+    [Flags]
+    public enum ObjectSnapMasks { None = 0, End = 0x1, Middle = 0x2, Center = 0x4, Node = 0x8, Near = 0x200 }
+    public struct FullSubentityPath
+    {
+        private readonly ObjectId[]? _ids;
+        public FullSubentityPath(ObjectId[] objectIds) { _ids = objectIds; }
+        public ObjectId[] GetObjectIds() => _ids ?? Array.Empty<ObjectId>();
+    }
     public delegate void PointMonitorEventHandler(object sender, PointMonitorEventArgs e);
 
     public sealed class Editor
@@ -293,6 +330,8 @@ namespace Autodesk.AutoCAD.EditorInput
         }
         public Task CommandAsync(params object[] parameter) { Command(parameter); return Task.CompletedTask; }
         internal void RaisePointMonitor(Point3d p) => PointMonitor?.Invoke(this, new PointMonitorEventArgs(p));
+        /// <summary>Raised as the cursor reaches a point during a jig, with the object snap found there.</summary>
+        internal void RaisePointMonitorWithSnap(Point3d p) => PointMonitor?.Invoke(this, new PointMonitorEventArgs(p, Database));
     }
 
     public class SelectionAddedEventArgs : EventArgs

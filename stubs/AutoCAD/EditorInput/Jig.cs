@@ -60,8 +60,13 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptPointResult AcquirePoint() => AcquirePoint(new JigPromptPointOptions("Specify point: "));
         public PromptPointResult AcquirePoint(string message) => AcquirePoint(new JigPromptPointOptions(message));
         public PromptPointResult AcquirePoint(JigPromptPointOptions o)
-            => Keep(_editor.Run(o, o.AllowNone, o.Arbitrary, (s, t) => new PromptPointResult(s, t, o.UseBasePoint ? o.BasePoint : Point3d.Origin),
+        {
+            var result = Keep(_editor.Run(o, o.AllowNone, o.Arbitrary, (s, t) => new PromptPointResult(s, t, o.UseBasePoint ? o.BasePoint : Point3d.Origin),
                 line => Editor.TryPoint(line, o.UseBasePoint ? o.BasePoint : (Point3d?)null, out var p) ? new PromptPointResult(PromptStatus.OK, "", p) : null));
+            // The cursor reached the point: the host raises PointMonitor there before the jig samples it.
+            if (result.Status == PromptStatus.OK) _editor.RaisePointMonitorWithSnap(result.Value);
+            return result;
+        }
 
         public PromptDoubleResult AcquireAngle() => AcquireAngle(new JigPromptAngleOptions("Specify angle: "));
         public PromptDoubleResult AcquireAngle(string message) => AcquireAngle(new JigPromptAngleOptions(message));

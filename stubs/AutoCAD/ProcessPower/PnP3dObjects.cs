@@ -12,7 +12,7 @@ using Autodesk.AutoCAD.Geometry;
 namespace Autodesk.ProcessPower.PnP3dObjects
 {
     /// <summary>Which ports to return: the part's fixed ports, its dynamic ones, or both.</summary>
-    public enum PortType { Static = 1, Dynamic = 2, All = 3 }
+    public enum PortType { Static = 1, Dynamic = 2, All = 3, STATIC = Static, DYNAMIC = Dynamic, ALL = All, End = 4 }
 
     public class Port
     {
@@ -22,14 +22,17 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         }
 
         public string Name { get; }
-        public Point3d Position { get; }
+        public Point3d Position { get; set; }
         /// <summary>The outward direction in which the port connects.</summary>
-        public Vector3d Direction { get; }
+        public Vector3d Direction { get; set; }
         public bool IsStatic { get; }
         public override string ToString() => Name + " " + Position;
+
+        /// <summary>A port made by hand (a point and a direction, as a routing target).</summary>
+        public Port() { Name = ""; IsStatic = true; }
     }
 
-    public class PortCollection : IEnumerable<Port>
+    public class PortCollection : IEnumerable<Port>, IDisposable
     {
         private readonly List<Port> _ports;
         public PortCollection() : this(new List<Port>()) { }
@@ -37,6 +40,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public int Count => _ports.Count;
         public Port this[int index] => _ports[index];
         public void Add(Port port) => _ports.Add(port);
+        public void Dispose() { }
         public IEnumerator<Port> GetEnumerator() => _ports.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -48,9 +52,12 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         protected abstract IEnumerable<Port> Ports();
 
         public PortCollection GetPorts(PortType type)
-            => new PortCollection(Ports().Where(p => p.IsStatic ? (type & PortType.Static) != 0 : (type & PortType.Dynamic) != 0).ToList());
+            => new PortCollection(Ports().Where(p => (type & PortType.End) != 0 || (p.IsStatic ? (type & PortType.Static) != 0 : (type & PortType.Dynamic) != 0)).ToList());
 
         internal override IEnumerable<Point3d> ExtentPoints() => Ports().Select(p => p.Position);
+
+        /// <summary>The part's spec, class, size record and port sizes (empty for a part drawn by hand).</summary>
+        public PartSizeProperties PartSizeProperties { get => Get<PartSizeProperties>(null!) ?? new PartSizeProperties(); set => Set(value); }
     }
 
     public class Pipe : Part

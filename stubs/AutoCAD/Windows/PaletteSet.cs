@@ -88,5 +88,8 @@ namespace Autodesk.AutoCAD.Windows
             if (index < 0 || index >= _palettes.Count + _visuals.Count) throw new ArgumentOutOfRangeException(nameof(index));
             ActiveIndex = index;
         }
+
+        /// <summary>Whether the palette set keeps the keyboard focus when shown.</summary>
+        public bool KeepFocus { get; set; } = true;
     }
 }

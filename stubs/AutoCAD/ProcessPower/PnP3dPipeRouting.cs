@@ -1,0 +1,161 @@
+// Stand-in for the host's pipe routing API (Autodesk.ProcessPower.PnP3dPipeRouting): connections
+// between the ports of parts (kept per drawing database), the attach matrix that puts one port on
+// another, and breaking a pipe with an inline asset (the pipe becomes two pipes, one on each side,
+// the second linked to a copy of the first's Piping row, and both connected to the asset).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.ProcessPower.PlantInstance;
+using Autodesk.ProcessPower.PnP3dObjects;
+
+namespace Autodesk.ProcessPower.PnP3dObjects
+{
+    /// <summary>A part's port: the object and the port.</summary>
+    public class Pair : IDisposable
+    {
+        public ObjectId ObjectId { get; set; }
+        public Port Port { get; set; } = new Port();
+        /// <summary>True when the object of the pair is not in its drawing.</summary>
+        public bool IsUnresolved => ObjectId.IsNull || !ObjectId.IsValid;
+        public void Dispose() { }
+    }
+
+    /// <summary>The connections of the ports of the parts of a drawing.</summary>
+    public class ConnectionManager : IDisposable
+    {
+        private static readonly ConditionalWeakTable<Database, Dictionary<(long Handle, string Port), (long Handle, string Port)>> Connections =
+            new ConditionalWeakTable<Database, Dictionary<(long, string), (long, string)>>();
+
+        internal static Dictionary<(long Handle, string Port), (long Handle, string Port)> Of(Database database) => Connections.GetOrCreateValue(database);
+
+        internal static void Join(Pair first, Pair second)
+        {
+            if (first.ObjectId.Database != second.ObjectId.Database) throw new InvalidOperationException("The parts are in different drawings.");
+            var map = Of(first.ObjectId.Database);
+            map[(first.ObjectId.Handle.Value, first.Port.Name)] = (second.ObjectId.Handle.Value, second.Port.Name);
+            map[(second.ObjectId.Handle.Value, second.Port.Name)] = (first.ObjectId.Handle.Value, first.Port.Name);
+        }
+
+        public bool IsConnected(Pair pair) =>
+            !pair.ObjectId.IsNull && Of(pair.ObjectId.Database).TryGetValue((pair.ObjectId.Handle.Value, pair.Port.Name), out var other)
+            && pair.ObjectId.Database.TryGetObjectId(new Handle(other.Handle), out var id) && !id.IsErased;
+
+        /// <summary>The port the pair's port is connected to.</summary>
+        public Pair GetConnectedPairAt(Pair pair)
+        {
+            var database = pair.ObjectId.Database;
+            if (!Of(database).TryGetValue((pair.ObjectId.Handle.Value, pair.Port.Name), out var other))
+                return new Pair();
+            if (!database.TryGetObjectId(new Handle(other.Handle), out var id) || !(id.Target is Part part))
+                return new Pair();
+            var port = part.GetPorts(PortType.All).FirstOrDefault(p => p.Name == other.Port) ?? new Port(other.Port, Point3d.Origin, Vector3d.XAxis);
+            return new Pair { ObjectId = id, Port = port };
+        }
+
+        public void Dispose() { }
+    }
+
+}
+
+namespace Autodesk.ProcessPower.PnP3dPipeRouting
+{
+    public static class RoutingHelper
+    {
+        /// <summary>A unit vector normal to the port's direction.</summary>
+        public static Vector3d CalculateNormal(Port port) =>
+            port.Direction.IsZeroLength() ? Vector3d.ZAxis : port.Direction.GetPerpendicularVector().GetNormal();
+
+        /// <summary>The transform that puts the source port on the target port, facing it (opposite directions).</summary>
+        public static Matrix3d CalculateAttachMatrix(Port source, Vector3d sourceNormal, Port target, Vector3d targetNormal)
+        {
+            var rotation = Matrix3d.Identity;
+            if (!source.Direction.IsZeroLength() && !target.Direction.IsZeroLength())
+            {
+                var from = source.Direction.GetNormal();
+                var to = -target.Direction.GetNormal();
+                var angle = from.GetAngleTo(to);
+                if (angle > 1e-12)
+                {
+                    var axis = from.CrossProduct(to);
+                    if (axis.IsZeroLength()) axis = sourceNormal.IsZeroLength() ? from.GetPerpendicularVector() : sourceNormal;
+                    rotation = Matrix3d.Rotation(angle, axis.GetNormal(), source.Position);
+                }
+            }
+            var moved = source.Position.TransformBy(rotation);
+            return Matrix3d.Displacement(target.Position - moved) * rotation;
+        }
+
+        /// <summary>Connects two ports.</summary>
+        public static void Connect(Pair first, Pair second, bool moveFirst, bool moveSecond, bool addConnector, int lineGroupId, object? options, Tolerance tolerance)
+            => ConnectionManager.Join(first, second);
+
+        /// <summary>
+        /// Breaks the pipe at the asset: the pipe keeps its start and ends at the asset's port nearer
+        /// to it; a new pipe runs from the other port to the old end, takes over the old end's
+        /// connection and is linked to a copy of the pipe's row. Both pipes are connected to the asset.
+        /// </summary>
+        public static void BreakPipeWithAsset(ObjectId pipeId, ObjectId assetId, int primaryPortIndex, int secondaryPortIndex, bool connect)
+        {
+            var database = pipeId.Database;
+            using var transaction = database.TransactionManager.StartTransaction();
+            var pipe = (Pipe)transaction.GetObject(pipeId, OpenMode.ForWrite);
+            var asset = (Part)transaction.GetObject(assetId, OpenMode.ForRead);
+            var ports = asset.GetPorts(PortType.End);
+            if (primaryPortIndex < 0 || secondaryPortIndex < 0 || primaryPortIndex >= ports.Count || secondaryPortIndex >= ports.Count)
+                throw new InvalidOperationException("The asset has no such run ports.");
+            var axis = pipe.EndPoint - pipe.StartPoint;
+            if (axis.IsZeroLength()) throw new InvalidOperationException("The pipe has no length.");
+            var unit = axis.GetNormal();
+            double At(Port port) => (port.Position - pipe.StartPoint).DotProduct(unit);
+            var near = At(ports[primaryPortIndex]) <= At(ports[secondaryPortIndex]) ? ports[primaryPortIndex] : ports[secondaryPortIndex];
+            var far = ReferenceEquals(near, ports[primaryPortIndex]) ? ports[secondaryPortIndex] : ports[primaryPortIndex];
+            if (At(near) <= Tolerance.Global.EqualPoint || At(far) >= axis.Length - Tolerance.Global.EqualPoint)
+                throw new InvalidOperationException("The asset does not lie inside the pipe.");
+
+            var oldEnd = pipe.EndPoint;
+            var tail = (Pipe)pipe.Clone();
+            tail.StartPoint = far.Position;
+            tail.EndPoint = oldEnd;
+            pipe.EndPoint = near.Position;
+            var space = (BlockTableRecord)transaction.GetObject(pipe.OwnerId, OpenMode.ForWrite);
+            space.AppendEntity(tail);
+            transaction.AddNewlyCreatedDBObject(tail, true);
+
+            var map = ConnectionManager.Of(database);
+            if (map.TryGetValue((pipe.Handle.Value, "S2"), out var endConnection))
+            {
+                map.Remove((pipe.Handle.Value, "S2"));
+                map[(tail.Handle.Value, "S2")] = endConnection;
+                map[endConnection] = (tail.Handle.Value, "S2");
+            }
+            if (connect)
+            {
+                ConnectionManager.Join(new Pair { ObjectId = pipeId, Port = new Port("S2", pipe.EndPoint, unit) }, new Pair { ObjectId = assetId, Port = near });
+                ConnectionManager.Join(new Pair { ObjectId = assetId, Port = far }, new Pair { ObjectId = tail.ObjectId, Port = new Port("S1", tail.StartPoint, -unit) });
+            }
+
+            var piping = PlantApplication.CurrentProject?.ProjectParts["Piping"];
+            if (piping != null)
+            {
+                var dlm = piping.DataLinksManager;
+                int rowId = dlm.FindAcPpRowId(pipeId);
+                if (rowId > 0)
+                {
+                    var table = dlm.GetPnPDatabase().Tables[dlm.GetObjectClassname(rowId)];
+                    var source = table.Select("PnPID=" + rowId.ToString(CultureInfo.InvariantCulture)).First();
+                    var copy = table.NewRow();
+                    foreach (var column in table.AllColumns)
+                        if (!string.Equals(column.Name, "PnPID", StringComparison.OrdinalIgnoreCase)) copy[column.Name] = source[column.Name];
+                    table.Add(copy);
+                    dlm.Link(tail.ObjectId, copy.RowId);
+                    PipingObjectAdder.RelateToLineGroups(dlm, rowId, copy.RowId);
+                }
+            }
+            transaction.Commit();
+        }
+    }
+}
