@@ -142,7 +142,7 @@ namespace Autodesk.ProcessPower.PartsRepository
         {
             var result = new List<Part>();
             if (!Database.Tables.Contains("PnPBase")) return result;
-            foreach (var based in Database.Tables["PnPBase"].Select())
+            foreach (var based in Database.Tables["PnPBase"].Select().Where(r => string.Equals(r.Table.Name, "PnPBase", StringComparison.OrdinalIgnoreCase)))
             {
                 var className = Convert.ToString(based["PnPClassName"], CultureInfo.InvariantCulture) ?? "";
                 if (!Database.Tables.Contains(className)) continue;
@@ -151,7 +151,8 @@ namespace Autodesk.ProcessPower.PartsRepository
                 for (PnPTable? table = Database.Tables[className]; table != null; table = table.BaseTable) chain.Add(table);
                 chain.Reverse();
                 foreach (var table in chain)
-                    foreach (var row in table.Select("PnPID=" + based.RowId.ToString(CultureInfo.InvariantCulture)))
+                    foreach (var row in table.Select("PnPID=" + based.RowId.ToString(CultureInfo.InvariantCulture))
+                                 .Where(r => string.Equals(r.Table.Name, table.Name, StringComparison.OrdinalIgnoreCase)))
                         foreach (var column in table.AllColumns)
                             values[column.Name] = Text(row[column.Name]);
                 values["PnPID"] = based.RowId.ToString(CultureInfo.InvariantCulture);

@@ -64,7 +64,8 @@ namespace Autodesk.ProcessPower.PnP3dObjects
             {
                 var relative = Convert.ToString(row["PnPRelativePath"], CultureInfo.InvariantCulture) ?? "";
                 if (!string.Equals(Path.GetFileNameWithoutExtension(relative.Replace('\\', Path.DirectorySeparatorChar)), specName, StringComparison.OrdinalIgnoreCase)) continue;
-                var path = Path.Combine(project!.ProjectFolderPath, relative.Replace('\\', Path.DirectorySeparatorChar));
+                // The registered .pspx names the spec; its parts are in the .pspc beside it.
+                var path = Path.ChangeExtension(Path.Combine(project!.ProjectFolderPath, relative.Replace('\\', Path.DirectorySeparatorChar)), ".pspc");
                 if (File.Exists(path)) return path;
             }
             return null;

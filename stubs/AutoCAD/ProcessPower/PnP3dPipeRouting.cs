@@ -146,7 +146,7 @@ namespace Autodesk.ProcessPower.PnP3dPipeRouting
                 if (rowId > 0)
                 {
                     var table = dlm.GetPnPDatabase().Tables[dlm.GetObjectClassname(rowId)];
-                    var source = table.Select("PnPID=" + rowId.ToString(CultureInfo.InvariantCulture)).First();
+                    var source = table.Select("PnPID=" + rowId.ToString(CultureInfo.InvariantCulture)).First(r => string.Equals(r.Table.Name, table.Name, StringComparison.OrdinalIgnoreCase));
                     var copy = table.NewRow();
                     foreach (var column in table.AllColumns)
                         if (!string.Equals(column.Name, "PnPID", StringComparison.OrdinalIgnoreCase)) copy[column.Name] = source[column.Name];
