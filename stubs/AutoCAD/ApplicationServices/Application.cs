@@ -66,9 +66,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static event EventHandler LeaveModal { add => Core.Application.LeaveModal += value; remove => Core.Application.LeaveModal -= value; }
         public static event SystemVariableChangedEventHandler SystemVariableChanged { add => Core.Application.SystemVariableChanged += value; remove => Core.Application.SystemVariableChanged -= value; }
         public static event SystemVariableChangingEventHandler SystemVariableChanging { add => Core.Application.SystemVariableChanging += value; remove => Core.Application.SystemVariableChanging -= value; }
-        public static event PreTranslateMessageEventHandler PreTranslateMessage { add => Core.Application.PreTranslateMessage += value; remove => Core.Application.PreTranslateMessage -= value; }        /// <summary>Drags data from a palette onto the drawing window's drop target.</summary>
-        public static System.Windows.Forms.DragDropEffects DoDragDrop(object source, object data, System.Windows.Forms.DragDropEffects allowedEffects, Windows.DropTarget target)
-            => DragDropHost.Drop(data, allowedEffects, target);
         public static event PreTranslateMessageEventHandler PreTranslateMessage { add => Core.Application.PreTranslateMessage += value; remove => Core.Application.PreTranslateMessage -= value; }
         public static Autodesk.AutoCAD.DatabaseServices.ResultBuffer? Invoke(Autodesk.AutoCAD.DatabaseServices.ResultBuffer args) => Core.Application.Invoke(args);
         /// <summary>

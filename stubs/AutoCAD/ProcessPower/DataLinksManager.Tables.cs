@@ -1,11 +1,8 @@
-// Stand-in for the host's plant data-link API (Autodesk.ProcessPower.DataLinks): whether the project
-// part's database has a class table.
 // Stand-in for the host's plant data-link API (Autodesk.ProcessPower.DataLinks): whether the part's database has a class.
 namespace Autodesk.ProcessPower.DataLinks
 {
     public partial class DataLinksManager
     {
-        public bool HasTable(string tableName) => GetPnPDatabase().Tables.Contains(tableName);
         public bool HasTable(string name) => GetPnPDatabase().Tables.Contains(name);
     }
 }

@@ -11,8 +11,6 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.ProcessPower.PnP3dObjects
 {
-    /// <summary>Which ports to return: the part's fixed ports, its dynamic ones, or both.</summary>
-    public enum PortType { Static = 1, Dynamic = 2, All = 3, STATIC = Static, DYNAMIC = Dynamic, ALL = All, End = 4 }
     /// <summary>Which ports to return: the part's fixed ports, its dynamic ones, or both; Inline: an inline asset's connection ports (its static ports here).</summary>
     public enum PortType { Static = 1, Dynamic = 2, All = 3, Inline = 5 }
 
@@ -24,14 +22,11 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         }
 
         public string Name { get; }
-        public Point3d Position { get; set; }
+        public Point3d Position { get; }
         /// <summary>The outward direction in which the port connects.</summary>
-        public Vector3d Direction { get; set; }
+        public Vector3d Direction { get; }
         public bool IsStatic { get; }
         public override string ToString() => Name + " " + Position;
-
-        /// <summary>A port made by hand (a point and a direction, as a routing target).</summary>
-        public Port() { Name = ""; IsStatic = true; }
     }
 
     public class PortCollection : IEnumerable<Port>, IDisposable
@@ -42,9 +37,9 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public int Count => _ports.Count;
         public Port this[int index] => _ports[index];
         public void Add(Port port) => _ports.Add(port);
-        public void Dispose() { }
         public IEnumerator<Port> GetEnumerator() => _ports.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
     }
 
     /// <summary>A plant part: an entity whose ports come from its geometry.</summary>
@@ -54,12 +49,14 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         protected abstract IEnumerable<Port> Ports();
 
         public PortCollection GetPorts(PortType type)
-            => new PortCollection(Ports().Where(p => (type & PortType.End) != 0 || (p.IsStatic ? (type & PortType.Static) != 0 : (type & PortType.Dynamic) != 0)).ToList());
+            => new PortCollection(Ports().Where(p => p.IsStatic ? (type & PortType.Static) != 0 : (type & PortType.Dynamic) != 0).ToList());
 
         internal override IEnumerable<Point3d> ExtentPoints() => Ports().Select(p => p.Position);
 
-        /// <summary>The part's spec, class, size record and port sizes (empty for a part drawn by hand).</summary>
-        public PartSizeProperties PartSizeProperties { get => Get<PartSizeProperties>(null!) ?? new PartSizeProperties(); set => Set(value); }
+        /// <summary>The spec size the part was placed from.</summary>
+        public PartSizeProperties PartSizeProperties { get; set; } = new();
+        /// <summary>The script's resident parameters (read through ACPUtils.ParametricPart).</summary>
+        public List<Autodesk.ProcessPower.ACPUtils.ParametricParameter> Parameters { get; } = new();
     }
 
     public class Pipe : Part

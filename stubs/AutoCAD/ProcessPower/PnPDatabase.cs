@@ -82,10 +82,6 @@ namespace Autodesk.ProcessPower.DataObjects
             RelationshipTypes.Cast<PnPRelationshipType>().SelectMany(t => t.Select().Where(r => t.RoleTypes.Cast<PnPRoleType>().Any(role => Convert.ToInt32(r[role.Name]) == rowId))).ToArray();
 
         public void AcceptChanges() { }
-        /// <summary>The database's link (the stand-in's is its file path).</summary>
-        public string GetDatabaseLink() => FilePath;
-        /// <summary>The file a database link names.</summary>
-        public string GetDataFilename(string databaseLink) => databaseLink;
         public void Dispose() => Connection.Dispose();
 
         internal static string Quote(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";
@@ -259,14 +255,6 @@ namespace Autodesk.ProcessPower.DataObjects
         public bool IsAbstract =>
             Database.HasTable("PnPTables") &&
             Database.Query("SELECT Abstract FROM PnPTables WHERE TableName=@t", ("@t", Name)).Any(r => Convert.ToInt64(r[0] ?? 0L, CultureInfo.InvariantCulture) == 1);
-
-        /// <summary>True when the class is baseName or derives from it.</summary>
-        public bool IsKindOf(string baseName)
-        {
-            for (PnPTable? table = this; table != null; table = table.BaseTable)
-                if (string.Equals(table.Name, baseName, StringComparison.OrdinalIgnoreCase)) return true;
-            return false;
-        }
 
         public bool IsPrincipalBase
         {

@@ -89,8 +89,6 @@ namespace Autodesk.AutoCAD.Windows
             ActiveIndex = index;
         }
 
-        /// <summary>Whether the palette set keeps the keyboard focus when shown.</summary>
-        public bool KeepFocus { get; set; } = true;
         /// <summary>Whether the palette set keeps the keyboard focus while the cursor is in the drawing.</summary>
         public bool KeepFocus { get; set; }
 
