@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
-    public enum TransientDrawingMode { DirectShortTerm = 0 }
+    public enum TransientDrawingMode { DirectShortTerm = 0, DirectTopmost = 3 }
 
     public sealed class TransientManager
     {
