@@ -81,6 +81,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
             target.OnDrop(e);
             return e.Effect;
         }
+        /// <summary>The same drag from a WPF palette (any drag source).</summary>
+        public static System.Windows.Forms.DragDropEffects DoDragDrop(object dragSource, object data, System.Windows.Forms.DragDropEffects allowedEffects, Autodesk.AutoCAD.Windows.DropTarget target)
+            => DoDragDrop((System.Windows.Forms.Control)null!, data, allowedEffects, target);
     }
 
     public class PreTranslateMessageEventArgs : EventArgs

@@ -26,5 +26,9 @@ namespace Autodesk.ProcessPower.ProjectManager
         SchemaLevelSet = 6,
         /// <summary>The value is set at class level.</summary>
         ClassLevelSet = 7,
+        /// <summary>The acquired value is overridden (013's name).</summary>
+        Override = AcquiredOverride,
+        /// <summary>Not acquired (013's name).</summary>
+        None = NotOverridable,
     }
 }

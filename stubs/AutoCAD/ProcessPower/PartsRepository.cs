@@ -35,6 +35,35 @@ namespace Autodesk.ProcessPower.PartsRepository
 
         public override string ToString() => Value.ToString("R", CultureInfo.InvariantCulture) + " " + Units;
 
+        /// <summary>013's form: the unit first.</summary>
+        public NominalDiameter(string units, double value) : this(value, units) { }
+
+        /// <summary>Equal when CompareTo finds the same size.</summary>
+        public override bool Equals(object? obj) => obj is NominalDiameter other && CompareTo(other) == 0;
+        public override int GetHashCode() => Math.Round(Millimetres, 6).GetHashCode();
+
+        /// <summary>True for the empty size a failed conversion gives.</summary>
+        public bool IsNull { get; private set; }
+
+        /// <summary>Parses "2 in", "2\"", "50mm" or "50 mm"; a number alone is read in inches.</summary>
+        public static NominalDiameter FromDisplayString(NominalDiameterMap? map, string text)
+        {
+            var trimmed = (text ?? "").Trim();
+            int end = 0;
+            while (end < trimmed.Length && (char.IsDigit(trimmed[end]) || trimmed[end] == '.')) end++;
+            if (end == 0 || !double.TryParse(trimmed.Substring(0, end), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
+                throw new FormatException("Not a nominal diameter: " + text);
+            var unit = trimmed.Substring(end).Trim();
+            return new NominalDiameter(value, unit.Length == 0 || unit == "\"" ? "in" : unit);
+        }
+
+        public string ToDisplayString(NominalDiameterMap? map) =>
+            Value.ToString("0.########", CultureInfo.InvariantCulture) + (Units.Trim().ToLowerInvariant() is "in" or "inch" or "inches" ? "\"" : " " + Units);
+
+        /// <summary>The same size in the other unit system, by the map; IsNull when the map has no such size.</summary>
+        public NominalDiameter GetAlternativeND(NominalDiameterMap map) =>
+            map.Alternative(this) ?? new NominalDiameter(0, Units) { IsNull = true };
+
         internal static NominalDiameter From(IReadOnlyDictionary<string, object?> values) =>
             new NominalDiameter(values.TryGetValue("NominalDiameter", out var nd) && nd != null && double.TryParse(Convert.ToString(nd, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0,
                 values.TryGetValue("NominalUnit", out var unit) ? Convert.ToString(unit, CultureInfo.InvariantCulture) ?? "" : "");
@@ -55,6 +84,22 @@ namespace Autodesk.ProcessPower.PartsRepository
         internal PartRepository(string name, string path) { Name = name; FilePath = path; }
         public string Name { get; }
         public string FilePath { get; }
+
+        private DataObjects.PnPDatabase? _database;
+        /// <summary>The catalog's database.</summary>
+        public DataObjects.PnPDatabase Database => _database ??= new DataObjects.PnPDatabase(FilePath);
+
+        /// <summary>The sizes of a family of the class (or a class derived from it) at a nominal size.</summary>
+        public Catalog.PartCursor SelectPartByFamilyGuidNominalDiameter(string partType, string familyGuid, NominalDiameter size)
+        {
+            using var catalog = Catalog.PipePartCatalog.OpenCatalog(FilePath);
+            var parts = new List<Part>();
+            using (var cursor = catalog.SelectPartsByFamilyGuid(partType, familyGuid))
+                for (var part = cursor.NextPart(); part != null; part = cursor.NextPart())
+                    if (part.NominalDiameter.Equals(size) && Database.Tables.Contains(part.PartType) && Database.Tables[part.PartType].IsKindOf(partType))
+                        parts.Add(part);
+            return new Catalog.PartCursor(parts);
+        }
     }
 
     /// <summary>A property bag read from a catalog row; names keep the row's column order.</summary>

@@ -100,6 +100,9 @@ namespace Autodesk.ProcessPower.PartsRepository.Catalog
         }
 
         public void Dispose() => _database.Dispose();
+
+        /// <summary>Every part size of the catalog, in row order.</summary>
+        internal List<Part> AllParts() => Parts("1 = 1 OR @v = ''", "").ToList();
     }
 
     /// <summary>Parts of a query, read one at a time; NextPart returns null after the last.</summary>

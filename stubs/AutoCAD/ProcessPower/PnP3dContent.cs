@@ -196,7 +196,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         }
     }
 
-    public class PipeInlineAsset : InlineAsset { }
+    public class PipeInlineAsset : InlineAsset, IDisposable { public void Dispose() { } }
 
     /// <summary>Adds a placed asset to the drawing and its part as a new row of the part's class, linked to the asset.</summary>
     public sealed class PipingObjectAdder : IDisposable
@@ -221,6 +221,24 @@ namespace Autodesk.ProcessPower.PnP3dObjects
             var space = (BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(_database).GetObject(OpenMode.ForWrite);
             space.AppendEntity(asset);
             links.Link(asset.ObjectId, row.RowId);
+            if (asset is Part placed) placed.PartSizeProperties = part;
+            var db = links.GetPnPDatabase();
+            if (LineGroupId >= 0 && db.Tables.Contains(LineGroupRelationship))
+                db.Execute("INSERT INTO " + LineGroupRelationship + " (LineGroup, Part) VALUES (@g, @p)", ("@g", LineGroupId), ("@p", row.RowId));
+        }
+
+        internal const string LineGroupRelationship = "P3dLineGroupPartRelationship";
+
+        /// <summary>The line group row the added part joins (P3dLineGroupPartRelationship); -1, the default, for none.</summary>
+        public int LineGroupId { get; set; } = -1;
+
+        /// <summary>Puts a row copied from another in the other's line groups.</summary>
+        internal static void RelateToLineGroups(DataLinksManager links, int fromRowId, int newRowId)
+        {
+            var db = links.GetPnPDatabase();
+            if (!db.Tables.Contains(LineGroupRelationship)) return;
+            foreach (var group in links.GetRelatedRowIds(LineGroupRelationship, "Part", fromRowId, "LineGroup"))
+                db.Execute("INSERT INTO " + LineGroupRelationship + " (LineGroup, Part) VALUES (@g, @p)", ("@g", group), ("@p", newRowId));
         }
 
         public void Dispose() { }

@@ -12,7 +12,7 @@ using Autodesk.AutoCAD.Geometry;
 namespace Autodesk.ProcessPower.PnP3dObjects
 {
     /// <summary>Which ports to return: the part's fixed ports, its dynamic ones, or both; Inline: an inline asset's connection ports (its static ports here).</summary>
-    public enum PortType { Static = 1, Dynamic = 2, All = 3, Inline = 5 }
+    public enum PortType { Static = 1, Dynamic = 2, All = 3, Inline = 5, STATIC = Static, DYNAMIC = Dynamic, ALL = All, End = 8 }
 
     public class Port
     {
@@ -22,11 +22,14 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         }
 
         public string Name { get; }
-        public Point3d Position { get; }
+        public Point3d Position { get; set; }
         /// <summary>The outward direction in which the port connects.</summary>
-        public Vector3d Direction { get; }
+        public Vector3d Direction { get; set; }
         public bool IsStatic { get; }
         public override string ToString() => Name + " " + Position;
+
+        /// <summary>A port made by hand (a point and a direction, as a routing target).</summary>
+        public Port() { Name = ""; IsStatic = true; }
     }
 
     public class PortCollection : IEnumerable<Port>, IDisposable
@@ -49,7 +52,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         protected abstract IEnumerable<Port> Ports();
 
         public PortCollection GetPorts(PortType type)
-            => new PortCollection(Ports().Where(p => p.IsStatic ? (type & PortType.Static) != 0 : (type & PortType.Dynamic) != 0).ToList());
+            => new PortCollection(Ports().Where(p => (type & PortType.End) != 0 || (p.IsStatic ? (type & PortType.Static) != 0 : (type & PortType.Dynamic) != 0)).ToList());
 
         internal override IEnumerable<Point3d> ExtentPoints() => Ports().Select(p => p.Position);
 

@@ -118,6 +118,7 @@ namespace Autodesk.ProcessPower.PnP3dPipeRouting
 
             var oldEnd = pipe.EndPoint;
             var tail = (Pipe)pipe.Clone();
+            tail.PartSizeProperties = pipe.PartSizeProperties;
             tail.StartPoint = far.Position;
             tail.EndPoint = oldEnd;
             pipe.EndPoint = near.Position;

@@ -8,13 +8,13 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
+using Autodesk.ProcessPower.AcPp3dObjectsUtils;
 using Autodesk.ProcessPower.PartsRepository;
 using Autodesk.ProcessPower.PlantInstance;
 using Autodesk.ProcessPower.PnP3dDataLinks;
 using Autodesk.ProcessPower.PnP3dObjects;
-using Part = Autodesk.ProcessPower.PartsRepository.Part;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Part = Autodesk.ProcessPower.PartsRepository.Part;
 
 namespace Autodesk.ProcessPower.PnP3dSpecUI
 {
@@ -32,8 +32,9 @@ namespace Autodesk.ProcessPower.PnP3dSpecUI
         {
             var repository = GetSpec(spec) ?? throw new InvalidOperationException("Spec " + spec + " is not in the project.");
             var nominal = NominalDiameter.FromDisplayString(null, size);
-            using var reader = repository.SelectPartByFamilyGuidNominalDiameter(partType, partFamilyId, nominal);
-            Place(reader.NextPart() ?? throw new InvalidOperationException("No part of that family and size."));
+            Place(repository.Parts.FirstOrDefault(p => string.Equals(p.PartFamilyID, partFamilyId, StringComparison.OrdinalIgnoreCase)
+                    && p.NominalDiameter.Equals(nominal) && repository.Database.Tables.Contains(p.PartType) && repository.Database.Tables[p.PartType].IsKindOf(partType))
+                ?? throw new InvalidOperationException("No part of that family and size."));
         }
 
         public static void InsertPipeInModelByGUID(string spec, string partGuid)
@@ -45,9 +46,7 @@ namespace Autodesk.ProcessPower.PnP3dSpecUI
             if (start.Status != PromptStatus.OK) return;
             var end = document.Editor.GetPoint(new PromptPointOptions("\nSpecify end point: ") { BasePoint = start.Value, UseBasePoint = true });
             if (end.Status != PromptStatus.OK) return;
-            var specPart = new SpecPart(repository.Name, part.Values);
-            var pipe = new Pipe(start.Value, end.Value) { PartSizeProperties = specPart.SizeProperties() };
-            Link(document.Database, specPart, pipe);
+            Add(document.Database, ProjectSpecFiles.SizeOf(part, repository.Name), new Pipe(start.Value, end.Value));
         }
 
         private static void Place(Part part)
@@ -55,29 +54,17 @@ namespace Autodesk.ProcessPower.PnP3dSpecUI
             var document = Application.DocumentManager.MdiActiveDocument;
             var point = document.Editor.GetPoint(new PromptPointOptions("\nSpecify insertion point: "));
             if (point.Status != PromptStatus.OK) return;
-            var specPart = new SpecPart(part.Repository.Name, part.Values);
-            var asset = new PipeInlineAsset { SymbolId = ContentManager.GetContentManager().GetSymbol(specPart, document.Database, Units.Inch), Position = point.Value };
-            using var transaction = document.Database.TransactionManager.StartTransaction();
-            using var adder = new PipingObjectAdder(DataLinksManager3d.Get3dManager(PlantApplication.CurrentProject!.ProjectParts["Piping"]!.DataLinksManager), document.Database);
-            adder.Add(specPart, asset);
-            transaction.AddNewlyCreatedDBObject(asset, true);
-            transaction.Commit();
+            var size = ProjectSpecFiles.SizeOf(part, part.Repository.Name);
+            var asset = new PipeInlineAsset { SymbolId = ContentManager.GetContentManager().GetSymbol(size, document.Database, ProjectUnits.CurrentLinearUnit), Position = point.Value };
+            Add(document.Database, size, asset);
         }
 
-        private static void Link(Database database, SpecPart specPart, Pipe pipe)
+        private static void Add(Database database, PartSizeProperties size, Entity entity)
         {
-            var dlm = PlantApplication.CurrentProject!.ProjectParts["Piping"]!.DataLinksManager;
             using var transaction = database.TransactionManager.StartTransaction();
-            var space = (BlockTableRecord)transaction.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(database), OpenMode.ForWrite);
-            space.AppendEntity(pipe);
-            transaction.AddNewlyCreatedDBObject(pipe, true);
-            var table = dlm.GetPnPDatabase().Tables[specPart.Type];
-            var row = table.NewRow();
-            foreach (var column in table.AllColumns)
-                if (!string.Equals(column.Name, "PnPID", StringComparison.OrdinalIgnoreCase) && specPart.Values.TryGetValue(column.Name, out var value))
-                    row[column.Name] = value;
-            table.Add(row);
-            dlm.Link(pipe.ObjectId, row.RowId);
+            using var adder = new PipingObjectAdder(DataLinksManager3d.Get3dManager(PlantApplication.CurrentProject!.ProjectParts["Piping"]!.DataLinksManager), database);
+            adder.Add(size, entity);
+            transaction.AddNewlyCreatedDBObject(entity, true);
             transaction.Commit();
         }
     }

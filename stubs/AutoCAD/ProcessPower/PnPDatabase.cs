@@ -82,6 +82,10 @@ namespace Autodesk.ProcessPower.DataObjects
             RelationshipTypes.Cast<PnPRelationshipType>().SelectMany(t => t.Select().Where(r => t.RoleTypes.Cast<PnPRoleType>().Any(role => Convert.ToInt32(r[role.Name]) == rowId))).ToArray();
 
         public void AcceptChanges() { }
+        /// <summary>The database's link (the stand-in's is its file path).</summary>
+        public string GetDatabaseLink() => FilePath;
+        /// <summary>The file a database link names.</summary>
+        public string GetDataFilename(string databaseLink) => databaseLink;
         public void Dispose() => Connection.Dispose();
 
         internal static string Quote(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";

@@ -41,9 +41,9 @@ namespace Autodesk.ProcessPower.PnP3dObjects
     }
 }
 
-namespace Autodesk.ProcessPower.PartsRepository
+namespace Autodesk.ProcessPower.PnP3dObjects
 {
-    using Autodesk.ProcessPower.PnP3dObjects;
+    using Autodesk.ProcessPower.PartsRepository;
 
     /// <summary>Walks the parts of one class of a spec.</summary>
     public sealed class PartsReader : IDisposable
@@ -66,6 +66,60 @@ namespace Autodesk.ProcessPower.PartsRepository
         /// <summary>Loads a part size into its spec (the stand-in's way to hold a spec sheet's content).</summary>
         public void AddPart(PartSizeProperties part) { lock (_parts) _parts.Add(part); }
         public void Clear() { lock (_parts) _parts.Clear(); }
+
+        /// <summary>
+        /// Loads a spec of the current project (its .pspc part sizes) on first use; a spec already
+        /// loaded, or one the project does not have, is left as it is.
+        /// </summary>
+        private void EnsureLoaded(string specName)
+        {
+            var repository = ProjectSpecFiles.Repository(specName);
+            lock (_parts)
+            {
+                bool held = _parts.Any(p => string.Equals(p.Spec, specName, StringComparison.OrdinalIgnoreCase));
+                if (repository == null)
+                {
+                    if (held) return;
+                    throw new InvalidSpecPartException("Spec " + specName + " is not in the project.");
+                }
+                // A spec of the same name from another project (or added by hand) gives way to this project's file.
+                if (_loadedFrom.TryGetValue(specName, out var path) && path == repository.FilePath && held) return;
+                _parts.RemoveAll(p => string.Equals(p.Spec, specName, StringComparison.OrdinalIgnoreCase));
+                foreach (var part in repository.Parts) _parts.Add(ProjectSpecFiles.SizeOf(part, repository.Name));
+                _loadedFrom[specName] = repository.FilePath;
+            }
+        }
+
+        private readonly Dictionary<string, string> _loadedFrom = new(StringComparer.OrdinalIgnoreCase);
+
+        private bool IsKindOf(string specName, string className, string baseName)
+        {
+            var repository = ProjectSpecFiles.Repository(specName);
+            return string.Equals(className, baseName, StringComparison.OrdinalIgnoreCase)
+                || (repository != null && repository.Database.Tables.Contains(className) && repository.Database.Tables[className].IsKindOf(baseName));
+        }
+
+        /// <summary>Whether the spec has a part of the class or of a class derived from it.</summary>
+        public bool HasType(string specName, string partType)
+        {
+            EnsureLoaded(specName);
+            lock (_parts)
+                return _parts.Any(p => string.Equals(p.Spec, specName, StringComparison.OrdinalIgnoreCase) && IsKindOf(specName, p.Type, partType));
+        }
+
+        /// <summary>The parts of the class (or a derived class) whose named properties have the given values (numbers compare as numbers).</summary>
+        public SpecPartReader SelectParts(string specName, string partType, System.Collections.Specialized.StringCollection propertyNames, System.Collections.Specialized.StringCollection propertyValues)
+        {
+            EnsureLoaded(specName);
+            static bool Same(object? actual, string expected) =>
+                double.TryParse(Convert.ToString(actual, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var a) &&
+                double.TryParse(expected, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var b)
+                    ? Math.Abs(a - b) < 1e-9
+                    : string.Equals(Convert.ToString(actual, System.Globalization.CultureInfo.InvariantCulture)?.Trim(), expected.Trim(), StringComparison.OrdinalIgnoreCase);
+            lock (_parts)
+                return new SpecPartReader(_parts.Where(p => string.Equals(p.Spec, specName, StringComparison.OrdinalIgnoreCase) && IsKindOf(specName, p.Type, partType)
+                    && Enumerable.Range(0, propertyNames.Count).All(i => p.PropValue(propertyNames[i] ?? "") is { } value && Same(value, propertyValues[i] ?? ""))).ToList());
+        }
 
         public PartsReader SelectParts(string specName, string nativeClass)
         {

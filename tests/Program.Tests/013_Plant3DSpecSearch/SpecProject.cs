@@ -14,7 +14,8 @@ namespace Program.Tests.SpecSearch;
 
 /// <summary>
 /// A project with spec CS150 (Spec Sheets/CS150.pspx registered in the Piping drawings table, its
-/// parts in CS150.pspc: a 4" and a 6" gate valve, a 4" flange and a 4" pipe), the drawing
+/// parts in CS150.pspc: a 4" and a 6" gate valve, a 4" flange and a 4" pipe, each 100 mm long with
+/// ports S1 and S2), the drawing
 /// Area1.dwg open with a 4" CS150 pipe from (0,0,0) to (1000,0,0) on line group L-100, and on the
 /// P&amp;ID side line L-100 with valve V-101 (Size 4) on one of its segments.
 /// </summary>
@@ -73,7 +74,10 @@ internal sealed class SpecProject : IDisposable
         HostIO.Write = text => Output.Append(text);
         Document = Application.DocumentManager.OpenForHost(path);
 
-        var pipe = new Pipe(Point3d.Origin, new Point3d(1000, 0, 0)) { PartSizeProperties = new PartSizeProperties { Spec = "CS150", Type = "Pipe", NominalDiameter = new NominalDiameter("in", 4) } };
+        var size = new NonSpecPart { Spec = "CS150", Type = "Pipe", NominalDiameter = new NominalDiameter(4, "in") };
+        size.AddPort(new NonSpecPort { Name = "S1", NominalDiameter = new NominalDiameter(4, "in") });
+        size.AddPort(new NonSpecPort { Name = "S2", NominalDiameter = new NominalDiameter(4, "in") });
+        var pipe = new Pipe(Point3d.Origin, new Point3d(1000, 0, 0)) { PartSizeProperties = size };
         using (var transaction = Document.Database.TransactionManager.StartTransaction())
         {
             var space = (BlockTableRecord)transaction.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Document.Database), OpenMode.ForWrite);
@@ -98,7 +102,10 @@ internal sealed class SpecProject : IDisposable
         }
         Sql("CREATE TABLE PnPTables (TableName TEXT, BaseTable TEXT, PhysicalName TEXT);" +
             "CREATE TABLE PnPBase (PnPID INTEGER PRIMARY KEY, PnPClassName TEXT);" +
-            "CREATE TABLE EngineeringItems (PnPID INTEGER PRIMARY KEY, PartFamilyId TEXT, SizeRecordId TEXT, ItemCode TEXT, NominalDiameter REAL, NominalUnit TEXT, PartSizeLongDesc TEXT, ConnectionPortCount INTEGER, Length REAL);" +
+            "CREATE TABLE EngineeringItems (PnPID INTEGER PRIMARY KEY, PartFamilyId TEXT, SizeRecordId TEXT, ItemCode TEXT, NominalDiameter REAL, NominalUnit TEXT, PartSizeLongDesc TEXT," +
+            " ConnectionPortCount INTEGER, ContentGeometryDomain TEXT, ContentGeometryParamDefinition TEXT, LengthUnit TEXT);" +
+            "CREATE TABLE Port (PnPID INTEGER PRIMARY KEY, PortName TEXT, EndType TEXT, NominalDiameter REAL, NominalUnit TEXT);" +
+            "CREATE TABLE PartPort (PnPID INTEGER PRIMARY KEY, Part INTEGER, Port INTEGER);" +
             "CREATE TABLE PipeRunComponent (PnPID INTEGER PRIMARY KEY);" +
             "CREATE TABLE Valve (PnPID INTEGER PRIMARY KEY, ValveBodyType TEXT);" +
             "CREATE TABLE Flange (PnPID INTEGER PRIMARY KEY);" +
@@ -110,8 +117,13 @@ internal sealed class SpecProject : IDisposable
         {
             id++;
             Sql("INSERT INTO PnPBase VALUES (@p0, @p1)", id, cls);
-            Sql("INSERT INTO EngineeringItems VALUES (@p0, @p1, @p2, @p3, @p4, 'in', @p5, 2, 100)", id, family.ToString(), size.ToString(), code, nd, description);
+            Sql("INSERT INTO EngineeringItems VALUES (@p0, @p1, @p2, @p3, @p4, 'in', @p5, 2, 'P3D', 'L=100,D=100', 'mm')", id, family.ToString(), size.ToString(), code, nd, description);
             Sql($"INSERT INTO {cls} (PnPID) VALUES (@p0)", id);
+            foreach (var port in new[] { "S1", "S2" })
+            {
+                Sql("INSERT INTO Port (PortName, EndType, NominalDiameter, NominalUnit) VALUES (@p0, 'FL', @p1, 'in')", port, nd);
+                Sql("INSERT INTO PartPort (Part, Port) VALUES (@p0, last_insert_rowid())", id);
+            }
         }
         Part("Valve", Valve4, Family, "GV-4", 4, "GATE VALVE 4\" CL150 RF");
         Part("Valve", Valve6, Family, "GV-6", 6, "GATE VALVE 6\" CL150 RF");
