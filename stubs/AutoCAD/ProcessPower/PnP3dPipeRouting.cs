@@ -1,7 +1,8 @@
-// Stand-in for the host's pipe routing API (Autodesk.ProcessPower.PnP3dPipeRouting): connections
-// between the ports of parts (kept per drawing database), the attach matrix that puts one port on
-// another, and breaking a pipe with an inline asset (the pipe becomes two pipes, one on each side,
-// the second linked to a copy of the first's Piping row, and both connected to the asset).
+// Stand-in for the host's pipe routing API (Autodesk.ProcessPower.PnP3dPipeRouting): the attach
+// matrix that puts one port on another, connecting two ports (parts connect where their ports meet,
+// see ConnectionManager), and breaking a pipe with an inline asset (the pipe becomes two pipes, one
+// ending and one starting at the asset's run ports, the second linked to a copy of the first's
+// Piping row in the same line groups).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,55 +12,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ProcessPower.PlantInstance;
 using Autodesk.ProcessPower.PnP3dObjects;
-
-namespace Autodesk.ProcessPower.PnP3dObjects
-{
-    /// <summary>A part's port: the object and the port.</summary>
-    public class Pair : IDisposable
-    {
-        public ObjectId ObjectId { get; set; }
-        public Port Port { get; set; } = new Port();
-        /// <summary>True when the object of the pair is not in its drawing.</summary>
-        public bool IsUnresolved => ObjectId.IsNull || !ObjectId.IsValid;
-        public void Dispose() { }
-    }
-
-    /// <summary>The connections of the ports of the parts of a drawing.</summary>
-    public class ConnectionManager : IDisposable
-    {
-        private static readonly ConditionalWeakTable<Database, Dictionary<(long Handle, string Port), (long Handle, string Port)>> Connections =
-            new ConditionalWeakTable<Database, Dictionary<(long, string), (long, string)>>();
-
-        internal static Dictionary<(long Handle, string Port), (long Handle, string Port)> Of(Database database) => Connections.GetOrCreateValue(database);
-
-        internal static void Join(Pair first, Pair second)
-        {
-            if (first.ObjectId.Database != second.ObjectId.Database) throw new InvalidOperationException("The parts are in different drawings.");
-            var map = Of(first.ObjectId.Database);
-            map[(first.ObjectId.Handle.Value, first.Port.Name)] = (second.ObjectId.Handle.Value, second.Port.Name);
-            map[(second.ObjectId.Handle.Value, second.Port.Name)] = (first.ObjectId.Handle.Value, first.Port.Name);
-        }
-
-        public bool IsConnected(Pair pair) =>
-            !pair.ObjectId.IsNull && Of(pair.ObjectId.Database).TryGetValue((pair.ObjectId.Handle.Value, pair.Port.Name), out var other)
-            && pair.ObjectId.Database.TryGetObjectId(new Handle(other.Handle), out var id) && !id.IsErased;
-
-        /// <summary>The port the pair's port is connected to.</summary>
-        public Pair GetConnectedPairAt(Pair pair)
-        {
-            var database = pair.ObjectId.Database;
-            if (!Of(database).TryGetValue((pair.ObjectId.Handle.Value, pair.Port.Name), out var other))
-                return new Pair();
-            if (!database.TryGetObjectId(new Handle(other.Handle), out var id) || !(id.Target is Part part))
-                return new Pair();
-            var port = part.GetPorts(PortType.All).FirstOrDefault(p => p.Name == other.Port) ?? new Port(other.Port, Point3d.Origin, Vector3d.XAxis);
-            return new Pair { ObjectId = id, Port = port };
-        }
-
-        public void Dispose() { }
-    }
-
-}
 
 namespace Autodesk.ProcessPower.PnP3dPipeRouting
 {
@@ -89,14 +41,18 @@ namespace Autodesk.ProcessPower.PnP3dPipeRouting
             return Matrix3d.Displacement(target.Position - moved) * rotation;
         }
 
-        /// <summary>Connects two ports.</summary>
+        /// <summary>Connects two ports; parts connect where their ports meet (see ConnectionManager), so the ports must meet.</summary>
         public static void Connect(Pair first, Pair second, bool moveFirst, bool moveSecond, bool addConnector, int lineGroupId, object? options, Tolerance tolerance)
-            => ConnectionManager.Join(first, second);
+        {
+            using var connections = new ConnectionManager();
+            if (first.Port == null || second.Port == null || first.Port.Position.DistanceTo(second.Port.Position) > tolerance.EqualPoint)
+                throw new InvalidOperationException("The ports do not meet.");
+        }
 
         /// <summary>
         /// Breaks the pipe at the asset: the pipe keeps its start and ends at the asset's port nearer
         /// to it; a new pipe runs from the other port to the old end, takes over the old end's
-        /// connection and is linked to a copy of the pipe's row. Both pipes are connected to the asset.
+        /// connection and is linked to a copy of the pipe's row. Both pipes meet the asset's ports.
         /// </summary>
         public static void BreakPipeWithAsset(ObjectId pipeId, ObjectId assetId, int primaryPortIndex, int secondaryPortIndex, bool connect)
         {
@@ -125,19 +81,6 @@ namespace Autodesk.ProcessPower.PnP3dPipeRouting
             var space = (BlockTableRecord)transaction.GetObject(pipe.OwnerId, OpenMode.ForWrite);
             space.AppendEntity(tail);
             transaction.AddNewlyCreatedDBObject(tail, true);
-
-            var map = ConnectionManager.Of(database);
-            if (map.TryGetValue((pipe.Handle.Value, "S2"), out var endConnection))
-            {
-                map.Remove((pipe.Handle.Value, "S2"));
-                map[(tail.Handle.Value, "S2")] = endConnection;
-                map[endConnection] = (tail.Handle.Value, "S2");
-            }
-            if (connect)
-            {
-                ConnectionManager.Join(new Pair { ObjectId = pipeId, Port = new Port("S2", pipe.EndPoint, unit) }, new Pair { ObjectId = assetId, Port = near });
-                ConnectionManager.Join(new Pair { ObjectId = assetId, Port = far }, new Pair { ObjectId = tail.ObjectId, Port = new Port("S1", tail.StartPoint, -unit) });
-            }
 
             var piping = PlantApplication.CurrentProject?.ProjectParts["Piping"];
             if (piping != null)
