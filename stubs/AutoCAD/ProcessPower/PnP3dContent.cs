@@ -194,6 +194,22 @@ namespace Autodesk.ProcessPower.PnP3dObjects
             foreach (var port in data.GetBlockStaticPorts())
                 yield return new Port(port.Name, port.Position.TransformBy(ecs), port.Direction.TransformBy(ecs));
         }
+
+        public double InsulationDiameter { get => Get(0.0); set => Set(value); }
+
+        /// <summary>The native explosion: the symbol placed at the Ecs, then (when insulated) a Solid3d shell around it, then a point at the position.</summary>
+        public override void Explode(DBObjectCollection entitySet)
+        {
+            entitySet.Add(new BlockReference { BlockTableRecord = SymbolId, BlockTransform = Ecs, LayerId = LayerId });
+            if (InsulationDiameter > 0)
+            {
+                var shell = new Solid3d { LayerId = LayerId };
+                shell.CreateBox(InsulationDiameter, InsulationDiameter, InsulationDiameter);
+                shell.TransformBy(Ecs);
+                entitySet.Add(shell);
+            }
+            entitySet.Add(new DBPoint(Position) { LayerId = LayerId });
+        }
     }
 
     public class PipeInlineAsset : InlineAsset, IDisposable { public void Dispose() { } }
