@@ -1,7 +1,6 @@
 // Stand-in for the host's plant 3D object API (Autodesk.ProcessPower.PnP3dObjects): the current
 // project's spec files (the SPEC rows of the Piping part's PnPDrawings; a registered .pspx keeps its
-// part sizes in the .pspc beside it), the reader of a spec query, equipment, and the error a spec
-// lookup gives.
+// part sizes in the .pspc beside it), the reader of a spec query, and the error a spec lookup gives.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,12 +25,6 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public bool Next() => ++_index < _parts.Count;
         public PartSizeProperties Current => _index >= 0 && _index < _parts.Count ? _parts[_index] : throw new InvalidSpecPartException("No current part.");
         public void Dispose() { }
-    }
-
-    /// <summary>Plant equipment; the stand-in gives it no nozzles.</summary>
-    public class Equipment : Part
-    {
-        protected override IEnumerable<Port> Ports() { yield break; }
     }
 
     internal static class ProjectSpecFiles
