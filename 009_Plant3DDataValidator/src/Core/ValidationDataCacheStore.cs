@@ -39,10 +39,10 @@ namespace Plant3DDataValidator.Core
 
         public static ValidationDataSet Load(ValidatorSourceOption source, ValidatorRowLoadRequest request)
         {
-            // Geometric-area (point-in-polygon) sources are never read from the cache, so they are
+            // Point-in-polygon (geometric area) sources are never read from the cache, so they are
             // always reloaded.
             if (source.Definition is DataSourceDef definition
-                && (definition.DataSourceType == DataSourceType.GeometricArea))
+                && definition.DataSourceType == DataSourceType.GeometricArea)
             {
                 return null;
             }
@@ -80,7 +80,7 @@ namespace Plant3DDataValidator.Core
         public static void Save(ValidatorSourceOption source, ValidatorRowLoadRequest request, ValidationDataSet dataSet)
         {
             if (source.Definition is DataSourceDef definition
-                && (definition.DataSourceType == DataSourceType.GeometricArea))
+                && definition.DataSourceType == DataSourceType.GeometricArea)
             {
                 return;
             }

@@ -293,8 +293,7 @@ namespace Plant3DDataValidator.UI
         }
 
         /// <summary>
-        /// SharePoint Excel sources are counted together with OData here: both are read with a
-        /// read proof.
+        /// SharePoint Excel sources are counted together with OData here.
         /// </summary>
         private static bool IsODataSource(ValidatorSourceOption source)
         {

@@ -80,7 +80,7 @@ public static class PlainAutoCadExportService
                     PlainAutoCadExportItemStatus.Blocked,
                     "The output path matches a selected source drawing. Choose another folder or add a suffix."));
             }
-            else if (File.Exists(item.TargetPath) && options.ExistingFilePolicy == AutoCadExistingFilePolicy.Skip)
+            else if (File.Exists(item.TargetPath) && options.ExistingFilePolicy == ExistingExportPolicy.Skip)
             {
                 items.Add(new PlainAutoCadExportPreflightItem(item.Drawing, item.TargetPath,
                     PlainAutoCadExportItemStatus.WillSkip, "Existing export will be skipped."));
@@ -225,7 +225,7 @@ public static class PlainAutoCadExportService
             fileName = Path.GetFileNameWithoutExtension(fileName);
 
         // For example, the name "Pump" with the suffix " rev2.dwg" becomes "Pump rev2.dwg". The
-        // suffix is trimmed and its extension dropped before sanitizing.
+        // suffix is trimmed at the end and its extension dropped before sanitizing.
         var outputName = SanitizeFileName(fileName + SanitizeSuffix(fileNameSuffix)) + ".dwg";
         var targetFolder = exportFolder;
         if (keepSubfolders)
@@ -377,7 +377,7 @@ public static class PlainAutoCadExportService
             File.Copy(outputSource, stagedPath);
             // The target is checked again after the slow export. A file that another process
             // created since preflight is then kept under the Skip policy and not overwritten.
-            if (File.Exists(item.TargetPath) && options.ExistingFilePolicy == AutoCadExistingFilePolicy.Skip)
+            if (File.Exists(item.TargetPath) && options.ExistingFilePolicy == ExistingExportPolicy.Skip)
             {
                 return new ItemOutcome(Result(PlainAutoCadExportItemStatus.Skipped,
                     "Skipped because the export was created by another process during this run."), false);
@@ -767,7 +767,8 @@ public static class PlainAutoCadExportService
 
     private static string SanitizeSuffix(string? suffix)
     {
-        suffix = suffix?.Trim() ?? "";
+        // Only the end is trimmed: the leading space of " rev2" is kept, as BuildTargetPath says.
+        suffix = suffix?.TrimEnd() ?? "";
         // The dialog asks for a suffix; a pasted full name shouldn't become
         // "name.dwg.4.dwg".
         if (suffix.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase))

@@ -194,9 +194,25 @@ namespace Autodesk.ProcessPower.PnP3dObjects
             foreach (var port in data.GetBlockStaticPorts())
                 yield return new Port(port.Name, port.Position.TransformBy(ecs), port.Direction.TransformBy(ecs));
         }
+
+        public double InsulationDiameter { get => Get(0.0); set => Set(value); }
+
+        /// <summary>The native explosion: the symbol placed at the Ecs, then (when insulated) a Solid3d shell around it, then a point at the position.</summary>
+        public override void Explode(DBObjectCollection entitySet)
+        {
+            entitySet.Add(new BlockReference { BlockTableRecord = SymbolId, BlockTransform = Ecs, LayerId = LayerId });
+            if (InsulationDiameter > 0)
+            {
+                var shell = new Solid3d { LayerId = LayerId };
+                shell.CreateBox(InsulationDiameter, InsulationDiameter, InsulationDiameter);
+                shell.TransformBy(Ecs);
+                entitySet.Add(shell);
+            }
+            entitySet.Add(new DBPoint(Position) { LayerId = LayerId });
+        }
     }
 
-    public class PipeInlineAsset : InlineAsset { }
+    public class PipeInlineAsset : InlineAsset, IDisposable { public void Dispose() { } }
 
     /// <summary>Adds a placed asset to the drawing and its part as a new row of the part's class, linked to the asset.</summary>
     public sealed class PipingObjectAdder : IDisposable
@@ -221,6 +237,24 @@ namespace Autodesk.ProcessPower.PnP3dObjects
             var space = (BlockTableRecord)SymbolUtilityServices.GetBlockModelSpaceId(_database).GetObject(OpenMode.ForWrite);
             space.AppendEntity(asset);
             links.Link(asset.ObjectId, row.RowId);
+            if (asset is Part placed) placed.PartSizeProperties = part;
+            var db = links.GetPnPDatabase();
+            if (LineGroupId >= 0 && db.Tables.Contains(LineGroupRelationship))
+                db.Execute("INSERT INTO " + LineGroupRelationship + " (LineGroup, Part) VALUES (@g, @p)", ("@g", LineGroupId), ("@p", row.RowId));
+        }
+
+        internal const string LineGroupRelationship = "P3dLineGroupPartRelationship";
+
+        /// <summary>The line group row the added part joins (P3dLineGroupPartRelationship); -1, the default, for none.</summary>
+        public int LineGroupId { get; set; } = -1;
+
+        /// <summary>Puts a row copied from another in the other's line groups.</summary>
+        internal static void RelateToLineGroups(DataLinksManager links, int fromRowId, int newRowId)
+        {
+            var db = links.GetPnPDatabase();
+            if (!db.Tables.Contains(LineGroupRelationship)) return;
+            foreach (var group in links.GetRelatedRowIds(LineGroupRelationship, "Part", fromRowId, "LineGroup"))
+                db.Execute("INSERT INTO " + LineGroupRelationship + " (LineGroup, Part) VALUES (@g, @p)", ("@g", group), ("@p", newRowId));
         }
 
         public void Dispose() { }
