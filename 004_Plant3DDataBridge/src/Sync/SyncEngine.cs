@@ -338,56 +338,68 @@ public static class SyncEngine
     {
         keyColumn = "";
         keyValue = null;
-        var isOr = cfg.ConditionLogic == ConditionLogic.Or;
         var filters = cfg.ConditionMappings.Where(c => c.Condition != ConditionOperator.Equals).ToList();
         var joins = cfg.ConditionMappings.Where(c => c.Condition == ConditionOperator.Equals).ToList();
+        conditionsMet = true;
+        if (filters.Count == 0 && joins.Count == 0) return new RowMatch(MatchKind.Row, null);
 
-        var filterResults = filters.Select(f => TestLocal(f, obj, result)).ToList();
-        // With Or, an object whose own-value test passes is matched even when no join finds a row.
-        var passedByFilter = isOr && filterResults.Any(x => x);
-        conditionsMet = isOr
-            ? filterResults.Count == 0 || passedByFilter || joins.Count > 0
-            : filterResults.All(x => x);
-        if (!conditionsMet) return new RowMatch(MatchKind.NoMatch, null);
+        if (cfg.ConditionLogic == ConditionLogic.Or)
+        {
+            // Or: one passing condition matches; an object whose own-value test passes is matched
+            // even when no join finds a row (only static values are then written).
+            var state = new OrConditionState();
+            foreach (var filter in filters)
+                state.Observe(TestLocal(filter, obj, result), false, false);
+            IReadOnlyDictionary<string, object?>? found = null;
+            foreach (var join in joins)
+            {
+                var value = JoinValue(join, obj, result);
+                if (value == null) { state.Observe(false, true, false); continue; }
+                var row = external?.FindRow(join.ExternalColumn, value);
+                if (row != null && found == null) { found = row; keyColumn = join.ExternalColumn; keyValue = value; }
+                state.Observe(row != null, false, row == null);
+            }
+            if (state.Passed) return new RowMatch(MatchKind.Row, found);
+            if (state.AnyLookupMissing) return new RowMatch(MatchKind.LookupMissing, null);
+            if (state.EqualsNoMatch) return new RowMatch(MatchKind.NoMatch, null);
+            conditionsMet = false;
+            return new RowMatch(MatchKind.NoMatch, null);
+        }
+
+        // And: every own-value test must pass; the first join finds the candidate rows and the
+        // other joins narrow them.
+        if (!filters.All(f => TestLocal(f, obj, result)))
+        {
+            conditionsMet = false;
+            return new RowMatch(MatchKind.NoMatch, null);
+        }
         if (joins.Count == 0) return new RowMatch(MatchKind.Row, null);
-
         var lookups = new List<(ConditionMapping Condition, string Value)>();
         foreach (var join in joins)
         {
-            if (!ConditionValueResolver.TryResolve(join, p => obj.Values.TryGetValue(p, out var v) ? v : null, out var raw, out var warning))
-            {
-                if (warning != null && !result.Warnings.Contains(warning)) result.Warnings.Add(warning);
-                continue;
-            }
-            var text = FormatExternalValue(raw)?.Trim() ?? "";
-            if (text.Length > 0) lookups.Add((join, text));
+            var value = JoinValue(join, obj, result);
+            if (value == null) return new RowMatch(MatchKind.LookupMissing, null);
+            lookups.Add((join, value));
         }
-        // And needs every join's value; Or needs one.
-        if (lookups.Count == 0 || (!isOr && lookups.Count < joins.Count))
-            return passedByFilter ? new RowMatch(MatchKind.Row, null) : new RowMatch(MatchKind.LookupMissing, null);
         keyColumn = lookups[0].Condition.ExternalColumn;
         keyValue = lookups[0].Value;
-        if (external == null) return new RowMatch(MatchKind.NoMatch, null);
+        var match = external?.FindRows(lookups[0].Condition.ExternalColumn, lookups[0].Value)
+            .FirstOrDefault(row => lookups.Skip(1).All(l =>
+                string.Equals(FormatExternalValue(row.TryGetValue(l.Condition.ExternalColumn, out var v) ? v : null)?.Trim() ?? "",
+                    l.Value, StringComparison.OrdinalIgnoreCase)));
+        return match != null ? new RowMatch(MatchKind.Row, match) : new RowMatch(MatchKind.NoMatch, null);
+    }
 
-        IReadOnlyDictionary<string, object?>? found = null;
-        if (isOr)
+    /// <summary>The join's lookup value (the object's property or the fixed value), or null when it is empty or invalid.</summary>
+    private static string? JoinValue(ConditionMapping join, PlantObject obj, SyncResult result)
+    {
+        if (!ConditionValueResolver.TryResolve(join, p => obj.Values.TryGetValue(p, out var v) ? v : null, out var raw, out var warning))
         {
-            foreach (var (condition, value) in lookups)
-            {
-                found = external.FindRow(condition.ExternalColumn, value);
-                if (found != null) { keyColumn = condition.ExternalColumn; keyValue = value; break; }
-            }
+            if (warning != null && !result.Warnings.Contains(warning)) result.Warnings.Add(warning);
+            return null;
         }
-        else
-        {
-            // And: the first join finds the candidates, the other joins narrow them.
-            found = external.FindRows(lookups[0].Condition.ExternalColumn, lookups[0].Value)
-                .FirstOrDefault(row => lookups.Skip(1).All(l =>
-                    string.Equals(FormatExternalValue(row.TryGetValue(l.Condition.ExternalColumn, out var v) ? v : null)?.Trim() ?? "",
-                        l.Value, StringComparison.OrdinalIgnoreCase)));
-        }
-        if (found != null) return new RowMatch(MatchKind.Row, found);
-        return passedByFilter ? new RowMatch(MatchKind.Row, null) : new RowMatch(MatchKind.NoMatch, null);
+        var text = FormatExternalValue(raw)?.Trim() ?? "";
+        return text.Length == 0 ? null : text;
     }
 
     private static bool TestLocal(ConditionMapping condition, PlantObject obj, SyncResult result)

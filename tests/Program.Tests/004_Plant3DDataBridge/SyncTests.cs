@@ -151,6 +151,24 @@ public class SyncTests : IDisposable
     }
 
     [Fact]
+    public void With_Or_a_passing_own_value_test_matches_without_a_row_and_writes_static_values_only()
+    {
+        var doc = _project.Drawing("Area1.dwg", "P-1", "P-3", "P-4");
+        var source = ExcelSource();
+        var configuration = BridgeProject.TagConfiguration(source.Name);
+        configuration.ConditionLogic = ConditionLogic.Or;
+        configuration.ConditionMappings.Add(new ConditionMapping { LocalProperty = "Tag", Condition = ConditionOperator.Regex, RegexPattern = "^P-3$" });
+        configuration.PropertyMappings[1].StaticValue = "ZZ";
+
+        var result = SyncEngine.Run(doc, Config(source, configuration), false);
+
+        Assert.Equal(("Cooling water", "ZZ"), (_project.Value("P-1", "Service"), _project.Value("P-1", "Spec")));
+        Assert.Equal(("old", "ZZ"), (_project.Value("P-3", "Service"), _project.Value("P-3", "Spec")));
+        Assert.Equal(("old", null), (_project.Value("P-4", "Service"), _project.Value("P-4", "Spec")));
+        Assert.Equal(1, result.NoMatchInExternal);
+    }
+
+    [Fact]
     public void A_SQLite_source_syncs_by_a_join_on_two_columns()
     {
         var doc = _project.Drawing("Area1.dwg", "P-1", "P-2");
