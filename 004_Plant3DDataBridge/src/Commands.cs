@@ -6,6 +6,7 @@ using Autodesk.ProcessPower.PlantInstance;
 using Plant3DDataBridge.Config;
 using Plant3DDataBridge.Sync;
 using Plant3DDataBridge.UI;
+using Plant3DToolkit.Licensing;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 [assembly: CommandClass(typeof(Plant3DDataBridge.Commands))]
@@ -39,6 +40,13 @@ namespace Plant3DDataBridge
                 doc.Editor.WriteMessage("\nExternal Data Bridge result (nothing to change):\n" + preview.Format());
                 return;
             }
+            ReviewAndApply(doc, preview);
+        }
+
+        // The windows are opened from methods of their own, so the steps before them run where
+        // WPF cannot (the host stand-in under Mono).
+        private static void ReviewAndApply(Document doc, SyncResult preview)
+        {
             var window = new SyncPreviewWindow(preview.PlannedChanges);
             AcApplication.ShowModalWindow(window);
             if (window.DialogResult != true || window.AcceptedChanges.Count == 0)
@@ -107,7 +115,11 @@ namespace Plant3DDataBridge
             if (!ProjectOpen(doc)) return;
             var files = ConfigFiles.Open(doc);
             if (files == null) return;
-            var isReadOnly = ConfigManager.IsConfigReadOnly(doc);
+            EditSetup(doc, files, ConfigManager.IsConfigReadOnly(doc));
+        }
+
+        private static void EditSetup(Document doc, ConfigFiles files, bool isReadOnly)
+        {
             var window = new ConfigWindow(files.User, files.Shared, doc, isReadOnly, files.UserPath, files.SharedPath);
             AcApplication.ShowModalWindow(window);
             if (isReadOnly || window.DialogResult != true) return;
@@ -123,6 +135,7 @@ namespace Plant3DDataBridge
         public static void LookupCommand()
         {
             var doc = AcApplication.DocumentManager.MdiActiveDocument;
+            if (!Licensed(doc)) return;
             var cfg = LoadConfig(doc);
             if (cfg == null) return;
             InteractiveLookupEngine.Run(doc, cfg);
@@ -133,14 +146,20 @@ namespace Plant3DDataBridge
         public static void PreviewCommand()
         {
             var doc = AcApplication.DocumentManager.MdiActiveDocument;
+            if (!Licensed(doc)) return;
             var cfg = LoadConfig(doc);
             if (cfg == null) return;
             var result = SyncEngine.Run(doc, cfg, true);
             doc.Editor.WriteMessage("\nExternal Data Bridge preview:\n" + result.Format());
-            var window = new PreviewWindow(result);
-            AcApplication.ShowModalWindow(window);
-            if (window.ApplyRequested)
+            if (ApplyRequested(result))
                 SyncRunner.RunAndReport(doc, cfg, showPopup: true);
+        }
+
+        private static bool ApplyRequested(SyncResult preview)
+        {
+            var window = new PreviewWindow(preview);
+            AcApplication.ShowModalWindow(window);
+            return window.ApplyRequested;
         }
 
         /// <summary>Turns the review window before sync on or off (in the user's file).</summary>
@@ -148,7 +167,7 @@ namespace Plant3DDataBridge
         public static void TogglePreviewCommand()
         {
             var doc = AcApplication.DocumentManager.MdiActiveDocument;
-            if (!ProjectOpen(doc)) return;
+            if (!Licensed(doc) || !ProjectOpen(doc)) return;
             var suppressed = TogglePreview(doc);
             doc.Editor.WriteMessage(Prefix + "Sync preview is now " + (suppressed ? "OFF" : "ON") + ".\n");
         }
@@ -158,7 +177,7 @@ namespace Plant3DDataBridge
         public static void DataSourcesCommand()
         {
             var doc = AcApplication.DocumentManager.MdiActiveDocument;
-            if (!ProjectOpen(doc)) return;
+            if (!Licensed(doc) || !ProjectOpen(doc)) return;
             if (ConfigManager.IsConfigReadOnly(doc))
             {
                 doc.Editor.WriteMessage(Prefix + "The Data Bridge setup file is read-only.\n");
@@ -166,6 +185,11 @@ namespace Plant3DDataBridge
             }
             var files = ConfigFiles.Open(doc);
             if (files == null) return;
+            EditDataSources(doc, files);
+        }
+
+        private static void EditDataSources(Document doc, ConfigFiles files)
+        {
             DataSourcesWindow window = files.Shared != null
                 ? new DataSourcesWindow(files.User, files.Shared, files.UserPath, files.SharedPath)
                 : new DataSourcesWindow(files.User.DataSources);
@@ -207,6 +231,10 @@ namespace Plant3DDataBridge
             ConfigManager.Save(user, userPath);
             return user.SuppressSyncPreview;
         }
+
+        /// <summary>The commands registered here pass the toolkit's licence check, as the ribbon's buttons do.</summary>
+        private static bool Licensed(Document? doc)
+            => doc != null && FeatureLicenseGuard.EnsureLicensed(message => doc.Editor.WriteMessage("\n" + message));
 
         private static bool ProjectOpen(Document? doc)
         {

@@ -92,6 +92,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
         public static void RemoveObjectContextMenuExtension(Autodesk.AutoCAD.Runtime.RXClass runtimeClass, Autodesk.AutoCAD.Windows.ContextMenuExtension menu) =>
             ObjectContextMenus.RemoveAll(entry => ReferenceEquals(entry.Class, runtimeClass) && ReferenceEquals(entry.Menu, menu));
+        /// <summary>The same drag from a WPF palette (any drag source).</summary>
+        public static System.Windows.Forms.DragDropEffects DoDragDrop(object dragSource, object data, System.Windows.Forms.DragDropEffects allowedEffects, Autodesk.AutoCAD.Windows.DropTarget target)
+            => DoDragDrop((System.Windows.Forms.Control)null!, data, allowedEffects, target);
     }
 
     public class PreTranslateMessageEventArgs : EventArgs

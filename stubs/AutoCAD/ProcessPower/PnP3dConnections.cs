@@ -17,6 +17,9 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public ObjectId ObjectId { get; set; }
         public Port? Port { get; set; }
         public void Dispose() { }
+
+        /// <summary>True when the pair names no object of a drawing.</summary>
+        public bool IsUnresolved => ObjectId.IsNull || !ObjectId.IsValid;
     }
 
     /// <summary>A connection between two parts, at a port of each.</summary>
@@ -51,6 +54,16 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         }
 
         public void Dispose() { }
+
+        /// <summary>The part and port that meet the pair's port; an unresolved pair when none does.</summary>
+        public Pair GetConnectedPairAt(Pair pair)
+        {
+            if (pair?.Port == null || pair.ObjectId.IsNull) return new Pair();
+            foreach (var other in OtherParts(pair.ObjectId))
+                foreach (var port in other.GetPorts(PortType.All))
+                    if (Meets(pair.Port, port)) return new Pair { ObjectId = other.ObjectId, Port = port };
+            return new Pair();
+        }
 
         private static IEnumerable<Part> OtherParts(ObjectId objectId)
             => objectId.Database.AllObjects.OfType<Part>().Where(p => !p.IsErased && p.ObjectId != objectId);

@@ -27,6 +27,7 @@ namespace Autodesk.Windows
     public class RibbonListButton : RibbonButton
     {
         public enum RibbonListButtonSynchronizeOption { SynchronizeWithText = 0, SynchronizeWithImage = 1, SynchronizeWithAll = 2 }
+        public enum RibbonListButtonSynchronizeOption { SynchronizeWithText = 0, SynchronizeWithImage = 1, SynchronizeWithAll = 2, Image = 4, Text = 8 }
 
         public Collection<RibbonItem> Items { get; } = new Collection<RibbonItem>();
         public RibbonItem? Current { get; set; }
