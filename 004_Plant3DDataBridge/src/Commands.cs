@@ -9,7 +9,7 @@ using Plant3DDataBridge.UI;
 using Plant3DToolkit.Licensing;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
-[assembly: CommandClass(typeof(Plant3DDataBridge.Commands))]
+// Plant3DDataBridge.Commands is declared in 024's AssemblyInfo.cs, the assembly's one list of command classes (024's first).
 
 namespace Plant3DDataBridge
 {

@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
 using Plant3DDataValidator.UI;
 
-[assembly: CommandClass(typeof(Plant3DDataValidator.Commands))]
+// Plant3DDataValidator.Commands is declared in 024's AssemblyInfo.cs, the assembly's one list of command classes (024's first).
 
 namespace Plant3DDataValidator
 {

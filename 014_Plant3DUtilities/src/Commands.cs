@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Geometry;
 
-[assembly: CommandClass(typeof(Plant3DUtilities.Commands))]
+// Plant3DUtilities.Commands is declared in 024's AssemblyInfo.cs, the assembly's one list of command classes (024's first).
 
 namespace Plant3DUtilities
 {

@@ -26,7 +26,6 @@ namespace Autodesk.Windows
     /// <summary>A button that drops down a list of items; Current is the item shown on the button.</summary>
     public class RibbonListButton : RibbonButton
     {
-        public enum RibbonListButtonSynchronizeOption { SynchronizeWithText = 0, SynchronizeWithImage = 1, SynchronizeWithAll = 2 }
         public enum RibbonListButtonSynchronizeOption { SynchronizeWithText = 0, SynchronizeWithImage = 1, SynchronizeWithAll = 2, Image = 4, Text = 8 }
 
         public Collection<RibbonItem> Items { get; } = new Collection<RibbonItem>();
