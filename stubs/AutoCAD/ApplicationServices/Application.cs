@@ -83,8 +83,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
         private static readonly List<(Autodesk.AutoCAD.Runtime.RXClass Class, Autodesk.AutoCAD.Windows.ContextMenuExtension Menu)> ObjectContextMenus =
             new List<(Autodesk.AutoCAD.Runtime.RXClass, Autodesk.AutoCAD.Windows.ContextMenuExtension)>();
-        /// <summary>Menus shown when objects of the class are right-clicked, in the order added.</summary>
-        public static IReadOnlyList<(Autodesk.AutoCAD.Runtime.RXClass Class, Autodesk.AutoCAD.Windows.ContextMenuExtension Menu)> ObjectContextMenuExtensions => ObjectContextMenus;
         public static void AddObjectContextMenuExtension(Autodesk.AutoCAD.Runtime.RXClass runtimeClass, Autodesk.AutoCAD.Windows.ContextMenuExtension menu)
         {
             if (runtimeClass == null || menu == null) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput);

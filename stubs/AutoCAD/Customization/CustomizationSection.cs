@@ -15,7 +15,6 @@ namespace Autodesk.AutoCAD.Customization
     {
         public CustomizationSection(string fileName, bool readOnly, bool loadPartials)
         {
-            CUIFileName = fileName;
             try
             {
                 var document = Read(fileName);
@@ -31,7 +30,6 @@ namespace Autodesk.AutoCAD.Customization
             }
         }
 
-        public string CUIFileName { get; }
         public string MenuGroupName { get; } = "";
         public StringCollection PartialCuiFiles { get; } = new StringCollection();
         public StringCollection CUIParseError { get; } = new StringCollection();
