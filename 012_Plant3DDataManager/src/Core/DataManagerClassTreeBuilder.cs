@@ -1,6 +1,7 @@
 using Autodesk.ProcessPower.DataObjects;
 using System.Linq;
 using Plant3DDataManager.Models;
+using DataManagerClassTreeNode = Plant3DDataValidator.Models.ValidationClassTreeNode;
 
 namespace Plant3DDataManager.Core;
 

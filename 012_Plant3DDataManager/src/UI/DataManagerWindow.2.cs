@@ -20,6 +20,7 @@ using Microsoft.Data.Sqlite;
 using Plant3DDataManager.Core;
 using Plant3DDataManager.Models;
 using WinDataGrid = System.Windows.Controls.DataGrid;
+using DataManagerClassTreeNode = Plant3DDataValidator.Models.ValidationClassTreeNode;
 
 namespace Plant3DDataManager.UI;
 

@@ -26,6 +26,7 @@ using View = Plant3DDataManager.Core.DataManagerViewSettings;
 using ScopeSettings = Plant3DDataManager.Core.ScopeSettings;
 
 using WindowsPath = System.IO.Path;
+using DataManagerClassTreeNode = Plant3DDataValidator.Models.ValidationClassTreeNode;
 
 namespace Plant3DDataManager.UI;
 

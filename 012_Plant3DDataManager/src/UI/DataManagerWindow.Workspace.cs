@@ -3,6 +3,7 @@ namespace Plant3DDataManager.UI;
 using System.Windows.Controls;
 using Plant3DDataManager.Core;
 using Plant3DDataManager.Models;
+using DataManagerClassTreeNode = Plant3DDataValidator.Models.ValidationClassTreeNode;
 
 internal readonly record struct DataManagerWorkspaceKey(ProjectScope Scope, DataManagerLoadScope LoadScope, string DocumentPath)
 {

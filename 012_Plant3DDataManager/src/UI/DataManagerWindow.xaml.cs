@@ -17,6 +17,7 @@ using Plant3DDataManager.Models;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using acApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using DataManagerClassTreeNode = Plant3DDataValidator.Models.ValidationClassTreeNode;
 
 namespace Plant3DDataManager.UI;
 

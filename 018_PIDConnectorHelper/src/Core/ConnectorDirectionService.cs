@@ -7,6 +7,7 @@ using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.PlantInstance;
 using Autodesk.ProcessPower.ProjectManager;
 using PIDConnectorHelper.Models;
+using PlantObjectResolver = Plant3DDataManager.Core.PlantObjectResolver;
 
 namespace PIDConnectorHelper.Core
 {

@@ -3,6 +3,7 @@ using System.IO;
 using PIDConnectorHelper.Models;
 using acad = Autodesk.AutoCAD.ApplicationServices;
 using PlantApp = Autodesk.ProcessPower.PlantInstance;
+using PlantObjectResolver = Plant3DDataManager.Core.PlantObjectResolver;
 
 namespace PIDConnectorHelper.Core;
 

@@ -14,6 +14,7 @@ using db = Autodesk.AutoCAD.DatabaseServices;
 using rt = Autodesk.AutoCAD.Runtime;
 using PlantApp = Autodesk.ProcessPower.PlantInstance;
 using PnPDataObjects = Autodesk.ProcessPower.DataObjects;
+using PlantObjectResolver = Plant3DDataManager.Core.PlantObjectResolver;
 
 namespace PIDConnectorHelper.Core;
 

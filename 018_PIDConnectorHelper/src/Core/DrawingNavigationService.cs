@@ -9,6 +9,7 @@ using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.PlantInstance;
 using PIDConnectorHelper.Models;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using PlantObjectResolver = Plant3DDataManager.Core.PlantObjectResolver;
 
 namespace PIDConnectorHelper.Core
 {
