@@ -113,7 +113,6 @@ namespace Plant3DDataManager.Core
         private const string ApplicationName = "GarmeVia";
         private const string UserFileName = "ExternalLinkNavigation.user.json";
         private const string SharedFileName = "ExternalLinkNavigation.json";
-        private const string SharedAdminLocationFileName = "SharedAdminLocation.json";
         private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
 
         public static string UserSettingsPath =>
@@ -124,7 +123,7 @@ namespace Plant3DDataManager.Core
         {
             get
             {
-                var root = SharedAdminFolder();
+                var root = Plant3DToolkit.ToolPalettes.SharedToolPaletteSettings.ReadSharedAdminFolder();
                 return root.Length == 0 ? "" : Path.Combine(root, "Admin", "Plant3DDataManager", SharedFileName);
             }
         }
@@ -181,26 +180,6 @@ namespace Plant3DDataManager.Core
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             File.WriteAllText(path, JsonSerializer.Serialize(settings, Options));
-        }
-
-        /// <summary>The folder GarmeVia Settings stores in SharedAdminLocation.json; "" when none is set.</summary>
-        private static string SharedAdminFolder()
-        {
-            try
-            {
-                var pointer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    ApplicationName, SharedAdminLocationFileName);
-                if (!File.Exists(pointer)) return "";
-                using var json = JsonDocument.Parse(File.ReadAllText(pointer));
-                var folder = json.RootElement.TryGetProperty("Folder", out var value) ? value.GetString() : null;
-                return string.IsNullOrWhiteSpace(folder)
-                    ? ""
-                    : Path.GetFullPath(Environment.ExpandEnvironmentVariables(folder!.Trim()));
-            }
-            catch
-            {
-                return "";
-            }
         }
     }
 
@@ -289,7 +268,7 @@ namespace Plant3DDataManager.Core
             var document = Application.DocumentManager.MdiActiveDocument;
             if (document == null)
                 return OperationResult.Error("No active drawing.");
-            if (!TryGetSelectedObject(document, out var objectId))
+            if (!InteractiveHtmlNavigationService.TryGetSelectedObject(document, out var objectId))
                 return OperationResult.Error("Select one P&ID or 3D component first.");
             if (!TryReadPropertyValue(document, objectId, settings.PropertyName, out var value, out var readError))
                 return OperationResult.Error(readError);
@@ -309,31 +288,6 @@ namespace Plant3DDataManager.Core
             {
                 return OperationResult.Error($"Could not open {url.AbsoluteUri}: {ex.Message}");
             }
-        }
-
-        /// <summary>A pre-selection of exactly one object is used; otherwise one object is picked.</summary>
-        private static bool TryGetSelectedObject(Document document, out ObjectId objectId)
-        {
-            objectId = ObjectId.Null;
-            var editor = document.Editor;
-            var selection = editor.SelectImplied();
-            if (selection.Status == PromptStatus.OK && selection.Value is not null)
-            {
-                var ids = selection.Value.GetObjectIds();
-                if (ids.Length == 1)
-                {
-                    objectId = ids[0];
-                    return !objectId.IsNull;
-                }
-                if (ids.Length > 1)
-                    return false;
-            }
-
-            var entity = editor.GetEntity("\nSelect P&ID or 3D component: ");
-            if (entity.Status != PromptStatus.OK)
-                return false;
-            objectId = entity.ObjectId;
-            return !objectId.IsNull;
         }
 
         /// <summary>The first project part that links the object to a row gives the value.</summary>

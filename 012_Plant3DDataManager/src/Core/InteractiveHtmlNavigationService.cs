@@ -173,7 +173,7 @@ namespace Plant3DDataManager.Core
         /// A pre-selection is used only when it holds exactly one object; two or more fail at once
         /// without a prompt, and an empty or failed pre-selection falls back to picking one entity.
         /// </summary>
-        private static bool TryGetSelectedObject(Document document, out ObjectId objectId)
+        internal static bool TryGetSelectedObject(Document document, out ObjectId objectId)
         {
             objectId = ObjectId.Null;
             var editor = document.Editor;

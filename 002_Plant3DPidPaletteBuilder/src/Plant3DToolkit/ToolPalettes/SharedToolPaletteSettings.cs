@@ -36,6 +36,27 @@ internal static class SharedToolPaletteSettings
         return Path.GetFullPath(folder);
     }
 
+    /// <summary>
+    /// The folder in the pointer file, expanded and made full; "" when none is set or the pointer
+    /// cannot be read. Unlike GetSharedLocation it refuses no path form.
+    /// </summary>
+    internal static string ReadSharedAdminFolder()
+    {
+        try
+        {
+            if (!File.Exists(PointerPath)) return "";
+            using var json = JsonDocument.Parse(File.ReadAllText(PointerPath));
+            var folder = json.RootElement.TryGetProperty("Folder", out var value) ? value.GetString() : null;
+            return string.IsNullOrWhiteSpace(folder)
+                ? ""
+                : Path.GetFullPath(Environment.ExpandEnvironmentVariables(folder!.Trim()));
+        }
+        catch
+        {
+            return "";
+        }
+    }
+
     public static string GetPaletteLocation()
     {
         var location = GetSharedLocation();
