@@ -118,7 +118,8 @@ public class PropertySelectionDialog : Form
 
     /// <summary>
     /// The classes the selection is written to: the checked classes of the tree (a fully
-    /// checked branch as its top class), or the edited class when none is checked.
+    /// checked branch as its top class), and the edited class when it is checked (its own
+    /// entry would win over its branch) or none is checked.
     /// </summary>
     internal IReadOnlyList<string> TargetClasses
     {
@@ -128,7 +129,9 @@ public class PropertySelectionDialog : Form
             // selection is read from its children.
             var names = _classTree.Children.SelectMany(c => c.GetSelectedClassNames())
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            if (names.Count == 0 && !string.IsNullOrWhiteSpace(_className)) names.Add(_className);
+            if ((names.Count == 0 || _classTree.Find(_className)?.IsChecked == true)
+                && !string.IsNullOrWhiteSpace(_className) && !names.Contains(_className, StringComparer.OrdinalIgnoreCase))
+                names.Add(_className);
             return names;
         }
     }

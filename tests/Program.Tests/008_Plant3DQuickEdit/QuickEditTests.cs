@@ -247,9 +247,12 @@ public class QuickEditTests
     }
 
     [Fact]
-    public void The_property_selection_is_saved_as_JSON_and_loads_back()
+    public void The_property_selection_is_saved_as_JSON_and_the_palette_shows_it()
     {
         using var world = new QuickEditWorld();
+        // The palette's first load seeds Pump (Equipment's only child) an entry of its own.
+        world.Doc.Editor.SetImpliedSelection(new[] { world.Pump1 });
+        QuickEditWorld.Call("OpenQuickEditPalette");
         var objects = PlantObjectLoader.Load(new[] { world.Pump1 });
         var original = ConfigStore.LoadMergedForDocument(world.Doc);
         using var dialog = new PropertySelectionDialog(original, ClassScope.Plant3D, objects);
@@ -261,18 +264,16 @@ public class QuickEditTests
         rows["Description"].Cells[2].Value = "Duty";
         rows["Number"].Cells[3].Value = true;
         dialog.ApplySelection();
-        Assert.Empty(original.Plant3D.Classes);   // the caller's config is left as it was
+        Assert.DoesNotContain("\"Duty\"", System.Text.Json.JsonSerializer.Serialize(original));   // the caller's config is left as it was
 
         ConfigStore.SaveForDocument(world.Doc, dialog.UpdatedConfig);
         Assert.Contains("\"Duty\"", File.ReadAllText(ConfigStore.GetUserConfigPath(world.Doc)));
         ConfigStore.Invalidate();
-        var loaded = ConfigStore.LoadMergedForDocument(world.Doc);
-        var chain = ClassMembershipResolver.GetChain("Pump", ClassScope.Plant3D);
-        Assert.Equal(new[] { "Pump", "Equipment" }, chain);
-        var shown = loaded.ResolvePalette(chain, ClassScope.Plant3D).Groups.SelectMany(g => g.Properties).ToList();
-        Assert.DoesNotContain(shown, p => p.Name == "Service");
-        Assert.Equal("Duty", shown.Single(p => p.Name == "Description").DisplayName);
-        Assert.Contains("Number", loaded.Resolve(chain, ClassScope.Plant3D).ReadOnly);
+        QuickEditWorld.Call("OpenQuickEditPalette");
+        var grid = Grid(PaletteManager.GetExisting()!);
+        Assert.Equal("Feed pump", Row(grid, "Duty").Cells[1].Value);
+        Assert.DoesNotContain(grid.Rows.Cast<DataGridViewRow>(), r => Equals(r.Cells[0].Value, "Service"));
+        Assert.Contains("Number", ConfigStore.LoadMergedForDocument(world.Doc).Resolve(ClassMembershipResolver.GetChain("Pump", ClassScope.Plant3D), ClassScope.Plant3D).ReadOnly);
     }
 
     [Fact]
