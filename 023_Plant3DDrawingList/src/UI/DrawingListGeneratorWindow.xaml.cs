@@ -104,7 +104,7 @@ namespace Plant3DDrawingList.UI
             if (Entry == null) return;
             try
             {
-                _projectRoot = ProjectDrawingCatalog.Load(Entry.Profile.DrawingKind, selectAll: true);
+                _projectRoot = ProjectDrawingCatalog.Load(Entry.Profile.DrawingKind, Entry.Profile.IncludeSubfolders);
                 ProjectTree.ItemsSource = new[] { _projectRoot };
                 StatusText.Text = "Project drawings loaded.";
             }

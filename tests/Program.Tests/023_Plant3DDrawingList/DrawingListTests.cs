@@ -86,6 +86,8 @@ public class DrawingListTests
         var tree = ProjectDrawingCatalog.Load(DrawingListKind.PnId, selectAll: true);
         var drawings = tree.SelectedDrawings().ToList();
         Assert.Equal(2, drawings.Count);
+        // A profile without "Include subfolders" (the generator's second argument) starts with none ticked.
+        Assert.Empty(ProjectDrawingCatalog.Load(DrawingListKind.PnId, false).SelectedDrawings());
         var profile = Profile();
         profile.Columns.InsertRange(0, DrawingListProfile.CreateDefaultColumns());
         profile.Columns[1].SourceKey = "TITLE";
