@@ -54,7 +54,7 @@ namespace Plant3DDataBridge
                 doc.Editor.WriteMessage(Prefix + "Sync cancelled; nothing was written.\n");
                 return;
             }
-            var applied = SyncEngine.ApplyChanges(window.AcceptedChanges);
+            var applied = SyncEngine.ApplyChanges(window.AcceptedChanges, preview);
             doc.Editor.WriteMessage("\nExternal Data Bridge result:\n" + applied.Format());
             if (preview.AcquiredBlocks.Count > 0)
                 SyncRunner.ShowAcquiredPropertyWarningPublic(preview);

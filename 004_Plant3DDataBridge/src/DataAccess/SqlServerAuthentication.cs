@@ -13,10 +13,10 @@ namespace Plant3DDataBridge.DataAccess
             // is used.
             if (!Enum.IsDefined(typeof(SqlServerAuthenticationMode), definition.SqlAuthentication)) throw new InvalidOperationException("Choose a supported SQL Server authentication mode.");
             var builder = new SqlConnectionStringBuilder(PathResolver.Resolve(definition.ConnectionString));
-            if (definition.SqlAuthentication != SqlServerAuthenticationMode.Windows)
+            if (definition.SqlAuthentication != SqlServerAuthenticationMode.ConnectionString)
             {
-                // The Authentication keyword is removed so the chosen mode decides the login; any
-                // stored credentials stay in place.
+                // The Authentication keyword is removed so the chosen mode decides the login; stored
+                // credentials stay in place, except in Windows mode.
                 builder.Remove("Authentication"); builder.IntegratedSecurity = definition.SqlAuthentication == SqlServerAuthenticationMode.Windows;
                 if (builder.IntegratedSecurity) { builder.Remove("User ID"); builder.Remove("Password"); }
             }

@@ -87,11 +87,12 @@ public static class SyncEngine
 
     /// <summary>
     /// Writes planned changes (for example those accepted in the preview window) and counts the
-    /// objects updated. Changes of drawings no longer open are reported as errors.
+    /// objects updated, with the scan's counts of the preview. Changes of drawings no longer open
+    /// are reported as errors.
     /// </summary>
-    public static SyncResult ApplyChanges(IReadOnlyList<PlannedChange> changes)
+    public static SyncResult ApplyChanges(IReadOnlyList<PlannedChange> changes, SyncResult preview)
     {
-        var result = new SyncResult();
+        var result = new SyncResult { ObjectsScanned = preview.ObjectsScanned, Plant3DObjectsFound = preview.Plant3DObjectsFound };
         Apply(changes, result);
         return result;
     }

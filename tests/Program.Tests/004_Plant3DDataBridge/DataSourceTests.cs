@@ -55,4 +55,15 @@ public class DataSourceTests : IDisposable
         }
         Assert.Throws<InvalidOperationException>(() => BoltLookupSnapshot.Read(Path.Combine(_folder, "other.sqlite")));
     }
+
+    [Theory]
+    [InlineData(SqlServerAuthenticationMode.Windows, "Server=s;Database=d;User ID=u;Password=p", true, "")]
+    [InlineData(SqlServerAuthenticationMode.ConnectionString, "Server=s;Database=d;Integrated Security=true", true, "")]
+    [InlineData(SqlServerAuthenticationMode.SqlPassword, "Server=s;Database=d;Integrated Security=true;User ID=u", false, "u")]
+    public void The_chosen_SQL_Server_sign_in_mode_decides_the_login(SqlServerAuthenticationMode mode, string connection, bool integrated, string user)
+    {
+        var settings = SqlServerAuthentication.Settings(new DataSourceDef { ConnectionString = connection, SqlAuthentication = mode });
+
+        Assert.Equal((integrated, user), (settings.IntegratedSecurity, settings.UserID));
+    }
 }

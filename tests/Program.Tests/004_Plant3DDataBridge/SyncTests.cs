@@ -85,8 +85,8 @@ public class SyncTests : IDisposable
         Assert.Contains(preview.PlannedChanges, c => c.Tag == "P-1" && c.Property == "Service" && c.NewValue == "Cooling water" && c.KeyValue == "P-1");
 
         // Only the accepted changes are written, as after the review window.
-        var applied = SyncEngine.ApplyChanges(preview.PlannedChanges.Where(c => c.Tag == "P-3").ToList());
-        Assert.Equal(1, applied.Updated);
+        var applied = SyncEngine.ApplyChanges(preview.PlannedChanges.Where(c => c.Tag == "P-3").ToList(), preview);
+        Assert.Equal((1, 2, 2), (applied.Updated, applied.ObjectsScanned, applied.Plant3DObjectsFound));
         Assert.Equal("", _project.Value("P-3", "Service"));
         Assert.Equal("old", _project.Value("P-1", "Service"));
     }
