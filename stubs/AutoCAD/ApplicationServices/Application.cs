@@ -121,6 +121,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["PLANTINSULATIONDISPLAY"] = (short)1, ["PLANTINSULATIONLAYER"] = (short)0, ["PLANTINSULATIONTRANSPARENCY"] = (short)-1, ["PLANTINSULATIONCOLOR"] = (short)0,
             ["EXPERT"] = (short)0, ["QAFLAGS"] = (short)0, ["UNDOCTL"] = (short)5, ["CANNOSCALEVALUE"] = 1.0, ["PLINEWID"] = 0.0,
             ["UCSFOLLOW"] = (short)0,
+            ["ROAMABLEROOTPREFIX"] = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HostStandIn", "R25.0", "enu") + System.IO.Path.DirectorySeparatorChar,
         };
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();

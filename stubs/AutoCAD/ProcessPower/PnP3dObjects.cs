@@ -73,6 +73,16 @@ namespace Autodesk.ProcessPower.PnP3dObjects
         public double OuterDiameter { get => Get(0.0); set => Set(value); }
         public double InsulationDiameter { get => Get(0.0); set => Set(value); }
 
+        /// <summary>The box of the pipe's body: the cylinder of its outer diameter between its ends.</summary>
+        internal override IEnumerable<Point3d> ExtentPoints()
+        {
+            var axis = EndPoint - StartPoint;
+            var d = axis.Length == 0 ? new Vector3d() : axis.GetNormal();
+            double r = OuterDiameter / 2;
+            var half = new Vector3d(r * Math.Sqrt(Math.Max(0, 1 - d.X * d.X)), r * Math.Sqrt(Math.Max(0, 1 - d.Y * d.Y)), r * Math.Sqrt(Math.Max(0, 1 - d.Z * d.Z)));
+            foreach (var end in new[] { StartPoint, EndPoint }) { yield return end - half; yield return end + half; }
+        }
+
         /// <summary>S1 at the start facing away from the end, S2 at the end facing away from the start.</summary>
         protected override IEnumerable<Port> Ports()
         {

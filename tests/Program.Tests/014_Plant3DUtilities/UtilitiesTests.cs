@@ -168,13 +168,18 @@ public sealed class UtilitiesTests : IDisposable
         var targets = PlainAutoCadDrawingLoader.LoadExternalDrawings(new[] { source, first, second, other });
 
         var result = BlockAttributeService.Update(new BlockAttributeUpdateOptions(picked, targets, changes,
-            IncludeSourceDrawing: false, UpdateAllMatchingBlocks: true, SaveDrawings: false));
+            IncludeSourceDrawing: false, UpdateAllMatchingBlocks: true, SaveDrawings: true));
 
         Assert.Equal((2, 1, 0), (result.UpdatedDrawings, result.SkippedDrawings, result.FailedDrawings));
         Assert.Contains("no block named TB", result.DrawingResults.Single(r => r.DrawingPath == other).Message);
+        // The host runs the SAVEALL the update queued, and the drawings are saved to their files.
+        var saveAll = Autodesk.AutoCAD.StandIn.HostIO.NextLine();
+        Assert.Equal("_.SAVEALL", saveAll);
+        new Host.CommandHost().Execute(saveAll!);
         foreach (var target in new[] { first, second })
         {
-            var attributes = RevisionDrawing.Attributes(AcApp.DocumentManager.Single(d => d.Name == target).Database, "TB");
+            using var saved = RevisionDrawing.Open(target);
+            var attributes = RevisionDrawing.Attributes(saved, "TB");
             Assert.Equal("Source title", attributes["TITLE"]);
             Assert.NotEqual("S-1", attributes["DWGNO"]);
         }

@@ -95,6 +95,25 @@ public sealed class ClipperTests : IDisposable
     }
 
     [Fact]
+    public void BoxFromAPipe_EnclosesItsOuterDiameter()
+    {
+        var doc = AcApp.DocumentManager.NewForHost();
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+        {
+            var pipe = new Autodesk.ProcessPower.PnP3dObjects.Pipe(Point3d.Origin, new Point3d(1000, 0, 0)) { OuterDiameter = 150 };
+            doc.Editor.SetImpliedSelection(new[] { ((BlockTableRecord)tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(pipe) });
+            tr.AddNewlyCreatedDBObject(pipe, true);
+            tr.Commit();
+        }
+
+        Assert.True(ClipperService.FromSelection());
+
+        // Extents 1000 x 150 x 150: the margin is 20.
+        var box = ClipperService.CurrentBox!;
+        Assert.Equal((-20.0, -95.0, -95.0, 1020.0, 95.0, 95.0), (box.MinX, box.MinY, box.MinZ, box.MaxX, box.MaxY, box.MaxZ));
+    }
+
+    [Fact]
     public void SelectionOfOnePoint_GetsAUnitMargin()
     {
         var doc = AcApp.DocumentManager.NewForHost();
