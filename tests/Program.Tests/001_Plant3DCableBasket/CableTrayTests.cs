@@ -56,18 +56,21 @@ internal sealed class CableTrayWorld : IDisposable
     public DirectTraySpecChoice Choice(double width) => Choices.Single(c => c.Profile.WidthMm == width);
 
     /// <summary>An empty route of a size, opening up, as Route seeds the routing loop.</summary>
-    public DirectTrayRoute Template(double width)
+    public DirectTrayRoute Template(double width) => Template(Choice(width));
+
+    public DirectTrayRoute Template(DirectTraySpecChoice choice)
     {
-        var choice = Choice(width);
         return new DirectTrayRoute(Array.Empty<TrayDisplayVector>(), choice.Profile, choice.Spec.Bends.FirstOrDefault()?.Radius ?? 300,
             new TrayDisplayVector(0, 0, 1), "", "", "", choice.Spec, null, TrayInsertionPoint.Middle, TrayCornerJoint.Overlap, TrayGraphicsMode.Detailed);
     }
 
     /// <summary>Routes through typed answers, as the routing loop reads them.</summary>
-    public DirectTrayRoute Route(double width, params string[] answers)
+    public DirectTrayRoute Route(double width, params string[] answers) => Route(Choice(width), answers);
+
+    public DirectTrayRoute Route(DirectTraySpecChoice choice, params string[] answers)
     {
         HostIO.Reset(answers);
-        return DirectTrayCommands.PickRoutingRoute(Doc, Array.Empty<Point3d>(), Template(width), 0, null, null, null, null)!;
+        return DirectTrayCommands.PickRoutingRoute(Doc, Array.Empty<Point3d>(), Template(choice), 0, null, null, null, null)!;
     }
 
     public ObjectId Store(DirectTrayRoute route)
@@ -270,6 +273,22 @@ public sealed class CableTrayTests : IDisposable
             : c.InlineString?.InnerText ?? c.CellValue?.Text ?? "";
         Assert.Equal(TrayBomBuilder.DefaultColumns.Select(c => c.Header), rows[0].Elements<Cell>().Select(Text));
         Assert.Contains(rows.Skip(1), r => r.Elements<Cell>().Select(Text).Contains("T-200"));
+    }
+
+    [Fact]
+    public void SuppliedLadderSeriesIsInstalledAndRoutes()
+    {
+        TrayFolderLibrary.InstallSuppliedModels(world.Root);
+        var ladder = TrayFolderLibrary.Read(world.Root).Single(c => c.Profile.Ladder is not null);
+        Assert.True(File.Exists(Path.Combine(world.Root, "Scankab Cable Ladder", "RK_SCANKAB_LADDER_CROSS.py")));
+        Assert.Equal(new[] { TrayJunctionKind.Tee, TrayJunctionKind.Cross }, TrayLibraryCatalog.Junctions(ladder).Select(j => j.Kind).ToArray());
+
+        var route = world.Route(ladder, "0,0,0", "2000,0,0", "2000,1500,0", "");
+        var plan = DirectTrayMath.Plan(route);
+        // The ladder elbow: R 100 to the inner rail, 200 on the centreline, no collar.
+        Assert.Equal(new[] { 1800.0, 1300.0 }, plan.Straights.Select(s => Math.Round(s.Length, 6)));
+        Assert.Equal("RK_SCANKAB_LADDER_ELBOW", plan.BendParts.Single()!.Script);
+        Assert.Equal(route.Vertices, world.Read(world.Store(route)).Vertices);
     }
 
     [Fact]
