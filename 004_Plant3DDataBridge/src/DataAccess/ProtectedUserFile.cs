@@ -9,7 +9,8 @@ namespace Plant3DDataBridge.DataAccess;
 /// </summary>
 internal static class ProtectedUserFile
 {
-    // Binds the encrypted bytes to this use, so a blob made for another purpose does not decrypt.
+    // Binds the encrypted bytes to this use, so a blob made for another purpose does not decrypt;
+    // another use passes its own entropy.
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("GarmeVia.DataBridge.ProtectedUserFile.v1");
 
     /// <summary>The folder for one kind of secret, created when missing.</summary>
@@ -27,9 +28,9 @@ internal static class ProtectedUserFile
         return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? ""))).Replace("-", "").ToLowerInvariant();
     }
 
-    public static void Write(string path, byte[] plain)
+    public static void Write(string path, byte[] plain, byte[]? entropy = null)
     {
-        var protectedBytes = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
+        var protectedBytes = ProtectedData.Protect(plain, entropy ?? Entropy, DataProtectionScope.CurrentUser);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temp = path + ".tmp";
         File.WriteAllBytes(temp, protectedBytes);
@@ -38,9 +39,9 @@ internal static class ProtectedUserFile
     }
 
     /// <summary>The caller clears the returned bytes after use.</summary>
-    public static byte[] Read(string path)
+    public static byte[] Read(string path, byte[]? entropy = null)
     {
-        try { return ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser); }
+        try { return ProtectedData.Unprotect(File.ReadAllBytes(path), entropy ?? Entropy, DataProtectionScope.CurrentUser); }
         catch (CryptographicException)
         {
             throw new InvalidOperationException("The stored password cannot be read by this Windows user. Store it again.");

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Plant3DToolkit.Licensing;
@@ -119,7 +121,7 @@ public sealed class LicensingTests : IDisposable
     public void A_stored_key_the_server_refuses_is_unlicensed_and_its_cache_is_dropped()
     {
         new LicenseKeyStore(_appName).SaveKey(RefusedKey);
-        WriteCache(RefusedKey, "FP-THIS", DateTimeOffset.UtcNow.AddHours(-1), null);
+        WriteCache(RefusedKey, "FP-THIS", DateTimeOffset.UtcNow.AddDays(-60), null);
 
         var result = Service(Refusing()).ValidateCurrent(forceOnline: true);
 
@@ -129,18 +131,26 @@ public sealed class LicensingTests : IDisposable
         Assert.Null(new KeygenValidationCache(_appName).Read());
     }
 
-    public enum CacheFault { Stale, ForeignMachine, OtherKey, Expired }
+    public enum CacheFault { Stale, ForeignMachine, OtherKey, Expired, Plain }
 
     [Theory]
     [InlineData(CacheFault.Stale)]
     [InlineData(CacheFault.ForeignMachine)]
     [InlineData(CacheFault.OtherKey)]
     [InlineData(CacheFault.Expired)]
+    [InlineData(CacheFault.Plain)]
     public void An_unusable_cache_does_not_pass_offline(CacheFault fault)
     {
         var now = DateTimeOffset.UtcNow;
         new LicenseKeyStore(_appName).SaveKey(RefusedKey);
-        WriteCache(
+        // Written by hand as plain JSON, bound to the key's hash and this fingerprint: it does not unprotect.
+        if (fault == CacheFault.Plain)
+            File.WriteAllText(Path.Combine(_folder, "license-cache.json"), JsonSerializer.Serialize(new KeygenValidationCache.CachedLicenseState
+            {
+                LicenseType = "paid", ValidatedAtUtc = now.AddHours(-1), ExpiresAtUtc = now.AddDays(300), Fingerprint = "FP-THIS",
+                KeyHash = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(RefusedKey))).Replace("-", "")
+            }));
+        else WriteCache(
             fault == CacheFault.OtherKey ? "ANOTHER-KEY" : RefusedKey,
             fault == CacheFault.ForeignMachine ? "FP-OTHER" : "FP-THIS",
             fault == CacheFault.Stale ? now.AddDays(-60) : now.AddHours(-1),
@@ -157,7 +167,7 @@ public sealed class LicensingTests : IDisposable
     public async Task Deactivate_releases_the_cached_machine_and_clears_the_stored_key()
     {
         new LicenseKeyStore(_appName).SaveKey(RefusedKey);
-        WriteCache(RefusedKey, "FP-THIS", DateTimeOffset.UtcNow.AddHours(-1), null, machineId: "machine-1");
+        WriteCache(RefusedKey, "FP-THIS", DateTimeOffset.UtcNow.AddDays(-60), null, machineId: "machine-1");
         // The server no longer knows the machine: 404 counts as released.
         var handler = new Handler(_ => new HttpResponseMessage(HttpStatusCode.NotFound));
 

@@ -272,7 +272,7 @@ public sealed class GarmeViaTests : IDisposable
     }
 
     [Fact]
-    public void Browser_connection_refuses_a_request_without_the_key_and_hands_a_keyed_one_to_navigation()
+    public void Browser_connection_refuses_a_request_without_the_key_and_an_unlicensed_navigation()
     {
         BrowserBridgeServer.Start();
         BrowserBridgeServer.Start();
@@ -285,13 +285,13 @@ public sealed class GarmeViaTests : IDisposable
         Assert.Contains("NOT_PAIRED", refused.Body);
         Assert.Equal(HttpStatusCode.Unauthorized, Answer(Post("navigate", navigate, "0123")).Status);
 
-        // BrowserNavigationService answers: there is no project to navigate in.
+        // A keyed request is not navigated without a licence: refused as the component import is.
         var handed = Answer(Post("navigate", navigate, BrowserPairing.Key));
-        Assert.Equal(HttpStatusCode.OK, handed.Status);
-        Assert.Contains("\"code\":\"NO_PROJECT\"", handed.Body);
-        Assert.Contains("\"success\":false", handed.Body);
+        Assert.Equal(HttpStatusCode.Conflict, handed.Status);
+        Assert.Contains("license is required", handed.Body);
+        Assert.DoesNotContain("success", handed.Body);
 
-        // Its refusals of malformed arguments, and the component import's licence check, come back as errors.
+        // Malformed arguments, and the component import's licence check, come back as errors.
         Assert.Equal(HttpStatusCode.BadRequest, Answer(Post("navigate", "{not json", BrowserPairing.Key)).Status);
         var component = Answer(Post("component", "{}", BrowserPairing.Key));
         Assert.Equal(HttpStatusCode.Conflict, component.Status);

@@ -3,14 +3,17 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Plant3DDataBridge.DataAccess;
 
 namespace Plant3DToolkit.Licensing
 {
     /// <summary>
-    /// The last successful online validation, kept in one JSON file per user under local app data
-    /// (%LOCALAPPDATA%\{appName}\license-cache.json). An entry is bound to the key it was written
-    /// for (by hash) and to this machine's fingerprint: it is used only while both still match,
-    /// the licence has not expired and the validation is recent enough.
+    /// The last successful online validation, kept in one file per user under local app data
+    /// (%LOCALAPPDATA%\{appName}\license-cache.json), protected for this Windows user with its own
+    /// entropy (ProtectedUserFile), so an entry that does not unprotect, such as one written by hand,
+    /// is not used. An entry is bound to the key it was written for (by hash) and to this machine's
+    /// fingerprint: it is used only while both still match, the licence has not expired and the
+    /// validation is recent enough.
     /// </summary>
     public sealed class KeygenValidationCache
     {
@@ -22,6 +25,7 @@ namespace Plant3DToolkit.Licensing
         private static readonly TimeSpan OfflineGracePeriod = TimeSpan.FromDays(45);
         /// <summary>A validation time further ahead than this means the clock was turned back.</summary>
         private static readonly TimeSpan ClockSkewAllowance = TimeSpan.FromMinutes(5);
+        private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("GarmeVia.Licensing.KeygenValidationCache.v1");
 
         private readonly string _path;
         private readonly object _sync = new object();
@@ -67,7 +71,7 @@ namespace Plant3DToolkit.Licensing
 
         /// <summary>
         /// The stored entry as written, whatever its binding or age; null when there is none or it
-        /// cannot be read.
+        /// cannot be read or unprotected.
         /// </summary>
         public CachedLicenseState Read()
         {
@@ -76,7 +80,7 @@ namespace Plant3DToolkit.Licensing
                 try
                 {
                     return File.Exists(_path)
-                        ? JsonSerializer.Deserialize<CachedLicenseState>(File.ReadAllText(_path))
+                        ? JsonSerializer.Deserialize<CachedLicenseState>(ProtectedUserFile.Read(_path, Entropy))
                         : null;
                 }
                 catch
@@ -113,8 +117,7 @@ namespace Plant3DToolkit.Licensing
             {
                 state.KeyHash = HashKey(licenseKey);
                 state.Fingerprint = _fingerprintProvider?.Invoke();
-                Directory.CreateDirectory(Path.GetDirectoryName(_path));
-                File.WriteAllText(_path, JsonSerializer.Serialize(state));
+                ProtectedUserFile.Write(_path, JsonSerializer.SerializeToUtf8Bytes(state), Entropy);
             }
         }
 

@@ -212,7 +212,10 @@ namespace GarmeVia
             using var document = JsonDocument.Parse(body);
             // Cloned, so the arguments outlive the document this thread disposes.
             JsonElement args = document.RootElement.Clone();
-            return RunOnHost(() => Plant3DDataManager.Core.BrowserNavigationService.Navigate(args));
+            // Licensed as the component import is: refused (409) without a valid licence.
+            return RunOnHost(() => Plant3DScriptStudio.Commands.CheckLicense()
+                ? Plant3DDataManager.Core.BrowserNavigationService.Navigate(args)
+                : throw new InvalidOperationException("A valid GarmeVia license is required."));
         }
 
         /// <summary>The request line and headers, read up to the blank line that ends them.</summary>
