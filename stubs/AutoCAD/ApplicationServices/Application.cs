@@ -122,6 +122,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["EXPERT"] = (short)0, ["QAFLAGS"] = (short)0, ["UNDOCTL"] = (short)5, ["CANNOSCALEVALUE"] = 1.0, ["PLINEWID"] = 0.0,
             ["UCSFOLLOW"] = (short)0,
             ["ROAMABLEROOTPREFIX"] = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HostStandIn", "R25.0", "enu") + System.IO.Path.DirectorySeparatorChar,
+            // No main or enterprise customization file is loaded here: MENUNAME is empty, ENTERPRISEMENU ".".
+            ["MENUNAME"] = "", ["ENTERPRISEMENU"] = ".",
         };
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();

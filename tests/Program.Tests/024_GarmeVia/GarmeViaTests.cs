@@ -322,8 +322,13 @@ public sealed class GarmeViaTests : IDisposable
     }
 
     [Fact]
-    public void Only_a_garmevia_clipper_menu_in_the_add_ins_support_folder_is_retired()
+    public void The_start_s_menu_clean_up_runs_and_only_a_garmevia_clipper_menu_in_its_support_folder_is_retired()
     {
+        // The clean-up the start schedules runs on the first idle tick and finds no retired menu here.
+        ClipperShortcutSetup.Schedule();
+        CoreApp.RaiseIdle();
+        Assert.DoesNotContain("Could not remove", _output.ToString());
+
         string folder = Path.Combine(_dataHome, "Support", "GarmeVia");
         Assert.True(ClipperShortcutPolicy.IsRetiredMenu(Path.Combine(folder, "Clipper.cuix"), folder, "GarmeVia_ClipperShortcuts"));
         Assert.False(ClipperShortcutPolicy.IsRetiredMenu(Path.Combine(_dataHome, "Support", "Clipper.cuix"), folder, "GarmeVia_ClipperShortcuts"));
