@@ -99,21 +99,8 @@ namespace Plant3DPidPaletteBuilder
             var options = new PromptSelectionOptions { MessageForAdding = "\nSelect existing P&ID objects to add to the Palette Builder:" };
             PromptSelectionResult selection = document.Editor.GetSelection(options);
             if (selection.Status != PromptStatus.OK) return;
-            // Ignores case, so many objects sharing a style add it only once.
-            var styles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using Transaction transaction = document.TransactionManager.StartOpenCloseTransaction();
-            foreach (SelectedObject selected in selection.Value)
-            {
-                if (selected is null || selected.ObjectId.IsNull) continue;
-                DBObject item = transaction.GetObject(selected.ObjectId, OpenMode.ForRead, false);
-                object? idValue = (item.GetType().GetProperty("StyleId")
-                    ?? item.GetType().GetProperty("StyleID"))?.GetValue(item);
-                // Objects without a style are skipped here, whereas the pick command reports them
-                // as an error.
-                if (idValue is not ObjectId styleId || styleId.IsNull) continue;
-                string name = Autodesk.ProcessPower.PnIDObjects.PnIDStyleUtils.GetStyleNameFromId(styleId);
-                if (!string.IsNullOrWhiteSpace(name)) styles.Add(name);
-            }
+            HashSet<string> styles = PidSelectionStyles.StyleNames(transaction, selection.Value);
             transaction.Commit();
             // Nothing usable was selected: report it and leave the builder closed.
             if (styles.Count == 0)

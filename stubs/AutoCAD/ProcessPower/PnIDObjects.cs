@@ -9,5 +9,7 @@ namespace Autodesk.ProcessPower.PnIDObjects
     {
         public Asset() { }
         public Asset(Point3d position, ObjectId blockTableRecord) : base(position, blockTableRecord) { }
+        /// <summary>The object's graphical style (a style of the drawing's PNP_STYLES dictionary).</summary>
+        public ObjectId StyleId { get => Get(ObjectId.Null); set => Set(value); }
     }
 }

@@ -99,7 +99,10 @@ namespace Autodesk.AutoCAD.Runtime
         {
             "DBText" => "AcDbText", "DBPoint" => "AcDbPoint", "Polyline3d" => "AcDb3dPolyline", "Polyline2d" => "AcDb2dPolyline", "Solid3d" => "AcDb3dSolid",
             "DBDictionary" => "AcDbDictionary", "DBObject" => "AcDbObject", "Entity" => "AcDbEntity", "PolylineVertex3d" => "AcDb3dPolylineVertex",
-            "Document" => "AcApDocument", "Database" => "AcDbDatabase", var n when Type.Namespace?.EndsWith("DatabaseServices") == true => "AcDb" + n, var n => n,
+            "Document" => "AcApDocument", "Database" => "AcDbDatabase", var n when Type.Namespace?.EndsWith("DatabaseServices") == true => "AcDb" + n,
+            // The host names its plant objects AcPpDb3d... (3D piping) and AcPpDb... (P&ID).
+            var n when Type.Namespace == "Autodesk.ProcessPower.PnP3dObjects" => "AcPpDb3d" + n,
+            var n when Type.Namespace == "Autodesk.ProcessPower.PnIDObjects" => "AcPpDb" + n, var n => n,
         };
         public string DxfName => Type.Name.ToUpperInvariant() switch
         {

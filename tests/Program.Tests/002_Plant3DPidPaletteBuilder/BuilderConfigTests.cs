@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.ProcessPower.PnIDObjects;
+using Autodesk.ProcessPower.Styles;
 using Plant3DPidPaletteBuilder.Core;
 using Plant3DPidPaletteBuilder.Models;
 using Xunit;
@@ -99,5 +103,31 @@ public class BuilderConfigTests
         Assert.Contains(issues, i => i.Item == "Valve" && i.Message.Contains("VALVE_BLK"));
         Assert.Contains(issues, i => i.Item == "Valve" && i.Message.StartsWith("Custom Light icon does not exist"));
         Assert.DoesNotContain(issues, i => i.Severity == ValidationSeverity.Info);
+    }
+
+    [Fact]
+    public void A_selection_seeds_the_builder_with_each_graphical_style_of_its_P_ID_objects_once()
+    {
+        using var world = new PidPaletteWorld();
+        var path = Path.Combine(world.Project.Folder, "PnId", "PID-002.dwg");
+        using (var db = new Database())
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var styles = new DBDictionary();
+                ((DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite)).SetAt("PNP_STYLES", styles);
+                var style = new Style { ClassName = "CentrifugalPump", SymbolName = "PUMP_BLK" };
+                styles.SetAt("Centrifugal Pump Style", style);
+                var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+                foreach (var entity in new Entity[] { new Asset { StyleId = style.ObjectId }, new Asset { StyleId = style.ObjectId }, new Asset(), new Line() })
+                    space.AppendEntity(entity);
+                tr.Commit();
+            }
+            db.SaveAs(path, DwgVersion.Current);
+        }
+        var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.OpenForHost(path);
+        using var transaction = doc.TransactionManager.StartOpenCloseTransaction();
+        var ids = ((BlockTableRecord)transaction.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForRead)).Cast<ObjectId>().ToArray();
+        Assert.Equal(new[] { "Centrifugal Pump Style" }, PidSelectionStyles.StyleNames(transaction, SelectionSet.FromObjectIds(ids)));
     }
 }

@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.PlottingServices;
 using Autodesk.AutoCAD.StandIn;
 using Autodesk.ProcessPower.PlantInstance;
+using Autodesk.ProcessPower.PnP3dObjects;
 using Plant3DColorRules;
 using Plant3DColorRules.Core;
 using Plant3DColorRules.Engine;
@@ -17,9 +18,6 @@ using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Program.Tests.ColorRules;
-
-/// <summary>A Plant 3D piping object as the stand-in stores it: its RX class name starts with AcPpDb3d.</summary>
-public sealed class AcPpDb3dPipe : Polyline { }
 
 public sealed class ColorRulesTests : IDisposable
 {
@@ -56,13 +54,7 @@ public sealed class ColorRulesTests : IDisposable
             var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
             for (int i = 0; i < ids.Length; i++)
             {
-                Entity entity = i < 5 ? new AcPpDb3dPipe() : new Line(new Point3d(0, i, 0), new Point3d(5, i, 0));
-                if (entity is AcPpDb3dPipe pipe)
-                {
-                    pipe.AddVertexAt(0, new Point2d(0, i), 0, 0, 0);
-                    pipe.AddVertexAt(1, new Point2d(5, i), 0, 0, 0);
-                    pipe.AddVertexAt(2, new Point2d(5, i + 0.5), 0, 0, 0);
-                }
+                Entity entity = i < 5 ? new Pipe(new Point3d(0, i, 0), new Point3d(5, i, 0)) : new Line(new Point3d(0, i, 0), new Point3d(5, i, 0));
                 entity.ColorIndex = 5;
                 ids[i] = space.AppendEntity(entity);
                 tr.AddNewlyCreatedDBObject(entity, true);
