@@ -1,12 +1,14 @@
 // Stand-in for the host's plant data API (Autodesk.ProcessPower.DataObjects): a project part's
 // database, read from and written to the part's SQLite file. Class tables hold their own and their
 // inherited columns; PnPTables (TableName, BaseTable) gives the class tree, PnPTableAttributes and
-// PnPColumnAttributes the attributes, PnPBase every object's class and timestamp.
+// PnPColumnAttributes the attributes, PnPBase every object's class and timestamp. A write rebuilds
+// the row's Tag from its class's tag format (PnPTagFormats).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace Autodesk.ProcessPower.DataObjects
@@ -306,19 +308,49 @@ namespace Autodesk.ProcessPower.DataObjects
             set
             {
                 Values[column] = value is DBNull ? null : value;
-                if ((_attached || RowId != 0) && !_editing && Table.AllColumns.Any(c => string.Equals(c.Name, column, StringComparison.OrdinalIgnoreCase)))
+                if (_editing) _edited.Add(column);
+                else if ((_attached || RowId != 0) && Table.AllColumns.Any(c => string.Equals(c.Name, column, StringComparison.OrdinalIgnoreCase)))
+                {
                     Write(column);
+                    RebuildTag(new[] { column });
+                }
             }
         }
 
         private bool _editing;
+        private readonly HashSet<string> _edited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public void BeginEdit() => _editing = true;
+        /// <summary>Writes the columns set since BeginEdit.</summary>
         public void EndEdit()
         {
             _editing = false;
-            foreach (var column in Values.Keys.ToList()) if (!string.Equals(column, "PnPID", StringComparison.OrdinalIgnoreCase) && Table.AllColumns.Any(c => string.Equals(c.Name, column, StringComparison.OrdinalIgnoreCase))) Write(column);
+            var written = _edited.Where(column => !string.Equals(column, "PnPID", StringComparison.OrdinalIgnoreCase) && Table.AllColumns.Any(c => string.Equals(c.Name, column, StringComparison.OrdinalIgnoreCase))).ToList();
+            _edited.Clear();
+            foreach (var column in written) Write(column);
+            RebuildTag(written);
         }
-        public void CancelEdit() => _editing = false;
+        public void CancelEdit() { _editing = false; _edited.Clear(); }
+
+        private static readonly Regex TagPlaceholder = new Regex(@"#\(\+?(?:(\w+)\.)?(\w+)(?:\^[^)]*)?\)");
+
+        /// <summary>
+        /// Rebuilds Tag from the class's tag format (TagFormatName of the class or its nearest base,
+        /// FormatString in PnPTagFormats) when a written column is one the format names. A placeholder
+        /// #(Prop), #(Class.Prop) or #(Prop^hint) takes the row's value, empty when it has none; a
+        /// format naming another class's property is left to that class.
+        /// </summary>
+        private void RebuildTag(ICollection<string> written)
+        {
+            if (!Table.AllColumns.Any(c => string.Equals(c.Name, "Tag", StringComparison.OrdinalIgnoreCase)) || !Table.Database.HasTable("PnPTagFormats")) return;
+            string? name = null;
+            for (var table = Table; table != null && string.IsNullOrEmpty(name); table = table.BaseTable) name = table.GetTableAttributeValue("TagFormatName");
+            var format = string.IsNullOrEmpty(name) ? null : Table.Database.Query("SELECT FormatString FROM PnPTagFormats WHERE Name=@n COLLATE NOCASE", ("@n", name)).Select(r => r[0] as string).FirstOrDefault();
+            if (string.IsNullOrEmpty(format)) return;
+            var placeholders = TagPlaceholder.Matches(format!).Cast<Match>().ToList();
+            if (!placeholders.Any(m => written.Contains(m.Groups[2].Value, StringComparer.OrdinalIgnoreCase)) || placeholders.Any(m => m.Groups[1].Success && !Table.IsKindOf(m.Groups[1].Value))) return;
+            Values["Tag"] = TagPlaceholder.Replace(format!, m => Values.TryGetValue(m.Groups[2].Value, out var v) ? Convert.ToString(v, CultureInfo.InvariantCulture) ?? "" : "");
+            Write("Tag");
+        }
 
         private void Write(string column)
         {
