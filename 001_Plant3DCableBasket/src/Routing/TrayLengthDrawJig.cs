@@ -40,6 +40,8 @@ internal sealed class TrayLengthDrawJig:DrawJig,IDisposable
    BasePoint=grab,UseBasePoint=true,Cursor=CursorType.NotSet,AppendKeywordsToMessage=false,
    UserInputControls=UserInputControls.Accept3dCoordinates|UserInputControls.AcceptOtherInputString
   };jo.Keywords.Add("Length");
+  // Each drag starts without the text or keyword typed at an earlier one.
+  Input=null;ManualInputRequested=false;
   var p=prompts.AcquirePoint(jo);
   // Typed text ends the drag and is handed back through Input for the caller to parse as a length
   // or a +/- change.

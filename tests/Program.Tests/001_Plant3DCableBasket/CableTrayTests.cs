@@ -151,6 +151,12 @@ public sealed class CableTrayTests : IDisposable
         // Everything after the straight moves along it: the second leg keeps its length.
         Assert.Equal(1180, plan.Straights[1].Length, 6);
         Assert.Equal(new TrayDisplayVector(2500, 1500, 0), world.Read(id).Vertices[^1]);
+
+        // A bad typed length is reported; the next drag starts without it, so Esc ends the edit.
+        HostIO.Reset(new[] { "-99999", "*cancel*" });
+        var edit = System.Threading.Tasks.Task.Run(() => DirectTrayCommands.ResizeStraight(world.Doc, placed, new Point3d(1000, 0, 0)));
+        Assert.True(edit.Wait(TimeSpan.FromSeconds(20)), "The length edit did not end at Esc.");
+        Assert.Null(edit.Result);
     }
 
     [Fact]
