@@ -73,7 +73,11 @@ namespace Autodesk.ProcessPower.PnP3dObjects
             foreach (string? name in part.PropertyNames) if (name != null) size.AddPropValue(name, part[name]);
             if (size.PropValue("Spec") == null && !part.PropertyNames.Contains("Spec")) size.AddPropValue("Spec", spec);
             foreach (var port in part.Ports)
-                size.AddPort(new NonSpecPort { Name = port.Name, EndCondition = port.EndCondition, NominalDiameter = new NominalDiameter(port.NominalDiameter.Value, port.NominalDiameter.Units) });
+            {
+                var copy = new NonSpecPort { Name = port.Name, EndCondition = port.EndCondition, NominalDiameter = new NominalDiameter(port.NominalDiameter.Value, port.NominalDiameter.Units) };
+                foreach (string? name in port.PropertyNames) if (name != null) copy.AddPropValue(name, port[name]);
+                size.AddPort(copy);
+            }
             return size;
         }
     }

@@ -123,6 +123,7 @@ namespace Autodesk.ProcessPower.PnP3dObjects
 
         public PartsReader SelectParts(string specName, string nativeClass)
         {
+            EnsureLoaded(specName);
             lock (_parts)
                 return new PartsReader(_parts.Where(p => p.Spec == specName && p.Type == nativeClass).ToList());
         }

@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.StandIn;
+using Autodesk.ProcessPower.PnP3dObjects;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Plant3DCableBasket.Bom;
@@ -14,6 +15,8 @@ using Plant3DCableBasket.Display;
 using Plant3DCableBasket.Resolution;
 using Plant3DCableBasket.Routing;
 using Plant3DCableBasket.Supports;
+using Program.Tests.QuickEdit;
+using Program.Tests.Support;
 using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -157,6 +160,7 @@ public sealed class CableTrayTests : IDisposable
         var edit = System.Threading.Tasks.Task.Run(() => DirectTrayCommands.ResizeStraight(world.Doc, placed, new Point3d(1000, 0, 0)));
         Assert.True(edit.Wait(TimeSpan.FromSeconds(20)), "The length edit did not end at Esc.");
         Assert.Null(edit.Result);
+        Assert.Contains("must be positive", world.Output.ToString());
     }
 
     [Fact]
@@ -276,6 +280,78 @@ public sealed class CableTrayTests : IDisposable
             : c.InlineString?.InnerText ?? c.CellValue?.Text ?? "";
         Assert.Equal(TrayBomBuilder.DefaultColumns.Select(c => c.Header), rows[0].Elements<Cell>().Select(Text));
         Assert.Contains(rows.Skip(1), r => r.Elements<Cell>().Select(Text).Contains("T-200"));
+    }
+
+    [Fact]
+    public void SavedDisplayRunsFromAHandMadeConfigurationAndProjectSpec()
+    {
+        // The project spec Tray (Spec Sheets/Tray.pspc and .pspx, registered in the Piping part):
+        // part 1 a Pipe (the carrier), part 2 a Coupling (the tray straight, W/H/T/MODE), both
+        // 200 mm with plain ports S1 and S2.
+        using var project = new TestProject();
+        string sheets = Directory.CreateDirectory(Path.Combine(project.Folder, "Spec Sheets")).FullName, carrier = Guid.NewGuid().ToString(), straight = Guid.NewGuid().ToString();
+        project.Sql("Piping", "ALTER TABLE PnPDrawings ADD COLUMN PnPType TEXT; INSERT INTO PnPDrawings (Path, PnPRelativePath, PnPType) VALUES ('', 'Spec Sheets/Tray.pspx', 'SPEC')");
+        File.WriteAllText(Path.Combine(sheets, "Tray.pspx"), "");
+        using (var spec = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(sheets, "Tray.pspc") + ";Pooling=False"))
+        {
+            spec.Open();
+            using var command = spec.CreateCommand();
+            command.CommandText = "CREATE TABLE PnPBase (PnPID INTEGER PRIMARY KEY, PnPClassName TEXT);" +
+                "CREATE TABLE EngineeringItems (PnPID INTEGER PRIMARY KEY, SizeRecordId TEXT, NominalDiameter REAL, NominalUnit TEXT, ContentGeometryParamDefinition TEXT, LengthUnit TEXT);" +
+                "CREATE TABLE Port (PnPID INTEGER PRIMARY KEY, PortName TEXT, EndType TEXT, NominalDiameter REAL, NominalUnit TEXT, MatchingPipeOd REAL);" +
+                "CREATE TABLE PartPort (Part INTEGER, Port INTEGER);" +
+                "INSERT INTO PnPBase VALUES (1, 'Pipe'), (2, 'Coupling');" +
+                $"INSERT INTO EngineeringItems VALUES (1, '{carrier}', 200, 'mm', 'L=1000', 'mm'), (2, '{straight}', 200, 'mm', 'W=200,H=60,T=2,MODE=1', 'mm');" +
+                "INSERT INTO Port VALUES (1, 'S1', 'PL', 200, 'mm', 219.1), (2, 'S2', 'PL', 200, 'mm', 219.1), (3, 'S1', 'PL', 200, 'mm', 219.1), (4, 'S2', 'PL', 200, 'mm', 219.1);" +
+                "INSERT INTO PartPort VALUES (1, 1), (1, 2), (2, 3), (2, 4)";
+            command.ExecuteNonQuery();
+        }
+        // CableTrayConfiguration.json in the project folder binds the spec's parts to a tray profile.
+        File.WriteAllText(Path.Combine(project.Folder, "CableTrayConfiguration.json"), $$"""
+            { "schemaVersion": 1, "specName": "Tray", "specFingerprint": "{{ConfigurationResolver.FingerprintFiles(Path.Combine(sheets, "Tray.pspc"), Path.Combine(sheets, "Tray.pspx"))}}",
+              "profiles": [ { "id": "ST200", "label": "Sheet tray 200", "adapter": "tray-v1", "bindings": [
+                { "role": "Carrier", "nativeClass": "Pipe", "partId": 1, "partGuid": "{{carrier}}" },
+                { "role": "Straight", "nativeClass": "Coupling", "partId": 2, "partGuid": "{{straight}}", "aliases": { "width": "W", "height": "H", "thickness": "T", "mode": "MODE" } } ] } ] }
+            """);
+        project.Open();
+        var pipe = new Pipe(Point3d.Origin, new Point3d(2000, 0, 0));
+        using (var sizes = SpecManager.GetSpecManager().SelectParts("Tray", "Pipe"))
+        using (var tx = world.Doc.Database.TransactionManager.StartTransaction())
+        {
+            sizes.Next();
+            pipe.PartSizeProperties = sizes.Current;
+            ((BlockTableRecord)tx.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(world.Doc.Database), OpenMode.ForWrite)).AppendEntity(pipe);
+            tx.AddNewlyCreatedDBObject(pipe, true);
+            tx.Commit();
+        }
+        BlockReference[] Blocks()
+        {
+            using var tx = world.Doc.Database.TransactionManager.StartOpenCloseTransaction();
+            var space = (BlockTableRecord)tx.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(world.Doc.Database), OpenMode.ForRead);
+            return space.Cast<ObjectId>().Where(id => !id.IsErased).Select(id => tx.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().ToArray();
+        }
+        BlockReference Companion() => Blocks().Single();
+
+        // Refresh (behind the licence check): the setup read from the file, the pipe attached.
+        var setup = QuickEditWorld.Invoke(typeof(PersistentTrayCommands), "ReadSetup", null, Array.Empty<object?>());
+        QuickEditWorld.Invoke(typeof(PersistentTrayCommands), "Apply", null, new object?[] { world.Doc, new[] { pipe.ObjectId }, setup, Vector3d.ZAxis, true });
+        Assert.Contains("Saved CableTray display: 1 straight segments, 0 bends", world.Output.ToString());
+        Assert.False(pipe.Visible);
+        var extents = Companion().GeometricExtents;
+        Assert.Equal(new Point3d(0, -100, -30), extents.MinPoint);
+        Assert.Equal(new Point3d(2000, 100, 30), extents.MaxPoint);
+
+        // The display sync follows the pipe's new end; Restore shows the native pipe again.
+        using (var tx = world.Doc.Database.TransactionManager.StartTransaction())
+        {
+            ((Pipe)tx.GetObject(pipe.ObjectId, OpenMode.ForWrite)).EndPoint = new Point3d(3000, 0, 0);
+            tx.Commit();
+        }
+        Assert.True(PersistentTrayDisplay.Sync(world.Doc, true, true));
+        Assert.Equal(3000, Companion().GeometricExtents.MaxPoint.X, 6);
+        Assert.Equal(new[] { pipe.ObjectId }, PersistentTrayDisplay.Restore(world.Doc, new[] { Companion().ObjectId }));
+        Assert.True(pipe.Visible);
+        Assert.Empty(Blocks());
     }
 
     [Fact]
