@@ -369,7 +369,8 @@ public static class SupportCommands
             return null;
         }
 
-        var normal = doc.Editor.CurrentUserCoordinateSystem.CoordinateSystem3d.Zaxis;
+        var ucs = doc.Editor.CurrentUserCoordinateSystem;
+        var normal = ucs.CoordinateSystem3d.Zaxis;
         if (picker.PickUpDirection)
         {
             var upPrompt = doc.Editor.GetPoint(new PromptPointOptions(
@@ -385,13 +386,13 @@ public static class SupportCommands
 
             // The up direction is the vector from the anchor to the picked point. Without that
             // pick, the current UCS Z axis is used.
-            normal = upPrompt.Value - anchorPrompt.Value;
+            normal = (upPrompt.Value - anchorPrompt.Value).TransformBy(ucs);
         }
 
         var placement = new SupportPlacement(
             picker.SelectedProduct,
-            TrayDrawingUnits.ToPhysical(anchorPrompt.Value),
-            D(armPrompt.Value - anchorPrompt.Value),
+            TrayDrawingUnits.ToPhysical(anchorPrompt.Value.TransformBy(ucs)),
+            D((armPrompt.Value - anchorPrompt.Value).TransformBy(ucs)),
             D(normal),
             picker.Datum,
             picker.RotationDegrees,
@@ -426,6 +427,7 @@ public static class SupportCommands
             return placement;
         }
 
+        var ucs = doc.Editor.CurrentUserCoordinateSystem;
         foreach (bool right in new[] { false, true })
         {
             var baseDrawing = SupportGeometry.RodBase(placement, right);
@@ -433,7 +435,7 @@ public static class SupportCommands
                 "\nSnap to roof above " + (right ? "right" : "left") +
                 " rod (height projected along rod): ")
             {
-                BasePoint = TrayDrawingUnits.ToDrawing(baseDrawing),
+                BasePoint = TrayDrawingUnits.ToDrawing(baseDrawing).TransformBy(ucs.Inverse()),
                 UseBasePoint = true,
             });
             if (roof.Status != PromptStatus.OK)
@@ -452,7 +454,7 @@ public static class SupportCommands
                     length = SupportGeometry.RodLengthToRoof(
                         placement,
                         right,
-                        TrayDrawingUnits.ToPhysical(roof.Value));
+                        TrayDrawingUnits.ToPhysical(roof.Value.TransformBy(ucs)));
                     break;
                 }
                 catch (InvalidDataException ex)
@@ -461,7 +463,7 @@ public static class SupportCommands
                     roof = doc.Editor.GetPoint(new PromptPointOptions(
                         "\nPick a roof height above the rod: ")
                     {
-                        BasePoint = TrayDrawingUnits.ToDrawing(baseDrawing),
+                        BasePoint = TrayDrawingUnits.ToDrawing(baseDrawing).TransformBy(ucs.Inverse()),
                         UseBasePoint = true,
                     });
                     if (roof.Status != PromptStatus.OK)
