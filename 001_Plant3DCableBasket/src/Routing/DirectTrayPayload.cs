@@ -69,7 +69,7 @@ internal sealed record DirectTrayPayload(int Version, double[][] Vertices,
         // would be drawn as one mesh.
         var plan = DirectTrayMath.Plan(route);
         if (GraphicsMode == TrayGraphicsMode.Lightweight ||
-            Basket is not null || Ladder is not null || ReviewedSheet(route)) return 1;
+            Basket is not null || route.Profile.Ladder is not null || ReviewedSheet(route)) return 1;
         // Detailed output is one object per straight plus one or three per bend (three when the
         // collar exceeds 1e-7), times four faces when closed, three when open, else one. Example:
         // 2 straights and 1 collared bend, open, gives (2 + 3) * 3 = 15.

@@ -302,6 +302,24 @@ public sealed class CableTrayTests : IDisposable
     }
 
     [Fact]
+    public void LadderRouteSavedWithoutItsSectionStillReads()
+    {
+        // A payload with no ladder section takes it from its ladder product; the route is one mesh.
+        TrayFolderLibrary.InstallSuppliedModels(world.Root);
+        var ladder = TrayFolderLibrary.Read(world.Root).Single(c => c.Profile.Ladder is not null);
+        var id = world.Store(world.Route(ladder, "0,0,0", "2000,0,0", ""));
+        using (var tx = world.Doc.Database.TransactionManager.StartTransaction())
+        {
+            var definition = (BlockTableRecord)tx.GetObject(((BlockReference)tx.GetObject(id, OpenMode.ForRead)).BlockTableRecord, OpenMode.ForRead);
+            var xrecord = (Xrecord)tx.GetObject(((DBDictionary)tx.GetObject(definition.ExtensionDictionary, OpenMode.ForRead)).GetAt(DirectTrayStore.Key), OpenMode.ForWrite);
+            var payload = System.Text.Json.JsonSerializer.Deserialize<DirectTrayPayload>(string.Concat(xrecord.Data.AsArray().Select(v => (string)v.Value)))!;
+            xrecord.Data = new ResultBuffer(new TypedValue(1, System.Text.Json.JsonSerializer.Serialize(payload with { Ladder = null })));
+            tx.Commit();
+        }
+        Assert.NotNull(world.Read(id).Profile.Ladder);
+    }
+
+    [Fact]
     public void SavedDisplayRunsFromAHandMadeConfigurationAndProjectSpec()
     {
         // The project spec Tray (Spec Sheets/Tray.pspc and .pspx, registered in the Piping part):
