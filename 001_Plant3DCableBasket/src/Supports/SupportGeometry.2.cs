@@ -38,8 +38,8 @@ namespace Plant3DCableBasket.Supports
         {
             // With radius 4.5 and a = 5, the half-extent becomes 5/2 + 4.5 = 7.0, so the rod box
             // spans 14 mm along nx.
-            a = radius > 0 ? a / 2 + radius : a; b = radius > 0 ? b / 2 + radius : b; double c = rotation * Math.PI / 180, cos = Math.Cos(c), sin = Math.Sin(c);
-            var normalX = nx * cos + ny * sin; var normalY = ny * cos - nx * sin; var center = origin + nx * offset.X + normalX * offset.Y + normalY * offset.Z;
+            a = radius > 0 ? a / 2 + radius : a / 2; b = radius > 0 ? b / 2 + radius : b / 2; double c = rotation * Math.PI / 180, cos = Math.Cos(c), sin = Math.Sin(c);
+            var normalX = ny * cos + nz * sin; var normalY = nz * cos - ny * sin; var center = origin + nx * offset.X + normalX * offset.Y + normalY * offset.Z;
             return new TrayBoundingBox(name, center + nx * -a + normalX * -b + normalY * height / 2, center + nx * a + normalX * -b + normalY * height / 2, center + nx * a + normalX * b + normalY * height / 2, center + nx * -a + normalX * b + normalY * height / 2,
                 center + nx * -a + normalX * -b + normalY * -height / 2, center + nx * a + normalX * -b + normalY * -height / 2, center + nx * a + normalX * b + normalY * -height / 2, center + nx * -a + normalX * b + normalY * -height / 2, name);
         }
