@@ -163,6 +163,21 @@ namespace Plant3DDataBridge.DataAccess
                     // PruneUnpinned opens it with FileShare.None, which fails while any reader
                     // holds it, so a pinned generation survives pruning.
                     var pin = new FileStream(_path + ".pin-" + status.Generation, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read);
+                    // A prune may have removed the generation between the read above and the pin,
+                    // so its presence is confirmed on a fresh connection once the pin is held.
+                    bool present;
+                    try
+                    {
+                        using (var check = Open(_path, false))
+                        using (var verify = check.CreateCommand())
+                        {
+                            verify.CommandText = "SELECT COUNT(*) FROM generations WHERE id=$g AND complete=1";
+                            verify.Parameters.AddWithValue("$g", status.Generation);
+                            present = Convert.ToInt64(verify.ExecuteScalar(), CultureInfo.InvariantCulture) > 0;
+                        }
+                    }
+                    catch { pin.Dispose(); throw; }
+                    if (!present) { pin.Dispose(); return OpenSnapshot(); }
                     return new ODataCacheSnapshot(_path, status, columns, epoch, pin);
                 }
             }
