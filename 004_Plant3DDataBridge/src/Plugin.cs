@@ -109,7 +109,7 @@ namespace Plant3DDataBridge
             try
             {
                 // Checked first so a suppressed save does no document lookup or config load.
-                if (SuppressAutoSync) return;
+                if (SuppressAutoSync || Plant3DToolkit.Batch.ToolkitBatchScope.IsActive) return;
 
                 Database db = sender as Database;
                 if (db == null)

@@ -243,6 +243,28 @@ public class SyncTests : IDisposable
     }
 
     [Fact]
+    public void Auto_sync_on_save_waits_while_a_toolkit_batch_runs()
+    {
+        var doc = _project.Drawing("Area1.dwg", "P-1");
+        var source = ExcelSource();
+        var config = Config(source, BridgeProject.TagConfiguration(source.Name));
+        config.SyncOnSave = true;
+        ConfigManager.Save(config, ConfigManager.GetEffectiveConfigPath(doc));
+        var plugin = new Plugin();
+        plugin.Initialize();
+        try
+        {
+            using (Plant3DToolkit.Batch.ToolkitBatchScope.Begin())
+                doc.Database.SaveAs(doc.Name, Autodesk.AutoCAD.DatabaseServices.DwgVersion.Current);
+            Assert.Equal("old", _project.Value("P-1", "Service"));
+        }
+        finally
+        {
+            plugin.Terminate();
+        }
+    }
+
+    [Fact]
     public void Sync_open_drawings_syncs_and_saves_every_open_drawing()
     {
         var first = _project.Drawing("Area1.dwg", "P-1");
