@@ -453,7 +453,10 @@ public partial class ConfigWindow : System.Windows.Window
             : System.Windows.Visibility.Visible;
         // Interactive mode always shows the box unchecked. Otherwise it is checked unless
         // MapEmptyValues is false; with no configuration selected it is checked.
-        MapEmptyValuesCheckBox.IsChecked = interactive ? false : _currentCfg?.MapEmptyValues != false;
+        var wasSuppressed = _suppressEvents;
+        _suppressEvents = true;
+        try { MapEmptyValuesCheckBox.IsChecked = interactive ? false : _currentCfg?.MapEmptyValues != false; }
+        finally { _suppressEvents = wasSuppressed; }
     }
 
     private void InteractiveSettingsButton_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -627,7 +630,9 @@ public partial class ConfigWindow : System.Windows.Window
             Config.DataSources.Clear();
             foreach (var ds in win.DataSources) Config.DataSources.Add(ds);
         }
-        RefreshDataSourceCombo();
+        _suppressEvents = true;
+        try { RefreshDataSourceCombo(); }
+        finally { _suppressEvents = false; }
         if (_currentCfg != null)
         {
             // Suppressed so that selecting the item again doesn't rewrite DataSourceName. If the
