@@ -544,6 +544,7 @@ public partial class ConfigWindow : System.Windows.Window
     private void AddCondition_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if (_isReadOnly) return;
+        ConditionGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
         _currentCfg?.ConditionMappings.Add(new ConditionMapping());
         MarkActiveConfigChanged();
         ConditionGrid.Items.Refresh();
@@ -554,6 +555,7 @@ public partial class ConfigWindow : System.Windows.Window
         if (_isReadOnly) return;
         if (ConditionGrid.SelectedItem is ConditionMapping m)
         {
+            ConditionGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
             _currentCfg?.ConditionMappings.Remove(m);
             MarkActiveConfigChanged();
             ConditionGrid.Items.Refresh();
@@ -568,6 +570,7 @@ public partial class ConfigWindow : System.Windows.Window
     private void AddMapping_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if (_isReadOnly) return;
+        MappingGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
         _currentCfg?.PropertyMappings.Add(new PropertyMapping());
         MarkActiveConfigChanged();
         MappingGrid.Items.Refresh();
@@ -578,6 +581,7 @@ public partial class ConfigWindow : System.Windows.Window
         if (_isReadOnly) return;
         if (MappingGrid.SelectedItem is PropertyMapping m)
         {
+            MappingGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
             _currentCfg?.PropertyMappings.Remove(m);
             MarkActiveConfigChanged();
             MappingGrid.Items.Refresh();

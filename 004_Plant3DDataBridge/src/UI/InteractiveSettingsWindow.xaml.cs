@@ -83,6 +83,7 @@ public partial class InteractiveSettingsWindow : Window
 
     private void AddFilter_Click(object sender, RoutedEventArgs e)
     {
+        FilterGrid.CommitEdit(DataGridEditingUnit.Row, true);
         Filters.Add(new InteractiveFilter());
         // Filters is a plain List with no change notifications, so the grid only sees the new row
         // after ItemsSource is reset.
@@ -97,6 +98,7 @@ public partial class InteractiveSettingsWindow : Window
     {
         if (FilterGrid.SelectedItem is not InteractiveFilter filter)
             return;
+        FilterGrid.CommitEdit(DataGridEditingUnit.Row, true);
         Filters.Remove(filter);
         FilterGrid.ItemsSource = null;
         FilterGrid.ItemsSource = Filters;
