@@ -426,14 +426,24 @@ namespace Plant3DDrawingRegister.Core
 
 		private static string DateRegex(string format)
 		{
-			// Any date containing a day, month or year of at least two digits turns each digit
-			// into \d, so a format such as "yyyyMMdd" becomes eight \d. Single-digit specifiers
-			// like "d" or "M" still yield a fixed count from this sample, so later dates with more
-			// digits will not match.
+			// Two sample dates, one with two-digit and one with one-digit day and month, give the
+			// longest and shortest length of each digit run, so a format such as "yyyyMMdd"
+			// becomes \d{8,8} and single-digit specifiers like "d" or "M" accept one or two digits.
 			var sample = new DateTime(2001, 12, 23).ToString(format, CultureInfo.InvariantCulture);
+			var shortRuns = Regex.Matches(new DateTime(2001, 1, 2).ToString(format, CultureInfo.InvariantCulture), @"\d+");
+			var runIndex = 0;
 			var pattern = new StringBuilder();
-			foreach (var character in sample)
-				pattern.Append(char.IsDigit(character) ? @"\d" : Regex.Escape(character.ToString()));
+			foreach (Match part in Regex.Matches(sample, @"\d+|\D"))
+			{
+				if (!char.IsDigit(part.Value[0]))
+				{
+					pattern.Append(Regex.Escape(part.Value));
+					continue;
+				}
+				var shortest = runIndex < shortRuns.Count ? Math.Min(shortRuns[runIndex].Length, part.Length) : part.Length;
+				runIndex++;
+				pattern.Append($@"\d{{{shortest},{part.Length}}}");
+			}
 			return pattern.ToString();
 		}
 

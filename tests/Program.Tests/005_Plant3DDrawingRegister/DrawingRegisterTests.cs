@@ -83,6 +83,21 @@ public sealed class DrawingRegisterTests : IDisposable
     }
 
     [Fact]
+    public void A_drawing_named_on_a_one_digit_day_and_month_still_counts_towards_the_next_number()
+    {
+        Existing("5.3-PID-0003.dwg");
+        var config = PidConfig();
+        config.Segments.Insert(0, new DrawingNameSegment { Type = DrawingNameSegmentType.Date, DateFormat = "d.M" });
+        config.Segments.Insert(1, new DrawingNameSegment { Type = DrawingNameSegmentType.Separator, Value = "-" });
+        var context = PlantProjectContext.Resolve(DrawingKind.PnId);
+        Assert.True(DrawingNamePattern.TryCreate(config, out var pattern, out var error), error);
+
+        var snapshot = DrawingNumberCatalog.Scan(config, context, context.Folders[0], pattern, new DateTime(2024, 11, 23));
+
+        Assert.Equal("23.11-PID-0004.dwg", snapshot.Suggestions[0].DrawingName);
+    }
+
+    [Fact]
     public void Creating_a_drawing_copies_the_template_registers_it_in_a_new_sub_folder_and_opens_it()
     {
         var template = Template();
