@@ -174,6 +174,16 @@ public class WeldNumberPlanningTests
     }
 
     [Fact]
+    public void Renumbering_some_welds_skips_the_numbers_the_other_welds_keep()
+    {
+        var ordered = new[] { W(1, "Buttweld", "1"), W(2, "Buttweld", "2"), W(3, "Buttweld", "3") };
+
+        var plan = WeldNumberPlanning.BuildForDrawing(ordered, true, new HashSet<int> { 2, 3 });
+
+        Assert.Equal(new[] { (2, "2"), (3, "3") }, plan.Select(c => (c.RowId, c.NewValue)));
+    }
+
+    [Fact]
     public void Each_series_numbers_its_own_classes_from_its_start()
     {
         var rules = new List<WeldNumberRule>

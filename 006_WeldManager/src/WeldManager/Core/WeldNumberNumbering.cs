@@ -74,7 +74,7 @@ internal static class WeldNumberPlanning
             return ordered.Where(w => byRow.ContainsKey(w.RowId)).Select(w => byRow[w.RowId]).ToList();
         }
 
-        var active = ordered.Select(w => w.RowId).ToHashSet();
+        var active = ordered.Where(w => eligible is null || eligible.Contains(w.RowId)).Select(w => w.RowId).ToHashSet();
         var used = project.Where(w => !renumber || !active.Contains(w.RowId))
             .Select(w => PositiveNumber(w.Number)).Where(n => n > 0).ToHashSet();
         var pending = ordered.Where(w => (eligible is null || eligible.Contains(w.RowId)) &&
