@@ -384,6 +384,7 @@ namespace AssigntagExtended.UI
             if (_selectionQuickEditMode)
             {
                 Text = "Assign Tag - Quick Edit";
+                ConfigureQuickEditInputs(_columnInputs.Keys.ToList());
                 // Focus is deferred to Shown because a control cannot take focus before the form
                 // is visible. ConfigureQuickEditInputs must have run by then, or the list is empty
                 // and nothing is focused.
@@ -1436,12 +1437,14 @@ namespace AssigntagExtended.UI
         /// </summary>
         private void SwitchToRelatedEntity(PlantClassProvider.RelatedEntity rel)
         {
-            // The dialog closes before the new one is created. BeginInvoke defers the open, so the
-            // two modal dialogs are never nested.
+            // The dialog closes before the new one is created. A one-shot application Idle handler
+            // defers the open, so the two modal dialogs are never nested.
             DialogResult = DialogResult.Cancel;
             Close();
-            BeginInvoke((Action)(() =>
+            EventHandler onIdle = null;
+            onIdle = (_, _) =>
             {
+                AcApp.Idle -= onIdle;
                 try
                 {
                     // The new dialog always uses the object-based constructor without quick-edit
@@ -1465,7 +1468,8 @@ namespace AssigntagExtended.UI
                     MessageBox.Show("Failed to switch to " + rel.ClassName + ": " + ex.Message,
                         "Switch failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
-            }));
+            };
+            AcApp.Idle += onIdle;
         }
 
         private void OnOkClicked(object sender, EventArgs e)
