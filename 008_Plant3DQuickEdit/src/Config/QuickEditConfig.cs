@@ -100,9 +100,9 @@ public class QuickEditConfig
         var userFacing = PlantClassProvider.GetUserFacingColumns(scope, className);
         if (userFacing.Count == 0) return false;
 
-        // GetOrAdd only runs when the class had no entry. An existing null value is left as null
-        // in the dictionary and a new instance is created instead.
-        cls ??= scopeConfig.GetOrAdd(className);
+        // GetOrAdd only runs when the class had no usable entry. An existing null value is replaced
+        // in the dictionary by a new instance.
+        cls ??= scopeConfig.GetOrAdd(className) ?? (scopeConfig.Classes[className] = new ClassSettings());
 
         var selected = defaultColumns.ToHashSet(System.StringComparer.OrdinalIgnoreCase);
         if (needsSeed)
