@@ -16,9 +16,9 @@ namespace Plant3DQuickEdit.Plant
 
             try
             {
-                // The Spec scope looks classes up in the "PnId" project part; every other scope
-                // uses "Piping".
-                string projectPart = scope == ClassScope.Spec ? "PnId" : "Piping";
+                // The PnID scope looks classes up in the "PnId" project part; every other scope,
+                // the Spec scope included, uses "Piping".
+                string projectPart = scope == ClassScope.PnID ? "PnId" : "Piping";
                 Project? project = PlantApplication.CurrentProject?.ProjectParts?[projectPart];
                 if (project == null) return chain;
 

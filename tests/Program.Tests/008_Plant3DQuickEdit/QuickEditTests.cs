@@ -277,6 +277,18 @@ public class QuickEditTests
     }
 
     [Fact]
+    public void Class_chains_of_P_and_ID_classes_come_from_the_PnId_part_and_spec_chains_from_Piping()
+    {
+        using var world = new QuickEditWorld();
+        world.Project.AddClass("PnId", "Valve", null, "Tag");
+        world.Project.AddClass("PnId", "GateValve", "Valve");
+        PlantApplication.CurrentProject!.ProjectParts["PnId"]!.DataLinksManager.GetPnPDatabase().Reload();
+
+        Assert.Equal(new[] { "GateValve", "Valve" }, ClassMembershipResolver.GetChain("GateValve", ClassScope.PnID));
+        Assert.Equal(new[] { "Pump", "Equipment" }, ClassMembershipResolver.GetChain("Pump", ClassScope.Spec));
+    }
+
+    [Fact]
     public void Read_only_rules_follow_attributes_acquisition_and_the_write_target()
     {
         using var world = new QuickEditWorld();
