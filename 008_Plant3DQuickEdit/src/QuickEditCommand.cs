@@ -363,8 +363,8 @@ namespace Plant3DQuickEdit
                     kwb.Add($"v{i + 1}", prop.Values[i]);
 
                 // The keywords are the short tokens free, v1, v2 and so on. The bracket text
-                // repeats them after "Free text" so the prompt lists what can be typed.
-                var kwOpts = new PromptKeywordOptions($"\nEnter value for {prop.Displayed} [Free text{BuildKeywordList(kwb)}]", kwb.ToKeywords())
+                // repeats them so the prompt lists what can be typed.
+                var kwOpts = new PromptKeywordOptions($"\nEnter value for {prop.Displayed} [{BuildKeywordList(kwb).TrimStart('/')}]", kwb.ToKeywords())
                 {
                     AllowArbitraryInput = true,
                     AllowNone = true,
