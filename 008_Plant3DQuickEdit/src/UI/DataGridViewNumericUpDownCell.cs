@@ -53,6 +53,9 @@ namespace Plant3DQuickEdit.UI
                 // Value falls outside Minimum..Maximum. For example, a stored 250 with a 0..100
                 // range shows as 100.
                 ctl.Value = Clamp(cur, (int)ctl.Minimum, (int)ctl.Maximum);
+                // Loading the editor is not a user edit, so the cell starts out clean.
+                ((IDataGridViewEditingControl)ctl).EditingControlValueChanged = false;
+                DataGridView?.NotifyCurrentCellDirty(false);
             }
         }
 
