@@ -232,6 +232,10 @@ public class QuickEditPalette : UserControl
                 // CancelEdit can throw while the grid is already in the middle of ending an edit;
                 // the error is ignored and the key is still consumed.
                 try { dataGridView.CancelEdit(); } catch { }
+                // The cancelled override leaves its acquired cell locked again.
+                if (_pendingOverrideRow >= 0 && dataGridView.CurrentCell?.RowIndex == _pendingOverrideRow)
+                    dataGridView.CurrentCell.ReadOnly = true;
+                _pendingOverrideRow = -1;
                 return true;
             }
         }
@@ -1290,6 +1294,10 @@ public class QuickEditPalette : UserControl
                 e.Handled = true;
                 e.SuppressKeyPress = true;
                 try { dataGridView.CancelEdit(); } catch { }
+                // The cancelled override leaves its acquired cell locked again.
+                if (_pendingOverrideRow >= 0 && dataGridView.CurrentCell?.RowIndex == _pendingOverrideRow)
+                    dataGridView.CurrentCell.ReadOnly = true;
+                _pendingOverrideRow = -1;
                 break;
             // Arrow keys: let the control handle them naturally
         }

@@ -139,6 +139,31 @@ public class QuickEditTests
     }
 
     [Fact]
+    public void Esc_on_an_override_edit_lets_the_next_edit_write_and_overrides_nothing()
+    {
+        using var world = new QuickEditWorld();
+        world.Doc.Editor.SetImpliedSelection(new[] { world.Pump1 });
+        QuickEditWorld.Call("OpenQuickEditPalette");
+        var palette = PaletteManager.GetExisting()!;
+        var grid = Grid(palette);
+        using var form = new Form();
+        palette.Dock = DockStyle.Fill;
+        form.Controls.Add(palette);
+        form.Show();
+
+        QuickEditWorld.Invoke(typeof(QuickEditPalette), "BeginOverride", palette, new object?[] { Row(grid, "Service").Index });
+        QuickEditWorld.Invoke(typeof(QuickEditPalette), "EditingControl_KeyDown", palette, new object?[] { grid.EditingControl, new KeyEventArgs(Keys.Escape) });
+        Assert.True(Row(grid, "Service").Cells[1].ReadOnly);
+        grid.CurrentCell = Row(grid, "Description").Cells[1];
+        Assert.True(grid.IsCurrentCellInEditMode || grid.BeginEdit(true));
+        grid.EditingControl!.Text = "Main feed pump";
+        palette.TryCommitPendingEdit();
+
+        Assert.Equal("Main feed pump", world.Value(world.PumpRow1, "Description"));
+        Assert.True(PlantObjectLoader.Load(new[] { world.Pump1 }).Single().IsAcquired("Service"));
+    }
+
+    [Fact]
     public void The_selection_monitor_started_by_ExtApp_reloads_the_palette_when_the_selection_changes()
     {
         using var world = new QuickEditWorld();
