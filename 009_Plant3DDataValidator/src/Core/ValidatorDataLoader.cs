@@ -448,7 +448,10 @@ public static class ValidatorDataLoader
             dataSet.ClassFamilies[className] = familyName;
 
             if (selectedFamilies.Count > 0 && !selectedFamilies.Contains(familyName))
+            {
+                seen.Remove(rowId);
                 continue;
+            }
 
             if (selectedClasses.Count > 0 && !selectedClasses.Contains(className))
                 continue;

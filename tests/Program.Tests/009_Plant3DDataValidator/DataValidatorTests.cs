@@ -135,6 +135,21 @@ public class DataValidatorTests
     }
 
     [Fact]
+    public void A_linked_pipeline_group_row_loads_under_the_pipeline_group_family_filter()
+    {
+        using var world = new ValidatorWorld();
+        world.Project.AddClass("Piping", "P3dLineGroup", null, "Tag");
+        var group = world.Project.AddRow("Piping", "P3dLineGroup", ("Tag", "L-1"));
+        world.Project.Sql("Piping", "INSERT INTO PnPDataLinks VALUES (@p0, 1, 999, 0)", group);
+        world.Project.Open();
+
+        var piping = ValidatorDataLoader.GetSourceOptions().Single(o => o.Kind == ValidatorSourceKind.Piping);
+        var rows = ValidatorDataLoader.LoadRows(piping, new ValidatorRowLoadRequest { Fields = new[] { "Tag" }, Families = new[] { "PipelineGroups" } }).Rows;
+
+        Assert.Equal(new[] { "L-1" }, rows.Select(r => r.Text("Tag")));
+    }
+
+    [Fact]
     public void A_saved_selection_loads_back_and_is_listed_as_a_local_view()
     {
         using var world = new ValidatorWorld();
