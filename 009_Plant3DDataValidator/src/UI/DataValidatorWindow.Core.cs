@@ -443,6 +443,7 @@ namespace Plant3DDataValidator.UI
             // Widths are cached per string for this pass, because many cells repeat the same text.
             double Measure(string value)
             {
+                value = value ?? "";
                 if (!measuredWidths.TryGetValue(value, out double width))
                 {
                     measuredWidths[value] = width = MeasureResultText(value, pixelsPerDip, typeface);
