@@ -369,22 +369,22 @@ internal static class DataManagerSettingsStore
 
     private static ScopeSettings MergeScope(ScopeSettings shared, ScopeSettings user)
     {
-        // The list fields are concatenated without de-duplication, so an entry present in both
-        // files appears twice.
+        // The list fields are combined with de-duplication, so an entry present in both files
+        // appears once.
         ScopeSettings merged = new()
         {
             SelectedClasses = user.SelectedClasses.ToList(),
-            SelectedFields = shared.SelectedFields.Concat(user.SelectedFields).ToList(),
-            HiddenFamilies = shared.HiddenFamilies.Concat(user.HiddenFamilies).ToList(),
-            HiddenClasses = shared.HiddenClasses.Concat(user.HiddenClasses).ToList(),
+            SelectedFields = shared.SelectedFields.Union(user.SelectedFields).ToList(),
+            HiddenFamilies = shared.HiddenFamilies.Union(user.HiddenFamilies).ToList(),
+            HiddenClasses = shared.HiddenClasses.Union(user.HiddenClasses).ToList(),
             ActiveView = !string.IsNullOrEmpty(user.ActiveView) ? user.ActiveView : shared.ActiveView,
             SearchText = user.SearchText ?? shared.SearchText,
-            ZoomOnSelect = user.ZoomOnSelect || shared.ZoomOnSelect,
+            ZoomOnSelect = user.ZoomOnSelect,
             ZoomFactor = user.ZoomFactor != DataManagerSettings.DefaultZoomFactor ? user.ZoomFactor : shared.ZoomFactor,
             LoadScope = user.LoadScope,
             PreviewRowLimit = user.PreviewRowLimit,
-            Views = shared.Views.Concat(user.Views).ToList(),
-            HiddenDefaultColumns = shared.HiddenDefaultColumns.Concat(user.HiddenDefaultColumns).ToList()
+            Views = shared.Views.Where(v => !user.Views.Any(u => JsonSerializer.Serialize(u, Options) == JsonSerializer.Serialize(v, Options))).Concat(user.Views).ToList(),
+            HiddenDefaultColumns = shared.HiddenDefaultColumns.Union(user.HiddenDefaultColumns).ToList()
         };
 
         // The user layout replaces the shared one per column key, ignoring case. Order follows

@@ -159,4 +159,33 @@ public class DataManagerServiceTests
         Assert.Contains($"RowId: {world.PipeA}", report);
         Assert.Contains("L-100", report);
     }
+
+    [Fact]
+    public void Settings_saved_after_a_load_keep_one_copy_of_shared_entries_and_the_user_zoom_choice()
+    {
+        var saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        var home = Path.Combine(Path.GetTempPath(), "gv-dm-" + Guid.NewGuid().ToString("N"));
+        // The settings go to ApplicationData, which Mono takes from XDG_CONFIG_HOME.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        try
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarmeVia");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "Plant3DDataManager.json"),
+                "{\"Scopes\":{\"Piping\":{\"HiddenFamilies\":[\"Valves\"],\"ZoomOnSelect\":true}}}");
+            File.WriteAllText(Path.Combine(folder, "Plant3DDataManager.user.json"),
+                "{\"LastScope\":\"Piping\",\"Window\":{\"Left\":10,\"Top\":10,\"Width\":800,\"Height\":600},\"Scopes\":{\"Piping\":{\"ZoomOnSelect\":false}}}");
+
+            DataManagerSettingsStore.Save(null, DataManagerSettingsStore.Load(null));
+            var piping = DataManagerSettingsStore.Load(null).Scopes["Piping"];
+
+            Assert.Equal(new[] { "Valves" }, piping.HiddenFamilies);
+            Assert.False(piping.ZoomOnSelect);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
+            Directory.Delete(home, true);
+        }
+    }
 }
