@@ -353,9 +353,9 @@ namespace AssigntagExtended
             // Builds the view transform from the current view's direction, target and twist; its
             // inverse maps world points into view coordinates, so "left" means left on screen and
             // not along world X.
-            Matrix3d ucsToView = Matrix3d.PlaneToWorld(view.ViewDirection) *
+            Matrix3d ucsToView = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) *
                                  Matrix3d.Displacement(view.Target - Point3d.Origin) *
-                                 Matrix3d.Rotation(view.ViewTwist, view.ViewDirection, view.Target);
+                                 Matrix3d.PlaneToWorld(view.ViewDirection);
             Matrix3d worldToView = ucsToView.Inverse();
 
             var items = new List<(ObjectId Id, double X, double Y, int Index)>();

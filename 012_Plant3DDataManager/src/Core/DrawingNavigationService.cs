@@ -680,9 +680,9 @@ internal static class DrawingNavigationService
         {
             using var view = editor.GetCurrentView();
             var invToView =
-                Matrix3d.PlaneToWorld(view.ViewDirection) *
+                Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) *
                 Matrix3d.Displacement(view.Target - Point3d.Origin) *
-                Matrix3d.Rotation(view.ViewTwist, view.ViewDirection, view.Target);
+                Matrix3d.PlaneToWorld(view.ViewDirection);
             invToView = invToView.Inverse();
 
             var transformed = new Extents3d(extents.MinPoint, extents.MaxPoint);

@@ -161,6 +161,27 @@ public class DataManagerServiceTests
     }
 
     [Fact]
+    public void A_pid_row_zoomed_in_a_twisted_view_is_centred_on_its_object()
+    {
+        using var world = new DataManagerWorld();
+        var row = world.Load(ProjectScope.PnId, "Pump").Rows.Single(r => r.RowId == world.PidPump);
+        var document = AcApp.DocumentManager.OpenForHost(world.PidDrawing);
+        using (var view = document.Editor.GetCurrentView())
+        {
+            view.ViewTwist = Math.PI / 2;
+            document.Editor.SetCurrentView(view);
+        }
+
+        Assert.True(DrawingNavigationService.OpenAndZoomTo(row).Success);
+        AcApp.RaiseIdle();
+
+        // The pump's line runs from (0,0) to (4,0); the twist turns its middle (2,0) to (0,2) on screen.
+        using var zoomed = document.Editor.GetCurrentView();
+        Assert.Equal(0, zoomed.CenterPoint.X, 6);
+        Assert.Equal(2, zoomed.CenterPoint.Y, 6);
+    }
+
+    [Fact]
     public void Settings_saved_after_a_load_keep_one_copy_of_shared_entries_and_the_user_zoom_choice()
     {
         var saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
