@@ -51,6 +51,7 @@ public partial class DataManagerWindow
             // thread, which the WPF controls need.
             var drawings = await Task.Run(() => ConnectorScanner.ScanFromPath(dcfPath, projectFolder));
             _opcDrawings = drawings;
+            _unconnectedOpcRows.Clear();
             // Placeholders are left out of every count, the list and the map.
             var connectors = drawings.SelectMany(d => d.Connectors).Where(o => !o.IsPlaceholder).ToList();
             foreach (var connector in connectors.Where(o => !o.IsConnected).OrderBy(o => o.DrawingDisplayName, StringComparer.OrdinalIgnoreCase).ThenBy(ConnectorLabel, StringComparer.OrdinalIgnoreCase))
