@@ -307,6 +307,15 @@ public partial class DataManagerWindow : UserControl
 
     void DataManagerWindow_Loaded(object? sender, RoutedEventArgs e)
     {
+        if (_shutdown)
+        {
+            _shutdown = false;
+            acApp.SystemVariableChanged += OnSystemVariableChanged;
+            acApp.DocumentManager.DocumentActivated +=
+                DocumentManager_DocumentActivated;
+            _freshnessTimer.Start();
+        }
+
         _rowsGridHorizontalWheel.Attach();
         QueueToolbarLayoutUpdate();
 
