@@ -1597,10 +1597,9 @@ internal static class DataManagerScanner
 
     private static int FieldRank(string field)
     {
-        string n = Normalize(field);
+        string n = Normalize(field).ToLowerInvariant();
         // Well-known identifying fields come first in this order and all others rank 50 and sort
-        // by name; names are compared after removing spaces and underscores, and the match is
-        // case-sensitive.
+        // by name; names are compared after removing spaces and underscores, ignoring case.
         return n switch
         {
             "tag" => 0,

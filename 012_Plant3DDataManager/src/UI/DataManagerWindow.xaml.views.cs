@@ -136,9 +136,8 @@ public partial class DataManagerWindow
     private static int FieldRankForMerge(string field)
     {
         // Spaces and underscores are removed before matching, so "Line Number" and "line_number"
-        // both rank 3. The switch itself is case-sensitive, so "TAG" falls through to 50 and then
-        // sorts alphabetically among unranked fields.
-        var key = field.Replace(" ", "", StringComparison.OrdinalIgnoreCase).Replace("_", "", StringComparison.OrdinalIgnoreCase);
+        // both rank 3. The key is lowercased before the switch, so "TAG" ranks 0 like "tag".
+        var key = field.Replace(" ", "", StringComparison.OrdinalIgnoreCase).Replace("_", "", StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
         return key switch
         {
             "tag" => 0,
