@@ -58,7 +58,8 @@ public sealed class PlantSpecClassMapping
             // entry with an empty list, which Allows treats as allowing everything.
             var raw = pair.Descendants()
                           .Where(e => e.Name.LocalName == "PnPPropertyPair"
-                                   && Child(e, "Name") == ValveSubtypes)
+                                   && Child(e, "Name") == ValveSubtypes
+                                   && e.Ancestors().First(a => a.Name.LocalName == "PnPClassMap") == pair)
                           .Select(e => Child(e, "ExternalPropertyName"))
                           .FirstOrDefault() ?? "";
 

@@ -81,6 +81,18 @@ public class SpecSearchTests
     }
 
     [Fact]
+    public void A_parent_class_map_keeps_no_valve_subtypes_of_the_subclass_map_nested_in_it()
+    {
+        var map = PlantSpecClassMapping.Parse(
+            "<PnPClassMaps><PnPClassMap><Name>Valve</Name><PnPClassMap><Name>GateValve</Name><PnPPropertyPairs><PnPPropertyPair>" +
+            "<Name>PnP_PID_To_3d_Valve_Class_Subtypes</Name><ExternalPropertyName>Gate::::Inline</ExternalPropertyName>" +
+            "</PnPPropertyPair></PnPPropertyPairs></PnPClassMap></PnPClassMap></PnPClassMaps>");
+
+        Assert.Empty(map.For(new[] { "Valve" }));
+        Assert.Equal(new SpecValveType("Gate", "Inline"), Assert.Single(map.For(new[] { "GateValve", "Valve" })));
+    }
+
+    [Fact]
     public void Queued_insert_puts_the_valve_at_the_picked_point_and_breaks_and_connects_the_pipe()
     {
         using var fixture = new SpecProject();

@@ -123,7 +123,8 @@ namespace Plant3DToolkit.Matching
                 if (pnp.Length == 0) continue;
 
                 var pairs = new List<(string Name, string External, bool Used)>();
-                foreach (XElement pair in map.Descendants().Where(e => e.Name.LocalName == "PnPPropertyPair"))
+                foreach (XElement pair in map.Descendants().Where(e => e.Name.LocalName == "PnPPropertyPair"
+                    && e.Ancestors().First(a => a.Name.LocalName == "PnPClassMap") == map))
                 {
                     string name = Child(pair, "Name");
                     string external = Child(pair, "ExternalPropertyName");
