@@ -37,7 +37,7 @@ public static class ContextComponentService
                 // Spec and class compare case-insensitively, unlike the port checks below, which
                 // are ordinal.
                 if (!string.Equals(size.Spec, component.Spec, StringComparison.OrdinalIgnoreCase) || !string.Equals(size.Type, component.ClassName, StringComparison.OrdinalIgnoreCase)) return false;
-                var ports = part.GetPorts(PortType.STATIC);
+                var ports = part.GetPorts(PortType.Static);
                 for (var p = 0; p < ports.Count; p++)
                 {
                     // Only the port recorded as selected is checked; other ports may change size
@@ -72,7 +72,7 @@ public static class ContextComponentService
         var properties = piping.DataLinksManager.GetAllProperties(rowId, true).GroupBy(p => p.Key, StringComparer.OrdinalIgnoreCase).ToDictionary(p => p.Key, p => p.Last().Value, StringComparer.OrdinalIgnoreCase);
         var size = part.PartSizeProperties;
         var component = new ContextComponent { ProjectPath = project.ProjectFolderPath, DrawingPath = document.Name, Handle = result.ObjectId.Handle.ToString(), RowId = rowId, ClassName = size.Type, Spec = size.Spec, Properties = properties };
-        var ports = part.GetPorts(PortType.STATIC);
+        var ports = part.GetPorts(PortType.Static);
         for (var p = 0; p < ports.Count; p++) { var nd = size.Port(ports[p].Name).NominalDiameter; component.Ports.Add(new ContextPort { Name = ports[p].Name, NominalValue = nd.Value, NominalUnit = nd.Units.ToString() }); }
         // A component with no static ports cannot be recorded, since currency checks depend on a
         // port.
