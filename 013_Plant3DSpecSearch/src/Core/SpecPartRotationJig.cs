@@ -53,9 +53,9 @@ internal sealed class SpecPartRotationJig : EntityJig
                 _transform = Matrix3d.Rotation(result.Value - _currentAngle, _axis, _position);
                 _currentAngle = result.Value;
                 // The transform is applied here rather than in Update, so Update must not
-                // transform again; NoChange is returned because the entity is already updated.
+                // transform again; OK is returned so the jig redraws the updated entity.
                 Entity.TransformBy(_transform);
-                return SamplerStatus.NoChange;
+                return SamplerStatus.OK;
         }
     }
 
