@@ -78,7 +78,8 @@ public static class BatchBlockAttributeService
             // Save only after the editor command above has completed.
             if (openedByBatch)
             {
-                document.CloseAndSave(filePath);
+                document.Database.SaveAs(filePath, document.Database.OriginalFileVersion);
+                document.CloseAndDiscard();
                 saved = true;
             }
             else
