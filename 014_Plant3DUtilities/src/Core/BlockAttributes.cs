@@ -285,10 +285,13 @@ public static class BlockAttributeService
                     break;
             }
 
-            // Attributes are synced by the source's plain block name once any match was found,
+            // Attributes are synced by the source's effective block name once any match was found,
             // even when no value changed.
             if (matchedBlocks > 0)
-                BlockAttributeSync.SyncReferences(doc.Database, tr, options.Source.BlockName);
+                BlockAttributeSync.SyncReferences(doc.Database, tr,
+                    string.IsNullOrWhiteSpace(options.Source.EffectiveBlockName)
+                        ? options.Source.BlockName
+                        : options.Source.EffectiveBlockName);
 
             tr.Commit();
         }
@@ -381,13 +384,11 @@ public static class BlockAttributeService
     {
         var blockName = ResolveBlockName(blockReference, tr, false);
         var effectiveName = ResolveBlockName(blockReference, tr, true);
-        // The name check is cross-wise, so a plain block and a dynamic block's anonymous instance
-        // both match the picked source whether the source held a plain name or an effective one.
-        // Blank names never match.
-        return SameName(blockName, source.BlockName) ||
-               SameName(blockName, source.EffectiveBlockName) ||
-               SameName(effectiveName, source.EffectiveBlockName) ||
-               SameName(effectiveName, source.BlockName);
+        // Both names of the reference are checked, so a plain block and a dynamic block's anonymous
+        // instance both match the source's effective name. The source's own anonymous name belongs
+        // to the source drawing and is not used. Blank names never match.
+        return SameName(blockName, source.DisplayBlockName) ||
+               SameName(effectiveName, source.DisplayBlockName);
     }
 
     private static string ResolveBlockName(
