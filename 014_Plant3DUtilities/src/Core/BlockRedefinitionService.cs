@@ -354,6 +354,13 @@ public static class BlockRedefinitionService
             mapping,
             DuplicateRecordCloning.Replace,
             false);
+
+        // The anonymous copies that references of a dynamic block display are rebuilt from the
+        // new contents.
+        if (targetBlock.IsDynamicBlock)
+        {
+            targetBlock.UpdateAnonymousBlocks();
+        }
     }
 
     public static List<BlockChoice> ListBlocks(string filePath)

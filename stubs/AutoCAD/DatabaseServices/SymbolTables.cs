@@ -153,6 +153,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
             => new ObjectIdCollection(Db == null ? Array.Empty<ObjectId>() : Db.AllObjects.OfType<BlockReference>().Where(b => !b.IsErased && b.BlockTableRecord == ObjectId && !(b is MInsertBlock && false)).Select(b => b.ObjectId).ToArray());
         public ObjectIdCollection GetAnonymousBlockIds() => new ObjectIdCollection();
+        public void UpdateAnonymousBlocks() { }
         public Database? GetXrefDatabase(bool includeUnresolved) => null;
         public IEnumerator<ObjectId> GetEnumerator() => Entities.Where(id => !id.IsErased).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
