@@ -218,9 +218,7 @@ public static class RibbonSetup
                 switch (key)
                 {
                     case "settings":
-                        // The numbers are formatted with the current culture. Under a
-                        // decimal-comma culture, fractional values may not parse as path data.
-                        ctx.DrawGeometry(null, strokePen, Geometry.Parse($"M {size * 0.50},{size * 0.26} L {size * 0.66},{size * 0.26} L {size * 0.72},{size * 0.42} L {size * 0.56},{size * 0.42} Z"));
+                        ctx.DrawGeometry(null, strokePen, Geometry.Parse(FormattableString.Invariant($"M {size * 0.50},{size * 0.26} L {size * 0.66},{size * 0.26} L {size * 0.72},{size * 0.42} L {size * 0.56},{size * 0.42} Z")));
                         ctx.DrawEllipse(null, strokePen, new Point(size * 0.50, size * 0.58), size * 0.13, size * 0.13);
                         ctx.DrawLine(strokePen, new Point(size * 0.50, size * 0.44), new Point(size * 0.50, size * 0.52));
                         ctx.DrawLine(strokePen, new Point(size * 0.50, size * 0.64), new Point(size * 0.50, size * 0.74));
@@ -232,7 +230,7 @@ public static class RibbonSetup
                         ctx.DrawLine(strokePen, new Point(size * 0.72, size * 0.70), new Point(size * 0.54, size * 0.70));
                         break;
                     case "purge":
-                        ctx.DrawGeometry(null, strokePen, Geometry.Parse($"M {size * 0.30},{size * 0.36} L {size * 0.50},{size * 0.36} L {size * 0.50},{size * 0.68} L {size * 0.30},{size * 0.68} Z"));
+                        ctx.DrawGeometry(null, strokePen, Geometry.Parse(FormattableString.Invariant($"M {size * 0.30},{size * 0.36} L {size * 0.50},{size * 0.36} L {size * 0.50},{size * 0.68} L {size * 0.30},{size * 0.68} Z")));
                         ctx.DrawLine(strokePen, new Point(size * 0.36, size * 0.68), new Point(size * 0.36, size * 0.78));
                         ctx.DrawLine(strokePen, new Point(size * 0.44, size * 0.68), new Point(size * 0.44, size * 0.78));
                         ctx.DrawLine(strokePen, new Point(size * 0.28, size * 0.46), new Point(size * 0.70, size * 0.46));
@@ -242,21 +240,21 @@ public static class RibbonSetup
                         ctx.DrawLine(strokePen, new Point(size * 0.34, size * 0.40), new Point(size * 0.60, size * 0.40));
                         ctx.DrawLine(strokePen, new Point(size * 0.34, size * 0.52), new Point(size * 0.60, size * 0.52));
                         ctx.DrawLine(new Pen(accent, Math.Max(2, size / 9.0)), new Point(size * 0.72, size * 0.54), new Point(size * 0.50, size * 0.54));
-                        ctx.DrawGeometry(accent, null, Geometry.Parse($"M {size * 0.70},{size * 0.42} L {size * 0.86},{size * 0.54} L {size * 0.70},{size * 0.66} Z"));
+                        ctx.DrawGeometry(accent, null, Geometry.Parse(FormattableString.Invariant($"M {size * 0.70},{size * 0.42} L {size * 0.86},{size * 0.54} L {size * 0.70},{size * 0.66} Z")));
                         break;
                     case "attributes":
                         ctx.DrawRectangle(null, strokePen, new Rect(size * 0.22, size * 0.30, size * 0.56, size * 0.44));
                         ctx.DrawLine(strokePen, new Point(size * 0.30, size * 0.42), new Point(size * 0.70, size * 0.42));
                         ctx.DrawLine(strokePen, new Point(size * 0.30, size * 0.54), new Point(size * 0.58, size * 0.54));
                         ctx.DrawLine(strokePen, new Point(size * 0.30, size * 0.66), new Point(size * 0.64, size * 0.66));
-                        ctx.DrawGeometry(accent, null, Geometry.Parse($"M {size * 0.63},{size * 0.50} L {size * 0.82},{size * 0.50} L {size * 0.82},{size * 0.59} L {size * 0.90},{size * 0.45} L {size * 0.82},{size * 0.31} L {size * 0.82},{size * 0.40} L {size * 0.63},{size * 0.40} Z"));
+                        ctx.DrawGeometry(accent, null, Geometry.Parse(FormattableString.Invariant($"M {size * 0.63},{size * 0.50} L {size * 0.82},{size * 0.50} L {size * 0.82},{size * 0.59} L {size * 0.90},{size * 0.45} L {size * 0.82},{size * 0.31} L {size * 0.82},{size * 0.40} L {size * 0.63},{size * 0.40} Z")));
                         break;
                     case "macro":
                         ctx.DrawRectangle(null, strokePen, new Rect(size * 0.20, size * 0.30, size * 0.60, size * 0.42));
                         ctx.DrawLine(strokePen, new Point(size * 0.28, size * 0.42), new Point(size * 0.42, size * 0.52));
                         ctx.DrawLine(strokePen, new Point(size * 0.42, size * 0.52), new Point(size * 0.28, size * 0.62));
                         ctx.DrawLine(strokePen, new Point(size * 0.50, size * 0.62), new Point(size * 0.70, size * 0.62));
-                        ctx.DrawGeometry(accent, null, Geometry.Parse($"M {size * 0.64},{size * 0.20} L {size * 0.84},{size * 0.32} L {size * 0.64},{size * 0.44} Z"));
+                        ctx.DrawGeometry(accent, null, Geometry.Parse(FormattableString.Invariant($"M {size * 0.64},{size * 0.20} L {size * 0.84},{size * 0.32} L {size * 0.64},{size * 0.44} Z")));
                         break;
                     // Unknown keys still get the frame, the accent header and a filled dot in the
                     // default accent colour.
