@@ -65,8 +65,9 @@ namespace Plant3DUtilities.UI
                 // A null from a tri-state checkbox click is treated as checking everything.
                 var checkedValue = value ?? true;
                 // Clicking a partly checked folder cycles it to false, which would clear it; this
-                // forces it to check all instead, so a mixed folder always fills first.
-                if (IsFolder && _isChecked == null && value == false)
+                // forces it to check all instead, so a mixed folder fills first unless every visible
+                // drawing is already checked.
+                if (IsFolder && _isChecked == null && value == false && VisibleDrawingNodes().Any(node => node.IsChecked != true))
                 {
                     checkedValue = true;
                 }

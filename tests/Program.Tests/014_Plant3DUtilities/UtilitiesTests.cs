@@ -150,6 +150,22 @@ public sealed class UtilitiesTests : IDisposable
             PlainAutoCadExportService.BuildTargetPath("X", new PlainAutoCadDrawing { Name = "Pump.dwg", RelativeFolder = Path.Combine("..", "sub") }, " rev.DWG ", true));
     }
 
+    [Fact]
+    public void A_filtered_folder_whose_shown_drawings_are_all_ticked_is_unticked_by_a_click()
+    {
+        var shown = new PlainAutoCadDrawing { Name = "P-1", RelativeFolder = "Area", IsSelected = true };
+        var hidden = new PlainAutoCadDrawing { Name = "P-2", RelativeFolder = "Area" };
+        var root = ExportDrawingTreeNode.Build("P&ID drawings", new[] { shown, hidden }, () => { });
+        root.ApplyFilter(drawing => drawing == shown, true);
+        var folder = root.Children.Single();
+        Assert.Null(folder.IsChecked);
+
+        folder.IsChecked = false;
+
+        Assert.False(shown.IsSelected);
+        Assert.False(hidden.IsSelected);
+    }
+
     // ---- Update blocks: attributes, definitions, Excel ----
 
     [Fact]
