@@ -1026,7 +1026,13 @@ namespace Plant3DColorRules.Engine
                     IntPtr dbPtr = SafeDbPtr(id);
 
                     WatchedDb w;
-                    lock (_sync) { _dbs.TryGetValue(dbPtr, out w); }
+                    lock (_sync)
+                    {
+                        // An erased object has no database, so its cached pointer is used instead.
+                        Tracked known;
+                        if (dbPtr == IntPtr.Zero && _objects.TryGetValue(id, out known)) dbPtr = known.DbPtr;
+                        _dbs.TryGetValue(dbPtr, out w);
+                    }
                     // Ids from databases that are not tracked, including ones already released,
                     // are ignored.
                     if (w == null) continue;
