@@ -456,6 +456,8 @@ namespace Plant3DColorRules.UI
 
         private void ValueFilterBox_TextChanged(object sender, TextChangedEventArgs e)
         {
+            // Null during InitializeComponent, because the view is created after it.
+            if (_rowsView == null) return;
             _rowsView.Refresh();
             UpdateValuesSummary();
         }
