@@ -216,7 +216,7 @@ internal static class PreviewPartPlacement
                 rotation.Status == PromptStatus.OK ? rotation.Value : 0,
                 coordinateSystem.Zaxis),
             coordinateSystem.Zaxis);
-        part.Position = point.Value;
+        part.Position = point.Value.TransformBy(editor.CurrentUserCoordinateSystem);
         var pipingPart = (NonSpecPart)prototype;
         pipingPart.Type = fittingType;
         // An empty spec and a PartId of -1 with a fresh GUID mark the part as non-spec, so it does

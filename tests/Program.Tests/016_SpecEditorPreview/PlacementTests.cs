@@ -72,6 +72,22 @@ public sealed class PlacementTests : IDisposable
     }
 
     [Fact]
+    public void Placement_takes_the_picked_point_in_the_current_user_coordinate_system()
+    {
+        var request = _catalog.Exact(_catalog.Size2);
+        var displayed = NativePreviewEngine.Process(request);
+        _document.Editor.CurrentUserCoordinateSystem = Matrix3d.Displacement(new Vector3d(1000, 0, 0));
+        HostIO.Enqueue("100,50,0");
+        HostIO.Enqueue("");
+
+        PreviewPartPlacement.Place(_document, request, displayed, CancellationToken.None);
+
+        using var transaction = _document.Database.TransactionManager.StartTransaction();
+        var space = (BlockTableRecord)transaction.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(_document.Database), OpenMode.ForRead);
+        Assert.Equal(new Point3d(1100, 50, 0), Assert.Single(space.Cast<ObjectId>().Select(id => transaction.GetObject(id, OpenMode.ForRead)).OfType<PipeInlineAsset>()).Position);
+    }
+
+    [Fact]
     public void Placement_is_cancelled_by_the_point_prompt_and_refused_for_a_class_that_is_no_inline_fitting()
     {
         var request = _catalog.Exact(_catalog.Size2);
