@@ -46,9 +46,10 @@ public static partial class ConnectorService
             var lineRows = ResolveLineRowsForConnector(dlm, opc.RowId);
             if (lineRows.Count == 0) continue;
 
-            // When a group row exists but has no label, this still returns true. The item is then
-            // left unchanged, and the plain line label is not used.
-            if (TryResolveLineGroupLabel(dlm, lineRows, out string groupedLineNumber))
+            // When a group row exists but has no label, this still returns true. The plain line
+            // label is then used instead.
+            if (TryResolveLineGroupLabel(dlm, lineRows, out string groupedLineNumber)
+                && !string.IsNullOrWhiteSpace(groupedLineNumber))
             {
                 opc.LineNumber = groupedLineNumber;
                 continue;
@@ -211,17 +212,18 @@ public static partial class ConnectorService
         if (lineRows.Count == 0)
             return ConnectResult.Error($"Could not find the line row connected to '{opc.Tag}'.");
 
-        // Group rows are added before the line rows. Distinct keeps the first occurrence, so group
-        // tags are cleared first. The connector's own row is never a target.
+        // Only the line row (listed first) and its group rows are targets. Group rows are added
+        // before the line row. Distinct keeps the first occurrence, so group tags are cleared
+        // first. The connector's own row is never a target.
         var targetRows = new List<long>();
-        foreach (var lineRowId in lineRows)
+        foreach (var lineRowId in lineRows.Take(1))
         {
             if (lineRowId <= 0 || lineRowId == opc.RowId) continue;
             // Row ids are long here but int in the Plant API, so they are narrowed.
             targetRows.AddRange(ResolveLineGroupRows(dlm, (int)lineRowId));
         }
 
-        targetRows.AddRange(lineRows.Where(rowId => rowId > 0 && rowId != opc.RowId));
+        targetRows.AddRange(lineRows.Take(1).Where(rowId => rowId > 0 && rowId != opc.RowId));
         targetRows = targetRows.Distinct().ToList();
 
         int clearedCount = 0;
@@ -249,7 +251,7 @@ public static partial class ConnectorService
 
         // Reads the label again after saving. A value that is still present lives on a row this
         // method could not write, such as one with no graphical object in this drawing.
-        var remainingLineRows = ResolveLineRowsForConnector(dlm, opc.RowId);
+        var remainingLineRows = ResolveLineRowsForConnector(dlm, opc.RowId).Take(1).ToList();
         TryResolveLineGroupLabel(dlm, remainingLineRows, out string remainingLineNumber);
         string lineNumberAfterClear = !string.IsNullOrWhiteSpace(remainingLineNumber)
             ? remainingLineNumber
@@ -314,8 +316,8 @@ public static partial class ConnectorService
         // The connector that carries the only line number becomes the original, and the other
         // becomes the target.
         return IsOpc1ConnectTarget(opc1, opc2)
-            ? (OriginalConnector: id1, TargetConnector: id2)
-            : (OriginalConnector: id2, TargetConnector: id1);
+            ? (OriginalConnector: id2, TargetConnector: id1)
+            : (OriginalConnector: id1, TargetConnector: id2);
     }
 
     /// <summary>

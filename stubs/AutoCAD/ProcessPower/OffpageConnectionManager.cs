@@ -1,6 +1,6 @@
 // Stand-in for the host's P&ID off-page connection API (Autodesk.ProcessPower.PnIDObjects): connecting
 // two off-page connectors of two project drawings records a ConnectorsRelationship row (roles
-// Connector1 = original, Connector2 = target) in the project part's database, which both drawings'
+// Connector1 = target, Connector2 = original) in the project part's database, which both drawings'
 // data share; disconnecting deletes the connector's rows of that relationship.
 using System;
 using System.Globalization;
@@ -34,8 +34,8 @@ namespace Autodesk.ProcessPower.PnIDObjects
             if (IsConnected(original) || IsConnected(target)) throw new InvalidOperationException("The off-page connector is already connected.");
             var table = db.Tables[Relationship];
             var row = table.NewRow();
-            row["Connector1"] = original;
-            row["Connector2"] = target;
+            row["Connector1"] = target;
+            row["Connector2"] = original;
             table.Add(row);
         }
 

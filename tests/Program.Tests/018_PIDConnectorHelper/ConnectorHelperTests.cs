@@ -202,6 +202,40 @@ public class ConnectorHelperTests
     }
 
     [Fact]
+    public void Clear_line_number_clears_the_line_and_leaves_a_valve_on_it_tagged()
+    {
+        using var world = new ConnectorWorld();
+        var line = Convert.ToInt32(world.Project.Scalar("PnId", "SELECT PnPID FROM PipeLines WHERE Tag='10-P-001'"));
+        world.Project.AddClass("PnId", "HandValves", null, "Tag");
+        var valve = world.Project.AddRow("PnId", "HandValves", ("Tag", "V-101"));
+        world.Project.Sql("PnId", "INSERT INTO PnPRelationshipTypes VALUES ('LineInlineAsset', 'Line', 'Asset');" +
+            "CREATE TABLE LineInlineAsset (PnPID INTEGER PRIMARY KEY, Line INTEGER, Asset INTEGER);");
+        world.Project.Sql("PnId", "INSERT INTO LineInlineAsset (Line, Asset) VALUES (@p0, @p1)", line, valve);
+        var db = new Database(false, true);
+        db.ReadDwgFile(world.Drawing1, FileOpenMode.OpenForReadAndAllShare, false, null);
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+            foreach (var row in new[] { line, valve })
+            {
+                var entity = new Line(new Point3d(0, row * 10, 0), new Point3d(4, row * 10, 0));
+                world.Project.Sql("PnId", "INSERT INTO PnPDataLinks VALUES (@p0, 1, @p1, 0)", row, ms.AppendEntity(entity).Handle.Value);
+                tr.AddNewlyCreatedDBObject(entity, true);
+            }
+            tr.Commit();
+        }
+        db.SaveAs(world.Drawing1, DwgVersion.Current);
+        db.Dispose();
+        world.Project.Open();
+
+        var cleared = ConnectorWorld.Run(ConnectorService.ClearLineNumberAsync(world.Opc(world.Scan(), "C1")));
+
+        Assert.True(cleared.Success, cleared.ErrorMessage);
+        Assert.Equal("", Convert.ToString(world.Project.Scalar("PnId", "SELECT IFNULL(Tag, '') FROM PipeLines WHERE PnPID=@p0", line)));
+        Assert.Equal("V-101", world.Project.Scalar("PnId", "SELECT Tag FROM HandValves WHERE PnPID=@p0", valve));
+    }
+
+    [Fact]
     public void Pdf_hotspot_diagnostics_list_the_linked_connectors_of_the_active_drawing()
     {
         using var world = new ConnectorWorld();
