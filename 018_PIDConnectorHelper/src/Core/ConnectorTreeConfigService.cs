@@ -98,9 +98,8 @@ public static class ConnectorTreeConfigService
             Columns = columns.Where(c => !string.IsNullOrWhiteSpace(c.Property)).Select(Normalize).ToList()
         };
 
-        // Saving an empty or all-blank layout writes the defaults instead, so the user file never
-        // holds an empty column list.
-        if (config.Columns.Count == 0) config.Columns = DefaultColumns();
+        // An empty or all-blank layout is saved as an empty column list, so the user file adds
+        // nothing to the merge.
         File.WriteAllText(path, JsonSerializer.Serialize(config, JsonOptions));
     }
 
@@ -126,11 +125,11 @@ public static class ConnectorTreeConfigService
         // Carry the user's columns forward from the previous location the
         // first time this version runs
         TryMigrateOldUserConfig(path);
-        // The migration may have created the file; if so, the copied columns win over the
-        // defaults.
+        // The migration may have created the file; if so, the copied columns win over an empty
+        // starter file.
         if (File.Exists(path)) return;
 
-        var config = new ConnectorTreeConfig { Columns = DefaultColumns() };
+        var config = new ConnectorTreeConfig { Columns = new List<ConnectorTreeColumn>() };
         File.WriteAllText(path, JsonSerializer.Serialize(config, JsonOptions));
     }
 
@@ -153,7 +152,7 @@ public static class ConnectorTreeConfigService
         }
         catch
         {
-            // No migration is fine — defaults will be written
+            // No migration is fine — an empty user file will be written
         }
     }
 
