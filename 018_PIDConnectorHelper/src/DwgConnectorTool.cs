@@ -443,7 +443,7 @@ public class Commands
         string? dllPath = null;
         foreach (var directory in candidates)
         {
-            if (string.IsNullOrEmpty(directory))
+            if (string.IsNullOrEmpty(directory) || !Directory.Exists(directory))
             {
                 continue;
             }
