@@ -213,7 +213,9 @@ namespace PIDConnectorHelper.UI
         /// async void because it is called fire-and-forget from UI handlers. Exceptions outside the
         /// scan try/catch are not observed by any caller.
         /// </summary>
-        public async void Refresh()
+        public async void Refresh() => await RefreshAsync();
+
+        private async Task RefreshAsync()
         {
             // With a cross-drawing pair selected, only those two drawings are rescanned instead of
             // rebuilding the whole tree.
@@ -417,7 +419,7 @@ namespace PIDConnectorHelper.UI
                 return false;
 
             // Ensure drawing list exists.
-            if (_allDrawings.Count == 0) Refresh();
+            if (_allDrawings.Count == 0) await RefreshAsync();
 
             await EnsureDrawingPathLoadedAsync(fromOtherScan.DrawingPath);
 
@@ -634,14 +636,14 @@ namespace PIDConnectorHelper.UI
                 FilteredDrawings.Where(d => d.IsExpanded).Select(d => d.Path),
                 StringComparer.OrdinalIgnoreCase);
             // Rebuilds the visible copies from the master list. The loop below then pushes the
-            // scanned connectors into any visible rescanned node.
+            // scanned connectors that pass the filter into any visible rescanned node.
             ApplyFilter(expandedPaths);
 
             foreach (var visible in FilteredDrawings.Where(d => paths.Contains(d.Path)))
             {
                 if (scannedByPath.TryGetValue(visible.Path, out var result))
                 {
-                    ReplaceConnectors(visible, result.Connectors);
+                    ReplaceConnectors(visible, FilterConnectors(visible, result.Connectors));
                     visible.IsLoaded = true;
                     visible.IsLoading = false;
                 }
@@ -905,9 +907,9 @@ namespace PIDConnectorHelper.UI
             var all = _allDrawings.SelectMany(d => d.Connectors)
                 .Where(o => !o.IsPlaceholder)
                 .ToList();
-            // First tries a strict row-id match. If none exists it falls back to tag, connector
-            // number or origin/destination. This can pick the first of several OPCs that share a
-            // tag.
+            // First tries a strict row-id match. If none exists and a row id is unknown, it falls
+            // back to tag, connector number or origin/destination. This can pick the first of
+            // several OPCs that share a tag.
             return all.FirstOrDefault(o => MatchesSelection(o, identity, requireRowId: true))
                 ?? all.FirstOrDefault(o => MatchesSelection(o, identity));
         }
@@ -941,7 +943,7 @@ namespace PIDConnectorHelper.UI
             if (!string.Equals(opc.DrawingPath, identity.DrawingPath, StringComparison.OrdinalIgnoreCase)) return false;
             // A row id of 0 or less counts as unknown, so such identities match only on the text
             // fields.
-            if (identity.RowId > 0 && opc.RowId == identity.RowId) return true;
+            if (identity.RowId > 0 && opc.RowId > 0) return opc.RowId == identity.RowId;
             if (requireRowId) return false;
 
             return NonEmptyEquals(opc.Tag, identity.Tag) ||
@@ -1008,6 +1010,19 @@ namespace PIDConnectorHelper.UI
                     FilteredDrawings.Add(filteredNode);
                 }
             }
+        }
+
+        private List<OpcItem> FilterConnectors(DrawingNode node, IEnumerable<OpcItem> connectors)
+        {
+            var tokens = (SearchText ?? "")
+                .Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(part => part.Trim())
+                .ToArray();
+            var drawingMatches = DrawingMatchesAllTokens(node, tokens);
+            return connectors
+                .Where(c => c.IsPlaceholder || !ShowUnmatchedOnly || !c.IsConnected)
+                .Where(c => OpcMatchesAllTokens(node, c, tokens, drawingMatches))
+                .ToList();
         }
 
         private static bool OpcMatchesAllTokens(DrawingNode drawing, OpcItem opc, string[] tokens, bool drawingMatches)
