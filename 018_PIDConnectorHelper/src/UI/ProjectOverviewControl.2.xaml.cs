@@ -408,9 +408,9 @@ public partial class ProjectOverviewControl : UserControl
                 if (token.Length == 3 || char.IsWhiteSpace(token[3]) || token[3] == ':')
                 {
                     negated = true;
-                    // "NOT:line:x" becomes ":line:x"... is not what happens. Only the three
-                    // letters are removed, so "NOT:line:x" continues as ":line:x".
-                    token = token.Substring(3).TrimStart();
+                    // The three letters and a separating ":" are removed, so "NOT:line:x"
+                    // continues as "line:x".
+                    token = token.Substring(3).TrimStart().TrimStart(':');
                     if (token.Length == 0)
                         return new OpcSearchTerm(null, new[] { "" }, true);
                 }
@@ -567,13 +567,16 @@ public partial class ProjectOverviewControl : UserControl
         }
 
         // Field:value term: any alternative must match the corresponding field of this row.
+        bool isStatus = NormalizeField(term.Field) is "status" or "connected";
         return term.Values.Any(value => FieldValues(drawing, opc, term.Field)
-            .Any(v => v != null && v.Contains(value, StringComparison.OrdinalIgnoreCase)));
+            .Any(v => v != null && (isStatus
+                ? v.StartsWith(value, StringComparison.OrdinalIgnoreCase)
+                : v.Contains(value, StringComparison.OrdinalIgnoreCase))));
     }
 
     /// <summary>
     /// Yields the texts a field name refers to, and the term matches if any of them contains a
-    /// value. Null members become "".
+    /// value (status words must start with it). Null members become "".
     /// </summary>
     private static IEnumerable<string?> FieldValues(DrawingNode drawing, OpcItem opc, string field)
     {

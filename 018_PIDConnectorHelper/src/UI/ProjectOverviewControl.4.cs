@@ -554,7 +554,7 @@ function parseTerm(tok){
   let negated = false;
   // Leading ""NOT"" (case-insensitive) negates the token.
   if (tok.length >= 4 && tok.slice(0,3).toUpperCase()==='NOT' && (tok.length===3 || /\s/.test(tok[3]) || tok[3]===':')){
-    negated = true; tok = tok.slice(3).replace(/^\s+/,'');
+    negated = true; tok = tok.slice(3).replace(/^\s+/,'').replace(/^:+/,'');
     if (!tok.length) return { field: null, values: [''], negated: true };
   }
   const i = tok.indexOf(':');
@@ -669,7 +669,8 @@ function rowContainsPositive(opc, term){
       || Object.values(o.properties||{}).some(v => ciContains(v, value)));
   }
   const vs = fieldValues(opc, term.field);
-  return term.values.some(vv => vs.some(v => ciContains(v, vv)));
+  const isStatus = ['status','connected'].includes(normalizeField(term.field));
+  return term.values.some(vv => vs.some(v => isStatus ? (v||'').toLowerCase().startsWith((vv||'').toLowerCase()) : ciContains(v, vv)));
 }
 function rowContains(opc, term){
   const pos = rowContainsPositive(opc, term);
