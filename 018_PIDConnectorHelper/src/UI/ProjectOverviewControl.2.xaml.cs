@@ -373,7 +373,8 @@ public partial class ProjectOverviewControl : UserControl
             .ToArray();
 
     /// <summary>
-    /// Parses the filter line into AND-ed terms, one per whitespace-separated token.
+    /// Parses the filter line into AND-ed terms, one per whitespace-separated token. A lone NOT
+    /// negates the token after it, as in "NOT tag:OPC-001".
     ///
     ///   pump                  -> rows containing "pump" in any column
     ///   line:P-57-060         -> column match
@@ -387,8 +388,12 @@ public partial class ProjectOverviewControl : UserControl
     private static List<OpcSearchTerm> ParseFilterTerms(string? text)
     {
         var terms = new List<OpcSearchTerm>();
-        foreach (var token in TokenizeFilter(text))
+        var tokens = TokenizeFilter(text);
+        for (int i = 0; i < tokens.Length; i++)
         {
+            var token = tokens[i];
+            if (token.Equals("NOT", StringComparison.OrdinalIgnoreCase) && i + 1 < tokens.Length)
+                token = "NOT " + tokens[++i];
             var term = ParseSearchTerm(token);
             if (term != null) terms.Add(term);
         }

@@ -548,7 +548,15 @@ const hidden = new Set((data.currentView && data.currentView.hiddenIds) || []);
 function hashPath(p){ let h=0; for(let i=0;i<p.length;i++){h=((h*31)|0)+p.charCodeAt(i);h|=0;} return Math.abs(h); }
 function normalizeField(f){ return (f||'').replace(/[ _-]/gi,'').toLowerCase(); }
 
-function tokenize(t){ return (t||'').split(/[ \t]+/).map(s=>s.trim()).filter(s=>s.length>0); }
+function tokenize(t){
+  const raw = (t||'').split(/[ \t]+/).map(s=>s.trim()).filter(s=>s.length>0);
+  const out = [];
+  for (let i=0;i<raw.length;i++){
+    if (raw[i].toUpperCase()==='NOT' && i+1<raw.length){ out.push('NOT '+raw[i+1]); i++; }
+    else out.push(raw[i]);
+  }
+  return out;
+}
 function splitAlternatives(v){ const ps=(v||'').split('|').map(s=>s.trim()).filter(s=>s.length>0); return ps.length?ps:[v||'']; }
 function parseTerm(tok){
   let negated = false;
@@ -766,7 +774,7 @@ let layoutMode = (data.currentView && data.currentView.layoutMode) || data.layou
 let labelMode = (data.currentView && data.currentView.labelMode) || data.labelMode || 'MaxSize';
 const validModes = { MaxSize:'maxSize', PipeTag:'pipeTag', Both:'both' };
 
-function isSphereMode(){ return String(layoutMode).toLowerCase()==='clustermap'; }
+function isSphereMode(){ const m = String(layoutMode).toLowerCase(); return m==='bridgeclusters' || m==='clustermap'; }
 
 function buildBoxes(){
   stage.querySelectorAll('.box').forEach(el => el.remove());
@@ -1448,7 +1456,7 @@ function loadViews(){
   else { try { const s = localStorage.getItem(STORAGE_KEY); if (s) views = JSON.parse(s) || []; } catch(e){} }
 }
 function persistViews(){
-  if (data.canManageViews) return; // when embedded, source-of-truth is embedded
+  if (data.embeddedViews && data.embeddedViews.length) return; // when embedded, source-of-truth is embedded
   try { localStorage.setItem(STORAGE_KEY, JSON.stringify(views)); } catch(e){}
 }
 function refreshViewCombo(){
