@@ -372,6 +372,8 @@ namespace PIDConnectorHelper.UI
             // Bridges have no comment key, so the comment area is always hidden for a route
             // selection.
             ShowInlineComment("");
+            _selectionCommentKey = "";
+            if (EditCommentButton != null) EditCommentButton.Visibility = Visibility.Collapsed;
             if (ExpandAllButton != null)  ExpandAllButton.Visibility  = _selectionTree.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             if (CollapseAllButton != null) CollapseAllButton.Visibility = _selectionTree.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             ShowSelectionTab();
