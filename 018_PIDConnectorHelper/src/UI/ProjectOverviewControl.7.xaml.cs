@@ -313,7 +313,7 @@ namespace PIDConnectorHelper.UI
             }
 
             // Inch sizes are converted to millimetres the same way; "2in" gives 50.8.
-            Match inch = Regex.Match(value, "\\b(\\d+(?:[.,]\\d+)?)\\s*(?:in|inch|\")\\b", RegexOptions.IgnoreCase);
+            Match inch = Regex.Match(value, "\\b(\\d+(?:[.,]\\d+)?)\\s*(?:(?:in|inch)\\b|\")", RegexOptions.IgnoreCase);
             if (inch.Success && TryParseDouble(inch.Groups[1].Value, out double inchValue))
             {
                 return inchValue * 25.4;
