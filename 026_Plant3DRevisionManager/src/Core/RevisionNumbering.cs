@@ -88,11 +88,8 @@ namespace Plant3DRevisionManager.Core
                 if (sequence < 0)
                     sequence = Math.Max(0, Parse(ordered[i].RevisionCode, scheme.Value));
 
-                // Alphabetic sequences are clamped to 0–25, A to Z, so a record coded "AA" ends
-                // with sequence 25.
-                ordered[i].Sequence = scheme == RevisionNumberingScheme.Decimal
-                    ? Math.Max(0, sequence)
-                    : Math.Min(25, Math.Max(0, sequence));
+                // Sequences are only clamped below at 0, so a record coded "AA" ends with sequence 26.
+                ordered[i].Sequence = Math.Max(0, sequence);
             }
 
             for (var i = 0; i < ordered.Count; ++i)
