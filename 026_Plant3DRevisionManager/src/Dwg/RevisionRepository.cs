@@ -143,7 +143,10 @@ namespace Plant3DRevisionManager.Dwg
             else
             {
                 // The parent is opened for write only when a new record has to be added.
-                feature.UpgradeOpen();
+                if (!feature.IsWriteEnabled)
+                {
+                    feature.UpgradeOpen();
+                }
                 history = new Xrecord();
                 feature.SetAt(HistoryRecordName, history);
                 transaction.AddNewlyCreatedDBObject(history, true);
@@ -180,7 +183,10 @@ namespace Plant3DRevisionManager.Dwg
                 return (DBDictionary)transaction.GetObject(root.GetAt(FeatureDictionaryName), OpenMode.ForRead);
             }
 
-            root.UpgradeOpen();
+            if (!root.IsWriteEnabled)
+            {
+                root.UpgradeOpen();
+            }
             DBDictionary feature = new();
             root.SetAt(FeatureDictionaryName, feature);
             transaction.AddNewlyCreatedDBObject(feature, true);
