@@ -94,14 +94,14 @@ namespace AssigntagExtended.Plant
                     prefix = m.Groups["prefix"].Value;
                 }
 
-                string? width = null;
+                string? formatHint = null;
                 var widthHint = 0;
                 if (isCurly)
                 {
                     // In curly form the second field is the format hint, and only the third field
                     // gives the width.
                     if (m.Groups["curlyFormat"].Success && m.Groups["curlyFormat"].Length > 0)
-                        width = m.Groups["curlyFormat"].Value.Trim();
+                        formatHint = m.Groups["curlyFormat"].Value.Trim();
                     if (m.Groups["curlyWidth"].Success && m.Groups["curlyWidth"].Length > 0)
                         widthHint = ParseWidthHint(m.Groups["curlyWidth"].Value.Trim());
                 }
@@ -109,11 +109,11 @@ namespace AssigntagExtended.Plant
                 {
                     // In hash form one value after '^' acts as both format hint and width hint, so
                     // "#(NPD^NNN)" yields hint "NNN" and width 3.
-                    width = m.Groups["hashFormat"].Value.Trim();
-                    widthHint = ParseWidthHint(width);
+                    formatHint = m.Groups["hashFormat"].Value.Trim();
+                    widthHint = ParseWidthHint(formatHint);
                 }
 
-                result.Add(new Token(true, name, prefix, width, widthHint));
+                result.Add(new Token(true, name, prefix, formatHint, widthHint));
                 cursor = m.Index + m.Length;
             }
             if (cursor < format.Length)
@@ -372,18 +372,18 @@ namespace AssigntagExtended.Plant
 
         public static string? GetFormatDisplayName(Project project, PnPTable table)
         {
-            var storm = ResolveFormatName(table);
-            if (string.IsNullOrEmpty(storm))
+            var formatName = ResolveFormatName(table);
+            if (string.IsNullOrEmpty(formatName))
                 return null;
 
             try
             {
-                project.GetTagFormat(storm, out _, out var displayName);
+                project.GetTagFormat(formatName, out _, out var displayName);
                 // Uses the format name when the project gives no display name or the lookup
                 // throws.
-                return !string.IsNullOrEmpty(displayName) ? displayName : storm;
+                return !string.IsNullOrEmpty(displayName) ? displayName : formatName;
             }
-            catch { return storm; }
+            catch { return formatName; }
         }
 
         private static string? SafeGetTableAttribute(PnPTable table, string attr)

@@ -230,10 +230,10 @@ public static class MatchingProjectScanner
     /// </summary>
     private static List<string> Columns(PnPTable table)=>table.AllColumns.Cast<PnPColumn>().Select(c=>c.Name).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n=>n).ToList();
     private static Dictionary<long,string> ReadDrawings(PnPDatabase db,MatchingProjectSnapshot result,string scope,CancellationToken cancellationToken,Action<string,int,int> progress)
-    {var result2=new Dictionary<long,string>();try{var rows=db.Tables["PnPDrawings"].Select();int count=0;
+    {var drawings=new Dictionary<long,string>();try{var rows=db.Tables["PnPDrawings"].Select();int count=0;
         // Drawings whose path does not resolve are left out, so links to them are later skipped.
-        foreach(PnPRow row in rows){cancellationToken.ThrowIfCancellationRequested();if(++count%100==0)progress("Loading drawings",count,rows.Length);string path=MatchingDrawingPath.Resolve(Read(row,"Path"),Read(row,"PnPRelativePath"),result.Data.ProjectIdentity);if(path.Length>0)result2[Convert.ToInt64(row["PnPID"])]=path;}}
-        catch(OperationCanceledException){throw;}catch(Exception ex){Issue(result,scope+" drawings: "+ex.Message);}return result2;}
+        foreach(PnPRow row in rows){cancellationToken.ThrowIfCancellationRequested();if(++count%100==0)progress("Loading drawings",count,rows.Length);string path=MatchingDrawingPath.Resolve(Read(row,"Path"),Read(row,"PnPRelativePath"),result.Data.ProjectIdentity);if(path.Length>0)drawings[Convert.ToInt64(row["PnPID"])]=path;}}
+        catch(OperationCanceledException){throw;}catch(Exception ex){Issue(result,scope+" drawings: "+ex.Message);}return drawings;}
     private static Dictionary<int,List<string>> ReadLinks(PnPDatabase db,Dictionary<long,string> drawings,MatchingProjectSnapshot result,string scope,CancellationToken cancellationToken,Action<string,int,int> progress)
     {var links=new Dictionary<int,List<string>>();try{var rows=db.Tables["PnPDataLinks"].Select("RowId>0");int count=0;
         foreach(PnPRow row in rows){cancellationToken.ThrowIfCancellationRequested();if(++count%100==0)progress("Loading drawing links",count,rows.Length);
