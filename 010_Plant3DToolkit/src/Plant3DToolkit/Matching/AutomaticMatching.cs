@@ -427,8 +427,8 @@ namespace Plant3DToolkit.Matching
                 {
                     // The P&ID side is passed as the mapping holder whichever role it plays in
                     // this pair.
-                    MatchObject values = AutomaticMatching.IsPid(source) ? source : owner;
-                    foreach (MatchObject candidate in ByTag(AutomaticMatching.Render(owner, source, values)))
+                    MatchObject pnid = AutomaticMatching.IsPid(source) ? source : owner;
+                    foreach (MatchObject candidate in ByTag(AutomaticMatching.Render(owner, source, pnid)))
                         if (seen.Add(candidate)) yield return candidate;
                 }
 
@@ -483,14 +483,14 @@ namespace Plant3DToolkit.Matching
                     // A curly placeholder never has a qualifier, so only the hash form can refer
                     // to another class. An empty curly group counts as not curly and falls back to
                     // the hash groups.
-                    bool plus = match.Groups["curly"].Success && match.Groups["curly"].Length > 0;
+                    bool curly = match.Groups["curly"].Success && match.Groups["curly"].Length > 0;
                     // "prefix." is a qualifier, never part of the rendered value. Cut it once, here.
                     tokens.Add(new Token
                     {
                         IsPlaceholder = true,
-                        Text = (plus ? match.Groups["curly"].Value : match.Groups["hash"].Value).Trim(),
-                        Qualifier = plus ? "" : match.Groups["prefix"].Value.TrimEnd('.'),
-                        Width = Width(plus ? match.Groups["curlyWidth"].Value : match.Groups["hashFormat"].Value)
+                        Text = (curly ? match.Groups["curly"].Value : match.Groups["hash"].Value).Trim(),
+                        Qualifier = curly ? "" : match.Groups["prefix"].Value.TrimEnd('.'),
+                        Width = Width(curly ? match.Groups["curlyWidth"].Value : match.Groups["hashFormat"].Value)
                     });
                     cursor = match.Index + match.Length;
                 }
