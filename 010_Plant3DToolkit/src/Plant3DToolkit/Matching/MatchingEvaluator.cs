@@ -241,8 +241,7 @@ public static class MatchingEvaluator
                 // Indexes only the opposite side's objects that the class rules cover and that
                 // carry identity data.
                 if (IsPid(target) == sourcePid || !AutomaticMatching.CoversClass(target)) { continue; }
-                string reason;
-                if (AutomaticMatching.HasIdentity(target, out reason)) { mappable.Add(target); }
+                if (AutomaticMatching.HasIdentity(target, out _)) { mappable.Add(target); }
             }
             var index = new AutomaticMatching.Index(mappable);
             _entries.Add((targets, sourcePid, index));
