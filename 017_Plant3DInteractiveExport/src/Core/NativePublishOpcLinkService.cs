@@ -36,10 +36,10 @@ namespace Plant3DInteractiveExport.Core
                 matches = PublishedPdfSheetMatcher.Match(published,
                     sheets.Select(sheet => sheet.Title).ToArray());
             // Fewer matched pages than DSD sheets means Publish dropped some; the assembler is
-            // told so through crossfiled, and each dropped sheet is reported.
-            bool crossfiled = matches.Count != sheets.Count;
+            // told so through sheetsOmitted, and each dropped sheet is reported.
+            bool sheetsOmitted = matches.Count != sheets.Count;
             var issues = new List<string>();
-            if (crossfiled)
+            if (sheetsOmitted)
             {
                 var included = new HashSet<int>(matches);
                 foreach (int index in Enumerable.Range(0, sheets.Count).Where(index => !included.Contains(index)))
@@ -185,7 +185,7 @@ namespace Plant3DInteractiveExport.Core
             var resolved = ProjectOpcLinkResolver.Resolve(occurrences, keys);
             issues.AddRange(resolved.Issues);
             var linked = ProjectPdfAssembler.AddLinksToPublishedPdf(pdfPath, resolved.Links, keys,
-                crossfiled);
+                sheetsOmitted);
             issues.AddRange(linked.Issues);
             return new NativePublishLinkResult(linked, issues);
         }

@@ -65,29 +65,29 @@ public static class PdfHotspotMappingService
             // The validated settings, not the copied ones, give the paper size, margins and origin
             // the plotter actually uses.
             infoValidator.Validate(info);
-            using var settings2 = info.ValidatedSettings;
-            if (settings2.PlotPaperUnits == PlotPaperUnit.Pixels)
+            using var validatedSettings = info.ValidatedSettings;
+            if (validatedSettings.PlotPaperUnits == PlotPaperUnit.Pixels)
             { error = "Pixel-unit plotting is unsupported for automatic PDF positioning."; return false; }
             Point2 plotMinimum;
             double plotScale;
-            switch (settings2.PlotType)
+            switch (validatedSettings.PlotType)
             {
                 // A layout plot maps paper units one to one from the paper origin.
                 case PlotType.Layout:
                     plotMinimum = new Point2(0, 0); plotScale = 1; break;
                 case PlotType.Window:
-                    plotMinimum = new Point2(settings2.PlotWindowArea.MinPoint.X, settings2.PlotWindowArea.MinPoint.Y);
+                    plotMinimum = new Point2(validatedSettings.PlotWindowArea.MinPoint.X, validatedSettings.PlotWindowArea.MinPoint.Y);
                     // Window, extents and limits plots scale by the custom print scale from the
                     // lower-left corner of the plotted area.
-                    plotScale = settings2.CustomPrintScale.Numerator / settings2.CustomPrintScale.Denominator; break;
+                    plotScale = validatedSettings.CustomPrintScale.Numerator / validatedSettings.CustomPrintScale.Denominator; break;
                 case PlotType.Extents:
                     plotMinimum = new Point2(layout.Extents.MinPoint.X, layout.Extents.MinPoint.Y);
-                    plotScale = settings2.CustomPrintScale.Numerator / settings2.CustomPrintScale.Denominator; break;
+                    plotScale = validatedSettings.CustomPrintScale.Numerator / validatedSettings.CustomPrintScale.Denominator; break;
                 case PlotType.Limits:
                     plotMinimum = new Point2(layout.Limits.MinPoint.X, layout.Limits.MinPoint.Y);
-                    plotScale = settings2.CustomPrintScale.Numerator / settings2.CustomPrintScale.Denominator; break;
+                    plotScale = validatedSettings.CustomPrintScale.Numerator / validatedSettings.CustomPrintScale.Denominator; break;
                 default:
-                    error = $"Plot area {settings2.PlotType} is unsupported for automatic PDF positioning."; return false;
+                    error = $"Plot area {validatedSettings.PlotType} is unsupported for automatic PDF positioning."; return false;
             }
             // Written as a negated comparison so NaN also fails, along with zero, negative and
             // infinite scales.
@@ -95,8 +95,8 @@ public static class PdfHotspotMappingService
             { error = "The plot scale is invalid."; return false; }
             // Paper values are in inches or millimetres; 25.4 converts inches, and millimetres
             // stay as they are.
-            double mmPerUnit = settings2.PlotPaperUnits == PlotPaperUnit.Inches ? 25.4 : 1.0;
-            int rotation = settings2.PlotRotation switch
+            double mmPerUnit = validatedSettings.PlotPaperUnits == PlotPaperUnit.Inches ? 25.4 : 1.0;
+            int rotation = validatedSettings.PlotRotation switch
             {
                 PlotRotation.Degrees000 => 0,
                 PlotRotation.Degrees090 => 90,
@@ -104,9 +104,9 @@ public static class PdfHotspotMappingService
                 PlotRotation.Degrees270 => 270,
                 _ => -1
             };
-            var paperSize = settings2.PlotPaperSize;
-            var margins = settings2.PlotPaperMargins;
-            var origin = settings2.PlotOrigin;
+            var paperSize = validatedSettings.PlotPaperSize;
+            var margins = validatedSettings.PlotPaperMargins;
+            var origin = validatedSettings.PlotOrigin;
             if (!PdfPaperTransform.TryCreate(paperSize.X, paperSize.Y, margins.MinPoint.X,
                 margins.MinPoint.Y, margins.MaxPoint.X, margins.MaxPoint.Y,
                 new Point2(origin.X, origin.Y), mmPerUnit, rotation,
@@ -122,11 +122,11 @@ public static class PdfHotspotMappingService
                 (-transform.B * (point.X - transform.X) + transform.A * (point.Y - transform.Y)) / determinant);
             // Three points at a quarter and three quarters of the page are spread apart and not
             // collinear, so they fix the affine map.
-            var upper = new Point2(page.MediaBox.Width * 0.25, page.MediaBox.Height * 0.25);
+            var lowerLeft = new Point2(page.MediaBox.Width * 0.25, page.MediaBox.Height * 0.25);
             var lowerRight = new Point2(page.MediaBox.Width * 0.75, page.MediaBox.Height * 0.25);
             var upperLeft = new Point2(page.MediaBox.Width * 0.25, page.MediaBox.Height * 0.75);
-            calibration = new PdfPlotCalibration(Inverse(upper), Inverse(lowerRight), Inverse(upperLeft),
-                upper, lowerRight, upperLeft);
+            calibration = new PdfPlotCalibration(Inverse(lowerLeft), Inverse(lowerRight), Inverse(upperLeft),
+                lowerLeft, lowerRight, upperLeft);
             return true;
         }
         catch (Exception exception) { error = "Automatic PDF positioning failed: " + exception.Message; return false; }
@@ -234,9 +234,9 @@ public static class PdfHotspotMappingService
                         .Multiply(Affine2.Translation(-viewport.ViewTarget.X, -viewport.ViewTarget.Y));
                     var modelToSheet = rawModelToSheet;
                     // The viewport rectangle on the sheet, used to clip the mapped bounds.
-                    var frustum = new Bounds2(viewport.CenterPoint.X - viewport.Width / 2, viewport.CenterPoint.Y - viewport.Height / 2,
+                    var viewportOnPaper = new Bounds2(viewport.CenterPoint.X - viewport.Width / 2, viewport.CenterPoint.Y - viewport.Height / 2,
                         viewport.CenterPoint.X + viewport.Width / 2, viewport.CenterPoint.Y + viewport.Height / 2);
-                    var viewportMapper = new PdfCoordinateMapper(modelToSheet, paper_to_pdf, frustum, page_bounds);
+                    var viewportMapper = new PdfCoordinateMapper(modelToSheet, paper_to_pdf, viewportOnPaper, page_bounds);
                     if (viewportMapper.TryMapBounds(bounds, out var model_bounds))
                         mapped.Add(new PdfMappedHotspot(model_bounds, paper_to_pdf.Multiply(rawModelToSheet), viewport.Number, viewportMapper));
                 }

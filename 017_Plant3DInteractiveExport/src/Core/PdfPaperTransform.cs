@@ -76,12 +76,12 @@ public static class PdfPaperTransform
         };
         // Applied right to left: plot origin offset, rotation, margin corner, then millimetres to
         // points.
-        var mmPerRawUnit = Affine2.Scale(PointsPerMillimetre)
+        var mmToRawPdf = Affine2.Scale(PointsPerMillimetre)
             .Multiply(Affine2.Translation(drawingLeft, drawingBottom))
             .Multiply(drawingRotation)
             .Multiply(Affine2.Translation(plotOriginMm.X, plotOriginMm.Y));
         var uiToMm = Affine2.Scale(millimetresPerPaperUnit);
-        transform = mmPerRawUnit.Multiply(uiToMm);
+        transform = mmToRawPdf.Multiply(uiToMm);
         return true;
     }
 }

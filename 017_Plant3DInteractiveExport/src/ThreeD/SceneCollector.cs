@@ -228,9 +228,9 @@ namespace Plant3DInteractiveExport.ThreeD
                         // Apply returns false when nothing of the mesh is left in the box; shells
                         // that vanish are dropped, and if the owner vanished a surviving shell
                         // takes its place as above.
-                        bool owner = ownerClip.Apply(exported, progress);
+                        bool ownerKept = ownerClip.Apply(exported, progress);
                         shells.RemoveAll(insulation => !ownerClip.Apply(insulation, progress));
-                        if (!owner)
+                        if (!ownerKept)
                         {
                             if (shells.Count == 0) return;
                             var promoted = shells[0]; shells.RemoveAt(0); promoted.Handle = exported.Handle; promoted.OwnerHandle = null; exported = promoted;
@@ -929,10 +929,10 @@ namespace Plant3DInteractiveExport.ThreeD
             private void AddQuad(ExportObject item, Point3dCollection vertices, int[] quad, int offset)
             {
                 var points = quad.Select(i => vertices[i]).ToArray();
-                var anonymousNormal = new Vector3d();
-                for (int i = 0; i < 4; i++) { var a = points[i] - points[0]; var b = points[(i + 1) % 4] - points[0]; anonymousNormal += a.CrossProduct(b); }
-                int drop = Math.Abs(anonymousNormal.X) > Math.Abs(anonymousNormal.Y) ? 0 : 1;
-                if (Math.Abs(anonymousNormal.Z) > Math.Abs(drop == 0 ? anonymousNormal.X : anonymousNormal.Y)) drop = 2;
+                var summedNormal = new Vector3d();
+                for (int i = 0; i < 4; i++) { var a = points[i] - points[0]; var b = points[(i + 1) % 4] - points[0]; summedNormal += a.CrossProduct(b); }
+                int drop = Math.Abs(summedNormal.X) > Math.Abs(summedNormal.Y) ? 0 : 1;
+                if (Math.Abs(summedNormal.Z) > Math.Abs(drop == 0 ? summedNormal.X : summedNormal.Y)) drop = 2;
                 var loop = points.Select(p => p - points[0]).Select(p => drop == 0 ? new Point2d(p.Y, p.Z) : drop == 1 ? new Point2d(p.X, p.Z) : new Point2d(p.X, p.Y)).ToArray();
                 if (SegmentsCross(loop[0], loop[1], loop[2], loop[3]) || SegmentsCross(loop[1], loop[2], loop[3], loop[0])) throw new InvalidOperationException("Self-intersecting quad.");
                 double area = 0;
