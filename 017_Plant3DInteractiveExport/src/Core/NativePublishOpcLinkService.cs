@@ -96,13 +96,13 @@ namespace Plant3DInteractiveExport.Core
                     // Only drawings opened here are closed afterwards, so documents the user
                     // already had open stay open.
                     bool closeAfterwards = opened == null;
-                    Database? original_database = null;
+                    Database? originalDatabase = null;
                     DocumentLock? documentLock = null;
                     try
                     {
                         // Saved before anything else so finally can restore it even if opening or
                         // locking throws.
-                        original_database = HostApplicationServices.WorkingDatabase;
+                        originalDatabase = HostApplicationServices.WorkingDatabase;
                         // Opened read-only, and later closed with discard, so scanning never
                         // changes the drawing file.
                         opened ??= documents.Open(path, true);
@@ -149,8 +149,8 @@ namespace Plant3DInteractiveExport.Core
                         // The lock is released before the close, since a locked document cannot be
                         // discarded.
                         documentLock?.Dispose();
-                        if (original_database != null)
-                            HostApplicationServices.WorkingDatabase = original_database;
+                        if (originalDatabase != null)
+                            HostApplicationServices.WorkingDatabase = originalDatabase;
                         if (opened != null && closeAfterwards)
                         {
                             try

@@ -152,7 +152,7 @@ public static class PdfHotspotMappingService
             if (pageIndex < 0 || pageIndex >= pdf.PageCount)
             { error = "The published PDF has no matching sheet page."; return false; }
             var page = pdf.Pages[pageIndex];
-            var page_bounds = new Bounds2(0, 0, page.Width.Point, page.Height.Point);
+            var pageBounds = new Bounds2(0, 0, page.Width.Point, page.Height.Point);
             using var transaction = document.Database.TransactionManager.StartOpenCloseTransaction();
             var dictionary = (DBDictionary)transaction.GetObject(document.Database.LayoutDictionaryId, OpenMode.ForRead);
             if (!dictionary.Contains(layoutName)) { error = "The selected layout is absent from the drawing."; return false; }
@@ -164,12 +164,12 @@ public static class PdfHotspotMappingService
             {
                 return false;
             }
-            var paper_to_pdf = Affine2.FromThreePointCalibration(calibration.PaperOrigin, calibration.PaperX,
+            var paperToPdf = Affine2.FromThreePointCalibration(calibration.PaperOrigin, calibration.PaperX,
                 calibration.PaperY, calibration.RawPdfOrigin, calibration.RawPdfX, calibration.RawPdfY);
             // A calibration point off the page means the calibration does not belong to this page.
             foreach (var point in new[] { calibration.RawPdfOrigin, calibration.RawPdfX, calibration.RawPdfY })
             {
-                if (!Inside(point, page_bounds))
+                if (!Inside(point, pageBounds))
                 { error = "A raw PDF calibration point lies outside the PDF page."; return false; }
             }
             if (transaction.GetObject(entityId, OpenMode.ForRead) is not Entity entity)
@@ -199,7 +199,7 @@ public static class PdfHotspotMappingService
             var mapped = new System.Collections.Generic.List<PdfMappedHotspot>();
             if (entity.BlockId == layout.BlockTableRecordId)
             {
-                if (TryMapPaperBounds(bounds, paper_to_pdf, page_bounds, out var paper_bounds)) mapped.Add(new PdfMappedHotspot(paper_bounds, paper_to_pdf, 0, null));
+                if (TryMapPaperBounds(bounds, paperToPdf, pageBounds, out var paperBounds)) mapped.Add(new PdfMappedHotspot(paperBounds, paperToPdf, 0, null));
             }
             else
             {
@@ -236,9 +236,9 @@ public static class PdfHotspotMappingService
                     // The viewport rectangle on the sheet, used to clip the mapped bounds.
                     var viewportOnPaper = new Bounds2(viewport.CenterPoint.X - viewport.Width / 2, viewport.CenterPoint.Y - viewport.Height / 2,
                         viewport.CenterPoint.X + viewport.Width / 2, viewport.CenterPoint.Y + viewport.Height / 2);
-                    var viewportMapper = new PdfCoordinateMapper(modelToSheet, paper_to_pdf, viewportOnPaper, page_bounds);
-                    if (viewportMapper.TryMapBounds(bounds, out var model_bounds))
-                        mapped.Add(new PdfMappedHotspot(model_bounds, paper_to_pdf.Multiply(rawModelToSheet), viewport.Number, viewportMapper));
+                    var viewportMapper = new PdfCoordinateMapper(modelToSheet, paperToPdf, viewportOnPaper, pageBounds);
+                    if (viewportMapper.TryMapBounds(bounds, out var modelBounds))
+                        mapped.Add(new PdfMappedHotspot(modelBounds, paperToPdf.Multiply(rawModelToSheet), viewport.Number, viewportMapper));
                 }
             }
             if (mapped.Count == 0)
