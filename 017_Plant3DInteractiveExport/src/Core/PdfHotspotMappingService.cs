@@ -227,18 +227,17 @@ public static class PdfHotspotMappingService
                     double modelPerSheet = viewport.Height / viewport.ViewHeight;
                     // Read right to left: move the target to the origin, undo the twist, centre on
                     // the view centre, scale, then place at the viewport centre on the sheet.
-                    var rawModelToSheet = Affine2.Translation(viewport.CenterPoint.X, viewport.CenterPoint.Y)
+                    var modelToSheet = Affine2.Translation(viewport.CenterPoint.X, viewport.CenterPoint.Y)
                         .Multiply(Affine2.Scale(modelPerSheet))
                         .Multiply(Affine2.Translation(-viewport.ViewCenter.X, -viewport.ViewCenter.Y))
                         .Multiply(Affine2.Rotation(-viewport.TwistAngle))
                         .Multiply(Affine2.Translation(-viewport.ViewTarget.X, -viewport.ViewTarget.Y));
-                    var modelToSheet = rawModelToSheet;
                     // The viewport rectangle on the sheet, used to clip the mapped bounds.
                     var viewportOnPaper = new Bounds2(viewport.CenterPoint.X - viewport.Width / 2, viewport.CenterPoint.Y - viewport.Height / 2,
                         viewport.CenterPoint.X + viewport.Width / 2, viewport.CenterPoint.Y + viewport.Height / 2);
                     var viewportMapper = new PdfCoordinateMapper(modelToSheet, paperToPdf, viewportOnPaper, pageBounds);
                     if (viewportMapper.TryMapBounds(bounds, out var modelBounds))
-                        mapped.Add(new PdfMappedHotspot(modelBounds, paperToPdf.Multiply(rawModelToSheet), viewport.Number, viewportMapper));
+                        mapped.Add(new PdfMappedHotspot(modelBounds, paperToPdf.Multiply(modelToSheet), viewport.Number, viewportMapper));
                 }
             }
             if (mapped.Count == 0)

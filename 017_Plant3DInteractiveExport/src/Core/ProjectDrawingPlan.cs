@@ -12,8 +12,7 @@ public sealed class ProjectDrawingPlan
     {
         // The input is copied to a list, so later changes to the caller's sequence do not alter
         // this plan.
-        var copy = drawings?.ToList() ?? throw new ArgumentNullException(nameof(drawings));
-        Drawings = copy;
+        Drawings = drawings?.ToList() ?? throw new ArgumentNullException(nameof(drawings));
     }
 
     public IReadOnlyList<PidExportDrawing> Drawings { get; }

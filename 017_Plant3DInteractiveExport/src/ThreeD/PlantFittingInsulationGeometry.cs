@@ -34,10 +34,9 @@ namespace Plant3DInteractiveExport.ThreeD
                     ? (Connector)sourceConnectorForClone.Clone() : (Part)txn.GetObject(scratchId, OpenMode.ForWrite);
                 try
                 {
-                    Part toExplode = clone;
                     clone.LayerId = scratch.Clayer;
 
-                    var pieces = Explode(toExplode, owned);
+                    var pieces = Explode(clone, owned);
                     // A native inline asset gives an exact body/shell boundary:
                     // its exploded body begins with a BlockReference to its own
                     // fitting symbol, and native insulation is the only Solid3d
@@ -52,7 +51,7 @@ namespace Plant3DInteractiveExport.ThreeD
                         // The inline body is only that first reference; everything after it must
                         // be Solid3d shells and then points, with no markers checked against a
                         // baseline.
-                        int headBeforeMarkers; var shells = ReadShellSuffix(pieces, 1, out headBeforeMarkers);
+                        var shells = ReadShellSuffix(pieces, 1, out _);
                         txn.Commit();
                         return new Result(owned, scratch, new[] { (BlockReference)pieces[0] }, shells);
                     }
@@ -129,8 +128,7 @@ namespace Plant3DInteractiveExport.ThreeD
 
         private static ObjectId CopyToScratch(Part source, Database scratch)
         {
-            var real = source.ObjectId;
-            if (real.IsNull || source.Database == null) throw new InvalidDataException("Native fitting insulation requires a database-resident source component.");
+            if (source.ObjectId.IsNull || source.Database == null) throw new InvalidDataException("Native fitting insulation requires a database-resident source component.");
             // Copying units and measurement lets the scratch copy be read in the same units as the
             // source drawing.
             scratch.Insunits = source.Database.Insunits;
@@ -144,8 +142,7 @@ namespace Plant3DInteractiveExport.ThreeD
             // reads would open the user's drawing.
             var copied = map[source.ObjectId].Value;
             if (copied.IsNull || copied.Database != scratch) throw new InvalidDataException("Native fitting copy was not created in its private database.");
-            real = copied;
-            return real;
+            return copied;
         }
 
         private static List<DBObject> Explode(Entity source, List<DBObject> owned)
