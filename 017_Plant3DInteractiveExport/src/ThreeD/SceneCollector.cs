@@ -74,7 +74,7 @@ namespace Plant3DInteractiveExport.ThreeD
                     // The 50,000 cap counts source selections only when no clip box is set; with a
                     // clip, most objects are expected to be dropped, so the object cap at line 156
                     // is the only bound.
-                    if (++count > 50000 && clip == null) throw new InvalidDataException("The selection exceeds 50,000 source objects. Export a smaller selection.");
+                    if (++count > ExportScene.MaxObjects && clip == null) throw new InvalidDataException("The selection exceeds 50,000 source objects. Export a smaller selection.");
                     // The percentage uses count - 1 so the first object reports 0% and the last
                     // never reaches 100% before it finishes.
                     progress?.Invoke(string.Format("Reading drawing objects {0:N0} / {1:N0}…", count, source.Length), 100.0 * (count - 1) / source.Length);
@@ -195,7 +195,7 @@ namespace Plant3DInteractiveExport.ThreeD
                         finally { activeSymbols.Remove(record.ObjectId); xrefLayerPrefix = oldPrefix; referenceColor = oldColor; referenceTransparency = oldTransparency; sourceDatabase = oldDatabase; }
                         return;
                     }
-                    if (scene.Objects.Count >= 50000)
+                    if (scene.Objects.Count >= ExportScene.MaxObjects)
                         throw new ExportLimitException("The export exceeds 50,000 objects including Xref components. Export a smaller selection.");
                     var layer = EffectiveLayer(entity, inheritedLayer);
                     var exported = new ExportObject
@@ -263,7 +263,7 @@ namespace Plant3DInteractiveExport.ThreeD
                     }
                     // The limit counts the owner and all its shells together, so an object is
                     // added with all its shells or not at all.
-                    if (scene.Objects.Count + 1 + shells.Count > 50000) throw new ExportLimitException("The export exceeds 50,000 meshes including insulation. Export a smaller selection.");
+                    if (scene.Objects.Count + 1 + shells.Count > ExportScene.MaxObjects) throw new ExportLimitException("The export exceeds 50,000 meshes including insulation. Export a smaller selection.");
                     acceptedTriangles += exported.Triangles.Count / 3;
                     scene.Objects.Add(exported);
                     // Shells copy the owner's rule color into a new array, so later edits of one
@@ -706,8 +706,8 @@ namespace Plant3DInteractiveExport.ThreeD
                 {
                     FaceterMeshType = 2,
                     FaceterDevSurface = TessellationQuality.SurfaceDeviation(size.X, size.Y, size.Z),
-                    FaceterDevNormal = 5.0,
-                    FaceterMaxGrid = 4096,
+                    FaceterDevNormal = TessellationQuality.NormalDeviationDegrees,
+                    FaceterMaxGrid = TessellationQuality.MaximumGrid,
                     FaceterGridRatio = 0.0,
                     FaceterMaxEdgeLength = 0.0,
                     FaceterMinUGrid = 0,
@@ -727,7 +727,7 @@ namespace Plant3DInteractiveExport.ThreeD
             private void AddPipeEnvelope(Point3d start, Point3d end, double radius,
                 Matrix3d transform, ExportObject item)
             {
-                int sides = 96;
+                int sides = TessellationQuality.PipeRadialSegments;
                 var axis = (end - start).GetNormal();
                 var u = axis.GetPerpendicularVector().GetNormal();
                 var v = axis.CrossProduct(u).GetNormal();
@@ -770,7 +770,7 @@ namespace Plant3DInteractiveExport.ThreeD
                 if (!Finite(outer)) { scene.Issues.Add("Object " + owner.Handle + ": non-finite insulation diameter ignored; bare pipe retained."); return; }
                 if (outer <= pipeRadius) return;
                 if (!TryResolveInsulationAppearance(pipe, owner, effectiveLayer, out double opacity, out double[] insulationColor)) return;
-                var shell = new ExportObject(); int sides = 96;
+                var shell = new ExportObject(); int sides = TessellationQuality.PipeRadialSegments;
                 // A negative determinant mirrors the geometry, so the winding is swapped to keep
                 // outward faces outward.
                 bool mirrored = transform.GetDeterminant() < 0;
@@ -968,7 +968,7 @@ namespace Plant3DInteractiveExport.ThreeD
                     scene.Objects.Count, triangles), null);
                 // The warning fires once per export, at the first point where running triangles
                 // pass one million.
-                if (!warnedLargeModel && triangles > 1000000)
+                if (!warnedLargeModel && triangles > ExportScene.LargeModelWarningTriangles)
                 {
                     warnedLargeModel = true;
                     largeModelWarning?.Invoke(triangles);

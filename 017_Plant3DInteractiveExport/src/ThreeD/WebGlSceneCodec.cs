@@ -18,8 +18,8 @@ namespace Plant3DInteractiveExport.ThreeD
         /// The headroom below int.MaxValue leaves space for the fixed headers, so that checked int
         /// casts of the stream length cannot overflow.
         /// </summary>
-        public const int MaxDecodedBytes = 2147483647 - 56;
-        public sealed class Envelope { public int ByteLength { get; set; } public string Encoding { get; set; } = EncodingName; public int Version { get; set; } = 1; public string Payload { get; set; } = ""; }
+        public const int MaxDecodedBytes = int.MaxValue - 56;
+        public sealed class Envelope { public int ByteLength { get; set; } public string Encoding { get; set; } = EncodingName; public int Version { get; set; } = WebGlSceneCodec.Version; public string Payload { get; set; } = ""; }
 
         [StructLayout(LayoutKind.Explicit)] private struct DoubleBits { [FieldOffset(0)] public double Value; [FieldOffset(0)] public ulong Bits; }
         [StructLayout(LayoutKind.Explicit)] private struct FloatBits { [FieldOffset(0)] public float Value; [FieldOffset(0)] public uint Bits; }
@@ -151,7 +151,7 @@ namespace Plant3DInteractiveExport.ThreeD
                 // MB decompression cap.
                 int limit = marker == EncodingName ? MaxDecodedBytes : 512 * 1024 * 1024;
                 int expectedLength = marker == EncodingName ? root.GetProperty("byteLength").GetInt32() : 0;
-                if (marker == EncodingName && (root.GetProperty("version").GetInt32() != 1 || expectedLength < 24 || expectedLength > limit)) throw new InvalidDataException("Unsupported or oversized compact 3D scene.");
+                if (marker == EncodingName && (root.GetProperty("version").GetInt32() != Version || expectedLength < 24 || expectedLength > limit)) throw new InvalidDataException("Unsupported or oversized compact 3D scene.");
                 string text = root.GetProperty("payload").GetString() ?? "";
                 // The payload length is limited before Base64 decoding. It allows the declared
                 // size plus gzip's worst-case growth and some slack, with 4/3 for Base64.
@@ -175,7 +175,7 @@ namespace Plant3DInteractiveExport.ThreeD
                         int objectCount = reader.ReadInt32(), metadataLength = reader.ReadInt32();
                         // Metadata must fit after the 24-byte scene header. Its minimum of 2 bytes
                         // is the smallest JSON object, "{}".
-                        if (objectCount < 1 || objectCount > 50000 || metadataLength < 2 || metadataLength > MaxMetadataBytes || reader.ReadInt32() != expectedLength || metadataLength > expectedLength - 24) throw new InvalidDataException("Invalid compact 3D scene counts.");
+                        if (objectCount < 1 || objectCount > ExportScene.MaxObjects || metadataLength < 2 || metadataLength > MaxMetadataBytes || reader.ReadInt32() != expectedLength || metadataLength > expectedLength - 24) throw new InvalidDataException("Invalid compact 3D scene counts.");
                         var scene = JsonSerializer.Deserialize<ExportScene>(reader.ReadBytes(metadataLength), JsonOptions);
                         if (scene.Objects.Count != objectCount) throw new InvalidDataException("Compact geometry and metadata object counts differ.");
                         Padding(reader, 8); long totalVertices = 0, totalCorners = 0;
@@ -218,7 +218,7 @@ namespace Plant3DInteractiveExport.ThreeD
         }
         private static void ValidateScene(ExportScene scene)
         {
-            if (scene == null || scene.Objects == null || scene.Objects.Count < 1 || scene.Objects.Count > 50000 || scene.Origin == null || scene.Origin.Length != 3 || scene.Origin.Any(v => !Finite(v))) throw new InvalidDataException("Invalid 3D scene metadata.");
+            if (scene == null || scene.Objects == null || scene.Objects.Count < 1 || scene.Objects.Count > ExportScene.MaxObjects || scene.Origin == null || scene.Origin.Length != 3 || scene.Origin.Any(v => !Finite(v))) throw new InvalidDataException("Invalid 3D scene metadata.");
             long vertices = 0, triangles = 0;
             foreach (var obj in scene.Objects)
             {
