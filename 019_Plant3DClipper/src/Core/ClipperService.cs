@@ -412,10 +412,10 @@ internal string Message = "Select components or draw an isolation box.";
         using ViewTableRecord view = document.Editor.GetCurrentView();
         // This builds the view-to-world transform from direction, target and twist. Its inverse
         // maps the box corners into view coordinates.
-        Matrix3d worldToView = Matrix3d.PlaneToWorld(view.ViewDirection);
-        worldToView = Matrix3d.Displacement(view.Target - Point3d.Origin) * worldToView;
-        worldToView = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * worldToView;
-        Matrix3d viewTransform = worldToView.Inverse();
+        Matrix3d viewToWorld = Matrix3d.PlaneToWorld(view.ViewDirection);
+        viewToWorld = Matrix3d.Displacement(view.Target - Point3d.Origin) * viewToWorld;
+        viewToWorld = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * viewToWorld;
+        Matrix3d viewTransform = viewToWorld.Inverse();
         Extents3d viewExtents = new();
         foreach (double x in new[] { box.MinX, box.MaxX })
             foreach (double y in new[] { box.MinY, box.MaxY })
