@@ -50,7 +50,7 @@ internal sealed class ClipBoxDrawJig:DrawJig
     {
         get
         {
-            var box=new ClipBox
+            return new ClipBox
             {
                 MinX=Math.Min(_first.X,_opposite.X),MaxX=Math.Max(_first.X,_opposite.X),
                 MinY=Math.Min(_first.Y,_opposite.Y),MaxY=Math.Max(_first.Y,_opposite.Y),
@@ -58,7 +58,6 @@ internal sealed class ClipBoxDrawJig:DrawJig
                 MaxZ=Math.Max(_first.Z,_first.Z+_height),
                 ColorIndex=_appearance.ColorIndex
             };
-            return box;
         }
     }
     protected override SamplerStatus Sampler(JigPrompts prompts)

@@ -486,7 +486,7 @@ internal string Message = "Select components or draw an isolation box.";
         ClipRegenScheduler.Forget(document);
         Database database = document.Database;
         // Database events are unhooked only while the database is still alive.
-        if (database is not null && !database.IsDisposed && Sessions.TryRemove(database, out Session session))
+        if (database is not null && !database.IsDisposed && Sessions.TryRemove(database, out _))
             Unwatch(database);
         _overlay?.Clear();
         // Closing the last active drawing removes the overrule.
