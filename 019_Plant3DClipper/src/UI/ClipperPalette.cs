@@ -89,12 +89,12 @@ private void Run(Action action,bool license=true) { var doc=_document;var name=_
 /// being thrown from the click handler.
 /// </summary>
 private void CaptureAndRun(Func<Action> capture,bool license=true) { try{Run(capture(),license);}catch(Exception ex){Report(ex.Message);} }
-private void FromSelectionClick(object sender, System.Windows.RoutedEventArgs e) { ClipperPaletteManager.BeginActivation(); Run(()=>ClipperPaletteManager.DrawingInteraction(()=>{if(Plant3DClipper.Core.ClipperService.FromSelection()){_activePresetId=null;ClipperPaletteManager.SetActivePreset((string)null);}}),true); }
+private void FromSelectionClick(object sender, System.Windows.RoutedEventArgs e) { ClipperPaletteManager.BeginActivation(); Run(()=>ClipperPaletteManager.DrawingInteraction(()=>{if(Plant3DClipper.Core.ClipperService.FromSelection()){_activePresetId=null;ClipperPaletteManager.SetActivePreset(null);}}),true); }
 /// <summary>
 /// The timer is stopped first so a queued dimension commit cannot reapply old values over the newly
 /// drawn box.
 /// </summary>
-private void DrawBoxClick(object sender, System.Windows.RoutedEventArgs e) { _commitTimer.Stop(); ClipperPaletteManager.BeginActivation(); Run(()=>ClipperPaletteManager.DrawingInteraction(()=>{if(Plant3DClipper.Core.ClipperService.DrawBox()){_activePresetId=null;_editsPending=false;ClipperPaletteManager.SetActivePreset((string)null);}}),true); }
+private void DrawBoxClick(object sender, System.Windows.RoutedEventArgs e) { _commitTimer.Stop(); ClipperPaletteManager.BeginActivation(); Run(()=>ClipperPaletteManager.DrawingInteraction(()=>{if(Plant3DClipper.Core.ClipperService.DrawBox()){_activePresetId=null;_editsPending=false;ClipperPaletteManager.SetActivePreset(null);}}),true); }
 private void QuickViewsClick(object sender, System.Windows.RoutedEventArgs e) { ClipperPaletteManager.ToggleQuickViews();}
 private void FullClipperClick(object sender, System.Windows.RoutedEventArgs e) { Commands.Show(); }
 private void EditClick(object sender, System.Windows.RoutedEventArgs e) { Run(()=>{ _activePresetModified=true;ClipperPaletteManager.DrawingInteraction(Plant3DClipper.Core.ClipperService.EditBox);},true); }
@@ -164,7 +164,7 @@ private void RenameClick(object sender, System.Windows.RoutedEventArgs e) { Capt
 /// <summary>
 /// Deleting clears only the active marker and leaves the isolated model display as it is.
 /// </summary>
-private void DeleteClick(object sender, System.Windows.RoutedEventArgs e) { CaptureAndRun(()=>{var p=Selected();var store=Store();return()=>{if(MessageBox.Show("Delete saved view “"+p.Name+"”?","Clipper",System.Windows.MessageBoxButton.YesNo,System.Windows.MessageBoxImage.Question)!=System.Windows.MessageBoxResult.Yes)return;store.Delete(p.Id,p.Shared);if(ClipperPaletteManager.MatchesActive(p,store))ClipperPaletteManager.SetActivePreset((string)null);if(_selectedPresetId==p.Id&&_selectedPresetShared==p.Shared)_selectedPresetId=null;Refresh();ClipperPaletteManager.NotifyPresetsChanged();Report("Deleted saved view. The active model display is unchanged.");};},true); }
+private void DeleteClick(object sender, System.Windows.RoutedEventArgs e) { CaptureAndRun(()=>{var p=Selected();var store=Store();return()=>{if(MessageBox.Show("Delete saved view “"+p.Name+"”?","Clipper",System.Windows.MessageBoxButton.YesNo,System.Windows.MessageBoxImage.Question)!=System.Windows.MessageBoxResult.Yes)return;store.Delete(p.Id,p.Shared);if(ClipperPaletteManager.MatchesActive(p,store))ClipperPaletteManager.SetActivePreset(null);if(_selectedPresetId==p.Id&&_selectedPresetShared==p.Shared)_selectedPresetId=null;Refresh();ClipperPaletteManager.NotifyPresetsChanged();Report("Deleted saved view. The active model display is unchanged.");};},true); }
 public void Shutdown() { _closed=true;Autodesk.AutoCAD.ApplicationServices.Core.Application.SystemVariableChanged-= AutoCadSystemVariableChanged;_commitTimer.Stop();_commitTimer.Tick-= CommitTick;Plant3DClipper.Core.ClipperService.Changed-=ServiceChanged;Plant3DClipper.Core.ClipperService.FaceEdited-=FaceEdited;ClipperPaletteManager.DrawingInteractionStarting-=StopPendingCommit;ClipperPaletteManager.PresetsChanged-=ServiceChanged;ClipperPaletteManager.SavedColorChanged-=SavedColorChanged; }
 /// <summary>
 /// Every user keystroke bumps the version so any queued commit is superseded.
