@@ -79,7 +79,7 @@ namespace Plant3DScriptStudio.Core
 
         public static PreviewGeometry From(JsonElement obj)
         {
-            var preview = new PreviewGeometry
+            return new PreviewGeometry
             {
                 BboxMin = Vector(obj, "bboxMin"),
                 BboxMax = Vector(obj, "bboxMax"),
@@ -87,7 +87,6 @@ namespace Plant3DScriptStudio.Core
                     ev.ValueKind == JsonValueKind.Number
                         ? ev.GetDouble() : (double?)null
             };
-            return preview;
         }
 
         private static double[] Vector(JsonElement obj, string name)
