@@ -21,7 +21,6 @@ public static partial class DrawingListScanner
         // Fails up front so a bad folder raises an error instead of giving an empty list.
         if (!Directory.Exists(folder)) throw new DirectoryNotFoundException("Folder not found: " + folder);
         string root = Path.GetFullPath(folder);
-        var result = new DrawingListScanResult();
         var filesQuery = Directory.EnumerateFiles(root, "*.dwg", profile.IncludeSubfolders
             ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
         var inputs = filesQuery
