@@ -108,11 +108,9 @@ internal sealed class SharedToolPaletteCache
             if (Guid.TryParse((string?)combined.Root.Element("ItemID")?.Attribute("idValue"), out Guid rootId)) reservedIds.Add(rootId);
             foreach (var (source, entryPath, prefix, entry) in copied)
             {
-                string entrySource = source;
-                XElement publishedEntry = entry;
-                string path = Href(publishedEntry);
-                XDocument catalog = ReadXml(Resolve(entrySource, entryPath));
-                if (!Guid.TryParse((string?)publishedEntry.Element("ItemID")?.Attribute("idValue"), out Guid entryId)
+                string path = Href(entry);
+                XDocument catalog = ReadXml(Resolve(source, entryPath));
+                if (!Guid.TryParse((string?)entry.Element("ItemID")?.Attribute("idValue"), out Guid entryId)
                     || !combinedIds.Add(entryId)
                     || entryId == Guid.Empty
                     || !Guid.TryParse((string?)catalog.Root?.Element("ItemID")?.Attribute("idValue"), out Guid innerId)
@@ -138,11 +136,11 @@ internal sealed class SharedToolPaletteCache
                         continue;
                     }
                     string icons = (string?)icon.Attribute("src") ?? throw new InvalidDataException("Missing palette icon path.");
-                    string iconSource = Resolve(entrySource, icons);
-                    // Resolve has already confirmed that iconSource lies under entrySource, so
+                    string iconSource = Resolve(source, icons);
+                    // Resolve has already confirmed that iconSource lies under source, so
                     // cutting off the root plus one separator leaves the path relative to the
                     // source.
-                    string relative = iconSource[(entrySource.TrimEnd(Path.DirectorySeparatorChar).Length + 1)..];
+                    string relative = iconSource[(source.TrimEnd(Path.DirectorySeparatorChar).Length + 1)..];
                     string target = Resolve(stage, prefix + relative);
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     File.Copy(iconSource, target, true);
