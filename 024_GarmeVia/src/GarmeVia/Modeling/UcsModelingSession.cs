@@ -143,8 +143,8 @@ internal sealed class UcsModelingSession : IDisposable
         }
     }
 
-    internal static ModelingPoint P(Point3d p) => new((double)p.X, (double)p.Y, (double)p.Z);
-    internal static ModelingPoint V(Vector3d v) => new((double)v.X, (double)v.Y, (double)v.Z);
+    internal static ModelingPoint P(Point3d p) => new(p.X, p.Y, p.Z);
+    internal static ModelingPoint V(Vector3d v) => new(v.X, v.Y, v.Z);
     internal static Point3d P(ModelingPoint p) => new(p.X, p.Y, p.Z);
     internal static Vector3d V(ModelingPoint p) => new(p.X, p.Y, p.Z);
     internal static Matrix3d Matrix(ModelingFrame f) =>
