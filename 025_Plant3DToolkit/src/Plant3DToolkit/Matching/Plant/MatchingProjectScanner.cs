@@ -254,7 +254,7 @@ public static class MatchingProjectScanner
             progress("Relationships: "+type.Name,0,0);try{var roleNames=type.RoleTypes.Cast<PnPRoleType>().Select(r=>r.Name).ToList();
                 PnPRelationship[] rows=type.Select();int count=0;
                 foreach(PnPRelationship row in rows){cancellationToken.ThrowIfCancellationRequested();if(++count%100==0)progress("Relationships: "+type.Name,count,rows.Length);
-                    AddMembers(roleNames.Select(role=>(int)row[role]));}}
+                    AddMembers(roleNames.Select(role=>row[role]));}}
         catch(OperationCanceledException){throw;}catch(Exception ex){Issue(result,scope+" relationships "+type.Name+": "+ex.Message);}}
         // The table is read directly only when Piping exposes no relationship type of that name,
         // so its rows are not counted twice.
