@@ -69,8 +69,8 @@ internal static partial class ModelImageCapture
 
     private static BitmapSource CaptureScene(Document document, bool clippingActive)
     {
-        var (width, height, output, other) = RenderMattes(document, clippingActive);
-        return ModelImagePixels.RecoverAlpha(width, height, output, other);
+        var (width, height, black, white) = RenderMattes(document, clippingActive);
+        return ModelImagePixels.RecoverAlpha(width, height, black, white);
     }
 
     /// <summary>
@@ -126,9 +126,9 @@ internal static partial class ModelImageCapture
                 // The same scene is rendered over a black matte and over a white matte.
                 // RecoverAlpha uses the difference between the two to rebuild transparency, so
                 // both snapshots must come from an identical view.
-                byte[] output = Snapshot(graphics, device, rectangle, Color.Black);
-                byte[] other = Snapshot(graphics, device, rectangle, Color.White);
-                return (width, height, output, other);
+                byte[] black = Snapshot(graphics, device, rectangle, Color.Black);
+                byte[] white = Snapshot(graphics, device, rectangle, Color.White);
+                return (width, height, black, white);
             }
             finally
             {
