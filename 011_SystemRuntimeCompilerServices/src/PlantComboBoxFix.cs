@@ -99,22 +99,22 @@ namespace Plant3DToolkit.PlantSchema
 					return false;
 				}
 				Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-				foreach (string item2 in userFacingColumns)
+				foreach (string column in userFacingColumns)
 				{
-					if (!dictionary.ContainsKey(item2))
+					if (!dictionary.ContainsKey(column))
 					{
-						dictionary[item2] = item2;
+						dictionary[column] = column;
 					}
 				}
 				List<string> list = new List<string>();
-				foreach (string item3 in userFacingColumns)
+				foreach (string column in userFacingColumns)
 				{
 					string columnAttribute;
 					// A column whose isHidden attribute cannot be read is left out rather than
 					// shown.
 					try
 					{
-						columnAttribute = table.GetColumnAttribute(item3, "isHidden");
+						columnAttribute = table.GetColumnAttribute(column, "isHidden");
 					}
 					catch
 					{
@@ -122,7 +122,7 @@ namespace Plant3DToolkit.PlantSchema
 					}
 					// Only the text "true", in any case, hides a column. Any other value,
 					// including null, keeps it.
-					if (!string.Equals(columnAttribute, "true", StringComparison.OrdinalIgnoreCase) && dictionary.TryGetValue(item3, out var value))
+					if (!string.Equals(columnAttribute, "true", StringComparison.OrdinalIgnoreCase) && dictionary.TryGetValue(column, out var value))
 					{
 						list.Add(value);
 					}
@@ -213,9 +213,9 @@ namespace Plant3DToolkit.PlantSchema
 				// Walks from the table up through its base tables, so a name defined on a parent
 				// class also applies to columns inherited from it. The nearest class with a useful
 				// name wins.
-				for (PnPTable pnPTable = table; pnPTable != null; pnPTable = pnPTable.BaseTable)
+				for (PnPTable current = table; current != null; current = current.BaseTable)
 				{
-					if (dictionary.TryGetValue(NativeDisplayNameKey(pnPTable.Name, columnName), out var value) && IsUsefulDisplayName(value, columnName))
+					if (dictionary.TryGetValue(NativeDisplayNameKey(current.Name, columnName), out var value) && IsUsefulDisplayName(value, columnName))
 					{
 						return value;
 					}
@@ -229,13 +229,13 @@ namespace Plant3DToolkit.PlantSchema
 			// the lazily loaded dictionary is never written after loading.
 			lock (NativeFieldFallbackLock)
 			{
-				if (NativeFieldFallbackCache.TryGetValue(columnName, out var value2))
+				if (NativeFieldFallbackCache.TryGetValue(columnName, out var cached))
 				{
-					if (string.IsNullOrWhiteSpace(value2))
+					if (string.IsNullOrWhiteSpace(cached))
 					{
 						return null;
 					}
-					return value2;
+					return cached;
 				}
 				string suffix = "-" + columnName;
 				// Only an unambiguous fallback is used. Take(2) is enough to tell one distinct
@@ -244,11 +244,11 @@ namespace Plant3DToolkit.PlantSchema
 				string[] matches = dictionary.Where<KeyValuePair<string, string>>((KeyValuePair<string, string> pair) => pair.Key.EndsWith(suffix, StringComparison.OrdinalIgnoreCase) && IsUsefulDisplayName(pair.Value, columnName)).Select<KeyValuePair<string, string>, string>((KeyValuePair<string, string> pair) => pair.Value).Distinct<string>(StringComparer.CurrentCultureIgnoreCase)
 					.Take<string>(2)
 					.ToArray<string>();
-				string item = matches.Length == 1 ? matches[0] : "";
+				string displayName = matches.Length == 1 ? matches[0] : "";
 				// The empty string is cached on purpose, so a column with no match or an ambiguous
 				// match is not searched again. The lookup at 204 turns it back into null.
-				NativeFieldFallbackCache[columnName] = item;
-				return string.IsNullOrWhiteSpace(item) ? null : item;
+				NativeFieldFallbackCache[columnName] = displayName;
+				return string.IsNullOrWhiteSpace(displayName) ? null : displayName;
 			}
 		}
 
@@ -271,24 +271,24 @@ namespace Plant3DToolkit.PlantSchema
 		private static IReadOnlyDictionary<string, string> LoadNativeDisplayNames()
 		{
 			Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-			foreach (string item in NativeDisplayNameFileCandidates())
+			foreach (string path in NativeDisplayNameFileCandidates())
 			{
-				if (!File.Exists(item))
+				if (!File.Exists(path))
 				{
 					continue;
 				}
 				try
 				{
-					foreach (XElement item2 in XDocument.Load(item).Descendants(XName.Get("data")))
+					foreach (XElement data in XDocument.Load(path).Descendants(XName.Get("data")))
 					{
-						XAttribute? xAttribute = item2.Attribute(XName.Get("id"));
-						string text = xAttribute?.Value?.Trim() ?? "";
-						string text2 = item2.Value?.Trim() ?? "";
+						XAttribute? idAttribute = data.Attribute(XName.Get("id"));
+						string id = idAttribute?.Value?.Trim() ?? "";
+						string displayName = data.Value?.Trim() ?? "";
 						// The first occurrence of an id wins. A repeated id later in the same file
 						// is ignored, as is any entry with an empty id or empty text.
-						if (!string.IsNullOrWhiteSpace(text) && !string.IsNullOrWhiteSpace(text2) && !values.ContainsKey(text))
+						if (!string.IsNullOrWhiteSpace(id) && !string.IsNullOrWhiteSpace(displayName) && !values.ContainsKey(id))
 						{
-							values[text] = text2;
+							values[id] = displayName;
 						}
 					}
 					// Stops at the first candidate file that yields any entries, so names from
@@ -329,11 +329,11 @@ namespace Plant3DToolkit.PlantSchema
 			};
 			// Every culture is tried under the assembly folder before any under the PLNT3D
 			// subfolder, so the root folder takes priority.
-			foreach (string item in roots.Distinct<string>(StringComparer.OrdinalIgnoreCase))
+			foreach (string root in roots.Distinct<string>(StringComparer.OrdinalIgnoreCase))
 			{
-				foreach (string item2 in cultures.Where((string value) => !string.IsNullOrWhiteSpace(value)).Distinct<string>(StringComparer.OrdinalIgnoreCase))
+				foreach (string culture in cultures.Where((string value) => !string.IsNullOrWhiteSpace(value)).Distinct<string>(StringComparer.OrdinalIgnoreCase))
 				{
-					yield return Path.Combine(item, item2, "DisplayNames.xml");
+					yield return Path.Combine(root, culture, "DisplayNames.xml");
 				}
 			}
 		}
