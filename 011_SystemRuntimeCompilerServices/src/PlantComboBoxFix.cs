@@ -40,8 +40,7 @@ namespace Plant3DToolkit.PlantSchema
 			}
 			try
 			{
-				var allColumns = table.AllColumns;
-				foreach (PnPColumn item in allColumns)
+				foreach (PnPColumn item in table.AllColumns)
 				{
 					if (!item.Name.Equals(columnName, StringComparison.OrdinalIgnoreCase))
 					{
@@ -68,8 +67,7 @@ namespace Plant3DToolkit.PlantSchema
 			List<string> list = new List<string>();
 			try
 			{
-				var allColumns = table.AllColumns;
-				foreach (PnPColumn item in allColumns)
+				foreach (PnPColumn item in table.AllColumns)
 				{
 					// The same exclusion rules as IsUserFacingColumn, applied to every column. Any
 					// failure returns the columns collected so far.
