@@ -10,11 +10,11 @@ public static class ClipFaceMath
         if(!initial.Validate()||face<0||face>5||!Finite(distance))return null;
         var moved=initial.Clone();
         // The box keeps at least one ten-millionth of its extent along the moved axis.
-        double axis=face<2?initial.MaxX-initial.MinX:
+        double extent=face<2?initial.MaxX-initial.MinX:
             (face<4?initial.MaxY-initial.MinY:initial.MaxZ-initial.MinZ);
         // Extent 2000 gives a minimum 0.0002, so a face can pass its opposite face and stop just
         // before it without inverting the box.
-        double minThickness=axis*1e-7;
+        double minThickness=extent*1e-7;
         switch(face)
         {
             case 0:moved.MinX=Math.Min(initial.MinX+distance,initial.MaxX-minThickness);break;
