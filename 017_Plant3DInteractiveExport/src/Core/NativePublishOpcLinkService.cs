@@ -36,10 +36,10 @@ namespace Plant3DInteractiveExport.Core
                 matches = PublishedPdfSheetMatcher.Match(published,
                     sheets.Select(sheet => sheet.Title).ToArray());
             // Fewer matched pages than DSD sheets means Publish dropped some; the assembler is
-            // told so through crossfiled, and each dropped sheet is reported.
-            bool crossfiled = matches.Count != sheets.Count;
+            // told so through sheetsOmitted, and each dropped sheet is reported.
+            bool sheetsOmitted = matches.Count != sheets.Count;
             var issues = new List<string>();
-            if (crossfiled)
+            if (sheetsOmitted)
             {
                 var included = new HashSet<int>(matches);
                 foreach (int index in Enumerable.Range(0, sheets.Count).Where(index => !included.Contains(index)))
@@ -96,13 +96,13 @@ namespace Plant3DInteractiveExport.Core
                     // Only drawings opened here are closed afterwards, so documents the user
                     // already had open stay open.
                     bool closeAfterwards = opened == null;
-                    Database? original_database = null;
+                    Database? originalDatabase = null;
                     DocumentLock? documentLock = null;
                     try
                     {
                         // Saved before anything else so finally can restore it even if opening or
                         // locking throws.
-                        original_database = HostApplicationServices.WorkingDatabase;
+                        originalDatabase = HostApplicationServices.WorkingDatabase;
                         // Opened read-only, and later closed with discard, so scanning never
                         // changes the drawing file.
                         opened ??= documents.Open(path, true);
@@ -149,8 +149,8 @@ namespace Plant3DInteractiveExport.Core
                         // The lock is released before the close, since a locked document cannot be
                         // discarded.
                         documentLock?.Dispose();
-                        if (original_database != null)
-                            HostApplicationServices.WorkingDatabase = original_database;
+                        if (originalDatabase != null)
+                            HostApplicationServices.WorkingDatabase = originalDatabase;
                         if (opened != null && closeAfterwards)
                         {
                             try
@@ -185,7 +185,7 @@ namespace Plant3DInteractiveExport.Core
             var resolved = ProjectOpcLinkResolver.Resolve(occurrences, keys);
             issues.AddRange(resolved.Issues);
             var linked = ProjectPdfAssembler.AddLinksToPublishedPdf(pdfPath, resolved.Links, keys,
-                crossfiled);
+                sheetsOmitted);
             issues.AddRange(linked.Issues);
             return new NativePublishLinkResult(linked, issues);
         }
