@@ -148,7 +148,7 @@ namespace PIDConnectorHelper.UI
             public string SizeMix { get; }
             public string LargestLine { get; }
             public string Route => FromName + " -> " + ToName;
-            // Read under these names by the HTML export (.4.cs).
+            // Read under these names by the HTML export (ProjectOverviewControl.HtmlExport.cs).
             public double? MaxSizeInches => MaxSize;
             public bool IsUnknown => !MaxSize.HasValue;
             public string SinglePipeTag => Lines.Count == 1 ? Lines[0] : "";
