@@ -20,86 +20,86 @@ namespace PIDConnectorHelper.UI
 		{
 			// Snapshot the rendered coordinates before any offset correction.
 			// Drawing then mutates a tuple copy, not the original layout model.
-			List<(OpcConnectionVisual Model, Point Start, Point End)> list = new List<(OpcConnectionVisual, Point, Point)>();
+			List<(OpcConnectionVisual Model, Point Start, Point End)> segments = new List<(OpcConnectionVisual, Point, Point)>();
 			// Selected and unselected connections are drawn in separate passes. Each connection
 			// lands in exactly one pass, depending on highlightOnly.
 			foreach (OpcConnectionVisual connection in connections)
 			{
-				bool flag = IsSelectedConnection(connection);
-				if (highlightOnly && !flag)
+				bool isSelected = IsSelectedConnection(connection);
+				if (highlightOnly && !isSelected)
 					continue;
-				if (!highlightOnly && flag)
+				if (!highlightOnly && isSelected)
 					continue;
-				list.Add((connection, connection.Start, connection.End));
+				segments.Add((connection, connection.Start, connection.End));
 			}
 
 			// Duplicates are only detected among the connections of the current pass. A selected
 			// line never pushes an unselected one aside.
-			Dictionary<string, List<int>> dictionary = new Dictionary<string, List<int>>(StringComparer.Ordinal);
-			for (int num = 0; num < list.Count; num++)
+			Dictionary<string, List<int>> groups = new Dictionary<string, List<int>>(StringComparer.Ordinal);
+			for (int index = 0; index < segments.Count; index++)
 			{
-				(OpcConnectionVisual Model, Point Start, Point End) tuple5 = list[num];
-				Point start = tuple5.Start;
-				Point end = tuple5.End;
+				(OpcConnectionVisual Model, Point Start, Point End) entry = segments[index];
+				Point start = entry.Start;
+				Point end = entry.End;
 				// Endpoints are rounded to whole pixels so lines that differ only by sub-pixel
 				// noise fall into one group. The key keeps direction, so A→B and B→A are grouped
 				// separately.
 				string key = $"{Math.Round(start.X)}|{Math.Round(start.Y)}|{Math.Round(end.X)}|{Math.Round(end.Y)}";
-				if (!dictionary.ContainsKey(key))
+				if (!groups.ContainsKey(key))
 				{
-					dictionary[key] = new List<int>();
+					groups[key] = new List<int>();
 				}
 
-				dictionary[key].Add(num);
+				groups[key].Add(index);
 			}
 
-			foreach (List<int> value in dictionary.Values)
+			foreach (List<int> indexes in groups.Values)
 			{
-				if (value.Count <= 1)
+				if (indexes.Count <= 1)
 					continue;
 
-				int count = value.Count;
+				int count = indexes.Count;
 				for (int j = 0; j < count; j++)
 				{
-					int num2 = value[j];
-					double num3 = list[num2].End.X - list[num2].Start.X;
-					double num4 = list[num2].End.Y - list[num2].Start.Y;
-					double num5 = Math.Sqrt(num3 * num3 + num4 * num4);
+					int index = indexes[j];
+					double dx = segments[index].End.X - segments[index].Start.X;
+					double dy = segments[index].End.Y - segments[index].Start.Y;
+					double length = Math.Sqrt(dx * dx + dy * dy);
 					// A zero-length line has no direction to offset along, so it stays where it
 					// is. This also keeps the division below away from zero.
-					if (!(num5 < 0.001))
+					if (!(length < 0.001))
 					{
-						// (num6, num7) is the unit normal to the line, so each duplicate is
+						// (normalX, normalY) is the unit normal to the line, so each duplicate is
 						// shifted sideways by exactly `offset` pixels.
-						double num6 = -num4 / num5;
-						double num7 = num3 / num5;
+						double normalX = -dy / length;
+						double normalY = dx / length;
 						// This centres the group on the original line. For example, with count 3
 						// the offsets are -8, 0 and +8 px, and with count 2 they are -4 and +4 px.
-						double num8 = (double)j - (double)(count - 1) / 2.0;
-						double offset = num8 * 8.0;
-						Point start2 = new Point(list[num2].Start.X + num6 * offset, list[num2].Start.Y + num7 * offset);
-						Point end2 = new Point(list[num2].End.X + num6 * offset, list[num2].End.Y + num7 * offset);
+						double slot = (double)j - (double)(count - 1) / 2.0;
+						double offset = slot * 8.0;
+						Point shiftedStart = new Point(segments[index].Start.X + normalX * offset, segments[index].Start.Y + normalY * offset);
+						Point shiftedEnd = new Point(segments[index].End.X + normalX * offset, segments[index].End.Y + normalY * offset);
 						// The indexes stored in the dictionary stay valid because the list is
 						// never reordered. Only its entries are replaced here.
-						list[num2] = (list[num2].Model, start2, end2);
+						segments[index] = (segments[index].Model, shiftedStart, shiftedEnd);
 					}
 				}
 			}
 
-			foreach (var (visual, start3, end3) in list)
+			foreach (var (visual, start, end) in segments)
 			{
 				bool isSelected = IsSelectedConnection(visual);
 				// A selected line is at least 4.5 px wide, or 1.5 px wider than its normal stroke
 				// if that is larger.
-				double num9 = isSelected ? Math.Max(4.5, visual.StrokeThickness + 1.5) : visual.StrokeThickness;
+				double thickness = isSelected ? Math.Max(4.5, visual.StrokeThickness + 1.5) : visual.StrokeThickness;
 				Line line = new Line
 				{
-					X1 = start3.X,
-					Y1 = start3.Y,
-					X2 = end3.X,
-					Y2 = end3.Y,
+					X1 = start.X,
+					Y1 = start.Y,
+					X2 = end.X,
+					Y2 = end.Y,
 					Stroke = (isSelected ? new SolidColorBrush(Color.FromRgb(180, 110, 11)) : visual.Stroke),
-					StrokeThickness = num9,
+					StrokeThickness = thickness,
 					Opacity = (isSelected ? 1.0 : (visual.IsUnknownSize ? 0.5 : 0.72)),
 					SnapsToDevicePixels = true,
 					Cursor = Cursors.Hand,
@@ -141,8 +141,8 @@ namespace PIDConnectorHelper.UI
 				Panel.SetZIndex(border, isSelected ? 31 : 2);
 				// The label is placed at the midpoint of the shifted line, so stacked duplicates
 				// get separate labels.
-				Canvas.SetLeft(border, (start3.X + end3.X) / 2.0 - GapX);
-				Canvas.SetTop(border, (start3.Y + end3.Y) / 2.0 - 14.0);
+				Canvas.SetLeft(border, (start.X + end.X) / 2.0 - GapX);
+				Canvas.SetTop(border, (start.Y + end.Y) / 2.0 - 14.0);
 				OpcCanvas.Children.Add(border);
 			}
 		}
@@ -151,19 +151,19 @@ namespace PIDConnectorHelper.UI
 		{
 			// Without a metric, counts come from the drawing's own connectors, and placeholders
 			// are never counted.
-			int num = metric?.TotalCount ?? drawing.Connectors.Count((OpcItem c) => !c.IsPlaceholder);
-			int num2 = metric?.UnconnectedCount ?? drawing.Connectors.Count((OpcItem c) => !c.IsPlaceholder && !c.IsConnected);
-			string text = ((metric != null && metric.LargestSize > 0.0) ? ("Largest " + FormatSize(metric.LargestSize)) : "Largest unknown");
-			string text2 = metric?.TopRoutes ?? "No external routes";
-			string text3 = (string.IsNullOrWhiteSpace(metric?.SizeMix) ? "Sizes unknown" : ("Sizes: " + metric.SizeMix));
+			int totalCount = metric?.TotalCount ?? drawing.Connectors.Count((OpcItem c) => !c.IsPlaceholder);
+			int openCount = metric?.UnconnectedCount ?? drawing.Connectors.Count((OpcItem c) => !c.IsPlaceholder && !c.IsConnected);
+			string largestText = ((metric != null && metric.LargestSize > 0.0) ? ("Largest " + FormatSize(metric.LargestSize)) : "Largest unknown");
+			string routesText = metric?.TopRoutes ?? "No external routes";
+			string sizesText = (string.IsNullOrWhiteSpace(metric?.SizeMix) ? "Sizes unknown" : ("Sizes: " + metric.SizeMix));
 			// With no metric, the score line reads 0 rather than being left out.
-			string text4 = (((object)metric == null) ? "Bridge score 0" : $"Bridge score {metric.Score:0.#}");
-			string text5 = ResolveDwgTitle(drawing);
-			string text6 = ResolveDwgFileNumber(drawing);
+			string scoreText = (((object)metric == null) ? "Bridge score 0" : $"Bridge score {metric.Score:0.#}");
+			string title = ResolveDwgTitle(drawing);
+			string fileNumber = ResolveDwgFileNumber(drawing);
 			StackPanel stackPanel = new StackPanel();
 			TextBlock textBlock = new TextBlock
 			{
-				Text = text5,
+				Text = title,
 				FontWeight = FontWeights.SemiBold,
 				FontSize = 13.0,
 				Foreground = (Resources["Theme.WindowFg"] as Brush ?? Brushes.Black),
@@ -172,7 +172,7 @@ namespace PIDConnectorHelper.UI
 			stackPanel.Children.Add(textBlock);
 			stackPanel.Children.Add(new TextBlock
 			{
-				Text = text6,
+				Text = fileNumber,
 				FontSize = 11.0,
 				Foreground = (Resources["Theme.SecondText"] as Brush ?? Brushes.Gray),
 				TextTrimming = TextTrimming.CharacterEllipsis,
@@ -180,9 +180,9 @@ namespace PIDConnectorHelper.UI
 			});
 			TextBlock textBlock2 = new TextBlock
 			{
-				Text = $"{num:n0} OPC / {num2:n0} open",
+				Text = $"{totalCount:n0} OPC / {openCount:n0} open",
 				FontSize = 11.0,
-				Foreground = ((num2 <= 0)
+				Foreground = ((openCount <= 0)
 					? new SolidColorBrush(Color.FromRgb(27, 139, 112))
 					: new SolidColorBrush(Color.FromRgb(180, 110, 11))),
 				Margin = new Thickness(0.0, 2.0, 0.0, 3.0)
@@ -190,7 +190,7 @@ namespace PIDConnectorHelper.UI
 			stackPanel.Children.Add(textBlock2);
 			stackPanel.Children.Add(new TextBlock
 			{
-				Text = text + " | " + text4,
+				Text = largestText + " | " + scoreText,
 				FontSize = 11.0,
 				Foreground = (Resources["Theme.WindowFg"] as Brush ?? Brushes.Black),
 				TextTrimming = TextTrimming.CharacterEllipsis,
@@ -198,7 +198,7 @@ namespace PIDConnectorHelper.UI
 			});
 			TextBlock textBlock3 = new TextBlock
 			{
-				Text = text3,
+				Text = sizesText,
 				FontSize = 11.0,
 				Foreground = (Resources["Theme.SecondText"] as Brush ?? Brushes.Gray),
 				TextTrimming = TextTrimming.CharacterEllipsis,
@@ -207,7 +207,7 @@ namespace PIDConnectorHelper.UI
 			stackPanel.Children.Add(textBlock3);
 			TextBlock textBlock4 = new TextBlock
 			{
-				Text = text2,
+				Text = routesText,
 				FontSize = 11.0,
 				Foreground = (Resources["Theme.SecondText"] as Brush ?? Brushes.Gray),
 				TextWrapping = TextWrapping.Wrap,
@@ -239,21 +239,21 @@ namespace PIDConnectorHelper.UI
 				Height = new GridLength(1.0, GridUnitType.Star)
 			});
 			grid.Children.Add(stackPanel);
-			string text7 = CommentFor(drawing.Path);
-			if (!string.IsNullOrWhiteSpace(text7))
+			string comment = CommentFor(drawing.Path);
+			if (!string.IsNullOrWhiteSpace(comment))
 			{
 				// The second row exists only when the drawing has a non-blank comment.
 				grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-				Border child = CreateCommentBadge(text7);
-				Grid.SetRow(child, 1);
-				grid.Children.Add(child);
+				Border badge = CreateCommentBadge(comment);
+				Grid.SetRow(badge, 1);
+				grid.Children.Add(badge);
 			}
 
-			double num3 = (metric?.Score ?? 0.0);
+			double score = (metric?.Score ?? 0.0);
 			// Border width grows with the bridge score and is clamped to 2–5 px. For example,
 			// score 0 gives 1.5, clamped up to 2. Score 22 gives 2.5. Score 110 gives 6.5, clamped
 			// down to 5. A selected box always gets 3.5.
-			double num4 = (isSelected ? 3.5 : MathCompatibility.Clamp(1.5 + num3 / 22.0, 2.0, 5.0));
+			double borderThickness = (isSelected ? 3.5 : MathCompatibility.Clamp(1.5 + score / 22.0, 2.0, 5.0));
 			Border box = new Border
 			{
 				Width = rect.Width,
@@ -263,10 +263,10 @@ namespace PIDConnectorHelper.UI
 					: (Resources["Theme.SurfaceBg"] as Brush ?? Brushes.White)),
 				BorderBrush = (isSelected
 					? new SolidColorBrush(Color.FromRgb(180, 110, 11))
-					: ((num2 > 0)
+					: ((openCount > 0)
 						? new SolidColorBrush(Color.FromRgb(180, 110, 11))
 						: new SolidColorBrush(Color.FromRgb(27, 139, 112)))),
-				BorderThickness = new Thickness(num4),
+				BorderThickness = new Thickness(borderThickness),
 				CornerRadius = new CornerRadius(6.0),
 				Padding = new Thickness(10.0),
 				Cursor = Cursors.SizeAll,
@@ -284,14 +284,14 @@ namespace PIDConnectorHelper.UI
 
 		private Border CreateDrawingSphere(DrawingNode drawing, Rect rect, bool isSelected, DrawingMetric metric)
 		{
-			int num = metric?.TotalCount ?? drawing.Connectors.Count((OpcItem c) => !c.IsPlaceholder);
-			int num2 = metric?.UnconnectedCount ?? drawing.Connectors.Count((OpcItem c) => !c.IsPlaceholder && !c.IsConnected);
-			string text = ResolveDwgTitle(drawing);
-			string text2 = ResolveDwgFileNumber(drawing);
-			bool flag = _pinnedPaths.Contains(drawing.Path);
+			int totalCount = metric?.TotalCount ?? drawing.Connectors.Count((OpcItem c) => !c.IsPlaceholder);
+			int openCount = metric?.UnconnectedCount ?? drawing.Connectors.Count((OpcItem c) => !c.IsPlaceholder && !c.IsConnected);
+			string title = ResolveDwgTitle(drawing);
+			string fileNumber = ResolveDwgFileNumber(drawing);
+			bool isPinned = _pinnedPaths.Contains(drawing.Path);
 			// Without a metric, the connector count stands in for the score, so bigger drawings
 			// still get thicker rims.
-			double num3 = (metric?.Score ?? num);
+			double score = (metric?.Score ?? totalCount);
 			StackPanel stackPanel = new StackPanel
 			{
 				HorizontalAlignment = HorizontalAlignment.Center,
@@ -300,7 +300,7 @@ namespace PIDConnectorHelper.UI
 			};
 			stackPanel.Children.Add(new TextBlock
 			{
-				Text = text,
+				Text = title,
 				FontWeight = FontWeights.SemiBold,
 				FontSize = ((rect.Width > 150.0) ? 13.0 : 12.0),
 				Foreground = (Resources["Theme.WindowFg"] as Brush ?? Brushes.Black),
@@ -310,7 +310,7 @@ namespace PIDConnectorHelper.UI
 			});
 			stackPanel.Children.Add(new TextBlock
 			{
-				Text = text2,
+				Text = fileNumber,
 				FontSize = 11.0,
 				Foreground = (Resources["Theme.SecondText"] as Brush ?? Brushes.Gray),
 				TextAlignment = TextAlignment.Center,
@@ -320,7 +320,7 @@ namespace PIDConnectorHelper.UI
 			});
 			stackPanel.Children.Add(new TextBlock
 			{
-				Text = $"{num:n0} OPC",
+				Text = $"{totalCount:n0} OPC",
 				FontSize = 12.0,
 				FontWeight = FontWeights.SemiBold,
 				Foreground = (Resources["Theme.WindowFg"] as Brush ?? Brushes.Black),
@@ -328,23 +328,23 @@ namespace PIDConnectorHelper.UI
 			});
 			stackPanel.Children.Add(new TextBlock
 			{
-				Text = ((num2 <= 0) ? "complete" : $"{num2:n0} open"),
+				Text = ((openCount <= 0) ? "complete" : $"{openCount:n0} open"),
 				FontSize = 11.0,
-				Foreground = ((num2 <= 0)
+				Foreground = ((openCount <= 0)
 					? new SolidColorBrush(Color.FromRgb(27, 139, 112))
 					: new SolidColorBrush(Color.FromRgb(180, 110, 11))),
 				TextAlignment = TextAlignment.Center
 			});
-			string text3 = CommentFor(drawing.Path);
-			if (!string.IsNullOrWhiteSpace(text3))
+			string comment = CommentFor(drawing.Path);
+			if (!string.IsNullOrWhiteSpace(comment))
 			{
 				// On a sphere the badge is centred and narrowed to the circle's width, with at
 				// least 80 px.
-				stackPanel.Children.Add(CreateCommentBadge(text3, centered: true, Math.Max(80.0, rect.Width - 36.0)));
+				stackPanel.Children.Add(CreateCommentBadge(comment, centered: true, Math.Max(80.0, rect.Width - 36.0)));
 			}
 
 			// The pin marker comes after the comment here, whereas in boxes it comes before.
-			if (flag)
+			if (isPinned)
 			{
 				stackPanel.Children.Add(new TextBlock
 				{
@@ -357,8 +357,8 @@ namespace PIDConnectorHelper.UI
 				});
 			}
 
-			SolidColorBrush solidColorBrush = ((!isSelected)
-				? ((num2 > 0) ? new SolidColorBrush(Color.FromRgb(180, 110, 11)) : new SolidColorBrush(Color.FromRgb(27, 139, 112)))
+			SolidColorBrush borderBrush = ((!isSelected)
+				? ((openCount > 0) ? new SolidColorBrush(Color.FromRgb(180, 110, 11)) : new SolidColorBrush(Color.FromRgb(27, 139, 112)))
 				: new SolidColorBrush(Color.FromRgb(180, 110, 11)));
 			Border sphere = new Border
 			{
@@ -377,8 +377,8 @@ namespace PIDConnectorHelper.UI
 						new GradientStop(Color.FromRgb(217, 224, 232), 1.0)
 					}
 				},
-				BorderBrush = solidColorBrush,
-				BorderThickness = new Thickness(isSelected ? 4.0 : MathCompatibility.Clamp(2.0 + num3 / 28.0, 2.5, 6.0)),
+				BorderBrush = borderBrush,
+				BorderThickness = new Thickness(isSelected ? 4.0 : MathCompatibility.Clamp(2.0 + score / 28.0, 2.5, 6.0)),
 				CornerRadius = new CornerRadius(rect.Width / 2.0),
 				Padding = new Thickness(8.0),
 				Cursor = Cursors.SizeAll,
