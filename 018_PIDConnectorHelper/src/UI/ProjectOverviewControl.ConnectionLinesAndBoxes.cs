@@ -75,7 +75,7 @@ namespace PIDConnectorHelper.UI
 						double normalY = dx / length;
 						// This centres the group on the original line. For example, with count 3
 						// the offsets are -8, 0 and +8 px, and with count 2 they are -4 and +4 px.
-						double slot = (double)j - (double)(count - 1) / 2.0;
+						double slot = j - (count - 1) / 2.0;
 						double offset = slot * 8.0;
 						Point shiftedStart = new Point(segments[index].Start.X + normalX * offset, segments[index].Start.Y + normalY * offset);
 						Point shiftedEnd = new Point(segments[index].End.X + normalX * offset, segments[index].End.Y + normalY * offset);
@@ -157,7 +157,7 @@ namespace PIDConnectorHelper.UI
 			string routesText = metric?.TopRoutes ?? "No external routes";
 			string sizesText = (string.IsNullOrWhiteSpace(metric?.SizeMix) ? "Sizes unknown" : ("Sizes: " + metric.SizeMix));
 			// With no metric, the score line reads 0 rather than being left out.
-			string scoreText = (((object)metric == null) ? "Bridge score 0" : $"Bridge score {metric.Score:0.#}");
+			string scoreText = ((metric == null) ? "Bridge score 0" : $"Bridge score {metric.Score:0.#}");
 			string title = ResolveDwgTitle(drawing);
 			string fileNumber = ResolveDwgFileNumber(drawing);
 			StackPanel stackPanel = new StackPanel();
