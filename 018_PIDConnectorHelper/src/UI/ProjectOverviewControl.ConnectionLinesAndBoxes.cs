@@ -161,15 +161,14 @@ namespace PIDConnectorHelper.UI
 			string title = ResolveDwgTitle(drawing);
 			string fileNumber = ResolveDwgFileNumber(drawing);
 			StackPanel stackPanel = new StackPanel();
-			TextBlock textBlock = new TextBlock
+			stackPanel.Children.Add(new TextBlock
 			{
 				Text = title,
 				FontWeight = FontWeights.SemiBold,
 				FontSize = 13.0,
 				Foreground = (Resources["Theme.WindowFg"] as Brush ?? Brushes.Black),
 				TextTrimming = TextTrimming.CharacterEllipsis
-			};
-			stackPanel.Children.Add(textBlock);
+			});
 			stackPanel.Children.Add(new TextBlock
 			{
 				Text = fileNumber,
@@ -178,7 +177,7 @@ namespace PIDConnectorHelper.UI
 				TextTrimming = TextTrimming.CharacterEllipsis,
 				Margin = new Thickness(0.0, 1.0, 0.0, 0.0)
 			});
-			TextBlock textBlock2 = new TextBlock
+			stackPanel.Children.Add(new TextBlock
 			{
 				Text = $"{totalCount:n0} OPC / {openCount:n0} open",
 				FontSize = 11.0,
@@ -186,8 +185,7 @@ namespace PIDConnectorHelper.UI
 					? new SolidColorBrush(Color.FromRgb(27, 139, 112))
 					: new SolidColorBrush(Color.FromRgb(180, 110, 11))),
 				Margin = new Thickness(0.0, 2.0, 0.0, 3.0)
-			};
-			stackPanel.Children.Add(textBlock2);
+			});
 			stackPanel.Children.Add(new TextBlock
 			{
 				Text = largestText + " | " + scoreText,
@@ -196,16 +194,15 @@ namespace PIDConnectorHelper.UI
 				TextTrimming = TextTrimming.CharacterEllipsis,
 				Margin = new Thickness(0.0, 0.0, 0.0, 4.0)
 			});
-			TextBlock textBlock3 = new TextBlock
+			stackPanel.Children.Add(new TextBlock
 			{
 				Text = sizesText,
 				FontSize = 11.0,
 				Foreground = (Resources["Theme.SecondText"] as Brush ?? Brushes.Gray),
 				TextTrimming = TextTrimming.CharacterEllipsis,
 				Margin = new Thickness(0.0, 0.0, 0.0, 3.0)
-			};
-			stackPanel.Children.Add(textBlock3);
-			TextBlock textBlock4 = new TextBlock
+			});
+			stackPanel.Children.Add(new TextBlock
 			{
 				Text = routesText,
 				FontSize = 11.0,
@@ -213,11 +210,10 @@ namespace PIDConnectorHelper.UI
 				TextWrapping = TextWrapping.Wrap,
 				MaxHeight = 32.0,
 				TextTrimming = TextTrimming.CharacterEllipsis
-			};
-			stackPanel.Children.Add(textBlock4);
+			});
 			if (_pinnedPaths.Contains(drawing.Path))
 			{
-				TextBlock textBlock5 = new TextBlock
+				stackPanel.Children.Add(new TextBlock
 				{
 					Text = "\ud83d\udd12 pinned",
 					FontSize = 11.0,
@@ -225,8 +221,7 @@ namespace PIDConnectorHelper.UI
 					Foreground = new SolidColorBrush(Color.FromRgb(79, 127, 155)),
 					TextAlignment = TextAlignment.Left,
 					Margin = new Thickness(0.0, 3.0, 0.0, 0.0)
-				};
-				stackPanel.Children.Add(textBlock5);
+				});
 			}
 			Grid grid = new Grid
 			{
