@@ -84,10 +84,10 @@ namespace PIDConnectorHelper.UI
                     builders[routeKey] = builder;
                 }
 
-                PipeSizeInfo? pipeSizeKnown = ResolvePipeSizeInfo(first);
+                PipeSizeInfo? firstEndSize = ResolvePipeSizeInfo(first);
                 // The size from the first end wins. The second end is read only when the first has
                 // no size.
-                PipeSizeInfo? pipeSize = pipeSizeKnown.HasValue ? pipeSizeKnown : ResolvePipeSizeInfo(second);
+                PipeSizeInfo? pipeSize = firstEndSize.HasValue ? firstEndSize : ResolvePipeSizeInfo(second);
                 // The tag comes from the first non-empty candidate in this order: the first end's
                 // tag properties, the second end's, then the line numbers, then the connector
                 // label.
@@ -139,7 +139,7 @@ namespace PIDConnectorHelper.UI
                 // This is a weighted load score. For example, 10 visible connectors with 2 open, 3
                 // pairs, 2 targets, a size weight of 1 and top route scores of 4, 2 and 1 give 10
                 // + 3 + 6 + 4 + 2 + 2.45 = 27.45. Only the three best routes count.
-                double degradedRes = visible.Count + visible.Count(c => !c.IsConnected) * 1.5 + pairCount * 2 + externalPipeTargets * 2 + SizeWeight(maxSize) * 2 + drawingRoutes.Take(3).Sum(r => r.Score * 0.35);
+                double score = visible.Count + visible.Count(c => !c.IsConnected) * 1.5 + pairCount * 2 + externalPipeTargets * 2 + SizeWeight(maxSize) * 2 + drawingRoutes.Take(3).Sum(r => r.Score * 0.35);
                 string routeText = drawingRoutes.Count == 0
                     ? "No external routes"
                     : string.Join(", ", drawingRoutes.Select(r => r.OtherName(drawing.Path) + " (" + r.PairCount + ")"));
@@ -151,7 +151,7 @@ namespace PIDConnectorHelper.UI
                     externalPipeTargets,
                     sizes.Count,
                     maxSize,
-                    degradedRes,
+                    score,
                     routeText,
                     sizeMix);
             }

@@ -297,17 +297,17 @@ namespace PIDConnectorHelper.UI
             {
                 lineCount++;
                 SelectionGroupNode lineNode = MakeGroup(lineGroup.Key, $"{lineGroup.Count()} OPC");
-                foreach (var opc0 in lineGroup.OrderBy(o => ConnectorLabel(o), LocalNaturalStringComparer.Instance))
+                foreach (var opc in lineGroup.OrderBy(o => ConnectorLabel(o), LocalNaturalStringComparer.Instance))
                 {
-                    _selectionRows.Add(OverviewSelectionRow.FromOpc(opc0)); lineNode.Children.Add(LineFromOpc(opc0));
+                    _selectionRows.Add(OverviewSelectionRow.FromOpc(opc)); lineNode.Children.Add(LineFromOpc(opc));
                 }
                 _selectionTree.Add(lineNode);
             }
             SelectionTitleText.Text = "Drawing " + drawing.Name;
             // When the drawing has no metric entry, the summary falls back to a count of its
             // non-placeholder connectors.
-            SelectionSummaryText.Text = metrics.TryGetValue(drawing.Path, out DrawingMetric? m0)
-                ? $"{m0.TotalCount:n0} OPC, {m0.UnconnectedCount:n0} open, {m0.UniqueConnectedDrawings:n0} connected drawing(s), {lineCount:n0} line(s)."
+            SelectionSummaryText.Text = metrics.TryGetValue(drawing.Path, out DrawingMetric? metric)
+                ? $"{metric.TotalCount:n0} OPC, {metric.UnconnectedCount:n0} open, {metric.UniqueConnectedDrawings:n0} connected drawing(s), {lineCount:n0} line(s)."
                 : $"{opcs.Count:n0} OPC connector(s) on {lineCount:n0} line(s).";
             _selectionCommentKey = drawing.Path; ShowInlineComment(drawing.Path);
             // The button text depends on whether a comment already exists for this drawing path.
@@ -325,17 +325,17 @@ namespace PIDConnectorHelper.UI
             _selectionRows.Clear(); _selectionTree.Clear();
             foreach (var d in cluster.Drawings.OrderBy(d => d.Name, LocalNaturalStringComparer.Instance))
             {
-                metrics.TryGetValue(d.Path, out DrawingMetric? m0);
-                _selectionRows.Add(OverviewSelectionRow.FromDrawing(d, m0));
+                metrics.TryGetValue(d.Path, out DrawingMetric? metric);
+                _selectionRows.Add(OverviewSelectionRow.FromDrawing(d, metric));
                 var opcs = d.Connectors.Where(c => !c.IsPlaceholder)
                     .OrderBy(c => c.LineNumber, LocalNaturalStringComparer.Instance)
                     .ThenBy(ConnectorLabel, LocalNaturalStringComparer.Instance).ToList();
                 // Without metrics the badge shows only the connector count; with metrics it also
                 // shows the open count.
-                string badge = m0 == null ? $"{opcs.Count} OPC" : $"{m0.TotalCount} OPC / {m0.UnconnectedCount} open";
-                SelectionGroupNode dNode = MakeGroup(d.Name, badge);
-                foreach (var opc0 in opcs) dNode.Children.Add(LineFromOpc(opc0));
-                _selectionTree.Add(dNode);
+                string badge = metric == null ? $"{opcs.Count} OPC" : $"{metric.TotalCount} OPC / {metric.UnconnectedCount} open";
+                SelectionGroupNode drawingNode = MakeGroup(d.Name, badge);
+                foreach (var opc in opcs) drawingNode.Children.Add(LineFromOpc(opc));
+                _selectionTree.Add(drawingNode);
             }
             SelectionTitleText.Text = $"{cluster.Drawings.Count:n0} drawing group";
             SelectionSummaryText.Text = $"{cluster.TotalConnectors:n0} OPC, {cluster.OpenConnectors:n0} open, {cluster.RouteCount:n0} bridge route(s).";
