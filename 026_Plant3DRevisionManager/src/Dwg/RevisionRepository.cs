@@ -82,7 +82,7 @@ namespace Plant3DRevisionManager.Dwg
                     throw new InvalidDataException("The GarmeVia revision record is empty or invalid.");
                 }
 
-                if (data.Version > 1)
+                if (data.Version > RevisionDocumentData.CurrentVersion)
                 {
                     throw new InvalidDataException($"Revision data version {data.Version} is newer than this GarmeVia version supports.");
                 }
@@ -104,7 +104,7 @@ namespace Plant3DRevisionManager.Dwg
                 }
 
                 data.NextSequence = RevisionNumbering.GetNextSequence(data.Revisions);
-                data.Version = 1;
+                data.Version = RevisionDocumentData.CurrentVersion;
                 return data;
             }
         }
@@ -115,7 +115,7 @@ namespace Plant3DRevisionManager.Dwg
         /// </summary>
         public static void Write(Database database, Transaction transaction, RevisionDocumentData data)
         {
-            data.Version = 1;
+            data.Version = RevisionDocumentData.CurrentVersion;
             data.NextSequence = RevisionNumbering.GetNextSequence(data.Revisions);
             string json = JsonSerializer.Serialize(data, JsonOptions);
             List<TypedValue> values = new() { new TypedValue((int)DxfCode.Text, Marker) };
