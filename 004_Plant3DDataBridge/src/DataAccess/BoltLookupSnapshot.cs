@@ -27,9 +27,9 @@ public static partial class BoltLookupSnapshot
 
     public static List<KeyValuePair<string, string>> Read(string path)
     {
-        using var multiple = new SqliteConnection(ReadOnlyConnectionString(path));
-        multiple.Open();
-        using var command = multiple.CreateCommand();
+        using var connection = new SqliteConnection(ReadOnlyConnectionString(path));
+        connection.Open();
+        using var command = connection.CreateCommand();
         command.CommandText = "PRAGMA application_id";
         // Rejects any SQLite file whose application_id differs from the toolkit value before its
         // table is queried.

@@ -33,14 +33,14 @@ namespace Plant3DDataBridge.DataAccess
                 builder.InitialCatalog.Trim().ToUpperInvariant() + "\n" + builder.UserID) + ".dpapi");
         public static void SavePassword(Plant3DDataBridge.Config.DataSourceDef definition, SecureString password)
         {
-            var b = Settings(definition); if (string.IsNullOrWhiteSpace(b.DataSource) || string.IsNullOrWhiteSpace(b.UserID) || b.IntegratedSecurity) throw new InvalidOperationException("Enter a SQL Server and user name before storing the password.");
+            var builder = Settings(definition); if (string.IsNullOrWhiteSpace(builder.DataSource) || string.IsNullOrWhiteSpace(builder.UserID) || builder.IntegratedSecurity) throw new InvalidOperationException("Enter a SQL Server and user name before storing the password.");
             IntPtr pointer = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(password); byte[] bytes = null;
             // Copies the UTF-16 characters, two bytes per char; the plaintext copy and the
             // unmanaged buffer are zeroed in finally even when the write fails.
-            try { bytes = new byte[password.Length * 2]; System.Runtime.InteropServices.Marshal.Copy(pointer, bytes, 0, bytes.Length); ProtectedUserFile.Write(CredentialPath(b), bytes); }
+            try { bytes = new byte[password.Length * 2]; System.Runtime.InteropServices.Marshal.Copy(pointer, bytes, 0, bytes.Length); ProtectedUserFile.Write(CredentialPath(builder), bytes); }
             finally { if (bytes != null) Array.Clear(bytes, 0, bytes.Length); System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(pointer); }
         }
-        public static void ForgetPassword(Plant3DDataBridge.Config.DataSourceDef definition) { string p = CredentialPath(Settings(definition)); if (System.IO.File.Exists(p)) System.IO.File.Delete(p); }
+        public static void ForgetPassword(Plant3DDataBridge.Config.DataSourceDef definition) { string path = CredentialPath(Settings(definition)); if (System.IO.File.Exists(path)) System.IO.File.Delete(path); }
         public static bool HasPassword(Plant3DDataBridge.Config.DataSourceDef definition) => System.IO.File.Exists(CredentialPath(Settings(definition)));
         public static void ProtectLegacyPassword(Plant3DDataBridge.Config.DataSourceDef definition)
         {
@@ -54,17 +54,17 @@ namespace Plant3DDataBridge.DataAccess
         }
         internal static SqlConnection CreateConnection(Plant3DDataBridge.Config.DataSourceDef definition)
         {
-            var b=Settings(definition);
+            var builder=Settings(definition);
             // Only password-based methods read the stored file; integrated and token methods are
             // left alone.
-            bool needsPassword=!b.IntegratedSecurity&&(b.Authentication==SqlAuthenticationMethod.NotSpecified||b.Authentication==SqlAuthenticationMethod.SqlPassword||b.Authentication==SqlAuthenticationMethod.ActiveDirectoryPassword);
-            if (needsPassword&&!string.IsNullOrWhiteSpace(b.UserID)&&string.IsNullOrEmpty(b.Password))
-            { string path=CredentialPath(b); if(!System.IO.File.Exists(path))throw new InvalidOperationException("SQL Server password is required. Open Data Sources and store your password for this Windows user."); byte[] bytes=ProtectedUserFile.Read(path);
+            bool needsPassword=!builder.IntegratedSecurity&&(builder.Authentication==SqlAuthenticationMethod.NotSpecified||builder.Authentication==SqlAuthenticationMethod.SqlPassword||builder.Authentication==SqlAuthenticationMethod.ActiveDirectoryPassword);
+            if (needsPassword&&!string.IsNullOrWhiteSpace(builder.UserID)&&string.IsNullOrEmpty(builder.Password))
+            { string path=CredentialPath(builder); if(!System.IO.File.Exists(path))throw new InvalidOperationException("SQL Server password is required. Open Data Sources and store your password for this Windows user."); byte[] bytes=ProtectedUserFile.Read(path);
               // UTF-16 needs an even byte count; an odd length means the file is damaged.
-              try { if(bytes.Length%2!=0)throw new InvalidOperationException("The protected SQL password is damaged. Store it again."); b.Password=System.Text.Encoding.Unicode.GetString(bytes); return new SqlConnection(b.ConnectionString); }
-              finally { Array.Clear(bytes,0,bytes.Length); b.Remove("Password"); }
+              try { if(bytes.Length%2!=0)throw new InvalidOperationException("The protected SQL password is damaged. Store it again."); builder.Password=System.Text.Encoding.Unicode.GetString(bytes); return new SqlConnection(builder.ConnectionString); }
+              finally { Array.Clear(bytes,0,bytes.Length); builder.Remove("Password"); }
             }
-            return new SqlConnection(b.ConnectionString);
+            return new SqlConnection(builder.ConnectionString);
         }
 
         /// <summary>Opens a direct SQL Server connection. The caller owns and disposes it.</summary>

@@ -360,12 +360,12 @@ public static class AreaGeometryResolver
             // Also the fallback when curve evaluation throws; it can throw too for entities
             // without extents, which ends in null below.
             Extents3d extents = entity.GeometricExtents;
-            Point3d center2 = new Point3d(
+            Point3d center = new Point3d(
                 (extents.MinPoint.X + extents.MaxPoint.X) / 2.0,
                 (extents.MinPoint.Y + extents.MaxPoint.Y) / 2.0,
                 (extents.MinPoint.Z + extents.MaxPoint.Z) / 2.0);
 
-            return new Point2d(center2.X, center2.Y);
+            return new Point2d(center.X, center.Y);
         }
         catch
         {

@@ -189,9 +189,9 @@ public static class InteractiveLookupEngine
         {
             try
             {
-                var component = project.ProjectParts?[part]; if (component == null) continue;
-                var dlm = component.DataLinksManager;
-                result.Add(new ProjectContext(part, component, dlm, dlm.GetPnPDatabase()));
+                var projectPart = project.ProjectParts?[part]; if (projectPart == null) continue;
+                var dlm = projectPart.DataLinksManager;
+                result.Add(new ProjectContext(part, projectPart, dlm, dlm.GetPnPDatabase()));
             }
             catch
             {
@@ -357,24 +357,24 @@ public static class InteractiveLookupEngine
                             result.SkippedProperties.Add(component.ClassName + "." + mapping.LocalProperty);
                             continue;
                         }
-                        string sValue;
+                        string incoming;
                         // A static value on the mapping takes precedence over the chosen row's
                         // column.
-                        if (!string.IsNullOrEmpty(mapping.StaticValue)) sValue = mapping.StaticValue;
-                        else sValue = group.SelectedRow!.TryGetValue(mapping.ExternalColumn, out var raw)
+                        if (!string.IsNullOrEmpty(mapping.StaticValue)) incoming = mapping.StaticValue;
+                        else incoming = group.SelectedRow!.TryGetValue(mapping.ExternalColumn, out var raw)
                             ? SyncEngine.FormatExternalValue(raw) : null!;
                         // An empty or blank value, including a missing external column, never
                         // clears an existing property; the mapping is simply skipped.
-                        if (string.IsNullOrWhiteSpace(sValue)) continue;
+                        if (string.IsNullOrWhiteSpace(incoming)) continue;
                         try
                         {
                             var existing = row[mapping.LocalProperty]?.ToString() ?? "";
                             // Values already equal to the drawing value (ordinal, case-sensitive)
                             // are not queued, so an unchanged component counts neither as updated
                             // nor as written.
-                            if (string.Equals(existing, sValue, StringComparison.Ordinal)) continue;
+                            if (string.Equals(existing, incoming, StringComparison.Ordinal)) continue;
                             names.Add(mapping.LocalProperty);
-                            values.Add(sValue);
+                            values.Add(incoming);
                         }
                         catch (Exception ex)
                         {
