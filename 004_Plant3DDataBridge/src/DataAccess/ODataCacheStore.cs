@@ -106,7 +106,7 @@ namespace Plant3DDataBridge.DataAccess
                             if (progress != null) progress.Report(new ODataCacheProgress(count, pages));
                             // An empty or whitespace next link ends paging, the same as a null
                             // one.
-                            next = string.IsNullOrWhiteSpace(page.NextLink) ? (string)null : page.NextLink;
+                            next = string.IsNullOrWhiteSpace(page.NextLink) ? null : page.NextLink;
                             if (next != null && !continuations.Add(next)) throw new InvalidDataException("The OData server repeated a paging continuation.");
                         }
                         while (next != null);
