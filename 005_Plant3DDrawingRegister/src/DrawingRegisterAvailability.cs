@@ -35,5 +35,5 @@ public static class DrawingRegisterAvailability
     /// True when at least one drawing kind passes the full check.
     /// </summary>
     public static bool HasAnyCompleteConfiguration(Document document) =>
-        Enum.GetValues<DrawingKind>().Cast<DrawingKind>().Any(kind => HasCompleteConfiguration(document, kind));
+        Enum.GetValues<DrawingKind>().Any(kind => HasCompleteConfiguration(document, kind));
 }
