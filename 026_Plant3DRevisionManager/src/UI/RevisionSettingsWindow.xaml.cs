@@ -227,8 +227,7 @@ namespace Plant3DRevisionManager.UI
             {
                 try
                 {
-                    var today = DateTime.Today;
-                    today.ToString(string.IsNullOrWhiteSpace(field.DisplayFormat) ? "dd.MM.yyyy" : field.DisplayFormat);
+                    DateTime.Today.ToString(string.IsNullOrWhiteSpace(field.DisplayFormat) ? "dd.MM.yyyy" : field.DisplayFormat);
                 }
                 catch (FormatException)
                 {
