@@ -139,8 +139,8 @@ internal sealed class DataManagerReadSnapshot : IDisposable
                     .ToArray();
 
                 _relationshipReads++;
-                PnPRelationship[] group = type.Select();
-                foreach (PnPRelationship relationship in group)
+                PnPRelationship[] relationships = type.Select();
+                foreach (PnPRelationship relationship in relationships)
                 {
                     _cancellationToken.ThrowIfCancellationRequested();
                     if (checkpoint is not null) await checkpoint();
@@ -150,15 +150,15 @@ internal sealed class DataManagerReadSnapshot : IDisposable
                         .Where(id => id > 0)
                         .Distinct()
                         .ToArray();
-                    foreach (int group2 in ids.Where(groupIds.Contains))
+                    foreach (int groupId in ids.Where(groupIds.Contains))
                     {
-                        if (!related.TryGetValue(group2, out HashSet<int>? values))
+                        if (!related.TryGetValue(groupId, out HashSet<int>? values))
                         {
-                            related[group2] = values = new HashSet<int>();
+                            related[groupId] = values = new HashSet<int>();
                         }
                         foreach (int other in ids)
                         {
-                            if (other != group2) values.Add(other);
+                            if (other != groupId) values.Add(other);
                         }
                     }
                 }

@@ -932,8 +932,8 @@ internal static class DataManagerScanner
         try { drawings = db.Tables["PnPDrawings"]; } catch { }
         if (drawings == null) return result;
 
-        string project = "";
-        try { project = PlantApp.CurrentProject?.ProjectFolderPath ?? ""; } catch { }
+        string projectFolder = "";
+        try { projectFolder = PlantApp.CurrentProject?.ProjectFolderPath ?? ""; } catch { }
 
         PnPRow[] rows;
         // Only DWG drawing rows are wanted; if that filter fails, all rows with a positive id are
@@ -959,7 +959,7 @@ internal static class DataManagerScanner
             {
                 Id = id,
                 Name = name,
-                Path = ResolveDwgPath(absolute, relative, project)
+                Path = ResolveDwgPath(absolute, relative, projectFolder)
             };
         }
 

@@ -980,8 +980,8 @@ internal static class DrawingNavigationService
 
                 // Piping-style handling is forced for references, so the view is fitted with ZOOM
                 // Object rather than the computed extents.
-                var viewportActive = DeactivateActivePaperSpaceViewport(doc);
-                var result = ZoomToObjects(doc, ids, label, viewportActive, isPiping: true, zoomFactor);
+                var viewportState = DeactivateActivePaperSpaceViewport(doc);
+                var result = ZoomToObjects(doc, ids, label, viewportState, isPiping: true, zoomFactor);
                 if (result.Success)
                 {
                     return OperationResult.Ok();

@@ -43,14 +43,14 @@ public partial class DataManagerWindow : UserControl
 
         foreach (var row in dataRows)
         {
-            var affectedDrawingPaths = row.AffectedDrawings
+            var affectedDrawingCount = row.AffectedDrawings
                 .Where(drawing => !string.IsNullOrWhiteSpace(drawing.Path))
                 .Select(drawing => drawing.Path)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Count();
 
             // Zero or one distinct path is not a duplicate.
-            if (affectedDrawingPaths <= 1)
+            if (affectedDrawingCount <= 1)
             {
                 continue;
             }

@@ -286,20 +286,20 @@ namespace Plant3DDataManager.UI
                 DataGridColumn column;
                 if (fieldsWithValueLists.Contains(field))
                 {
-                    var vl = new DataManagerValueColumn { Field = field };
-                    vl.Header = CreateHeader(label, HeaderSubtitle(field, kind), kind, ColumnOriginTooltip(field));
-                    vl.Width = new DataGridLength(150);
-                    vl.CellStyle = CreateCellStyle(field, kind);
-                    vl.IsReadOnly = false;
+                    var valueListColumn = new DataManagerValueColumn { Field = field };
+                    valueListColumn.Header = CreateHeader(label, HeaderSubtitle(field, kind), kind, ColumnOriginTooltip(field));
+                    valueListColumn.Width = new DataGridLength(150);
+                    valueListColumn.CellStyle = CreateCellStyle(field, kind);
+                    valueListColumn.IsReadOnly = false;
                     // The binding uses the row indexer with the raw field name. With an explicit
                     // update trigger, edits reach the row only when the code commits them, not on
                     // every keystroke.
-                    vl.Binding = new Binding("[" + field + "]")
+                    valueListColumn.Binding = new Binding("[" + field + "]")
                     {
                         Mode = BindingMode.TwoWay,
                         UpdateSourceTrigger = UpdateSourceTrigger.Explicit
                     };
-                    column = vl;
+                    column = valueListColumn;
                 }
                 else
                 {

@@ -92,14 +92,14 @@ public partial class DataManagerWindow
         // A near-square grid: ceil(sqrt(n)) columns, so 10 drawings give 4 columns and 3 rows.
         // Math.Max keeps columns at least 1, but n is never 0 here.
         var columns = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(ordered.Count)));
-        var box = new Dictionary<string, Rect>(StringComparer.OrdinalIgnoreCase);
+        var positions = new Dictionary<string, Rect>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < ordered.Count; i++)
         {
             var col = i % columns;
             var row = i / columns;
             var x = 34d + col * 266d;
             var y = 34d + row * 208d;
-            box[ordered[i].Path] = new Rect(x, y, 190d, 138d);
+            positions[ordered[i].Path] = new Rect(x, y, 190d, 138d);
         }
 
         // Canvas width mirrors the box grid: 34 px margin on each side (68), each box 190 wide,
@@ -113,17 +113,17 @@ public partial class DataManagerWindow
         // Lines are drawn in two passes so that highlighted links are added after the cards.
         // Ordinary links stay under the cards at z-index 1 and 2; highlighted ones at 30 and 31
         // sit above the cards at 10.
-        DrawConnectionLines(ordered, box, highlightOnly: false);
+        DrawConnectionLines(ordered, positions, highlightOnly: false);
         foreach (var drawing in ordered)
         {
-            var rect = box[drawing.Path];
+            var rect = positions[drawing.Path];
             var card = CreateDrawingBox(drawing, rect, IsSelectedOpcDrawing(drawing.Path));
             Canvas.SetLeft(card, rect.Left);
             Canvas.SetTop(card, rect.Top);
             Panel.SetZIndex(card, 10);
             OpcCanvas.Children.Add(card);
         }
-        DrawConnectionLines(ordered, box, highlightOnly: true);
+        DrawConnectionLines(ordered, positions, highlightOnly: true);
     }
 
     private void DrawConnectionLines(IReadOnlyList<DrawingNode> drawings, Dictionary<string, Rect> positions, bool highlightOnly)
