@@ -303,7 +303,7 @@ internal static class CrossNavigationService
             PnPRow[]? matches = null;
             // A filter the table rejects is treated like no matches, so one unknown role name does
             // not abort the remaining relationship types.
-            try { matches = table.Select((string)($"{sourceRole}={rowId}")); } catch { }
+            try { matches = table.Select($"{sourceRole}={rowId}"); } catch { }
             if (matches is null || matches.Length == 0) return -1;
 
             foreach (PnPRow match in matches)

@@ -397,7 +397,7 @@ namespace Plant3DDataManager.UI
                 }
             }
 
-            ((ItemsControl)RowsGrid).Items.Refresh();
+            RowsGrid.Items.Refresh();
             int pendingNow = _pendingChanges.Count;
 
             string resultCopyPath = "";

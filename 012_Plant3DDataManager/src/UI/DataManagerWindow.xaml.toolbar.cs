@@ -470,7 +470,7 @@ public partial class DataManagerWindow : UserControl
 
         // Refresh is refused while the scope combo and the current context disagree. That happens
         // mid-switch, and loading then would attach data to the wrong drawing.
-        var comboSelected = ((Selector)ScopeCombo).SelectedItem as ProjectPartContext;
+        var comboSelected = ScopeCombo.SelectedItem as ProjectPartContext;
         if (comboSelected is null
             || _currentContext is null
             || !Equals(comboSelected, _currentContext))
@@ -529,7 +529,7 @@ public partial class DataManagerWindow : UserControl
             _orderedRows = await Task.Run(() => OrderRows(result), _loadCancellation.Token);
             _lastDataRefresh = refreshedAt;
             InvalidateWorkspaceSession(_activeWorkspaceKey);
-            ((Selector)ViewsCombo).SelectedItem = null;
+            ViewsCombo.SelectedItem = null;
             LoadClassTreeOptions(scopeSettings);
             LoadFieldOptions(scopeSettings);
             ApplyOptionFilters();
@@ -579,7 +579,7 @@ public partial class DataManagerWindow : UserControl
             return;
         }
 
-        if (((Selector)ScopeCombo).SelectedItem is not ProjectPartContext context
+        if (ScopeCombo.SelectedItem is not ProjectPartContext context
             || _currentContext is null
             || !Equals(context, _currentContext))
         {
@@ -692,7 +692,7 @@ public partial class DataManagerWindow : UserControl
             LoadFieldOptions(scopeSettings);
             // When a saved view is selected, its class and field selections are re-applied without
             // its extras. Otherwise the hidden default columns come back from the scope settings.
-            var current = ((Selector)ViewsCombo).SelectedItem as DataManagerViewSettings;
+            var current = ViewsCombo.SelectedItem as DataManagerViewSettings;
             if (current is not null)
             {
                 ApplyViewSelections(current);
