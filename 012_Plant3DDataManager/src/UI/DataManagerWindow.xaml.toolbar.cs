@@ -710,8 +710,7 @@ public partial class DataManagerWindow : UserControl
             ApplyFilters();
             // This count covers only the rows from the partial scan, not the size of the merged
             // result.
-            var updatedRows = partial.Rows.Count;
-            StatusText.Text = $"Quick refresh complete: {updatedRows:n0} row(s) across {selectedClasses.Count:n0} class(es). Other classes were not reloaded.";
+            StatusText.Text = $"Quick refresh complete: {partial.Rows.Count:n0} row(s) across {selectedClasses.Count:n0} class(es). Other classes were not reloaded.";
             SetWindowTitle(_lastDataRefresh);
             UpdateDataFreshnessState();
         }
