@@ -114,7 +114,7 @@ public static class BrowserNavigationService
         if (snapshot.RelatedRowIds.TryGetValue(graphicKey, out var related))
             row.AffectedRowIds.AddRange(related.Where(id => id > 0));
         // 20 is the zoom argument passed to the navigation routine.
-        var result = DrawingNavigationService.OpenAndZoomTo(row, 20d);
+        var result = DrawingNavigationService.OpenAndZoomTo(row, DataManagerSettings.DefaultZoomFactor);
         return result.Success
             ? BrowserNavigationResult.Ok(targetLabel, AutomaticMatching.TagOf(item), item.ClassName, drawings.FirstOrDefault() ?? "", result.Message ?? $"Opened {targetLabel} and zoomed to the component.")
             : BrowserNavigationResult.Error("NAVIGATION_FAILED", result.Message ?? $"Could not open the {targetLabel} component.");

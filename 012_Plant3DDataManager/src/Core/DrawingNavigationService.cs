@@ -11,25 +11,25 @@ namespace Plant3DDataManager.Core;
 internal static class DrawingNavigationService
 {
     private static DataManagerRow? _queuedTagCommandRow;
-    private static double _queuedTagCommandZoomFactor = 20.0;
+    private static double _queuedTagCommandZoomFactor = DataManagerSettings.DefaultZoomFactor;
     private static Action<OperationResult>? _queuedTagCommandCallback;
     private static DataManagerRow? _queuedZoomRow;
-    private static double _queuedZoomFactor = 20.0;
+    private static double _queuedZoomFactor = DataManagerSettings.DefaultZoomFactor;
     private static Action<OperationResult>? _queuedZoomCallback;
     private static IReadOnlyList<DrawingObjectReference>? _queuedReferenceTargets;
     private static string _queuedReferenceLabel = "object";
-    private static double _queuedReferenceZoomFactor = 20.0;
+    private static double _queuedReferenceZoomFactor = DataManagerSettings.DefaultZoomFactor;
     private static Action<OperationResult>? _queuedReferenceCallback;
     private static readonly Queue<DuplicateZoomTask> _duplicateZoomQueue = new();
     private static bool _duplicateZoomQueueRunning;
-    private static double _duplicateZoomFactor = 20.0;
+    private static double _duplicateZoomFactor = DataManagerSettings.DefaultZoomFactor;
     private static int _duplicateZoomOpened;
     private static int _duplicateZoomZoomed;
     private static int _duplicateZoomSelected;
     private static readonly List<string> _duplicateZoomErrors = new();
     private static Action<OperationResult>? _duplicateZoomCallback;
 
-    public static OperationResult OpenAndZoomToAffectedLines(IReadOnlyList<DataManagerRow> rows, double zoomFactor = 20.0)
+    public static OperationResult OpenAndZoomToAffectedLines(IReadOnlyList<DataManagerRow> rows, double zoomFactor = DataManagerSettings.DefaultZoomFactor)
     {
         if (rows.Count == 0)
         {
@@ -125,7 +125,7 @@ internal static class DrawingNavigationService
     public static OperationResult OpenAndZoomToDuplicateDrawings(
         IReadOnlyList<DataManagerRow> rows,
         IReadOnlyList<(string path, string tag, int rowId, string partKey)> selectedDrawings,
-        double zoomFactor = 20.0)
+        double zoomFactor = DataManagerSettings.DefaultZoomFactor)
     {
         if (rows.Count == 0)
         {
@@ -190,7 +190,7 @@ internal static class DrawingNavigationService
 
     public static OperationResult OpenAndZoomToDuplicateDrawings(
         IReadOnlyList<DataManagerRow> rows,
-        double zoomFactor = 20.0)
+        double zoomFactor = DataManagerSettings.DefaultZoomFactor)
     {
         if (rows.Count == 0)
         {
@@ -385,7 +385,7 @@ internal static class DrawingNavigationService
         return clone;
     }
 
-    public static OperationResult OpenAndZoomTo(DataManagerRow row, double zoomFactor = 20.0)
+    public static OperationResult OpenAndZoomTo(DataManagerRow row, double zoomFactor = DataManagerSettings.DefaultZoomFactor)
     {
         zoomFactor = DataManagerSettingsStore.ClampZoomFactor(zoomFactor);
         var drawings = AffectedDrawingPaths(row).ToList();
@@ -785,7 +785,7 @@ internal static class DrawingNavigationService
     /// Only one tag command can wait at a time; a second call before the internal command runs
     /// replaces the stored row, factor and callback.
     /// </summary>
-    public static OperationResult QueueTagCommand(DataManagerRow row, double zoomFactor = 20.0, Action<OperationResult>? callback = null)
+    public static OperationResult QueueTagCommand(DataManagerRow row, double zoomFactor = DataManagerSettings.DefaultZoomFactor, Action<OperationResult>? callback = null)
     {
         _queuedTagCommandRow = row;
         _queuedTagCommandZoomFactor = DataManagerSettingsStore.ClampZoomFactor(zoomFactor);
@@ -802,7 +802,7 @@ internal static class DrawingNavigationService
         return OperationResult.Ok("Opening drawing and starting tag command...");
     }
 
-    public static OperationResult QueueZoomTo(DataManagerRow row, double zoomFactor = 20.0, Action<OperationResult>? callback = null, int idleWaits = 1)
+    public static OperationResult QueueZoomTo(DataManagerRow row, double zoomFactor = DataManagerSettings.DefaultZoomFactor, Action<OperationResult>? callback = null, int idleWaits = 1)
     {
         _queuedZoomRow = row;
         _queuedZoomFactor = DataManagerSettingsStore.ClampZoomFactor(zoomFactor);
@@ -838,7 +838,7 @@ internal static class DrawingNavigationService
         // The stored slot is cleared before use, so a re-queue from within OpenAndZoomTo does not
         // lose its own row.
         _queuedZoomRow = null;
-        _queuedZoomFactor = 20.0;
+        _queuedZoomFactor = DataManagerSettings.DefaultZoomFactor;
         _queuedZoomCallback = null;
         var result = row is null
             ? OperationResult.Error("No queued zoom target was found.")
@@ -853,7 +853,7 @@ internal static class DrawingNavigationService
         var zoomFactor = _queuedTagCommandZoomFactor;
         var callback = _queuedTagCommandCallback;
         _queuedTagCommandRow = null;
-        _queuedTagCommandZoomFactor = 20.0;
+        _queuedTagCommandZoomFactor = DataManagerSettings.DefaultZoomFactor;
         _queuedTagCommandCallback = null;
         var result = row is null
             ? OperationResult.Error("No queued tag command was found.")
@@ -870,7 +870,7 @@ internal static class DrawingNavigationService
     public static OperationResult QueueZoomToReferences(
         IReadOnlyList<DrawingObjectReference> targets,
         string label,
-        double zoomFactor = 20.0,
+        double zoomFactor = DataManagerSettings.DefaultZoomFactor,
         Action<OperationResult>? callback = null,
         int idleWaits = 1)
     {
@@ -915,7 +915,7 @@ internal static class DrawingNavigationService
         var callback = _queuedReferenceCallback;
         _queuedReferenceTargets = null;
         _queuedReferenceLabel = "object";
-        _queuedReferenceZoomFactor = 20.0;
+        _queuedReferenceZoomFactor = DataManagerSettings.DefaultZoomFactor;
         _queuedReferenceCallback = null;
         var result = targets is null
             ? OperationResult.Error("No queued symbol target was found.")
@@ -1021,7 +1021,7 @@ internal static class DrawingNavigationService
         }
     }
 
-    private static OperationResult RunTagCommand(DataManagerRow row, double zoomFactor = 20.0, Action<OperationResult>? completed = null)
+    private static OperationResult RunTagCommand(DataManagerRow row, double zoomFactor = DataManagerSettings.DefaultZoomFactor, Action<OperationResult>? completed = null)
     {
         zoomFactor = DataManagerSettingsStore.ClampZoomFactor(zoomFactor);
         var drawings = AffectedDrawingPaths(row).ToList();

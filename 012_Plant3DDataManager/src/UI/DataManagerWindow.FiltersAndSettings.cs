@@ -435,7 +435,7 @@ public partial class DataManagerWindow : UserControl
         if (_currentContext == null)
         {
             // 20 is the zoom factor used when no context is loaded.
-            return 20d;
+            return DataManagerSettings.DefaultZoomFactor;
         }
         return ReadZoomFactor(_settings.For(_currentContext.Scope).ZoomFactor);
     }
@@ -521,7 +521,7 @@ public partial class DataManagerWindow : UserControl
         // With nothing selected, 250 rows is the default limit.
         return PreviewRowLimitCombo.SelectedItem is PreviewRowLimitOption option
             ? DataManagerSettingsStore.NormalizePreviewRowLimit(option.Limit)
-            : 250;
+            : DataManagerSettings.DefaultPreviewRowLimit;
     }
 
     private void SelectLoadScope(DataManagerLoadScope scope)
