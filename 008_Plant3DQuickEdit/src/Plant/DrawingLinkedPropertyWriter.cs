@@ -13,7 +13,7 @@ internal static class DrawingLinkedPropertyWriter
     /// Writes a Plant property through the drawing object or row the
     /// editor displayed. Rows that are not owner-backed are only written
     /// through a weld row linked to the selected drawing object; anything
-    /// else is refused. Issue #283.
+    /// else is refused.
     /// </summary>
     public static void SetProperties(
         IQuickEditPropertyTarget target,
@@ -66,7 +66,7 @@ internal static class DrawingLinkedPropertyWriter
         StringCollection names)
     {
         // Switch each named property of the target row to Override mode
-        // and confirm that Plant kept it. Issue #288.
+        // and confirm that Plant kept it.
         foreach (string propertyName in names)
         {
             if (string.IsNullOrWhiteSpace(propertyName))
@@ -104,7 +104,7 @@ internal static class DrawingLinkedPropertyWriter
     /// <summary>
     /// Read the written properties back from the target's row and compare
     /// Plant's rendering with Quick Edit's value. This verifies the exact
-    /// RowId selected by the editor. Issue #286.
+    /// RowId selected by the editor.
     /// </summary>
     private static void VerifyRowValues(
         IQuickEditPropertyTarget target,

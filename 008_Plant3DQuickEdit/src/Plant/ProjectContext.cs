@@ -12,7 +12,7 @@ namespace Plant3DQuickEdit.Plant;
 /// Replaces the four parallel <c>string scopeName</c> /
 /// <c>Project? project</c> / <c>DataLinksManager? dlm</c> /
 /// <c>PnPDatabase? db</c> parameters that flowed through every dialog
-/// constructor after Phase 3. Issue #25.
+/// constructor.
 /// </summary>
 public sealed record ProjectContext(
     ClassScope Scope,

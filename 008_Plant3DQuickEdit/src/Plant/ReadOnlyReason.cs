@@ -2,7 +2,7 @@ namespace Plant3DQuickEdit.Plant;
 
 /// <summary>
 /// Why a <c>[ReadOnly]</c> property is read-only, with the source
-/// class name for "Acquired from <c>PipeRun</c>" tooltips. Issue #28.
+/// class name for "Acquired from <c>PipeRun</c>" tooltips.
 /// </summary>
 public sealed record ReadOnlyReason(ReadOnlyKind Kind, string SourceClass)
 {
