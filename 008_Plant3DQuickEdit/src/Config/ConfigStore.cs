@@ -165,8 +165,8 @@ namespace Plant3DQuickEdit.Config
                 }
 
                 // One-shot repair: an unmodified current seed is not a user stance.
-                if (sharedClass.NativeDefaultsVersion < 4 &&
-                    userClass.NativeDefaultsVersion >= 4 &&
+                if (sharedClass.NativeDefaultsVersion < QuickEditConfig.CurrentNativeDefaultsVersion &&
+                    userClass.NativeDefaultsVersion >= QuickEditConfig.CurrentNativeDefaultsVersion &&
                     QuickEditConfig.IsUntouchedEssentialSeed(sharedClass))
                 {
                     merged.Classes[className] = CloneClass(userClass);
