@@ -282,7 +282,7 @@ public static class ValidatorDataLoader
         SortedSet<string> classes)
     {
         foreach (var table in PipelineGroupTables(db))
-            AddTableMetadata(dataSet, table, fields, families, classes, "PipelineGroups");
+            AddTableMetadata(dataSet, table, fields, families, classes, PipelineGroupFamilyName);
     }
 
     private static void AddTableMetadata(
