@@ -143,7 +143,7 @@ namespace Plant3DQuickEdit.UI
 
                 // Handles, unlike ObjectIds, are compared as plain longs, so the same objects
                 // selected in a different order still match.
-                var newHandles = new HashSet<long>(ids.Select(id => (long)id.Handle.Value));
+                var newHandles = new HashSet<long>(ids.Select(id => id.Handle.Value));
                 if (newHandles.SetEquals(_loadedHandles)) return;  // exact same selection - skip
 
                 _reloadPending = true;
