@@ -261,12 +261,12 @@ namespace Plant3DDataValidator.UI
         private ValidatorSourceOption FindSource(string selectionKey, string name, ValidatorSourceOption exclude = null)
         {
             ValidatorSourceOption match = !string.IsNullOrWhiteSpace(selectionKey) 
-                ? _sourceOptions.FirstOrDefault(s => (object)s != (object)exclude && string.Equals(SourceSelectionKey(s), selectionKey, StringComparison.OrdinalIgnoreCase)) 
+                ? _sourceOptions.FirstOrDefault(s => s != exclude && string.Equals(SourceSelectionKey(s), selectionKey, StringComparison.OrdinalIgnoreCase)) 
                 : null;
             if (match == null)
             {
                 if (string.IsNullOrWhiteSpace(name)) return null;
-                match = _sourceOptions.FirstOrDefault(s => (object)s != (object)exclude && string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
+                match = _sourceOptions.FirstOrDefault(s => s != exclude && string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
             }
             return match;
         }
