@@ -124,8 +124,7 @@ public partial class DataValidatorWindow : UserControl
 			// only once.
 			HashSet<ValidationIssueKind> kinds = availableKinds.ToHashSet();
 			List<StatusFilterOption> options = new List<StatusFilterOption> { new StatusFilterOption("All statuses", null) };
-			ValidationIssueKind[] orderedKinds = OrderedKinds;
-			foreach (ValidationIssueKind kind in orderedKinds)
+			foreach (ValidationIssueKind kind in OrderedKinds)
 			{
 				if (kinds.Contains(kind))
 				{
