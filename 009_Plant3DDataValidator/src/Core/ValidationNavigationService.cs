@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using PlaneToWorldTransform = Autodesk.AutoCAD.Geometry.Matrix3d;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
@@ -410,11 +409,11 @@ public static partial class ValidationNavigationService
     /// twist about the view direction, and inverts it. It mirrors how DCS relates to WCS for the
     /// view record.
     /// </summary>
-    private static PlaneToWorldTransform BuildWorldToDisplayTransform(ViewTableRecord view)
+    private static Matrix3d BuildWorldToDisplayTransform(ViewTableRecord view)
     {
-        var worldToDcs = PlaneToWorldTransform.PlaneToWorld(view.ViewDirection);
-        worldToDcs = PlaneToWorldTransform.Displacement(view.Target - Point3d.Origin) * worldToDcs;
-        worldToDcs = PlaneToWorldTransform.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * worldToDcs;
+        var worldToDcs = Matrix3d.PlaneToWorld(view.ViewDirection);
+        worldToDcs = Matrix3d.Displacement(view.Target - Point3d.Origin) * worldToDcs;
+        worldToDcs = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * worldToDcs;
         return worldToDcs.Inverse();
     }
 
