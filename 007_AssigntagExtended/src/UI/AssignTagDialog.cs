@@ -15,7 +15,6 @@ using ValueListResolver = Plant3DQuickEdit.Plant.ValueListResolver;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using ObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
-using AcColorDrawing = System.Drawing.Color;
 using AcquisitionStatus = Autodesk.ProcessPower.ProjectManager.AcquisitionStatus;
 using DlmDataLinksManager = Autodesk.ProcessPower.DataLinks.DataLinksManager;
 using PnpDatabase = Autodesk.ProcessPower.DataObjects.PnPDatabase;
@@ -250,8 +249,8 @@ namespace AssigntagExtended.UI
                 Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font(Font.FontFamily, 8f, FontStyle.Bold),
-                BackColor = AcColorDrawing.FromArgb(255, 224, 178),  // soft amber
-                ForeColor = AcColorDrawing.FromArgb(133, 70, 0),     // dark amber text
+                BackColor = Color.FromArgb(255, 224, 178),  // soft amber
+                ForeColor = Color.FromArgb(133, 70, 0),     // dark amber text
                 Margin = new Padding(4, 0, 0, 0),
                 AccessibleName = "Extended Assign Tag beta"
             };
@@ -332,7 +331,7 @@ namespace AssigntagExtended.UI
                     Text = string.Empty,
                     Visible = false,
                     Font = new Font(Font.FontFamily, 9f, FontStyle.Italic),
-                    ForeColor = AcColorDrawing.DimGray
+                    ForeColor = Color.DimGray
                 };
                 root.Controls.Add(_tagPreviewLabel, 0, 2);
             }
@@ -363,7 +362,7 @@ namespace AssigntagExtended.UI
                     Text = "Read-only: no drawing object",
                     AutoSize = true,
                     Padding = new Padding(0, 6, 8, 0),
-                    ForeColor = AcColorDrawing.DimGray
+                    ForeColor = Color.DimGray
                 });
             }
             okBtn.Click += OnOkClicked;
@@ -773,7 +772,7 @@ namespace AssigntagExtended.UI
                 AutoSize = true,
                 MaximumSize = new Size(FieldInputWidth, 0),
                 Margin = new Padding(FieldLabelWidth, 0, 0, 8),
-                ForeColor = stored == null || stored.Contains("?") ? AcColorDrawing.Firebrick : AcColorDrawing.DimGray
+                ForeColor = stored == null || stored.Contains("?") ? Color.Firebrick : Color.DimGray
             });
         }
 
@@ -985,15 +984,15 @@ namespace AssigntagExtended.UI
             {
                 case ColumnPolicy.FieldStatus.Acquired:
                     SetReadOnly(input);
-                    input.BackColor = AcColorDrawing.FromArgb(230, 230, 245);    // pale lavender
-                    input.ForeColor = AcColorDrawing.FromArgb(100, 100, 130);    // muted text
+                    input.BackColor = Color.FromArgb(230, 230, 245);    // pale lavender
+                    input.ForeColor = Color.FromArgb(100, 100, 130);    // muted text
                     AttachTip(input, owner, "This value is acquired from a parent object. " +
                                             "Use the lightning button to switch it to Override mode.");
                     break;
 
                 case ColumnPolicy.FieldStatus.Overridden:
-                    input.BackColor = AcColorDrawing.FromArgb(255, 255, 180);    // pale yellow
-                    input.ForeColor = AcColorDrawing.FromArgb(80, 70, 0);        // dark text
+                    input.BackColor = Color.FromArgb(255, 255, 180);    // pale yellow
+                    input.ForeColor = Color.FromArgb(80, 70, 0);        // dark text
                     AttachTip(input, owner,
                         "This value normally comes from a parent object but has been " +
                         "explicitly overridden on this row. Editing it sets a new override.");
@@ -1001,8 +1000,8 @@ namespace AssigntagExtended.UI
 
                 case ColumnPolicy.FieldStatus.Locked:
                     SetReadOnly(input);
-                    input.BackColor = AcColorDrawing.FromArgb(245, 245, 245);    // light gray
-                    input.ForeColor = AcColorDrawing.DimGray;
+                    input.BackColor = Color.FromArgb(245, 245, 245);    // light gray
+                    input.ForeColor = Color.DimGray;
                     AttachTip(input, owner, "This value can't be overridden — Plant 3D won't accept a write.");
                     break;
                 // Editable rows keep their default look.
@@ -1311,7 +1310,7 @@ namespace AssigntagExtended.UI
                     ? "Tag already exists in the project."
                     : string.Empty;
                 _tagPreviewLabel.Visible = duplicate;
-                _tagPreviewLabel.ForeColor = duplicate ? Color.Firebrick : AcColorDrawing.DimGray;
+                _tagPreviewLabel.ForeColor = duplicate ? Color.Firebrick : Color.DimGray;
             }
         }
 
