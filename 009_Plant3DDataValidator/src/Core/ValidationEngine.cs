@@ -64,14 +64,14 @@ namespace Plant3DDataValidator.Core
                 groupA.TryGetValue(key, out rowsA);
                 List<ValidationRow> rowsB;
                 groupB.TryGetValue(key, out rowsB);
-                List<ValidationRow> rowsCInner = null;
-                if (has3Way) groupC.TryGetValue(key, out rowsCInner);
+                List<ValidationRow> rowsC = null;
+                if (has3Way) groupC.TryGetValue(key, out rowsC);
 
                 bool presentA = rowsA != null;
                 bool presentB = rowsB != null;
                 // In two-way mode C counts as present, so it never triggers a missing-in-C issue
                 // or blocks the value comparison.
-                bool presentC = !has3Way || rowsCInner != null;
+                bool presentC = !has3Way || rowsC != null;
 
                 if (!presentA)
                 {
@@ -80,7 +80,7 @@ namespace Plant3DDataValidator.Core
                         Kind = ValidationIssueKind.MissingInA,
                         Key = key,
                         RowB = rowsB?.FirstOrDefault(),
-                        RowC = rowsCInner?.FirstOrDefault(),
+                        RowC = rowsC?.FirstOrDefault(),
                         Message = MissingMessage(key, "A", presentB, has3Way && presentC)
                     });
                 }
@@ -91,7 +91,7 @@ namespace Plant3DDataValidator.Core
                         Kind = ValidationIssueKind.MissingInB,
                         Key = key,
                         RowA = rowsA?.FirstOrDefault(),
-                        RowC = rowsCInner?.FirstOrDefault(),
+                        RowC = rowsC?.FirstOrDefault(),
                         Message = MissingMessage(key, "B", presentA, has3Way && presentC)
                     });
                 }
@@ -110,11 +110,11 @@ namespace Plant3DDataValidator.Core
                 // Values are compared only when the key exists on every active side and exactly
                 // once on each. A duplicated key gets a duplicate issue, not a field comparison.
                 if (!presentA || !presentB || (has3Way && !presentC)) continue;
-                if (rowsA.Count != 1 || rowsB.Count != 1 || (has3Way && rowsCInner.Count != 1)) continue;
+                if (rowsA.Count != 1 || rowsB.Count != 1 || (has3Way && rowsC.Count != 1)) continue;
 
                 ValidationRow a = rowsA[0];
                 ValidationRow b = rowsB[0];
-                ValidationRow cMatch = has3Way ? rowsCInner[0] : null;
+                ValidationRow c = has3Way ? rowsC[0] : null;
 
                 foreach (ValidationFieldMapping mapping in mappings)
                 {
@@ -128,7 +128,7 @@ namespace Plant3DDataValidator.Core
 
                     string valueA = hasA ? Normalize(a.Text(mapping.FieldA)) : null;
                     string valueB = hasB ? Normalize(b.Text(mapping.FieldB)) : null;
-                    string valueC = hasC ? Normalize(cMatch.Text(mapping.FieldC)) : null;
+                    string valueC = hasC ? Normalize(c.Text(mapping.FieldC)) : null;
 
                     // Comparison uses trimmed text, ignoring case. The issue below still reports
                     // the raw, untrimmed values.
@@ -146,10 +146,10 @@ namespace Plant3DDataValidator.Core
                         FieldC = hasC ? mapping.FieldC : "",
                         ValueA = hasA ? a.Text(mapping.FieldA) : "",
                         ValueB = hasB ? b.Text(mapping.FieldB) : "",
-                        ValueC = hasC ? cMatch.Text(mapping.FieldC) : "",
+                        ValueC = hasC ? c.Text(mapping.FieldC) : "",
                         RowA = a,
                         RowB = b,
-                        RowC = cMatch,
+                        RowC = c,
                         ValueAAgreement = agreement.Item1,
                         ValueBAgreement = agreement.Item2,
                         ValueCAgreement = agreement.Item3,

@@ -411,10 +411,10 @@ public static partial class ValidationNavigationService
     /// </summary>
     private static Matrix3d BuildWorldToDisplayTransform(ViewTableRecord view)
     {
-        var worldToDcs = Matrix3d.PlaneToWorld(view.ViewDirection);
-        worldToDcs = Matrix3d.Displacement(view.Target - Point3d.Origin) * worldToDcs;
-        worldToDcs = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * worldToDcs;
-        return worldToDcs.Inverse();
+        var displayToWorld = Matrix3d.PlaneToWorld(view.ViewDirection);
+        displayToWorld = Matrix3d.Displacement(view.Target - Point3d.Origin) * displayToWorld;
+        displayToWorld = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * displayToWorld;
+        return displayToWorld.Inverse();
     }
 
     private static Point3d CenterOf(Extents3d extents)

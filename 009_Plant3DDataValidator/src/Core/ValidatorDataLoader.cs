@@ -348,7 +348,7 @@ public static class ValidatorDataLoader
             return dataSet;
 
         var rowChainCache = new Dictionary<string, IReadOnlyList<TableRowValueSource>>(StringComparer.OrdinalIgnoreCase);
-        var classNameByTable = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var familyNameByClass = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var requestedColumnsByClass = new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase);
         // Row ids already emitted are shared with the pipeline group pass, so a group row that
         // also has a data link appears only once.
@@ -440,8 +440,8 @@ public static class ValidatorDataLoader
 
             // The family is resolved once per class and reused, because resolving it walks the
             // whole base-table chain.
-            if (!classNameByTable.TryGetValue(className, out var familyName))
-                classNameByTable[className] = familyName = ResolveFamilyName(table);
+            if (!familyNameByClass.TryGetValue(className, out var familyName))
+                familyNameByClass[className] = familyName = ResolveFamilyName(table);
 
             // ClassFamilies is filled even for rows that the family or class filters then skip, so
             // the class-to-family map covers every class that was seen.

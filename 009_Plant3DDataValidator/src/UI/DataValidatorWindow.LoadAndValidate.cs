@@ -337,9 +337,9 @@ public partial class DataValidatorWindow : UserControl
                 _bypassPersistentRowCacheForNextRowLoads = true;
             }
 
-            var local = forceRefresh ? "Refreshed" : "Loaded";
+            var action = forceRefresh ? "Refreshed" : "Loaded";
             var cMeta = _dataC == null ? "" : $", {_dataC.Fields.Count:n0} C field(s)";
-            StatusText.Text = $"{local} metadata: {_dataA.Fields.Count:n0} A field(s), {_dataB.Fields.Count:n0} B field(s){cMeta}. Choose classes before validating.";
+            StatusText.Text = $"{action} metadata: {_dataA.Fields.Count:n0} A field(s), {_dataB.Fields.Count:n0} B field(s){cMeta}. Choose classes before validating.";
             UpdateResultsGuideOverlay();
             return true;
         }
