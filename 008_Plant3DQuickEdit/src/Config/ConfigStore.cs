@@ -40,15 +40,15 @@ namespace Plant3DQuickEdit.Config
                 // Files at version 3 or lower are migrated and kept. Newer files, a null result or
                 // a parse failure all fall through to an empty default that is cached under the
                 // same path.
-                if (cfg != null && cfg.Version <= 3)
+                if (cfg != null && cfg.Version <= QuickEditConfig.CurrentVersion)
                 {
                     MigrateLegacyTabs(cfg);
                     _cached = cfg;
                     _cachedPath = path;
                     return _cached;
                 }
-                if (cfg != null && cfg.Version > 3)
-                    WriteToEditor(doc, $"[Plant3DQuickEdit] Config v{cfg.Version} at '{path}' is newer than this plugin (v{3}). Update the plugin.");
+                if (cfg != null && cfg.Version > QuickEditConfig.CurrentVersion)
+                    WriteToEditor(doc, $"[Plant3DQuickEdit] Config v{cfg.Version} at '{path}' is newer than this plugin (v{QuickEditConfig.CurrentVersion}). Update the plugin.");
             }
             catch (Exception ex)
             {
@@ -70,13 +70,13 @@ namespace Plant3DQuickEdit.Config
             {
                 string json = File.ReadAllText(path);
                 var cfg = JsonSerializer.Deserialize<QuickEditConfig>(json, JsonOptions);
-                if (cfg != null && cfg.Version <= 3)
+                if (cfg != null && cfg.Version <= QuickEditConfig.CurrentVersion)
                 {
                     MigrateLegacyTabs(cfg);
                     return cfg;
                 }
-                if (cfg != null && cfg.Version > 3)
-                    WriteToEditor(doc, $"[Plant3DQuickEdit] User config v{cfg.Version} at '{path}' is newer than this plugin (v{3}). Update the plugin.");
+                if (cfg != null && cfg.Version > QuickEditConfig.CurrentVersion)
+                    WriteToEditor(doc, $"[Plant3DQuickEdit] User config v{cfg.Version} at '{path}' is newer than this plugin (v{QuickEditConfig.CurrentVersion}). Update the plugin.");
             }
             catch (Exception ex)
             {
