@@ -500,8 +500,7 @@ namespace Plant3DQuickEdit
             var parts = new List<string>();
             foreach (var (key, _) in kwb.Keywords)
             {
-                var keyName = key;
-                parts.Add(keyName);
+                parts.Add(key);
             }
             return parts.Count > 0 ? "/" + string.Join("/", parts) : "";
         }

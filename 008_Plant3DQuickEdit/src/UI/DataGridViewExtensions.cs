@@ -11,8 +11,7 @@ internal static class DataGridViewExtensions
     /// </summary>
     public static void DoubleBuffered(this DataGridView dgv, bool setting)
     {
-        var dgvType = typeof(DataGridView);
-        var pi = dgvType.GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic);
+        var pi = typeof(DataGridView).GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic);
         pi?.SetValue(dgv, setting);
     }
 }

@@ -1852,10 +1852,9 @@ public class QuickEditPalette : UserControl
 
         // Read-only toggle: hidden when the column is acquired (parent owns
         // it) or hard read-only, since a user toggle is meaningless there.
-        bool schemaReadOnly = anyReadOnly;
         // A user read-only toggle does nothing on acquired or hard read-only cells, so it is
         // hidden there.
-        if (!allAcquired && !schemaReadOnly)
+        if (!allAcquired && !anyReadOnly)
         {
             var userToggle = new ToolStripMenuItem(
                 binding.Settings.ReadOnly.Contains(propName)
