@@ -173,7 +173,7 @@ namespace Plant3DQuickEdit.Config
                     continue;
                 }
 
-                var merged2 = new ClassSettings
+                var mergedClass = new ClassSettings
                 {
                     NativeDefaultsVersion =
                         Math.Min(sharedClass.NativeDefaultsVersion, userClass.NativeDefaultsVersion),
@@ -187,9 +187,9 @@ namespace Plant3DQuickEdit.Config
                 // User display names overwrite shared ones key by key, using the shared
                 // dictionary's comparer.
                 foreach (var dn in userClass.DisplayNames)
-                    merged2.DisplayNames[dn.Key] = dn.Value;
+                    mergedClass.DisplayNames[dn.Key] = dn.Value;
 
-                merged.Classes[className] = merged2;
+                merged.Classes[className] = mergedClass;
             }
 
             return merged;

@@ -145,12 +145,12 @@ namespace Plant3DQuickEdit.Plant
 
         public static bool IsHardReadOnlyForTarget(IQuickEditPropertyTarget target, PropertyState state)
         {
-            bool linkedStrataWeld = state != null &&
+            bool linkedWeldCanWrite = state != null &&
                 target.CanWriteThroughLinkedWeldObject(state.Name);
 
             // A row-id target with no owner object or linked weld path to write through is
             // read-only whatever the column state.
-            if (target.WritesByRowId && !target.CanWriteThroughOwnerObject && !linkedStrataWeld)
+            if (target.WritesByRowId && !target.CanWriteThroughOwnerObject && !linkedWeldCanWrite)
                 return true;
 
             if (state?.ReadOnly == null) return false;
@@ -159,7 +159,7 @@ namespace Plant3DQuickEdit.Plant
             if (state.ReadOnly.Kind == ReadOnlyKind.Acquired)
                 return state.IsAcquired && !state.CanOverrideAcquisition;
             if (state.ReadOnly.Kind == ReadOnlyKind.SdkReadOnly &&
-                (target.CanWriteThroughOwnerObject || linkedStrataWeld))
+                (target.CanWriteThroughOwnerObject || linkedWeldCanWrite))
                 return false;
 
             return true;

@@ -46,8 +46,8 @@ namespace Plant3DQuickEdit.UI
                 int cur = 0;
                 if (this.Value is int i) cur = i;
                 else if (this.Value is decimal d) cur = (int)d;
-                else if (this.Value != null && int.TryParse(this.Value.ToString(), out int tmp)) cur = tmp;
-                else if (initialFormattedValue != null && int.TryParse(initialFormattedValue.ToString(), out int tmp2)) cur = tmp2;
+                else if (this.Value != null && int.TryParse(this.Value.ToString(), out int parsedValue)) cur = parsedValue;
+                else if (initialFormattedValue != null && int.TryParse(initialFormattedValue.ToString(), out int parsedFormatted)) cur = parsedFormatted;
 
                 // The value is clamped before it is assigned, because NumericUpDown throws when
                 // Value falls outside Minimum..Maximum. For example, a stored 250 with a 0..100

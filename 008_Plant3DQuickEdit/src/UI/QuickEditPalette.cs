@@ -1650,13 +1650,13 @@ public class QuickEditPalette : UserControl
         }
 
         // ---- Property name text (after icon) ----
-        string propName = e.FormattedValue?.ToString() ?? "";
+        string label = e.FormattedValue?.ToString() ?? "";
         var textRect = new Rectangle(
             iconRect.Right + 4,
             e.CellBounds.Top,
             Math.Max(0, e.CellBounds.Right - iconRect.Right - 6),
             e.CellBounds.Height);
-        TextRenderer.DrawText(e.Graphics, propName, style.Font, textRect, textColor,
+        TextRenderer.DrawText(e.Graphics, label, style.Font, textRect, textColor,
             TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
 
         e.Handled = true;
