@@ -1535,8 +1535,7 @@ namespace AssigntagExtended
 
                     // Heuristic: any table whose name contains "Relationship" or
                     // which looks like a relationship record table.
-                    bool looksLikeRelTable = LooksLikeRelationshipTable(table);
-                    if (!looksLikeRelTable) continue;
+                    if (!LooksLikeRelationshipTable(table)) continue;
 
                     // Find the column(s) whose value equals sourceRowId.
                     foreach (var col in table.AllColumns!)
