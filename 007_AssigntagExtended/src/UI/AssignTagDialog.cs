@@ -1051,13 +1051,11 @@ namespace AssigntagExtended.UI
             var liveSnapshot = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, Control> kv in _columnInputs)
             {
-                string c = kv.Key;
-                Control ctrl = kv.Value;
                 // Exclude the counter column from the snapshot -- it's the
                 // one whose value we're trying to find, not a constraint.
-                liveSnapshot[c] = string.Equals(c, columnName, StringComparison.OrdinalIgnoreCase)
+                liveSnapshot[kv.Key] = string.Equals(kv.Key, columnName, StringComparison.OrdinalIgnoreCase)
                     ? string.Empty
-                    : ctrl.Text;
+                    : kv.Value.Text;
             }
 
             // This check comes after the snapshot is built. Without a project, Next does nothing
@@ -1280,9 +1278,7 @@ namespace AssigntagExtended.UI
             var fieldValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, Control> kv in _columnInputs)
             {
-                string c = kv.Key;
-                Control ctrl = kv.Value;
-                fieldValues[c] = ctrl.Text;
+                fieldValues[kv.Key] = kv.Value.Text;
             }
             return TagFormatReader.Render(_tokens, fieldValues);
         }
