@@ -299,10 +299,9 @@ internal static class TagTargetResolver
 
                 if (rows == null || rows.Length == 0) return -1;
 
-                string relatedRole = sourceRole;
                 foreach (PnPRow relationshipRow in rows)
                 {
-                    int relatedId = ReadInt(relationshipRow, relatedRole);
+                    int relatedId = ReadInt(relationshipRow, sourceRole);
                     // A negative or missing id, or one equal to the input row, is skipped so the
                     // row never resolves to itself.
                     if (relatedId >= 0 && relatedId != rowId) return relatedId;

@@ -126,7 +126,7 @@ public static class RibbonSetup
  string command,
  string id)
  {
- var btn = new RibbonButton
+ return new RibbonButton
  {
  Text = text,
  ToolTip = tooltip,
@@ -136,7 +136,5 @@ public static class RibbonSetup
  Size = RibbonItemSize.Standard,
  Orientation = Orientation.Vertical
  };
-
- return btn;
  }
 }
