@@ -716,13 +716,13 @@ namespace AssigntagExtended
                                 if (!chain.Contains(targetCls, StringComparer.OrdinalIgnoreCase)) continue;
                                 string targetProp = ((dynamic)d).TargetProperty?.PropertyName ?? "?";
                                 var src = ((dynamic)d).SourceProperty;
-                                string srcCls2 = (string?)(src?.ClassName) ?? "?";
+                                string srcCls = (string?)(src?.ClassName) ?? "?";
                                 string srcProp = (string?)(src?.PropertyName) ?? "?";
                                 var rel = ((dynamic)d).RelationshipConstraint;
                                 string relType = (string?)(rel?.RelationshipTypeName) ?? "?";
                                 string srcRole = (string?)(rel?.SourceRoleName) ?? "?";
                                 string tgtRole = (string?)(rel?.TargetRoleName) ?? "?";
-                                sb.AppendLine($"    {targetCls}.{targetProp}  ←  {srcCls2}.{srcProp}");
+                                sb.AppendLine($"    {targetCls}.{targetProp}  ←  {srcCls}.{srcProp}");
                                 sb.AppendLine($"      relType='{relType}' srcRole='{srcRole}' tgtRole='{tgtRole}'");
                             }
                             catch { }
@@ -777,13 +777,13 @@ namespace AssigntagExtended
             int rowId = -1;
             string className = string.Empty;
 
-            var ppApp = PlantInstance.PlantApplication.CurrentProject;
-            if (ppApp?.ProjectParts is not null)
+            var currentProject = PlantInstance.PlantApplication.CurrentProject;
+            if (currentProject?.ProjectParts is not null)
             {
                 foreach (string pk in new[] { "PnId", "Piping" })
                 {
                     Project? part = null;
-                    try { part = ppApp.ProjectParts[pk]!; } catch { }
+                    try { part = currentProject.ProjectParts[pk]!; } catch { }
                     if (part is null) continue;
                     try
                     {

@@ -268,10 +268,10 @@ public static class ConfigStore
     {
         try
         {
-            string sharedPath = GetUserConfigPath(doc);
-            if (!File.Exists(sharedPath))
+            string userConfigPath = GetUserConfigPath(doc);
+            if (!File.Exists(userConfigPath))
                 return false;
-            return File.GetAttributes(sharedPath).HasFlag(FileAttributes.ReadOnly);
+            return File.GetAttributes(userConfigPath).HasFlag(FileAttributes.ReadOnly);
         }
         catch
         {

@@ -102,7 +102,7 @@ internal static class ActiveDrawingTagScanner
         string? tag = ReadString(target.Table, target.TagRowId, "Tag");
         // Falls back from the tag-format owner name to the table's DisplayName attribute, then to
         // the raw class name.
-        string className = TagFormatReader.GetFormatOwnerDisplayName(target.Table) ?? SafeDisplayName(target.Table) ?? target.TagClassName;
+        string displayClassName = TagFormatReader.GetFormatOwnerDisplayName(target.Table) ?? SafeDisplayName(target.Table) ?? target.TagClassName;
 
         AuditSourceCategory sourceCategory = AuditSourceCategoryService.Resolve(target.SourceClassName);
 
@@ -115,7 +115,7 @@ internal static class ActiveDrawingTagScanner
             AuditSourceDisplayName = sourceCategory.DisplayName,
             TagRowId = target.TagRowId,
             TagClassName = target.TagClassName,
-            DisplayClassName = className,
+            DisplayClassName = displayClassName,
             PartKey = target.PartKey,
             Project = target.Project,
             DataLinksManager = target.DataLinksManager,
@@ -337,7 +337,7 @@ internal static class ActiveDrawingTagScanner
             // A long value is narrowed only when it fits in an int; otherwise the text parse below
             // returns -1.
             if (value is long l && l <= int.MaxValue && l >= int.MinValue) return (int)l;
-            return int.TryParse(value.ToString(), out int r) ? r : -1;
+            return int.TryParse(value.ToString(), out int parsed) ? parsed : -1;
         }
         catch { return -1; }
     }

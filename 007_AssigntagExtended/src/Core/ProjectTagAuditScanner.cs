@@ -73,8 +73,8 @@ internal static class ProjectTagAuditScanner
         HashSet<string> hiddenSources = config.HiddenAuditSourceSet();
         HashSet<string> hiddenClasses = config.HiddenAuditClassSet();
         List<RowAudit> all = LoadAuditedRows(project, dlm, db, drawings.Keys.ToHashSet());
-        IReadOnlyList<AuditClassVisibilityOption> classOptions = BuildSourceOptions(all, hiddenSources);
-        IReadOnlyList<AuditClassVisibilityOption> technicalClassOptions = BuildClassOptions(all, hiddenClasses);
+        IReadOnlyList<AuditClassVisibilityOption> sourceOptions = BuildSourceOptions(all, hiddenSources);
+        IReadOnlyList<AuditClassVisibilityOption> classOptions = BuildClassOptions(all, hiddenClasses);
         // Options are built from all rows before filtering, so hidden sources and classes stay
         // listed and can be switched back on.
         List<RowAudit> visible = all.Where(r => !IsHidden(r, hiddenSources, hiddenClasses)).ToList();
@@ -89,8 +89,8 @@ internal static class ProjectTagAuditScanner
         int errors = drawingResults.Sum(d => d.ErrorCount);
         return new ProjectTagAuditResult(
             drawingResults,
+            sourceOptions,
             classOptions,
-            technicalClassOptions,
             $"{context.DisplayName}: {drawings.Count} drawing(s), {total} audited tag row(s), {errors} error(s).",
             true);
     }
@@ -592,16 +592,16 @@ internal static class ProjectTagAuditScanner
     {
         try
         {
-            PnPTable? relationship = dlm.GetPnPDatabase()?.Tables[relationshipType];
-            if (relationship is null) return -1;
+            PnPTable? relationshipTable = dlm.GetPnPDatabase()?.Tables[relationshipType];
+            if (relationshipTable is null) return -1;
 
             PnPRow[]? rows = null;
-            try { rows = relationship.Select($"{sourceRole}={rowId}"); }
+            try { rows = relationshipTable.Select($"{sourceRole}={rowId}"); }
             catch { }
 
             if (rows is null || rows.Length == 0)
             {
-                try { rows = relationship.Select($"{targetRole}={rowId}"); }
+                try { rows = relationshipTable.Select($"{targetRole}={rowId}"); }
                 catch { }
                 if (rows is null || rows.Length == 0) return -1;
 
@@ -701,9 +701,9 @@ internal static class ProjectTagAuditScanner
         {
             object? value = row[columnName];
             if (value is null || value == DBNull.Value) return 0L;
-            if (value is long l1) return l1;
-            if (value is int i1) return i1;
-            return long.TryParse(value.ToString(), out long i) ? i : 0L;
+            if (value is long longValue) return longValue;
+            if (value is int intValue) return intValue;
+            return long.TryParse(value.ToString(), out long parsed) ? parsed : 0L;
         }
         catch { return 0L; }
     }

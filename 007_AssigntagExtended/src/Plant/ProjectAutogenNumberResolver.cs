@@ -88,9 +88,9 @@ namespace AssigntagExtended.Plant
             {
                 // The live value replaces the snapshot so a counter advanced elsewhere since the
                 // properties were read is not reused. Any failure keeps the snapshot values.
-                if (project.GetProjectAutogenPropertyValue(property.Key, out int livePrefix, out int liveIncrement))
+                if (project.GetProjectAutogenPropertyValue(property.Key, out int liveLastUsed, out int liveIncrement))
                 {
-                    lastUsed = livePrefix;
+                    lastUsed = liveLastUsed;
                     if (liveIncrement != 0) increment = liveIncrement;
                 }
             }
@@ -99,7 +99,7 @@ namespace AssigntagExtended.Plant
             // A fixed length wins over the hint, and the width is never below 1. For example, a
             // hint of 0 with no fixed length pads 7 as "7", while fixedLength 3 pads it as "007".
             int padWidth = fixedLength > 0 ? fixedLength : Math.Max(1, widthHint);
-            int num = FindNextAvailableValue(
+            int nextValue = FindNextAvailableValue(
                 dataLinksManager,
                 table.Name,
                 lastUsed,
@@ -112,18 +112,18 @@ namespace AssigntagExtended.Plant
 
             // A negative number comes only from the fixed-length overflow check, so the message
             // can name the largest value that fits, for example "999" for a length of 3.
-            if (num < 0)
+            if (nextValue < 0)
             {
                 string max = fixedLength > 0 ? new string('9', fixedLength) : "(unknown)";
                 return ProjectAutogenNumberResult.Unavailable(
                     $"{counterColumn} uses fixed numeric length {fixedLength}; project autogen '{property.Key}' cannot advance past {max}.");
             }
 
-            string numericPart = num.ToString().PadLeft(padWidth, '0');
+            string numericPart = nextValue.ToString().PadLeft(padWidth, '0');
             return ProjectAutogenNumberResult.Found(new ProjectAutogenNumberCandidate(
                 property.Key,
                 numericPart,
-                num,
+                nextValue,
                 lastUsed,
                 increment));
         }

@@ -211,14 +211,14 @@ namespace AssigntagExtended.Plant
         {
             try
             {
-                string objectClass = new string(
+                string expectedClass = new string(
                     dlm.GetObjectClassname(expectedRowId) is {} destinationClass
                         ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
                             System.Linq.Enumerable.Where(destinationClass, char.IsLetterOrDigit), char.ToLowerInvariant))
                         : Array.Empty<char>());
                 // Class names are compared after keeping only letters and digits, lower-cased, so
                 // "Pipe Line Group" matches "pipelinegroup".
-                if (objectClass is not ("pipelinegroup" or "pipelinegroups" or
+                if (expectedClass is not ("pipelinegroup" or "pipelinegroups" or
                     "p3dlinegroup" or "p3dlinegroups" or
                     "signallinegroup" or "signallinegroups"))
                 {

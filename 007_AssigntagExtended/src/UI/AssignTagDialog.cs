@@ -658,15 +658,15 @@ namespace AssigntagExtended.UI
                     var colFilter = new StringCollection();
                     foreach (string c in colList) colFilter.Add(c);
 
-                    StringCollection rows = _dlm.GetProperties(_rowId, colFilter, true);
+                    StringCollection values = _dlm.GetProperties(_rowId, colFilter, true);
                     // The indexed read is trusted only when it returns exactly one value per
                     // requested column, because the values are matched to columns by position. Any
                     // other count falls back to the table read.
-                    if (rows != null && rows.Count == colList.Count)
+                    if (values != null && values.Count == colList.Count)
                     {
                         for (int i = 0; i < colList.Count; i++)
                         {
-                            string value = rows[i];
+                            string value = values[i];
                             // Empty strings become null, the same as DBNull in the fallback, so
                             // both read paths report a missing value the same way.
                             result[colList[i]] = string.IsNullOrEmpty(value) ? null : value;
