@@ -40,15 +40,15 @@ namespace Plant3DQuickEdit.Config
                 // Files at version 3 or lower are migrated and kept. Newer files, a null result or
                 // a parse failure all fall through to an empty default that is cached under the
                 // same path.
-                if (cfg != null && cfg.Version <= 3)
+                if (cfg != null && cfg.Version <= QuickEditConfig.CurrentVersion)
                 {
                     MigrateLegacyTabs(cfg);
                     _cached = cfg;
                     _cachedPath = path;
                     return _cached;
                 }
-                if (cfg != null && cfg.Version > 3)
-                    WriteToEditor(doc, $"[Plant3DQuickEdit] Config v{cfg.Version} at '{path}' is newer than this plugin (v{3}). Update the plugin.");
+                if (cfg != null && cfg.Version > QuickEditConfig.CurrentVersion)
+                    WriteToEditor(doc, $"[Plant3DQuickEdit] Config v{cfg.Version} at '{path}' is newer than this plugin (v{QuickEditConfig.CurrentVersion}). Update the plugin.");
             }
             catch (Exception ex)
             {
@@ -70,13 +70,13 @@ namespace Plant3DQuickEdit.Config
             {
                 string json = File.ReadAllText(path);
                 var cfg = JsonSerializer.Deserialize<QuickEditConfig>(json, JsonOptions);
-                if (cfg != null && cfg.Version <= 3)
+                if (cfg != null && cfg.Version <= QuickEditConfig.CurrentVersion)
                 {
                     MigrateLegacyTabs(cfg);
                     return cfg;
                 }
-                if (cfg != null && cfg.Version > 3)
-                    WriteToEditor(doc, $"[Plant3DQuickEdit] User config v{cfg.Version} at '{path}' is newer than this plugin (v{3}). Update the plugin.");
+                if (cfg != null && cfg.Version > QuickEditConfig.CurrentVersion)
+                    WriteToEditor(doc, $"[Plant3DQuickEdit] User config v{cfg.Version} at '{path}' is newer than this plugin (v{QuickEditConfig.CurrentVersion}). Update the plugin.");
             }
             catch (Exception ex)
             {
@@ -165,15 +165,15 @@ namespace Plant3DQuickEdit.Config
                 }
 
                 // One-shot repair: an unmodified current seed is not a user stance.
-                if (sharedClass.NativeDefaultsVersion < 4 &&
-                    userClass.NativeDefaultsVersion >= 4 &&
+                if (sharedClass.NativeDefaultsVersion < QuickEditConfig.CurrentNativeDefaultsVersion &&
+                    userClass.NativeDefaultsVersion >= QuickEditConfig.CurrentNativeDefaultsVersion &&
                     QuickEditConfig.IsUntouchedEssentialSeed(sharedClass))
                 {
                     merged.Classes[className] = CloneClass(userClass);
                     continue;
                 }
 
-                var merged2 = new ClassSettings
+                var mergedClass = new ClassSettings
                 {
                     NativeDefaultsVersion =
                         Math.Min(sharedClass.NativeDefaultsVersion, userClass.NativeDefaultsVersion),
@@ -187,9 +187,9 @@ namespace Plant3DQuickEdit.Config
                 // User display names overwrite shared ones key by key, using the shared
                 // dictionary's comparer.
                 foreach (var dn in userClass.DisplayNames)
-                    merged2.DisplayNames[dn.Key] = dn.Value;
+                    mergedClass.DisplayNames[dn.Key] = dn.Value;
 
-                merged.Classes[className] = merged2;
+                merged.Classes[className] = mergedClass;
             }
 
             return merged;

@@ -1650,13 +1650,13 @@ public class QuickEditPalette : UserControl
         }
 
         // ---- Property name text (after icon) ----
-        string propName = e.FormattedValue?.ToString() ?? "";
+        string label = e.FormattedValue?.ToString() ?? "";
         var textRect = new Rectangle(
             iconRect.Right + 4,
             e.CellBounds.Top,
             Math.Max(0, e.CellBounds.Right - iconRect.Right - 6),
             e.CellBounds.Height);
-        TextRenderer.DrawText(e.Graphics, propName, style.Font, textRect, textColor,
+        TextRenderer.DrawText(e.Graphics, label, style.Font, textRect, textColor,
             TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
 
         e.Handled = true;
@@ -1852,10 +1852,9 @@ public class QuickEditPalette : UserControl
 
         // Read-only toggle: hidden when the column is acquired (parent owns
         // it) or hard read-only, since a user toggle is meaningless there.
-        bool schemaReadOnly = anyReadOnly;
         // A user read-only toggle does nothing on acquired or hard read-only cells, so it is
         // hidden there.
-        if (!allAcquired && !schemaReadOnly)
+        if (!allAcquired && !anyReadOnly)
         {
             var userToggle = new ToolStripMenuItem(
                 binding.Settings.ReadOnly.Contains(propName)

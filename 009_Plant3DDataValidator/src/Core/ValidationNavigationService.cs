@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using PlaneToWorldTransform = Autodesk.AutoCAD.Geometry.Matrix3d;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
@@ -410,12 +409,12 @@ public static partial class ValidationNavigationService
     /// twist about the view direction, and inverts it. It mirrors how DCS relates to WCS for the
     /// view record.
     /// </summary>
-    private static PlaneToWorldTransform BuildWorldToDisplayTransform(ViewTableRecord view)
+    private static Matrix3d BuildWorldToDisplayTransform(ViewTableRecord view)
     {
-        var worldToDcs = PlaneToWorldTransform.PlaneToWorld(view.ViewDirection);
-        worldToDcs = PlaneToWorldTransform.Displacement(view.Target - Point3d.Origin) * worldToDcs;
-        worldToDcs = PlaneToWorldTransform.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * worldToDcs;
-        return worldToDcs.Inverse();
+        var displayToWorld = Matrix3d.PlaneToWorld(view.ViewDirection);
+        displayToWorld = Matrix3d.Displacement(view.Target - Point3d.Origin) * displayToWorld;
+        displayToWorld = Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target) * displayToWorld;
+        return displayToWorld.Inverse();
     }
 
     private static Point3d CenterOf(Extents3d extents)
