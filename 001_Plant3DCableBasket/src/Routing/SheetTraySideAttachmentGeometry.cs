@@ -48,8 +48,9 @@ internal static class SheetTraySideAttachmentGeometry
         double bearing = p.TryGetValue("FIT_T", out double bore) ? bore : leaf.ThicknessMm;
         var outerOutline = Outline(false);
         var innerOutline = Outline(true);
-        // Only vertices 0 and 20 are flagged, the two shoulder points and the last arc point on
-        // the positive side, counted by the outline order below.
+        // Entry i flags the edge from vertex i to vertex i + 1, counted in the outline order
+        // below. Only edges 0 and 20 are open: edge 0, between the two shoulder points, is the
+        // opening in the main run's wall, and edge 20 is the outlet.
         bool[] outerVertices = Enumerable.Range(0, outerOutline.Count).Select(i => i is 0 or 20).ToArray();
         return SheetTrayFittingGeometry.Trough(outerOutline, outerVertices, floor, fitTop,
             bearing, mode, innerOutline);

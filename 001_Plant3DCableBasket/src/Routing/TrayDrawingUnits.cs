@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Plant3DCableBasket.Routing;
 
-/// <summary>Converts tray metres to a drawing's native INSUNITS without changing display metric.</summary>
+/// <summary>Converts tray millimetres to a drawing's native INSUNITS without changing display metric.</summary>
 internal static class TrayDrawingUnits
 {
     /// <param name="db">Target drawing database (metadata only; no document switch).</param>
@@ -27,7 +27,7 @@ internal static class TrayDrawingUnits
 
     internal static void ScaleGeometry(Entity entity, Database db)
     {
-        // The size of one drawing unit for one metre under the drawing's INSUNITS; when it is
+        // The number of drawing units in one millimetre under the drawing's INSUNITS; when it is
         // exactly 1.0, the entity stays untransformed.
         double scale = For(db).ToDrawing(1.0);
         if (scale != 1.0)
