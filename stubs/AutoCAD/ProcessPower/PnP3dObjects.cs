@@ -12,7 +12,7 @@ using Autodesk.AutoCAD.Geometry;
 namespace Autodesk.ProcessPower.PnP3dObjects
 {
     /// <summary>Which ports to return: the part's fixed ports, its dynamic ones, or both; Inline: an inline asset's connection ports (its static ports here).</summary>
-    public enum PortType { Static = 1, Dynamic = 2, All = 3, Inline = 5, STATIC = Static, DYNAMIC = Dynamic, ALL = All, End = 8 }
+    public enum PortType { Static = 1, Dynamic = 2, All = 3, Inline = 5, End = 8 }
 
     public class Port
     {
