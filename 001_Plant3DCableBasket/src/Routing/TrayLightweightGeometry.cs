@@ -19,14 +19,14 @@ internal static class TrayLightweightGeometry
     {
         profile.Validate();
         var faces=new List<TrayPreviewFace>();
-        double width=profile.WidthMm/2,rb=-profile.HeightMm/2,rt=profile.HeightMm/2;
+        double halfWidth=profile.WidthMm/2,rb=-profile.HeightMm/2,rt=profile.HeightMm/2;
         for(int legIndex=0;legIndex<plan.Straights.Count;legIndex++)
         {
             TrayDisplayFrame frame=plan.Straights[legIndex];
-            // Returns the along-leg coordinate of a cut end for a point offset by hi across and id
+            // Returns the along-leg coordinate of a cut end for a point offset by y across and z
             // vertically. With no cut planes it is 0 or Length; otherwise the point is slid along
             // X until it lies on the plane with normal n.
-            double EndX(bool end,double hi,double id)
+            double EndX(bool end,double y,double z)
             {
                 double ideal=end?frame.Length:0;
                 if(plan.StraightCuts==null&&plan.MiterNormals==null)return ideal;
@@ -34,26 +34,26 @@ internal static class TrayLightweightGeometry
                     ?(end?plan.StraightCuts[legIndex].EndNormal:plan.StraightCuts[legIndex].StartNormal)
                     :plan.MiterNormals![legIndex+(end?1:0)];
                 // Division by X·n assumes the cut plane is never parallel to the leg axis.
-                return ideal-(frame.Y*hi+frame.Z*id).Dot(n)/frame.X.Dot(n);
+                return ideal-(frame.Y*y+frame.Z*z).Dot(n)/frame.X.Dot(n);
             }
-            TrayDisplayVector Map(double on,double or,double pp)=>frame.Start+frame.X*on+frame.Y*or+frame.Z*pp;
+            TrayDisplayVector Map(double x,double y,double z)=>frame.Start+frame.X*x+frame.Y*y+frame.Z*z;
             // All four corners are checked because a steep miter can make one edge of the section
             // reach zero or negative length while the centreline still has room.
-            foreach(double width2 in new[]{-width,width}) foreach(double div in new[]{rb,rt})
-                if(EndX(true,width2,div)-EndX(false,width2,div)<=Epsilon)throw new InvalidDataException("This leg is too short for its miter cuts and outside section.");
-            foreach(double pp in new[]{rb,rt})faces.Add(Orient(new(
-                Map(EndX(false,-width,pp),-width,pp), Map(EndX(true,-width,pp),-width,pp),
-                Map(EndX(true,width,pp),width,pp), Map(EndX(false,width,pp),width,pp)),pp==rb));
+            foreach(double y in new[]{-halfWidth,halfWidth}) foreach(double z in new[]{rb,rt})
+                if(EndX(true,y,z)-EndX(false,y,z)<=Epsilon)throw new InvalidDataException("This leg is too short for its miter cuts and outside section.");
+            foreach(double z in new[]{rb,rt})faces.Add(Orient(new(
+                Map(EndX(false,-halfWidth,z),-halfWidth,z), Map(EndX(true,-halfWidth,z),-halfWidth,z),
+                Map(EndX(true,halfWidth,z),halfWidth,z), Map(EndX(false,halfWidth,z),halfWidth,z)),z==rb));
             foreach(int side in new[]{-1,1})
             {
-                double o=side*width;
+                double o=side*halfWidth;
                 faces.Add(Orient(new(
                     Map(EndX(false,o,rb),o,rb), Map(EndX(true,o,rb),o,rb),
                     Map(EndX(true,o,rt),o,rt), Map(EndX(false,o,rt),o,rt)),side>0));
             }
             foreach(bool end in new[]{false,true})faces.Add(Orient(new(
-                Map(EndX(end,-width,rb),-width,rb), Map(EndX(end,width,rb),width,rb),
-                Map(EndX(end,width,rt),width,rt), Map(EndX(end,-width,rt),-width,rt)),end==false));
+                Map(EndX(end,-halfWidth,rb),-halfWidth,rb), Map(EndX(end,halfWidth,rb),halfWidth,rb),
+                Map(EndX(end,halfWidth,rt),halfWidth,rt), Map(EndX(end,-halfWidth,rt),-halfWidth,rt)),end==false));
         }
         foreach(TrayFittingShape bend in plan.Bends)
         {
@@ -64,11 +64,11 @@ internal static class TrayLightweightGeometry
             {
                 double angle=Math.Clamp(station/bend.Radius,0,bend.Angle);
                 var tangent=new TrayDisplayVector(Math.Cos(angle),Math.Sin(angle),0);
-                var gonVert=new TrayDisplayVector(bend.Radius*Math.Sin(angle),bend.Radius*(1-Math.Cos(angle)),0);
-                if(station<0)gonVert+=tangent*station;
-                if(station>a)gonVert+=tangent*(station-a);
+                var centre=new TrayDisplayVector(bend.Radius*Math.Sin(angle),bend.Radius*(1-Math.Cos(angle)),0);
+                if(station<0)centre+=tangent*station;
+                if(station>a)centre+=tangent*(station-a);
                 var outward=new TrayDisplayVector(-bend.OpeningY*Math.Sin(angle),bend.OpeningY*Math.Cos(angle),bend.OpeningZ);
-                return bend.Point(gonVert+outward.Cross(tangent)*y+outward*z);
+                return bend.Point(centre+outward.Cross(tangent)*y+outward*z);
             }
             // Uses one slice per 5 degrees or part of one, for example a 90 degree bend gives 18
             // slices.
@@ -79,16 +79,16 @@ internal static class TrayLightweightGeometry
             if(bend.Collar>Epsilon)stations.Add(bend.Radius*bend.Angle+bend.Collar);
             for(int i=0;i+1<stations.Count;i++)
             {
-                foreach(double id in new[]{rb,rt})faces.Add(Orient(new TrayPreviewFace(
-                    BendPoint(stations[i],-width,id),BendPoint(stations[i+1],-width,id),
-                    BendPoint(stations[i+1],width,id),BendPoint(stations[i],width,id)),id==rb));
+                foreach(double z in new[]{rb,rt})faces.Add(Orient(new TrayPreviewFace(
+                    BendPoint(stations[i],-halfWidth,z),BendPoint(stations[i+1],-halfWidth,z),
+                    BendPoint(stations[i+1],halfWidth,z),BendPoint(stations[i],halfWidth,z)),z==rb));
                 foreach(int side in new[]{-1,1})faces.Add(Orient(new TrayPreviewFace(
-                    BendPoint(stations[i],side*width,rb),BendPoint(stations[i+1],side*width,rb),
-                    BendPoint(stations[i+1],side*width,rt),BendPoint(stations[i],side*width,rt)),side>0));
+                    BendPoint(stations[i],side*halfWidth,rb),BendPoint(stations[i+1],side*halfWidth,rb),
+                    BendPoint(stations[i+1],side*halfWidth,rt),BendPoint(stations[i],side*halfWidth,rt)),side>0));
             }
             // End caps use the outermost stations, so collars are included when present.
             foreach(double cap in new[]{stations[0],stations[^1]})faces.Add(Orient(new TrayPreviewFace(
-                BendPoint(cap,-width,rb),BendPoint(cap,width,rb),BendPoint(cap,width,rt),BendPoint(cap,-width,rt)),cap==stations[0]));
+                BendPoint(cap,-halfWidth,rb),BendPoint(cap,halfWidth,rb),BendPoint(cap,halfWidth,rt),BendPoint(cap,-halfWidth,rt)),cap==stations[0]));
         }
         CheckBudget(faces);return faces;
     }
@@ -108,25 +108,25 @@ internal static class TrayLightweightGeometry
             {
                 // An overlapping reducer adds no faces here.
                 if(d.StraightOverlap)break;
-                double lw=d.InletProfile.WidthMm/2,rWidth=d.OutletProfile.WidthMm/2;
+                double inletHalf=d.InletProfile.WidthMm/2,outletHalf=d.OutletProfile.WidthMm/2;
                 // Stations are (along, centre offset, half width). With collars the width and
                 // offset change only between the two collar ends.
                 var s=d.Collar>Epsilon
-                    ?new[]{(0.0,0.0,lw),(d.Collar,0.0,lw),(d.Length-d.Collar,d.Offset,rWidth),(d.Length,d.Offset,rWidth)}
-                    :new[]{(0.0,0.0,lw),(d.Length,d.Offset,rWidth)};
+                    ?new[]{(0.0,0.0,inletHalf),(d.Collar,0.0,inletHalf),(d.Length-d.Collar,d.Offset,outletHalf),(d.Length,d.Offset,outletHalf)}
+                    :new[]{(0.0,0.0,inletHalf),(d.Length,d.Offset,outletHalf)};
                 for(int i=0;i+1<s.Length;i++)
                 {
-                    var (x0,y0,oi)=s[i];var (x1,y1,o)=s[i+1];
-                    foreach(double pp in new[]{rb,rt})faces.Add(Orient(new TrayPreviewFace(
-                        new TrayDisplayVector(x0,y0-oi,pp),new TrayDisplayVector(x1,y1-o,pp),
-                        new TrayDisplayVector(x1,y1+o,pp),new TrayDisplayVector(x0,y0+oi,pp)),pp==rb));
+                    var (x0,y0,half0)=s[i];var (x1,y1,half1)=s[i+1];
+                    foreach(double z in new[]{rb,rt})faces.Add(Orient(new TrayPreviewFace(
+                        new TrayDisplayVector(x0,y0-half0,z),new TrayDisplayVector(x1,y1-half1,z),
+                        new TrayDisplayVector(x1,y1+half1,z),new TrayDisplayVector(x0,y0+half0,z)),z==rb));
                     foreach(int side in new[]{-1,1})faces.Add(Orient(new TrayPreviewFace(
-                        new TrayDisplayVector(x0,y0+side*oi,rb),new TrayDisplayVector(x1,y1+side*o,rb),
-                        new TrayDisplayVector(x1,y1+side*o,rt),new TrayDisplayVector(x0,y0+side*oi,rt)),side>0));
+                        new TrayDisplayVector(x0,y0+side*half0,rb),new TrayDisplayVector(x1,y1+side*half1,rb),
+                        new TrayDisplayVector(x1,y1+side*half1,rt),new TrayDisplayVector(x0,y0+side*half0,rt)),side>0));
                 }
-                foreach(var (x,y,oi)in new[]{s[0],s[^1]})faces.Add(Orient(new TrayPreviewFace(
-                    new TrayDisplayVector(x,y-oi,rb),new TrayDisplayVector(x,y+oi,rb),
-                    new TrayDisplayVector(x,y+oi,rt),new TrayDisplayVector(x,y-oi,rt)),x==s[0].Item1));
+                foreach(var (x,y,half)in new[]{s[0],s[^1]})faces.Add(Orient(new TrayPreviewFace(
+                    new TrayDisplayVector(x,y-half,rb),new TrayDisplayVector(x,y+half,rb),
+                    new TrayDisplayVector(x,y+half,rt),new TrayDisplayVector(x,y-half,rt)),x==s[0].Item1));
                 break;
             }
             default:

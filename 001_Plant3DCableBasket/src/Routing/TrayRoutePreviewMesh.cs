@@ -34,12 +34,12 @@ internal static class TrayRoutePreviewMesh
         if (profile.Basket is not null) return WireBasketGeometry.Build(profile, plan, null);
         // Rough capacity per straight and per bend, so the list seldom regrows. It is not a limit
         // on the face count.
-        var faces2 = new List<TrayPreviewFace>(plan.Straights.Count * 18 + plan.Bends.Count * 258);
+        var prismFaces = new List<TrayPreviewFace>(plan.Straights.Count * 18 + plan.Bends.Count * 258);
         void Prism(TrayDisplayVector a, TrayDisplayVector b, TrayDisplayVector c, TrayDisplayVector d, TrayDisplayVector e, TrayDisplayVector f, TrayDisplayVector g, TrayDisplayVector h, bool capStart, bool capEnd)
         {
-            if (capStart) faces2.Add(new TrayPreviewFace(a, d, c, b));
-            if (capEnd) faces2.Add(new TrayPreviewFace(e, f, g, h));
-            faces2.Add(new TrayPreviewFace(a, b, f, e)); faces2.Add(new TrayPreviewFace(b, c, g, f)); faces2.Add(new TrayPreviewFace(c, d, h, g)); faces2.Add(new TrayPreviewFace(d, a, e, h));
+            if (capStart) prismFaces.Add(new TrayPreviewFace(a, d, c, b));
+            if (capEnd) prismFaces.Add(new TrayPreviewFace(e, f, g, h));
+            prismFaces.Add(new TrayPreviewFace(a, b, f, e)); prismFaces.Add(new TrayPreviewFace(b, c, g, f)); prismFaces.Add(new TrayPreviewFace(c, d, h, g)); prismFaces.Add(new TrayPreviewFace(d, a, e, h));
         }
         var hw = profile.WidthMm / 2.0; var hh = profile.HeightMm / 2.0; var t = profile.ThicknessMm;
         // A closed tray has a floor, two walls and a lid. An open tray has a floor and walls of
@@ -62,7 +62,7 @@ internal static class TrayRoutePreviewMesh
         {
             // Arc local point: x = rad·sin(a) and y = Radius − rad·cos(a). At a = 0 this lies on
             // the inlet plane at Radius − rad.
-            Func<double, double, double, TrayDisplayVector> Arc = (a, rad, id) => bend.Point(new TrayDisplayVector(rad * Math.Sin(a), bend.Radius - rad * Math.Cos(a), id));
+            Func<double, double, double, TrayDisplayVector> Arc = (a, rad, z) => bend.Point(new TrayDisplayVector(rad * Math.Sin(a), bend.Radius - rad * Math.Cos(a), z));
             // One segment per 5 degrees, rounded up, with at least one. For example, a 90 degree
             // bend gives 18 segments.
             var segments = Math.Max(1, (int)Math.Ceiling(bend.Angle / (Math.PI / 36.0)));
@@ -74,13 +74,13 @@ internal static class TrayRoutePreviewMesh
                 {
                     // The outlet collar is rotated by the bend angle about bend.End. The inlet
                     // collar is mapped straight into the bend's local frame.
-                    Func<double, double, double, TrayDisplayVector> Map = (x, o, p) => bend.Point(outlet
-                        ? bend.End + new TrayDisplayVector(x * Math.Cos(bend.Angle) - o * Math.Sin(bend.Angle), x * Math.Sin(bend.Angle) + o * Math.Cos(bend.Angle), p)
-                        : new TrayDisplayVector(x, o, p));
+                    Func<double, double, double, TrayDisplayVector> Map = (x, y, z) => bend.Point(outlet
+                        ? bend.End + new TrayDisplayVector(x * Math.Cos(bend.Angle) - y * Math.Sin(bend.Angle), x * Math.Sin(bend.Angle) + y * Math.Cos(bend.Angle), z)
+                        : new TrayDisplayVector(x, y, z));
                     // The inlet collar runs from −Collar up to the bend start. The outlet collar
                     // runs from the bend end out to +Collar.
-                    var outer = outlet ? 0.0 : -bend.Collar; var inner = outlet ? bend.Collar : 0.0;
-                    Prism(Map(outer, r.MinY, r.MinZ), Map(outer, r.MaxY, r.MinZ), Map(outer, r.MaxY, r.MaxZ), Map(outer, r.MinY, r.MaxZ), Map(inner, r.MinY, r.MinZ), Map(inner, r.MaxY, r.MinZ), Map(inner, r.MaxY, r.MaxZ), Map(inner, r.MinY, r.MaxZ), true, true);
+                    var start = outlet ? 0.0 : -bend.Collar; var end = outlet ? bend.Collar : 0.0;
+                    Prism(Map(start, r.MinY, r.MinZ), Map(start, r.MaxY, r.MinZ), Map(start, r.MaxY, r.MaxZ), Map(start, r.MinY, r.MaxZ), Map(end, r.MinY, r.MinZ), Map(end, r.MaxY, r.MinZ), Map(end, r.MaxY, r.MaxZ), Map(end, r.MinY, r.MaxZ), true, true);
                 }
                 // A larger profile Y means a smaller arc radius. So MaxY gives the inner edge of
                 // the arc and MinY the outer edge.
@@ -96,7 +96,7 @@ internal static class TrayRoutePreviewMesh
                 if (bend.Collar > 1e-7) { Collar(false); Collar(true); }
             }
         }
-        return faces2;
+        return prismFaces;
     }
 }
 internal static class CableLadderGeometry

@@ -106,10 +106,10 @@ internal static class SupportGeometry
             throw new InvalidDataException(
                 $"Choose a support with a longer bearing span: tray width is {trayWidth:G} mm, arm length {armLength:G} mm and available span {usable:G} mm.");
         }
-        double lengthmm = picked - tray.Start is var d ? d.Dot(tray.X) : 0;
+        double projected = picked - tray.Start is var d ? d.Dot(tray.X) : 0;
         // A pick beyond either end of the straight is clamped onto it, so the support always sits
         // on the run.
-        double along = Math.Clamp(lengthmm, 0, tray.Length);
+        double along = Math.Clamp(projected, 0, tray.Length);
         var axis = tray.X;
         // The centre lies at the underside of the tray: half the tray height below the frame
         // origin line, which therefore marks mid-height.
@@ -263,9 +263,9 @@ internal static class SupportGeometry
         var rotatedY = side * Math.Cos(angle) + up * Math.Sin(angle);
         var rotatedZ = up * Math.Cos(angle) - side * Math.Sin(angle);
         var datum = DatumOffset(product, placement.Datum);
-        TrayDisplayVector Point(double lengthMm, double ys, double addMm)
+        TrayDisplayVector Point(double x, double y, double z)
         {
-            var local = new TrayDisplayVector(lengthMm, ys, addMm) - datum;
+            var local = new TrayDisplayVector(x, y, z) - datum;
             return placement.Anchor + axis * local.X + rotatedY * local.Y + rotatedZ * local.Z;
         }
 
@@ -315,7 +315,7 @@ internal static class SupportGeometry
         }
         if (placement.Product.ModelKind == "SuspendedBar")
         {
-            foreach (var (lengthmm, rodLength) in new[]
+            foreach (var (rodX, rodLength) in new[]
             {
                 (10.0, placement.LeftRodLengthMm),
                 (length - 10, placement.RightRodLengthMm),
@@ -326,15 +326,15 @@ internal static class SupportGeometry
                 for (int u = 0; u < Facets; u++)
                 {
                     double a = double.Tau * u / Facets, b = double.Tau * (u + 1) / Facets;
-                    var bottomA = Point(lengthmm + Radius * Math.Cos(a), Radius * Math.Sin(a), 0);
-                    var bottomB = Point(lengthmm + Radius * Math.Cos(b), Radius * Math.Sin(b), 0);
-                    var topA = Point(lengthmm + Radius * Math.Cos(a), Radius * Math.Sin(a), rodLength);
-                    var topB = Point(lengthmm + Radius * Math.Cos(b), Radius * Math.Sin(b), rodLength);
+                    var bottomA = Point(rodX + Radius * Math.Cos(a), Radius * Math.Sin(a), 0);
+                    var bottomB = Point(rodX + Radius * Math.Cos(b), Radius * Math.Sin(b), 0);
+                    var topA = Point(rodX + Radius * Math.Cos(a), Radius * Math.Sin(a), rodLength);
+                    var topB = Point(rodX + Radius * Math.Cos(b), Radius * Math.Sin(b), rodLength);
                     faces.Add(new(bottomA, bottomB, topB, topA));
                     // The cap is a triangle with the fourth corner repeated, because the preview
                     // face always takes four points.
-                    faces.Add(new(Point(lengthmm, 0, 0), bottomB, bottomA, bottomA));
-                    faces.Add(new(Point(lengthmm, 0, rodLength), topA, topB, topB));
+                    faces.Add(new(Point(rodX, 0, 0), bottomB, bottomA, bottomA));
+                    faces.Add(new(Point(rodX, 0, rodLength), topA, topB, topB));
                 }
             }
         }
