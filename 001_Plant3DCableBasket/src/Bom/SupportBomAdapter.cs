@@ -11,7 +11,7 @@ internal static class SupportBomAdapter
     /// Family is reported as Spec, the dimension text as Profile, and every row is a "Support" component.
     /// </summary>
     internal static IReadOnlyList<TrayBomRow> Build(
-        IEnumerable<(string InstanceKey, SupportPlacement Plac)> placements)
+        IEnumerable<(string InstanceKey, SupportPlacement Placement)> placements)
     {
         // Each aggregated support becomes one piece-counted row: length, stock, buy and metre
         // fields stay null or zero because supports are counted, not cut from stock lengths.

@@ -59,11 +59,11 @@ internal static class TrayFittingMath
         var remaining = last - outX * collar - origin;
         // Unit-radius arc displacement; radius is the least-squares scale of this vector onto the
         // measured offset between collars.
-        var wave = inX * Math.Sin(natural) + yAxis * (1 - Math.Cos(natural));
-        var radius = remaining.Dot(wave) / wave.Dot(wave);
+        var unitChord = inX * Math.Sin(natural) + yAxis * (1 - Math.Cos(natural));
+        var radius = remaining.Dot(unitChord) / unitChord.Dot(unitChord);
         // The residual check rejects ports whose offset is not along the arc chord for this angle
         // and collar.
-        if (!double.IsFinite(radius) || radius <= 0 || radius > 1e6 || (remaining - wave * radius).Length > 1e-3) throw new InvalidDataException("Native bend ports do not fit a planar circular arc with the resident collar.");
+        if (!double.IsFinite(radius) || radius <= 0 || radius > 1e6 || (remaining - unitChord * radius).Length > 1e-3) throw new InvalidDataException("Native bend ports do not fit a planar circular arc with the resident collar.");
         // Only the part of the opening across the inlet tangent defines the roll.
         var requested = opening - inX * opening.Dot(inX);
         if (requested.Length < 1e-8) throw new InvalidDataException("Bend opening is parallel to the inlet tangent.");

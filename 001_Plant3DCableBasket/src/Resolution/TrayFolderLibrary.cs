@@ -601,11 +601,11 @@ internal static partial class TrayFolderLibrary
             (reserved.StartsWith("COM", StringComparison.Ordinal) || reserved.StartsWith("LPT", StringComparison.Ordinal)) &&
             reserved[3] is >= '1' and <= '9'))
             throw new InvalidDataException("That name is reserved by Windows. Choose another series folder name.");
-        string root2 = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        string path = Path.GetFullPath(Path.Combine(root2, name));
+        string fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        string path = Path.GetFullPath(Path.Combine(fullRoot, name));
         // The full path must have the library root as its direct parent, so names such as ".." or
         // nested paths cannot reach another folder.
-        if (!string.Equals(Path.GetDirectoryName(path), root2, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetDirectoryName(path), fullRoot, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("The series folder must stay inside the CableTray library.");
         if (Directory.Exists(path)) RejectLinkedFolder(path);
         return path;

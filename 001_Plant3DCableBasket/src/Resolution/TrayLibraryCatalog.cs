@@ -210,7 +210,7 @@ internal static class TrayLibraryCatalog
                     // This is the offset from the bend start to its path. For a sheet or ladder
                     // horizontal bend with R 100 and width 300 it is 100 + 150 = 250. Vertical
                     // bends use half the height instead. Wire basket uses R alone.
-                    double divergence = N(p, "R") + (p.ModelId == "WireBasket" ? 0 : (vertical
+                    double radius = N(p, "R") + (p.ModelId == "WireBasket" ? 0 : (vertical
                         ? profile.HeightMm : profile.WidthMm) / 2);
                     if (vertical && p.ModelId == "SheetTray" &&
                         p.Parameters.TryGetValue("FIT_SHAPE", out double fitShape) &&
@@ -218,13 +218,13 @@ internal static class TrayLibraryCatalog
                     {
                         // Sheet vertical bends with FIT_SHAPE 2 or 4 use R + FIT_H − H/2. For
                         // example, R 100, FIT_H 60 and H 100 give 110.
-                        divergence = N(p, "R") + N(p, "FIT_H") - profile.HeightMm / 2;
+                        radius = N(p, "R") + N(p, "FIT_H") - profile.HeightMm / 2;
                     }
                     // Wire basket bends are always 90° with no collar; the other models take ANGLE
                     // and C from the row.
                     return new DirectTrayBendPart(Part(p), vertical,
                         vertical ? (int)N(p, "DIRECTION") : 0,
-                        p.ModelId == "WireBasket" ? 90 : N(p, "ANGLE"), divergence,
+                        p.ModelId == "WireBasket" ? 90 : N(p, "ANGLE"), radius,
                         p.ModelId == "WireBasket" ? 0 : N(p, "C"));
                 }).ToArray();
             string tableHash = tableHashes[key];
@@ -247,7 +247,7 @@ internal static class TrayLibraryCatalog
         {
             return Resolve(new[] { product });
         }
-        string[] sku = SectionKeys(product.ModelId);
+        string[] sectionKeys = SectionKeys(product.ModelId);
         double inletWidth = N(product, product.Role == "Reducer" ? "W1" : "W");
         List<double> widths = new() { inletWidth };
         if (product.Role is "Tee" or "Cross" or "Reducer")
@@ -259,7 +259,7 @@ internal static class TrayLibraryCatalog
         var temporary = new List<TrayProductSnapshot> { product };
         foreach (double width in widths.Distinct())
         {
-            Dictionary<string, double> sections = sku
+            Dictionary<string, double> sections = sectionKeys
                 .ToDictionary(key => key, key => N(product, key));
             sections["W"] = width;
             temporary.Add(product with
@@ -296,8 +296,8 @@ internal static class TrayLibraryCatalog
                 c.Spec.Straight.Product.Manufacturer == main.Manufacturer))
             {
                 // Overlap junction offsets are half the width plus 10 mm. A 300 mm host gives 160.
-                double branchX = host.Profile.WidthMm / 2 + 10;
-                double injectionX = inlet.Profile.WidthMm / 2 + 10;
+                double mainHalfLength = host.Profile.WidthMm / 2 + 10;
+                double branchReach = inlet.Profile.WidthMm / 2 + 10;
                 // Overlap tees and crosses are produced only when the host is not wider than the
                 // inlet. Different widths also get an overlap reducer.
                 if (host.Profile.WidthMm <= inlet.Profile.WidthMm)
@@ -307,8 +307,8 @@ internal static class TrayLibraryCatalog
                     {
                         result.Add(new TrayJunctionDefinition(kind, inlet.Spec.Straight,
                             inlet.Profile, inlet.Profile, host.Profile,
-                            inlet.Spec, inlet.Spec, host.Spec, branchX,
-                            injectionX, 0, 0, 0, 0));
+                            inlet.Spec, inlet.Spec, host.Spec, mainHalfLength,
+                            branchReach, 0, 0, 0, 0));
                     }
                 }
                 if (host.Profile.WidthMm != inlet.Profile.WidthMm)

@@ -47,11 +47,11 @@ internal static class CableLadderFittingGeometry
             // the end tangent, so the collars stay straight rather than bending further.
             if (s < 0) centre += tangent * s;
             if (s > arc) centre += tangent * (s - arc);
-            var hinge = new TrayDisplayVector(
+            var outward = new TrayDisplayVector(
                 -shape.OpeningY * Math.Sin(angle),
                 shape.OpeningY * Math.Cos(angle),
                 shape.OpeningZ);
-            var source = centre + hinge.Cross(tangent) * p.Y + hinge * p.Z;
+            var source = centre + outward.Cross(tangent) * p.Y + outward * p.Z;
             return shape.Point(source);
         }, Math.Max(1, (int)Math.Ceiling(shape.Angle / (5 * Math.PI / 180))));
     }

@@ -69,18 +69,18 @@ internal sealed record DirectTraySpec(
                     ||b.Collar!=fitting.Parameters["C"]||b.AngleDegrees!=fitting.Parameters["ANGLE"]||b.Vertical&&b.Direction!=fitting.Parameters["DIRECTION"])
                     throw new InvalidDataException("The ladder bend differs from its exact supplier product and connected section snapshot.");
             }
-            var stockSheet=Straight.Product;var fitting2=b.Part.Product;
+            var stockSheet=Straight.Product;var sheetFitting=b.Part.Product;
             if(stockSheet!=null&&stockSheet.ModelId=="SheetTray"){
                 // Sheet bends are compared to the stock article only for the scankab-systems
                 // library or for fittings that carry FIT_H. Other sheet fittings skip this
                 // comparison.
                 if(stockSheet.LibraryId!="scankab-systems"&&!(b.Part.Product?.Parameters.ContainsKey("FIT_H")??false))continue;
-                if(fitting2==null||fitting2.ModelId!="SheetTray"||fitting2.Role!=(b.Vertical?"VerticalBend":"HorizontalBend")|| b.Direction!=(b.Vertical?fitting2.Parameters["DIRECTION"]:0)||fitting2.Material!=stockSheet.Material
-                    ||fitting2.Manufacturer!=stockSheet.Manufacturer||fitting2.LibraryId!=stockSheet.LibraryId||fitting2.SeriesId!=stockSheet.SeriesId
-                    ||fitting2.Version!=stockSheet.Version
-                    ||new[]{"W","H","T","MODE"}.Any(k=>!(fitting2.Parameters.TryGetValue(k,out double a)
-                        &&stockSheet.Parameters.TryGetValue(k,out double d)&&a==d))||b.Radius!=SheetBendRadius(fitting2,stockSheet,b.Vertical)
-                    ||b.Collar!=fitting2.Parameters["C"]||b.AngleDegrees!=fitting2.Parameters["ANGLE"])
+                if(sheetFitting==null||sheetFitting.ModelId!="SheetTray"||sheetFitting.Role!=(b.Vertical?"VerticalBend":"HorizontalBend")|| b.Direction!=(b.Vertical?sheetFitting.Parameters["DIRECTION"]:0)||sheetFitting.Material!=stockSheet.Material
+                    ||sheetFitting.Manufacturer!=stockSheet.Manufacturer||sheetFitting.LibraryId!=stockSheet.LibraryId||sheetFitting.SeriesId!=stockSheet.SeriesId
+                    ||sheetFitting.Version!=stockSheet.Version
+                    ||new[]{"W","H","T","MODE"}.Any(k=>!(sheetFitting.Parameters.TryGetValue(k,out double a)
+                        &&stockSheet.Parameters.TryGetValue(k,out double d)&&a==d))||b.Radius!=SheetBendRadius(sheetFitting,stockSheet,b.Vertical)
+                    ||b.Collar!=sheetFitting.Parameters["C"]||b.AngleDegrees!=sheetFitting.Parameters["ANGLE"])
                     throw new InvalidDataException("The sheet bend differs from its exact supplier article, profile or reviewed takeouts.");
             }
         }

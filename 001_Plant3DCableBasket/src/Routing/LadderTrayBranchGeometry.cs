@@ -59,15 +59,15 @@ internal static class LadderTrayBranchGeometry
                 // runs 220 mm, centred on branch.Distance.
                 double along = branchProfile.WidthMm / 2.0 - branchRail;
                 // Rail and stock thickness of the main run kept on the branch side. Only the part
-                // outward of W/2 - supplyRight, toward branch.Side, is removed.
-                double supplyRight = Math.Max(section.RailWidthMm,
+                // outward of W/2 - keptWall, toward branch.Side, is removed.
+                double keptWall = Math.Max(section.RailWidthMm,
                     section.LowerTubeDiameterMm) + profile.ThicknessMm;
                 var cut = new[]
                 {
                     new WireBasketGeometry.CutPlane(frame.Start + frame.X * (branch.Distance - along), frame.X),
                     new WireBasketGeometry.CutPlane(frame.Start + frame.X * (branch.Distance + along), -frame.X),
                     new WireBasketGeometry.CutPlane(
-                        frame.Start + frame.Y * (branch.Side * (profile.WidthMm / 2.0 - supplyRight)),
+                        frame.Start + frame.Y * (branch.Side * (profile.WidthMm / 2.0 - keptWall)),
                         frame.Y * (double)branch.Side),
                     new WireBasketGeometry.CutPlane(
                         frame.Start + frame.Z * (-profile.HeightMm / 2.0), frame.Z),

@@ -63,10 +63,10 @@ internal static class SheetTrayBranchGeometry
             // Only the first segment of a branch run touches its parent, so the parent's floor and
             // walls are placed in the 1 mm just before station 0.
             if(segment==0)foreach(var parent in branches.Where(b=>b.BranchRun==runIndex&&b.Attachment is null)){
-                var pp=n.Runs[parent.MainRun].Profile;
-                contacts.Add(new Box(-1,0,-x,x,lo,lo+pp.ThicknessMm));
-                contacts.Add(new Box(-1,0,-x,-x+th,lo+pp.ThicknessMm,lo+pp.HeightMm));
-                contacts.Add(new Box(-1,0,x-th,x,lo+pp.ThicknessMm,lo+pp.HeightMm));}
+                var parentProfile=n.Runs[parent.MainRun].Profile;
+                contacts.Add(new Box(-1,0,-x,x,lo,lo+parentProfile.ThicknessMm));
+                contacts.Add(new Box(-1,0,-x,-x+th,lo+parentProfile.ThicknessMm,lo+parentProfile.HeightMm));
+                contacts.Add(new Box(-1,0,x-th,x,lo+parentProfile.ThicknessMm,lo+parentProfile.HeightMm));}
             var faces=new List<TrayPreviewFace>();AddBoundary(frame,solids,pockets,contacts,faces);
             if(cuts is {} mitre){
                 faces=WireBasketGeometry.Clip(faces,new WireBasketGeometry.CutPlane(frame.Start,mitre.StartNormal));

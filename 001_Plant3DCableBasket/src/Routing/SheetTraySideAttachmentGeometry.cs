@@ -45,7 +45,7 @@ internal static class SheetTraySideAttachmentGeometry
         double floor = -main.HeightMm / 2, fitTop = floor + p["FIT_H"];
         // FIT_T is optional; without it the sheet gauge of the branch stock is used as the wall
         // thickness.
-        double bearing = p.TryGetValue("FIT_T", out double bore) ? bore : leaf.ThicknessMm;
+        double wallThickness = p.TryGetValue("FIT_T", out double fitThickness) ? fitThickness : leaf.ThicknessMm;
         var outerOutline = Outline(false);
         var innerOutline = Outline(true);
         // Entry i flags the edge from vertex i to vertex i + 1, counted in the outline order
@@ -53,15 +53,15 @@ internal static class SheetTraySideAttachmentGeometry
         // opening in the main run's wall, and edge 20 is the outlet.
         bool[] outerVertices = Enumerable.Range(0, outerOutline.Count).Select(i => i is 0 or 20).ToArray();
         return SheetTrayFittingGeometry.Trough(outerOutline, outerVertices, floor, fitTop,
-            bearing, mode, innerOutline);
+            wallThickness, mode, innerOutline);
         List<TrayDisplayVector> Outline(bool inset)
         {
             // The inset outline uses a radius larger by the wall thickness and starts its arc at
-            // the angle where it meets the flange line: crown 10, bearing 2 gives acos(10/12),
+            // the angle where it meets the flange line: crown 10, wallThickness 2 gives acos(10/12),
             // about 0.586 rad.
-            double radius = crown + (inset ? bearing : 0), rise = inset ? Math.Acos(crown / radius) : 0;
+            double radius = crown + (inset ? wallThickness : 0), rise = inset ? Math.Acos(crown / radius) : 0;
             double shoulder = flangeHalf + crown - radius * Math.Sin(rise);
-            double outer = flangeHalf - (inset ? bearing : 0);
+            double outer = flangeHalf - (inset ? wallThickness : 0);
             var outline = new List<TrayDisplayVector> { new(-shoulder, 0, 0), new(shoulder, 0, 0) };
             // Eighteen arc steps from rise to a quarter turn; the mirrored loop below skips both
             // arc ends so no vertex is repeated.

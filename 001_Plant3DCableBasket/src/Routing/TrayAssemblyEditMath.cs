@@ -58,8 +58,8 @@ internal static class TrayAssemblyEditMath
             var result=bend with{Profile=edited.Profile,Spec=edited.Spec,Bend=matching[0]};result.Validate();return result;
         }).ToArray();
         // The root takes the section of the first run so it matches the network it owns.
-        DirectTrayRoute root2=root with{Profile=runs[0].Profile,Spec=runs[0].Spec};
-        root2=root2 with{Network=TrayNetworkMath.ReflowBranches(network with{Runs=runs,Junctions=junctions,Bends=bends})};
-        TrayNetworkMath.Validate(root2);return root2;
+        DirectTrayRoute newRoot=root with{Profile=runs[0].Profile,Spec=runs[0].Spec};
+        newRoot=newRoot with{Network=TrayNetworkMath.ReflowBranches(network with{Runs=runs,Junctions=junctions,Bends=bends})};
+        TrayNetworkMath.Validate(newRoot);return newRoot;
     }
 }

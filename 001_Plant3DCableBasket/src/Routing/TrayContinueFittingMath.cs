@@ -38,10 +38,10 @@ internal static class TrayContinueFittingMath
         // the whole aligned leg.
         while(vertices.Count>2)
         {
-            int endindex=atStart?0:vertices.Count-1;
+            int endIndex=atStart?0:vertices.Count-1;
             int inward=atStart?1:vertices.Count-2;
             int farther=atStart?2:vertices.Count-3;
-            var direction=(vertices[inward]-vertices[endindex]).Unit();
+            var direction=(vertices[inward]-vertices[endIndex]).Unit();
             var following=(vertices[farther]-vertices[inward]).Unit();
             // Committed variant legs intentionally contain same-direction markers. Removing
             // only one marker in that case would subtract the same takeout twice after the
@@ -58,7 +58,7 @@ internal static class TrayContinueFittingMath
             throw new ArgumentException($"The existing straight has {frame.Length:0.###} mm but the fitting needs {takeout:0.###} mm takeout plus a positive remaining straight. Choose a smaller compatible fitting or inlet placement.");
         // The endpoint is moved back along the outward direction by the takeout, so it shortens
         // the run.
-        var trimmed=run.Vertices.ToArray();int endtermination=atStart?0:trimmed.Length-1;trimmed[endtermination]-=end.Direction*takeout;
+        var trimmed=run.Vertices.ToArray();int trimmedEnd=atStart?0:trimmed.Length-1;trimmed[trimmedEnd]-=end.Direction*takeout;
         var trimmedRun=run with{Vertices=trimmed};DirectTrayMath.Plan(trimmedRun);
         var runs=network.Runs.ToArray();runs[end.RunIndex]=trimmedRun;
         // Each branch on this run is relocated by its world point, because trimming can change

@@ -20,7 +20,7 @@ internal static class TrayInsertionMath
         RequirePath(reference);
         template.Profile.Validate();
         RequirePoint(template.InsertionPoint);
-        var reinstatementFrame = TrayDisplayMath.CreateFrame(
+        var firstFrame = TrayDisplayMath.CreateFrame(
             reference[0],
             reference[1],
             template.InitialOpening);
@@ -28,10 +28,10 @@ internal static class TrayInsertionMath
         // gives -Y, 2 gives -Z and 3 gives +Y of the frame.
         var requested = roll switch
         {
-            0 => reinstatementFrame.Z,
-            1 => -reinstatementFrame.Y,
-            2 => -reinstatementFrame.Z,
-            _ => reinstatementFrame.Y
+            0 => firstFrame.Z,
+            1 => -firstFrame.Y,
+            2 => -firstFrame.Z,
+            _ => firstFrame.Y
         };
         var centreline = requested;
         var shifted = template with

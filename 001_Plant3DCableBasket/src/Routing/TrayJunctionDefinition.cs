@@ -257,11 +257,11 @@ namespace Plant3DCableBasket.Routing
                     // 45-degree wall through despite rounding.
                     if (Collar <= 0 || flangeLength + 1.0e-9 < outletOffset)
                         throw new InvalidDataException("The tray transition must retain its collars and at most 45-degree side walls.");
-                    var widthDelta2 = OutletProfile.WidthMm - InletProfile.WidthMm;
+                    var widening = OutletProfile.WidthMm - InletProfile.WidthMm;
                     // Each slope is one side wall's sideways shift over the flange length.
                     // Example: inlet 300, outlet 200, Offset 0 and flangeLength 100 give slopes
                     // 0.5 and -0.5.
-                    double topSlope = (Offset - widthDelta2 / 2) / flangeLength, bottomSlope = (Offset + widthDelta2 / 2) / flangeLength;
+                    double topSlope = (Offset - widening / 2) / flangeLength, bottomSlope = (Offset + widening / 2) / flangeLength;
                     // A sloped wall of thickness t takes up t·sqrt(1+s²) across the width.
                     // Example: t 2 and slopes ±0.5 give about 2·1.118·2 ≈ 4.47 mm, which the
                     // narrower port must exceed.

@@ -241,12 +241,11 @@ private static IReadOnlyList<TrayPreviewFace>BasketReducer(TrayProfile inlet,Tra
 var basket=inlet.Basket!;var d=basket.WireDiameterMm;var corner=basket.CornerRadiusMm;
 if(collar!=0)throw new InvalidDataException("The native wire basket reducer has no collar parameter.");
 var wide=inlet.WidthMm;var narrow=outlet.WidthMm;var low=(-inlet.HeightMm+d)/2;var high=(inlet.HeightMm-d)/2;
-// This is the steepest side-edge slope in plan, taken over both edges; it is not a height slope
-// despite its name.
-var heightSlope=Math.Max(Math.Abs(offset+(narrow-wide)/2),Math.Abs(offset-(narrow-wide)/2))/length;
+// This is the steepest side-edge slope in plan, taken over both edges.
+var sideSlope=Math.Max(Math.Abs(offset+(narrow-wide)/2),Math.Abs(offset-(narrow-wide)/2))/length;
 // The wire's plan footprint grows with slope, so the narrowest section minus that growth must
 // still hold both corner radii and one wire.
-if(heightSlope>2||Math.Min(wide,narrow)-d*heightSlope<=2*corner+d)throw new InvalidDataException("The native basket transition is too steep or narrow.");
+if(sideSlope>2||Math.Min(wide,narrow)-d*sideSlope<=2*corner+d)throw new InvalidDataException("The native basket transition is too steep or narrow.");
 var faces=new List<TrayPreviewFace>();
 void Longitudinal(double y0,double y1,double z){
  var q=new TrayDisplayVector(length,y1-y0,0).Unit();
@@ -267,10 +266,10 @@ foreach(var sy in new[]{-1,1})foreach(var z in WireBasketGeometry.Spread(low+cor
 }
 // Cross wires are spaced using the footprint of the sloped wire, so the end clearance is kept at
 // the steepest edge.
-var spine=WireBasketGeometry.CrossCentres(length,d*Math.Sqrt(1+heightSlope*heightSlope),basket.CrossPitchMm,basket.EndClearanceMm);
+var spine=WireBasketGeometry.CrossCentres(length,d*Math.Sqrt(1+sideSlope*sideSlope),basket.CrossPitchMm,basket.EndClearanceMm);
 // Each U cross wire takes the width interpolated at x0, less the slope allowance, and is shifted
 // by the offset share at x0.
-if(basket.Detail)foreach(var x0 in spine){var width=wide+(narrow-wide)*x0/length-d*heightSlope;var profile=inlet with{WidthMm=width};Tube(faces,WireBasketGeometry.USection(profile).Select(s=>s with{Point=s.Point+new TrayDisplayVector(x0,offset*x0/length,0)}).ToArray(),d);}
+if(basket.Detail)foreach(var x0 in spine){var width=wide+(narrow-wide)*x0/length-d*sideSlope;var profile=inlet with{WidthMm=width};Tube(faces,WireBasketGeometry.USection(profile).Select(s=>s with{Point=s.Point+new TrayDisplayVector(x0,offset*x0/length,0)}).ToArray(),d);}
 return faces;
 }
 private static void Tube(List<TrayPreviewFace>faces,IReadOnlyList<WireBasketGeometry.Station>stations,double diameter,bool clip=false)=>WireBasketGeometry.AppendTube(faces,stations,diameter,clip);

@@ -56,11 +56,11 @@ internal sealed class TrayLengthDrawJig:DrawJig,IDisposable
   try
   {
    var screen=p.Value.TransformBy(toView);double old=frame.Length;
-   TrayUnitScale sp=TrayDrawingUnits.Active;
+   TrayUnitScale units=TrayDrawingUnits.Active;
    // The screen-space drag is projected onto the leg axis and converted to physical units before
    // it is added to the original length, so the offset always counts from the starting length
    // rather than the last sample.
-   double length=old+sp.ToPhysical(TrayRouteEditMath.ProjectDragDelta(screen.X-screenGrab.X,screen.Y-screenGrab.Y,screenAxis.X,screenAxis.Y));
+   double length=old+units.ToPhysical(TrayRouteEditMath.ProjectDragDelta(screen.X-screenGrab.X,screen.Y-screenGrab.Y,screenAxis.X,screenAxis.Y));
    proposedEnd=frame.Start+frame.X*length;
    var preview=resize(length);graphics.SetFaces(TrayNetworkGeometry.Build(preview));Result=preview;Valid=true;Error=null;
   }

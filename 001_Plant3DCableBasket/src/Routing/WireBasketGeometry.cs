@@ -96,7 +96,7 @@ internal static class WireBasketGeometry
         }
 
         var sectionPoints = Section(profile).ToArray();
-        var lPoints = USection(profile).ToArray();
+        var uSectionPoints = USection(profile).ToArray();
         // These are assigned before Tube is first called, because the local function reads them.
         startCut = null;
         endCut = null;
@@ -143,7 +143,7 @@ internal static class WireBasketGeometry
             var centres = CrossCentres(frame.Length, d, section.CrossPitchMm, section.EndClearanceMm);
             if (section.Detail)
                 foreach (var x in centres)
-                    Tube(lPoints.Select(s => new Station(
+                    Tube(uSectionPoints.Select(s => new Station(
                         frame.Start + frame.X * x + frame.Y * s.Point.Y + frame.Z * s.Point.Z,
                         frame.Y * s.Tangent.Y + frame.Z * s.Tangent.Z,
                         frame.X)).ToArray());
@@ -201,7 +201,7 @@ internal static class WireBasketGeometry
                 {
                     // Converts arc length on the inner radius back to a bend angle.
                     var angle = along / radius;
-                    Tube(lPoints.Select(s => new Station(
+                    Tube(uSectionPoints.Select(s => new Station(
                         bend.Point(Path(angle) + Rotate(side * s.Point.Y + opening * s.Point.Z, angle)),
                         bend.Direction(Rotate(side * s.Tangent.Y + opening * s.Tangent.Z, angle)),
                         bend.Direction(new(Math.Cos(angle), Math.Sin(angle), 0)))).ToArray());

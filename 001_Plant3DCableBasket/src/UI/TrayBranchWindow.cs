@@ -59,14 +59,14 @@ internal sealed class TrayBranchWindow : Window
                     : c.Spec.StraightOverlap && c.Spec.Name == main.Spec.Name)
             .ToArray();
 
-        var root0 = new DockPanel { Margin = new Thickness(18) };
-        Content = root0;
+        var layout = new DockPanel { Margin = new Thickness(18) };
+        Content = layout;
         var buttons = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
         DockPanel.SetDock(buttons, Dock.Bottom);
-        root0.Children.Add(buttons);
+        layout.Children.Add(buttons);
 
         var panel = new StackPanel();
-        root0.Children.Add(new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        layout.Children.Add(new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         panel.Children.Add(SettingsStyle.Text(Title, 20, bold: true));
         panel.Children.Add(SettingsStyle.Text($"Main: {main.Spec.Straight.Description} · Item {main.Spec.Straight.Article}", 13, SettingsStyle.Muted));
         panel.Children.Add(SettingsStyle.Text(main.Spec.SheetBranch

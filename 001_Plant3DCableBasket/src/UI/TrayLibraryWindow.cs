@@ -874,15 +874,15 @@ internal sealed class TrayLibraryWindow : Window
         var height = values.GetValueOrDefault("H");
         var thickness = values.GetValueOrDefault(basket ? "D" : "T");
         var neutral = Brushes.SlateGray;
-        var active2 = Brushes.DarkOrange;
-        var widthBrush = active is "W" or "W1" or "W2" or "WB" or "WS" ? active2 : neutral;
-        var heightBrush = active == "H" ? active2 : neutral;
-        var thicknessBrush = active is "T" or "D" ? active2 : neutral;
+        var activeBrush = Brushes.DarkOrange;
+        var widthBrush = active is "W" or "W1" or "W2" or "WB" or "WS" ? activeBrush : neutral;
+        var heightBrush = active == "H" ? activeBrush : neutral;
+        var thicknessBrush = active is "T" or "D" ? activeBrush : neutral;
         if (basket)
         {
             foreach (var (x, y) in new[] { (64d, 25d), (64, 53.5), (64, 82), (111, 82), (158, 82), (205, 82), (252, 82), (252, 53.5), (252, 25) })
             {
-                var e = new Ellipse { Width = 12, Height = 12, Stroke = active == "D" ? active2 : Brushes.SteelBlue, Fill = Brushes.LightSteelBlue, StrokeThickness = 2 };
+                var e = new Ellipse { Width = 12, Height = 12, Stroke = active == "D" ? activeBrush : Brushes.SteelBlue, Fill = Brushes.LightSteelBlue, StrokeThickness = 2 };
                 Canvas.SetLeft(e, x - 6); Canvas.SetTop(e, y - 6); canvas.Children.Add(e);
             }
             Dimension(58, 100, 70, 100, thicknessBrush);
@@ -905,7 +905,7 @@ internal sealed class TrayLibraryWindow : Window
         else
         {
             Line(64, 25, 64, 82, Brushes.SteelBlue, 7);
-            Line(64, 82, 252, 82, active == "T" ? active2 : Brushes.SteelBlue, 7);
+            Line(64, 82, 252, 82, active == "T" ? activeBrush : Brushes.SteelBlue, 7);
             Line(252, 82, 252, 25, Brushes.SteelBlue, 7);
             if (enclosed)
                 Line(64, 25, 252, 25, Brushes.SteelBlue, 7);
