@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Autodesk.AutoCAD.Geometry;
-using CrdVec3 = Autodesk.AutoCAD.Geometry.Vector3d;
 
 namespace Plant3DCableBasket.Display;
 
@@ -281,7 +280,7 @@ internal static class TrayDisplayMath
 internal sealed record TrayDisplayRecord(
     Autodesk.AutoCAD.DatabaseServices.ObjectId CompanionId,
     TrayProfile Profile,
-    CrdVec3 Opening,
+    Vector3d Opening,
     bool OriginalVisible,
     Point3d AppliedStart,
     Point3d AppliedEnd,
