@@ -99,11 +99,11 @@ public static class ContextResolutionService
                 .Where(row => row.Matches(lineRule.PnIdClass, lineRule.IncludeDerivedClasses))
                 .ToList();
 
-            var lineRelations2 = new List<KeyValuePair<int, int>>();
+            var pnIdLineRelations = new List<KeyValuePair<int, int>>();
             before = result.Diagnostics.Count;
             relationshipStart = timer.ElapsedTicks;
             foreach (var rel in lineRule.PnIdRelationships)
-                lineRelations2.AddRange(ReadRelations(pnIdDatabase, rel.Table, rel.ComponentRole,
+                pnIdLineRelations.AddRange(ReadRelations(pnIdDatabase, rel.Table, rel.ComponentRole,
                     rel.LineRole, result.Diagnostics));
             relationshipTicks += timer.ElapsedTicks - relationshipStart;
             if (result.Diagnostics.Count != before)
@@ -131,7 +131,7 @@ public static class ContextResolutionService
                 // The other line rows are passed to Descendants together with the relations.
                 var relatedIds = new HashSet<int>(pnIdLines.Where(row => row.RowId != line.RowId)
                     .Select(row => row.RowId));
-                HashSet<int> membership = ContextMatchLogic.Descendants(line.RowId, lineRelations2, relatedIds);
+                HashSet<int> membership = ContextMatchLogic.Descendants(line.RowId, pnIdLineRelations, relatedIds);
                 // Members are taken from the full P&ID row read, not the snapshot, so they need
                 // not be among the searched snapshot classes.
                 foreach (RowSnapshot member in pnIdRows.Values.Where(row => membership.Contains(row.RowId)))
@@ -445,9 +445,9 @@ public static class ContextResolutionService
         /// </summary>
         private static RowSnapshot? ReadRow(PnPDatabase db, int id, List<(string value, bool derived)> classes)
         {
-            PnPRow? based = db.Tables["PnPBase"].Select("PnPID=" + id.ToString(CultureInfo.InvariantCulture)).FirstOrDefault();
-            if (based is null) return null;
-            string className = Convert.ToString(based["PnPClassName"], CultureInfo.InvariantCulture) ?? "";
+            PnPRow? baseRow = db.Tables["PnPBase"].Select("PnPID=" + id.ToString(CultureInfo.InvariantCulture)).FirstOrDefault();
+            if (baseRow is null) return null;
+            string className = Convert.ToString(baseRow["PnPClassName"], CultureInfo.InvariantCulture) ?? "";
             // The row's own class comes first in the ancestry, in line with the rows built by a
             // full scan and by FromMatchObject.
             var ancestry = new List<string> { className }.Concat(Ancestry(db, className)).ToList();
