@@ -95,10 +95,10 @@ namespace Plant3DColorRules.Engine
             List<Document> applied = new List<Document>();
             foreach (Document doc in AcAp.Core.Application.DocumentManager)
             {
-                string title = classifier.Classify(doc);
-                if (!PipingDrawingFilter.IsPiping(title))
+                string kind = classifier.Classify(doc);
+                if (!PipingDrawingFilter.IsPiping(kind))
                 {
-                    notes.Add(DocName(doc) + ": " + title + ", skipped.");
+                    notes.Add(DocName(doc) + ": " + kind + ", skipped.");
                     continue;
                 }
 
@@ -943,7 +943,7 @@ namespace Plant3DColorRules.Engine
             }
 
             bool legendChanged = false;
-            HashSet<Document> region = new HashSet<Document>();
+            HashSet<Document> toRegenerate = new HashSet<Document>();
             List<string> notes = new List<string>();
 
             if (docs.Count > 0)
@@ -982,7 +982,7 @@ namespace Plant3DColorRules.Engine
                     // The non-Plant config holds a snapshot of tracked databases, so it is rebuilt
                     // whenever the set of databases may have changed.
                     UpdateOthersConfig();
-                    region.Add(doc);
+                    toRegenerate.Add(doc);
                     legendChanged = true;
 
                     if (Verbose)
@@ -1085,16 +1085,16 @@ namespace Plant3DColorRules.Engine
                         // Only objects whose color actually changed are invalidated and get their
                         // drawing regenerated.
                         _overrule.Invalidate(id);
-                        region.Add(w.Owner);
+                        toRegenerate.Add(w.Owner);
                     }
                 }
 
                 if (Verbose)
                     WriteToCommandLine("\n[Color Rules] Refreshed " + ids.Count + " object(s) in " + timer.ElapsedMilliseconds +
-                                       " ms; " + region.Count + " drawing(s) to regenerate.");
+                                       " ms; " + toRegenerate.Count + " drawing(s) to regenerate.");
             }
 
-            foreach (Document doc in region) RegenScheduler.Request(doc);
+            foreach (Document doc in toRegenerate) RegenScheduler.Request(doc);
 
             if (legendChanged) LegendChanged?.Invoke(this, EventArgs.Empty);
         }

@@ -76,8 +76,8 @@ namespace Plant3DColorRules.Engine
             // A cached null marks a failed explode and has nothing to dispose.
             if (_plantPieces.TryRemove(id, out List<Entity> pieces) && pieces != null)
                 _stale.Add(pieces);
-            if (_blockPieces.TryRemove(id, out List<Entity> dummy) && dummy != null)
-                _stale.Add(dummy);
+            if (_blockPieces.TryRemove(id, out List<Entity> blockPieces) && blockPieces != null)
+                _stale.Add(blockPieces);
         }
 
         // Drop the cached block pieces of that database so they get rebuilt.

@@ -209,7 +209,7 @@ namespace Plant3DColorRules.Engine
 
             // 2) Row ids in one pass.
             List<(ObjectId id, int rowId, int valueRowId)> linked = new(plantIds.Count);
-            PnPRowIdArray lineGroupIds = new();
+            PnPRowIdArray valueRowIds = new();
             try
             {
                 foreach (ObjectId id in plantIds)
@@ -229,22 +229,21 @@ namespace Plant3DColorRules.Engine
                         ? FindLineGroupId(id, rowId)
                         : rowId;
                     linked.Add((id, rowId, valueRowId));
-                    // Despite the name this batch holds the value rows for either source, not only
-                    // line groups.
+                    // This batch holds the value rows for either source, not only line groups.
                     if (valueRowId > 0)
-                        lineGroupIds.AddLast(valueRowId);
+                        valueRowIds.AddLast(valueRowId);
                 }
                 long t2 = Stopwatch.GetTimestamp();
                 stats.RowIdTicks += t2 - t1;
 
                 // 3) Load the value rows in one batch before reading them.
-                if (lineGroupIds.Count > 0)
+                if (valueRowIds.Count > 0)
                 {
                     try
                     {
                         // Preloading is only an optimisation; on failure each row is loaded by its
                         // own read in step 4.
-                        _dlm.EnsureRowsLoaded(lineGroupIds);
+                        _dlm.EnsureRowsLoaded(valueRowIds);
                     }
                     catch
                     {
@@ -293,7 +292,7 @@ namespace Plant3DColorRules.Engine
             }
             finally
             {
-                (lineGroupIds as IDisposable)?.Dispose();
+                (valueRowIds as IDisposable)?.Dispose();
             }
 
             return result;
