@@ -328,11 +328,11 @@ public static class CatalogPartResolver
             // All saved properties are copied first. The typed assignments below then overwrite
             // any that overlap.
             foreach (string name in source.PropertyNames) part.AddPropValue(name, source[name]);
-            foreach (Autodesk.ProcessPower.PartsRepository.Port source0 in source.Ports)
+            foreach (Autodesk.ProcessPower.PartsRepository.Port sourcePort in source.Ports)
             {
                 using var port = new NonSpecPort();
-                foreach (string name in source0.PropertyNames) port.AddPropValue(name, source0[name]);
-                port.Name = source0.Name; port.NominalDiameter = source0.NominalDiameter; port.EndCondition = source0.EndCondition;
+                foreach (string name in sourcePort.PropertyNames) port.AddPropValue(name, sourcePort[name]);
+                port.Name = sourcePort.Name; port.NominalDiameter = sourcePort.NominalDiameter; port.EndCondition = sourcePort.EndCondition;
                 part.AddPort(port);
             }
             part.Type = source.PartType; part.Domain = source.Geometry.Domain;

@@ -132,10 +132,10 @@ public sealed class SpecEditorReader
             treeRequest.Add(SelectionItemPattern.IsSelectedProperty);
             treeRequest.TreeScope = TreeScope.Element | TreeScope.Children;
             treeRequest.TreeFilter = Automation.RawViewCondition;
-            var window1 = window.GetUpdatedCache(treeRequest);
+            var cachedWindow = window.GetUpdatedCache(treeRequest);
             var rootMs = clock.Elapsed.TotalMilliseconds;
-            var rootWidth = Cached<Rect>(window1, AutomationElement.BoundingRectangleProperty).Width;
-            var boundary = FindBrowserBoundary(window1, rootWidth, clock, out int boundaryRequests);
+            var rootWidth = Cached<Rect>(cachedWindow, AutomationElement.BoundingRectangleProperty).Width;
+            var boundary = FindBrowserBoundary(cachedWindow, rootWidth, clock, out int boundaryRequests);
             double boundaryMs = clock.Elapsed.TotalMilliseconds - rootMs;
             // The Catalog Browser's top edge is the cut line. Nodes whose top is at or below it
             // are treated as catalog search results, so their values are never read as the edited
@@ -156,7 +156,7 @@ public sealed class SpecEditorReader
 
             var upper = new List<UiNode>();
             var queue = new Queue<(AutomationElement Element, int ParentId, int Depth, bool Full)>();
-            queue.Enqueue((window1, -1, 0, false));
+            queue.Enqueue((cachedWindow, -1, 0, false));
             bool limit = false;
             string stop = "complete";
             int upperRequests = 0;

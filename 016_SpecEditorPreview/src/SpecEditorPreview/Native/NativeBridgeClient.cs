@@ -30,7 +30,7 @@ internal static class NativeBridgeClient
     {
         Stopwatch timer = Stopwatch.StartNew();
         var engines = new List<int>();
-        string accadePath = Path.Combine(
+        string acadPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Autodesk",
             "AutoCAD 2026",
@@ -43,7 +43,7 @@ internal static class NativeBridgeClient
                 {
                     // Only processes whose executable path matches the 2026 install count; an acad
                     // process from another install or version is ignored.
-                    if (string.Equals(candidate.MainModule?.FileName, accadePath, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(candidate.MainModule?.FileName, acadPath, StringComparison.OrdinalIgnoreCase))
                         engines.Add(candidate.Id);
                 }
                 catch
