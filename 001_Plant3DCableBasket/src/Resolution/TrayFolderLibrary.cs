@@ -25,8 +25,7 @@ internal static partial class TrayFolderLibrary
         => Read(Root, report);
     internal static IReadOnlyList<DirectTraySpecChoice> Read(string root, Action<string>? report = null)
     {
-        var catalog = TrayLibraryCatalog.Resolve(ReadSeries(root, report).SelectMany(s => s.Products));
-        return catalog;
+        return TrayLibraryCatalog.Resolve(ReadSeries(root, report).SelectMany(s => s.Products));
     }
     internal static IReadOnlyList<TrayFolderSeries> ReadSeries(Action<string>? report = null)
         => ReadSeries(Root, report);

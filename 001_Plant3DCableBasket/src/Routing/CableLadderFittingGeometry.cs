@@ -124,8 +124,7 @@ internal static class CableLadderFittingGeometry
             // This gives the depth at station x of the corner arc centred at (±a, ±a), and a
             // negative square root is treated as zero so stations beyond the arc do not produce
             // NaN.
-            var value = a - Math.Sqrt(Math.Max(0, radius * radius - Math.Pow(a - Math.Abs(x), 2)));
-            return value;
+            return a - Math.Sqrt(Math.Max(0, radius * radius - Math.Pow(a - Math.Abs(x), 2)));
         }
         void Branch(double station, bool branch)
         {

@@ -33,16 +33,15 @@ internal static class TrayInsertionMath
             2 => -firstFrame.Z,
             _ => firstFrame.Y
         };
-        var centreline = requested;
         var shifted = template with
         {
             Vertices = ShiftPath(
                 template.Profile,
                 reference,
-                centreline,
+                requested,
                 template.InsertionPoint,
                 -1),
-            InitialOpening = centreline
+            InitialOpening = requested
         };
         // The built centreline route is passed through DirectTrayMath.Plan before it is returned.
         DirectTrayMath.Plan(shifted);
