@@ -88,8 +88,7 @@ internal sealed class SpecPartPlacementJig : EntityJig
                 if (otherDirection.IsZeroLength())
                     return 1.0;
 
-                var direction1 = direction.GetNormal();
-                return direction1.DotProduct(ports[i].Direction.GetNormal());
+                return direction.GetNormal().DotProduct(ports[i].Direction.GetNormal());
             })
             .DefaultIfEmpty(-1)
             .First();
