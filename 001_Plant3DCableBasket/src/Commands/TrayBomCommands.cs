@@ -251,7 +251,7 @@ namespace Plant3DCableBasket.Commands
                         System.Linq.Enumerable.Cast<TrayBomRow>(grid.Items).ToArray(),
                         System.Linq.Enumerable.Select(
                             System.Linq.Enumerable.OrderBy(grid.Columns, c => c.DisplayIndex),
-                            c => (string)c.SortMemberPath));
+                            c => c.SortMemberPath));
                 }
                 catch (System.Exception ex)
                 {
@@ -277,7 +277,7 @@ namespace Plant3DCableBasket.Commands
                 {
                     // Matches by property name. A column that is not present is ignored.
                     var existing = System.Linq.Enumerable.FirstOrDefault(grid.Columns,
-                        c => (string)c.SortMemberPath == column.Property);
+                        c => c.SortMemberPath == column.Property);
                     if (existing != null) grid.Columns.Remove(existing);
                 };
                 columnMenu.Items.Add(item);

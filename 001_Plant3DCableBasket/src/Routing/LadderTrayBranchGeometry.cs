@@ -68,7 +68,7 @@ internal static class LadderTrayBranchGeometry
                     new WireBasketGeometry.CutPlane(frame.Start + frame.X * (branch.Distance + along), -frame.X),
                     new WireBasketGeometry.CutPlane(
                         frame.Start + frame.Y * (branch.Side * (profile.WidthMm / 2.0 - keptWall)),
-                        frame.Y * (double)branch.Side),
+                        frame.Y * branch.Side),
                     new WireBasketGeometry.CutPlane(
                         frame.Start + frame.Z * (-profile.HeightMm / 2.0), frame.Z),
                     new WireBasketGeometry.CutPlane(

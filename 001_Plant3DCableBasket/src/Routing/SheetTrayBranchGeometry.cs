@@ -107,7 +107,7 @@ internal static class SheetTrayBranchGeometry
         }
         // Checks the cell count before allocating; breaks of 101 per axis give exactly 1,000,000
         // cells and still pass.
-        if((long)(xs.Length-1)*(long)(ys.Length-1)*(zs.Length-1)>1000000)throw new System.IO.InvalidDataException("Too many sheet Branch subdivisions. Split the assembly.");
+        if((long)(xs.Length-1)*(ys.Length-1)*(zs.Length-1)>1000000)throw new System.IO.InvalidDataException("Too many sheet Branch subdivisions. Split the assembly.");
         filled=new bool[xs.Length-1,ys.Length-1,zs.Length-1];
         for(int r=0;r<xs.Length-1;r++)for(int s=0;s<ys.Length-1;s++)for(int t=0;t<zs.Length-1;t++){
             double x=(xs[r]+xs[r+1])/2,y=(ys[s]+ys[s+1])/2,z=(zs[t]+zs[t+1])/2;
