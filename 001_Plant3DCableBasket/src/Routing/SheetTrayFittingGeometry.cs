@@ -221,9 +221,9 @@ internal static class SheetTrayFittingGeometry
                 // Reflex or collinear vertices cannot be ears on a counterclockwise outline.
                 if (((b - a).Cross(c - b)).Z <= Eps) continue;
                 bool containsOther = points.Where((_, k) => k != previous && k != i && k != next)
-                    .Any(v => ((b - a).Cross(v - a)).Z >= -1e-7 &&
-                              ((c - b).Cross(v - b)).Z >= -1e-7 &&
-                              ((a - c).Cross(v - c)).Z >= -1e-7);
+                    .Any(v => ((b - a).Cross(v - a)).Z >= -Eps &&
+                              ((c - b).Cross(v - b)).Z >= -Eps &&
+                              ((a - c).Cross(v - c)).Z >= -Eps);
                 if (containsOther) continue;
                 triangles.Add((a, b, c)); points.RemoveAt(i); clipped = true; break;
             }
@@ -474,9 +474,9 @@ internal static class SheetTrayFittingGeometry
                 bool containsOther = polygon.Where((_, k) => k != i &&
                     k != (i + 1) % polygon.Count &&
                     k != (i + polygon.Count - 1) % polygon.Count)
-                    .Any(v => ((c - p).Cross(v - p)).Z >= -1e-7 &&
-                              ((q - c).Cross(v - c)).Z >= -1e-7 &&
-                              ((p - q).Cross(v - q)).Z >= -1e-7);
+                    .Any(v => ((c - p).Cross(v - p)).Z >= -Eps &&
+                              ((q - c).Cross(v - c)).Z >= -Eps &&
+                              ((p - q).Cross(v - q)).Z >= -Eps);
                 if (containsOther) continue;
                 // Each triangle is stored as a quad whose last vertex is repeated.
                 faces.Add(reverse ? new(Z(q, z), Z(c, z), Z(p, z), Z(p, z))

@@ -350,7 +350,7 @@ internal static class SupportGeometry
         if (!product.DimensionsMm.TryGetValue("UsableBearingWidth", out double usable))
             return "Mounting fit is not established by this datasheet. Nominal size is not verified usable bearing width. Check actual tray width, mounting details and required accessories.";
         // This uses the same 1e-7 tolerance as the placement fit check.
-        return trayOuterWidthMm <= usable + 1e-7
+        return trayOuterWidthMm <= usable + Tolerance
             ? "The actual tray outside width is within the documented usable bearing span. Mounting compatibility and fasteners still require review."
             : "The actual tray outside width exceeds the documented usable bearing span.";
     }
