@@ -153,13 +153,13 @@ internal static class TrayJunctionCatalog
             // Largest lateral travel of either side wall over the reducer length. Example: width
             // 300, outlet 200, offset 50 gives max(|50 - 50|, |50 + 50|) = 100, so one wall runs
             // straight and the other moves 100 mm.
-            var geometry = Math.Max(Math.Abs(nativeOffset + (outletWidth - width) / 2), Math.Abs(nativeOffset - (outletWidth - width) / 2));
+            var wallTravel = Math.Max(Math.Abs(nativeOffset + (outletWidth - width) / 2), Math.Abs(nativeOffset - (outletWidth - width) / 2));
             if (cable)
             {
                 var basket = inlet.Profile.Basket!;
                 // Slope of the most inclined wall. Sloped wires are wider across by sqrt(1 +
                 // hRatio²), and a slope above 2 is rejected.
-                var hRatio = geometry / nativeLength;
+                var hRatio = wallTravel / nativeLength;
                 if (hRatio > 2 || Math.Min(width, outletWidth) - basket.WireDiameterMm * hRatio <=
                     2 * basket.CornerRadiusMm + basket.WireDiameterMm ||
                     !CrossBudget(nativeLength, basket.WireDiameterMm * Math.Sqrt(1 + hRatio * hRatio),
@@ -173,7 +173,7 @@ internal static class TrayJunctionCatalog
                 var maximumStraightLength = nativeLength - 2 * clearance;
                 // The 1e-9 tolerance lets a reducer whose wall travel exactly equals its usable
                 // straight length still pass despite rounding.
-                if (maximumStraightLength <= 0 || maximumStraightLength + 1e-9 < geometry) continue;
+                if (maximumStraightLength <= 0 || maximumStraightLength + 1e-9 < wallTravel) continue;
                 if (inlet.Profile.Open)
                 {
                     // Sheet thickness measured across a sloped wall grows by the same factor. If
