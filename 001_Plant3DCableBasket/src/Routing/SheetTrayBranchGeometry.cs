@@ -63,10 +63,10 @@ internal static class SheetTrayBranchGeometry
             // Only the first segment of a branch run touches its parent, so the parent's floor and
             // walls are placed in the 1 mm just before station 0.
             if(segment==0)foreach(var parent in branches.Where(b=>b.BranchRun==runIndex&&b.Attachment is null)){
-                var pp=n.Runs[parent.MainRun].Profile;
-                contacts.Add(new Box(-1,0,-x,x,lo,lo+pp.ThicknessMm));
-                contacts.Add(new Box(-1,0,-x,-x+th,lo+pp.ThicknessMm,lo+pp.HeightMm));
-                contacts.Add(new Box(-1,0,x-th,x,lo+pp.ThicknessMm,lo+pp.HeightMm));}
+                var parentProfile=n.Runs[parent.MainRun].Profile;
+                contacts.Add(new Box(-1,0,-x,x,lo,lo+parentProfile.ThicknessMm));
+                contacts.Add(new Box(-1,0,-x,-x+th,lo+parentProfile.ThicknessMm,lo+parentProfile.HeightMm));
+                contacts.Add(new Box(-1,0,x-th,x,lo+parentProfile.ThicknessMm,lo+parentProfile.HeightMm));}
             var faces=new List<TrayPreviewFace>();AddBoundary(frame,solids,pockets,contacts,faces);
             if(cuts is {} mitre){
                 faces=WireBasketGeometry.Clip(faces,new WireBasketGeometry.CutPlane(frame.Start,mitre.StartNormal));
@@ -107,7 +107,7 @@ internal static class SheetTrayBranchGeometry
         }
         // Checks the cell count before allocating; breaks of 101 per axis give exactly 1,000,000
         // cells and still pass.
-        if((long)(xs.Length-1)*(long)(ys.Length-1)*(zs.Length-1)>1000000)throw new System.IO.InvalidDataException("Too many sheet Branch subdivisions. Split the assembly.");
+        if((long)(xs.Length-1)*(ys.Length-1)*(zs.Length-1)>1000000)throw new System.IO.InvalidDataException("Too many sheet Branch subdivisions. Split the assembly.");
         filled=new bool[xs.Length-1,ys.Length-1,zs.Length-1];
         for(int r=0;r<xs.Length-1;r++)for(int s=0;s<ys.Length-1;s++)for(int t=0;t<zs.Length-1;t++){
             double x=(xs[r]+xs[r+1])/2,y=(ys[s]+ys[s+1])/2,z=(zs[t]+zs[t+1])/2;
