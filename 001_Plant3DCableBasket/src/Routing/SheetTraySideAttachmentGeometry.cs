@@ -51,8 +51,8 @@ internal static class SheetTraySideAttachmentGeometry
         // Entry i flags the edge from vertex i to vertex i + 1, counted in the outline order
         // below. Only edges 0 and 20 are open: edge 0, between the two shoulder points, is the
         // opening in the main run's wall, and edge 20 is the outlet.
-        bool[] outerVertices = Enumerable.Range(0, outerOutline.Count).Select(i => i is 0 or 20).ToArray();
-        return SheetTrayFittingGeometry.Trough(outerOutline, outerVertices, floor, fitTop,
+        bool[] mouth = Enumerable.Range(0, outerOutline.Count).Select(i => i is 0 or 20).ToArray();
+        return SheetTrayFittingGeometry.Trough(outerOutline, mouth, floor, fitTop,
             wallThickness, mode, innerOutline);
         List<TrayDisplayVector> Outline(bool inset)
         {
