@@ -288,10 +288,7 @@ public static class BlockAttributeService
             // Attributes are synced by the source's effective block name once any match was found,
             // even when no value changed.
             if (matchedBlocks > 0)
-                BlockAttributeSync.SyncReferences(doc.Database, tr,
-                    string.IsNullOrWhiteSpace(options.Source.EffectiveBlockName)
-                        ? options.Source.BlockName
-                        : options.Source.EffectiveBlockName);
+                BlockAttributeSync.SyncReferences(doc.Database, tr, options.Source.DisplayBlockName);
 
             tr.Commit();
         }
