@@ -982,18 +982,9 @@ namespace PIDConnectorHelper.UI
         private void ApplyFilter(HashSet<string> expandedPaths)
         {
             FilteredDrawings.Clear();
-            var tokens = (SearchText ?? "")
-                .Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(part => part.Trim())
-                .ToArray();
-
             foreach (var node in _allDrawings)
             {
-                var drawingMatches = DrawingMatchesAllTokens(node, tokens);
-                var matchingOpcs = node.Connectors
-                    .Where(c => c.IsPlaceholder || !ShowUnmatchedOnly || !c.IsConnected)
-                    .Where(c => OpcMatchesAllTokens(node, c, tokens, drawingMatches))
-                    .ToList();
+                var matchingOpcs = FilterConnectors(node, node.Connectors);
 
                 // Drawings with no matching rows are dropped. Unloaded drawings keep their
                 // placeholder only when the drawing itself matches every token.
