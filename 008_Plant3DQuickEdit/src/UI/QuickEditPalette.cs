@@ -232,10 +232,7 @@ public class QuickEditPalette : UserControl
                 // CancelEdit can throw while the grid is already in the middle of ending an edit;
                 // the error is ignored and the key is still consumed.
                 try { dataGridView.CancelEdit(); } catch { }
-                // The cancelled override leaves its acquired cell locked again.
-                if (_pendingOverrideRow >= 0 && dataGridView.CurrentCell?.RowIndex == _pendingOverrideRow)
-                    dataGridView.CurrentCell.ReadOnly = true;
-                _pendingOverrideRow = -1;
+                CancelOverride();
                 return true;
             }
         }
@@ -1294,10 +1291,7 @@ public class QuickEditPalette : UserControl
                 e.Handled = true;
                 e.SuppressKeyPress = true;
                 try { dataGridView.CancelEdit(); } catch { }
-                // The cancelled override leaves its acquired cell locked again.
-                if (_pendingOverrideRow >= 0 && dataGridView.CurrentCell?.RowIndex == _pendingOverrideRow)
-                    dataGridView.CurrentCell.ReadOnly = true;
-                _pendingOverrideRow = -1;
+                CancelOverride();
                 break;
             // Arrow keys: let the control handle them naturally
         }
@@ -1885,6 +1879,14 @@ public class QuickEditPalette : UserControl
         _pendingOverrideRow = rowIndex;
         dataGridView.CurrentCell = cell;
         dataGridView.BeginEdit(selectAll: true);
+    }
+
+    private void CancelOverride()
+    {
+        // The cancelled override leaves its acquired cell locked again.
+        if (_pendingOverrideRow >= 0 && dataGridView.CurrentCell?.RowIndex == _pendingOverrideRow)
+            dataGridView.CurrentCell.ReadOnly = true;
+        _pendingOverrideRow = -1;
     }
 
     // ---- Rename in per-class DisplayNames ---------------------------------
