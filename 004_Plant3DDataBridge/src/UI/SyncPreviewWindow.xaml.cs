@@ -815,7 +815,7 @@ namespace Plant3DDataBridge.UI
             Grid.SelectedCells.Clear();
             _suppressSelectionHandler = false;
 
-            (Grid.Items as System.ComponentModel.ICollectionView)!.Refresh();
+            Grid.Items.Refresh();
             RefreshButtons();
         }
 
@@ -839,7 +839,7 @@ namespace Plant3DDataBridge.UI
             Grid.SelectedCells.Clear();
             _suppressSelectionHandler = false;
 
-            (Grid.Items as System.ComponentModel.ICollectionView)!.Refresh();
+            Grid.Items.Refresh();
 
             SubmitChanges();
         }
