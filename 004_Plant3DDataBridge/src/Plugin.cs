@@ -204,8 +204,7 @@ namespace Plant3DDataBridge
 
         private static bool IsToolkitHostLoaded()
         {
-            AppDomain domain = AppDomain.CurrentDomain;
-            return domain.GetAssemblies().Any(
+            return AppDomain.CurrentDomain.GetAssemblies().Any(
                 a => string.Equals(a.GetName().Name, "GarmeVia", StringComparison.OrdinalIgnoreCase));
         }
     }

@@ -398,11 +398,9 @@ namespace Plant3DDataBridge.UI
         {
             int selectionStart = textBox.SelectionStart;
             string current = textBox.Text ?? "";
-            string edited = current
+            textBox.Text = current
                 .Remove(selectionStart, textBox.SelectionLength)
                 .Insert(selectionStart, text);
-
-            textBox.Text = edited;
             textBox.CaretIndex = selectionStart + text.Length;
         }
 

@@ -67,8 +67,7 @@ namespace Plant3DDataBridge.UI
 
         private void RecalcFromChildren()
         {
-            var newVal = GetAggregate();
-            SetIsChecked(newVal, updateChildren: false, updateParent: true);
+            SetIsChecked(GetAggregate(), updateChildren: false, updateParent: true);
         }
 
         /// <summary>
