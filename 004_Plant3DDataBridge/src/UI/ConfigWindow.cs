@@ -819,9 +819,9 @@ public partial class ConfigWindow : System.Windows.Window
             var props = new SortedDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             // A temporary source containing only the area class is used to reuse the column
             // collection. Unlike RefreshPropertyLists, columns from both parts are merged here.
-            var areaCfg = new DataSourceDef { SelectedClasses = new List<string> { ds.AreaClassName } };
-            CollectColumnsFromProjectPart("PnId", areaCfg, props);
-            CollectColumnsFromProjectPart("Piping", areaCfg, props);
+            var areaSource = new DataSourceDef { SelectedClasses = new List<string> { ds.AreaClassName } };
+            CollectColumnsFromProjectPart("PnId", areaSource, props);
+            CollectColumnsFromProjectPart("Piping", areaSource, props);
             foreach (var prop in props.Keys) AvailableExternalColumns.Add(prop);
             return;
         }
