@@ -1960,7 +1960,7 @@ namespace WeldManager.Core
                     ReadProperty(dlm, db, w.ObjectId, w.RowId, w.ClassName, w.WeldNumberProperty)))
                 .ToList();
 
-        static string FindReservationColumn(PnPTable table, string name) =>
+        static string FindRelationshipColumn(PnPTable table, string name) =>
             table.AllColumns.Cast<PnPColumn>()
                 .FirstOrDefault(c => Normalize(c.Name) == Normalize(name))?.Name;
 
@@ -1976,9 +1976,9 @@ namespace WeldManager.Core
                 t.Name.Equals("P3dLineGroupPartRelationship", StringComparison.OrdinalIgnoreCase));
             if (table != null)
             {
-                string groupColumn = FindReservationColumn(table, "LineGroup")
+                string groupColumn = FindRelationshipColumn(table, "LineGroup")
                     ?? throw new InvalidOperationException("Pipeline relationship group column is missing.");
-                string partColumn = FindReservationColumn(table, "Part")
+                string partColumn = FindRelationshipColumn(table, "Part")
                     ?? throw new InvalidOperationException("Pipeline relationship part column is missing.");
                 foreach (PnPRow row in table.Select($"{groupColumn}={groupId}"))
                 {
