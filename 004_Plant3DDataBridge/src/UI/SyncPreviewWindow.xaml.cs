@@ -398,11 +398,9 @@ namespace Plant3DDataBridge.UI
         {
             int selectionStart = textBox.SelectionStart;
             string current = textBox.Text ?? "";
-            string edited = current
+            textBox.Text = current
                 .Remove(selectionStart, textBox.SelectionLength)
                 .Insert(selectionStart, text);
-
-            textBox.Text = edited;
             textBox.CaretIndex = selectionStart + text.Length;
         }
 
@@ -815,7 +813,7 @@ namespace Plant3DDataBridge.UI
             Grid.SelectedCells.Clear();
             _suppressSelectionHandler = false;
 
-            (Grid.Items as System.ComponentModel.ICollectionView)!.Refresh();
+            Grid.Items.Refresh();
             RefreshButtons();
         }
 
@@ -839,7 +837,7 @@ namespace Plant3DDataBridge.UI
             Grid.SelectedCells.Clear();
             _suppressSelectionHandler = false;
 
-            (Grid.Items as System.ComponentModel.ICollectionView)!.Refresh();
+            Grid.Items.Refresh();
 
             SubmitChanges();
         }
