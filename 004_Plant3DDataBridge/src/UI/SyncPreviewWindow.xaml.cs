@@ -1014,11 +1014,10 @@ namespace Plant3DDataBridge.UI
                         return;
                     }
 
-                    // The handle text is parsed as a decimal number in the invariant culture. A
-                    // handle that does not resolve in this database gives a null ObjectId, and
-                    // nothing is zoomed.
+                    // The handle text is hexadecimal, as the sync engine writes it. A handle that
+                    // does not resolve in this database gives a null ObjectId, and nothing is zoomed.
                     var handle = new Autodesk.AutoCAD.DatabaseServices.Handle(
-                        long.Parse(row.EntityHandle, System.Globalization.CultureInfo.InvariantCulture));
+                        long.Parse(row.EntityHandle, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture));
                     Autodesk.AutoCAD.DatabaseServices.ObjectId objId =
                         doc.Database.GetObjectId(false, handle, 0);
                     if (objId.IsNull)
