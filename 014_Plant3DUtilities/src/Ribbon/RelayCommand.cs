@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using AdDocument = Autodesk.AutoCAD.ApplicationServices.Document;
 
 namespace Plant3DUtilities.Ribbon;
 
