@@ -84,8 +84,7 @@ public static class BatchBlockAttributeService
             }
             else
             {
-                DwgVersion version = document.Database.OriginalFileVersion;
-                document.Database.SaveAs(filePath, version);
+                document.Database.SaveAs(filePath, document.Database.OriginalFileVersion);
                 saved = true;
             }
 

@@ -170,7 +170,7 @@ public static class RibbonSetup
         // The small image follows the button size, while LargeImage is always drawn at 32 px.
         var image = IconFactory.Create(icon, size == RibbonItemSize.Large ? 32 : 16);
 
-        var button = new RibbonButton
+        return new RibbonButton
         {
             Text = text,
             Id = $"Plant3DUtilities_{icon}_{command}",
@@ -184,8 +184,6 @@ public static class RibbonSetup
             Orientation = Orientation.Vertical,
             MinWidth = size == RibbonItemSize.Large ? 76 : 58
         };
-
-        return button;
     }
 
     /// <summary>

@@ -1197,8 +1197,7 @@ namespace Plant3DUtilities.UI
             List<BlockChoice> choices;
             try
             {
-                var path = filePath;
-                choices = await Task.Run(() => BlockRedefinitionService.ListBlocks(path));
+                choices = await Task.Run(() => BlockRedefinitionService.ListBlocks(filePath));
             }
             catch (Exception ex)
             {
