@@ -278,7 +278,7 @@ internal static class XRecordTree
             var value = values[i];
             node.Values.Add(new XRecordValueRow(
                 i,
-                (int)value.TypeCode,
+                value.TypeCode,
                 DxfTypeName(value.TypeCode),
                 FormatValue(value.Value)));
         }
