@@ -197,16 +197,16 @@ public static class MacroBatchRunMacroScanner
         var document = XDocument.Load(stream);
         // Used as the source label when a MacroGroup has no Name attribute. The order is the root
         // DisplayName, then the root Name, then the file name without extension.
-        var groups = document.Root?.Attribute("DisplayName")?.Value
+        var fallbackSource = document.Root?.Attribute("DisplayName")?.Value
             ?? document.Root?.Attribute("Name")?.Value
             ?? Path.GetFileNameWithoutExtension(path);
         // Matching is by local name only, so macros are found whatever XML namespace the file
         // declares.
-        var qualifiedGroups = document.Descendants().Where(e => e.Name.LocalName == "MacroGroup");
+        var macroGroups = document.Descendants().Where(e => e.Name.LocalName == "MacroGroup");
 
-        foreach (var group in qualifiedGroups)
+        foreach (var group in macroGroups)
         {
-            var groupName = group.Attribute("Name")?.Value ?? groups;
+            var groupName = group.Attribute("Name")?.Value ?? fallbackSource;
             foreach (var macro in group.Elements().Where(e => e.Name.LocalName == "MenuMacro"))
             {
                 var macroElement = macro.Elements().FirstOrDefault(e => e.Name.LocalName == "Macro");
@@ -223,7 +223,7 @@ public static class MacroBatchRunMacroScanner
                 {
                     Id = $"{path}|{uid}|{name}",
                     Name = name.Trim(),
-                    Source = string.IsNullOrWhiteSpace(groupName) ? groups : groupName.Trim(),
+                    Source = string.IsNullOrWhiteSpace(groupName) ? fallbackSource : groupName.Trim(),
                     SourcePath = path,
                     Macro = command.Trim(),
                     CliCommand = ChildText(macroElement, "CLICommand").Trim(),

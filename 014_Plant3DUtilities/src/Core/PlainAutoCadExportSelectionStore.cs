@@ -102,7 +102,7 @@ public static class PlainAutoCadExportSelectionStore
 
     static string GetViewsFolder()
     {
-        string shared = Path.Combine(
+        string configPath = Path.Combine(
             Environment.GetFolderPath(
                 Environment.SpecialFolder.ApplicationData),
             "GarmeVia",
@@ -110,11 +110,11 @@ public static class PlainAutoCadExportSelectionStore
 
         try
         {
-            if (File.Exists(shared))
+            if (File.Exists(configPath))
             {
                 ViewsStorageLocationConfig? config = JsonSerializer
                     .Deserialize<ViewsStorageLocationConfig>(
-                        File.ReadAllText(shared));
+                        File.ReadAllText(configPath));
 
                 if (!string.IsNullOrWhiteSpace(config?.Folder))
                 {
@@ -140,7 +140,7 @@ public static class PlainAutoCadExportSelectionStore
 
     static string GetSharedViewsFolder()
     {
-        string shared = Path.Combine(
+        string configPath = Path.Combine(
             Environment.GetFolderPath(
                 Environment.SpecialFolder.ApplicationData),
             "GarmeVia",
@@ -148,11 +148,11 @@ public static class PlainAutoCadExportSelectionStore
 
         try
         {
-            if (File.Exists(shared))
+            if (File.Exists(configPath))
             {
                 ViewsStorageLocationConfig? config = JsonSerializer
                     .Deserialize<ViewsStorageLocationConfig>(
-                        File.ReadAllText(shared));
+                        File.ReadAllText(configPath));
 
                 if (!string.IsNullOrWhiteSpace(config?.Folder))
                 {
