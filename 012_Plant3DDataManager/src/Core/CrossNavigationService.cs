@@ -133,7 +133,7 @@ internal static class CrossNavigationService
             Plant3DDataManager.Models.ProjectPartContext? context = ResolveContextForItem(target);
             return context is null
                 ? OperationResult.Error("Could not resolve the matching project part.")
-                : DrawingNavigationService.OpenAndZoomTo(ToDataManagerRow(target, context), 20);
+                : DrawingNavigationService.OpenAndZoomTo(ToDataManagerRow(target, context), DataManagerSettings.DefaultZoomFactor);
         }
         catch (Exception ex)
         {

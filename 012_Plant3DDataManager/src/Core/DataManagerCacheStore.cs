@@ -1013,7 +1013,7 @@ namespace Plant3DDataManager.Core
             // Plain INSERTs rely on ClearCache having emptied metadata first; a duplicate key
             // would break the primary key.
             WriteMetadata(connection, transaction, "CacheFormatVersion", CacheFormatVersion.ToString());
-            WriteMetadata(connection, transaction, "SelectedClasses", classSetKey);
+            WriteMetadata(connection, transaction, SelectedClassesMetadataKey, classSetKey);
             WriteMetadata(connection, transaction, "ProjectPath", snapshot.ProjectPath);
             WriteMetadata(connection, transaction, "Scope", snapshot.Scope.ToString());
             WriteMetadata(connection, transaction, "LoadScope", snapshot.LoadScope.ToString());
