@@ -121,8 +121,8 @@ internal static class CrossNavigationService
                 DrawingName = Path.GetFileName(o.DrawingPath),
                 IsPipelineGroup = o.ClassName.IndexOf("LineGroup", StringComparison.OrdinalIgnoreCase) >= 0,
                 Values = o.Values,
-                AffectedDrawings = scan.DrawingPaths.TryGetValue(o.Scope + ":" + o.RowId, out List<string>? path)
-                    ? path.Select(p => new CrossNavigationDrawing { Path = p, Name = Path.GetFileName(p) }).ToList()
+                AffectedDrawings = scan.DrawingPaths.TryGetValue(o.Scope + ":" + o.RowId, out List<string>? paths)
+                    ? paths.Select(p => new CrossNavigationDrawing { Path = p, Name = Path.GetFileName(p) }).ToList()
                     : [],
                 AffectedRowIds = scan.RelatedRowIds.TryGetValue(o.Scope + ":" + o.RowId, out List<int>? ids) ? ids : []
             }).ToList());

@@ -1420,10 +1420,10 @@ namespace Plant3DDataManager.Core
             using SqliteCommand command = connection.CreateCommand();
             command.Transaction = transaction;
             command.CommandText = "INSERT INTO row_values (row_index, field, value) VALUES ($rowIndex, $field, $value);";
-            SqliteParameter row = command.Parameters.Add("$rowIndex", SqliteType.Integer);
+            SqliteParameter rowParam = command.Parameters.Add("$rowIndex", SqliteType.Integer);
             SqliteParameter field = command.Parameters.Add("$field", SqliteType.Text);
             SqliteParameter value = command.Parameters.Add("$value", SqliteType.Text);
-            row.Value = rowIndex;
+            rowParam.Value = rowIndex;
             foreach (KeyValuePair<string, string> item in values)
             {
                 field.Value = item.Key;
@@ -1440,12 +1440,12 @@ namespace Plant3DDataManager.Core
                 INSERT INTO row_fields (row_index, field, name, kind, reason)
                 VALUES ($rowIndex, $field, $name, $kind, $reason);
                 """;
-            SqliteParameter row = command.Parameters.Add("$rowIndex", SqliteType.Integer);
+            SqliteParameter rowParam = command.Parameters.Add("$rowIndex", SqliteType.Integer);
             SqliteParameter field = command.Parameters.Add("$field", SqliteType.Text);
             SqliteParameter name = command.Parameters.Add("$name", SqliteType.Text);
             SqliteParameter kind = command.Parameters.Add("$kind", SqliteType.Integer);
             SqliteParameter reason = command.Parameters.Add("$reason", SqliteType.Text);
-            row.Value = rowIndex;
+            rowParam.Value = rowIndex;
             foreach (KeyValuePair<string, Models.FieldAccess> item in fields)
             {
                 field.Value = item.Key;

@@ -86,13 +86,13 @@ internal static class DataManagerClassTreeBuilder
             addedSkippedChild = false;
             foreach (var pair in baseNamesByTable)
             {
-                string parentName = pair.Key;
+                string childName = pair.Key;
                 string baseName = pair.Value;
                 if (!skippedSubtrees.Contains(baseName)) continue;
 
-                if (skippedSubtrees.Add(parentName))
+                if (skippedSubtrees.Add(childName))
                 {
-                    excludedTables.Add(parentName);
+                    excludedTables.Add(childName);
                     addedSkippedChild = true;
                 }
             }
@@ -138,9 +138,9 @@ internal static class DataManagerClassTreeBuilder
 
         foreach (var pair in baseNamesByTable)
         {
-            string parentName = pair.Key;
+            string childName = pair.Key;
             string baseName = pair.Value;
-            if (!descriptors.TryGetValue(parentName, out ClassDescriptor parent)) continue;
+            if (!descriptors.TryGetValue(childName, out ClassDescriptor child)) continue;
             // A base that is excluded is not linked, so the derived class stays a root instead of
             // hanging under a hidden parent.
             if (excludedTables.Contains(baseName)) continue;
@@ -157,8 +157,8 @@ internal static class DataManagerClassTreeBuilder
                 descriptors[baseName] = baseDescriptor;
             }
 
-            parent.ParentName = baseName;
-            baseDescriptor.Children.Add(parent);
+            child.ParentName = baseName;
+            baseDescriptor.Children.Add(child);
         }
 
         // A class is a root when it has no parent or its parent never got a descriptor; sorting by

@@ -508,7 +508,7 @@ internal static class DataManagerScanner
 
         if (classFilter != null)
         {
-            tables = tables.Where(si => classFilter.Contains(si.Name)).ToList();
+            tables = tables.Where(table => classFilter.Contains(table.Name)).ToList();
         }
 
         if (tables.Count == 0)

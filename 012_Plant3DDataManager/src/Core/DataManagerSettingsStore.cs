@@ -444,11 +444,11 @@ internal static class DataManagerSettingsStore
 
         try
         {
-            var program = PlantApplication.CurrentProject?.ProjectParts?["Piping"]
+            var projectPart = PlantApplication.CurrentProject?.ProjectParts?["Piping"]
                 ?? PlantApplication.CurrentProject?.ProjectParts?["PnId"];
-            if (program is not null)
+            if (projectPart is not null)
             {
-                program.GetProjectVariable("PROJECT_PATH", out string projectPath);
+                projectPart.GetProjectVariable("PROJECT_PATH", out string projectPath);
                 if (!string.IsNullOrWhiteSpace(projectPath))
                     return projectPath;
             }

@@ -936,9 +936,9 @@ internal static class DrawingNavigationService
         Action<OperationResult>? callback)
     {
         var errors = new List<string>();
-        foreach (var target in targets.Where(target => !string.IsNullOrWhiteSpace(target.DrawingPath)).GroupBy(target => target.DrawingPath, StringComparer.OrdinalIgnoreCase))
+        foreach (var drawingTargets in targets.Where(target => !string.IsNullOrWhiteSpace(target.DrawingPath)).GroupBy(target => target.DrawingPath, StringComparer.OrdinalIgnoreCase))
         {
-            var drawingPath = target.Key;
+            var drawingPath = drawingTargets.Key;
             var download = DrawingFileService.EnsureDownloaded(drawingPath);
             if (!download.Success)
             {
@@ -959,7 +959,7 @@ internal static class DrawingNavigationService
             {
                 // Re-queues only this drawing's targets; other drawings grouped after it are
                 // dropped from this request.
-                QueueZoomToReferences(target.ToList(), label, zoomFactor, callback, idleWaits: 2);
+                QueueZoomToReferences(drawingTargets.ToList(), label, zoomFactor, callback, idleWaits: 2);
                 // The early return leaves the loop, so the deferred run carries the work on once
                 // the document is ready.
                 return OperationResult.Ok("Opened drawing. Zoom will continue when the drawing is ready.");
@@ -967,7 +967,7 @@ internal static class DrawingNavigationService
 
             try
             {
-                var ids = target
+                var ids = drawingTargets
                     .Select(reference => ResolveHandle(doc.Database, reference.HandleValue))
                     .Where(id => !id.IsNull && !id.IsErased)
                     .Distinct()

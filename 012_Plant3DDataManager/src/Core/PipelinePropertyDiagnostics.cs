@@ -321,19 +321,19 @@ internal static class PipelinePropertyDiagnostics
 
             // Actual column names are looked up case-insensitively so the filter below uses the
             // table's own spelling.
-            string? group = FindColumnName(table, "LineGroup");
-            string? part = FindColumnName(table, "Part");
-            sb.AppendLine($"  groupColumn={group}, partColumn={part}");
+            string? groupColumn = FindColumnName(table, "LineGroup");
+            string? partColumn = FindColumnName(table, "Part");
+            sb.AppendLine($"  groupColumn={groupColumn}, partColumn={partColumn}");
             // Without a group column there is nothing to filter on; the header line already shows
             // the null name.
-            if (group == null)
+            if (groupColumn == null)
             {
                 sb.AppendLine();
                 return;
             }
 
             // lineGroupId is known positive here, so the filter is a plain integer comparison.
-            foreach (PnPRow row in table.Select($"{group}={lineGroupId}"))
+            foreach (PnPRow row in table.Select($"{groupColumn}={lineGroupId}"))
             {
                 List<string> pairs = new();
                 foreach (PnPColumn column in table.Columns)

@@ -36,15 +36,15 @@ internal static class PlantObjectResolver
             foreach (var method in dlm.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance))
             {
                 if (!method.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) continue;
-                var p = method.GetParameters();
-                if (p.Length != 1) continue;
+                var parameters = method.GetParameters();
+                if (parameters.Length != 1) continue;
                 // Only int, long or short parameters are accepted, so that Convert.ChangeType can
                 // box the row id to the parameter's type.
-                if (!IsIntegerType(p[0].ParameterType)) continue;
+                if (!IsIntegerType(parameters[0].ParameterType)) continue;
 
                 try
                 {
-                    object boxed = Convert.ChangeType(rowId, p[0].ParameterType);
+                    object boxed = Convert.ChangeType(rowId, parameters[0].ParameterType);
                     object? result = method.Invoke(dlm, new[] { boxed });
                     ObjectId found = ReadObjectIdResult(result, doc);
                     if (!found.IsNull) return found;
