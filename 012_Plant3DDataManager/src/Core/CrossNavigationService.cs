@@ -170,11 +170,10 @@ internal static class CrossNavigationService
 
     private static Plant3DDataManager.Models.ProjectPartContext? ResolveContextForItem(CrossNavigationItem item)
     {
-        bool pipeline = item.IsPipelineGroup;
         string target = NormalizeScope(item.Scope);
         // The pipeline flag is passed so that line-group targets are resolved among the contexts
         // that include pipeline groups.
-        return DataManagerScanner.GetAvailableContexts(pipeline)
+        return DataManagerScanner.GetAvailableContexts(item.IsPipelineGroup)
             .FirstOrDefault(c => ScopeMatches(c.Scope.ToString(), target));
     }
 

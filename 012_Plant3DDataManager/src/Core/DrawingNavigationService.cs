@@ -1140,8 +1140,7 @@ internal static class DrawingNavigationService
             return FindPipelineGroupGatewayObjectId(row, doc);
         }
 
-        var candidates = FindZoomObjectIds(row, doc);
-        return candidates.FirstOrDefault(ObjectId.Null);
+        return FindZoomObjectIds(row, doc).FirstOrDefault(ObjectId.Null);
     }
 
     /// <summary>

@@ -55,8 +55,7 @@ internal sealed class FieldCellBackgroundConverter : IValueConverter
         if (!DataManagerWindowFieldHelpers.IsTagField(field))
             return new CellAccess(FieldAccessKind.Locked, false);
 
-        var tagKind = FieldAccessKind.TagCommand;
-        return new CellAccess(tagKind, true);
+        return new CellAccess(FieldAccessKind.TagCommand, true);
     }
 }
 
@@ -98,7 +97,6 @@ internal sealed class FieldCellForegroundConverter : IValueConverter
         if (!DataManagerWindowFieldHelpers.IsTagField(field))
             return new CellAccess(FieldAccessKind.Locked, false);
 
-        var tagKind = FieldAccessKind.TagCommand;
-        return new CellAccess(tagKind, true);
+        return new CellAccess(FieldAccessKind.TagCommand, true);
     }
 }
