@@ -121,8 +121,8 @@ internal static class CrossNavigationService
                 DrawingName = Path.GetFileName(o.DrawingPath),
                 IsPipelineGroup = o.ClassName.IndexOf("LineGroup", StringComparison.OrdinalIgnoreCase) >= 0,
                 Values = o.Values,
-                AffectedDrawings = scan.DrawingPaths.TryGetValue(o.Scope + ":" + o.RowId, out List<string>? path)
-                    ? path.Select(p => new CrossNavigationDrawing { Path = p, Name = Path.GetFileName(p) }).ToList()
+                AffectedDrawings = scan.DrawingPaths.TryGetValue(o.Scope + ":" + o.RowId, out List<string>? paths)
+                    ? paths.Select(p => new CrossNavigationDrawing { Path = p, Name = Path.GetFileName(p) }).ToList()
                     : [],
                 AffectedRowIds = scan.RelatedRowIds.TryGetValue(o.Scope + ":" + o.RowId, out List<int>? ids) ? ids : []
             }).ToList());
@@ -133,7 +133,7 @@ internal static class CrossNavigationService
             Plant3DDataManager.Models.ProjectPartContext? context = ResolveContextForItem(target);
             return context is null
                 ? OperationResult.Error("Could not resolve the matching project part.")
-                : DrawingNavigationService.OpenAndZoomTo(ToDataManagerRow(target, context), 20);
+                : DrawingNavigationService.OpenAndZoomTo(ToDataManagerRow(target, context), DataManagerSettings.DefaultZoomFactor);
         }
         catch (Exception ex)
         {
@@ -170,11 +170,10 @@ internal static class CrossNavigationService
 
     private static Plant3DDataManager.Models.ProjectPartContext? ResolveContextForItem(CrossNavigationItem item)
     {
-        bool pipeline = item.IsPipelineGroup;
         string target = NormalizeScope(item.Scope);
         // The pipeline flag is passed so that line-group targets are resolved among the contexts
         // that include pipeline groups.
-        return DataManagerScanner.GetAvailableContexts(pipeline)
+        return DataManagerScanner.GetAvailableContexts(item.IsPipelineGroup)
             .FirstOrDefault(c => ScopeMatches(c.Scope.ToString(), target));
     }
 
