@@ -159,9 +159,9 @@ public sealed class NativePublishSession : IDisposable
             return;
         }
 
-        // With linking on, a command that ends before the publish finished has no PDF to link, so
-        // the session closes at once.
-        if (!_publishFinished)
+        // With linking on, a command that ends before the publish began has no PDF to link, so
+        // the session closes at once; once it began, OnIdle waits for the publish end too.
+        if (!_publishFinished && _sheets is null)
         {
             Status("Publish ended without a completed PDF; OPC links were not added.");
             Dispose();

@@ -153,6 +153,28 @@ public class PidPublishTests
     }
 
     [Fact]
+    public void A_publish_command_that_ends_before_its_publish_does_leaves_the_session_waiting_to_link()
+    {
+        using var world = new PidProject();
+        var origin = AcApp.DocumentManager.NewForHost();
+        HostIO.Reset();
+        var output = new StringBuilder();
+        NativePublishSession.Start(origin, world.DataLinks, allProjectPids: true, linkOpc: true);
+        // The command ends once the publish has begun, before its end event.
+        Autodesk.AutoCAD.Publishing.AboutToBeginPublishingEventHandler endCommand = (_, _) => origin.RaiseCommandEnded("PUBLISH");
+        AcApp.Publisher.AboutToBeginPublishing += endCommand;
+        HostIO.Write = text => output.Append(text);
+        try { new Host.CommandHost().Execute(HostIO.NextLine()!); }
+        finally { AcApp.Publisher.AboutToBeginPublishing -= endCommand; HostIO.Write = text => Console.Write(text); }
+
+        // Linking runs at the next idle (WPF message boxes, not run here): until then the session
+        // keeps foreground plotting and has not given up on the PDF.
+        Assert.DoesNotContain("OPC links were not added", output.ToString());
+        Assert.Equal((short)0, AcApp.GetSystemVariable("BACKGROUNDPLOT"));
+        origin.RaiseCommandCancelled("PUBLISH");
+    }
+
+    [Fact]
     public void A_sheet_that_publish_left_out_is_reported_and_the_links_go_to_a_linked_copy()
     {
         using var world = new PidProject();
