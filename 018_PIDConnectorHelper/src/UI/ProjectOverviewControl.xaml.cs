@@ -133,11 +133,11 @@ public partial class ProjectOverviewControl : UserControl
         static System.Windows.Media.SolidColorBrush B(string hex) =>
             (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFrom(hex);
 
-        this.Resources["Theme.WindowBg"] = B("#F4F6F8");
+        this.Resources["Theme.WindowBg"] = B(isLight ? "#F4F6F8" : "#E6EBF1");
         this.Resources["Theme.WindowFg"] = B("#1F2833");
         this.Resources["Theme.SurfaceBg"] = B("#FFFFFF");
         this.Resources["Theme.DeepBg"] = B("#ECEFF3");
-        this.Resources["Theme.BorderBr"] = B("#C3CBD5");
+        this.Resources["Theme.BorderBr"] = B(isLight ? "#C3CBD5" : "#AEB8C4");
         this.Resources["Theme.SecondBorder"] = B("#B6C0CC");
         this.Resources["Theme.SecondText"] = B("#56616F");
         this.Resources["Theme.ButtonBg"] = B("#FFFFFF");
