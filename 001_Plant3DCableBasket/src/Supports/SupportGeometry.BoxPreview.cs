@@ -69,13 +69,13 @@ namespace Plant3DCableBasket.Supports
         }
 
         /// <summary>
-        /// A suspended bar is one 60 mm tall box of Length by Depth, shifted by the datum height on
-        /// all three axes.
+        /// A suspended bar is one 60 mm tall box of Length by Depth, shifted down by the datum
+        /// height.
         /// </summary>
         private static IReadOnlyList<TrayPreviewFace> BuildBar(SupportPlacement p)
         {
             var d = p.Product.DimensionsMm; var nz = p.NormalUp(); var nx = p.Axis.Unit(); var ny = nz.Cross(nx).Unit(); var t = DatumHeight(p, p.Datum);
-            TrayDisplayVector P(double x, double y, double z) => p.Anchor + nx * (x - t) + ny * (y - t) + nz * (z - t);
+            TrayDisplayVector P(double x, double y, double z) => p.Anchor + nx * x + ny * y + nz * (z - t);
             var c=new[]{P(0,0,0),P(0,0,60),P(d["Length"],0,60),P(d["Length"],0,0),P(0,d["Depth"],0),P(0,d["Depth"],60),P(d["Length"],d["Depth"],60),P(d["Length"],d["Depth"],0)};
             int[][] idx={new[]{0,1,2,3},new[]{4,7,6,5},new[]{0,4,5,1},new[]{1,5,6,2},new[]{2,6,7,3},new[]{3,7,4,0}};
             return idx.Select(i=>new TrayPreviewFace(c[i[0]],c[i[1]],c[i[2]],c[i[3]])).ToArray();
