@@ -168,10 +168,12 @@ public class PidPublishTests
         finally { AcApp.Publisher.AboutToBeginPublishing -= endCommand; HostIO.Write = text => Console.Write(text); }
 
         // Linking runs at the next idle (WPF message boxes, not run here): until then the session
-        // keeps foreground plotting and has not given up on the PDF.
-        Assert.DoesNotContain("OPC links were not added", output.ToString());
-        Assert.Equal((short)0, AcApp.GetSystemVariable("BACKGROUNDPLOT"));
+        // keeps foreground plotting and has not given up on the PDF. It ends as on a cancel before
+        // the checks, so a failed check leaves no session open for the next test.
+        var backgroundPlot = AcApp.GetSystemVariable("BACKGROUNDPLOT");
         origin.RaiseCommandCancelled("PUBLISH");
+        Assert.DoesNotContain("OPC links were not added", output.ToString());
+        Assert.Equal((short)0, backgroundPlot);
     }
 
     [Fact]
